@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty component kept as a scene marker.
+/// </summary>
+public class BedBuildingLogic : MonoBehaviour
+{
+    
+}

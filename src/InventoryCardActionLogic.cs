@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// No members, so attaching it does nothing.
+/// </summary>
+public class InventoryCardActionLogic : MonoBehaviour
+{
+
+}

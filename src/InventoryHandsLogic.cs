@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// No members.
+/// </summary>
+public class InventoryHandsLogic : MonoBehaviour
+{
+
+}

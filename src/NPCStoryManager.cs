@@ -1,0 +1,16 @@
+using UnityEngine;
+
+/// <summary>
+/// Start and Update have no bodies.
+/// </summary>
+public class NPCStoryManager : MonoBehaviour
+{
+    void Start()
+    {
+    }
+
+    void Update()
+    {
+
+    }
+}

@@ -1,0 +1,56 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public class PlayerInputRouter : MonoBehaviour
+{
+    [SerializeField] private ToolSystem toolSystem;
+
+    public void UseAnyTool(InputAction.CallbackContext context)
+    {
+        if (CardenPauseMenu.IsPaused)
+            return;
+
+        if (toolSystem == null)
+        {
+            toolSystem = ToolSystem.Instance;
+        }
+
+        if (toolSystem == null)
+            return;
+
+        // Block tool usage while testing idol dialogue zone is available
+        if (!context.canceled && TestingHand.Instance != null &&
+            (TestingHand.Instance.IsTransitioning || TestingHand.Instance.CurrentState != TestingHand.TestingState.Normal))
+        {
+            return;
+        }
+
+        // Block tool interactions while dialogue is active
+        if (DialogueManager.Instance != null && DialogueManager.Instance.IsDialogueActive)
+            return;
+
+        // Only the currently held tool decides the route: map navigation or the tool's own use.
+        ToolSystem.ToolType currentTool = toolSystem.currentTool;
+			switch (currentTool)
+			{
+				case ToolSystem.ToolType.Hand:
+				case ToolSystem.ToolType.PartyIcon:
+				case ToolSystem.ToolType.HouseIcon:
+				case ToolSystem.ToolType.LocationIcon:
+					// All map-navigation tools share the same interaction behaviour -
+					// clicking on a location icon (or holding the hand tool over one)
+					// visits that Defaultmap.
+					if (defaultMapNav.Instance != null)
+						defaultMapNav.Instance.OnSelect(context);
+					break;
+
+				default:   // Axe, PickAxe, Shovel, FishingRod, Idol, ...
+					// Every tool that is not map navigation, including any added later, falls
+					// through to ToolSystem.
+					toolSystem.OnUseAnyTool(context);
+
+					break;
+			}
+
+	}
+    }

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty marker component.
+/// </summary>
+public class ToolTable : MonoBehaviour { }

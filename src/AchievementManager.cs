@@ -28,7 +28,7 @@ public class AchievementManager : MonoBehaviour
 
     void Start()
     {
-        var settings = RenlaniaEarningContent.Settings;
+        var settings = CardenEarningContent.Settings;
         var all = new List<AchievementsCategory>(categories ?? new AchievementsCategory[0]);
         if (settings != null && settings.achievementCategory != null && !all.Contains(settings.achievementCategory)) all.Add(settings.achievementCategory);
         // Merges the settings category, removes duplicates and nulls, then restores all saved
@@ -49,10 +49,10 @@ public class AchievementManager : MonoBehaviour
         if (a == null) return;
         // Saved progress is clamped to 0..target, so a lowered target cannot leave progress above
         // it.
-        a.currentValue = Mathf.Clamp(RenlaniaSave.GetInt(Key(a) + ".Progress", 0), 0, Mathf.Max(0, a.targetValue));
-        a.isCompleted = RenlaniaSave.GetInt(Key(a) + ".Done", 0) != 0;
+        a.currentValue = Mathf.Clamp(CardenSave.GetInt(Key(a) + ".Progress", 0), 0, Mathf.Max(0, a.targetValue));
+        a.isCompleted = CardenSave.GetInt(Key(a) + ".Done", 0) != 0;
         if (a.isCompleted) a.currentValue = Mathf.Max(0, a.targetValue);
-        a.dayCompleted = RenlaniaSave.GetInt(Key(a) + ".Day", -1);
+        a.dayCompleted = CardenSave.GetInt(Key(a) + ".Day", -1);
     }
 
     // Every advance passes through one place: validate, clamp with a wide intermediate, then save.
@@ -67,18 +67,18 @@ public class AchievementManager : MonoBehaviour
         if (achievement.isCompleted) return;
         // The long sum stops int.MaxValue plus an amount from wrapping negative before the clamp.
         achievement.currentValue = (int)System.Math.Min(achievement.targetValue, (long)achievement.currentValue + amount);
-        RenlaniaSave.SetInt(Key(achievement) + ".Progress", achievement.currentValue);
-        RenlaniaSave.Save();
+        CardenSave.SetInt(Key(achievement) + ".Progress", achievement.currentValue);
+        CardenSave.Save();
         if (achievement.currentValue >= achievement.targetValue)
         {
             achievement.isCompleted = true;
-            RenlaniaSave.SetInt(Key(achievement) + ".Done", 1);
-            RenlaniaSave.SetInt(Key(achievement) + ".Day", RenlaniaEarningEvents.Day);
-            achievement.dayCompleted = RenlaniaEarningEvents.Day;
+            CardenSave.SetInt(Key(achievement) + ".Done", 1);
+            CardenSave.SetInt(Key(achievement) + ".Day", CardenEarningEvents.Day);
+            achievement.dayCompleted = CardenEarningEvents.Day;
             // Coins are awarded only on the call that crosses the target, since completed
             // achievements return earlier.
             if (achievement.coinReward > 0) coinFXScript.AwardCoins(achievement.coinReward);
-            RenlaniaSave.RequestCheckpoint();
+            CardenSave.RequestCheckpoint();
             Debug.Log($"Achievement: {achievement.achievementName} (Completed on Day {achievement.dayCompleted})");
             QueueAchievementNotification(achievement);
         }
@@ -90,7 +90,7 @@ public class AchievementManager : MonoBehaviour
         Restore(achievement);
         // Unique records the tag per reward, so the same tag advances a given achievement only
         // once, even across sessions.
-        if (!achievement.isCompleted && IsAvailable(achievement) && RenlaniaEarningEvents.Unique("AchievementTag." + achievement.RewardId, tag))
+        if (!achievement.isCompleted && IsAvailable(achievement) && CardenEarningEvents.Unique("AchievementTag." + achievement.RewardId, tag))
         {
             triggeredTags.Add(tag);
             IncrementAchievement(achievement);
@@ -159,7 +159,7 @@ public class AchievementManager : MonoBehaviour
         while (pendingAchievements.Count > 0)
         {
             AchievementData achievement = pendingAchievements.Dequeue();
-            RenlaniaCompletionSfx.Play(true, Key(achievement));
+            CardenCompletionSfx.Play(true, Key(achievement));
 
             if (NotificationManager.Instance != null)
             {
@@ -196,7 +196,7 @@ public class AchievementManager : MonoBehaviour
     public List<AchievementData> GetTodaysAchievements()
     {
         List<AchievementData> recent = new();
-        int today = RenlaniaEarningEvents.Day;
+        int today = CardenEarningEvents.Day;
         HashSet<string> seen = new();
         foreach (var category in categories ?? new AchievementsCategory[0])
         {
@@ -250,7 +250,7 @@ public class AchievementManager : MonoBehaviour
         if (achievement == null) return false;
         // A completed reward stays visible and claimable even if its interaction
         // later becomes unavailable.
-        if (RenlaniaSave.GetInt(Key(achievement) + ".Done", 0) != 0) return true;
+        if (CardenSave.GetInt(Key(achievement) + ".Done", 0) != 0) return true;
         return IsFeatureAvailable(achievement.type);
     }
 
@@ -258,7 +258,7 @@ public class AchievementManager : MonoBehaviour
     {
         TutorialDialogueManager manager = TutorialDialogueManager.Instance;
         // Learned bits are the union of saved explanations and the live tutorial manager's mask.
-        return FeatureAvailable(type, RenlaniaSave.GetInt("Tutorial.Explanations.v1", 0) | (manager != null ? manager.LearnedMask : 0),
+        return FeatureAvailable(type, CardenSave.GetInt("Tutorial.Explanations.v1", 0) | (manager != null ? manager.LearnedMask : 0),
             WidgetUnlockProgress.Mask(manager != null ? manager.CecilDialogueData : null),
             TutorialDialogueManager.TutorialSkippedOrDone || TutorialResumeProgress.Phase == 2);
     }

@@ -137,7 +137,7 @@ public void CraftMapActive()
         // Skips ownership while paused, while a binding is being rebound, or while the field guide
         // is open. This way the editor does not take input from those overlays.
         if (editor == null || !editor.isEditorOpen || playerInput == null
-            || RenlaniaPauseMenu.IsPaused || ControlBindingSettings.IsListening
+            || CardenPauseMenu.IsPaused || ControlBindingSettings.IsListening
             || systemManager.Instance != null && systemManager.Instance.IsFieldGuideVisible)
             return;
 
@@ -303,7 +303,7 @@ public void UtilityHandMapActive()
     public void UseDeveloperMapActive()
     {
         // Without the release policy flag this leaves the current mode fully untouched.
-        if (!RenlaniaReleasePolicy.DeveloperMenuEnabled)
+        if (!CardenReleasePolicy.DeveloperMenuEnabled)
             return;
 
         disableActionMaps();
@@ -367,7 +367,7 @@ public void UtilityHandMapActive()
     {
         DisableHelpControl(playerInput.actions);
 
-        if (actionMap1Name == "DialogueMap" || RenlaniaPauseMenu.IsConversationBlockingMenu)
+        if (actionMap1Name == "DialogueMap" || CardenPauseMenu.IsConversationBlockingMenu)
         {
             // Looking stays allowed during conversation unless the player controller forbids it. A
             // missing controller counts as allowed.
@@ -379,12 +379,12 @@ public void UtilityHandMapActive()
             ApplyCraftingInputLock(playerInput.actions);
             return;
         }
-        if (HomeEditorManager.Instance != null && HomeEditorManager.Instance.isEditorOpen && !RenlaniaPauseMenu.IsPaused)
+        if (HomeEditorManager.Instance != null && HomeEditorManager.Instance.isEditorOpen && !CardenPauseMenu.IsPaused)
         {
             ApplyEditorInputOwnership();
             return;
         }
-        if (!RenlaniaReleasePolicy.DeveloperMenuEnabled)
+        if (!CardenReleasePolicy.DeveloperMenuEnabled)
         {
             foreach (InputAction action in playerInput.actions)
             {
@@ -673,7 +673,7 @@ public void UtilityHandMapActive()
             return;
 
         DisableHelpControl(playerInput.actions);
-        if (RenlaniaPauseMenu.IsConversationBlockingMenu)
+        if (CardenPauseMenu.IsConversationBlockingMenu)
         {
             ApplyConversationInputLock(playerInput.actions, HasConversationChoices(), playerMovement.Instance == null || playerMovement.Instance.CanLook);
             return;
@@ -711,7 +711,7 @@ public void UtilityHandMapActive()
         foreach (InputAction action in actions)
         {
             if (action.name == "Info" || action.name == "OnHoldTutorial"
-                || (!RenlaniaReleasePolicy.DeveloperMenuEnabled && (action.name == "FullHand" || action.name == "Developer" || action.name == "Test" || action.actionMap.name == "DeveloperMap")))
+                || (!CardenReleasePolicy.DeveloperMenuEnabled && (action.name == "FullHand" || action.name == "Developer" || action.name == "Test" || action.actionMap.name == "DeveloperMap")))
                 action.Disable();
         }
     }

@@ -88,7 +88,7 @@ public sealed class BoatDeparturePreview : MonoBehaviour
 
         var gameplayCamera = Camera.main;
         bool filming = false;
-        foreach (RenlaniaFilmingTrolley dolly in FindObjectsByType<RenlaniaFilmingTrolley>(
+        foreach (CardenFilmingTrolley dolly in FindObjectsByType<CardenFilmingTrolley>(
             FindObjectsSortMode.None))
             filming |= dolly.IsFilming;
 
@@ -112,7 +112,7 @@ public sealed class BoatDeparturePreview : MonoBehaviour
         IsActive = true;
         // The previous flag is captured, so Finish puts back whatever suspension was already in
         // force rather than forcing false.
-        RenlaniaSave.WritesSuspended = true;   // temporary preview must never write data/autoSave
+        CardenSave.WritesSuspended = true;   // temporary preview must never write data/autoSave
         try
         {
             // Only actions that Capture saw enabled are disabled here, and Finish re-enables
@@ -221,7 +221,7 @@ public sealed class BoatDeparturePreview : MonoBehaviour
         originalDay = lighting.isDaytime;
         originalElapsed = lighting.ElapsedDaySeconds;
         originalBlend = lighting.NightBlend;
-        savesSuspended = RenlaniaSave.WritesSuspended;
+        savesSuspended = CardenSave.WritesSuspended;
         cursorLock = Cursor.lockState;
         cursorVisible = Cursor.visible;
         // Only canvases enabled at this moment are recorded, so Finish never turns on a canvas
@@ -390,7 +390,7 @@ public sealed class BoatDeparturePreview : MonoBehaviour
             if (canvas != null) canvas.enabled = true;
         foreach (InputAction action in enabledActions) action.Enable();
         Cursor.lockState = cursorLock; Cursor.visible = cursorVisible;
-        RenlaniaSave.WritesSuspended = savesSuspended;
+        CardenSave.WritesSuspended = savesSuspended;
         // Cleared last, so OnDisable, triggered by Destroy, does not run Finish again.
         IsActive = false;
         if (instance == this) instance = null;

@@ -149,6 +149,6 @@ public static class BoatDockAccessoryPoof
             UnityEngine.Object.Destroy(effect, lifetime);
         }
         // One sound plays for the whole batch, however many bursts were spawned.
-        RenlaniaSfx.PlayPlacementPoof(soundPosition);
+        CardenSfx.PlayPlacementPoof(soundPosition);
     }
 }

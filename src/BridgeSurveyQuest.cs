@@ -25,7 +25,7 @@ public static class BridgeSurveyQuest
     /// Masked to the three view bits so stray bits in the saved value never count toward progress;
     /// for example, a stored 11 reads as 3 (Below and Side).
     /// </summary>
-    public static int Mask => RenlaniaSave.GetInt(MaskKey, 0) & (int)(View.Below | View.Side | View.Opposite);
+    public static int Mask => CardenSave.GetInt(MaskKey, 0) & (int)(View.Below | View.Side | View.Opposite);
     /// <summary>
     /// Ready only when all three bits are set, which means a Mask of 7.
     /// </summary>
@@ -34,7 +34,7 @@ public static class BridgeSurveyQuest
     /// Either the saved turn-in flag or the quest manager's completion record is enough to count as
     /// complete.
     /// </summary>
-    public static bool Complete => RenlaniaSave.GetInt(TurnInKey, 0) != 0 || QuestManager.HasCompletedQuest(Quest);
+    public static bool Complete => CardenSave.GetInt(TurnInKey, 0) != 0 || QuestManager.HasCompletedQuest(Quest);
     public static bool AwaitingTurnIn => !CecilQuestSkip.IsSkipped(9) && PhotosReady && !Complete;
     public static bool CanStart(int hqLevel, bool cameraOpened, int tutorialPhase)
     {
@@ -47,10 +47,10 @@ public static class BridgeSurveyQuest
     /// Also true for saves that requested or received the quest before they reached the current
     /// start conditions.
     /// </summary>
-    public static bool Available => RenlaniaSave.GetInt(RequestedKey, 0) != 0
+    public static bool Available => CardenSave.GetInt(RequestedKey, 0) != 0
         || QuestUnlockProgress.Received(Quest)
         || CanStart(
-            RenlaniaSave.GetInt("Upgrades.HQ.Level", 0),
+            CardenSave.GetInt("Upgrades.HQ.Level", 0),
             false,
             TutorialResumeProgress.Phase);
 
@@ -58,10 +58,10 @@ public static class BridgeSurveyQuest
     {
         QuestSO quest = Quest;
         if (CecilQuestSkip.IsSkipped(9) ||
-            RenlaniaSave.WritesSuspended ||
+            CardenSave.WritesSuspended ||
             quest == null || QuestManager.Instance == null || Complete ||
             QuestUnlockProgress.Received(quest) || !CanStart(
-                RenlaniaSave.GetInt("Upgrades.HQ.Level", 0),
+                CardenSave.GetInt("Upgrades.HQ.Level", 0),
                 cameraOpened,
                 TutorialResumeProgress.Phase))
             return false;
@@ -72,11 +72,11 @@ public static class BridgeSurveyQuest
             return false;
         // The request flag makes the start one-shot, so repeated calls from the subject's polling
         // only write once.
-        if (RenlaniaSave.GetInt(RequestedKey, 0) != 0) return false;
-        RenlaniaSave.SetInt(RequestedKey, 1);
+        if (CardenSave.GetInt(RequestedKey, 0) != 0) return false;
+        CardenSave.SetInt(RequestedKey, 1);
         // Sets the main-card timer to 180 when the quest starts.
-        RenlaniaSave.SetFloat("Cecil.MainCards.v1.Elapsed", 180f);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.SetFloat("Cecil.MainCards.v1.Elapsed", 180f);
+        CardenSave.RequestCheckpoint();
         return true;
     }
 
@@ -92,14 +92,14 @@ public static class BridgeSurveyQuest
 
     public static bool TurnIn(NPCSharedLogic npc)
     {
-        if (RenlaniaSave.WritesSuspended || !CanTurnIn(npc)) return false;
-        RenlaniaSave.SetInt(TurnInKey, 1);
+        if (CardenSave.WritesSuspended || !CanTurnIn(npc)) return false;
+        CardenSave.SetInt(TurnInKey, 1);
         // Sync runs after the flag is written, so the turn-in requirement is credited on the same
         // call.
         Sync();
         if (NPCCompassBar.Instance != null && NPCCompassBar.Instance.npcTarget == npc.transform)
             NPCCompassBar.Instance.NPCLocatorHide();
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.RequestCheckpoint();
         return true;
     }
 
@@ -132,7 +132,7 @@ public static class BridgeSurveyQuest
     public static void AcceptAndPin()
     {
         QuestSO quest = Quest;
-        if (quest == null || RenlaniaSave.WritesSuspended) return;
+        if (quest == null || CardenSave.WritesSuspended) return;
         QuestManager.AcceptQuest(quest);
         Sync();
         if (QuestPins.CanPin(quest) && !QuestPins.IsPinned(quest))
@@ -151,13 +151,13 @@ public static class BridgeSurveyQuest
     {
         // Rejects None, combined flags and views already recorded; that is why each viewpoint
         // counts only once.
-        if (RenlaniaSave.WritesSuspended || !QuestUnlockProgress.Received(Quest) ||
+        if (CardenSave.WritesSuspended || !QuestUnlockProgress.Received(Quest) ||
             (view != View.Below && view != View.Side && view != View.Opposite) ||
             (Mask & (int)view) != 0)
             return false;
         // The bit is saved before the quest is accepted, so Sync inside AcceptAndPin already sees
         // the new view.
-        RenlaniaSave.SetInt(MaskKey, Mask | (int)view);
+        CardenSave.SetInt(MaskKey, Mask | (int)view);
         AcceptAndPin();
         // Refresh the scene markers so they show this save's completion state.
         BridgeSurveySubject subject = Object.FindAnyObjectByType<BridgeSurveySubject>();
@@ -186,7 +186,7 @@ public static class BridgeSurveyQuest
                 "Bridge photos ready! Return to Cecil.",
                 NotificationManager.Instance.BasicBubble);
         }
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.RequestCheckpoint();
         return true;
     }
 
@@ -209,8 +209,8 @@ public static class BridgeSurveyQuest
             });
         // A quest already completed counts as returned to Cecil.
         if (QuestManager.HasCompletedQuest(quest) &&
-            RenlaniaSave.GetInt(TurnInKey, 0) == 0)
-            RenlaniaSave.SetInt(TurnInKey, 1);
+            CardenSave.GetInt(TurnInKey, 0) == 0)
+            CardenSave.SetInt(TurnInKey, 1);
         // Credit only the views that have been recorded.
         foreach (View view in new[] { View.Below, View.Side, View.Opposite })
         {

@@ -43,7 +43,7 @@ public class BrokenTreeScript : MonoBehaviour
         if (finished) return;
         // Set first so a collision and the timeout in the same frame cannot spawn two effects.
         finished = true;
-        if (hitGround) RenlaniaSfx.PlayGroup("TreeSlam", null, 1f, 1f);
+        if (hitGround) CardenSfx.PlayGroup("TreeSlam", null, 1f, 1f);
         if (objectToInstantiate != null)
             Instantiate(objectToInstantiate, position, Quaternion.identity);
         // Deactivating first stops further collisions and updates before Destroy takes effect at

@@ -17,8 +17,8 @@ public class BugCollector : ScriptableObject
                 // bug.
                 if (!bug.isFound)
                 {
-                    RenlaniaSfx.Play(49, null, 1f);
-                    RenlaniaSfx.Play(50, null, .5f);
+                    CardenSfx.Play(49, null, 1f);
+                    CardenSfx.Play(50, null, .5f);
                 }
                 bug.isFound = true;
                 FieldGuideProgress.Record(bug);

@@ -11,7 +11,7 @@ public static class BushPickReaction
         visual = ResolveVisual(bush, visual);
         Wiggle(bush, visual);
         TreeHitLeaves.Emit(bush, true, visual);
-        RenlaniaSfx.PlayGroup("BushPickRustle", bush.transform.position, 1f, 1f);
+        CardenSfx.PlayGroup("BushPickRustle", bush.transform.position, 1f, 1f);
     }
 
     /// <summary>Cosmetic shrub wiggle only; useful before a normal pick-up.</summary>

@@ -53,7 +53,7 @@ public sealed class CardStorageBox : MonoBehaviour
     public int SectionCount => Mathf.Clamp(sectionCount, 1, 3);
     public int Capacity => SectionCount * SlotsPerSection;
     public bool IsDailySupply { get; private set; }
-    public int DailyStockDay => RenlaniaSave.GetInt(saveKey + ".DailySupply.v1.Day", 0);
+    public int DailyStockDay => CardenSave.GetInt(saveKey + ".DailySupply.v1.Day", 0);
 
     /// <summary>
     /// Replaces the stock with one stack per card for a new day. It returns false for invalid
@@ -68,12 +68,12 @@ public sealed class CardStorageBox : MonoBehaviour
         EnsureIndependentKey();
         // Cards must be distinct and fit the capacity. Each needs its own slot, and Reload rejects
         // duplicate (cardId, section) pairs.
-        if (RenlaniaSave.WritesSuspended || !valid || day < 1 || cards == null || cards.Count > Capacity ||
+        if (CardenSave.WritesSuspended || !valid || day < 1 || cards == null || cards.Count > Capacity ||
             copies < 1 || copies > StackLimit || cards.Any(card => card == null) ||
             cards.Select(card => card.idNumber).Distinct().Count() != cards.Count)
             return false;
         string dayKey = saveKey + ".DailySupply.v1.Day";
-        if (RenlaniaSave.GetInt(dayKey, 0) >= day) return false;
+        if (CardenSave.GetInt(dayKey, 0) >= day) return false;
         // Old reservations belong to the previous day's stock and would otherwise add to the fresh
         // shelves on a later purchase.
         shopReservations.Clear();
@@ -94,10 +94,10 @@ public sealed class CardStorageBox : MonoBehaviour
                 durability = cards[i].MaximumDurability, broken = false
             });
         }
-        RenlaniaSave.SetString(saveKey, JsonUtility.ToJson(contents));
+        CardenSave.SetString(saveKey, JsonUtility.ToJson(contents));
         // The day is written after the contents, so a day is only recorded once its stock exists.
-        RenlaniaSave.SetInt(dayKey, day);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.SetInt(dayKey, day);
+        CardenSave.RequestCheckpoint();
         if (Active == this)
         {
             // A quantity sheet left open would point at an entry that may no longer exist.
@@ -114,13 +114,13 @@ public sealed class CardStorageBox : MonoBehaviour
         // Registered first so the HasKey check reads this box's own key, not one shared with
         // another live box.
         EnsureIndependentKey();
-        if (RenlaniaSave.WritesSuspended || !valid || cards == null || cards.Count > Capacity ||
+        if (CardenSave.WritesSuspended || !valid || cards == null || cards.Count > Capacity ||
             copies < 1 || copies > StackLimit || cards.Any(card => card == null) ||
             cards.Select(card => card.idNumber).Distinct().Count() != cards.Count)
             return false;
         // A box with saved contents loads those instead. Seeding never overwrites a save, even an
         // empty one.
-        if (RenlaniaSave.HasKey(saveKey)) { Reload(); return false; }
+        if (CardenSave.HasKey(saveKey)) { Reload(); return false; }
         contents = new();
         for (int i = 0; i < cards.Count; i++)
             contents.slots.Add(new Entry
@@ -128,7 +128,7 @@ public sealed class CardStorageBox : MonoBehaviour
                 cardId = cards[i].idNumber, count = copies, section = i / SlotsPerSection,
                 durability = cards[i].MaximumDurability, broken = false
             });
-        RenlaniaSave.SetString(saveKey, JsonUtility.ToJson(contents));
+        CardenSave.SetString(saveKey, JsonUtility.ToJson(contents));
         return true;
     }
     /// <summary>Reserves one boxed stock card for the player's cart;
@@ -137,7 +137,7 @@ public sealed class CardStorageBox : MonoBehaviour
     {
         // Reservations are only valid for the day the stock was built. A cart from an older day
         // cannot take from new stock.
-        if (!IsDailySupply || !valid || RenlaniaSave.WritesSuspended || DailyStockDay != day) return false;
+        if (!IsDailySupply || !valid || CardenSave.WritesSuspended || DailyStockDay != day) return false;
         var entry = contents.slots.Find(e => e.cardId == id && e.section == section);
         if (entry == null || entry.count < 1) return false;
         var key = (id, section);
@@ -180,8 +180,8 @@ public sealed class CardStorageBox : MonoBehaviour
                 if (remaining != null) remaining.count += pending.Value;
                 else buyerContents.slots.Add(new Entry { cardId = pending.Key.cardId, section = pending.Key.section, count = pending.Value, durability = Card(pending.Key.cardId)?.MaximumDurability ?? 0 });
             }
-            RenlaniaSave.SetString(saveKey, JsonUtility.ToJson(buyerContents));
-            RenlaniaSave.RequestCheckpoint();
+            CardenSave.SetString(saveKey, JsonUtility.ToJson(buyerContents));
+            CardenSave.RequestCheckpoint();
         }
         if (Active == this) RefreshHUD();
     }
@@ -307,7 +307,7 @@ public sealed class CardStorageBox : MonoBehaviour
         EnsureIndependentKey();
         // Closed first, so an open view never shows entries from the contents being replaced.
         if (Active == this) Close();
-        string json = RenlaniaSave.GetString(saveKey, "");
+        string json = CardenSave.GetString(saveKey, "");
         valid = true;
         // A missing or empty save means an empty, valid box.
         if (string.IsNullOrEmpty(json)) { contents = new(); return; }
@@ -357,7 +357,7 @@ public sealed class CardStorageBox : MonoBehaviour
     {
         get
         {
-            if (!valid || RenlaniaSave.WritesSuspended || CardManager.Instance == null) return false;
+            if (!valid || CardenSave.WritesSuspended || CardManager.Instance == null) return false;
             try { InventoryProgress.CaptureAll(); return true; }
             catch (Exception e) { Debug.LogWarning("Storage transfer blocked: " + e.Message); return false; }
         }
@@ -451,9 +451,9 @@ public sealed class CardStorageBox : MonoBehaviour
     /// </summary>
     void Commit(CardID card)
     {
-        RenlaniaSave.SetString(saveKey, JsonUtility.ToJson(contents));
+        CardenSave.SetString(saveKey, JsonUtility.ToJson(contents));
         InventoryProgress.CaptureAll();
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.RequestCheckpoint();
         // Reapplies the quantity for its side effects. A failure there is logged, and the already
         // saved transfer is kept.
         try { card.SetQuantity(card.quantity); }
@@ -463,7 +463,7 @@ public sealed class CardStorageBox : MonoBehaviour
     bool CanOpenFromWorld()
     {
         var hand = TestingHand.Instance;
-        return isActiveAndEnabled && valid && !RenlaniaSave.WritesSuspended && !RenlaniaPauseMenu.IsPaused && !RenlaniaPauseMenu.IsConversationBlockingMenu &&
+        return isActiveAndEnabled && valid && !CardenSave.WritesSuspended && !CardenPauseMenu.IsPaused && !CardenPauseMenu.IsConversationBlockingMenu &&
                (PushPullLogic.Instance == null || !PushPullLogic.Instance.IsCurrentlyHolding()) &&
                hand != null && !hand.IsTransitioning && CardManager.Instance != null &&
                (HomeEditorManager.Instance == null || !HomeEditorManager.Instance.isEditorOpen) &&
@@ -480,8 +480,8 @@ public sealed class CardStorageBox : MonoBehaviour
         RefreshAimIndicator();
 
         var cam = Camera.main;
-        if (cam == null || !isActiveAndEnabled || RenlaniaPauseMenu.IsPaused || Time.timeScale <= 0f || ControlBindingSettings.IsListening ||
-            RenlaniaPauseMenu.IsConversationBlockingMenu || (systemManager.Instance != null && (systemManager.Instance.IsFieldGuideVisible || systemManager.Instance.mapOpen || systemManager.Instance.isCameraOpen)) ||
+        if (cam == null || !isActiveAndEnabled || CardenPauseMenu.IsPaused || Time.timeScale <= 0f || ControlBindingSettings.IsListening ||
+            CardenPauseMenu.IsConversationBlockingMenu || (systemManager.Instance != null && (systemManager.Instance.IsFieldGuideVisible || systemManager.Instance.mapOpen || systemManager.Instance.isCameraOpen)) ||
             PushPullLogic.Instance == null || !PushPullLogic.Instance.IsHolding(gameObject)) { placementGrid?.Hide(); return; }
 
         placement ??= new CardStoragePlacement(this);
@@ -603,8 +603,8 @@ public sealed class CardStorageBox : MonoBehaviour
     public bool TryGetHeldShelfPose(Camera camera, out Vector3 position, out Quaternion rotation)
     {
         position = default; rotation = Quaternion.identity;
-        if (camera == null || RenlaniaPauseMenu.IsPaused || Time.timeScale <= 0f || ControlBindingSettings.IsListening ||
-            RenlaniaPauseMenu.IsConversationBlockingMenu || (systemManager.Instance != null &&
+        if (camera == null || CardenPauseMenu.IsPaused || Time.timeScale <= 0f || ControlBindingSettings.IsListening ||
+            CardenPauseMenu.IsConversationBlockingMenu || (systemManager.Instance != null &&
             (systemManager.Instance.IsFieldGuideVisible || systemManager.Instance.mapOpen || systemManager.Instance.isCameraOpen))) return false;
         placement ??= new CardStoragePlacement(this);
         if (!placement.TryGetHeldPreview(new Ray(camera.transform.position, camera.transform.forward), out var preview) ||
@@ -670,7 +670,7 @@ public sealed class CardStorageBox : MonoBehaviour
         bool holding = PushPullLogic.Instance != null && PushPullLogic.Instance.IsHolding(gameObject);
         // After a pickup, the press stays alive while the box is held even if aim moves off it.
         // Before a pickup it needs continued aim and a box that can still open.
-        bool stillRelevant = !RenlaniaPauseMenu.IsPaused && !ControlBindingSettings.IsListening && Time.timeScale > 0f &&
+        bool stillRelevant = !CardenPauseMenu.IsPaused && !ControlBindingSettings.IsListening && Time.timeScale > 0f &&
             ((worldPressHandled && holding) || (CanOpenFromWorld() && ray != null && ray.allowRaycast && ray.lastHitObject == gameObject));
         if (!stillRelevant) { EndWorldPress(); return; }
         if (!worldPress.isPressed)
@@ -795,7 +795,7 @@ public sealed class CardStorageBox : MonoBehaviour
     public void ToggleHand()
     {
         var hand = TestingHand.Instance;
-        if (Active != this || RenlaniaPauseMenu.IsPaused || hand == null || hand.IsTransitioning || Time.unscaledTime < readyAt || lastToggleFrame == Time.frameCount) return;
+        if (Active != this || CardenPauseMenu.IsPaused || hand == null || hand.IsTransitioning || Time.unscaledTime < readyAt || lastToggleFrame == Time.frameCount) return;
         lastToggleFrame = Time.frameCount;
         if (IsChoosingQuantity) { DismissTransferPrompt(); return; }
         if (!IsHandHidden) HideHand();
@@ -865,7 +865,7 @@ public sealed class CardStorageBox : MonoBehaviour
         {
             depositButton = null;
             pressedDepositCard = null;
-            if (Active != this || IsChoosingQuantity || RenlaniaPauseMenu.IsPaused || hand == null || hand.IsTransitioning || Time.unscaledTime < readyAt) return;
+            if (Active != this || IsChoosingQuantity || CardenPauseMenu.IsPaused || hand == null || hand.IsTransitioning || Time.unscaledTime < readyAt) return;
             suppressSelectRelease = false;
             // With the hand shown, a deposit needs a selected card.
             if (!IsHandHidden && hand.selectedCard == null) return;
@@ -884,14 +884,14 @@ public sealed class CardStorageBox : MonoBehaviour
         pressedDepositCard = null;
         if (IsChoosingQuantity) return;
         if (suppressSelectRelease) { suppressSelectRelease = false; return; }
-        if (!ownsRelease || Active != this || RenlaniaPauseMenu.IsPaused || Time.unscaledTime < readyAt ||
+        if (!ownsRelease || Active != this || CardenPauseMenu.IsPaused || Time.unscaledTime < readyAt ||
             hand == null || hand.IsTransitioning) return;
         if (IsSelectingSection) { OpenSelectedSection(); return; }
         if (IsHandHidden) { TakeSlot(selectedSlot); return; }
         // Stacks of more than one card ask for a quantity. A single card is stored straight away.
         if (pressedCard != null && pressedCard.quantity > 1) AskDeposit(pressedCard);
-        else if (TryDeposit(pressedCard, 1)) { RenlaniaUiSfx.Confirm(); RefreshHand(); }
-        else RenlaniaUiSfx.Denied();
+        else if (TryDeposit(pressedCard, 1)) { CardenUiSfx.Confirm(); RefreshHand(); }
+        else CardenUiSfx.Denied();
         RefreshHUD();
     }
 
@@ -918,7 +918,7 @@ public sealed class CardStorageBox : MonoBehaviour
 
     void TakeSlot(int index)
     {
-        if (Active != this || IsChoosingQuantity || Time.unscaledTime < readyAt || RenlaniaPauseMenu.IsPaused || index < 0 || index >= UsedSlots) return;
+        if (Active != this || IsChoosingQuantity || Time.unscaledTime < readyAt || CardenPauseMenu.IsPaused || index < 0 || index >= UsedSlots) return;
         var hand = TestingHand.Instance;
         if (hand == null || hand.IsTransitioning || hand.CurrentState != TestingHand.HandState.InventoryOpen) return;
         // In the shop, taking a card adds a reservation item to the cart instead of the hand. A
@@ -930,7 +930,7 @@ public sealed class CardStorageBox : MonoBehaviour
             var cart = BoatShoppingCart.ForHand(PushPullLogic.Instance);
             if (card == null || cart == null) return;
             var offer = BoatEditorCardStock.OfferFor(card);
-            if (!cart.CanAfford(offer.coins)) { Reject("Not enough coins for this shopping hand."); RenlaniaUiSfx.Denied(); return; }
+            if (!cart.CanAfford(offer.coins)) { Reject("Not enough coins for this shopping hand."); CardenUiSfx.Denied(); return; }
             // Reserve the card immediately so it cannot also be stored elsewhere or
             // sold again; buying stores the remaining total, while shopping leaving
             // the menu restores any card the player did not pay for.
@@ -938,8 +938,8 @@ public sealed class CardStorageBox : MonoBehaviour
             proxy.transform.SetParent(transform, false);
             var item = proxy.AddComponent<BoatShopStockItem>();
             item.InitializeBoxStock(this, entry.section, offer);
-            if (cart.TryAdd(item)) RenlaniaUiSfx.Confirm();
-            else { Destroy(proxy); RenlaniaUiSfx.Denied(); }
+            if (cart.TryAdd(item)) CardenUiSfx.Confirm();
+            else { Destroy(proxy); CardenUiSfx.Denied(); }
             readyAt = Time.unscaledTime + .15f;
             RefreshHUD();
             return;
@@ -960,7 +960,7 @@ public sealed class CardStorageBox : MonoBehaviour
         selectedSlot = contents.slots.FindIndex(e => e.section == SelectedSection);
         if (revealHand || !IsDailySupply) { RestoreHandVisibility(true); TestingHand.Instance.ShowInventoryLabel(); }
         depositButton = null; pressedDepositCard = null;
-        readyAt = Time.unscaledTime + .15f; RefreshHUD(); RenlaniaUiSfx.Confirm();
+        readyAt = Time.unscaledTime + .15f; RefreshHUD(); CardenUiSfx.Confirm();
     }
 
     void AskDeposit(CardID card)
@@ -1004,7 +1004,7 @@ public sealed class CardStorageBox : MonoBehaviour
         if (TransferMaximum < 1)
         {
             Reject(depositing ? "This box stack is full or has no free slot." : "Your hand stack is full (64 maximum).");
-            RenlaniaUiSfx.Denied(); RefreshHUD(); return;
+            CardenUiSfx.Denied(); RefreshHUD(); return;
         }
         if (transferPrompt == null) CreateTransferPrompt();
         plusHeldAt = -1f; plusHoldApplied = false;
@@ -1016,14 +1016,14 @@ public sealed class CardStorageBox : MonoBehaviour
 
     void ChangeTransferAmount(int delta)
     {
-        if (!IsChoosingQuantity || RenlaniaPauseMenu.IsPaused) return;
+        if (!IsChoosingQuantity || CardenPauseMenu.IsPaused) return;
         transferAmount = Mathf.Clamp(transferAmount + delta, 1, Mathf.Max(1, TransferMaximum));
         RefreshTransferPrompt();
     }
 
     void SelectMaximumTransfer()
     {
-        if (!IsChoosingQuantity || RenlaniaPauseMenu.IsPaused) return;
+        if (!IsChoosingQuantity || CardenPauseMenu.IsPaused) return;
         transferAmount = Mathf.Max(1, TransferMaximum);
         plusHoldApplied = true; RefreshTransferPrompt();
     }
@@ -1052,15 +1052,15 @@ public sealed class CardStorageBox : MonoBehaviour
     {
         // Refused on the frame the sheet opened, so the press that opened it cannot also confirm
         // it.
-        if (Active != this || !IsChoosingQuantity || RenlaniaPauseMenu.IsPaused || Time.frameCount <= promptOpenedFrame) return;
+        if (Active != this || !IsChoosingQuantity || CardenPauseMenu.IsPaused || Time.frameCount <= promptOpenedFrame) return;
         // Withdraw uses the current index of the pending entry, because earlier changes can shift
         // slot positions.
         int storedIndex = contents.slots.FindIndex(entry => entry.cardId == pendingCardId && entry.section == pendingSection);
         bool succeeded = depositing
             ? TryDeposit(Card(pendingCardId), transferAmount)
             : TryWithdraw(storedIndex, transferAmount);
-        if (succeeded) { RenlaniaUiSfx.Confirm(); DismissTransferPrompt(); RefreshHand(); }
-        else { RenlaniaUiSfx.Denied(); transferQuestion.text = LastMessage; }
+        if (succeeded) { CardenUiSfx.Confirm(); DismissTransferPrompt(); RefreshHand(); }
+        else { CardenUiSfx.Denied(); transferQuestion.text = LastMessage; }
         RefreshHUD();
     }
 
@@ -1091,7 +1091,7 @@ public sealed class CardStorageBox : MonoBehaviour
 
     public void BrowseFocusedCards(int direction)
     {
-        if (Active != this || IsChoosingQuantity || RenlaniaPauseMenu.IsPaused || TestingHand.Instance == null || TestingHand.Instance.IsTransitioning || Time.unscaledTime < readyAt) return;
+        if (Active != this || IsChoosingQuantity || CardenPauseMenu.IsPaused || TestingHand.Instance == null || TestingHand.Instance.IsTransitioning || Time.unscaledTime < readyAt) return;
         if (IsSelectingSection)
         {
             // Wraps in both directions. For example, with 3 shelves, going back from shelf 0 gives
@@ -1099,7 +1099,7 @@ public sealed class CardStorageBox : MonoBehaviour
             SelectedSection = (SelectedSection + (direction < 0 ? -1 : 1) + SectionCount) % SectionCount;
             selectedSlot = contents.slots.FindIndex(e => e.section == SelectedSection);
             RefreshHUD();
-            RenlaniaUiSfx.Navigate(true); return;
+            CardenUiSfx.Navigate(true); return;
         }
         if (IsHandHidden) SelectStored(direction);
         else CardHandsLogic.Instance?.BrowseStorageHand(direction);
@@ -1153,8 +1153,8 @@ public sealed class CardStorageBox : MonoBehaviour
         if (playerMovement.Instance == null || Vector3.Distance(playerMovement.Instance.transform.position, transform.position) > CloseDistance ||
             (systemManager.Instance != null && systemManager.Instance.IsFieldGuideVisible) || hand == null || (!hand.IsTransitioning && hand.CurrentState != TestingHand.HandState.InventoryOpen))
         { Close(); return; }
-        hud.SetActive(!RenlaniaPauseMenu.IsPaused);
-        if (RenlaniaPauseMenu.IsPaused || hand.IsTransitioning || Time.unscaledTime < readyAt) return;
+        hud.SetActive(!CardenPauseMenu.IsPaused);
+        if (CardenPauseMenu.IsPaused || hand.IsTransitioning || Time.unscaledTime < readyAt) return;
 
         var keyboard = Keyboard.current; var gamepad = Gamepad.current;
         if (IsChoosingQuantity)
@@ -1274,7 +1274,7 @@ public sealed class CardStorageBox : MonoBehaviour
         }
         // While paused, the pause menu decides the cursor state and is given the earlier state to
         // restore later.
-        if (RenlaniaPauseMenu.IsPaused) FindAnyObjectByType<RenlaniaPauseMenu>()?.RestoreAfterStorageClose(previousCursorLock, previousCursorVisible);
+        if (CardenPauseMenu.IsPaused) FindAnyObjectByType<CardenPauseMenu>()?.RestoreAfterStorageClose(previousCursorLock, previousCursorVisible);
         else
         {
             Cursor.lockState = previousCursorLock;
@@ -1356,7 +1356,7 @@ public sealed class CardStorageBox : MonoBehaviour
         note.rectTransform.sizeDelta = new Vector2(660, 540);
         // Includes inactive objects, so the pause menu's paper style can be found even when the
         // menu is closed.
-        var noteSourceHost = UnityEngine.Object.FindAnyObjectByType<RenlaniaPauseMenu>(FindObjectsInactive.Include);
+        var noteSourceHost = UnityEngine.Object.FindAnyObjectByType<CardenPauseMenu>(FindObjectsInactive.Include);
         var noteSource = noteSourceHost != null && noteSourceHost.presentation != null && noteSourceHost.presentation.menuContent != null
             ? noteSourceHost.presentation.menuContent.parent.GetComponent<Image>() : null;
         note.sprite = noteSource != null ? noteSource.sprite : null;
@@ -1399,7 +1399,7 @@ public sealed class CardStorageBox : MonoBehaviour
         // Update, not the UI focus.
         button.navigation = new Navigation { mode = Navigation.Mode.None };
         // The click only runs while this box's sheet is open and the game is not paused.
-        button.onClick.AddListener(() => { if (Active == this && IsChoosingQuantity && !RenlaniaPauseMenu.IsPaused) action(); });
+        button.onClick.AddListener(() => { if (Active == this && IsChoosingQuantity && !CardenPauseMenu.IsPaused) action(); });
         Label(buttonObject.transform, "Label", caption, Vector2.zero, size, 30);
         PauseNoteStyle.StyleNoteButton(button);
         return button;

@@ -18,14 +18,14 @@ public static class CecilEveningOuting
     public static readonly Vector3 Waterfall = new Vector3(761f, 45.09f, 526f);
 
     public static QuestSO Quest => Resources.Load<QuestSO>("IslandJourney/EveningOuting");
-    public static int Stage => RenlaniaSave.GetInt(Prefix + "Stage");
+    public static int Stage => CardenSave.GetInt(Prefix + "Stage");
     /// <summary>
     /// Clamped so the quest log never shows more than two fish even if the saved count is higher.
     /// </summary>
-    public static int Catches => Mathf.Clamp(RenlaniaSave.GetInt(Prefix + "Fish"), 0, 2);
-    public static int Servings => Mathf.Clamp(RenlaniaSave.GetInt(Prefix + "Cooked"), 0, 2);
+    public static int Catches => Mathf.Clamp(CardenSave.GetInt(Prefix + "Fish"), 0, 2);
+    public static int Servings => Mathf.Clamp(CardenSave.GetInt(Prefix + "Cooked"), 0, 2);
     public static bool Complete => Stage >= 5;
-    public static bool DinnerAvailable => RenlaniaSave.GetInt(Prefix + "Dusk") != 0;
+    public static bool DinnerAvailable => CardenSave.GetInt(Prefix + "Dusk") != 0;
     public static bool Active => !CecilQuestSkip.IsSkipped(7) && Stage > 0 && !Complete;
     public static bool IsCall(string id) => id == FishingCall || id == DinnerCall;
     public static TextAsset CallStory(string id) => Resources.Load<TextAsset>(
@@ -71,13 +71,13 @@ public static class CecilEveningOuting
         // Cecil's presence.
         if (CecilQuestSkip.IsSkipped(7) || CecilVisits.ControlsPresence && !CecilVisits.FishingVisit) return;
         if (CecilVisits.ControlsPresence && !CecilVisits.Briefed) return;
-        if (radio == null || RenlaniaSave.WritesSuspended || DeveloperQuestSequence.Active
+        if (radio == null || CardenSave.WritesSuspended || DeveloperQuestSequence.Active
             || TutorialResumeProgress.Phase != 2 || CardManager.Instance == null || QuestManager.Instance == null) return;
         if (Stage == 0)
         {
             if (!GuidedIslandProgression.CanOfferActivity || !DemoDockGuidance.CanHelpNow()
                 || CecilPhaseTwo.HasActiveMeetup || CecilGardenQuest.InvitationPending
-                || RenlaniaSave.GetInt("Upgrades.HQ.Level") < 1) return;
+                || CardenSave.GetInt("Upgrades.HQ.Level") < 1) return;
             // Stage 1 is set before the recipe gift so a repeated tick cannot offer the outing
             // twice.
             Set("Stage", 1);
@@ -91,8 +91,8 @@ public static class CecilEveningOuting
             && (!lighting.isDaytime || lightingManager.HasDuskStarted(lighting.ElapsedDaySeconds, lighting.dayDurationInSeconds))
             && !DinnerAvailable) { Set("Dusk", 1); Sync(); }
         // The fishing call must be heard before the dinner call can be scheduled.
-        if (RenlaniaSave.GetInt(Prefix + "FishingCall") == 0) radio.ScheduleIncomingCall(FishingCall, 0);
-        else if (DinnerAvailable && RenlaniaSave.GetInt(Prefix + "DinnerCall") == 0) radio.ScheduleIncomingCall(DinnerCall, 0);
+        if (CardenSave.GetInt(Prefix + "FishingCall") == 0) radio.ScheduleIncomingCall(FishingCall, 0);
+        else if (DinnerAvailable && CardenSave.GetInt(Prefix + "DinnerCall") == 0) radio.ScheduleIncomingCall(DinnerCall, 0);
         Sync();
         if (!QuestUnlockProgress.Received(Quest) || !DemoDockGuidance.CanHelpNow()) return;
         var cecil = TutorialDialogueManager.Instance?.NPCCecil?.GetComponent<NPCMoveTest>();
@@ -102,7 +102,7 @@ public static class CecilEveningOuting
         // the stage advances when both are near the waterfall.
         if (Stage == 3)
         {
-            bool departed = RenlaniaSave.GetInt(Prefix + "Departed") != 0;
+            bool departed = CardenSave.GetInt(Prefix + "Departed") != 0;
             if (!departed && Vector3.Distance(player, cecil.transform.position) <= 12 && Vector3.Distance(cecil.transform.position, Pond) < 8)
             {
                 CecilRadioMeetings.MarkArrivedAtNPC(cecil);
@@ -119,13 +119,13 @@ public static class CecilEveningOuting
                     return;
                 }
                 cecil.EscortEveningOuting(Waterfall);
-                string saved = RenlaniaSave.GetString(Prefix + "CompanyPosition");
+                string saved = CardenSave.GetString(Prefix + "CompanyPosition");
                 // Cecil's position is saved only after he moves more than 1 unit, which limits
                 // checkpoint requests while escorting.
                 if (string.IsNullOrEmpty(saved) || Vector3.Distance(JsonUtility.FromJson<Vector3>(saved), cecil.transform.position) > 1f)
                 {
-                    RenlaniaSave.SetString(Prefix + "CompanyPosition", JsonUtility.ToJson(cecil.transform.position));
-                    RenlaniaSave.RequestCheckpoint();
+                    CardenSave.SetString(Prefix + "CompanyPosition", JsonUtility.ToJson(cecil.transform.position));
+                    CardenSave.RequestCheckpoint();
                 }
                 return;
             }
@@ -143,8 +143,8 @@ public static class CecilEveningOuting
     /// </summary>
     public static bool RestoreEscort(NPCMoveTest mover)
     {
-        if (mover == null || Stage != 3 || RenlaniaSave.GetInt(Prefix + "Departed") == 0) return false;
-        string saved = RenlaniaSave.GetString(Prefix + "CompanyPosition");
+        if (mover == null || Stage != 3 || CardenSave.GetInt(Prefix + "Departed") == 0) return false;
+        string saved = CardenSave.GetString(Prefix + "CompanyPosition");
         Vector3 position = string.IsNullOrEmpty(saved) ? Pond : JsonUtility.FromJson<Vector3>(saved);
         if (!mover.PlaceAtMeetingPoint(position)) return false;
         mover.EscortEveningOuting(Waterfall);
@@ -189,7 +189,7 @@ public static class CecilEveningOuting
     {
         // Re-checking the meeting story makes sure the player and Cecil are still in place when
         // the conversation ends.
-        if (RenlaniaSave.WritesSuspended || presentedStory == null || MeetingStory(npc) == null) return;
+        if (CardenSave.WritesSuspended || presentedStory == null || MeetingStory(npc) == null) return;
         if (Stage == 1 && presentedStory.name == "CecilOutingMeet")
         {
             Accept();
@@ -231,16 +231,16 @@ public static class CecilEveningOuting
         }
         // Example: one raw fish held and one cooking nearby gives 2 - 1 - 1 = 0, so nothing more
         // is sent.
-        int needed = RenlaniaSave.GetInt(Prefix + "Supplies") == 0 ? 2 : Mathf.Max(0,
+        int needed = CardenSave.GetInt(Prefix + "Supplies") == 0 ? 2 : Mathf.Max(0,
             2 - Quantity(36) - (int)PurchasedCardPacks.PendingQuantity(36) - Quantity(77) - cookableRaw);
         if (needed > 0)
         {
-            int batch = RenlaniaSave.GetInt(Prefix + "GiftBatch");
+            int batch = CardenSave.GetInt(Prefix + "GiftBatch");
             // Each gift uses a new batch key so a repeat gift is not dropped as a duplicate; if
             // queueing fails, Supplies stays unset and the next talk retries.
             if (!CecilCardGifts.Queue(CardManager.Instance.GetCardById(36), needed, Prefix + "DinnerGift." + batch))
                 return;
-            RenlaniaSave.SetInt(Prefix + "GiftBatch", batch + 1);
+            CardenSave.SetInt(Prefix + "GiftBatch", batch + 1);
         }
         CecilPhaseTwo.ReceiveRecipe(CardManager.Instance.GetCardById(32));
         Set("Supplies", 1);
@@ -251,7 +251,7 @@ public static class CecilEveningOuting
     public static void RecordFish(Vector3 playerPosition)
     {
         // Fish only count during stage 2 and within 55 of the pond.
-        if (RenlaniaSave.WritesSuspended || Stage != 2 || Catches >= 2
+        if (CardenSave.WritesSuspended || Stage != 2 || Catches >= 2
             || Vector3.Distance(playerPosition, Pond) > 55) return;
         Set("Fish", Catches + 1); Sync();
         if (Catches == 2)
@@ -263,7 +263,7 @@ public static class CecilEveningOuting
     {
         // Cooked fish only count once supplies have been given and when cooked within 15 of the
         // waterfall.
-        if (RenlaniaSave.WritesSuspended || Stage != 4 || RenlaniaSave.GetInt(Prefix + "Supplies") == 0
+        if (CardenSave.WritesSuspended || Stage != 4 || CardenSave.GetInt(Prefix + "Supplies") == 0
             || raw == null || cooked == null || raw.idNumber != 36 || cooked.idNumber != 77
             || Vector3.Distance(position, Waterfall) > 15) return;
         Set("Cooked", Mathf.Min(2, Servings + 1)); Sync();
@@ -274,9 +274,9 @@ public static class CecilEveningOuting
     /// </summary>
     private static void Set(string key, int value)
     {
-        if (RenlaniaSave.GetInt(Prefix + key) == value) return;
-        RenlaniaSave.SetInt(Prefix + key, value);
-        RenlaniaSave.RequestCheckpoint();
+        if (CardenSave.GetInt(Prefix + key) == value) return;
+        CardenSave.SetInt(Prefix + key, value);
+        CardenSave.RequestCheckpoint();
     }
 
     public static void BeginVisit(NPCSharedLogic npc)
@@ -307,8 +307,8 @@ public static class CecilEveningOuting
             var phaseTwo = Resources.Load<QuestSO>("CecilPhaseTwo/Quest" + id);
             if (phaseTwo == null || QuestManager.HasCompletedQuest(phaseTwo)) continue;
             if (QuestPins.IsPinned(phaseTwo)) QuestPins.Toggle(phaseTwo);
-            RenlaniaSave.SetInt(QuestUnlockProgress.Key(phaseTwo), 0);
-            RenlaniaSave.SetInt("Quest.Active." + phaseTwo.RewardId, 0);
+            CardenSave.SetInt(QuestUnlockProgress.Key(phaseTwo), 0);
+            CardenSave.SetInt("Quest.Active." + phaseTwo.RewardId, 0);
             phaseTwo.QuestEnabled = false;
             QuestManager.Instance?.activeQuests.Remove(phaseTwo);
             WalkieTalkieManager.Instance?.CancelIncomingCall("Cecil.PhaseTwo." + id);

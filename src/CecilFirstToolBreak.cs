@@ -10,9 +10,9 @@ public static class CecilFirstToolBreak
     public const string RecordedKey = "Cecil.FirstToolBreak.Recorded.v1";
     public const string PendingKey = "Cecil.FirstToolBreak.Pending.v1";
 
-    public static bool Pending => RenlaniaSave.GetInt(PendingKey) != 0;
+    public static bool Pending => CardenSave.GetInt(PendingKey) != 0;
     public static bool HasCraftingTable =>
-        RenlaniaSave.GetInt("Milestones.v1.Card.34") != 0
+        CardenSave.GetInt("Milestones.v1.Card.34") != 0
         || (CardManager.Instance?.GetCardById(34)?.quantity ?? 0) > 0;
     public static bool CanDeliver => Pending;
     public static TextAsset Story => Resources.Load<TextAsset>("IslandJourney/CecilFirstToolBreak");
@@ -21,11 +21,11 @@ public static class CecilFirstToolBreak
     {
         // Only a tool that uses durability and can no longer be used counts, and only once per
         // save.
-        if (RenlaniaSave.WritesSuspended || tool == null || !tool.UsesDurability || tool.CanUseDurability
-            || RenlaniaSave.GetInt(RecordedKey) != 0) return;
-        RenlaniaSave.SetInt(RecordedKey, 1);
-        RenlaniaSave.SetInt(PendingKey, 1);
-        RenlaniaSave.RequestCheckpoint();
+        if (CardenSave.WritesSuspended || tool == null || !tool.UsesDurability || tool.CanUseDurability
+            || CardenSave.GetInt(RecordedKey) != 0) return;
+        CardenSave.SetInt(RecordedKey, 1);
+        CardenSave.SetInt(PendingKey, 1);
+        CardenSave.RequestCheckpoint();
     }
 
     public static void QueuePending(WalkieTalkieManager radio)
@@ -36,15 +36,15 @@ public static class CecilFirstToolBreak
 
     public static void Finish()
     {
-        RenlaniaSave.DeleteKey(PendingKey);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.DeleteKey(PendingKey);
+        CardenSave.RequestCheckpoint();
     }
 
     /// <summary>
     /// A crafting table already placed, one only held, and none each get a different hint.
     /// </summary>
     public static string Text => "Oh no! It appears you broke your tool. No worries! "
-        + (RenlaniaSave.GetInt("Milestones.v1.Card.34") != 0
+        + (CardenSave.GetInt("Milestones.v1.Card.34") != 0
             ? "Use your crafting table to craft a new one."
             : HasCraftingTable
                 ? "Place your crafting table down anywhere on clear ground to craft a new one."

@@ -16,20 +16,20 @@ public static class CecilGardenQuest
     public const string BaseLesson = "Let's grow some real food! Gather Dirt with your Shovel and build a garden plot, or use one you've already built. A row or bed has room for several plants; smaller plots work too. Collect at least six seeds in any mix of pepper, mushroom and carrot. Plant all six, keep them watered, and let them grow. Harvest all six mature plants to finish. If a crop dries out, replant it and try again. I've sent the Shovel and Water Can recipes to your field guide if you need them.";
 
     public static QuestSO Quest => Resources.Load<QuestSO>("CecilPhaseTwo/Quest70");
-    public static int Stage => RenlaniaSave.GetInt("Story.Cecil.PhaseTwo.v1.70.Stage");
+    public static int Stage => CardenSave.GetInt("Story.Cecil.PhaseTwo.v1.70.Stage");
     /// <summary>
     /// Dirt counts the larger of saved and held dirt, capped at 2.
     /// </summary>
-    public static int DirtCollected => Mathf.Clamp(Mathf.Max(RenlaniaSave.GetInt(Prefix + "Dirt"), Quantity(90)), 0, 2);
-    public static int Seeds => Mathf.Clamp(RenlaniaSave.GetInt(Prefix + "Seeds"), 0, Required);
-    public static int Planted => Mathf.Clamp(RenlaniaSave.GetInt(Prefix + "Planted"), 0, Required);
-    public static int Harvested => Mathf.Clamp(RenlaniaSave.GetInt(Prefix + "Harvested"), 0, Required);
+    public static int DirtCollected => Mathf.Clamp(Mathf.Max(CardenSave.GetInt(Prefix + "Dirt"), Quantity(90)), 0, 2);
+    public static int Seeds => Mathf.Clamp(CardenSave.GetInt(Prefix + "Seeds"), 0, Required);
+    public static int Planted => Mathf.Clamp(CardenSave.GetInt(Prefix + "Planted"), 0, Required);
+    public static int Harvested => Mathf.Clamp(CardenSave.GetInt(Prefix + "Harvested"), 0, Required);
     public static bool Complete => QuestManager.HasCompletedQuest(Quest);
-    public static bool Requested => RenlaniaSave.GetInt(Prefix + "Requested") != 0;
+    public static bool Requested => CardenSave.GetInt(Prefix + "Requested") != 0;
     public static bool IntroductionReady =>
         TutorialResumeProgress.Phase == 2 && DockUpgradeTerminal.IsReady
         && GuidedIslandProgression.CaptainTransitionSeen
-        && RenlaniaSave.GetInt("Story.Cecil.HQTerminalUnlocked") != 0;
+        && CardenSave.GetInt("Story.Cecil.HQTerminalUnlocked") != 0;
     public static bool HungryNow => HungerMeter.Instance != null && HungerMeter.Instance.IsYellowOrLower;
     public static bool InvitationPending => !CecilQuestSkip.IsSkipped(5) && Requested && Stage < 2 && !Complete;
     public static bool LessonActive => Stage == 3 && CecilMeetupQuests.Has("met:70") && !Complete;
@@ -48,11 +48,11 @@ public static class CecilGardenQuest
 
     public static void RecordAcquired(CardID card, int amount)
     {
-        if (RenlaniaSave.WritesSuspended || card == null || amount <= 0
-            || !Application.isPlaying && !RenlaniaSave.IsTest) return;
+        if (CardenSave.WritesSuspended || card == null || amount <= 0
+            || !Application.isPlaying && !CardenSave.IsTest) return;
         if (card.idNumber == 90)
         {
-            Set("Dirt", (int)Math.Min(2, (long)RenlaniaSave.GetInt(Prefix + "Dirt") + amount));
+            Set("Dirt", (int)Math.Min(2, (long)CardenSave.GetInt(Prefix + "Dirt") + amount));
             if (DirtCollected >= 2 && !Complete) Request();
         }
         // Seeds picked up before the lesson starts are counted once by BeginLesson from inventory.
@@ -64,23 +64,23 @@ public static class CecilGardenQuest
 
     public static void EnsureRequiredInvitation()
     {
-        if (CecilQuestSkip.IsSkipped(5) || Complete || RenlaniaSave.WritesSuspended) return;
+        if (CecilQuestSkip.IsSkipped(5) || Complete || CardenSave.WritesSuspended) return;
         // A stage of 4 or more is reset to 0 so the invitation can be offered again.
         if (Stage >= 4) SetPhaseStage(0);
-        RenlaniaSave.DeleteKey("Story.Cecil.PhaseTwo.v1.70.Retired");
+        CardenSave.DeleteKey("Story.Cecil.PhaseTwo.v1.70.Retired");
         if (!Requested) Request();
     }
-    private static void SetPhaseStage(int value) => RenlaniaSave.SetInt("Story.Cecil.PhaseTwo.v1.70.Stage", value);
+    private static void SetPhaseStage(int value) => CardenSave.SetInt("Story.Cecil.PhaseTwo.v1.70.Stage", value);
     private static void Request() { Set("Requested", 1); }
 
     public static void Tick(WalkieTalkieManager radio)
     {
-        if (CecilQuestSkip.IsSkipped(5) || radio == null || RenlaniaSave.WritesSuspended
+        if (CecilQuestSkip.IsSkipped(5) || radio == null || CardenSave.WritesSuspended
             || CardManager.Instance == null || DeveloperQuestSequence.Active || Complete) return;
         // Parks the quest at stage 2 until the introduction conditions hold.
         if (Stage == 2 && !IntroductionReady && !CecilPhaseTwo.IsParked(CecilPhaseTwo.Find(CallId)))
             CecilPhaseTwo.ParkQuest(Quest, true);
-        if (LessonActive && RenlaniaSave.GetInt(Prefix + "Started") == 0) BeginLesson();
+        if (LessonActive && CardenSave.GetInt(Prefix + "Started") == 0) BeginLesson();
         if (!Requested && ShouldIntroduce(DirtCollected, HungryNow)) Request();
         if (!Requested || TutorialResumeProgress.Phase != 2) return;
         CecilPhaseTwo.QueueGardenInvitation(radio);
@@ -105,11 +105,11 @@ public static class CecilGardenQuest
 
     public static void BeginLesson()
     {
-        if (!LessonActive || RenlaniaSave.WritesSuspended) return;
+        if (!LessonActive || CardenSave.WritesSuspended) return;
         QuestToolPreparation.GiveMissing(49, 59);
         // Seed count is seeded from inventory only on first start, so later drops in inventory
         // never lower it.
-        if (RenlaniaSave.GetInt(Prefix + "Started") == 0) { Set("Started", 1); Set("Seeds", Mathf.Max(Seeds, SeedInventory)); }
+        if (CardenSave.GetInt(Prefix + "Started") == 0) { Set("Started", 1); Set("Seeds", Mathf.Max(Seeds, SeedInventory)); }
         CecilPhaseTwo.ReceiveRecipe(CardManager.Instance?.GetCardById(49));
         CecilPhaseTwo.ReceiveRecipe(CardManager.Instance?.GetCardById(59));
         Refresh();
@@ -117,7 +117,7 @@ public static class CecilGardenQuest
 
     public static bool RecordPlanted(CropType crop)
     {
-        if (!LessonActive || RenlaniaSave.WritesSuspended || !EligibleCrop(crop)) return false;
+        if (!LessonActive || CardenSave.WritesSuspended || !EligibleCrop(crop)) return false;
         Set("Planted", Mathf.Min(Required, Planted + 1));
         Refresh();
         return true;
@@ -125,7 +125,7 @@ public static class CecilGardenQuest
 
     public static void RecordHarvest(int grownPlants)
     {
-        if (!LessonActive || RenlaniaSave.WritesSuspended || grownPlants <= 0) return;
+        if (!LessonActive || CardenSave.WritesSuspended || grownPlants <= 0) return;
         Set("Harvested", (int)Math.Min(Required, (long)Harvested + grownPlants));
         Refresh();
         CecilPhaseTwo.ActivityCompleted(70);
@@ -133,9 +133,9 @@ public static class CecilGardenQuest
     private static void Refresh() => QuestManager.Instance?.RefreshMeetupQuest(Quest);
     private static void Set(string key, int value)
     {
-        if (RenlaniaSave.GetInt(Prefix + key) == value) return;
-        RenlaniaSave.SetInt(Prefix + key, value);
-        RenlaniaSave.RequestCheckpoint();
+        if (CardenSave.GetInt(Prefix + key) == value) return;
+        CardenSave.SetInt(Prefix + key, value);
+        CardenSave.RequestCheckpoint();
     }
 
     public static void Configure(QuestSO quest)

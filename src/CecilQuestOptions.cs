@@ -119,7 +119,7 @@ public sealed class CecilQuestOptions : MonoBehaviour
 		// Selects the first built button (Hide) so controller and keyboard navigation have a focus
 		// target.
 		events.SetSelectedGameObject(panel.GetComponentInChildren<Button>().gameObject);
-		RenlaniaUiSfx.OpenDialog();
+		CardenUiSfx.OpenDialog();
 	}
 
 	private void Build(RectTransform anchor, TMP_FontAsset font)
@@ -211,11 +211,11 @@ public sealed class CecilQuestOptions : MonoBehaviour
 			// A failed skip still closes the panel, after the denied sound.
 			if (!CecilQuestSkip.Skip(quest))
 			{
-				RenlaniaUiSfx.Denied();
+				CardenUiSfx.Denied();
 				Close();
 				return;
 			}
-			RenlaniaUiSfx.Confirm();
+			CardenUiSfx.Confirm();
 		}
 		else
 		{

@@ -28,7 +28,7 @@ public static class CecilQuestSkip
 	{
 		// Any nonzero stored value counts as skipped; a missing key defaults to 0, which means not
 		// skipped.
-		return IsOptional(activity) && RenlaniaSave.GetInt(Prefix + activity, 0) != 0;
+		return IsOptional(activity) && CardenSave.GetInt(Prefix + activity, 0) != 0;
 	}
 
 	// Stable story card ids for the optional branches. Treasure/mayor cards are
@@ -98,18 +98,18 @@ public static class CecilQuestSkip
 	{
 		// Returns false without writing anything while saves are suspended, so a skip cannot be
 		// half-applied.
-		if (RenlaniaSave.WritesSuspended || !CanSkip(quest))
+		if (CardenSave.WritesSuspended || !CanSkip(quest))
 		{
 			return false;
 		}
 		int a = Activity(quest);
-		RenlaniaSave.SetInt(Prefix + a, 1);
+		CardenSave.SetInt(Prefix + a, 1);
 		// Refusing either half of the evening outing must remove both. Their
 		// shared time slot and location cannot be reassigned independently.
 		if (a == 7 || a == 8)
 		{
-			RenlaniaSave.SetInt(Prefix + 7, 1);
-			RenlaniaSave.SetInt(Prefix + 8, 1);
+			CardenSave.SetInt(Prefix + 7, 1);
+			CardenSave.SetInt(Prefix + 8, 1);
 		}
 		foreach (CecilPhaseTwo.Invitation invitation in CecilPhaseTwo.Invitations)
 		{
@@ -117,7 +117,7 @@ public static class CecilQuestSkip
 			{
 				// Mirror ignoring a radio branch: retire it durably and drain
 				// any already-live prompt without subtracting the player's bond.
-				RenlaniaSave.SetInt("Story.Cecil.PhaseTwo.v1." + invitation.cardId + ".Retired", 1);
+				CardenSave.SetInt("Story.Cecil.PhaseTwo.v1." + invitation.cardId + ".Retired", 1);
 				WalkieTalkieManager.Instance?.CancelIncomingCall(invitation.key);
 			}
 		}
@@ -133,7 +133,7 @@ public static class CecilQuestSkip
 			string[] cancel =
 			{
 				CecilDemoGuidance.CallId,
-				RenlaniaSave.GetString("Developer.CardQuestTest.Call", ""),
+				CardenSave.GetString("Developer.CardQuestTest.Call", ""),
 				"Cecil.Visit.Arrival." + CecilVisits.ScheduledDay
 			};
 			foreach (string id in cancel)
@@ -148,11 +148,11 @@ public static class CecilQuestSkip
 			CecilVisits.EndAutomaticVisit();
 			// Clears the ordinary caller fact without rolling back the cooldown
 			// already recorded when Cecil intentionally left the plaza.
-			RenlaniaSave.DeleteKey("Developer.CardQuestTest.Call");
+			CardenSave.DeleteKey("Developer.CardQuestTest.Call");
 		}
 		if (CecilDemoGuidance.HintActivity == a)
 		{
-			RenlaniaSave.DeleteKey("Cecil.DemoGuidance.v1.Hint");
+			CardenSave.DeleteKey("Cecil.DemoGuidance.v1.Hint");
 		}
 		if (QuestPins.IsPinned(quest))
 		{
@@ -161,7 +161,7 @@ public static class CecilQuestSkip
 		// The quest is removed from the enabled flag, the persisted active key and both in-memory
 		// lists so no view keeps showing it.
 		quest.QuestEnabled = false;
-		RenlaniaSave.SetInt("Quest.Active." + quest.RewardId, 0);
+		CardenSave.SetInt("Quest.Active." + quest.RewardId, 0);
 		QuestManager.Instance?.activeQuests.Remove(quest);
 		QuestLog.Instance?.GetActiveQuests().Remove(quest);
 		NPCMoveTest cecil = CecilVisits.Mover;
@@ -186,7 +186,7 @@ public static class CecilQuestSkip
 		CecilHintNote.Dismiss();
 		CecilDemoGuidance.ResetWait(45f);
 		// A checkpoint is requested only after every flag and removal above is applied.
-		RenlaniaSave.RequestCheckpoint();
+		CardenSave.RequestCheckpoint();
 		return true;
 	}
 }

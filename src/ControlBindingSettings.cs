@@ -55,7 +55,7 @@ public static class ControlBindingSettings
             clone.LoadBindingOverridesFromJson(asset.SaveBindingOverridesAsJson());
             foreach (InputAction action in clone) for (int i = 0; i < action.bindings.Count; i++)
                 if (!InProfile(action.bindings[i], profile)) action.RemoveBindingOverride(i);
-            RenlaniaSave.SetString(ProfilePrefix + profile, clone.SaveBindingOverridesAsJson());
+            CardenSave.SetString(ProfilePrefix + profile, clone.SaveBindingOverridesAsJson());
         } finally { if (Application.isPlaying) UnityEngine.Object.Destroy(clone); else UnityEngine.Object.DestroyImmediate(clone); }
     }
     static void LoadProfile(InputActionAsset asset, string profile)
@@ -64,7 +64,7 @@ public static class ControlBindingSettings
         // defaults instead of keeping the previous profile's remaps.
         foreach (InputAction action in asset) for (int i = 0; i < action.bindings.Count; i++)
             if (InProfile(action.bindings[i], profile)) action.RemoveBindingOverride(i);
-        string saved = RenlaniaSave.GetString(ProfilePrefix + profile, "");
+        string saved = CardenSave.GetString(ProfilePrefix + profile, "");
         // Passing false keeps overrides belonging to other profiles, so loading a controller
         // profile leaves keyboard and mouse remaps in place.
         try { if (!string.IsNullOrEmpty(saved)) asset.LoadBindingOverridesFromJson(saved, false); }
@@ -97,9 +97,9 @@ public static class ControlBindingSettings
         if (asset == null) return;
         // The single-key format is split into per-profile entries once; the marker is written even
         // when the old data is missing or fails to parse, so migration is never attempted again.
-        if (!RenlaniaSave.HasKey("Controls.Profiles.v2.Migrated"))
+        if (!CardenSave.HasKey("Controls.Profiles.v2.Migrated"))
         {
-            string old = RenlaniaSave.GetString(SaveKey, "");
+            string old = CardenSave.GetString(SaveKey, "");
             if (!string.IsNullOrEmpty(old))
             {
                 // The old JSON holds both keyboard and gamepad overrides, so it is saved under the
@@ -107,7 +107,7 @@ public static class ControlBindingSettings
                 try { asset.LoadBindingOverridesFromJson(old); SaveProfile(asset, "KeyboardMouse"); SaveProfile(asset, ControllerProfile); }
                 catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) { asset.RemoveAllBindingOverrides(); }
             }
-            RenlaniaSave.SetInt("Controls.Profiles.v2.Migrated", 1); RenlaniaSave.Save();
+            CardenSave.SetInt("Controls.Profiles.v2.Migrated", 1); CardenSave.Save();
         }
         // Keyboard and mouse overrides are shared across every controller, so they load alongside
         // whichever controller profile is active.
@@ -117,7 +117,7 @@ public static class ControlBindingSettings
     {
         // The placement control is synced before saving so its stored override matches the toggle.
         SyncEditorInventory(asset); SaveProfile(asset, "KeyboardMouse"); SaveProfile(asset, ControllerProfile);
-        RenlaniaSave.RequestCheckpoint(); Changed?.Invoke();
+        CardenSave.RequestCheckpoint(); Changed?.Invoke();
     }
 
     public static bool IsReserved(string path) => new[] {
@@ -299,6 +299,6 @@ public static class ControlBindingSettings
         string profile = controller ? ControllerProfile : "KeyboardMouse";
         foreach (InputAction action in asset) for (int i = 0; i < action.bindings.Count; i++)
             if (InProfile(action.bindings[i], profile)) action.RemoveBindingOverride(i);
-        SaveProfile(asset, profile); RenlaniaSave.RequestCheckpoint(); Changed?.Invoke();
+        SaveProfile(asset, profile); CardenSave.RequestCheckpoint(); Changed?.Invoke();
     }
 }

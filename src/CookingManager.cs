@@ -73,7 +73,7 @@ public class CookingManager : MonoBehaviour
         // ResetState sets the index back to zero.
         if (nextSlotIndex >= spawnPoints.Length)
         {
-            RenlaniaQueuedSfx.Play("BBQFull", null, 1f);
+            CardenQueuedSfx.Play("BBQFull", null, 1f);
             Debug.Log(stationTag + ": All slots full!");
             return;
         }
@@ -92,7 +92,7 @@ public class CookingManager : MonoBehaviour
             spawnPoints[nextSlotIndex]);
 
         currentIngredients[nextSlotIndex] = spawned;
-        RenlaniaMilestoneRewards.CardUsed(cookable.RawCard);
+        CardenMilestoneRewards.CardUsed(cookable.RawCard);
         CookableIngredient spawnedCookable = spawned.GetComponent<CookableIngredient>();
         activeIngredients[nextSlotIndex] = spawnedCookable;
         // slotIndex is one-based: the first slot (index 0) gets 1.
@@ -105,7 +105,7 @@ public class CookingManager : MonoBehaviour
         Debug.Log($"[{stationTag}] Ingredient added → slot={nextSlotIndex}, prefab={ingredientPrefab.name}");
 
         nextSlotIndex++;
-        RenlaniaSfx.Play(73, transform.position, 0.45f);
+        CardenSfx.Play(73, transform.position, 0.45f);
 
         // spawnedCookable is not null-checked here, so the prefab must carry a CookableIngredient
         // for this notification to work.
@@ -133,9 +133,9 @@ public class CookingManager : MonoBehaviour
         if (cookingRoutine != null) return;
 
         batchRunning = true;
-        RenlaniaSfx.Play(71, transform.position, 1f);
-        RenlaniaSfx.Play(73, transform.position, 0.7f);
-        RenlaniaSfxLoop.Set(gameObject, 74, true);
+        CardenSfx.Play(71, transform.position, 1f);
+        CardenSfx.Play(73, transform.position, 0.7f);
+        CardenSfxLoop.Set(gameObject, 74, true);
         cookingRoutine = StartCoroutine(RunCookingSequence(ingredients));
         // Switches the input to the tool map for the cook; nothing in this file switches it back.
         ActionMapManager.Instance.UseToolMapActive();
@@ -169,8 +169,8 @@ public class CookingManager : MonoBehaviour
         if (!batchRunning || BBQSliderScript == null || !BBQSliderScript.TimerComplete) return;
 
         batchRunning = false;
-        RenlaniaSfxLoop.Set(gameObject, 74, false);
-        RenlaniaSfx.Play(76, null, 1f);
+        CardenSfxLoop.Set(gameObject, 74, false);
+        CardenSfx.Play(76, null, 1f);
 
         foreach (CookableIngredient ingredient in activeIngredients)
         {
@@ -206,7 +206,7 @@ public class CookingManager : MonoBehaviour
     /// </summary>
     public void ResetState()
     {
-        RenlaniaSfxLoop.Set(gameObject, 74, false);
+        CardenSfxLoop.Set(gameObject, 74, false);
         batchRunning = false;
         StopCooking();
         StopAllCoroutines();

@@ -19,7 +19,7 @@ public static class DailyActivityRecap
         public int count;
     }
 
-    /// <summary>Saved through RenlaniaSave so tallies survive restarts.</summary>
+    /// <summary>Saved through CardenSave so tallies survive restarts.</summary>
     [Serializable]
     public sealed class DayRecord
     {
@@ -33,8 +33,8 @@ public static class DailyActivityRecap
     {
         // Only one day is stored. A record whose day differs from the current one is ignored and
         // overwritten on the next Record call.
-        int day = RenlaniaEarningEvents.Day;
-        string json = RenlaniaSave.GetString(SaveKey, "");
+        int day = CardenEarningEvents.Day;
+        string json = CardenSave.GetString(SaveKey, "");
         DayRecord record = null;
         try
         {
@@ -106,9 +106,9 @@ public static class DailyActivityRecap
         // Adds in long and clamps, so the count stays at int.MaxValue instead of wrapping to a
         // negative number.
         entry.count = (int)Math.Min(int.MaxValue, (long)entry.count + amount);
-        RenlaniaSave.SetString(SaveKey, JsonUtility.ToJson(record));
+        CardenSave.SetString(SaveKey, JsonUtility.ToJson(record));
         CardFactsProgress.Record(key, amount);
-        RenlaniaSave.Save();
+        CardenSave.Save();
     }
 }
 
@@ -119,14 +119,14 @@ public static class CardFactsProgress
     const string Prefix = "CardFacts.v1.";
     public static int Count(string key)
     {
-        return Math.Max(0, RenlaniaSave.GetInt(Prefix + key, 0));
+        return Math.Max(0, CardenSave.GetInt(Prefix + key, 0));
     }
     public static void Record(string key, int amount = 1)
     {
-        if (string.IsNullOrEmpty(key) || amount <= 0 || RenlaniaSave.WritesSuspended) return;
+        if (string.IsNullOrEmpty(key) || amount <= 0 || CardenSave.WritesSuspended) return;
         // Same clamp as the daily tally. Count never returns a negative number, even when a stored
         // value is negative.
-        RenlaniaSave.SetInt(Prefix + key, (int)Math.Min(int.MaxValue, (long)Count(key) + amount));
+        CardenSave.SetInt(Prefix + key, (int)Math.Min(int.MaxValue, (long)Count(key) + amount));
     }
     public static string Fact(CardID card)
     {
@@ -305,8 +305,8 @@ public class DeadTreeBreak : MonoBehaviour
         // Depletion is saved before the destroy is scheduled, so the break is kept even if the
         // object goes away before the delay ends.
         ResourceWorldProgress.Ensure(gameObject).RecordDepleted(null, null);
-        RenlaniaEarningEvents.WorldCompleted("cleanup", transform);
-        RenlaniaSfx.PlayGroup("TreeFall", null, 1f, 1f, true);
+        CardenEarningEvents.WorldCompleted("cleanup", transform);
+        CardenSfx.PlayGroup("TreeFall", null, 1f, 1f, true);
 
         StartCoroutine(FinishPermanentBreak());
     }

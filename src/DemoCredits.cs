@@ -248,9 +248,9 @@ public sealed class DemoCredits : MonoBehaviour
         returning = true;
         departure?.Finish();
         departure = null;
-        RenlaniaSave.SaveNow();
+        CardenSave.SaveNow();
         // Pending writes are flushed before the scene load so the save is complete first.
-        RenlaniaSave.CompletePendingWrites();
+        CardenSave.CompletePendingWrites();
         Time.timeScale = 1f;
         SceneManager.LoadSceneAsync("StartMenu");
     }

@@ -193,7 +193,7 @@ public class DialogManager : MonoBehaviour
 
     private void ExitDialogueMode()
     {
-        RenlaniaDialogueVoice.Stop(this);
+        CardenDialogueVoice.Stop(this);
         dialogueIsPlaying = false;
         dialoguePanel.SetActive(false);
         dialogueText.text = "";
@@ -268,14 +268,14 @@ public class DialogManager : MonoBehaviour
     private void ContinueStory()
     {
         // Any voice still playing is cut before the next line or the exit.
-        RenlaniaDialogueVoice.Stop(this);
+        CardenDialogueVoice.Stop(this);
         if (currentStory.canContinue)
         {
             authoredControlLine = currentStory.Continue();
             dialogueText.text = DialogueControlText.Resolve(authoredControlLine);
             // Voice plays only for lines with visible text after control tokens are resolved.
             if (!string.IsNullOrWhiteSpace(dialogueText.text))
-                RenlaniaDialogueVoice.Play(this);
+                CardenDialogueVoice.Play(this);
             if (yesButton != null)
             {
                 yesButton.SetActive(false);

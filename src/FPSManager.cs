@@ -48,7 +48,7 @@ public class FPSManager : MonoBehaviour
         switch (mode)
         {
             case FramePacingMode.DisplayPreference:
-                RenlaniaDisplaySettings.Apply();
+                CardenDisplaySettings.Apply();
                 break;
             case FramePacingMode.VSync:
                 QualitySettings.vSyncCount = 1;

@@ -38,7 +38,7 @@ public sealed class FishingRodPieceLandingSound : MonoBehaviour
             // Volume scales with impact speed: 0 gives 0.45, 2 gives about 0.73, 4 or more gives
             // 1.
             float volume = Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(collision.relativeVelocity.magnitude / 4f));
-            RenlaniaSfx.PlayGroup("RodPieceLand", contact.point, volume, Random.Range(0.95f, 1.05f));
+            CardenSfx.PlayGroup("RodPieceLand", contact.point, volume, Random.Range(0.95f, 1.05f));
             return;
         }
     }

@@ -94,7 +94,7 @@ public sealed class GalleryPhotoRemovalAnimation : IDisposable
     public IEnumerator Play()
     {
         yield return Animate(0.18f, _ => { });
-        RenlaniaSfx.PlayPhotoDelete();
+        CardenSfx.PlayPhotoDelete();
         yield return Animate(0.62f, t =>
         {
             if (tape == null) return;
@@ -135,7 +135,7 @@ public sealed class GalleryPhotoRemovalAnimation : IDisposable
             yield return null;
             // While paused, frames pass without advancing elapsed time, so the animation resumes
             // where it stopped.
-            if (RenlaniaPauseMenu.IsPaused) continue;
+            if (CardenPauseMenu.IsPaused) continue;
             // Unscaled time keeps the animation running when Time.timeScale is zero.
             elapsed += Time.unscaledDeltaTime;
             frame(Mathf.Clamp01(elapsed / duration));

@@ -257,11 +257,11 @@ public class GateInteract : MonoBehaviour
             SetLeafBlocking(false);
             anim.speed = originalAnimationSpeed * 1.5f;
             anim.SetBool(GateOpen, true);
-            RenlaniaAnimationSfx.AtClip(
+            CardenAnimationSfx.AtClip(
                 anim,
                 "GateOpen",
                 0f,
-                () => RenlaniaSfx.PlayChestOpen(transform.position),
+                () => CardenSfx.PlayChestOpen(transform.position),
                 () => this != null && anim != null && anim.GetBool(GateOpen));
         }
     }
@@ -277,10 +277,10 @@ public class GateInteract : MonoBehaviour
             anim.speed = originalAnimationSpeed * 0.65f;
             restoringColliders = true;
             anim.SetBool(GateOpen, false);
-            RenlaniaAnimationSfx.WhenClosed(
+            CardenAnimationSfx.WhenClosed(
                 anim,
                 "GateOpen",
-                () => RenlaniaSfx.PlayGateLatch(transform.position));
+                () => CardenSfx.PlayGateLatch(transform.position));
         }
     }
 

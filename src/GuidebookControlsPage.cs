@@ -100,7 +100,7 @@ public sealed class GuidebookControlsPage : MonoBehaviour
         // same frame from firing the action twice. Clicks are ignored while the book is turning,
         // while a capture is pending, and while the page is closed. The confirm sound plays only
         // for device, paging and the Back button here; rows and reset play their own sounds.
-        button.onClick.AddListener(()=>{if(!IsOpen || (owner.spreadBook != null && owner.spreadBook.IsTurning) || awaitingRelease || ControlBindingSettings.IsListening || lastClickFrame==Time.frameCount)return;lastClickFrame=Time.frameCount;selected=index;action();Highlight();if(IsOpen && (index<2 || index==8 || index==9))RenlaniaUiSfx.Confirm();});buttons.Add(button);
+        button.onClick.AddListener(()=>{if(!IsOpen || (owner.spreadBook != null && owner.spreadBook.IsTurning) || awaitingRelease || ControlBindingSettings.IsListening || lastClickFrame==Time.frameCount)return;lastClickFrame=Time.frameCount;selected=index;action();Highlight();if(IsOpen && (index<2 || index==8 || index==9))CardenUiSfx.Confirm();});buttons.Add(button);
         Label(text,Vector2.zero,Vector2.one,21,objectOwner.transform);
         return button;
     }
@@ -210,12 +210,12 @@ public sealed class GuidebookControlsPage : MonoBehaviour
         // Choosing the same row again after a reported conflict applies the swap.
         if(pendingSwapEntry==index)
         {
-            if(ControlBindingSettings.TryApply(asset,action,binding,pendingSwapPath,out var message,true)) RenlaniaUiSfx.Success();
-            else RenlaniaUiSfx.Denied();
+            if(ControlBindingSettings.TryApply(asset,action,binding,pendingSwapPath,out var message,true)) CardenUiSfx.Success();
+            else CardenUiSfx.Denied();
             pendingSwapEntry=-1;Refresh(message);return;
         }
         pendingSwapEntry=-1;
-        RenlaniaUiSfx.Confirm();
+        CardenUiSfx.Confirm();
         StartCoroutine(CaptureAfterRelease(action,binding,index));
     }
     IEnumerator CaptureAfterRelease(InputAction action,int bindingIndex,int entryIndex)
@@ -229,7 +229,7 @@ public sealed class GuidebookControlsPage : MonoBehaviour
         {
             // Escape or the pause menu while waiting aborts without calling Begin, so the old
             // binding stays.
-            if(RenlaniaPauseMenu.IsPaused || (Keyboard.current!=null && Keyboard.current.escapeKey.isPressed)){awaitingRelease=false;Refresh("Cancelled. Previous binding kept.");RenlaniaUiSfx.Cancel();yield break;}
+            if(CardenPauseMenu.IsPaused || (Keyboard.current!=null && Keyboard.current.escapeKey.isPressed)){awaitingRelease=false;Refresh("Cancelled. Previous binding kept.");CardenUiSfx.Cancel();yield break;}
             yield return null;
         }
         awaitingRelease=false;
@@ -239,7 +239,7 @@ public sealed class GuidebookControlsPage : MonoBehaviour
             // The callback can arrive after the page was hidden or destroyed; the Unity null check
             // covers a destroyed component.
             if(this==null || !IsOpen)return;
-            if(message.StartsWith("Saved."))RenlaniaUiSfx.Success();else if(message.StartsWith("Cancelled."))RenlaniaUiSfx.Cancel();else RenlaniaUiSfx.Denied();
+            if(message.StartsWith("Saved."))CardenUiSfx.Success();else if(message.StartsWith("Cancelled."))CardenUiSfx.Cancel();else CardenUiSfx.Denied();
             // A conflict arms a pending swap for this row, and choosing the same row again applies
             // it through TryApply.
             if(!string.IsNullOrEmpty(ControlBindingSettings.ConflictingPath))
@@ -253,9 +253,9 @@ public sealed class GuidebookControlsPage : MonoBehaviour
     {
         // Reset takes two presses. Any paging, device switch, row choice or navigation in between
         // clears confirmReset, so the next press asks again.
-        if(!confirmReset){confirmReset=true;Refresh("Select Restore defaults again to confirm.");RenlaniaUiSfx.Confirm();return;}
+        if(!confirmReset){confirmReset=true;Refresh("Select Restore defaults again to confirm.");CardenUiSfx.Confirm();return;}
         ControlBindingSettings.ResetProfile(asset,controller);confirmReset=false;
-        Refresh("This profile's defaults restored and saved.");RenlaniaUiSfx.Success();
+        Refresh("This profile's defaults restored and saved.");CardenUiSfx.Success();
     }
     public void Navigate(int direction)
     {
@@ -284,7 +284,7 @@ public sealed class GuidebookControlsPage : MonoBehaviour
     }
     void LateUpdate()
     {
-        if(!IsOpen || RenlaniaPauseMenu.IsPaused)return;
+        if(!IsOpen || CardenPauseMenu.IsPaused)return;
         // A controller profile change, such as plugging in a different pad, refreshes labels and
         // drops a pending swap or reset. Those were made against the old profile.
         if(displayedProfile!=ControlBindingSettings.ControllerProfile)
@@ -299,7 +299,7 @@ public sealed class GuidebookControlsPage : MonoBehaviour
         UnityEngine.Cursor.visible=true;
     }
     void Highlight(){for(int i=0;i<buttons.Count;i++){bool activeDevice=i==0&&!controller || i==1&&controller;buttons[i].GetComponent<Image>().color=new Color(.55f,.40f,.25f,!buttons[i].interactable ? .035f : i==selected ? .32f : activeDevice?.20f:.08f);}}
-    public void Back(){RenlaniaUiSfx.Cancel();Hide();owner.CloseControlsPage();}
+    public void Back(){CardenUiSfx.Cancel();Hide();owner.CloseControlsPage();}
     public void Hide(){ControlBindingSettings.Cancel();gameObject.SetActive(false);}
     void OnDisable()
     {

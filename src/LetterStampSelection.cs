@@ -162,7 +162,7 @@ public sealed class LetterStampSelection : MonoBehaviour
         // Reselecting the same stamp plays no sound.
         if (Selected == index) return;
         Selected = index;
-        RenlaniaSfx.PlayLetterStampSelection();
+        CardenSfx.PlayLetterStampSelection();
     }
 
     public void ResetSelection()

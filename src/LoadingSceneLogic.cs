@@ -22,7 +22,7 @@ public class LoadingSceneLogic : MonoBehaviour
         {
             foreach (Canvas canvas in rootObject.GetComponentsInChildren<Canvas>(true))
                 canvas.enabled = false;
-            foreach (RenlaniaLoadingBugs bugs in rootObject.GetComponentsInChildren<RenlaniaLoadingBugs>(true))
+            foreach (CardenLoadingBugs bugs in rootObject.GetComponentsInChildren<CardenLoadingBugs>(true))
                 bugs.enabled = false;
             foreach (Camera camera in rootObject.GetComponentsInChildren<Camera>(true))
             {

@@ -297,7 +297,7 @@ public sealed class MapGroundRoute : MonoBehaviour
             Clear();
             // When the caller manages the walking map itself, arrival ends silently.
             if (!controlsWalkingMap) return;
-            RenlaniaQueuedSfx.PlayExisting("RouteArrival", "Audio/UI/DailyTaskComplete", null, 1f);
+            CardenQueuedSfx.PlayExisting("RouteArrival", "Audio/UI/DailyTaskComplete", null, 1f);
             if (menuManager != null && menuManager.mapOpen) menuManager.OnMapOpen();
             var handController = cardActionsLogic.Instance != null ? cardActionsLogic.Instance : FindAnyObjectByType<cardActionsLogic>();
             if (handController != null) handController.callHandCard();

@@ -238,7 +238,7 @@ public class MapNavLogic : MonoBehaviour
 
         // Any of these ends the hold: map closed, game paused, focus lost, button up, selection
         // moved, or the slot emptied.
-        if (!IsMapOpen || RenlaniaPauseMenu.IsPaused || !Application.isFocused ||
+        if (!IsMapOpen || CardenPauseMenu.IsPaused || !Application.isFocused ||
             heldSelectAction == null || !heldSelectAction.enabled || heldSelectControl == null ||
             !heldSelectControl.isPressed || heldSlot != currentIndex || !IsSavedSlot(heldSlot))
         {
@@ -513,7 +513,7 @@ public class MapNavLogic : MonoBehaviour
 
     public void OnSelect(InputAction.CallbackContext context)
     {
-        if (context.started && IsMapOpen && !RenlaniaPauseMenu.IsPaused && IsSavedSlot(currentIndex))
+        if (context.started && IsMapOpen && !CardenPauseMenu.IsPaused && IsSavedSlot(currentIndex))
         {
             heldSlot = currentIndex;
             holdStarted = Time.unscaledTime;
@@ -530,12 +530,12 @@ public class MapNavLogic : MonoBehaviour
             bool protectedPin = mapManager != null && mapManager.IsProtectedProjectPin(heldSlot);
             // A short press, or any release on a protected pin, travels to the location.
             bool completedGesture = buttonReleased && context.action.enabled && Application.isFocused &&
-                !RenlaniaPauseMenu.IsPaused && heldSlot == currentIndex &&
+                !CardenPauseMenu.IsPaused && heldSlot == currentIndex &&
                 (protectedPin || Time.unscaledTime - holdStarted < RemoveHoldDuration);
             // Checked again on release in case LateUpdate has not yet removed the pin after a full
             // hold.
             bool removedPin = buttonReleased && context.action.enabled && Application.isFocused && IsMapOpen &&
-                !RenlaniaPauseMenu.IsPaused && heldSlot == currentIndex && IsSavedSlot(heldSlot) &&
+                !CardenPauseMenu.IsPaused && heldSlot == currentIndex && IsSavedSlot(heldSlot) &&
                 !protectedPin && Time.unscaledTime - holdStarted >= RemoveHoldDuration;
             if (removedPin)
             {

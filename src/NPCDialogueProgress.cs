@@ -25,7 +25,7 @@ public static class NPCDialogueProgress
         {
             npc.storyProgress = 0; npc.currentKnot = "start"; npc.hasMetPlayer = false; return false;
         }
-        string json = RenlaniaSave.GetString(Key(npc), "");
+        string json = CardenSave.GetString(Key(npc), "");
         if (string.IsNullOrEmpty(json)) return false;
         try
         {
@@ -47,6 +47,6 @@ public static class NPCDialogueProgress
         npc.storyProgress = Mathf.Max(0, progress);
         // A null knot is stored as empty so Restore's null check does not reject it.
         var state = new State { progress = npc.storyProgress, knot = npc.currentKnot ?? "", met = npc.hasMetPlayer };
-        RenlaniaSave.SetString(Key(npc), JsonUtility.ToJson(state));
+        CardenSave.SetString(Key(npc), JsonUtility.ToJson(state));
     }
 }

@@ -176,8 +176,8 @@ public class NPCMoveTest : MonoBehaviour
             }
         }
 
-        if (GetComponent<CardenNpcFootsteps>() == null)
-            gameObject.AddComponent<CardenNpcFootsteps>();
+        if (GetComponent<RenlaniaNpcFootsteps>() == null)
+            gameObject.AddComponent<RenlaniaNpcFootsteps>();
     }
 
     public void EscortEveningOuting(Vector3 destination)

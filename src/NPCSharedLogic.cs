@@ -50,7 +50,7 @@ public class NPCSharedLogic : MonoBehaviour
         if (!AllowsFootsteps) return;
         var target = mover != null ? mover.gameObject : gameObject;
         // Footsteps are added only if absent, so repeated Awake calls never stack components.
-        if (target.GetComponent<CardenNpcFootsteps>() == null) target.AddComponent<CardenNpcFootsteps>();
+        if (target.GetComponent<RenlaniaNpcFootsteps>() == null) target.AddComponent<RenlaniaNpcFootsteps>();
     }
     public static bool ShouldWaveOnApproach(bool near,bool available,bool moving,bool blocked,bool talking)
     { return near && available && !moving && !blocked && !talking; }

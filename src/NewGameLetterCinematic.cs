@@ -346,7 +346,7 @@ public sealed class NewGameLetterCinematic : MonoBehaviour
         CardenSave.Save();
 
         // Keep the screen black until the main scene has taken over.
-        CardenLoadingBlackout.Show();
+        RenlaniaLoadingBlackout.Show();
         // This covers the case where Start never reached its preload; BeginWorldPreload returns
         // early when a load already exists.
         BeginWorldPreload();

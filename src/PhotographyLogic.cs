@@ -487,13 +487,13 @@ public class PhotographyLogic : MonoBehaviour
         BridgeSurveyQuest.View surveyView = BridgeSurveyQuest.Evaluate(playerCamera);
         // One-frame GPU readback keeps full screenshot coverage while PNG work runs entirely off
         // the main thread.
-        var readback = CardenScreenReadback.Capture(width, height);
+        var readback = RenlaniaScreenReadback.Capture(width, height);
         while (!readback.Done) yield return null;
         if (readback.Pixels == null || session != cameraSession || !IsCameraActive) yield break;
         // Encoding runs on a worker thread. Any exception becomes a null result rather than
         // escaping the task.
         var encoding = Task.Run(() => {
-            try { return CardenScreenReadback.EncodePNG(readback, width, height); }
+            try { return RenlaniaScreenReadback.EncodePNG(readback, width, height); }
             catch (Exception) { return null; }
         });
         while (!encoding.IsCompleted) yield return null;

@@ -81,7 +81,7 @@ public sealed class PlayerLocationProgress : MonoBehaviour
         if (TutorialResumeProgress.Phase == 0) return;
         // The resume handoff wins over this scene's latest save.
         if (!TryRead(TutorialResumeProgress.ResumeLocation, gameObject.scene.path, out var state) &&
-            !TryRead(RenlaniaSave.GetString(SaveKey, ""), gameObject.scene.path, out state))
+            !TryRead(CardenSave.GetString(SaveKey, ""), gameObject.scene.path, out state))
             return;
         var controller = GetComponent<CharacterController>();
         Vector3 position = state.position;
@@ -118,7 +118,7 @@ public sealed class PlayerLocationProgress : MonoBehaviour
             parentName = active.transform.parent != null ? active.transform.parent.name : null,
             localPosition = active.transform.localPosition
         };
-        RenlaniaSave.SetString(SaveKey, JsonUtility.ToJson(state));
+        CardenSave.SetString(SaveKey, JsonUtility.ToJson(state));
     }
 
     public static bool ShouldMarkBeachArrival(int phase, bool terrainUnderFeet) =>
@@ -164,8 +164,8 @@ public sealed class PlayerLocationProgress : MonoBehaviour
         controller.enabled = true;
     }
 
-    private void OnApplicationPause(bool paused) { if (paused && ready) RenlaniaSave.Save(); }
-    private void OnApplicationQuit() { if (ready) RenlaniaSave.Save(); }
+    private void OnApplicationPause(bool paused) { if (paused && ready) CardenSave.Save(); }
+    private void OnApplicationQuit() { if (ready) CardenSave.Save(); }
 
     private void OnDisable()
     {
@@ -174,7 +174,7 @@ public sealed class PlayerLocationProgress : MonoBehaviour
         if (ready && active == this)
         {
             Capture();
-            RenlaniaSave.RequestCheckpoint();
+            CardenSave.RequestCheckpoint();
         }
     }
 

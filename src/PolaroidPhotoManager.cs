@@ -11,8 +11,8 @@ public class PolaroidPhotoManager : MonoBehaviour
 
     void Awake()
     {
-        photoFolderPath = Path.Combine(RenlaniaSave.PersistentDataPath, "SavedPhotos");
-        photoPathsFile = Path.Combine(RenlaniaSave.PersistentDataPath, "photoPaths.json");
+        photoFolderPath = Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos");
+        photoPathsFile = Path.Combine(CardenSave.PersistentDataPath, "photoPaths.json");
         LoadPhotoPaths();
     }
     
@@ -37,7 +37,7 @@ public class PolaroidPhotoManager : MonoBehaviour
     {
         // Nothing is written while saves are suspended, so no orphan file is left without an index
         // entry.
-        if (RenlaniaSave.WritesSuspended) return false;
+        if (CardenSave.WritesSuspended) return false;
         if (bytes == null || bytes.Length == 0 || !CanSavePhoto) return false;
         string path = null;
         try
@@ -68,7 +68,7 @@ public class PolaroidPhotoManager : MonoBehaviour
 
     public bool TrySavePhotoPaths()
     {
-        if (RenlaniaSave.WritesSuspended) return false;
+        if (CardenSave.WritesSuspended) return false;
         // Writing to a unique temp file and then replacing keeps a crash from leaving a
         // half-written index; the old one is kept as .bak.
         string temporary = photoPathsFile + ".tmp-" + Guid.NewGuid().ToString("N");
@@ -193,8 +193,8 @@ public class PolaroidPhotoManager : MonoBehaviour
     {
         get
         {
-            string left = RenlaniaSave.GetString("HQ3.WallPhotos.Left", ""),
-                right = RenlaniaSave.GetString("HQ3.WallPhotos.Right", "");
+            string left = CardenSave.GetString("HQ3.WallPhotos.Left", ""),
+                right = CardenSave.GetString("HQ3.WallPhotos.Right", "");
             // The cache is rebuilt when the list is replaced, its count changes or a wall choice
             // changes. An in-place swap with the same count is not detected.
             if (!ReferenceEquals(indexedPhotos, savedPhotoPaths) || indexedCount != savedPhotoPaths.Count ||

@@ -83,7 +83,7 @@ public sealed class PortableStationCleanup : MonoBehaviour
         // count the player in range near any edge.
         Vector3 nearbyPoint = stationCollider != null && stationCollider.enabled ? stationCollider.ClosestPoint(player.transform.position) : transform.position;
         bool inRange = (nearbyPoint - player.transform.position).sqrMagnitude <= range * range;
-        bool cleanup = AdvanceCountdown(ref outsideSeconds, used, inRange, RenlaniaPauseMenu.IsPaused || Time.timeScale <= 0f, Time.deltaTime);
+        bool cleanup = AdvanceCountdown(ref outsideSeconds, used, inRange, CardenPauseMenu.IsPaused || Time.timeScale <= 0f, Time.deltaTime);
         if (!inRange) {
             CloseStationInteraction();
         }
@@ -98,7 +98,7 @@ public sealed class PortableStationCleanup : MonoBehaviour
             highlight.ResetToolTarget();
         GameObject smoke = SleepManager.Instance != null ? SleepManager.Instance.closeSmoke : null;
         if (smoke != null) Destroy(Instantiate(smoke, transform.position, Quaternion.identity), 10f);
-        RenlaniaSfx.PlayPlacementPoof(transform.position);
+        CardenSfx.PlayPlacementPoof(transform.position);
         // Deactivating first hides the station and stops its components this frame, since Destroy
         // only takes effect at the end of the frame.
         gameObject.SetActive(false); Destroy(gameObject);

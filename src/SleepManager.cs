@@ -52,8 +52,8 @@ public class SleepManager : MonoBehaviour
     public void CompleteSleep()
     {
         hasPlayerSlept = true;
-        RenlaniaSave.SetInt(CompletedSleepKey, 1);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.SetInt(CompletedSleepKey, 1);
+        CardenSave.RequestCheckpoint();
     }
 
     void Start()
@@ -69,10 +69,10 @@ public class SleepManager : MonoBehaviour
         // The stored key wins when present. Otherwise a save that is past tutorial phase 0 falls
         // back to Cecil's dialogue progress, where 7 or more on a version-1 state counts as having
         // slept.
-        hasPlayerSlept = RenlaniaSave.GetInt(CompletedSleepKey, 0) != 0;
+        hasPlayerSlept = CardenSave.GetInt(CompletedSleepKey, 0) != 0;
         // Saves that already hold the key, or are still at phase 0, keep the value read from the
         // key. Missing keys there read as 0, meaning not slept.
-        if (RenlaniaSave.HasKey(CompletedSleepKey) ||
+        if (CardenSave.HasKey(CompletedSleepKey) ||
             TutorialResumeProgress.Phase == 0)
             return;
 
@@ -84,7 +84,7 @@ public class SleepManager : MonoBehaviour
         try
         {
             NPCDialogueProgress.State state = JsonUtility.FromJson<NPCDialogueProgress.State>(
-                RenlaniaSave.GetString(NPCDialogueProgress.Key(cecil), ""));
+                CardenSave.GetString(NPCDialogueProgress.Key(cecil), ""));
             hasPlayerSlept = state != null && state.version == 1 &&
                              state.progress >= 7;
         }
@@ -258,7 +258,7 @@ public class SleepManager : MonoBehaviour
             soundManager.Instance.SuspendMusicForSleep();
         }
 
-        RenlaniaQueuedSfx.Play("SleepRustle");
+        CardenQueuedSfx.Play("SleepRustle");
         // The eyes are put into the open state before the HUD is prepared, so the close tween
         // starts from open.
         SleepEyes.PrepareOpenEyes();
@@ -283,7 +283,7 @@ public class SleepManager : MonoBehaviour
         yield return SleepEyes.CloseEyes();
         // This save happens while the screen is black, before any day advance. A quit now reloads
         // into the pre-wake day.
-        RenlaniaSave.SaveNow();
+        CardenSave.SaveNow();
         if (innerCam != null) innerCam.SetActive(false);
 
         if (outterCam != null) outterCam.SetActive(true);
@@ -376,7 +376,7 @@ public class SleepManager : MonoBehaviour
                 if (closeSmoke != null)
                 {
                     Instantiate(closeSmoke, campPosition, campRotation);
-                    RenlaniaSfx.PlayPlacementPoof(campPosition);
+                    CardenSfx.PlayPlacementPoof(campPosition);
                 }
             }
 
@@ -385,8 +385,8 @@ public class SleepManager : MonoBehaviour
 
             // The second save comes after the day has advanced and any campfire has been consumed,
             // so the saved state matches the morning.
-            RenlaniaSave.SaveNow();
-            RenlaniaSfx.PlayWakeUp();
+            CardenSave.SaveNow();
+            CardenSfx.PlayWakeUp();
             yield return SleepEyes.Play(eyesAlreadyOpen: false, revealObscuringReceipt: false);
         }
         finally

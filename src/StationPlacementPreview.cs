@@ -178,7 +178,7 @@ public sealed class StationPlacementPreview
         root.layer = 2;
         // Stays inactive until Show, so the first Show counts as newly visible.
         root.SetActive(false);
-        Shader shader = Resources.Load<Shader>("RenlaniaPlacementIndicator");
+        Shader shader = Resources.Load<Shader>("CardenPlacementIndicator");
         material = new Material(shader) { name = "Placement circle" };
         // Keep the gaps at one consistent dash size around rounded rectangles and circles alike.
         float dashPeriod = perimeter / Mathf.Max(8, Mathf.RoundToInt(perimeter / 0.95f));

@@ -106,7 +106,7 @@ public class Swimming : MonoBehaviour
         // The exit sound plays only while at least one water volume is registered.
         if (!water && player.isInWater && Waters.Count > 0)
         {
-            RenlaniaQueuedSfx.Play("WaterExit");
+            CardenQueuedSfx.Play("WaterExit");
         }
         player.isInWater = water;
         player.waterSurfaceY = water ? surfaceY : 0f;

@@ -1004,7 +1004,7 @@ public class TestingHand : MonoBehaviour
             heldCardVisible = visible;
             if (!heldCardFeedbackReady || IsTransitioning
                 || CurrentState != HandState.Closed) return;
-            RenlaniaSfx.Play(visible ? 14 : 15);
+            CardenSfx.Play(visible ? 14 : 15);
         }
 
         public float HeldCardMoveDuration => heldCardMoveDuration;
@@ -1115,7 +1115,7 @@ public class TestingHand : MonoBehaviour
         {
             return CurrentState == HandState.Closed
                 && !IsTransitioning
-                && !RenlaniaPauseMenu.IsPaused
+                && !CardenPauseMenu.IsPaused
                 && (systemManager.Instance == null || !systemManager.Instance.IsAnyMenuOpen)
                 && (DialogueManager.Instance == null || !DialogueManager.Instance.IsDialogueActive)
                 && (ToolSystem.Instance == null || !ToolSystem.Instance.isInteractingWithObject);
@@ -1235,7 +1235,7 @@ public class TestingHand : MonoBehaviour
             // keep an inherited hover scale/offset.
             groupHoverAmounts.Clear();
 
-            RenlaniaSfx.Play(14);
+            CardenSfx.Play(14);
 
             // Layout lifts and labels are suppressed from here until the curve finishes. The cards
             // then sit flat while the hand slides.
@@ -1316,7 +1316,7 @@ public class TestingHand : MonoBehaviour
             }
             HideAllCardLabels();
 
-            RenlaniaSfx.Play(15);
+            CardenSfx.Play(15);
 
             suppressLayout = true;
             

@@ -41,7 +41,7 @@ public sealed class TreeStumpRegrowth : MonoBehaviour
         if (budget == null) { reason = "This tree is outside a clearing region"; return false; }
         // The budget is checked here only to give feedback. It is spent in TryCommitDig, after the
         // dig animation.
-        if (!budget.CanRemove) { reason = "Tree clearing limit reached (50% of this region)"; RenlaniaSfx.PlayStumpClearingLimit(); return false; }
+        if (!budget.CanRemove) { reason = "Tree clearing limit reached (50% of this region)"; CardenSfx.PlayStumpClearingLimit(); return false; }
         IsDigging = true;
         return true;
     }
@@ -196,7 +196,7 @@ public sealed class TreeStumpRegrowth : MonoBehaviour
         var progress = GetComponent<TreeWorldProgress>();
         if (progress != null)
             progress.Transfer(tree).Record(0, prefab.name);
-        RenlaniaSfx.PlayTreeRegrowth(tree.transform.position);
+        CardenSfx.PlayTreeRegrowth(tree.transform.position);
         RaycastShowAlert.Instance?.ResetToolTarget();
         // The stump is deactivated first, so this frame's queries and tool targeting stop seeing
         // it before Destroy runs at end of frame.

@@ -21,14 +21,14 @@ public sealed class TreeWorldProgress : MonoBehaviour
             // scene twice does not load anything twice.
             if (!components.gameObject.activeInHierarchy || components.GetComponent<TreeWorldProgress>() != null) continue;
             var progress = components.gameObject.AddComponent<TreeWorldProgress>();
-            progress.SaveKey = "Tree.v1." + RenlaniaEarningEvents.WorldId(components.transform);
+            progress.SaveKey = "Tree.v1." + CardenEarningEvents.WorldId(components.transform);
             progress.Restore();
         }
     }
 
     void Restore()
     {
-        string json = RenlaniaSave.GetString(SaveKey);
+        string json = CardenSave.GetString(SaveKey);
         // With no save, the placed tree stays as is.
         if (string.IsNullOrEmpty(json)) return;
         try
@@ -97,7 +97,7 @@ public sealed class TreeWorldProgress : MonoBehaviour
         state.stage = stage;
         state.variant = variant;
         state.lastSleepNight = lastSleepNight;
-        RenlaniaSave.SetString(SaveKey, JsonUtility.ToJson(state));
-        RenlaniaSave.Save();
+        CardenSave.SetString(SaveKey, JsonUtility.ToJson(state));
+        CardenSave.Save();
     }
 }

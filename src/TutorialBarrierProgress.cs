@@ -11,7 +11,7 @@ public static class TutorialBarrierProgress
     /// <summary>
     /// A saved nonzero value means released. Releases are never reverted here.
     /// </summary>
-    public static bool IsReleased(string id) => RenlaniaSave.GetInt(id) != 0;
+    public static bool IsReleased(string id) => CardenSave.GetInt(id) != 0;
 
     public static void Bind(GameObject barrier, string id)
     {
@@ -28,8 +28,8 @@ public static class TutorialBarrierProgress
     {
         if (!IsReleased(id))
         {
-            RenlaniaSave.SetInt(id, 1);
-            RenlaniaSave.RequestCheckpoint();
+            CardenSave.SetInt(id, 1);
+            CardenSave.RequestCheckpoint();
         }
         Bind(barrier, id);
         if (barrier != null && barrier.activeSelf) barrier.SetActive(false);

@@ -16,12 +16,12 @@ public static class TutorialNightActivities
     /// </summary>
     public static void EnsureStarted()
     {
-        if (RenlaniaSave.GetInt(Prefix + "Started") != 0 || RenlaniaSave.WritesSuspended) return;
-        RenlaniaSave.SetInt(Prefix + "Trees", CardFactsProgress.Count("trees"));
-        RenlaniaSave.SetInt(Prefix + "Branches", CardFactsProgress.Count("item:1"));
-        RenlaniaSave.SetInt(Prefix + "Grass", CardFactsProgress.Count("grass"));
-        RenlaniaSave.SetInt(Prefix + "Started", 1);
-        RenlaniaSave.Save();
+        if (CardenSave.GetInt(Prefix + "Started") != 0 || CardenSave.WritesSuspended) return;
+        CardenSave.SetInt(Prefix + "Trees", CardFactsProgress.Count("trees"));
+        CardenSave.SetInt(Prefix + "Branches", CardFactsProgress.Count("item:1"));
+        CardenSave.SetInt(Prefix + "Grass", CardFactsProgress.Count("grass"));
+        CardenSave.SetInt(Prefix + "Started", 1);
+        CardenSave.Save();
     }
 
     /// <summary>
@@ -30,12 +30,12 @@ public static class TutorialNightActivities
     /// </summary>
     public static Progress Read()
     {
-        if (RenlaniaSave.GetInt(Prefix + "Started") == 0) return default;
+        if (CardenSave.GetInt(Prefix + "Started") == 0) return default;
         return new Progress
         {
-            trees = Mathf.Clamp(CardFactsProgress.Count("trees") - RenlaniaSave.GetInt(Prefix + "Trees"), 0, TreesRequired),
-            branches = Mathf.Clamp(CardFactsProgress.Count("item:1") - RenlaniaSave.GetInt(Prefix + "Branches"), 0, BranchesRequired),
-            grass = Mathf.Clamp(CardFactsProgress.Count("grass") - RenlaniaSave.GetInt(Prefix + "Grass"), 0, GrassRequired)
+            trees = Mathf.Clamp(CardFactsProgress.Count("trees") - CardenSave.GetInt(Prefix + "Trees"), 0, TreesRequired),
+            branches = Mathf.Clamp(CardFactsProgress.Count("item:1") - CardenSave.GetInt(Prefix + "Branches"), 0, BranchesRequired),
+            grass = Mathf.Clamp(CardFactsProgress.Count("grass") - CardenSave.GetInt(Prefix + "Grass"), 0, GrassRequired)
         };
     }
 }

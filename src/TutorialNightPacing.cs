@@ -24,36 +24,36 @@ public static class TutorialNightPacing
     public static float Speed(int state, bool daytime, float remainingAtStart)
         => state == 1 && daytime ? Mathf.Max(1f, remainingAtStart / MaximumWaitSeconds) : 1f;
 
-    public static bool IsActive(bool daytime) => daytime && RenlaniaSave.GetInt(SaveKey) == 1;
+    public static bool IsActive(bool daytime) => daytime && CardenSave.GetInt(SaveKey) == 1;
 
     public static float CurrentSpeed(bool daytime)
     {
         if (!IsActive(daytime)) return 1f;
-        float speed = RenlaniaSave.GetFloat(ClockSpeedKey);
+        float speed = CardenSave.GetFloat(ClockSpeedKey);
         // A stored speed below 1 (for example, never written) is worked out again from the
         // remaining day and saved.
         if (speed >= 1f) return speed;
         var cycle = lightingManager.Instance;
         float remaining = cycle != null ? cycle.dayDurationInSeconds - cycle.ElapsedDaySeconds : MaximumWaitSeconds;
         speed = Speed(1, true, remaining);
-        RenlaniaSave.SetFloat(ClockSpeedKey, speed);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.SetFloat(ClockSpeedKey, speed);
+        CardenSave.RequestCheckpoint();
         return speed;
     }
 
     public static void Update(bool waitQuestVisible, bool daytime)
     {
-        int old = RenlaniaSave.GetInt(SaveKey), next = NextState(old, waitQuestVisible, daytime);
+        int old = CardenSave.GetInt(SaveKey), next = NextState(old, waitQuestVisible, daytime);
         if (old == next) return;
-        RenlaniaSave.SetInt(SaveKey, next);
+        CardenSave.SetInt(SaveKey, next);
         // The speed is fixed once, when boosting starts, so it stays constant as the day runs
         // down.
         if (next == 1)
         {
             var cycle = lightingManager.Instance;
             float remaining = cycle != null ? cycle.dayDurationInSeconds - cycle.ElapsedDaySeconds : MaximumWaitSeconds;
-            RenlaniaSave.SetFloat(ClockSpeedKey, Speed(next, daytime, remaining));
+            CardenSave.SetFloat(ClockSpeedKey, Speed(next, daytime, remaining));
         }
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.RequestCheckpoint();
     }
 }

@@ -22,41 +22,41 @@ public static class TutorialResumeProgress
     /// Any phase past 0 counts as unlocked, so saves that skipped the unlock calls still allow
     /// jumping.
     /// </summary>
-    public static bool JumpUnlocked => Phase > 0 || RenlaniaSave.GetInt(BoatJumpKey) != 0;
+    public static bool JumpUnlocked => Phase > 0 || CardenSave.GetInt(BoatJumpKey) != 0;
 
     public const string CrouchKey = "Tutorial.CrouchUnlocked.v1";
 
     public static bool CrouchUnlocked =>
-        Phase > 0 || RenlaniaSave.GetInt(CrouchKey) != 0;
+        Phase > 0 || CardenSave.GetInt(CrouchKey) != 0;
 
     public static void UnlockCrouch()
     {
         // Setting the flag again would request a needless save checkpoint.
-        if (RenlaniaSave.GetInt(CrouchKey) != 0) return;
-        RenlaniaSave.SetInt(CrouchKey, 1);
-        RenlaniaSave.RequestCheckpoint();
+        if (CardenSave.GetInt(CrouchKey) != 0) return;
+        CardenSave.SetInt(CrouchKey, 1);
+        CardenSave.RequestCheckpoint();
     }
 
     public static void UnlockBoatJump()
     {
-        if (RenlaniaSave.GetInt(BoatJumpKey) != 0) return;
-        RenlaniaSave.SetInt(BoatJumpKey, 1);
-        RenlaniaSave.RequestCheckpoint();
+        if (CardenSave.GetInt(BoatJumpKey) != 0) return;
+        CardenSave.SetInt(BoatJumpKey, 1);
+        CardenSave.RequestCheckpoint();
     }
 
     public static int Phase
     {
         get
         {
-            if (RenlaniaSave.HasKey(PhaseKey))
-                return RenlaniaSave.GetInt(PhaseKey);
+            if (CardenSave.HasKey(PhaseKey))
+                return CardenSave.GetInt(PhaseKey);
 
             // Migrate older saves. Once learning had begun, never restart the whole
             // original beach conversation.
-            string playerLocation = RenlaniaSave.GetString("PlayerLocation.v1");
+            string playerLocation = CardenSave.GetString("PlayerLocation.v1");
             // A dock upgraded to level 2 means the tutorial was already passed, so the whole
             // conversation is skipped.
-            int migrated = RenlaniaSave.GetInt("Upgrades.Dock.Level") >= 2 ? 2 : 0;
+            int migrated = CardenSave.GetInt("Upgrades.Dock.Level") >= 2 ? 2 : 0;
             if (!string.IsNullOrEmpty(playerLocation))
             {
                 try
@@ -69,7 +69,7 @@ public static class TutorialResumeProgress
                 catch (Exception) { migrated = 0; }
             }
             // The migrated phase is written back, so this migration runs only once per save.
-            RenlaniaSave.SetInt(PhaseKey, migrated);
+            CardenSave.SetInt(PhaseKey, migrated);
             return migrated;
         }
     }
@@ -117,7 +117,7 @@ public static class TutorialResumeProgress
     static Checkpoint Read()
     {
         if (checkpoint != null) return checkpoint;
-        string json = RenlaniaSave.GetString(CheckpointKey);
+        string json = CardenSave.GetString(CheckpointKey);
         if (string.IsNullOrEmpty(json)) return null;
         try
         {
@@ -136,8 +136,8 @@ public static class TutorialResumeProgress
 
     static void Store()
     {
-        RenlaniaSave.SetString(CheckpointKey, JsonUtility.ToJson(checkpoint));
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.SetString(CheckpointKey, JsonUtility.ToJson(checkpoint));
+        CardenSave.RequestCheckpoint();
     }
 
     public static void ReachBeach()
@@ -149,11 +149,11 @@ public static class TutorialResumeProgress
         // not relative to the boat.
         if (player != null && boat != null && player.transform.IsChildOf(boat.transform))
             player.transform.SetParent(null, true);
-        RenlaniaSave.SetInt(PhaseKey, 1);
+        CardenSave.SetInt(PhaseKey, 1);
         PlayerLocationProgress.Capture();
         checkpoint = new Checkpoint
         {
-            location = RenlaniaSave.GetString("PlayerLocation.v1")
+            location = CardenSave.GetString("PlayerLocation.v1")
         };
         pendingResume = false;
         Store();
@@ -163,12 +163,12 @@ public static class TutorialResumeProgress
     {
         // The journey flag is set only on the first completion, so completing again does not
         // restart it.
-        if (Phase != 2) RenlaniaSave.SetInt("IslandJourney.v1.Started", 1);
-        RenlaniaSave.SetInt(PhaseKey, 2);
+        if (Phase != 2) CardenSave.SetInt("IslandJourney.v1.Started", 1);
+        CardenSave.SetInt(PhaseKey, 2);
         pendingResume = false;
         checkpoint = null;
-        RenlaniaSave.DeleteKey(CheckpointKey);
-        RenlaniaSave.RequestCheckpoint();
+        CardenSave.DeleteKey(CheckpointKey);
+        CardenSave.RequestCheckpoint();
     }
 
     static bool IsCecil(NPCDialogueData data)
@@ -219,7 +219,7 @@ public static class TutorialResumeProgress
         {
             npcKey = NPCDialogueProgress.Key(data),
             story = story.state.ToJson(),
-            location = RenlaniaSave.GetString("PlayerLocation.v1"),
+            location = CardenSave.GetString("PlayerLocation.v1"),
             npcPosition = cecil.position,
             npcRotation = cecil.eulerAngles
         };

@@ -44,11 +44,11 @@ public sealed class VineAxeCuttable : MonoBehaviour
         // run.
         if (cutArmed || breaking) return;
         handHits++;
-        RenlaniaMilestoneRewards.ActiveToolUsed();
+        CardenMilestoneRewards.ActiveToolUsed();
         TreeChopHitShake shake = GetComponent<TreeChopHitShake>();
         if (shake == null) shake = gameObject.AddComponent<TreeChopHitShake>();
         shake.Hit(transform.position - playerPosition);
-        RenlaniaSfx.PlayGroup("TreeHitLeafRustle", transform.position, 0.55f, 1.12f);
+        CardenSfx.PlayGroup("TreeHitLeafRustle", transform.position, 0.55f, 1.12f);
         // The third hit starts the break; the short wait lets the last shake play before the vine
         // is removed.
         if (handHits >= HandHitsRequired)
@@ -73,8 +73,8 @@ public sealed class VineAxeCuttable : MonoBehaviour
         ResourceWorldProgress.Ensure(gameObject).RecordDepleted();
         if (playAxeSound)
         {
-            RenlaniaMilestoneRewards.ActiveToolUsed();
-            RenlaniaSfx.Play(21, transform.position);
+            CardenMilestoneRewards.ActiveToolUsed();
+            CardenSfx.Play(21, transform.position);
         }
         if (breakEffect != null)
         {

@@ -215,7 +215,7 @@ public class BobberController : MonoBehaviour
 
     void PlayWaterSplash()
     {
-        RenlaniaSfx.PlayGroup("BobberSplash");
+        CardenSfx.PlayGroup("BobberSplash");
         GameObject splash = FishingManager.Instance != null ? FishingManager.Instance.splashFX : null;
         if (splash != null)
             SpawnWaterEffect(splash, WaterEffectPosition(transform.position), false).name =
@@ -582,10 +582,10 @@ public class BobberController : MonoBehaviour
             awayFromPlayer * Random.Range(-0.10f, 0.18f);
 
         EmitStruggleWake(transform.position);
-        RenlaniaSfx.PlayGroup("FishStruggleSplash", volume: 1f,
+        CardenSfx.PlayGroup("FishStruggleSplash", volume: 1f,
             pitch: Random.Range(0.97f, 1.03f));
         yield return MoveBobberWithWake(transform.position, firstPull, 0.18f);
-        RenlaniaSfx.PlayGroup("FishStruggleSplash", volume: 0.65f,
+        CardenSfx.PlayGroup("FishStruggleSplash", volume: 0.65f,
             pitch: Random.Range(0.97f, 1.03f));
         yield return MoveBobberWithWake(firstPull, snapBack, 0.21f);
         yield return MoveBobberWithWake(snapBack, rest, 0.19f);

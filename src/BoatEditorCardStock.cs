@@ -74,9 +74,9 @@ public static class BoatEditorCardStock
     /// </summary>
     public static Category CategoryFor(CardID card) => card.editorGroup switch
     {
-        CardID.EditorGroup.Furniture or CardID.EditorGroup.StorageSurface => Category.Furniture,
+        CardID.EditorGroup.Furniture or CardID.EditorGroup.Storage => Category.Furniture,
         CardID.EditorGroup.Nature => Category.Garden,
-        CardID.EditorGroup.Decoration or CardID.EditorGroup.Horizon => Category.Outdoor,
+        CardID.EditorGroup.ExteriorWallItems or CardID.EditorGroup.WindowPlanters => Category.Outdoor,
         _ => card.editorEnvironment == CardID.EditorEnvironment.OutdoorOnly
              || (card.editorGroup == CardID.EditorGroup.Utilities && card.editorEnvironment == CardID.EditorEnvironment.Any)
                 ? Category.Outdoor : Category.Indoor,

@@ -187,7 +187,7 @@ public sealed class BoatShoppingCart : MonoBehaviour
         bool browsingStock = CardStorageBox.Active != null && CardStorageBox.Active.IsDailySupply;
         UpdateStackParent(browsingStock);
         bool gameplayClosed = CardenPauseMenu.IsPaused || (!browsingStock && systemManager.Instance != null && systemManager.Instance.IsAnyMenuOpen) || (DialogueManager.Instance != null && DialogueManager.Instance.IsDialogueActive) ||
-            (!browsingStock && TestingHand.Instance != null && TestingHand.Instance.CurrentState != TestingHand.State.InHand);
+            (!browsingStock && TestingHand.Instance != null && TestingHand.Instance.CurrentState != TestingHand.HandState.Closed);
         stack.gameObject.SetActive(items.Count > 0 && !gameplayClosed);
         RefreshTotal();
     }

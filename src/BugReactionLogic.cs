@@ -476,7 +476,7 @@ public class BugReactionLogic : MonoBehaviour
         escaping = true;
         StopRunRoutine();
         StopAlertRoutine();
-        CardenSfx.Play(CardenSfx.Id.BugEscapeSnap, transform.position, 1f);
+        CardenSfx.Play(CardenSfxId.BugEscapeSnap, transform.position, 1f);
 
         if (flyingBugWander != null)
         {

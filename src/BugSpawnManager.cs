@@ -141,7 +141,7 @@ public class BugSpawnManager : MonoBehaviour
     {
         WeatherLogic.WeatherType weather = WeatherLogic.Instance != null
             ? WeatherLogic.Instance.CurrentWeather
-            : WeatherLogic.WeatherType.Sunny;
+            : WeatherLogic.WeatherType.Clear;
         return data != null && data.CanSpawn(isDay, weather, demoOnly);
     }
 

@@ -84,7 +84,7 @@ public sealed class CampRecoverySupplies : MonoBehaviour
     }
     static bool NeedsSupply(int id)
     {
-        if (ToolRecovery.HasUsableTool(id == 1 ? ToolSystem.ToolType.Axe : ToolSystem.ToolType.Pickaxe)) return false;
+        if (ToolRecovery.HasUsableTool(id == 1 ? ToolSystem.ToolType.Axe : ToolSystem.ToolType.PickAxe)) return false;
         // Card 1 pairs with basic card 2 and card 3 with basic card 4; each basic card counts as
         // 16 of the paired card.
         int basic = id == 1 ? 2 : 4;

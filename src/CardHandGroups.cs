@@ -218,6 +218,54 @@ public sealed class CardHandGroups
         return card != null && draft.Contains(card.idNumber);
     }
 
+    /// <summary>
+    /// Marks or unmarks the card's selection unit. Unmarking the last unit cancels grouping; a
+    /// draft that reaches the member limit, or marks every eligible card, finishes at once.
+    /// </summary>
+    public void Toggle(CardID card)
+    {
+        if (!IsGrouping || card == null) return;
+        RefreshEligible(); GetSelectionUnit(card);
+        if (selectionUnit.Count == 0) return;
+        if (draft.Contains(selectionUnit[0]))
+        {
+            foreach (int id in selectionUnit) draft.Remove(id);
+            layoutVersion++;
+            if (draft.Count == 0) Cancel();
+            return;
+        }
+        if (draft.Count + selectionUnit.Count > MaxCardsPerGroup) return;
+        foreach (int id in selectionUnit) draft.Add(id);
+        layoutVersion++; CardenQueuedSfx.Play("LetterSlide");
+        if (draft.Count == MaxCardsPerGroup || draft.IsSupersetOf(eligible)) Finish();
+    }
+
+    /// <summary>
+    /// Merges the marked cards into one group, in hand order, under the draft's name. Their old
+    /// groups lose them and are dropped when fewer than two members remain. A draft of one card
+    /// only ends grouping.
+    /// </summary>
+    public void Finish()
+    {
+        if (!IsGrouping) return;
+        if (draft.Count >= 2)
+        {
+            Load();
+            foreach (Group old in data.groups) old.ids.RemoveAll(draft.Contains);
+            data.groups.RemoveAll(g => g.ids.Count < 2);
+            Group merged = new Group { name = draftName };
+            foreach (RectTransform view in groupingHand)
+            {
+                CardID card = Card(view);
+                if (card != null && draft.Contains(card.idNumber) && !merged.ids.Contains(card.idNumber)) merged.ids.Add(card.idNumber);
+            }
+            data.groups.Add(merged);
+            CardenSave.SetString(SaveKey, JsonUtility.ToJson(data)); CardenSave.Save();
+            CardenSfx.PlayLetterStampPress();
+        }
+        Cancel();
+    }
+
     public void Cancel()
     {
         if (IsGrouping) layoutVersion++;

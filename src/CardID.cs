@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using ToolSystem;
+using static ToolSystem;
 
 [CreateAssetMenu(fileName = "NewCardID", menuName = "Card/ID/New Card")]
 public class CardID : ScriptableObject

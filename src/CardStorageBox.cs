@@ -655,7 +655,7 @@ public sealed class CardStorageBox : MonoBehaviour
     /// </summary>
     public bool BeginWorldPress(ButtonControl button)
     {
-        if (button == null || pressedBox != null || !CanOpenFromWorld() || TestingHand.Instance.CurrentState != TestingHand.HandState.Idle) return false;
+        if (button == null || pressedBox != null || !CanOpenFromWorld() || TestingHand.Instance.CurrentState != TestingHand.HandState.Closed) return false;
         worldPress = button;
         worldPressAt = Time.unscaledTime;
         worldPressHandled = false;
@@ -709,7 +709,7 @@ public sealed class CardStorageBox : MonoBehaviour
     public void RefreshAimIndicator()
     {
         var ray = RaycastShowAlert.Instance;
-        bool canSee = Active == null && CanOpenFromWorld() && Time.timeScale > 0f && TestingHand.Instance.CurrentState == TestingHand.HandState.Idle &&
+        bool canSee = Active == null && CanOpenFromWorld() && Time.timeScale > 0f && TestingHand.Instance.CurrentState == TestingHand.HandState.Closed &&
                       ray != null && ray.allowRaycast && ray.lastHitObject == gameObject &&
                       (DialogueManager.Instance == null || !DialogueManager.Instance.IsDialogueActive) &&
                       (ToolSystem.Instance == null || !ToolSystem.Instance.isInteractingWithObject);

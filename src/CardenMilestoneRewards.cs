@@ -38,7 +38,7 @@ public static class CardenMilestoneRewards
     public static bool ActiveToolUsed()
     {
         var tools = ToolSystem.Instance;
-        if (tools == null || tools.currentTool == ToolSystem.ToolType.noTool) return false;
+        if (tools == null || tools.currentTool == ToolSystem.ToolType.None) return false;
         CardID card = cardActionsLogic.Instance != null ? cardActionsLogic.Instance.ActiveCard : null;
         if (card == null && TestingHand.Instance != null) card = TestingHand.Instance.CurrentSelectedCard;
         // Card 30 also matches the slingshot tool.

@@ -9,7 +9,7 @@ public static class CecilDockCoalReminder
     {
         get
         {
-            if (CardenSave.WritesSuspended || CardenSave.GetInt(DeliveredKey, 0) != 0 || !GuidedIslandProgression.Active || GuidedIslandProgression.Current != GuidedIslandStageId.EngineBlueprint)
+            if (CardenSave.WritesSuspended || CardenSave.GetInt(DeliveredKey, 0) != 0 || !GuidedIslandProgression.Active || GuidedIslandProgression.Current != GuidedIslandProgression.Phase.Dock)
                 return false;
             var terminal = DockUpgradeTerminal.Instance;
             var cards = CardManager.Instance;

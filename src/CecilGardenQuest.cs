@@ -9,6 +9,7 @@ using UnityEngine.AI;
 /// </summary>
 public static class CecilGardenQuest
 {
+    public const int QuestId = 70;
     public const string Prefix = "Cecil.GardenQuest.v1.";
     public const string CallId = "Cecil.PhaseTwo.70";
     public const int Required = 6;

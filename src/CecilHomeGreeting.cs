@@ -118,7 +118,7 @@ public sealed class CecilHomeGreeting
         nextPath = Time.time + 0.75f;
 
         Vector3 target;
-        if (!CecilBerryGreeting.TryGetApproachPoint(mover.transform.position,
+        if (!CecilMushroomGreeting.TryGetApproachPoint(mover.transform.position,
             player.transform.position, agent.agentTypeID, agent.areaMask, path,
             out target)) return;
 

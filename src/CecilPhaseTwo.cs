@@ -377,7 +377,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
                 :ImportantQuestActive()?"BLOCKED — delivery quest"
                 :compass==null||compass.isLocked||compass.quantity<=0?"BLOCKED — no radio"
                 :WalkieTalkieManager.Instance==null?"BLOCKED — radio unavailable"
-                :WalkieTalkieManager.Instance.currentState!=WalkieTalkieManager.State.Idle
+                :WalkieTalkieManager.Instance.currentState!=WalkieTalkieManager.WalkieState.Idle
                     ||WalkieTalkieManager.Instance.PendingCallCount>0?"WAITING — radio queue"
                 :CecilCallPacing.Remaining>0f?"COOLDOWN"
                 :GuidedIslandProgression.HelpDue?"WAITING — main help first"
@@ -408,7 +408,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
     /// </summary>
     public static bool ActivityBusy=>(HomeEditorManager.Instance!=null&&HomeEditorManager.Instance.isEditorOpen)
         || (CookingManager.Instance!=null&&CookingManager.Instance.IsCooking)
-        || (FishingManager.Instance!=null&&FishingManager.Instance.CurrentState!=FishingManager.FishingState.Inactive
+        || (FishingManager.Instance!=null&&FishingManager.Instance.CurrentState!=FishingManager.FishingState.Idle
             && FishingManager.Instance.CurrentState!=FishingManager.FishingState.Equipped);
     void Update(){
         if(DeveloperQuestSequence.Active||CecilVisits.ControlsPresence)return;
@@ -480,7 +480,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
         CecilBugLesson.Tick(); // after fulfilment/retirement, regardless of later eligibility
         if(CecilEveningOuting.Active||blockingInvitation||!GuidedIslandProgression.CanOfferActivity||Busy()||ImportantQuestActive()
             ||elapsed<QuietSeconds||CecilCallPacing.Remaining>0f||GuidedIslandProgression.HelpDue
-            ||WalkieTalkieManager.Instance==null||WalkieTalkieManager.Instance.currentState!=WalkieTalkieManager.State.Idle
+            ||WalkieTalkieManager.Instance==null||WalkieTalkieManager.Instance.currentState!=WalkieTalkieManager.WalkieState.Idle
             ||WalkieTalkieManager.Instance.PendingCallCount>0)return;
         var compass=CardManager.Instance.GetCardById(89);
         if(compass==null||compass.isLocked||compass.quantity<=0)return;

@@ -87,10 +87,10 @@ public static class ControlPromptCatalog
                 var logic = cardActionsLogic.Instance;
                 var tools = ToolSystem.Instance;
                 // Put-away shows only when something other than the bare default hand is out, the
-                // hand is locked and not moving, and no menu or editor is open.
-                return !editor && logic != null && CardManager.IsDefaultHandUnlocked(logic.HandCardID) && tools != null && (tools.currentTool != ToolSystem.ToolType.Hand || logic.HasArmedStationPlacement || (logic.ActiveCard != null && !logic.ActiveCard.IsDefaultHand)) && (TestingHand.Instance == null || (TestingHand.Instance.CurrentState == TestingHand.HandState.Locked && !TestingHand.Instance.IsTransitioning)) && (systemManager.Instance == null || !systemManager.Instance.IsAnyMenuOpen);
+                // hand is closed and not moving, and no menu or editor is open.
+                return !editor && logic != null && CardManager.IsDefaultHandUnlocked(logic.HandCardID) && tools != null && (tools.currentTool != ToolSystem.ToolType.Hand || logic.HasArmedStationPlacement || (logic.ActiveCard != null && !logic.ActiveCard.IsDefaultHand)) && (TestingHand.Instance == null || (TestingHand.Instance.CurrentState == TestingHand.HandState.Closed && !TestingHand.Instance.IsTransitioning)) && (systemManager.Instance == null || !systemManager.Instance.IsAnyMenuOpen);
             case "UseAnyTool":
-                if (TestingHand.Instance != null && (TestingHand.Instance.IsTransitioning || TestingHand.Instance.CurrentState != TestingHand.HandState.Locked)) return false;
+                if (TestingHand.Instance != null && (TestingHand.Instance.IsTransitioning || TestingHand.Instance.CurrentState != TestingHand.HandState.Closed)) return false;
                 // The fishing rod keeps tool use visible even when movement and look are both
                 // blocked.
                 return movement == null || movement.CanMoveNow || movement.CanLook || (ToolSystem.Instance != null && ToolSystem.Instance.currentTool == ToolSystem.ToolType.FishingRod);
@@ -100,7 +100,7 @@ public static class ControlPromptCatalog
             case "Look":
                 return movement != null && movement.CanLook;
             case "Interact":
-                return !editor && (movement == null || movement.CanMoveNow) && (TestingHand.Instance == null || (TestingHand.Instance.CurrentState == TestingHand.HandState.Locked && !TestingHand.Instance.IsTransitioning));
+                return !editor && (movement == null || movement.CanMoveNow) && (TestingHand.Instance == null || (TestingHand.Instance.CurrentState == TestingHand.HandState.Closed && !TestingHand.Instance.IsTransitioning));
             case "NextCategory":
             case "PreviousCategory":
                 var guide = systemManager.Instance != null ? systemManager.Instance.FieldGuideNavScript : null;

@@ -77,7 +77,7 @@ public sealed class DemoDockGuidance : MonoBehaviour
                 || actionMap == "MoveMap"
                 || actionMap == "UseToolMap")
             && (toolSystem == null || !toolSystem.IsPerformingAction)
-            && (hand == null || (!hand.IsTransitioning && hand.CurrentState == TestingHand.HandState.Empty))
+            && (hand == null || (!hand.IsTransitioning && hand.CurrentState == TestingHand.HandState.Closed))
             && (systemManager.Instance == null || !systemManager.Instance.IsAnyMenuOpen)
             && (HomeEditorManager.Instance == null || !HomeEditorManager.Instance.isEditorOpen)
             && (SleepManager.Instance == null || !SleepManager.Instance.isSleeping)

@@ -170,6 +170,7 @@ public class DialogManager : MonoBehaviour
 
 
 
+        currentStory = new Story(QuestGiverScript.GetCurrentQuestInk().text);
         dialogueIsPlaying = true;
         dialogueInputReady = false;
         ActionMapManager.Instance?.DialogueMapActive();

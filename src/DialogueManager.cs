@@ -1085,7 +1085,7 @@ public class DialogueManager : MonoBehaviour
         }
         if(giver.currentQuestIndex == 2)
         {
-            WalkieTalkieManager.Instance.ScheduleIncomingCall("CecilQuestFollowup");
+            WalkieTalkieManager.Instance.ScheduleIncomingCall("CecilQuestFollowup", 0f);
             Debug.Log("Call Player to start return to start crafting cycle");
         }
         giver.AdvanceToNextQuest();

@@ -437,7 +437,7 @@ public class DockUpgradeTerminal : MonoBehaviour
                 yield return ReturnDockCameraToPlayer(DockUpgradeCamera);
             }
 
-            CardenSfx.Play(CardenSfx.DockConstructionComplete, transform.position);
+            CardenSfx.Play(CardenSfxId.DockConstructionComplete, transform.position);
             // Only the final upgrade clears the pending reveal and saves a checkpoint.
             if (newStage == 2)
             {

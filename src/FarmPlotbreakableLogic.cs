@@ -121,7 +121,7 @@ public class FarmPlotbreakableLogic : MonoBehaviour
         }
         if (coinFXScript.Balance < PurchasePrice)
         {
-            NotificationManager.Instance?.InstantiatePrefab("Plot costs " + PurchasePrice + " coins");
+            NotificationManager.Instance?.InstantiatePrefab("Plot costs " + PurchasePrice + " coins", null);
             return false;
         }
 

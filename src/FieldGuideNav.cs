@@ -2083,8 +2083,8 @@ public class FieldGuideNav : MonoBehaviour
         }
 
         editor.SetInventoryCategory(HomeEditorManager.FurnitureCategory.All);
-        zone.interiorView?.ConfigureGuideVisibility(showHanging: true,
-            hideGarageViews: true);
+        zone.interiorView?.ConfigureGuideVisibility(showWalls: true,
+            showRoof: true);
         editor.SetWallView(HomeEditorManager.WallView.Back);
         if(!editor.TryEnterAreaFromFieldGuide(zone, out var failure))
         {

@@ -29,7 +29,7 @@ public class FishingManager : MonoBehaviour
         nextFishingFeedback = Time.unscaledTime + 5f;
 
         if (NotificationManager.Instance != null)
-            NotificationManager.Instance.InstantiatePrefab(message);
+            NotificationManager.Instance.InstantiatePrefab(message, null);
     }
 
     public void AppendFishingDiagnostics(StringBuilder text)

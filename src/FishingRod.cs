@@ -355,7 +355,7 @@ public class FishingRod : MonoBehaviour
                 break;
 
             case FishingStage.Nibble:
-                CardenSfx.Play(SoundGroup.FishingNibble);
+                CardenSfx.Play(CardenSfxId.FishingNibble);
                 bubble.sprite = NibblingBubble;
                 progressBar.value = 50f;
                 UpdateReelProgressColor(progressBar.value);
@@ -409,7 +409,7 @@ public class FishingRod : MonoBehaviour
             animator.SetBool("Reel", false);
             progressBar.value = 0f;
             Debug.Log("Fish escaped during nibble stage.");
-            CardenSfx.Play(SoundGroup.FishingEscape);
+            CardenSfx.Play(CardenSfxId.FishingEscape);
             FishingManager.Instance.ResetBobber();
             SetStage(FishingStage.Idle);
             HideFishingTimer();

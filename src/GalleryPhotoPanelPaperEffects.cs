@@ -215,7 +215,7 @@ public sealed class GalleryTapePeelGraphic : MaskableGraphic
         vertices.Clear();
         if (sprite == null) return;
         const int segments = 24;
-        var uv = Sprites.DataUtility.GetOuterUV(sprite);
+        var uv = UnityEngine.Sprites.DataUtility.GetOuterUV(sprite);
         var rect = rectTransform.rect;
         for (int i = 0; i <= segments; i++)
         {

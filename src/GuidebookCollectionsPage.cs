@@ -64,7 +64,7 @@ public sealed class GuidebookCollectionsPage : MonoBehaviour
             .Where(z => z.BugCategory != null)
             .SelectMany(z => z.BugCategory.possibleBugs)
             .Where(b => b != null && Enum.GetValues(typeof(WeatherLogic.WeatherType)).Cast<WeatherLogic.WeatherType>()
-                .Any(w => b.CanSpawn(true, w) || b.CanSpawn(false, w)))
+                .Any(w => b.CanSpawn(true, w, false) || b.CanSpawn(false, w, false)))
             .GroupBy(b => b.bugID).Select(g => g.First()).OrderBy(b => b.bugID))
         {
             var item = new Entry { bug = true, id = insect.bugID, name = insect.bugName, insect = insect };
@@ -74,7 +74,7 @@ public sealed class GuidebookCollectionsPage : MonoBehaviour
         // Demo fish only.
         foreach (var fish in FindObjectsByType<FishingManager>(FindObjectsInactive.Include).Where(m => m.catchCatalog != null && m.catchCatalog.fishList != null)
             .SelectMany(m => m.catchCatalog.fishList).Where(f => f != null && f.availableInDemo && Enum.GetValues(typeof(WeatherLogic.WeatherType)).Cast<WeatherLogic.WeatherType>().Any(w =>
-                Enum.GetValues(typeof(FishVarietiesManager.Habitat)).Cast<FishVarietiesManager.Habitat>().Any(h => f.CanCatch(h, true, w) || f.CanCatch(h, false, w))))
+                Enum.GetValues(typeof(FishVarietiesManager.Habitat)).Cast<FishVarietiesManager.Habitat>().Any(h => f.CanCatch(h, true, w, false) || f.CanCatch(h, false, w, false))))
             .GroupBy(f => f.ID).Select(g => g.First()).OrderBy(f => f.ID))
         {
             var item = new Entry { id = fish.ID, name = fish.collectibleName, fish = fish };

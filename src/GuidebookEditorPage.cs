@@ -269,7 +269,7 @@ public sealed class GuidebookEditorPage : MonoBehaviour
         if (zone.indoorOnly)
         {
             zone.interiorView?.ConfigureGuideVisibility(false, false);
-            manager.SetWallView(mode == 1 ? HomeEditorManager.WallView.Left : HomeEditorManager.WallView.Right);
+            manager.SetWallView(mode == 1 ? HomeEditorManager.WallView.LowerLeft : HomeEditorManager.WallView.LowerRight);
         }
         if (!manager.TryEnterAreaFromFieldGuide(zone, out string message))
         {
@@ -278,7 +278,7 @@ public sealed class GuidebookEditorPage : MonoBehaviour
         }
         // Category and wall view are set again after a successful entry, so the values chosen
         // before the transition hold once inside.
-        if (zone.indoorOnly) { manager.SetInventoryCategory(HomeEditorManager.FurnitureCategory.All); manager.SetWallView(mode == 1 ? HomeEditorManager.WallView.Left : HomeEditorManager.WallView.Right); }
+        if (zone.indoorOnly) { manager.SetInventoryCategory(HomeEditorManager.FurnitureCategory.All); manager.SetWallView(mode == 1 ? HomeEditorManager.WallView.LowerLeft : HomeEditorManager.WallView.LowerRight); }
     }
 
     // Decoration is only a placement tool inside HQ3.
@@ -316,12 +316,12 @@ public sealed class GuidebookEditorPage : MonoBehaviour
             var manager = HomeEditorManager.Instance;
             if (manager == null) return;
             if (index == 5 || index == 6) view.ConfigureGuideVisibility(false, false);
-            // Index 6 maps to Seating, 1 to Storage, 0 to Tables and 5 to Decoration. Indices 0
+            // Index 6 maps to PictureFrames, 1 to WallShelves, 0 to Desk and 5 to Decorations. Indices 0
             // and 1 later use the left wall and 5 and 6 the right.
-            manager.SetInventoryCategory(index == 6 ? HomeEditorManager.FurnitureCategory.Seating
-                : index == 1 ? HomeEditorManager.FurnitureCategory.Storage
-                : index == 0 ? HomeEditorManager.FurnitureCategory.Tables
-                : HomeEditorManager.FurnitureCategory.Decoration);
+            manager.SetInventoryCategory(index == 6 ? HomeEditorManager.FurnitureCategory.PictureFrames
+                : index == 1 ? HomeEditorManager.FurnitureCategory.WallShelves
+                : index == 0 ? HomeEditorManager.FurnitureCategory.Desk
+                : HomeEditorManager.FurnitureCategory.Decorations);
             // This is read after the category was set above, so it holds the chosen category and
             // is restored after entry. A failed entry falls back to All.
             var previousCategory = manager.InventoryCategory;
@@ -330,7 +330,7 @@ public sealed class GuidebookEditorPage : MonoBehaviour
                 manager.SetInventoryCategory(HomeEditorManager.FurnitureCategory.All);
                 information.text = message;
             }
-            else { manager.SetInventoryCategory(previousCategory); manager.SetWallView(index == 0 || index == 1 ? HomeEditorManager.WallView.Left : HomeEditorManager.WallView.Right); }
+            else { manager.SetInventoryCategory(previousCategory); manager.SetWallView(index == 0 || index == 1 ? HomeEditorManager.WallView.LowerLeft : HomeEditorManager.WallView.LowerRight); }
         }
     }
 

@@ -199,9 +199,9 @@ public sealed class GuidebookSpreadBook : MonoBehaviour
     void PlaceFirstPageArtwork(bool opening)
     {
         if (firstPageArtwork == null) return;
-        // The shared artwork sits on the Contents right page when opening and on the Pokedex right
+        // The shared artwork sits on the Contents right page when opening and on the CardVault right
         // page otherwise; it is reparented only when it is not already there.
-        var destination = Find(opening ? GuidebookSection.Contents : GuidebookSection.Pokedex);
+        var destination = Find(opening ? GuidebookSection.Contents : GuidebookSection.CardVault);
         if (destination != null && firstPageArtwork.parent != destination.right) firstPageArtwork.SetParent(destination.right, false);
     }
 

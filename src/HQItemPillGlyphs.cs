@@ -71,7 +71,7 @@ public sealed class HQItemPillGlyphs : MonoBehaviour
         var icon = controller && icons != null
             ? icons.Find(ControlPromptIcons.IconName(path, profile)) : null;
         var text = action?.name == "Navigate" && !controller
-            ? DemoKeyboardInput.Hint("Navigate").Trim()
+            ? DemoKeyboardInput.Hint("Navigate", "").Trim()
             : path != null ? ControlPromptIcons.DisplayName(path, profile)
                                        : "Unbound";
         // A controller sprite is a fixed 34 wide; a key cap grows 11 per character from 20, kept
@@ -205,9 +205,9 @@ public sealed class HQItemPillGlyphs : MonoBehaviour
             glyph.preserveAspect = prompt.sprite != null;
             // Mouse prompts hide the image and show only the drawn mouse child.
             glyph.color = prompt.mouse ? Color.clear : Color.white;
-            var keyLabel = glyph.GetComponentInChildren<TextMeshProUGUI>(true);
-            keyLabel.text = prompt.key;
-            keyLabel.gameObject.SetActive(prompt.sprite == null && !prompt.mouse);
+            var keyText = glyph.GetComponentInChildren<TextMeshProUGUI>(true);
+            keyText.text = prompt.key;
+            keyText.gameObject.SetActive(prompt.sprite == null && !prompt.mouse);
             glyph.transform.Find("Mouse").gameObject.SetActive(prompt.mouse);
         }
         // Images left over from a longer earlier prompt list are hidden, not destroyed.

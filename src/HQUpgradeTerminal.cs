@@ -277,7 +277,7 @@ public class HQUpgradeTerminal : MonoBehaviour
                 HQUpgradeCamera.SetActive(false);
 
             yield return RevealCameraBlend.Wait(revealCamera);
-            CardenSfx.Play(CardenSfx.HQUpgradeComplete, transform.position);
+            CardenSfx.Play(CardenSfxId.HQUpgradeComplete, transform.position);
 
             // Cleared after the sequence completes; the finally block does not use it.
             oldObject = null;

@@ -105,7 +105,7 @@ public sealed class HQWallItemSelection : MonoBehaviour
 
     bool CanBrowse => contextActive && !CardenPauseMenu.IsPaused && !ControlBindingSettings.IsListening && editor.WorldInputReady &&
         (systemManager.Instance == null || !systemManager.Instance.IsFieldGuideVisible) &&
-        TestingHand.Instance != null && TestingHand.Instance.CurrentState == TestingHand.HandState.Default &&
+        TestingHand.Instance != null && TestingHand.Instance.CurrentState == TestingHand.HandState.Closed &&
         !TestingHand.Instance.IsTransitioning;
 
     void Awake() { editor = GetComponent<HomeEditorManager>(); }

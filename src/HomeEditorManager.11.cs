@@ -64,7 +64,7 @@ public partial class HomeEditorManager : MonoBehaviour
     public bool allowFieldGuideEditorPreview=true;
     public float camMaxUp=5f;public float camMaxDown=5f;public float camMaxLeft=5f;
     public float camMaxRight=5f;public float camMaxForward=5f;public float camMaxBack=5f;public float camYawClamp=90f;
-    Dictionary<GameObject,(Vector3 pos,Quaternion rot)> cameraDefaults=new Dictionary<GameObject,(Vector3,Quaternion)>();
+    Dictionary<GameObject,(Vector3 Position,Quaternion Rotation)> cameraDefaults=new Dictionary<GameObject,(Vector3,Quaternion)>();
     readonly Dictionary<CinemachineCamera,PrioritySettings> cameraPriorities=new Dictionary<CinemachineCamera,PrioritySettings>();
     readonly Dictionary<CinemachineCamera,LensSettings> cameraLenses=new Dictionary<CinemachineCamera,LensSettings>();
     [Header("Movement")] public float moveSpeed = 3f;
@@ -386,7 +386,7 @@ public partial class HomeEditorManager : MonoBehaviour
         SetPhysicsState(currentObject,false);storedBox.RememberPlacement();
         var placedBox=currentObject;pendingCard=null;editingExisting=false;currentObject=null;isEditing=false;
         wallStorageTarget=null;focusChangedFrame=Time.frameCount;
-        CardenSfx.Play(CardenSfx.FurniturePlace);SaveLayout();HQEditorItemPopAnimation.Play(placedBox);
+        CardenSfx.Play(CardenSfxId.FurniturePlace);SaveLayout();HQEditorItemPopAnimation.Play(placedBox);
         SetEditorStatus("Box placed on shelf.");
     }
 

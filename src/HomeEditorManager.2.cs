@@ -494,11 +494,6 @@ public partial class HomeEditorManager : MonoBehaviour
             }
         }
     }
-    [System.Serializable] private class AuthoredFloorPose
-    {
-        public Vector3 position; public Vector3 rotation; public bool removed;
-        public bool hasTint; public Color tint;
-    }
     private void SaveAuthoredFloorFurniture()
     {
         foreach (var authored in authoredFloorKeys)
@@ -532,7 +527,7 @@ public partial class HomeEditorManager : MonoBehaviour
     // Fixed mounting slot for a camera view.
     public static bool IsMountedWallView(WallView view)
     {
-        return view == WallView.Interior || view == WallView.LowerLeft || view == WallView.LowerRight
+        return view == WallView.Back || view == WallView.LowerLeft || view == WallView.LowerRight
                || IsExteriorWallView(view);
     }
     public bool UsesExteriorWallInventory => UsesWallInventory && IsExteriorWallView(ActiveCameraView);

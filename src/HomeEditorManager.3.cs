@@ -169,7 +169,7 @@ public partial class HomeEditorManager : MonoBehaviour
             SetInventoryCategory(FurnitureCategory.All);
             target.interiorView?.ConfigureGuideVisibility(
                 mode != HQViewMode.TopDown, mode != HQViewMode.TopDown);
-            SetWallView(mode == HQViewMode.Wall ? WallView.Back : WallView.Top);
+            SetWallView(mode == HQViewMode.Wall ? WallView.Back : WallView.Room);
         }
         SetOptionsFocus(false);
         // Only the fields view activates the zone camera here.

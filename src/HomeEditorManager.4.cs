@@ -223,7 +223,7 @@ public partial class HomeEditorManager : MonoBehaviour {
                 focusChangedFrame != Time.frameCount &&
                 editorCancelConsumedFrame != Time.frameCount &&
                 TestingHand.Instance != null &&
-                TestingHand.Instance.CurrentState == TestingHand.HandState.Desk &&
+                TestingHand.Instance.CurrentState == TestingHand.HandState.Closed &&
                 !TestingHand.Instance.IsTransitioning &&
                 (systemManager.Instance == null || !systemManager.Instance.IsFieldGuideVisible);
         }
@@ -300,23 +300,23 @@ public partial class HomeEditorManager : MonoBehaviour {
         // are edited; the whole asset is disabled first because bindings are changed here.
         InputAction[] enabledActions = asset.Where(action => action.enabled).ToArray();
         asset.Disable();
-        EnsureEditorAction("EditorOptions", "<Keyboard>/o", "<Gamepad>/buttonNorth", map);
-        EnsureEditorAction("ToggleAllEditorCards", "<Keyboard>/v", "<Gamepad>/rightStickPress", map);
-        EnsureEditorAction("EditorCards", null, "<Gamepad>/buttonWest", map);
-        EnsureEditorAction("PhotoAction", "<Keyboard>/p", "<Gamepad>/leftStickPress", map);
-        EnsureEditorAction("CatalogPrevious", "<Keyboard>/leftBracket", "<Gamepad>/dpad/left", map);
-        EnsureEditorAction("CatalogNext", "<Keyboard>/rightBracket", "<Gamepad>/dpad/right", map);
-        EnsureEditorAction("FineMovement", "<Keyboard>/leftShift", null, map);
-        EnsureEditorAction("EditorUndo", "<Keyboard>/z", null, map);
-        EnsureEditorAction("EditorRedo", "<Keyboard>/y", null, map);
-        EnsureEditorAction("PreviousWall", "<Keyboard>/leftBracket", null, map);
-        EnsureEditorAction("NextWall", "<Keyboard>/rightBracket", null, map);
-        EnsureEditorAction("WallView", "<Keyboard>/f1", null, map);
-        EnsureEditorAction("FurnitureView", "<Keyboard>/f2", null, map);
-        EnsureEditorAction("FurnitureCameraMode", "<Keyboard>/l", "<Gamepad>/rightStickPress", map);
-        EnsureEditorAction("DeskView", "<Keyboard>/f3", null, map);
-        AddKeyboardBinding("EditorCards", "<Keyboard>/tab", map);
-        AddKeyboardBinding("CancelPlacement", "<Keyboard>/escape", map);
+        AddEditorAction(map, "EditorOptions", "<Keyboard>/o", "<Gamepad>/buttonNorth");
+        AddEditorAction(map, "ToggleAllEditorCards", "<Keyboard>/v", "<Gamepad>/rightStickPress");
+        AddEditorAction(map, "EditorCards", null, "<Gamepad>/buttonWest");
+        AddEditorAction(map, "PhotoAction", "<Keyboard>/p", "<Gamepad>/leftStickPress");
+        AddEditorAction(map, "CatalogPrevious", "<Keyboard>/leftBracket", "<Gamepad>/dpad/left");
+        AddEditorAction(map, "CatalogNext", "<Keyboard>/rightBracket", "<Gamepad>/dpad/right");
+        AddEditorAction(map, "FineMovement", "<Keyboard>/leftShift", null);
+        AddEditorAction(map, "EditorUndo", "<Keyboard>/z", null);
+        AddEditorAction(map, "EditorRedo", "<Keyboard>/y", null);
+        AddEditorAction(map, "PreviousWall", "<Keyboard>/leftBracket", null);
+        AddEditorAction(map, "NextWall", "<Keyboard>/rightBracket", null);
+        AddEditorAction(map, "WallView", "<Keyboard>/f1", null);
+        AddEditorAction(map, "FurnitureView", "<Keyboard>/f2", null);
+        AddEditorAction(map, "FurnitureCameraMode", "<Keyboard>/l", "<Gamepad>/rightStickPress");
+        AddEditorAction(map, "DeskView", "<Keyboard>/f3", null);
+        AddKeyboardBinding(map, "EditorCards", "<Keyboard>/tab");
+        AddKeyboardBinding(map, "CancelPlacement", "<Keyboard>/escape");
         // Navigate is built only when absent, so calling this again does not duplicate its
         // composites.
         if (map.FindAction("Navigate", false) == null) {
@@ -334,23 +334,23 @@ public partial class HomeEditorManager : MonoBehaviour {
             // arrows), so part bindings also get ids.
             for (int i = 0; i < navigate.bindings.Count; i++) {
                 InputBinding binding = navigate.bindings[i];
-                binding.id = EditorBindingId("Navigate." + i);
+                binding.id = StableBindingId("Navigate." + i);
                 if (string.IsNullOrEmpty(binding.groups)) binding.groups = "Keyboard&Mouse";
                 navigate.ChangeBinding(i).To(binding);
             }
         }
         if (map.FindAction("PointerDelta", false) == null)
             map.AddAction("PointerDelta", InputActionType.PassThrough, expectedControlLayout: "Vector2")
-                .AddBinding(new InputBinding { path = "<Mouse>/delta", groups = "Keyboard&Mouse", id = EditorBindingId("PointerDelta.mouse") });
-        ReplaceKeyboardBinding("RotateObject", "<Keyboard>/r", "<Keyboard>/e", map);
-        ReplaceKeyboardBinding("ReverseRotation", "<Keyboard>/leftShift", "<Keyboard>/q", map);
-        ReplaceKeyboardBinding("RaiseObject", "<Keyboard>/upArrow", "<Keyboard>/pageUp", map);
-        ReplaceKeyboardBinding("LowerObject", "<Keyboard>/downArrow", "<Keyboard>/pageDown", map);
+                .AddBinding(new InputBinding { path = "<Mouse>/delta", groups = "Keyboard&Mouse", id = StableBindingId("PointerDelta.mouse") });
+        RebindPath(map, "RotateObject", "<Keyboard>/r", "<Keyboard>/e");
+        RebindPath(map, "ReverseRotation", "<Keyboard>/leftShift", "<Keyboard>/q");
+        RebindPath(map, "RaiseObject", "<Keyboard>/upArrow", "<Keyboard>/pageUp");
+        RebindPath(map, "LowerObject", "<Keyboard>/downArrow", "<Keyboard>/pageDown");
         InputAction place = map.FindAction("PlaceObject", false);
         // The enter binding is added only if no binding already uses that path, so repeated calls
         // stay idempotent.
         if (place != null && !place.bindings.Any(binding => binding.path == "<Keyboard>/enter"))
-            place.AddBinding(new InputBinding { path = "<Keyboard>/enter", groups = "Keyboard&Mouse", id = EditorBindingId("PlaceObject.enter") });
+            place.AddBinding(new InputBinding { path = "<Keyboard>/enter", groups = "Keyboard&Mouse", id = StableBindingId("PlaceObject.enter") });
         // Reading controls forces the map to resolve its bindings after the edits above, before
         // the previously enabled actions are re-enabled.
         _ = map.actions[0].controls;
@@ -390,14 +390,14 @@ public partial class HomeEditorManager : MonoBehaviour {
         currentZone?.interiorView?.FocusOptions(false);
         RelockCamera();
         CatalogTab = tab;
-        if (tab == EditorCatalogTab.Cards) CardManager.Instance.OpenHomeEditorHand();
+        if (tab == EditorCatalogTab.Available) CardManager.Instance.OpenHomeEditorHand();
         else CardManager.Instance.OpenPlacedObjectsHand();
         restoreCatalogIndex = true;
         focusChangedFrame = Time.frameCount;
         TestingHand.Instance.ShowInventoryLabel();
         TestingHand.Instance.inventoryLabelAnimator.SetBool("Editor", true);
         if (InventoryHandLabel != null)
-            InventoryHandLabel.text = tab == EditorCatalogTab.Cards ? (ShowAllEditorCards ? "ALL EDITOR CARDS" : "AVAILABLE CARDS") : "PLACED ITEMS";
+            InventoryHandLabel.text = tab == EditorCatalogTab.Available ? (ShowAllEditorCards ? "ALL EDITOR CARDS" : "AVAILABLE CARDS") : "PLACED ITEMS";
         if (pictureFrameHUD != null) pictureFrameHUD.SetActive(false);
     }
     public void CloseCatalog() {
@@ -467,14 +467,14 @@ public partial class HomeEditorManager : MonoBehaviour {
             return true;
         }
         if (TestingHand.Instance != null && TestingHand.Instance.IsTransitioning) return true;
-        if (CatalogVisible && CatalogTab == EditorCatalogTab.Cards && DemoKeyboardInput.Pressed("ToggleAllEditorCards")) {
+        if (CatalogVisible && CatalogTab == EditorCatalogTab.Available && DemoKeyboardInput.Pressed("ToggleAllEditorCards")) {
             ToggleAllEditorCards();
             return true;
         }
         if (CatalogVisible &&
             (DemoKeyboardInput.Pressed("CatalogPrevious") || DemoKeyboardInput.Pressed("CatalogNext"))) {
             // Either catalog key switches between the two tabs.
-            OpenCatalog(CatalogTab == EditorCatalogTab.Cards ? EditorCatalogTab.PlacedItems : EditorCatalogTab.Cards);
+            OpenCatalog(CatalogTab == EditorCatalogTab.Available ? EditorCatalogTab.Placed : EditorCatalogTab.Available);
             return true;
         }
         // Ctrl or Cmd on keyboard, or the controller hold for the action, is needed, so a bare Z

@@ -110,7 +110,7 @@ public partial class HomeEditorManager : MonoBehaviour
         {
             float wallScroll = Mouse.current != null ? Mouse.current.scroll.ReadValue().y : 0f;
             if (Mathf.Abs(wallScroll) > 10f) wallScroll /= 120f;
-            if (Focus == EditorFocus.Grid && Gamepad.current != null)
+            if (Focus == EditorFocus.Browse && Gamepad.current != null)
                 wallScroll += (Gamepad.current.rightTrigger.ReadValue() - Gamepad.current.leftTrigger.ReadValue()) * Time.deltaTime * 8f;
             HandleWallPictureResize(wallScroll);
             return;
@@ -140,7 +140,7 @@ public partial class HomeEditorManager : MonoBehaviour
 
         float scroll = Mouse.current != null ? Mouse.current.scroll.ReadValue().y : 0f;
         if (Mathf.Abs(scroll) > 10f) scroll /= 120f;
-        if (Focus == EditorFocus.Grid && Gamepad.current != null)
+        if (Focus == EditorFocus.Browse && Gamepad.current != null)
             scroll += (Gamepad.current.rightTrigger.ReadValue() - Gamepad.current.leftTrigger.ReadValue()) * Time.deltaTime * 8f;
         if (UsesWallInventory)
         {
@@ -179,7 +179,7 @@ public partial class HomeEditorManager : MonoBehaviour
         GameObject target = EditingObject != null ? EditingObject : wall?.SelectedItem;
         if (!HQWallFurnitureFacing.IsPicture(target)
             || !target.GetComponent<PlacedObject>().wallMounted) return;
-        if (Focus == EditorFocus.Grid) ResumeEditingObject(target);
+        if (Focus == EditorFocus.Browse) ResumeEditingObject(target);
         if (EditingObject == target) HQWallFurnitureFacing.ResizeFrame(target, factor);
     }
 

@@ -26,7 +26,7 @@ public partial class HomeEditorManager : MonoBehaviour
         // cards are deliberately not in the inventory until assigned
         // to Floor/Surface or Wall.
         if (card.cardTypes != null && card.cardTypes.Contains(CardID.CardType.Editor)
-            && card.editorGroup == CardID.EditorGroup.Unset)
+            && card.editorGroup == CardID.EditorGroup.Unassigned)
             return false;
         if (card.cardTypes != null && card.cardTypes.Contains(CardID.CardType.Editor)
             && !card.HasEditorPlacementRules)

@@ -586,7 +586,7 @@ public partial class HomeEditorManager : MonoBehaviour
             {
                 currentObject.transform.position = wallSnapRawPosition + movementThisFrame;
             }
-            HQWallView mountedView =
+            HomeEditorManager.WallView mountedView =
                 currentObject.GetComponent<PlacedObject>().wallView;
             HQWallFurnitureFacing.Align(currentObject, mountedView, false);
             // The raw position is stored before the alignment offset is added, so the next frame
@@ -707,7 +707,7 @@ public partial class HomeEditorManager : MonoBehaviour
                 : DemoKeyboardInput.Pressed("ReverseRotation") ? -45 : 0;
             if (frameTurn != 0f && HQWallFurnitureFacing.RotateFrame(currentObject, frameTurn))
             {
-                CardenSfx.Play(CardenSfxBank.UIClick, volume: 0.65f);
+                CardenSfx.Play(CardenSfxId.UIClick, gain: 0.65f);
             }
             return;
         }
@@ -734,7 +734,7 @@ public partial class HomeEditorManager : MonoBehaviour
 
             if (DemoKeyboardInput.Pressed("RotateObject"))
             {
-                CardenSfx.Play(CardenSfxBank.UIClick, volume: 0.65f);
+                CardenSfx.Play(CardenSfxId.UIClick, gain: 0.65f);
             }
 
             // Mounted wall items stay where they are after turning, and everything else is pulled
@@ -980,7 +980,7 @@ public partial class HomeEditorManager : MonoBehaviour
             if (settling == null) settling = currentObject.AddComponent<EditorFurnitureSettling>();
             settling.Begin(itemPosition);
         }
-        CardenSfx.Play(CardenSfxBank.UIConfirm);
+        CardenSfx.Play(CardenSfxId.UIConfirm);
         if (pendingCard != null) CardenMilestoneRewards.CardUsed(pendingCard);
         DemoSystemTrials.Decoration(pendingCard);
         GuidedIslandProgression.RecordPlacement(pendingCard);

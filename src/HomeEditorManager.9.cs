@@ -97,7 +97,7 @@ public partial class HomeEditorManager : MonoBehaviour
         CancelDeleteConfirmation();
         if(isTabletop)
         {
-            if( !ApplyTableRemoval( tableRemovalCommand ) ) return;
+            if( !ApplyTableRemoval( tableRemovalCommand, false ) ) return;
             PushEditorCommand( tableRemovalCommand );
             CardenSfx.PlayEditorRemove();
             SaveLayout();

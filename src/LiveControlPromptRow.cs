@@ -173,7 +173,7 @@ public sealed class LiveControlPromptRow : MonoBehaviour
             if (!crafting && !guide) available.Sort((a, b) => { int order = StableSlot(a.name).CompareTo(StableSlot(b.name)); return order == 0 ? string.CompareOrdinal(a.name, b.name) : order; });
         }
         int activeCount = editorHints.Count + available.Count;
-        var selected = HomeEditorManager.Instance; var photos = selected != null && selected.isEditorOpen && selected.Focus == HomeEditorManager.EditorFocus.Objects ? selected.GetComponent<HQWallItemSelection>() : null;
+        var selected = HomeEditorManager.Instance; var photos = selected != null && selected.isEditorOpen && selected.Focus == HomeEditorManager.EditorFocus.Browse ? selected.GetComponent<HQWallItemSelection>() : null;
         var photoTool = photos != null && photos.SelectedOutlineObscured(Camera.main) ? photos.SelectedItem : null;
         var tool = photoTool != null ? photoTool.GetComponent<PlacedObject>()?.cardID : null;
         var icon = tool != null ? tool.cardNormal : null;

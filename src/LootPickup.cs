@@ -1,5 +1,4 @@
 using UnityEngine;
-using CardenEnums;
 
 public class LootPickup : MonoBehaviour
 {   
@@ -56,7 +55,7 @@ public class LootPickup : MonoBehaviour
         // callback, returns false.
         isCollected = true;
         onCollected?.Invoke();
-        CardenSfx.Play(gameObject.tag.ToLowerInvariant().Contains("mushroom") ? SfxId.Gather : SfxId.Pickup);
+        CardenSfx.Play(gameObject.tag.ToLowerInvariant().Contains("mushroom") ? CardenSfxId.Gather : CardenSfxId.Pickup);
         return true;
     }
 }

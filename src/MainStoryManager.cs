@@ -11,8 +11,8 @@ public class MainStoryManager : MonoBehaviour
     {
         // When returning to the tutorial, a scene authored at BoatStart skips the boat. Any saved
         // phase other than Infrastructure resumes at ArriveIsland.
-        if (currentPhase==StoryPhase.BoatStart && TutorialResumeProgress.Phase!=StoryPhase.BoatStart)
-            currentPhase=TutorialResumeProgress.Phase==StoryPhase.Infrastructure
+        if (currentPhase==StoryPhase.BoatStart && (StoryPhase)TutorialResumeProgress.Phase!=StoryPhase.BoatStart)
+            currentPhase=(StoryPhase)TutorialResumeProgress.Phase==StoryPhase.Infrastructure
                 ? StoryPhase.Infrastructure
                 : StoryPhase.ArriveIsland;
         SetPhase(currentPhase);

@@ -340,8 +340,8 @@ public sealed class MapGroundRoute : MonoBehaviour
         var connector = updatedPoints[updatedPoints.Count - 1];
         if (path == null) path = new NavMeshPath();
         if (!NavMesh.SamplePosition(connector, out var start, 0.75f, NavMesh.AllAreas) ||
-            !NavMesh.SamplePosition(destinationPosition, out var end, 8f, NavMesh.AllAreas) ||
-            !MapRoutePath.TryDestination(end.position, start.position, walker, out var refreshEnd, 2f, false) ||
+            !NavMesh.SamplePosition(destinationPosition, out var endHit, 8f, NavMesh.AllAreas) ||
+            !MapRoutePath.TryDestination(endHit.position, start.position, walker, out var refreshEnd, 2f, false) ||
             !NavMesh.CalculatePath(start.position, refreshEnd, NavMesh.AllAreas, path) ||
             path.status != NavMeshPathStatus.PathComplete) return false;
         var refreshedRoute = MapRoutePath.Build(path, walker);
@@ -394,9 +394,9 @@ public sealed class MapGroundRoute : MonoBehaviour
         int bestSegment = -1; Vector3 bestPoint = default; float best = float.PositiveInfinity;
         for (int i = 0; i < routePoints.Count - 1; i++)
         {
-            Vector3 start = routePoints[i], segment = routePoints[i + 1] - start;
-            float along = segment.sqrMagnitude < 0.0001f ? 0f : Mathf.Clamp01(Vector3.Dot(drifted.position - start, segment) / segment.sqrMagnitude);
-            Vector3 point = start + along * segment;
+            Vector3 from = routePoints[i], segment = routePoints[i + 1] - from;
+            float along = segment.sqrMagnitude < 0.0001f ? 0f : Mathf.Clamp01(Vector3.Dot(drifted.position - from, segment) / segment.sqrMagnitude);
+            Vector3 point = from + along * segment;
             float verticalAdjustedDistance = (drifted.position - point).sqrMagnitude;
             if (verticalAdjustedDistance < best) { best = verticalAdjustedDistance; bestSegment = i; bestPoint = point; }
         }

@@ -146,7 +146,7 @@ public class NPCCompassBar : MonoBehaviour
             || (systemManager.Instance != null && systemManager.Instance.IsAnyMenuOpen)
             || (HomeEditorManager.Instance != null && HomeEditorManager.Instance.isEditorOpen)
             || (defaultMapNav.Instance != null && defaultMapNav.Instance.isDeveloperOpen)
-            || (testingHand != null && (testingHand.IsTransitioning || testingHand.CurrentState != TestingHand.HandState.Neutral))
+            || (testingHand != null && (testingHand.IsTransitioning || testingHand.CurrentState != TestingHand.HandState.Closed))
             || (fishManager != null
                 && (fishManager.isHoldingCast || fishManager.bobberActive
                     || (fishManager.CurrentState != FishingManager.FishingState.Idle

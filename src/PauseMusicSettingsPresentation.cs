@@ -21,14 +21,14 @@ public static class PauseMusicSettingsPresentation
         // Drawn last so the document sits above the other Pause panel content.
         page.SetAsLastSibling();
 
-        Image source = content.parent.GetComponent<Image>();
+        Image paper = content.parent.GetComponent<Image>();
         Image document = page.GetComponent<Image>();
         if (document == null) document = page.gameObject.AddComponent<Image>();
-        if (source != null)
+        if (paper != null)
         {
-            document.sprite = source.sprite;
-            document.type = source.type;
-            document.color = source.color;
+            document.sprite = paper.sprite;
+            document.type = paper.type;
+            document.color = paper.color;
         }
         document.raycastTarget = true;
 
@@ -281,7 +281,7 @@ public static class PauseMusicSettingsPresentation
             // Only the frame rate that matches the current target gets brackets and the blue
             // normal colour.
             bool selected = CardenDisplaySettings.Target == target;
-            row.GetComponentInChildren<TMP_Text>().text = selected ? "[ " + target + " FPS ]" : target + " FPS";
+            row.GetComponentInChildren<TMP_Text>(true).text = selected ? "[ " + target + " FPS ]" : target + " FPS";
             Button button = row.GetComponent<Button>();
             ColorBlock colors = button.colors;
             colors.normalColor = selected

@@ -20,7 +20,7 @@ public class PlayerInputRouter : MonoBehaviour
 
         // Block tool usage while testing idol dialogue zone is available
         if (!context.canceled && TestingHand.Instance != null &&
-            (TestingHand.Instance.IsTransitioning || TestingHand.Instance.CurrentState != TestingHand.TestingState.Normal))
+            (TestingHand.Instance.IsTransitioning || TestingHand.Instance.CurrentState != TestingHand.HandState.Closed))
         {
             return;
         }
@@ -34,12 +34,8 @@ public class PlayerInputRouter : MonoBehaviour
 			switch (currentTool)
 			{
 				case ToolSystem.ToolType.Hand:
-				case ToolSystem.ToolType.PartyIcon:
-				case ToolSystem.ToolType.HouseIcon:
-				case ToolSystem.ToolType.LocationIcon:
-					// All map-navigation tools share the same interaction behaviour -
-					// clicking on a location icon (or holding the hand tool over one)
-					// visits that Defaultmap.
+					// The hand is the map-navigation tool - holding it over a location
+					// icon and clicking visits that Defaultmap.
 					if (defaultMapNav.Instance != null)
 						defaultMapNav.Instance.OnSelect(context);
 					break;

@@ -235,7 +235,7 @@ public class PlotFinalSetupLogic : MonoBehaviour
             // The halfway sound fires only on the frame that crosses 50%, e.g. with a 60 s lock
             // when growth passes 30 s.
             if (before < duration * 0.5f && growthElapsed >= duration * 0.5f)
-                CardenSfx.Play(SfxCatalog.PlantCropHalfway, transform.position);
+                CardenSfx.Play(CardenSfxId.PlantCropHalfway, transform.position);
             if (handler != null) handler.SetGrowthProgress(growthElapsed, duration, true);
             yield return null;
         }
@@ -250,7 +250,7 @@ public class PlotFinalSetupLogic : MonoBehaviour
         instancePlotData.isLocked = false;
         instancePlotData.canHarvest = instancePlotData.filledAmount > 0;
         if (instancePlotData.canHarvest)
-            CardenSfx.Play(SfxCatalog.PlantCropFinished, transform.position);
+            CardenSfx.Play(CardenSfxId.PlantCropFinished, transform.position);
         hasStartedFullTimer = false;
         growthCoroutine = null;
         if (handler != null) handler.SetGrowthProgress(duration, duration, false);
@@ -284,8 +284,8 @@ public class PlotFinalSetupLogic : MonoBehaviour
             return;
         if (instancePlotData.filledAmount > 0)
         {
-            CardenSfx.Play(SfxCatalog.CropDryDeath, transform.position);
-            CardenSfx.Play(SfxCatalog.CropDryWindGust, transform.position, 0.5f);
+            CardenSfx.Play(CardenSfxId.CropDryDeath, transform.position);
+            CardenSfx.Play(CardenSfxId.CropDryWindGust, transform.position, 0.5f);
         }
         if (growthCoroutine != null) StopCoroutine(growthCoroutine);
         growthCoroutine = null;
@@ -520,6 +520,6 @@ public class PlotFinalSetupLogic : MonoBehaviour
         waterStopCoroutine = null;
         if (wateringCan != null) wateringCan.Stop(true, ParticleSystemStopBehavior.StopEmitting);
         if (isActiveAndEnabled)
-            CardenSfx.Play(SfxCatalog.WateringCanStart, transform.position, 0.5f);
+            CardenSfx.Play(CardenSfxId.WateringCanStart, transform.position, 0.5f);
     }
 }

@@ -300,7 +300,7 @@ public class SleepManager : MonoBehaviour
             sleepUIRoot.SetActive(true);
 
         // Eyes open and screen fades in
-        yield return SleepEyes.Play(eyesAlreadyOpen: false, revealObscuringReceipt: true);
+        yield return SleepEyes.Play(waitForGameplayReady: false, keepLegacyHidden: true);
         // The wake path stays closed until the eyes have fully opened on the receipt view.
         sleepTransitionActive = false;
     }
@@ -387,7 +387,7 @@ public class SleepManager : MonoBehaviour
             // so the saved state matches the morning.
             CardenSave.SaveNow();
             CardenSfx.PlayWakeUp();
-            yield return SleepEyes.Play(eyesAlreadyOpen: false, revealObscuringReceipt: false);
+            yield return SleepEyes.Play(waitForGameplayReady: true, keepLegacyHidden: false);
         }
         finally
         {
@@ -496,7 +496,7 @@ public class SleepManager : MonoBehaviour
         HideSleepView();
         // This uses the backing field, not the property, so a restore never creates the eyes
         // component just to release it.
-        sleepEyes?.ReleaseBlackScreen(hideRoot: true);
+        sleepEyes?.ReleaseBlackScreen(restoreLegacy: true);
         SetEyes(true);
         RestoreSleepHUD();
         // Bindings are cleared so the next EnterSleep has to re-prove its camp and cameras.

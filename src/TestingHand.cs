@@ -2000,7 +2000,7 @@ public class TestingHand : MonoBehaviour
             var cm = CardManager.Instance;
             if (cm == null || !cm.IsNormalInventory) return;
             // Keep the current card if it can still be shown and used.
-            bool usableSelection = CardManager.CanShowInHand(currentSelectedCard)
+            bool usableSelection = CardManager.CanShowInHand(currentSelectedCard, false)
                 && !currentSelectedCard.isLocked
                 && (currentSelectedCard.IsDefaultHand
                     || (currentSelectedCard.quantity > 0

@@ -1,5 +1,4 @@
 using System.Collections;
-using Cardencraft.Gameplay;
 using UnityEngine;
 using UnityEngine.UI;
 

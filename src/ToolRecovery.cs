@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using System.Collections.Generic;
 using System.Linq;
-using ToolSystem;
+using static ToolSystem;
 
 public static class ToolRecovery
 {

@@ -472,7 +472,7 @@ public class ToolSystem : MonoBehaviour
         if (!context.canceled && TestingHand.Instance != null)
         {
             if (TestingHand.Instance.IsTransitioning ||
-                TestingHand.Instance.CurrentState != TestingHand.HandState.Hand)
+                TestingHand.Instance.CurrentState != TestingHand.HandState.Closed)
             {
                 return;
             }
@@ -547,7 +547,7 @@ public class ToolSystem : MonoBehaviour
             case ToolType.Axe:
                 if (collidingObj != null && collidingObj.CompareTag("Bamboo-Interactive"))
                 {
-                    CardenSfx.Play(CardenSfx.BambooWoodChop);
+                    CardenSfx.Play(CardenSfxId.BambooWoodChop);
                 }
                 else
                 {
@@ -888,7 +888,7 @@ public class ToolSystem : MonoBehaviour
         // A HashSet ignores repeat packs, so the count reaches 4 only once the four distinct items
         // are packed.
         packedBoatItems.Add(sourceObject);
-        CardenSfx.Play(CardenSfx.CabinItemPickup);
+        CardenSfx.Play(CardenSfxId.CabinItemPickup);
         packedObject.SetActive(true);
 
         if (item != null && TutorialDialogueManager.Instance != null)
@@ -1191,7 +1191,7 @@ public class ToolSystem : MonoBehaviour
             (SystemManagerScript != null && (SystemManagerScript.isCameraOpen ||
             SystemManagerScript.isUtilityHandOpen)) ||
             (TestingHand.Instance != null && (TestingHand.Instance.IsTransitioning ||
-            TestingHand.Instance.CurrentState != TestingHand.HandState.Hand)) ||
+            TestingHand.Instance.CurrentState != TestingHand.HandState.Closed)) ||
             !DialogueManager.Instance.CanStartDialogue(npc.dialogueData, npc))
         {
             return false;
@@ -1384,7 +1384,7 @@ public class ToolSystem : MonoBehaviour
             CardStorageBox.Active != null ||
             (systemManager.Instance != null && systemManager.Instance.IsAnyMenuOpen) ||
             (HomeEditorManager.Instance != null && HomeEditorManager.Instance.isEditorOpen) ||
-            (hand != null && (hand.IsTransitioning || hand.CurrentState != TestingHand.HandState.Hand)))
+            (hand != null && (hand.IsTransitioning || hand.CurrentState != TestingHand.HandState.Closed)))
         {
             return false;
         }
@@ -2738,16 +2738,16 @@ public class ToolSystem : MonoBehaviour
 
                 if (isBambooAxeTarget)
                 {
-                    CardenSfx.Play(CardenSfx.BambooWoodChop, impactPosition);
+                    CardenSfx.Play(CardenSfxId.BambooWoodChop, impactPosition);
                 }
                 else if (!impactFeedbackAlreadyPlayed)
                 {
-                    CardenSfx.Play(CardenSfx.AxeImpact);
+                    CardenSfx.Play(CardenSfxId.AxeImpact);
                 }
             }
             else if (activeTool == ToolType.PickAxe)
             {
-                CardenSfx.Play(CardenSfx.RockHit, impactPosition);
+                CardenSfx.Play(CardenSfxId.RockHit, impactPosition);
                 RockHitChips.Play(target, impactPosition);
                 RockImpactShake.Play(target);
             }
@@ -3191,7 +3191,7 @@ public class ToolSystem : MonoBehaviour
             || target.GetComponentInParent<BugReactionLogic>() != owner
             || !raycast.IsWithinNetReach(target))
         {
-            CardenSfx.Play(CardenSfx.NetMiss);
+            CardenSfx.Play(CardenSfxId.NetMiss);
             yield break;
         }
 
@@ -3607,7 +3607,7 @@ public class ToolSystem : MonoBehaviour
     }
 
     /// <summary>
-    /// Plants a seed in an empty hole. Only this specific crimson seed card is accepted. Resting
+    /// Plants a seed in an empty hole. Only the plain tree seed card (no crop type) is accepted. Resting
     /// soil refuses and spends nothing. hasTriggeredBreak marks the hole so a second press cannot
     /// plant twice before it is destroyed.
     /// </summary>
@@ -3616,7 +3616,7 @@ public class ToolSystem : MonoBehaviour
         if (!CanUseTarget(ToolType.Seed, requireBreakable: true) || isInteractingWithObject ||
             !collidingObj.CompareTag("EmptyHole-Interactive") || SeedPrefab == null) return;
         CardID seedCard = EquippedToolCard(ToolType.Seed);
-        if (seedCard == null || seedCard.idNumber != 5 || seedCard.cropType != CropType.Crimson_Antique ||
+        if (seedCard == null || seedCard.idNumber != 5 || seedCard.cropType != CropType.None ||
             seedCard.toolType != ToolType.Seed || seedCard.quantity <= 0 || seedCard.isLocked) return;
 
         GameObject hole = collidingObj;
@@ -4455,8 +4455,8 @@ public class ToolSystem : MonoBehaviour
         if (currentTool != oldTool)
         {
             CardenSfx.Play(currentTool == ToolType.Hand
-                ? CardenSfx.CardSwitchToHand
-                : CardenSfx.CardSwitchToTool);
+                ? CardenSfxId.CardSwitchToHand
+                : CardenSfxId.CardSwitchToTool);
         }
 
         // The fishing cleanup runs only when leaving the rod, not when the rod is re-selected.
@@ -4481,7 +4481,7 @@ public class ToolSystem : MonoBehaviour
         if (TestingHand.Instance != null)
         {
             if (TestingHand.Instance.IsTransitioning ||
-                TestingHand.Instance.CurrentState != TestingHand.HandState.Hand)
+                TestingHand.Instance.CurrentState != TestingHand.HandState.Closed)
             {
                 TestingHand.Instance.CloseUtilityHandFinal();
             }
@@ -5071,7 +5071,7 @@ public class ToolSystem : MonoBehaviour
         else if (ShovelTag == "Grass-Interactive")
         {
             Debug.Log("Dug up a worm!");
-            CardenSfx.Play(CardenSfx.WormCollect);
+            CardenSfx.Play(CardenSfxId.WormCollect);
             AchievementManager.Instance.IncrementByType(
             AchievementData.AchievementType.Grass, 1);
         }

@@ -13,6 +13,7 @@ public static class TutorialResumeProgress
     /// complete.
     /// </summary>
     public const string PhaseKey = "Tutorial.Resume.Phase.v1";
+    public const int Start = 0, Early = Start, Middle = 1;
     public const string CheckpointKey = "Tutorial.Resume.Conversation.v1";
     public const string BoatInventoryKey = "Tutorial.Resume.BoatInventory.v1";
 

@@ -357,7 +357,7 @@ public class WalkieTalkieManager : MonoBehaviour
             (ToolSystem.Instance.collidingObjCamera != null &&
              ToolSystem.Instance.collidingObjCamera.activeInHierarchy) ||
             (cardActionsLogic.Instance != null && cardActionsLogic.Instance.HasArmedStationPlacement) ||
-            (TestingHand.Instance != null && TestingHand.Instance.CurrentState != HandState.Holding) ||
+            (TestingHand.Instance != null && TestingHand.Instance.CurrentState != TestingHand.HandState.Closed) ||
             (SleepManager.Instance != null && SleepManager.Instance.isSleeping))
             return true;
         // A running radio prompt does not count as a blocking dialogue; any other dialogue does.
@@ -753,7 +753,7 @@ public class WalkieTalkieManager : MonoBehaviour
             !DialogueManager.Instance.IsDialogueActive) && (systemManager.Instance == null ||
             !systemManager.Instance.IsAnyMenuOpen) && (ToolSystem.Instance == null ||
             !ToolSystem.Instance.isInteractingWithObject) && (TestingHand.Instance == null ||
-            TestingHand.Instance.CurrentState == HandState.Holding) && !BoatPurchasePack.IsFocused;
+            TestingHand.Instance.CurrentState == TestingHand.HandState.Closed) && !BoatPurchasePack.IsFocused;
     }
     private void ResetVisuals()
     {

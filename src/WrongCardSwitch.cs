@@ -115,7 +115,7 @@ public static class WrongCardSwitch
 
         GameObject target = tool.ActiveTerminal ?? RaycastShowAlert.Instance?.lastHitObject;
         bool fixedTerminal = tool.ActiveTerminal != null;
-        if (hand.CurrentState != TestingHand.HandState.Active && !fixedTerminal) return false;
+        if (hand.CurrentState != TestingHand.HandState.Closed && !fixedTerminal) return false;
         CardID desired = Resolve(tool, target, hand.CurrentSelectedCard);
         // The stump-with-axe case still plays the rejection shake even when no shovel is found.
         if (desired == null && !IsStumpAxe(tool, target)) return false;

@@ -582,11 +582,11 @@ public class BobberController : MonoBehaviour
             awayFromPlayer * Random.Range(-0.10f, 0.18f);
 
         EmitStruggleWake(transform.position);
-        CardenSfx.PlayGroup("FishStruggleSplash", volume: 1f,
-            pitch: Random.Range(0.97f, 1.03f));
+        CardenSfx.PlayGroup("FishStruggleSplash", gain: 1f,
+            pitchMultiplier: Random.Range(0.97f, 1.03f));
         yield return MoveBobberWithWake(transform.position, firstPull, 0.18f);
-        CardenSfx.PlayGroup("FishStruggleSplash", volume: 0.65f,
-            pitch: Random.Range(0.97f, 1.03f));
+        CardenSfx.PlayGroup("FishStruggleSplash", gain: 0.65f,
+            pitchMultiplier: Random.Range(0.97f, 1.03f));
         yield return MoveBobberWithWake(firstPull, snapBack, 0.21f);
         yield return MoveBobberWithWake(snapBack, rest, 0.19f);
         SetBobberPosition(rest);

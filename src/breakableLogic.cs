@@ -349,13 +349,13 @@ public class breakableLogic : MonoBehaviour
 
         if (gameObject.tag.ToLowerInvariant().Contains("rock"))
         {
-            CardenSfx.Play(CardenSfxAsset.RockBreak, transform.position);
+            CardenSfx.Play(CardenSfxId.RockBreak, transform.position);
         }
 
         if (CompareTag("Grass-Interactive") && ToolSystem.Instance != null &&
             ToolSystem.Instance.currentTool == ToolSystem.ToolType.Hand)
         {
-            CardenSfx.Play(CardenSfxAsset.HandGrabGrass);
+            CardenSfx.Play(CardenSfxId.HandGrabGrass);
         }
 
         if (isLootyFoliage)

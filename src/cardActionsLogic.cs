@@ -149,7 +149,7 @@ public class cardActionsLogic : MonoBehaviour
         // blocks placement while a menu, dialogue, editor, pause, object interaction or queued
         // spawn owns the input.
         if (!HasArmedStationPlacement || Time.frameCount <= stationArmedFrame ||
-            hand == null || hand.IsTransitioning || hand.CurrentState != TestingHand.HandState.Hand ||
+            hand == null || hand.IsTransitioning || hand.CurrentState != TestingHand.HandState.Closed ||
             CardenPauseMenu.IsPaused || CardManager.Instance == null || !CardManager.Instance.IsNormalInventory ||
             !WrongCardSwitch.IsUsable(armedStationCard) || BoatPurchasePack.IsFocused ||
             tentSpawnInProgress || bbqSpawnInProgress || craftTableSpawnInProgress ||
@@ -177,7 +177,7 @@ public class cardActionsLogic : MonoBehaviour
         // never shows a spot that confirming would refuse.
         if (CardenPauseMenu.IsPaused || tentSpawnInProgress || bbqSpawnInProgress ||
             craftTableSpawnInProgress || hand == null || hand.IsTransitioning ||
-            hand.CurrentState != TestingHand.HandState.Hand || PlayerSpawnPoint == null ||
+            hand.CurrentState != TestingHand.HandState.Closed || PlayerSpawnPoint == null ||
             card == null || card.isLocked || card.quantity <= 0 || CardManager.Instance == null ||
             !CardManager.Instance.IsNormalInventory || BoatPurchasePack.IsFocused ||
             (runtime != null && (runtime.IsFieldGuideVisible || runtime.mapOpen || runtime.isCameraOpen)) ||
@@ -453,7 +453,7 @@ public class cardActionsLogic : MonoBehaviour
             if (!TryFindStationPlacement(ToolSystemScript.BBQPrefabSpawn,
                 activeBBQInstance, out _))
             {
-                CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+                CardenSfx.Play(CardenSfxId.PlacementBlocked);
                 return;
             }
 
@@ -537,7 +537,7 @@ public class cardActionsLogic : MonoBehaviour
             bbqSpawnInProgress = false;
             EndActiveCardContext();
             callHandCard();
-            CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+            CardenSfx.Play(CardenSfxId.PlacementBlocked);
             yield break;
         }
 
@@ -625,7 +625,7 @@ public class cardActionsLogic : MonoBehaviour
         {
             SetActiveCard(card);
             ActionMapManager.Instance.UtilityHandMapActive();
-            CardenSfx.Play(CardenSoundEffect.PortableStationOpen);
+            CardenSfx.Play(CardenSfxId.PortableStationOpen);
             return;
         }
 
@@ -1201,7 +1201,7 @@ public class cardActionsLogic : MonoBehaviour
             if (!TryFindStationPlacement(craftingTable,
                 activeCraftTableInstance, out _))
             {
-                CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+                CardenSfx.Play(CardenSfxId.PlacementBlocked);
                 return;
             }
 
@@ -1231,7 +1231,7 @@ public class cardActionsLogic : MonoBehaviour
             // Return safely to Hand so the player is not stranded.
             EndActiveCardContext();
             callHandCard();
-            CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+            CardenSfx.Play(CardenSfxId.PlacementBlocked);
             yield break;
         }
 
@@ -1362,7 +1362,7 @@ public class cardActionsLogic : MonoBehaviour
         // Taps are rejected with a sound when no valid spot exists, before any state changes.
         if (!TryFindTentPlacement(out _))
         {
-            CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+            CardenSfx.Play(CardenSfxId.PlacementBlocked);
             return;
         }
 
@@ -1384,7 +1384,7 @@ public class cardActionsLogic : MonoBehaviour
         {
             tentSpawnInProgress = false;
             EndActiveCardContext();
-            CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+            CardenSfx.Play(CardenSfxId.PlacementBlocked);
             callHandCard();
             yield break;
         }
@@ -1785,7 +1785,7 @@ public class cardActionsLogic : MonoBehaviour
                 // the terminal just charged.
                 selected.RefreshCoinQuantity();
                 CardenMilestoneRewards.CardUsed(selected);
-                CardenSfx.Play(CardenSoundEffect.QuestUpdateMonetary);
+                CardenSfx.Play(CardenSfxId.QuestUpdateMonetary);
             }
             else
             {
@@ -1794,7 +1794,7 @@ public class cardActionsLogic : MonoBehaviour
         }
         else if (type == "Coin")
         {
-            CardenSfx.Play(CardenSoundEffect.TerminalClose);
+            CardenSfx.Play(CardenSfxId.TerminalClose);
         }
     }
 
@@ -1995,17 +1995,17 @@ public class cardActionsLogic : MonoBehaviour
         if (card.isLocked)
         {
             Debug.Log("Card is locked: " + card.cardName);
-            CardenSfx.Play(CardenSoundEffect.PlacementBlocked);
+            CardenSfx.Play(CardenSfxId.PlacementBlocked);
             return;
         }
 
         if (IsPortableStationCard(card))
         {
             // A portable station card first arms placement and shows the preview. Only a second
-            // use, while it is still armed and the hand is settled in the Hand state, falls
+            // use, while it is still armed and the hand is settled in the Closed state, falls
             // through to the station's own call and spawns it.
             if (!HasArmedStationPlacement || armedStationCard != card ||
-                TestingHand.Instance.CurrentState != TestingHand.HandState.Hand ||
+                TestingHand.Instance.CurrentState != TestingHand.HandState.Closed ||
                 TestingHand.Instance.IsTransitioning)
             {
                 ArmStationPlacement(card);
@@ -2420,11 +2420,11 @@ public class cardActionsLogic : MonoBehaviour
             return false;
         }
 
-        // Only a settled hand in the Hand state counts as default.
+        // Only a settled hand in the Closed state counts as default.
         if (TestingHand.Instance != null)
         {
             if (TestingHand.Instance.IsTransitioning ||
-                TestingHand.Instance.CurrentState != TestingHand.HandState.Hand)
+                TestingHand.Instance.CurrentState != TestingHand.HandState.Closed)
             {
                 return false;
             }

@@ -1078,7 +1078,7 @@ public class craftingTable : MonoBehaviour
         if (recipe == null) return false;
         if (SuggestedByMessage(recipe.result, NotificationManager.Instance?.CurrentTutorialMessage)) return true;
         if (suggestionQuests == null || suggestionQuests.steps == null) return false;
-        for (int i = 0; i < suggestionQuests.steps.Count; i++)
+        for (int i = 0; i < suggestionQuests.steps.Length; i++)
         {
             var step = suggestionQuests.steps[i];
             if (step == null) continue;
@@ -1523,13 +1523,13 @@ public class craftingTable : MonoBehaviour
             if (missingPartsUI != null)
             {
                 missingPartsUI.OpenMissingIngredients(recipe, CraftBatches);
-                CardenSfx.Play(CardenSfx.Error);
+                CardenSfx.Play(CardenSfxId.Error);
                 return missingPartsUI.IsOpen;
             }
             // A failed craft plays open -> fail -> close, even without an HUD animator.
             canCraft = false;
             StartCoroutine(FinishCraftAnimation(false));
-            CardenSfx.Play(CardenSfx.Error);
+            CardenSfx.Play(CardenSfxId.Error);
             return false;
         }
         // Crafting is blocked before the attempt and only unblocked on failure; on success the

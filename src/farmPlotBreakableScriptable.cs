@@ -52,7 +52,7 @@ public class farmPlotBreakableScriptable : ScriptableObject
         );
 
         // Play sound
-        CardenSfx.Play(CardenSfx.SFX.PlantSeed, originalObject.transform.position, 1f);
+        CardenSfx.Play(CardenSfxId.PlantSeed, originalObject.transform.position, 1f);
 
         // Destroy original object
         Destroy(originalObject);

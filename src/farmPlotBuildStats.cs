@@ -160,7 +160,7 @@ public class farmPlotBuildStats : MonoBehaviour
         }
         else
         {
-            CardenSfx.Play(CardenSfxType.CardCollected, transform.position);
+            CardenSfx.Play(CardenSfxId.CardCollected, transform.position);
         }
 
         UpdateDirtUI();

@@ -231,7 +231,7 @@ public class lightingManager : MonoBehaviour
             nightBlend, morningGoldenHourSeconds, eveningGoldenHourSeconds)
             * Mathf.Clamp01(goldenHourStrength);
         var weather = WeatherLogic.Instance;
-        if (weather != null && weather.HasInitialized && weather.CurrentWeather != WeatherLogic.WeatherType.Sunny)
+        if (weather != null && weather.HasInitialized && weather.CurrentWeather != WeatherLogic.WeatherType.Clear)
             amount *= weather.CurrentWeather == WeatherLogic.WeatherType.Fog ? .2f : .35f;
         GoldenHourAmount = amount;
         // At night, and in the second half of the day, the evening palette and tilt are used.

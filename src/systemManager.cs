@@ -674,8 +674,8 @@ public class systemManager : MonoBehaviour
             FieldGuideNavScript.OpenEditorPlaces();
         }
         FieldGuideNavScript.spreadBook?.BeginOpeningAt(reopenEditorGuidePage
-            ? GuidebookSection.EditorPlaces
-            : GuidebookSection.GuideCover);
+            ? GuidebookSection.Editor
+            : GuidebookSection.Contents);
         CardenUiSfx.OpenBook();
         ActionMapManagerScript.FieldGuideMapActive();
         HUDLogicScript.ShowMainHUD();

@@ -22,6 +22,7 @@ namespace GameStart
             string line;
             while (!Application.QuitRequested && (line = Console.ReadLine()) != null)
                 if (!Command(line.Trim())) break;
+            Host.Broadcast("OnApplicationQuit");
             Debug.Log("Start: quit after frame " + Time.frameCount);
         }
 

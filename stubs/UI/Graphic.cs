@@ -94,7 +94,10 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
+        // As in Unity, a Graphic with no material of its own reads the shared default UI material.
+        static Material s_DefaultGraphicMaterial;
+        public static Material defaultGraphicMaterial => s_DefaultGraphicMaterial != null ? s_DefaultGraphicMaterial : s_DefaultGraphicMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
+        public virtual Material material { get => m_Material != null ? m_Material : defaultGraphicMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
         public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;

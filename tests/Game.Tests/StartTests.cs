@@ -9,9 +9,7 @@ public class StartTests
     [Fact]
     public void StartLoadsTheStartMenuAndRunsFramesUntilQuit()
     {
-        Host.Reset();
-        Scenes.RegisterAll();
-        Host.Boot(Scenes.StartMenu);
+        TestWorld.Boot(Scenes.StartMenu);
         Assert.Equal("StartMenu", SceneManager.GetActiveScene().name);
         int before = Time.frameCount;
         Assert.True(Program.Command("wait 3"));

@@ -23,8 +23,6 @@ namespace UnityEngine
             get => m_Keys.ToArray();
             set { m_Keys.Clear(); if (value != null) m_Keys.AddRange(value); m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); }
         }
-        public int length => m_Keys.Count;
-        public Keyframe this[int i] => m_Keys[i];
 
         public float Evaluate(float t)
         {

@@ -21,6 +21,7 @@ namespace UnityEngine
         public static int Abs(int v) => Math.Abs(v);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Log(float f, float b) => MathF.Log(f, b);
+        public static float Log10(float f) => MathF.Log10(f);
         public static float Exp(float p) => MathF.Exp(p);
 
         public static float Min(float a, float b) => a < b ? a : b;
@@ -30,7 +31,6 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
-        public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
 
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => MathF.Floor(f);
@@ -78,8 +78,6 @@ namespace UnityEngine
             if (goal - cur > 0f == r > goal) { r = goal; vel = (r - goal) / dt; }
             return r;
         }
-        public static float SmoothDampAngle(float cur, float target, ref float vel, float smoothTime, float maxSpeed = Infinity)
-            => SmoothDampAngle(cur, target, ref vel, smoothTime, maxSpeed, Time.deltaTime);
         public static float SmoothDampAngle(float cur, float target, ref float vel, float smoothTime, float maxSpeed, float dt)
             => SmoothDamp(cur, cur + DeltaAngle(cur, target), ref vel, smoothTime, maxSpeed, dt);
     }

@@ -1,0 +1,1 @@
+// Blank placeholder for the BoatHullLineMask shader (the hull mask that hides the fishing line behind the boat).

@@ -1,0 +1,1 @@
+// Blank placeholder for the UI/CollectionSilhouette shader (the collections page draws its sticker silhouettes with it).

@@ -1,0 +1,181 @@
+// The Main scene's boat part: the boat with its hull, deck, captain, tutorial checkpoints and
+// merchant table; the dock project's terminal and manager with its stages and cameras; a small
+// boat sailing its own route; and the shop, pack and berth data the boat's jobs load.
+using System.Linq;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildBoat()
+        {
+            var cards = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
+            CardID CardOf(int id) => cards != null ? cards.cardIDs.FirstOrDefault(c => c != null && c.idNumber == id) : null;
+            Sprite Blank() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(.5f, .5f));
+
+            // Data: the merchant's stock (a display that can be selected on the table), and the pack artwork.
+            var stockDisplay = Host.Prefab("Boat Stock Display", go =>
+            {
+                go.AddComponent<BoxCollider>().size = new Vector3(.3f, .2f, .3f);
+                BoatBox("Body_Stock", go.transform, Vector3.zero, new Vector3(.3f, .2f, .3f));
+            });
+            Assets.Register("Story/BoatShopCatalog", () =>
+            {
+                var catalog = ScriptableObject.CreateInstance<BoatShopCatalog>();
+                foreach (var (id, coins) in new[] { (11, 4), (2, 6), (1, 5) })
+                    if (CardOf(id) != null) catalog.items.Add(new BoatShopCatalog.Item { card = CardOf(id), displayPrefab = stockDisplay, coins = coins, quantity = 1 });
+                return catalog;
+            });
+            Assets.Register("UI/BoatPurchasePackAssets", () =>
+            {
+                var assets = ScriptableObject.CreateInstance<BoatPurchasePackAssets>();
+                assets.cardBack = Blank(); assets.newCardStar = Blank(); assets.whitePack = Blank();
+                assets.packDetails = Blank(); assets.packLogo = Blank();
+                assets.cardBackTemplate = CardOf(24);
+                return assets;
+            });
+            Assets.Register(DockArrivalConfetti.ResourcePath, () => Host.Prefab("DockArrivalConfetti", go =>
+            {
+                go.AddComponent<ParticleSystem>();
+                go.AddComponent<ParticleSystemRenderer>();
+            }));
+            Assets.Register("BoatDepartureEndCardAssets", () =>
+            {
+                var assets = ScriptableObject.CreateInstance<BoatDepartureEndCardAssets>();
+                assets.card = Blank();
+                return assets;
+            });
+
+            // The boat: hull and deck, the exit barrier, the rails, the walls that keep the player
+            // aboard, the accessories of the voyage and of the docked shop, and the boarding boards.
+            var boat = new GameObject("Boat");
+            boat.transform.position = new Vector3(40f, 0f, 0f);
+            var model = new GameObject("Model").transform;
+            model.SetParent(boat.transform, false);
+            BoatBox("Body_28", model, new Vector3(0f, .5f, 0f), new Vector3(4f, 1f, 10f));
+            var deck = new GameObject("Upper Deck").transform;
+            deck.SetParent(boat.transform, false);
+            foreach (var point in new[] { "NonExitPoint", "ExitPoint" })
+            {
+                var barrier = new GameObject(point, typeof(BoxCollider));
+                barrier.transform.SetParent(deck, false);
+                barrier.transform.localPosition = new Vector3(2f, 1.5f, 0f);
+                barrier.GetComponent<BoxCollider>().size = new Vector3(.2f, 2f, 3f);
+            }
+            new GameObject("SideRail", typeof(BoxCollider)).transform.SetParent(boat.transform, false);
+            var walls = new GameObject("Boat Safe Walls", typeof(BoxCollider));
+            walls.transform.SetParent(boat.transform, false);
+            walls.GetComponent<BoxCollider>().size = new Vector3(4.2f, 2f, 10.2f);
+            new GameObject("StartAccessories").transform.SetParent(boat.transform, false);
+            var docked = new GameObject("Docked-Accessories");
+            docked.transform.SetParent(boat.transform, false);
+            // The first table holds the editor cards' boxes; the second shows the day's stock.
+            new GameObject("Table 1").transform.SetParent(docked.transform, false);
+            var table = new GameObject("Table 2").transform;
+            table.SetParent(docked.transform, false);
+            table.localPosition = new Vector3(0f, 1f, 2f);
+            for (int i = 0; i < BoatTableStock.SpotsPerTable; i++)
+            {
+                var spot = new GameObject("Merchant Spot " + (i + 1)).transform;
+                spot.SetParent(table, false);
+                spot.localPosition = new Vector3((i - 1) * .4f, .05f, 0f);
+            }
+            docked.SetActive(false);
+            var boards = new GameObject("Walk on Boards");
+            boards.transform.SetParent(boat.transform, false);
+            boards.transform.localPosition = new Vector3(3f, 1f, 0f);
+            BoatBox("Plank", boards.transform, Vector3.zero, new Vector3(2f, .1f, 1f));
+            boards.SetActive(false);
+            var sea = new[] { new Vector3(40f, 0f, 0f), new Vector3(60f, 0f, 30f), new Vector3(80f, 0f, 0f) }
+                .Select((p, i) => { var wp = new GameObject("Boat WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray();
+            var voyage = boat.AddComponent<NPCBoatTest>();
+            BoatSet(voyage, "loopWaypoints", sea);
+            voyage.boatWalls = walls;
+
+            // The captain at the helm, the tutorial checkpoints, and the suitcase carried off the boat.
+            var captain = new GameObject("Captain", typeof(SpriteRenderer));
+            captain.transform.SetParent(boat.transform, false);
+            captain.transform.localPosition = new Vector3(0f, 1f, -3f);
+            captain.AddComponent<BoatCaptainMovement>().animator = captain.AddComponent<Animator>();
+            var tutorial = new GameObject("Boat Tutorial");
+            tutorial.transform.SetParent(boat.transform, false);
+            var checkpoint = new GameObject("Checkpoint 1", typeof(BoxCollider));
+            checkpoint.transform.SetParent(tutorial.transform, false);
+            checkpoint.GetComponent<BoxCollider>().isTrigger = true;
+            checkpoint.AddComponent<CheckpointTrigger>().barrier = deck.Find("NonExitPoint").gameObject;
+            BoatSet(tutorial.AddComponent<boatTutorialManager>(), "checkpoints", new[] { checkpoint });
+            var suitcase = new GameObject("Suitcase", typeof(BoxCollider));
+            suitcase.transform.SetParent(boat.transform, false);
+            suitcase.transform.localPosition = new Vector3(-1f, 1.2f, 1f);
+            suitcase.AddComponent<BoatPickupMarker>();
+
+            // The dock: its three stages (broken, under construction, built with the boat's berth),
+            // the terminal with its sliders and cinematic cameras, and the manager that starts it.
+            var dockRoot = new GameObject("Dock Terminal");
+            dockRoot.transform.position = new Vector3(30f, 0f, 0f);
+            var terminal = dockRoot.AddComponent<DockUpgradeTerminal>();
+            terminal.upgradeData = ScriptableObject.CreateInstance<DockUpgradeData>();
+            terminal.basic = new GameObject("Basic Dock"); terminal.basic.transform.SetParent(dockRoot.transform, false);
+            terminal.level2 = new GameObject("Dock Construction"); terminal.level2.transform.SetParent(dockRoot.transform, false);
+            terminal.level3 = new GameObject("Built Dock"); terminal.level3.transform.SetParent(dockRoot.transform, false);
+            var berth = terminal.level3.transform;
+            foreach (var part in new[] { "BuiltDock", "AnimLayer", "Boat Dock" }) { var child = new GameObject(part).transform; child.SetParent(berth, false); berth = child; }
+            terminal.level1Animator = terminal.basic.AddComponent<Animator>();
+            terminal.level2Animator = terminal.level2.AddComponent<Animator>();
+            Transform dockHud = HudCanvas != null ? HudCanvas.transform : dockRoot.transform;
+            terminal.logsSlider = BoatSlider("Dock Logs", dockHud);
+            terminal.coalSlider = BoatSlider("Dock Coal", dockHud);
+            terminal.coinsSlider = BoatSlider("Dock Coins", dockHud);
+            terminal.DockUpgradeCamera = BoatCamera("DockUpgradeCamera", dockRoot.transform);
+            terminal.DockBoatCam = BoatCamera("DockBoatCam", dockRoot.transform);
+            terminal.DockProjectStartCamera = BoatCamera("DockProjectStartCamera", dockRoot.transform);
+            terminal.DockTerminal = dockRoot;
+            new GameObject("DockManager").AddComponent<DockManager>().dock = terminal;
+            new GameObject("DockUpgrade").AddComponent<DockUpgrade>();
+
+            // A small boat sailing its own route off the coast.
+            var skiff = new GameObject("Boat Nav");
+            skiff.transform.position = new Vector3(-60f, 0f, 60f);
+            BoatSet(skiff.AddComponent<BoatNav>(), "waypoints", new[] { new Vector3(-60f, 0f, 60f), new Vector3(-20f, 0f, 80f) }
+                .Select((p, i) => { var wp = new GameObject("Skiff WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray());
+        }
+
+        /// A box-shaped mesh body with its collider, as the boat's and dock's models are measured by.
+        static GameObject BoatBox(string name, Transform parent, Vector3 localPosition, Vector3 size)
+        {
+            var go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = Vector3.Scale(size * .5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+            var mesh = new Mesh { name = name, vertices = corners };
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            go.GetComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
+        }
+
+        static Slider BoatSlider(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform), typeof(Slider));
+            go.transform.SetParent(parent, false);
+            return go.GetComponent<Slider>();
+        }
+
+        static GameObject BoatCamera(string name, Transform parent)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.AddComponent<CinemachineCamera>();
+            go.SetActive(false);
+            return go;
+        }
+
+        static void BoatSet(object target, string field, object value) =>
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+    }
+}

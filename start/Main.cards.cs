@@ -1,0 +1,243 @@
+// The Main scene's cards part: the card catalogue, the inventory hand and its held card, card
+// actions, the crafting table, upgrades, widgets, trash pickup and the slingshot, with the
+// references the scene held.
+using System.Collections.Generic;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildCards()
+        {
+            Assets.Register("UI/CardQuantityBadge", () => Host.Prefab("CardQuantityBadge", go =>
+            {
+                go.AddComponent<RectTransform>().sizeDelta = new Vector2(72, 72);
+                go.AddComponent<Image>();
+                CardsUi("Count", go.transform).AddComponent<TextMeshProUGUI>();
+            }));
+
+            // The catalogue: the demo's cards that the part's jobs use. Tools wear down; food,
+            // materials and stations stack.
+            var hand = Card(31, "Hand", CardID.CardType.Tool, ToolSystem.ToolType.Hand);
+            var axe = Card(46, "Axe", CardID.CardType.Tool, ToolSystem.ToolType.Axe);
+            var logs = Card(2, "Logs", CardID.CardType.Mineral);
+            var stone = Card(1, "Stone", CardID.CardType.Mineral);
+            var apple = Card(11, "Apple", CardID.CardType.food);
+            var rawFish = Card(36, "Raw Fish", CardID.CardType.Ingredient);
+            var cookedFish = Card(77, "Cooked Fish", CardID.CardType.food);
+            var bbq = Card(32, "BBQ", CardID.CardType.work);
+            var table = Card(34, "Craft Table", CardID.CardType.work);
+            var tent = Card(47, "Tent", CardID.CardType.work);
+            var rock = Card(30, "Slingshot", CardID.CardType.Tool, ToolSystem.ToolType.SlingShot);
+            var back = Card(24, "Back", CardID.CardType.menu);
+            var coins = Card(CardID.CoinCardId, "Coins", CardID.CardType.menu);
+            axe.maximumDurability = 20; rock.maximumDurability = 20;
+            axe.isBreakable = true; axe.isCraftable = true;
+            var axeRecipe = ScriptableObject.CreateInstance<RecipeScriptable>();
+            axeRecipe.name = "Axe Recipe"; axeRecipe.result = axe;
+            axeRecipe.ingredients = new[]
+            {
+                new RecipeScriptable.Ingredient { card = logs, requiredQuantity = 2 },
+                new RecipeScriptable.Ingredient { card = stone, requiredQuantity = 1 },
+            };
+            axe.recipe = axeRecipe;
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, rock, back, coins };
+
+            var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
+            var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
+            var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
+            var notifications = Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include);
+            var hud = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
+            var hunger = Object.FindAnyObjectByType<HungerMeter>(FindObjectsInactive.Include);
+            var movement = Player != null ? Player.GetComponent<playerMovement>() : Object.FindAnyObjectByType<playerMovement>(FindObjectsInactive.Include);
+            Transform hudRoot = HudCanvas != null ? HudCanvas.transform : new GameObject("Cards HUD", typeof(RectTransform), typeof(Canvas)).transform;
+
+            // The hand: its fan of cards slides up from below; the held card sits in its own menu.
+            var handRoot = CardsUi("Utility Hand", hudRoot);
+            var handParent = (RectTransform)CardsUi("Hand Cards", handRoot.transform).transform;
+            var heldMenu = systems != null && systems.heldCardMenu != null ? systems.heldCardMenu : (RectTransform)CardsUi("Held Card Menu", hudRoot).transform;
+            var heldCard = (RectTransform)CardsUi("Held Card", heldMenu).transform;
+            var heldImage = CardsUi("Card Art", heldCard).AddComponent<Image>();
+            var heldName = CardsUi("Card Name", heldCard).AddComponent<TextMeshProUGUI>();
+            var heldQuantity = CardsUi("Card Quantity", heldCard).AddComponent<TextMeshProUGUI>();
+            var inventoryLabel = CardsUi("Inventory Label", handRoot.transform);
+            inventoryLabel.AddComponent<TextMeshProUGUI>().text = "INVENTORY";
+            if (systems != null) systems.heldCardMenu = heldMenu;
+
+            var testingHand = handRoot.AddComponent<TestingHand>();
+            testingHand.handParent = handParent;
+            testingHand.inventoryLabel = inventoryLabel;
+            Set(testingHand, "heldCardRect", heldCard);
+            Set(testingHand, "handWorldAnchor", (MainCamera != null ? MainCamera.transform : handRoot.transform));
+            var curved = handRoot.AddComponent<CurvedHand>();
+
+            // The card system: the catalogue, hand logic, actions, upgrades and the slingshot.
+            var cardSystem = new GameObject("Card System");
+            var manager = cardSystem.AddComponent<CardManager>();
+            var handLogic = cardSystem.AddComponent<CardHandsLogic>();
+            var handAnimation = cardSystem.AddComponent<CardHandsAnimationLogic>();
+            var actions = cardSystem.AddComponent<cardActionsLogic>();
+            var upgrades = cardSystem.AddComponent<CardUpgradeLogic>();
+            var images = cardSystem.AddComponent<cardUpgradeImageManager>();
+            var sling = cardSystem.AddComponent<VelocityThrowCardLogic>();
+            cardSystem.AddComponent<Testing>();
+            cardSystem.AddComponent<CardenGrassGroundColors>();
+
+            manager.cardIDs = catalogue;
+            manager.CardHandsLogicScript = handLogic; manager.cardActionsLogicScript = actions;
+            manager.CardUpgradeLogicScript = upgrades; manager.CardHandsAnimationLogicScript = handAnimation;
+            manager.spawnPoint = handParent; manager.maxHandSize = 30;
+            if (systems != null) { systems.CardManagerScript = manager; systems.CardHandsLogicScript = handLogic; }
+
+            handLogic.CardHandsAnimationLogicScript = handAnimation; handLogic.cardActionsLogicScript = actions;
+            handLogic.cardManagerScript = manager; handLogic.toolSystemScript = tools; handLogic.actionMapManagerScript = actionMaps;
+            handLogic.cardUpgradeImageManagerScript = images; handLogic.utilityHandParent = handRoot;
+            handLogic.parentHandMove = handParent;
+            Set(handLogic, "handParent", handParent);
+            Set(handLogic, "CurvedHandScript", curved);
+
+            handAnimation.ActionMapManagerScript = actionMaps; handAnimation.CardHandsLogicScript = handLogic;
+            handAnimation.SystemManagerScript = systems; handAnimation.ToolSystemScript = tools;
+            handAnimation.UtilityRectTransform = handParent; handAnimation.HeldCardMenuRectTransform = heldMenu;
+
+            actions.CardManagerScript = manager; actions.CardHandsAnimationLogicScript = handAnimation;
+            actions.CardHandsLogicScript = handLogic; actions.CardUpgradeLogicScript = upgrades;
+            actions.systemManagerScript = systems; actions.ToolSystemScript = tools; actions.ActionMapManagerScript = actionMaps;
+            actions.NotificationManagerScript = notifications; actions.HungerMeterScript = hunger; actions.HUDLogicScript = hud;
+            actions.playerMovementScript = movement; actions.Player = Player;
+            actions.HandCardID = hand; actions.rockCardID = rock; actions.CardID = hand;
+            actions.targetImage = heldImage; actions.HeldCardName = heldName; actions.HeldCardQuantity = heldQuantity;
+            actions.heldCardNameLabel = heldName; actions.heldCardQuantityLabel = heldQuantity; actions.heldCardMenu = heldMenu;
+            var spawn = new GameObject("Station Spawn Point").transform;
+            if (Player != null) { spawn.SetParent(Player.transform, false); spawn.localPosition = new Vector3(0f, 0f, 2f); }
+            actions.PlayerSpawnPoint = spawn; actions.SpawnPoint = spawn;
+            actions.HoldPointNonInteraction = MainCamera != null ? MainCamera.transform : spawn;
+            actions.fishIngredientPrefab = Ingredient("Fish Ingredient", rawFish, cookedFish);
+            actions.tentPrefab = Host.Prefab("Tent", go => go.AddComponent<BoxCollider>());
+            actions.craftingTable = Host.Prefab("Portable Craft Table", go => go.AddComponent<BoxCollider>());
+
+            upgrades.CardHandsLogicScript = handLogic; upgrades.cardIDList = new List<CardID>(catalogue);
+            upgrades.cardParent = handParent; upgrades.axeScriptable = axe;
+            images.CardHandsAnimationLogicScript = handAnimation; images.cardIDs = catalogue;
+            sling.cardActionsLogicScript = actions; sling.CardHandsAnimationLogicScript = handAnimation;
+            sling.SpawnPoint = spawn; sling.projectileParent = cardSystem.transform;
+            sling.RockPrefab = Host.Prefab("Sling Rock", go => { go.AddComponent<SphereCollider>(); go.AddComponent<Rigidbody>(); });
+
+            // The crafting table: its recipe browser reads the catalogue's recipes.
+            var craftRoot = CardsUi("Craft Table HUD", hudRoot);
+            var validator = craftRoot.AddComponent<recipeValidator>();
+            var crafting = craftRoot.AddComponent<craftingTable>();
+            crafting.validatorScript = validator; crafting.HUDLogicScript = hud; crafting.ToolSystemScript = tools;
+            crafting.ActionMapManagerScript = actionMaps; crafting.playerMovementScript = movement; crafting.NotificationManagerScript = notifications;
+            crafting.allRecipes = new List<RecipeScriptable> { axeRecipe };
+            // Four ingredient slots and the result: card art with a count badge and a name.
+            for (int i = 1; i <= 5; i++)
+            {
+                var slot = CardsUi(i < 5 ? "Slot " + i : "Result", craftRoot.transform);
+                var art = CardsUi("Art", slot.transform).AddComponent<Image>();
+                var count = CardsUi("Count", CardsUi("Badge", slot.transform).AddComponent<Image>().transform).AddComponent<TextMeshProUGUI>();
+                var title = CardsUi("Name", slot.transform).AddComponent<TextMeshProUGUI>();
+                if (i == 5) { crafting.craftResultSlot = art; crafting.ResultCount = count; crafting.ResultName = title; continue; }
+                Set(crafting, "slot" + i, art); Set(crafting, "Slot" + i + "Count", count); Set(crafting, "Slot" + i + "Name", title);
+            }
+            crafting.sleeveCard = CardsUi("Sleeve Card", craftRoot.transform).AddComponent<Image>();
+            crafting.totalRecipesCountLabel = CardsUi("Recipe Count", craftRoot.transform).AddComponent<TextMeshProUGUI>();
+            crafting.ingredientLabelParent = CardsUi("Ingredients", craftRoot.transform).transform;
+            crafting.ingredientLabelPrefab = Host.Prefab("Ingredient Label", go => { go.AddComponent<RectTransform>(); go.AddComponent<TextMeshProUGUI>(); });
+            crafting.ingredientSpacerPrefab = Host.Prefab("Ingredient Spacer", go => go.AddComponent<RectTransform>());
+            crafting.craftAnimSlots = new Image[0];
+
+            // What world built reads the card system; card 32 places a portable grill that cooks.
+            if (tools != null)
+            {
+                tools.cardActionsLogicScript = actions; tools.CardHandsAnimationLogicScript = handAnimation;
+                tools.CardManagerScript = manager; tools.craftingTableScript = crafting; tools.VelocityThrowCardLogicScript = sling;
+                if (tools.BBQPrefabSpawn == null) tools.BBQPrefabSpawn = Grill();
+            }
+            if (movement != null) movement.CardHandsAnimationLogicScript = handAnimation;
+
+            // Widgets (field guide, camera, map keys) with the anvil repair, and trash pickup.
+            var widgets = new GameObject("Widgets").AddComponent<WidgetLogic>();
+            widgets.HUDLogicScript = hud;
+            widgets.spawnPoint = spawn; widgets.anvilToolSpawnPoint = spawn; widgets.anvilHealthSpawnPoint = spawn;
+            var trash = new GameObject("Trash Collecting").AddComponent<trashCollecting>();
+            trash.holdPoint = MainCamera != null ? MainCamera.transform : spawn;
+            if (Player != null) trash.transform.SetParent(Player.transform, false);
+
+            if (PlayerInput != null)
+            {
+                InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
+                InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);
+                InputDriver.Wire(PlayerInput, "DefaultMap", widgets);
+                InputDriver.Wire(PlayerInput, "UseToolMap", widgets);
+                InputDriver.Wire(PlayerInput, "CraftMap/Select", crafting.craftConfirm);
+                InputDriver.Wire(PlayerInput, "CraftMap/Forward", crafting.NavigateForward);
+                InputDriver.Wire(PlayerInput, "CraftMap/Backward", crafting.NavigateBackward);
+                InputDriver.Wire(PlayerInput, "DefaultMap/Interact", trash.OnPickup);
+            }
+        }
+
+        /// A card asset with its hand view: a card-sized rect with the card's info and an outlined art child.
+        static CardID Card(int id, string name, CardID.CardType type, ToolSystem.ToolType tool = ToolSystem.ToolType.None)
+        {
+            var card = ScriptableObject.CreateInstance<CardID>();
+            card.name = card.cardName = name; card.idNumber = id; card.toolType = tool;
+            card.cardTypes = new List<CardID.CardType> { type, CardID.CardType.Demo };
+            card.isStackable = tool == ToolSystem.ToolType.None;
+            card.cardNormal = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(.5f, .5f));
+            card.cardPrefab = Host.Prefab(name + " Card", go =>
+            {
+                go.AddComponent<RectTransform>().sizeDelta = new Vector2(180, 260);
+                go.AddComponent<cardInfo>().cardID = card;
+                var art = CardsUi("Art", go.transform);
+                art.AddComponent<Image>().sprite = card.cardNormal;
+                art.AddComponent<Outline>().enabled = false;
+                CardsUi("NameTag", go.transform).AddComponent<TextMeshProUGUI>().text = name;
+            });
+            return card;
+        }
+
+        /// A grill ingredient prefab: the raw card it costs and the cooked card it gives.
+        static GameObject Ingredient(string name, CardID raw, CardID cooked) => Host.Prefab(name, go =>
+        {
+            var cookable = go.AddComponent<CookableIngredient>();
+            cookable.RawCard = raw; cookable.CookedCard = cooked;
+        });
+
+        /// The portable grill: its cook and flip timers and three ingredient slots.
+        static GameObject Grill() => Host.Prefab("Portable BBQ", go =>
+        {
+            go.tag = "BBQFire";
+            go.AddComponent<BoxCollider>();
+            var slider = go.AddComponent<BBQSlider>();
+            slider.BBQAnimator = go.AddComponent<Animator>();
+            slider.BBQTimer = CardsUi("BBQ Timer", go.transform);
+            slider.mainSlider = CardsUi("Cook", slider.BBQTimer.transform).AddComponent<Slider>();
+            slider.FlipSlider = CardsUi("Flip", slider.BBQTimer.transform).AddComponent<Slider>();
+            var cooking = go.AddComponent<CookingManager>();
+            cooking.stationTag = "BBQFire";
+            cooking.spawnPoints = new Transform[3];
+            for (int i = 0; i < 3; i++)
+            {
+                cooking.spawnPoints[i] = new GameObject("Slot " + (i + 1)).transform;
+                cooking.spawnPoints[i].SetParent(go.transform, false);
+                cooking.spawnPoints[i].localPosition = new Vector3((i - 1) * .3f, 1f, 0f);
+            }
+        });
+
+        static GameObject CardsUi(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static void Set(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+}

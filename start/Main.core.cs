@@ -1,0 +1,236 @@
+// The Main scene's core part: the shared camera, HUD canvas and PlayerInput, then the save, input,
+// menus, sound, day and sleep, map and HUD-hub objects the scene held, with their references. Also
+// the small UI makers the StartMenu, NewGameBeginning and LoadingScene builders use.
+using System.Collections.Generic;
+using System.Reflection;
+using TMPro;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildCore()
+        {
+            MainCamera = CoreCamera();
+            MainCamera.gameObject.AddComponent<MainCameraOutputGuard>();
+            MainCamera.gameObject.AddComponent<CinemachineBrain>();
+            HudCanvas = CoreCanvas("HUD Canvas");
+            var input = new GameObject("PlayerInput").AddComponent<PlayerInput>();
+            input.actions = InputActionAsset.FromJson(Resources.Load<TextAsset>("GameInputActions").text);
+            PlayerInput = input;
+            CoreEventSystem(input.actions);
+
+            // Sound: the manager with its sources and mixer; cue groups hold blank clips.
+            var sound = new GameObject("SoundManager").AddComponent<soundManager>();
+            var mixer = new AudioMixer();
+            sound.audioMixer = mixer;
+            sound.sfxGroup = new AudioMixerGroup();
+            sound.sfxGroup.audioMixer = mixer;
+            sound.musicSource = sound.gameObject.AddComponent<AudioSource>();
+            sound.footstepsSource = sound.gameObject.AddComponent<AudioSource>();
+            sound.sfxSource = sound.gameObject.AddComponent<AudioSource>();
+            foreach (var source in sound.GetComponents<AudioSource>()) source.playOnAwake = false;
+            foreach (var group in new[] { "MusicDay", "ClearNight", "Raining", "UISinglePop", "OpenCamera", "CloseCamera",
+                "Coins", "CoinsLong", "CoinsFollowUp", "QuestStart", "QuestComplete", "AchievementComplete",
+                "UIConfirm", "UICancel", "UISuccess", "UIDenied", "UIOpenDialog", "UIVolume", "UINavigateForward",
+                "UINavigateBack", "UIOpenBook", "UICloseBook", "SFX001", "SFX044", "SFX074", "SFX076", "SFX091", "SFX095" })
+                sound.sounds.Add(new Sound { name = group, groupId = group, clip = CoreClip(group) });
+
+            // The HUD hub: input ownership, the views hub, the default-map actions and the developer menu.
+            var systems = new GameObject("SystemManager");
+            var maps = systems.AddComponent<ActionMapManager>();
+            maps.actionAsset = input.actions;
+            CoreSet(maps, "playerInput", input);
+            var hub = systems.AddComponent<systemManager>();
+            hub.ActionMapManagerScript = maps;
+            hub.MapAnimator = CoreUi("Map", HudCanvas.transform).AddComponent<Animator>();
+            hub.cameraHUDFrame = CoreUi("CameraHUDFrame", HudCanvas.transform);
+            hub.cameraHUDFrame.SetActive(false);
+            hub.polaroidAnimator = hub.cameraHUDFrame.AddComponent<Animator>();
+            hub.polaroidPrintAnimator = CoreUi("PolaroidPrint", hub.cameraHUDFrame.transform).AddComponent<Animator>();
+            hub.heldCardMenu = CoreUi("HeldCardMenu", HudCanvas.transform).GetComponent<RectTransform>();
+            hub.spawnPoint = new GameObject("TentSpawnPoint");
+            var nav = systems.AddComponent<defaultMapNav>();
+            nav.ActionMapManagerScript = maps;
+            nav.systemManagerScript = hub;
+            nav.HUDEyesAnim = CoreUi("HUDEyes", HudCanvas.transform).AddComponent<Animator>();
+            nav.developerMenu = CoreUi("DeveloperMenu", HudCanvas.transform);
+            nav.developerMenu.SetActive(false);
+            nav.alertPopUpNoSleep = CoreUi("NoSleepAlert", HudCanvas.transform);
+            nav.alertPopUpNoSleepText = CoreText("NoSleepText", nav.alertPopUpNoSleep.transform, "");
+            nav.alertPopUpNoSleep.SetActive(false);
+            var developer = systems.AddComponent<developerMenu>();
+            var rows = new List<TextMeshProUGUI>();
+            for (int i = 0; i < 10; i++) rows.Add(CoreText("DeveloperRow" + i, nav.developerMenu.transform, ""));
+            developer.menuTexts = rows.ToArray();
+            InputDriver.Wire(input, "DefaultMap", nav);
+            InputDriver.Wire(input, "DeveloperMap", developer);
+            InputDriver.Wire(input, "DefaultMap/ToggleUtilityHandBtn", hub.OnToggle);
+            InputDriver.Wire(input, "UtilityHandMap/ToggleUtilityHandBtn", hub.OnToggle);
+            InputDriver.Wire(input, "CameraMap/QuitCameraInput", hub.OnQuitCameraInput);
+
+            // Day and night, sleep and its receipt.
+            var lighting = new GameObject("LightingManager").AddComponent<lightingManager>();
+            lighting.soundManagerScript = sound;
+            lighting.dayLight1 = CoreLight("Sun", lighting.transform);
+            lighting.dayLight2 = CoreLight("Sky", lighting.transform);
+            lighting.nightLight1 = CoreLight("Moon", lighting.transform);
+            lighting.nightLight2 = CoreLight("Lamp", lighting.transform);
+            lighting.skyRotationImage = CoreUi("ClockPointer", HudCanvas.transform).transform;
+            var sleep = new GameObject("SleepManager").AddComponent<SleepManager>();
+            sleep.sleepUIRoot = CoreUi("SleepUI", HudCanvas.transform);
+            sleep.HUDEyesAnim = nav.HUDEyesAnim;
+            sleep.NoSleepHUD = nav.alertPopUpNoSleep;
+            sleep.NoSleepText = nav.alertPopUpNoSleepText;
+            var receipt = sleep.sleepUIRoot.AddComponent<sleepReceiptUI>();
+            receipt.contentParent = CoreUi("ReceiptContent", sleep.sleepUIRoot.transform).transform;
+            receipt.dayCountLbl = CoreText("DayCount", sleep.sleepUIRoot.transform, "");
+            receipt.forecastImage = CoreUi("Forecast", sleep.sleepUIRoot.transform).AddComponent<Image>();
+            receipt.achievementCellPrefab = Host.Prefab("AchievementCell", go => CoreText("Label", go.transform, ""));
+            receipt.questCellPrefab = Host.Prefab("QuestCell", go => CoreText("Label", go.transform, ""));
+            sleep.sleepUIRoot.SetActive(false);
+            nav.SleepReceipt = sleep.sleepUIRoot;
+            InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
+
+            // Map pins and help signs, achievements, notifications, hunger and coins.
+            var map = new GameObject("MapManager").AddComponent<MapManager>();
+            map.helpSignMenuButtons = new List<Button>();
+            map.mainText = CoreText("HelpMain", HudCanvas.transform, "");
+            map.NameText = CoreText("HelpName", HudCanvas.transform, "");
+            InputDriver.Wire(input, "SignMap", map);
+            new GameObject("AchievementManager").AddComponent<AchievementManager>().categories = new AchievementsCategory[0];
+            var notes = HudCanvas.gameObject.AddComponent<NotificationManager>();
+            notes.parentUIObject = CoreUi("ItemPopups", HudCanvas.transform).GetComponent<RectTransform>();
+            // The item popup: background, bubble, icon (child 2) and label (child 3).
+            notes.uiPrefab = Host.Prefab("ItemPopup", go =>
+            {
+                go.AddComponent<RectTransform>(); go.AddComponent<Image>();
+                foreach (var part in new[] { "Background", "Bubble", "Icon" }) CoreUi(part, go.transform).AddComponent<Image>();
+                CoreText("Label", go.transform, "");
+            });
+            notes.questNotificationAnim = CoreUi("QuestNotification", HudCanvas.transform).AddComponent<Animator>();
+            notes.TutorialNotificationAnim = CoreUi("TutorialNotification", HudCanvas.transform).AddComponent<Animator>();
+            notes.tutorialMenuAnim = notes.TutorialNotificationAnim;
+            CoreSet(notes, "notificationPanel", notes.questNotificationAnim.GetComponent<RectTransform>());
+            CoreSet(notes, "questNotificationLabel", CoreText("QuestLabel", notes.questNotificationAnim.transform, ""));
+            CoreSet(notes, "questNotificationTitleLabel", CoreText("QuestTitle", notes.questNotificationAnim.transform, ""));
+            CoreSet(notes, "TutorialNotificationLabel", CoreText("TutorialLabel", notes.TutorialNotificationAnim.transform, ""));
+            CoreSet(notes, "TutorialNotificationTitleLabel", CoreText("TutorialTitle", notes.TutorialNotificationAnim.transform, ""));
+            var hunger = new GameObject("HungerMeter").AddComponent<HungerMeter>();
+            hunger.hungerData = ScriptableObject.CreateInstance<hungerData>();
+            var coins = CoreUi("Coins", HudCanvas.transform).AddComponent<coinFXScript>();
+            CoreSet(coins, "counter", CoreText("CoinCount", coins.transform, "0"));
+
+            // The pause menu: home page and settings page with the volume sliders.
+            var pause = CoreUi("PauseMenu", HudCanvas.transform);
+            var menu = pause.AddComponent<CardenPauseMenu>();
+            menu.menu = CoreUi("Menu", pause.transform);
+            menu.homePage = CoreUi("HomePage", menu.menu.transform);
+            menu.settingsPage = CoreUi("SettingsPage", menu.menu.transform);
+            menu.resumeButton = CoreButton("Resume", menu.homePage.transform, "Resume");
+            menu.settingsButton = CoreButton("Settings", menu.homePage.transform, "Settings");
+            menu.saveButton = CoreButton("Save", menu.homePage.transform, "Save");
+            menu.quitButton = CoreButton("Quit", menu.homePage.transform, "Quit");
+            menu.backButton = CoreButton("Back", menu.settingsPage.transform, "Back");
+            menu.masterSlider = CoreSlider("MasterVolume", menu.settingsPage.transform);
+            menu.musicSlider = CoreSlider("MusicVolume", menu.settingsPage.transform);
+            menu.sfxSlider = CoreSlider("SFXVolume", menu.settingsPage.transform);
+            menu.presentation = pause.AddComponent<PauseSleepPresentation>();
+            menu.presentation.menuContent = menu.menu.transform;
+            menu.presentation.gameplayHUD = HudCanvas.gameObject.AddComponent<CanvasGroup>();
+
+            // HUD prompts, a bug zone, ambience and the camera helpers.
+            CoreUi("ControlPrompts", HudCanvas.transform).AddComponent<LiveControlPromptRow>();
+            var zone = new GameObject("BugZone");
+            zone.AddComponent<BoxCollider>().isTrigger = true;
+            zone.GetComponent<BoxCollider>().size = new Vector3(30f, 4f, 30f);
+            zone.AddComponent<ZoneTrigger>().groundSpawnPoints = new[] { zone.transform };
+            var wind = new GameObject("WindAmbience", typeof(AudioSource)).AddComponent<CardenAmbientSfx>();
+            wind.cueId = 91; wind.weatherControlled = true;
+            var rain = new GameObject("RainAmbience", typeof(AudioSource)).AddComponent<CardenAmbientSfx>();
+            rain.cueId = 95; rain.weatherControlled = true;
+            new GameObject("MushroomCaveReveal").AddComponent<MushroomCaveReveal>();
+            new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
+        }
+
+        // ---- small makers for the scenes' objects (core, and the three non-Main scenes) ----
+        static Camera CoreCamera()
+        {
+            var go = new GameObject("Main Camera") { tag = "MainCamera" };
+            go.AddComponent<AudioListener>();
+            return go.AddComponent<Camera>();
+        }
+
+        static Canvas CoreCanvas(string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            var canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            go.AddComponent<CanvasScaler>();
+            go.AddComponent<GraphicRaycaster>();
+            return canvas;
+        }
+
+        static void CoreEventSystem(InputActionAsset actions)
+        {
+            var go = new GameObject("EventSystem");
+            go.AddComponent<EventSystem>();
+            var module = go.AddComponent<InputSystemUIInputModule>();
+            if (actions != null) module.actionsAsset = actions; else module.AssignDefaultActions();
+        }
+
+        static GameObject CoreUi(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static TextMeshProUGUI CoreText(string name, Transform parent, string text)
+        {
+            var label = CoreUi(name, parent).AddComponent<TextMeshProUGUI>();
+            label.text = text;
+            return label;
+        }
+
+        static Button CoreButton(string name, Transform parent, string label)
+        {
+            var go = CoreUi(name, parent);
+            var button = go.AddComponent<Button>();
+            button.targetGraphic = go.AddComponent<Image>();
+            CoreText("Label", go.transform, label);
+            return button;
+        }
+
+        static Slider CoreSlider(string name, Transform parent)
+        {
+            var slider = CoreUi(name, parent).AddComponent<Slider>();
+            slider.minValue = 0f; slider.maxValue = 10f; slider.wholeNumbers = true;
+            return slider;
+        }
+
+        static Light CoreLight(string name, Transform parent)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<Light>();
+        }
+
+        static AudioClip CoreClip(string name)
+        {
+            return new AudioClip { name = name };
+        }
+
+        // Sets a private serialized field, as the scene file did.
+        static void CoreSet(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+}

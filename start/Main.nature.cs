@@ -1,0 +1,215 @@
+// The Main scene's nature part: fishing (manager, rod, pond), bugs (spawner, detector, data), the
+// field guide book with its gallery, and the camera's photography, with the references the scene held.
+using System.Collections.Generic;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildNature()
+        {
+            var fish = ScriptableObject.CreateInstance<FishVarietiesManager>();
+            fish.name = "Bluegill"; fish.collectibleName = "Bluegill"; fish.ID = 1; fish.FishType = "Fish";
+            fish.availableInDemo = true; fish.pond = true;
+            var bug = ScriptableObject.CreateInstance<BugData>();
+            bug.name = "Ladybug"; bug.bugName = "Ladybug"; bug.bugID = 1; bug.availableInDemo = true; bug.RepathMax = 3;
+            bug.bugPrefab = Host.Prefab("Ladybug", go => { go.AddComponent<BoxCollider>(); go.AddComponent<Animator>(); });
+            var bugs = ScriptableObject.CreateInstance<BugCategory>();
+            bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug };
+            var collector = ScriptableObject.CreateInstance<BugCollector>();
+            collector.allBugs.Add(bug);
+
+            // Fishing: the manager with its catch catalogue and reveal card, the rod view, the pond.
+            var fishing = new GameObject("FishingManager");
+            var reveal = fishing.AddComponent<FishRevealSystem>();
+            reveal.fishList = new List<FishVarietiesManager> { fish };
+            var manager = fishing.AddComponent<FishingManager>();
+            manager.catchCatalog = reveal;
+            manager.FishRevealMenu = NatureUi("FishRevealMenu", HudCanvas != null ? HudCanvas.transform : null);
+            foreach (var part in new[] { "BackCard", "SunRays" }) NatureUi(part, manager.FishRevealMenu.transform).AddComponent<Image>();
+            manager.FishRevealMenu.SetActive(false);
+            manager.FishRevealAnim = manager.FishRevealMenu.AddComponent<Animator>();
+            manager.baitPrefabs = new[] { Host.Prefab("Bobber", go =>
+            {
+                go.AddComponent<SphereCollider>(); go.AddComponent<Rigidbody>(); go.AddComponent<LineRenderer>();
+                go.AddComponent<BobberController>();
+            }) };
+            manager.splashFX = new GameObject("SplashFX"); manager.splashFX.SetActive(false);
+            manager.nibbleFX = new GameObject("NibbleFX"); manager.nibbleFX.SetActive(false);
+            // The rod view is the prefab the cards part instantiates when the rod card is used.
+            var rodPrefab = Host.Prefab("FishingRod", go =>
+            {
+                var rod = go.AddComponent<FishingRod>();
+                rod.animator = go.AddComponent<Animator>();
+                rod.lineSpawnPoint = new GameObject("Line Spawn").transform; rod.lineSpawnPoint.SetParent(go.transform, false);
+                NatureUi("Cast Power", go.transform).AddComponent<Slider>();
+                rod.FishingTimerObj = NatureUi("FishingTimer", go.transform);
+                rod.progressBar = rod.FishingTimerObj.AddComponent<Slider>();
+                rod.bubble = NatureUi("Bubble", rod.FishingTimerObj.transform).AddComponent<Image>();
+                rod.FishingTimerObj.SetActive(false);
+            });
+            var pond = new GameObject("Pond") { tag = "WaterPoint" };
+            pond.transform.position = new Vector3(0f, 0f, 20f);
+            pond.AddComponent<BoxCollider>().isTrigger = true;
+            pond.GetComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+            pond.AddComponent<FishingWaterZone>().habitat = FishVarietiesManager.Habitat.Pond;
+            pond.AddComponent<PondFishSchools>().schoolCenters = new[] { pond.transform.position };
+
+            // Bugs: the spawner, the player's catch detector, and the meadow's bugs on core's zones.
+            var spawner = new GameObject("BugSpawnManager").AddComponent<BugSpawnManager>();
+            spawner.lightingManagerScript = Object.FindAnyObjectByType<lightingManager>();
+            var detector = (Player != null ? Player : new GameObject("PlayerBugDetector")).AddComponent<PlayerBugDetector>();
+            detector.bugCollector = collector;
+            foreach (var zone in Object.FindObjectsByType<ZoneTrigger>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (zone.BugCategory == null) zone.BugCategory = bugs;
+
+            // The field guide: the book and its spreads, the card vault, the gallery and the camera.
+            // systemManager shows the book by switching on the view above the book's canvas.
+            var view = new GameObject("FieldGuideView");
+            var guideCanvas = NatureUi("FieldGuideCanvas", view.transform).AddComponent<Canvas>();
+            var book = NatureUi("FieldGuide", guideCanvas.transform);
+            var nav = book.AddComponent<FieldGuideNav>();
+            var spreadBook = book.AddComponent<GuidebookSpreadBook>();
+            nav.fieldGuideAnimator = book.AddComponent<Animator>();
+            nav.spreadBook = spreadBook;
+            var spreads = new List<GuidebookSpreadBook.Spread>();
+            foreach (GuidebookSection section in System.Enum.GetValues(typeof(GuidebookSection)))
+            {
+                var root = NatureUi(section + " Spread", book.transform);
+                var spread = new GuidebookSpreadBook.Spread { section = section, root = root,
+                    left = NatureUi("Left Page", root.transform).transform, right = NatureUi("Right Page", root.transform).transform };
+                // Each page is drawn by its own canvas, titled by its section information.
+                foreach (var page in new[] { spread.left, spread.right })
+                    NatureUi("Section information", NatureUi("Page Canvas", page).AddComponent<Canvas>().transform).AddComponent<TextMeshProUGUI>();
+                spreads.Add(spread);
+            }
+            spreadBook.spreads = spreads.ToArray();
+            NatureUi("Front Cover (Pivot)", NatureUi("Covers", book.transform).transform);
+            var music = spreadBook.spreads[(int)GuidebookSection.Music].left;
+            var settings = spreadBook.spreads[(int)GuidebookSection.Settings].left;
+            nav.SettingsMainSelectPanel = NatureUi("Settings Menu", settings);
+            nav.SettingsMenu = new List<GameObject>();
+            foreach (var entry in new[] { "Music", "Controls", "Language", "Quit", "Home" }) nav.SettingsMenu.Add(NatureUi(entry, nav.SettingsMainSelectPanel.transform));
+            nav.SettingsMusicPanel = NatureUi("Music Panel", music);
+            nav.MusicSubMenuOptions = new List<GameObject>();
+            foreach (var entry in new[] { "Master -", "Master +", "Background -", "Background +", "SFX -", "SFX +", "Back" }) nav.MusicSubMenuOptions.Add(NatureUi(entry, nav.SettingsMusicPanel.transform));
+            nav.MasterMusicSlider = NatureUi("Master Volume", music).AddComponent<Slider>();
+            nav.BackgroundMusicSlider = NatureUi("Background Volume", music).AddComponent<Slider>();
+            nav.SFXMusicSlider = NatureUi("SFX Volume", music).AddComponent<Slider>();
+            foreach (var slider in new[] { nav.MasterMusicSlider, nav.BackgroundMusicSlider, nav.SFXMusicSlider }) slider.maxValue = 20f;
+            nav.MainMenu = new List<GameObject>();
+            foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Settings" }) nav.MainMenu.Add(NatureUi(entry, spreadBook.spreads[0].left));
+            // The quest page lists the rows of story's quest log and details the selected one.
+            var questPage = spreadBook.spreads[(int)GuidebookSection.Quests];
+            var questLog = Object.FindAnyObjectByType<UI_QuestLog>(FindObjectsInactive.Include);
+            nav.questParent = nav.questContent = questLog != null ? questLog.listTransform : NatureUi("Quest List", questPage.left).GetComponent<RectTransform>();
+            nav.questDetailsScript = questPage.right.gameObject.AddComponent<QuestDetails>();
+            nav.questPhoto = NatureUi("Quest Photo", questPage.right).AddComponent<Image>();
+            nav.questTotalCount = NatureUi("Quest Count", questPage.left).AddComponent<TextMeshProUGUI>();
+            nav.trashConfirmHUD = NatureUi("TrashConfirm", book.transform); nav.trashConfirmHUD.SetActive(false);
+            nav.galleryMenu = new List<GameObject>();
+            nav.galleryPhotoLabels = new List<TextMeshProUGUI>();
+            var photography = new GameObject("Photography");
+            var photos = photography.AddComponent<PolaroidPhotoManager>();
+            var camera = photography.AddComponent<PhotographyLogic>();
+            var galleryPage = spreadBook.spreads[(int)GuidebookSection.Gallery].left;
+            for (int i = 0; i < 6; i++)
+            {
+                var frame = NatureUi("Polaroid " + i, galleryPage);
+                NatureUi("Tape", frame.transform);
+                var card = NatureUi("Card", frame.transform);
+                camera.galleryDisplayPoints.Add(NatureUi("Photo", card.transform).AddComponent<Image>());
+                NatureCaption(card.transform);
+                nav.galleryMenu.Add(NatureUi("Highlight " + i, frame.transform));
+                nav.galleryPhotoLabels.Add(NatureUi("Number", frame.transform).AddComponent<TextMeshProUGUI>());
+            }
+            nav.totalPhotoCount = NatureUi("Total Photos", galleryPage).AddComponent<TextMeshProUGUI>();
+            nav.pageCount1 = NatureUi("Left Page Number", galleryPage).AddComponent<TextMeshProUGUI>();
+            nav.pageCount2 = NatureUi("Right Page Number", galleryPage).AddComponent<TextMeshProUGUI>();
+            // The camera's alert bubble and shot counter sit on the HUD.
+            var hudRoot = HudCanvas != null ? HudCanvas.transform : photography.transform;
+            camera.emptyPhotoAlert = NatureUi("Photo Alert", hudRoot);
+            camera.emptyPhotoAlertLabel = NatureUi("Label", camera.emptyPhotoAlert.transform).AddComponent<TextMeshProUGUI>();
+            camera.emptyPhotoAlert.SetActive(false);
+            camera.photoHUDCount = NatureUi("Photo Count", hudRoot).AddComponent<TextMeshProUGUI>();
+            camera.galleryPhotoHUD = NatureUi("GalleryPhotoHUD", book.transform);
+            var viewer = NatureUi("Viewer", camera.galleryPhotoHUD.transform);
+            camera.EnlargedPhoto = NatureUi("Enlarged Photo", viewer.transform).AddComponent<Image>();
+            NatureCaption(viewer.transform);
+            camera.galleryPhotoHUD.AddComponent<GalleryWallPinMenu>();
+            camera.galleryPhotoHUD.SetActive(false);
+            camera.FieldGuideNavScript = nav;
+            NatureSet(camera, "PolaroidPhotoManager", photos);
+            nav.PhotographyLogicScript = camera;
+            nav.PolaroidPhotoManagerScript = photos;
+            nav.cardVaultScript = book.AddComponent<FieldGuideCardVaultLogic>();
+            nav.cardCollectionLogicScript = book.AddComponent<cardCollectionLogic>();
+            nav.systemManagerScript = camera.systemManagerScript = Object.FindAnyObjectByType<systemManager>();
+            nav.ActionMapManagerScript = Object.FindAnyObjectByType<ActionMapManager>();
+            nav.HUDLogicScript = Object.FindAnyObjectByType<HUDLogic>();
+            nav.HelpOverLayLogicScript = Object.FindAnyObjectByType<HelpOverLayLogic>();
+            nav.CardHandsAnimationLogicScript = Object.FindAnyObjectByType<CardHandsAnimationLogic>();
+            foreach (var root in new[] { fishing, pond, spawner.gameObject, view, photography, rodPrefab, manager.baitPrefabs[0] }) NatureSerialized(root);
+            view.SetActive(false);
+
+            // What the other parts' scene objects held of this part.
+            var system = nav.systemManagerScript;
+            if (system != null) { system.FieldGuideNavScript = nav; system.PhotographyLogicScript = camera; }
+            var defaultNav = Object.FindAnyObjectByType<defaultMapNav>();
+            if (defaultNav != null) defaultNav.FishRevealSystemScript = reveal;
+            var cards = Object.FindAnyObjectByType<cardActionsLogic>();
+            if (cards != null && (cards.FishingRod == null || cards.FishingRod.GetComponent<FishingRod>() == null)) cards.FishingRod = rodPrefab;
+            var tools = Object.FindAnyObjectByType<ToolSystem>();
+            if (tools != null) { tools.PhotographyLogicScript = camera; tools.RockBugCollection = collector; }
+            var hud = Object.FindAnyObjectByType<mainHUDAnimationLogic>();
+            if (hud != null) hud.PhotographyLogicScript = camera;
+            var hands = Object.FindAnyObjectByType<CardHandsAnimationLogic>();
+            if (hands != null) hands.PhotographyLogicScript = camera;
+
+            if (PlayerInput != null)
+            {
+                InputDriver.Wire(PlayerInput, "FieldGuideMap", nav);
+                InputDriver.Wire(PlayerInput, "FieldGuideMap/Backward", nav.OnBack);
+                InputDriver.Wire(PlayerInput, "FieldGuideMap/HomePage", nav.OnReturnHome);
+                InputDriver.Wire(PlayerInput, "CameraMap", camera);
+            }
+        }
+
+        static GameObject NatureUi(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(300f, 300f);
+            return go;
+        }
+
+        static void NatureCaption(Transform card)
+        {
+            var paper = NatureUi("Polaroid Caption Paper", card);
+            NatureUi("Photo Caption", paper.transform).AddComponent<TextMeshProUGUI>();
+        }
+
+        // Unity deserializes a scene component's serialized lists, arrays and strings as empty, never null.
+        static void NatureSerialized(GameObject root)
+        {
+            foreach (var component in root.GetComponentsInChildren<MonoBehaviour>(true))
+                for (var type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (field.GetValue(component) != null || field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)) continue;
+                        var kind = field.FieldType;
+                        if (kind == typeof(string)) field.SetValue(component, "");
+                        else if (kind.IsArray) field.SetValue(component, System.Array.CreateInstance(kind.GetElementType(), 0));
+                        else if (kind.IsGenericType && kind.GetGenericTypeDefinition() == typeof(List<>)) field.SetValue(component, System.Activator.CreateInstance(kind));
+                    }
+        }
+
+        static void NatureSet(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+}

@@ -1,0 +1,228 @@
+// The Main scene's story part: Cecil (NPC, mover, quest giver), the dialogue HUD and manager, the
+// tutorial managers, the walkie-talkie, the quest managers and log, mail and the letter table, the
+// help sign, the look-at raycaster and the compass, with the references the scene held.
+using System.Collections.Generic;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildStory()
+        {
+            Transform hud = HudCanvas != null ? HudCanvas.transform : new GameObject("Story Canvas", typeof(RectTransform), typeof(Canvas)).transform;
+
+            // Cecil: the tutorial's guide, with his story, waypoints and tutorial quests.
+            var cecilData = ScriptableObject.CreateInstance<NPCDialogueData>();
+            cecilData.name = cecilData.npcName = cecilData.saveId = "Cecil";
+            cecilData.NPCInkStoryJson = Resources.Load<TextAsset>("Story/Cecil");
+            var cecil = new GameObject("Cecil") { tag = "NPC" };
+            cecil.transform.position = new Vector3(6f, 0f, 6f);
+            cecil.AddComponent<CapsuleCollider>();
+            cecil.AddComponent<NavMeshAgent>();
+            var mover = cecil.AddComponent<NPCMoveTest>();
+            StorySet(mover, "NPCAnim", cecil.AddComponent<Animator>());
+            int w = 0;
+            foreach (var field in new[] { "GardenPoint", "StartBeachPoint", "DockStationPoint", "BaseStairsPoint", "TopStairsPoint",
+                "MainWorldStartPoint", "PlayerCampPoint", "CampPondPoint", "CampBasePoint", "FirePitBasePoint" })
+            {
+                var point = new GameObject(field.Replace("Point", "WP")).transform;
+                point.position = new Vector3(10f * (w % 5), 0f, 12f * (w++ / 5) - 6f);
+                StorySet(mover, field, point);
+            }
+            cecil.AddComponent<NPCSharedLogic>().dialogueData = cecilData;
+            var giver = cecil.AddComponent<QuestGiver>();
+            giver.quests = new List<QuestEntry>
+            {
+                new QuestEntry { quest = StoryQuest("Gather mushrooms", "Mushroom", 3) },
+                new QuestEntry { quest = StoryQuest("Pick berries", "Berry", 3) },
+                new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:34", 1) },
+            };
+
+            // Dialogue: the HUD bubble with portrait, name, text and choices.
+            var dialogueHud = StoryUi("Dialogue HUD", hud);
+            var bubble = StoryUi("Background", dialogueHud.transform);
+            bubble.AddComponent<Image>();
+            var dialogue = new GameObject("DialogueManager").AddComponent<DialogueManager>();
+            dialogue.DialogHUDAnimator = dialogueHud.AddComponent<Animator>();
+            dialogue.dialogueText = StoryText("Dialogue Text", bubble.transform);
+            dialogue.npcNameText = StoryText("NPC Name", bubble.transform);
+            dialogue.DialogSignMainContainer = StoryUi("Dialogue Sign", dialogueHud.transform);
+            var character = StoryUi("Character", dialogue.DialogSignMainContainer.transform);
+            StorySet(dialogue, "DialogShowRadioSign", StoryUi("Radio Sign", dialogue.DialogSignMainContainer.transform));
+            StorySet(dialogue, "DialogSignLocationNote", StoryUi("Location Note", dialogue.DialogSignMainContainer.transform));
+            StorySet(dialogue, "DialogSignCharacterMaster", character);
+            dialogue.NPCHead = StoryUi("Head", character.transform).AddComponent<Image>();
+            dialogue.NPCBody = StoryUi("Body", character.transform).AddComponent<Image>();
+            dialogue.NPCArm = StoryUi("Arm", character.transform).AddComponent<Image>();
+            dialogue.NPCArmBack = StoryUi("Arm Back", character.transform).AddComponent<Image>();
+            dialogue.choicesContainer = StoryUi("Choices", bubble.transform).transform;
+            dialogue.choiceButtonPrefab = Host.Prefab("Dialogue Choice", go =>
+            {
+                go.AddComponent<RectTransform>(); go.AddComponent<Image>(); go.AddComponent<Button>();
+                StoryText("Label", go.transform);
+            });
+            StorySet(dialogue, "cecilMover", mover);
+            dialogue.tutorialBlock1 = new GameObject("Mushroom Wall", typeof(BoxCollider));
+            dialogue.tutorialBlock2 = new GameObject("Berry Wall", typeof(BoxCollider));
+            dialogue.playerBaseCampBlocker = new GameObject("Camp Boundary", typeof(BoxCollider));
+            InputDriver.Wire(PlayerInput, "DialogueMap", dialogue);
+            InputDriver.Wire(PlayerInput, "DialogueMap/ContinueStory", dialogue.OnSelectOrAdvance);
+
+            // Tutorial: the boat-to-camp flow, the land hints and the story phase.
+            var tutorial = new GameObject("TutorialDialogueManager").AddComponent<TutorialDialogueManager>();
+            tutorial.NPCCecil = cecil.transform;
+            StorySet(tutorial, "CecilStoryLine", cecilData);
+            tutorial.cabinLock = new GameObject("Cabin Lock", typeof(BoxCollider));
+            tutorial.tutorialCardHUD = StoryUi("Tutorial Card HUD", hud);
+            tutorial.suitCaseAnimator = new GameObject("Suitcase").AddComponent<Animator>();
+            tutorial.suitCaseItemsAnimator = new GameObject("Suitcase Items").AddComponent<Animator>();
+            foreach (var field in new[] { "shoreTeleportPoint", "baseCampTeleportPoint", "activityPointTeleportPoint" })
+                StorySet(tutorial, field, new GameObject(field).transform);
+            tutorial.skipTutorialHUD = StoryUi("Skip Tutorial HUD", hud);
+            InputDriver.Wire(PlayerInput, "DefaultMap/OnHoldTutorial", tutorial.OnHoldTutorial);
+            var land = tutorial.gameObject.AddComponent<LandTutorialManager>();
+            StorySet(land, "cecilStory", cecilData);
+            land.messages = new List<string> { "Talk to Cecil.", "Gather three mushrooms.", "Pick three berries.",
+                "Bring the berries to Cecil.", "Meet Cecil at camp.", "Wait for night.", "Sleep in your tent.",
+                "Craft at your table.", "Return to Cecil at your camp.", "Unpack your suitcase." };
+            new GameObject("MainStoryManager").AddComponent<MainStoryManager>();
+            var checklist = StoryUi("Tutorial Checklist", hud).AddComponent<TutorialCollectionChecklist>();
+            checklist.panel = StoryUi("Checklist Panel", checklist.transform);
+            checklist.heading = StoryText("Heading", StoryUi("Heading Tape", checklist.panel.transform).transform);
+            var rows = new List<TutorialCollectionChecklist.Row>();
+            for (int i = 0; i < 4; i++)
+            {
+                var row = StoryUi("Row " + i, checklist.panel.transform);
+                rows.Add(new TutorialCollectionChecklist.Row { root = row, icon = StoryUi("Icon", row.transform).AddComponent<Image>(),
+                    itemName = StoryText("Name", row.transform), count = StoryText("Count", row.transform) });
+            }
+            checklist.rows = rows.ToArray();
+            checklist.boatItems = new TutorialCollectionChecklist.BoatItem[0];
+            checklist.steps = new[] { new TutorialCollectionChecklist.QuestStep { quest = giver.quests[0].quest, fromStoryProgress = 1, untilStoryProgress = 2 },
+                new TutorialCollectionChecklist.QuestStep { quest = giver.quests[1].quest, fromStoryProgress = 2, untilStoryProgress = 4 } };
+            checklist.cecil = cecilData;
+            checklist.tutorial = tutorial;
+            checklist.tools = Object.FindAnyObjectByType<ToolSystem>();
+
+            // Radio: the walkie-talkie with its story library.
+            var radio = new GameObject("WalkieTalkieManager");
+            var library = radio.AddComponent<WalkieTalkieStoryLibrary>();
+            library.incomingStory = library.outgoingStory = Resources.Load<TextAsset>("IslandJourney/CecilMainCards");
+            var walkie = radio.AddComponent<WalkieTalkieManager>();
+            walkie.heldCard = StoryUi("Held Walkie", hud);
+            walkie.heldCardImage = walkie.heldCard.AddComponent<Image>();
+            walkie.heldCard.SetActive(false);
+
+            // Quests: the manager, the log and its page, and the update alert.
+            var quests = new GameObject("Quests");
+            quests.AddComponent<QuestManager>();
+            quests.AddComponent<QuestLog>();
+            quests.AddComponent<DeadFoliageManager>();
+            var alert = quests.AddComponent<QuestAlertLogic>();
+            alert.QuestDropDownIcon = StoryUi("Quest Dropdown Icon", hud).AddComponent<Image>();
+            StorySet(alert, "QuestAlertTxt", StoryText("Quest Alert", hud));
+            var page = StoryUi("Quest Log Page", hud);
+            var log = page.AddComponent<UI_QuestLog>();
+            log.listTransform = StoryUi("Quest List", page.transform).GetComponent<RectTransform>();
+            log.questInListPrefab = Host.Prefab("Quest Row", go =>
+            {
+                go.AddComponent<RectTransform>(); go.AddComponent<Button>();
+                var entry = go.AddComponent<QuestLogEntry>();
+                entry.questNameLabel = StoryText("Name", go.transform);
+                entry.questDescriptionLabel = StoryText("Reward", go.transform);
+            });
+            log.questNameText = StoryText("Quest Name", page.transform);
+            log.shortDescriptionText = StoryText("Short Description", page.transform);
+            log.longDescriptionText = StoryText("Long Description", page.transform);
+            log.coinReward = StoryText("Coins", page.transform);
+            log.NPCName = StoryText("Giver", page.transform);
+            page.SetActive(false);
+
+            // Mail: the letter table with its HUD, the mailbox, and the help sign.
+            var table = new GameObject("Letter Table", typeof(BoxCollider));
+            var letters = table.AddComponent<LetterTableManager>();
+            letters.LetterTableHUD = StoryUi("Letter Table HUD", hud);
+            letters.LetterTableAnim = letters.LetterTableHUD.AddComponent<Animator>();
+            letters.senderLabel = StoryText("Sender", letters.LetterTableHUD.transform);
+            letters.bodyLabel = StoryText("Body", letters.LetterTableHUD.transform);
+            letters.signOffLabel = StoryText("Sign Off", letters.LetterTableHUD.transform);
+            letters.pageIndicator = StoryText("Page", letters.LetterTableHUD.transform);
+            letters.approvalSign = StoryUi("Approval Sign", letters.LetterTableHUD.transform);
+            letters.Stickers = StoryUi("Stickers", letters.LetterTableHUD.transform);
+            letters.allLetters = new List<LetterSO>();
+            letters.LetterTableHUD.SetActive(false);
+            InputDriver.Wire(PlayerInput, "LetterMap", letters);
+            var mailbox = new GameObject("Mailbox", typeof(BoxCollider));
+            new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
+            mailbox.AddComponent<MailboxFlap>();
+            var mail = mailbox.AddComponent<MailSystemInteractions>();
+            mail.mailboxData = ScriptableObject.CreateInstance<MailBoxSO>();
+            mail.mailboxAnimator = mailbox.AddComponent<Animator>();
+            var sign = new GameObject("Help Sign") { tag = "HelpSign" }.AddComponent<HelpSign>();
+            sign.gameObject.AddComponent<BoxCollider>();
+            sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
+            sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };
+            sign.signPanel = StoryUi("Help Sign Panel", hud);
+            sign.DialogButtonContainer = StoryUi("Dialog Buttons", sign.signPanel.transform);
+            sign.helpDialogButtonContainer = StoryUi("Help Buttons", sign.signPanel.transform);
+            sign.signPanel.SetActive(false);
+
+            // Looking and locating: the raycaster, the compass and Cecil's breadcrumbs.
+            var look = new GameObject("RaycastShowAlert").AddComponent<RaycastShowAlert>();
+            StorySet(look, "interactableLayers", (LayerMask)~0);
+            var compass = StoryUi("NPC Compass", hud).AddComponent<NPCCompassBar>();
+            compass.player = Player != null ? Player.transform : null;
+            compass.playerCamera = MainCamera != null ? MainCamera.transform : null;
+            compass.npcTarget = cecil.transform;
+            compass.marker = StoryUi("Marker", compass.transform).GetComponent<RectTransform>();
+            checklist.raycast = look;
+
+            // The broken bridge Cecil asks the player to survey, with its three marked viewpoints.
+            var bridge = new GameObject("Broken Bridge").AddComponent<BridgeSurveySubject>();
+            bridge.transform.position = new Vector3(-40f, 2f, 0f);
+            bridge.featurePointsLocal = new[] { new Vector3(-6f, 0f, 0f), new Vector3(6f, 0f, 0f) };
+            var views = new[] { BridgeSurveyQuest.View.Opposite, BridgeSurveyQuest.View.Below, BridgeSurveyQuest.View.Side };
+            bridge.photoPoints = new BridgeSurveyPoint[views.Length];
+            for (int i = 0; i < views.Length; i++)
+            {
+                var point = new GameObject(views[i] + " Viewpoint").AddComponent<BridgeSurveyPoint>();
+                point.transform.position = bridge.transform.position + new Vector3(-12f, -2f, 12f * (i - 1));
+                point.view = views[i];
+                point.marker = new GameObject("Dashed Circle");
+                point.marker.transform.SetParent(point.transform, false);
+                bridge.photoPoints[i] = point;
+            }
+            var crumbs = new GameObject("NPCBreadCrumb").AddComponent<NPCBreadCrumb>();
+            StorySet(crumbs, "breadcrumbPrefab", Host.Prefab("Footprint"));
+            StorySet(crumbs, "markerPrefab", Host.Prefab("Trail Marker"));
+        }
+
+        static QuestSO StoryQuest(string name, string item, int amount)
+        {
+            var quest = ScriptableObject.CreateInstance<QuestSO>();
+            quest.name = quest.questName = name;
+            quest.QuestGiverName = "Cecil";
+            StorySet(quest, "rewardId", "Tutorial." + item);
+            quest.requirements.Add(new QuestRequirement { itemId = item, requirementName = name, requiredAmount = amount });
+            return quest;
+        }
+
+        static GameObject StoryUi(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static TextMeshProUGUI StoryText(string name, Transform parent) => StoryUi(name, parent).AddComponent<TextMeshProUGUI>();
+
+        static void StorySet(object target, string name, object value) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+    }
+}

@@ -1,0 +1,214 @@
+// The Main scene's world part: the player on the island's terrain, the tool system with its tools,
+// the HUD and help bar, the weather, the map, and a tree, a rock, bamboo and a garden plot to work on.
+using System.Collections.Generic;
+using TMPro;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+
+namespace GameStart
+{
+    public static partial class Scenes
+    {
+        static partial void BuildWorld()
+        {
+            var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
+            var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
+            var notifications = Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include);
+            var lighting = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
+            var sounds = Object.FindAnyObjectByType<soundManager>(FindObjectsInactive.Include);
+            Transform hudRoot = HudCanvas != null ? HudCanvas.transform : new GameObject("World HUD", typeof(RectTransform), typeof(Canvas)).transform;
+
+            // The ground: a 200 m terrain with grass and the dirt layer that resource paint uses.
+            var terrainObject = new GameObject("Terrain");
+            terrainObject.transform.position = new Vector3(-100f, 0f, -100f);
+            var data = new TerrainData { size = new Vector3(200f, 20f, 200f), alphamapResolution = 257 };
+            data.terrainLayers = new[] { new TerrainLayer { name = "Grass-Default" }, new TerrainLayer { name = "Dirt-Default" } };
+            var terrain = terrainObject.AddComponent<Terrain>();
+            terrain.terrainData = data;
+            terrainObject.AddComponent<TerrainCollider>().terrainData = data;
+            new GameObject("Foliage Wind").AddComponent<FoliageWindSettings>();
+
+            // The player: controller, movement, loot magnet and swim wake; the first-person camera.
+            Player = new GameObject("Player") { tag = "Player" };
+            Player.transform.position = new Vector3(0f, 1f, 0f);
+            Player.AddComponent<CharacterController>();
+            var cameraRig = new GameObject("Player Camera");
+            cameraRig.transform.SetParent(Player.transform, false);
+            cameraRig.AddComponent<CinemachineCamera>();
+            cameraRig.AddComponent<CinemachineInputAxisController>();
+            var holdPoint = new GameObject("Hold Point").transform;
+            holdPoint.SetParent(cameraRig.transform, false);
+            holdPoint.localPosition = new Vector3(0f, -0.3f, 1.2f);
+            var movement = Player.AddComponent<playerMovement>();
+            movement.Player = Player.transform;
+            movement.splashPrefab = Host.Prefab("Splash", go => { });
+            var magnet = Player.AddComponent<magnetic>();
+            magnet.NotificationManagerScript = notifications;
+            magnet.validTags = new List<string> { "Loot" };
+            Player.AddComponent<SwimmingWake>().ripplePrefab = Host.Prefab("Ripple", go => { });
+
+            // The HUD: side and bottom panels with the three widget slots, and the help bar.
+            var left = WorldUi("Left HUD", hudRoot);
+            var right = WorldUi("Right HUD", hudRoot);
+            var bottom = WorldUi("Bottom HUD", hudRoot);
+            var widgetBar = WorldUi("Widget Bar", bottom.transform);
+            WorldUi("Background", widgetBar.transform).AddComponent<Image>();
+            var hud = hudRoot.gameObject.AddComponent<HUDLogic>();
+            hud.ActionMapManagerScript = actionMaps;
+            hud.LeftHUD = left; hud.RightHUD = right; hud.BottomHUD = bottom;
+            hud.widgetSlot1 = WorldUi("Widget 1", widgetBar.transform).AddComponent<Image>();
+            hud.widgetSlot2 = WorldUi("Widget 2", widgetBar.transform).AddComponent<Image>();
+            hud.widgetSlot3 = WorldUi("Widget 3", widgetBar.transform).AddComponent<Image>();
+            hud.widget1TextObj = WorldUi("Widget 1 Text", widgetBar.transform);
+            hud.widget1Text = hud.widget1TextObj.AddComponent<TextMeshProUGUI>();
+            hud.widget2TextObj = WorldUi("Widget 2 Text", widgetBar.transform);
+            hud.widget2Text = hud.widget2TextObj.AddComponent<TextMeshProUGUI>();
+            hud.widget3TextObj = WorldUi("Widget 3 Text", widgetBar.transform);
+            hud.widget3Text = hud.widget3TextObj.AddComponent<TextMeshProUGUI>();
+            hud.toolDurabilityLabelGO = WorldUi("Tool Durability", widgetBar.transform);
+            hud.toolDurabilityLabel = hud.toolDurabilityLabelGO.AddComponent<TextMeshProUGUI>();
+            var help = hudRoot.gameObject.AddComponent<HelpOverLayLogic>();
+            help.HUDLogicScript = hud;
+            hud.HelpOverLayLogicScript = help;
+            help.widgetHelpLabel1 = WorldUi("Help 1", bottom.transform).AddComponent<TextMeshProUGUI>();
+            help.widgetHelpLabel2 = WorldUi("Help 2", bottom.transform).AddComponent<TextMeshProUGUI>();
+            help.widgetHelpLabel3 = WorldUi("Help 3", bottom.transform).AddComponent<TextMeshProUGUI>();
+            help.widgetAction1 = help.widgetHelpLabel1.gameObject;
+            help.widgetAction2 = help.widgetHelpLabel2.gameObject;
+            help.widgetAction3 = help.widgetHelpLabel3.gameObject;
+            hudRoot.gameObject.AddComponent<mainHUDAnimationLogic>();
+            movement.HUDLogicScript = hud;
+
+            // The tool system: hand interaction, the tools' prefabs, carrying and the farm plots.
+            var toolObject = new GameObject("Tool System");
+            var tools = toolObject.AddComponent<ToolSystem>();
+            var router = toolObject.AddComponent<PlayerInputRouter>();
+            var carry = toolObject.AddComponent<PushPullLogic>();
+            toolObject.AddComponent<FarmToolSystem>();
+            tools.ActionMapManagerScript = actionMaps;
+            tools.SystemManagerScript = systems;
+            tools.NotificationManagerScript = notifications;
+            tools.playerMovementScript = movement;
+            tools.holdPoint = holdPoint;
+            // Awake takes the slingshot's animator from the tool system's children.
+            WorldChild("SlingShot", toolObject.transform).AddComponent<Animator>();
+            tools.fillImage = WorldUi("Tool Fill", bottom.transform).AddComponent<Image>();
+            tools.fillSprites = new[] { WorldSprite("Fill Low"), WorldSprite("Fill Mid"), WorldSprite("Fill High") };
+            tools.HealthSlider = WorldUi("Tool Health", bottom.transform).AddComponent<Slider>();
+            tools.HealthSlider.gameObject.SetActive(false);
+            tools.axePrefab = Host.Prefab("Axe", go => go.AddComponent<Animator>().gameObject.AddComponent<useAxeTool>());
+            tools.pickAxePrefab = Host.Prefab("PickAxe", go => go.AddComponent<Animator>().gameObject.AddComponent<UsePickAxeTool>());
+            tools.shovelPrefab = Host.Prefab("Shovel", go => go.AddComponent<Animator>().gameObject.AddComponent<UseShovelTool>());
+            tools.HammerPrefab = Host.Prefab("Hammer", go => go.AddComponent<Animator>().gameObject.AddComponent<UseHammerTool>());
+            tools.waterCanPrefab = Host.Prefab("WaterCan", go => go.AddComponent<Animator>().gameObject.AddComponent<useWaterCanTool>());
+            tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go => { go.tag = "EmptyHole-Interactive"; go.AddComponent<BoxCollider>().isTrigger = true; });
+            tools.SeedPrefab = Host.Prefab("Planted Seed", go => go.AddComponent<BoxCollider>());
+            tools.poof = Host.Prefab("Poof", go => { });
+            magnet.ToolSystemScript = tools;
+            carry.Player = Player;
+            carry.holdPosition = holdPoint;
+
+            // Weather, with its fog/rain/wind objects and the day and night icons.
+            var weather = new GameObject("Weather").AddComponent<WeatherLogic>();
+            weather.LightingManagerScript = lighting;
+            weather.soundManagerScript = sounds;
+            weather.fogWeather = new GameObject("Fog"); weather.fogWeather.SetActive(false);
+            weather.rainWeather = new GameObject("Rain"); weather.rainWeather.SetActive(false);
+            weather.windWeather = new GameObject("Wind"); weather.windWeather.SetActive(false);
+            weather.dayTimeWeatherIcon = WorldUi("Day Weather", right.transform).AddComponent<Image>();
+            weather.nightTimeWeatherIcon = WorldUi("Night Weather", right.transform).AddComponent<Image>();
+
+            new GameObject("World Object Respawn").AddComponent<interactiveWorldObjRespawn>();
+            var compass = WorldUi("Map Compass", right.transform).AddComponent<MapCompassLogic>();
+            compass.player = Player.transform;
+            compass.distanceLabel = WorldUi("Distance", compass.transform).AddComponent<TextMeshProUGUI>();
+
+            // A built garden plot with its six crop spots (the farm tools plant in FarmFinalRow plots).
+            var plotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
+            plotData.lockDuration = 20f;
+            var garden = new GameObject("Garden Plot") { tag = "FarmFinalRow" };
+            garden.transform.position = new Vector3(-8f, 0f, -6f);
+            garden.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
+            var plot = garden.AddComponent<PlotFinalSetupLogic>();
+            plot.basePlotData = plotData;
+            plot.spawnPoints = new Transform[plotData.maxFill];
+            for (int i = 0; i < plot.spawnPoints.Length; i++)
+            {
+                plot.spawnPoints[i] = WorldChild("Crop Spot " + (i + 1), garden.transform).transform;
+                plot.spawnPoints[i].localPosition = new Vector3(i % 3 - 1f, 0f, i / 3 - 0.5f);
+            }
+
+            // Map pins: MapNavLogic sits on the map that core's systemManager animates.
+            MapNavLogic mapNav = null;
+            if (systems != null && systems.MapAnimator != null)
+            {
+                mapNav = systems.MapAnimator.gameObject.AddComponent<MapNavLogic>();
+                mapNav.MapPinnedPositions = new SpriteRenderer[3];
+                for (int i = 0; i < 3; i++)
+                    mapNav.MapPinnedPositions[i] = WorldChild("Map Pin " + (i + 1), mapNav.transform).AddComponent<SpriteRenderer>();
+            }
+
+            // Something to work on near the start: a tree, a rock and bamboo.
+            var tree = WorldResource("Tree", "Tree-Interactive", new Vector3(6f, 0f, 6f), tools, hud);
+            var chopCamera = WorldChild("Chop Camera", tree.transform).AddComponent<CinemachineCamera>();
+            chopCamera.gameObject.SetActive(false);
+            tree.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", tree.transform).transform, Vector3.up * 1.2f);
+            tree.AddComponent<TreeAppleDrop>();
+            WorldResource("Rock", "Rock-Interactive", new Vector3(-6f, 0f, 6f), tools, hud);
+            WorldResource("Bamboo", "Bamboo-Interactive", new Vector3(0f, 0f, 9f), tools, hud);
+
+            if (PlayerInput != null)
+            {
+                InputDriver.Wire(PlayerInput, "MoveMap", movement);
+                InputDriver.Wire(PlayerInput, "UseToolMap/UseAnyTool", router.UseAnyTool);
+                InputDriver.Wire(PlayerInput, "UseToolMap/Close", ctx => { if (ctx.performed) tools.OnClose(); });
+                InputDriver.Wire(PlayerInput, "DefaultMap", help);
+                if (mapNav != null) InputDriver.Wire(PlayerInput, "MapMap", mapNav);
+            }
+        }
+
+        static GameObject WorldUi(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static Sprite WorldSprite(string name)
+        {
+            var sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            sprite.name = name;
+            return sprite;
+        }
+
+        static GameObject WorldChild(string name, Transform parent)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud)
+        {
+            var item = ScriptableObject.CreateInstance<BreakableScriptable>();
+            item.name = name;
+            item.respawnDelay = 30f;
+            item.BrokeObject = Host.Prefab(name + " Broken", go => { });
+            item.AllRockPrefabs = new[] { Host.Prefab(name + " Regrown", go => { go.tag = tag; go.AddComponent<BoxCollider>(); }) };
+            var resource = new GameObject(name) { tag = tag };
+            resource.transform.position = position;
+            resource.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
+            var model = new GameObject("Model");
+            model.transform.SetParent(resource.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
+            model.AddComponent<MeshRenderer>();
+            var breakable = resource.AddComponent<breakableLogic>();
+            breakable.breakableItem = item;
+            breakable.ToolSystemScript = tools;
+            breakable.HUDLogicScript = hud;
+            return resource;
+        }
+    }
+}

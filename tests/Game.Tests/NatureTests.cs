@@ -1,0 +1,157 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+
+public class NatureTests
+{
+    static T Find<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
+
+    static string SavePhoto(PolaroidPhotoManager photos)
+    {
+        Assert.True(photos.TrySaveEncodedPhoto(new byte[] { 1, 2, 3 }));
+        return photos.savedPhotoPaths.Last();
+    }
+
+    [Fact]
+    public void MainHoldsTheFishingBugAndGuideObjectsAndTheRodCardEquipsTheRod()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        Assert.NotNull(FishingManager.Instance);
+        Assert.NotNull(BugSpawnManager.Instance);
+        Assert.NotNull(PlayerBugDetector.Instance);
+        Assert.Equal(FishingManager.FishingState.Idle, FishingManager.Instance.CurrentState);
+        var rod = Object.Instantiate(Find<cardActionsLogic>().FishingRod);
+        Host.Run(1);
+        Assert.Equal(FishingManager.FishingState.Equipped, FishingManager.Instance.CurrentState);
+        Assert.Same(rod.GetComponent<FishingRod>(), FishingManager.Instance.currentRod);
+    }
+
+    [Fact]
+    public void ABobberLandingOutsideTheWaterEndsTheCastWithoutWaiting()
+    {
+        TestWorld.Boot();
+        var manager = FishingManager.Instance;
+        var bobber = Object.Instantiate(manager.baitPrefabs[0], new Vector3(500f, 0f, 500f), Quaternion.identity);
+        manager.bobberInstance = bobber;
+        manager.SetState(FishingManager.FishingState.Casting);
+        manager.OnBobberHitWater(bobber.GetComponent<BobberController>());
+        Assert.NotEqual(FishingManager.FishingState.Waiting, manager.CurrentState);
+        Assert.Null(manager.ActiveFishingZone);
+    }
+
+    [Fact]
+    public void TheNibbleFishCirclesInUnderTheBobberAndLeavesOnRetreat()
+    {
+        TestWorld.Boot();
+        var bobber = Object.Instantiate(FishingManager.Instance.baitPrefabs[0]).GetComponent<BobberController>();
+        var fish = NibbleFishVisual.Begin(bobber, null);
+        Assert.Same(fish, NibbleFishVisual.Begin(bobber, null));
+        float start = Vector3.Distance(fish.transform.position, bobber.transform.position);
+        Host.Run(120);
+        Assert.True(Vector3.Distance(fish.transform.position, bobber.transform.position) < start);
+        Assert.True(fish.transform.position.y < bobber.transform.position.y);
+        fish.Retreat();
+        Host.Run(70);
+        Assert.True(fish == null);
+    }
+
+    [Fact]
+    public void ATitleTypedInTheGalleryIsSavedWithThePhotoAndWrittenOnItsCaption()
+    {
+        TestWorld.Boot();
+        var photos = Find<PolaroidPhotoManager>();
+        var nav = Find<FieldGuideNav>();
+        string path = SavePhoto(photos);
+        var caption = nav.PhotographyLogicScript.EnlargedPhoto.transform.parent.Find("Polaroid Caption Paper/Photo Caption").GetComponent<TMP_Text>();
+        PhotoTitleEditor.SetCaption(nav.PhotographyLogicScript.EnlargedPhoto, photos, path);
+        Assert.Equal("TAP TO REVEAL!", caption.text);
+        Assert.True(photos.TryDevelopPhoto(path));
+
+        var editor = PhotoTitleEditor.Ensure(nav);
+        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
+        editor.BeginEditing();
+        Assert.True(editor.IsEditing);
+        var hud = nav.PhotographyLogicScript.galleryPhotoHUD;
+        hud.GetComponentInChildren<TMP_InputField>(true).text = "  Pond at dawn\t";
+        hud.GetComponentsInChildren<Button>(true).First(b => b.name == "Save").onClick.Invoke();
+
+        Assert.False(editor.IsEditing);
+        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
+        PhotoTitleEditor.SetCaption(nav.PhotographyLogicScript.EnlargedPhoto, photos, path);
+        Assert.Equal("Pond at dawn", caption.text);
+        photos.LoadPhotoPaths();
+        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
+
+        // Cancel leaves the saved title alone.
+        editor.BeginEditing();
+        hud.GetComponentInChildren<TMP_InputField>(true).text = "Other";
+        editor.Cancel();
+        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
+    }
+
+    [Fact]
+    public void APinnedPhotoHangsOnTheChosenWallLeavesTheGalleryAndComesBackWhenTakenDown()
+    {
+        TestWorld.Boot();
+        var photos = Find<PolaroidPhotoManager>();
+        var nav = Find<FieldGuideNav>();
+        string first = SavePhoto(photos), second = SavePhoto(photos);
+        var menu = nav.PhotographyLogicScript.galleryPhotoHUD.GetComponent<GalleryWallPinMenu>();
+
+        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
+        menu.Open();
+        Assert.True(menu.IsChoosingSlot);
+        menu.Navigate(1);
+        menu.SelectFocused();
+        Assert.False(menu.IsChoosingSlot);
+        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
+        Assert.Equal(new[] { second }, photos.GalleryPhotoPaths);
+
+        // The second photo goes on the right wall too: the first moves nowhere, it returns to the gallery.
+        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
+        menu.Open();
+        menu.Navigate(1);
+        menu.SelectFocused();
+        Assert.Equal(second, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
+        Assert.Equal(new[] { first }, photos.GalleryPhotoPaths);
+
+        // Choosing the wall a hanging photo is on takes it down.
+        menu.OpenExisting();
+        menu.SelectFocused();
+        Assert.Equal("", CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
+        Assert.Equal(2, photos.GalleryPhotoPaths.Count);
+        menu.OpenExisting();
+        Assert.False(menu.IsChoosingSlot);
+    }
+
+    [Fact]
+    public void TheStickerRevealShowsUntilDismissed()
+    {
+        TestWorld.Boot();
+        var reveal = Find<FieldGuideNav>().gameObject.AddComponent<CollectionStickerReveal>();
+        Transform drawnInto = null;
+        reveal.Show(null, null, parent => drawnInto = parent, "Ladybug ×1", null);
+        Assert.True(CollectionStickerReveal.IsShowing);
+        Assert.NotNull(drawnInto);
+        Assert.Equal("Ladybug ×1", drawnInto.parent.Find("Name").GetComponent<TMP_Text>().text);
+        CollectionStickerReveal.DismissCurrent();
+        Assert.False(CollectionStickerReveal.IsShowing);
+    }
+
+    [Fact]
+    public void TheStickerCutLineSurroundsTheArtworkWithADashedOutline()
+    {
+        TestWorld.Boot();
+        var outline = new GameObject("Cut line", typeof(RectTransform)).AddComponent<GuidebookStickerOutline>();
+        var texture = new Texture2D(10, 10);
+        var sprite = Sprite.Create(texture, new Rect(0, 0, 10, 10), new Vector2(0.5f, 0.5f), 1f);
+        var art = outline.SetArtwork(new[] { sprite }, new[] { Matrix4x4.identity }, new Vector2(20f, 0f));
+        // The hull of a square sprite is its four corners, pushed out past them.
+        Assert.Equal(4, art.points.Length);
+        Assert.All(art.points, p => Assert.True(Mathf.Abs(p.x - 20f) > 5f && Mathf.Abs(p.y) > 5f));
+    }
+}

@@ -1,0 +1,205 @@
+using System.Linq;
+using GameStart;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityStandIn;
+using Xunit;
+
+public class WorldTests
+{
+    // The boat wake-up intro holds the player still until the screen has opened (at most ~9 s).
+    const int WakeUpFrames = 600;
+
+    static breakableLogic Resource(string tag) =>
+        Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(b => b.CompareTag(tag));
+
+    static float DirtAt(Vector3 world)
+    {
+        Terrain terrain = Terrain.activeTerrain;
+        TerrainData data = terrain.terrainData;
+        Vector3 local = world - terrain.transform.position;
+        int x = Mathf.RoundToInt(local.x / data.size.x * (data.alphamapWidth - 1));
+        int y = Mathf.RoundToInt(local.z / data.size.z * (data.alphamapHeight - 1));
+        return data.GetAlphamaps(x, y, 1, 1)[0, 0, 1];
+    }
+
+    [Fact]
+    public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        Assert.Same(Scenes.Player, playerMovement.Instance.gameObject);
+        Assert.NotNull(Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>());
+        Assert.Equal(ToolSystem.ToolType.Hand, ToolSystem.Instance.currentTool);
+        Assert.Single(Terrain.activeTerrains);
+        GameObject tree = Resource("Tree-Interactive").gameObject;
+        Assert.NotNull(tree.GetComponent<AnchoredTreeWind>());
+        Assert.NotNull(tree.GetComponent<LODGroup>());
+        Assert.NotNull(tree.GetComponent<TreeWorldProgress>());
+        Assert.NotNull(Resource("Bamboo-Interactive").GetComponent<AnchoredTreeWind>());
+        Assert.Null(Resource("Rock-Interactive").GetComponent<AnchoredTreeWind>());
+    }
+
+    [Fact]
+    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevel()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
+        camera.rotation = Quaternion.Euler(10f, 30f, 25f);
+        Host.Run(WakeUpFrames);
+        Assert.True(playerMovement.Instance.CanMoveNow);
+        float startZ = Scenes.Player.transform.position.z;
+        InputDriver.Hold("<Keyboard>/w");
+        Host.Run(30);
+        InputDriver.Release("<Keyboard>/w");
+        Assert.True(Scenes.Player.transform.position.z > startZ + 1f);
+        Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
+    }
+
+    [Fact]
+    public void ARockPaintsDirtUnderItUntilItIsMinedAwayAndItsDepletionIsSaved()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        breakableLogic rock = Resource("Rock-Interactive");
+        Vector3 spot = rock.transform.position;
+        Assert.True(DirtAt(spot) > 0.5f);
+        for (int hit = 0; hit < 10 && !rock.hasTriggeredBreak; hit++) rock.DecreaseDurability(rock.gameObject);
+        Host.Run(2);
+        Assert.True(rock.hasTriggeredBreak);
+        Assert.Equal(0f, DirtAt(spot));
+        string key = rock.GetComponent<ResourceWorldProgress>().SaveKey;
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
+    }
+
+    [Fact]
+    public void ChoppedBambooLeavesStubbleUntilItRegrows()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        breakableLogic bamboo = Resource("Bamboo-Interactive");
+        bamboo.GetComponent<ResourceWorldProgress>().RecordDepleted(bamboo.breakableItem);
+        bamboo.gameObject.SetActive(false);
+        GameObject stubble = GameObject.Find("Bamboo stubble");
+        Assert.NotNull(stubble);
+        Assert.True(stubble.transform.GetChild(0).localScale.y < 0.2f);
+        Assert.Null(BambooRegrowthVisual.Create(Resource("Rock-Interactive").gameObject));
+        Host.Run(60 * 32);
+        Assert.True(stubble == null);
+        Assert.NotNull(GameObject.Find("Bamboo Regrown(Clone)"));
+    }
+
+    [Fact]
+    public void AFullGardenPlotGrowsReadyForHarvestButADryOneRefusesSeeds()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        PlotFinalSetupLogic plot = Object.FindAnyObjectByType<PlotFinalSetupLogic>();
+        GameObject carrot = Host.Prefab("Carrot Crop");
+        for (int slot = 0; slot < 6; slot++) Assert.True(plot.TryPlaceCrop(CropType.Carrot, carrot));
+        Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
+        Assert.True(plot.instancePlotData.isLocked);
+        Host.Run(60 * 21);
+        Assert.True(plot.instancePlotData.canHarvest);
+        Assert.Equal(6, plot.spawnPoints.Count(spot => spot.childCount == 1));
+
+        plot.instancePlotData.ClearAllCrops();
+        plot.instancePlotData.canHarvest = false;
+        plot.instancePlotData.currentWaterLevel = 0f;
+        Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
+    }
+
+    [Fact]
+    public void DeveloperRainSwitchesTheRainOnAndClearWeatherOff()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        WeatherLogic weather = WeatherLogic.Instance;
+        weather.SetDeveloperWeather(WeatherLogic.WeatherType.Rain);
+        Assert.True(weather.rainWeather.activeSelf);
+        weather.SetDeveloperWeather(WeatherLogic.WeatherType.Clear);
+        Assert.False(weather.rainWeather.activeSelf);
+    }
+
+    [Fact]
+    public void ASeedPlantedInAHoleIsPlantedAgainWhenMainLoadsAgain()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        Vector3 spot = new Vector3(3f, 0f, -4f);
+        GameObject planted = Object.Instantiate(ToolSystem.Instance.SeedPrefab, spot, Quaternion.identity);
+        PlantedSeedWorldProgress.Record(planted);
+        PlantedSeedWorldProgress.Record(planted);
+        SceneManager.LoadScene(Scenes.Main);
+        Host.Run(2);
+        var seeds = Object.FindObjectsByType<ResourceWorldProgress>(FindObjectsSortMode.None)
+            .Where(p => p.transform.position == spot).ToList();
+        Assert.Single(seeds);
+        Assert.StartsWith("Resource.v1.Planted.", seeds[0].SaveKey);
+    }
+
+    [Fact]
+    public void APotBreaksOnLandingAfterAThrowOrAHighDropButNotAfterALowDrop()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var floor = new GameObject("Floor");
+        floor.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+        floor.transform.position = new Vector3(20f, -0.5f, 20f);
+        var pot = new GameObject("Pot") { tag = "Pots" };
+        pot.transform.position = new Vector3(20f, 0.4f, 20f);
+        pot.AddComponent<BoxCollider>();
+        pot.AddComponent<Rigidbody>().useGravity = false;
+        pot.AddComponent<WorldObjRespawn>();
+        var breaks = pot.AddComponent<BreakOnDrop>();
+        breaks.MarkAsDropped(pot.transform.position + Vector3.up * 0.5f);
+        Host.Run(3);
+        Assert.True(pot.activeSelf);
+        pot.transform.position += Vector3.up * 3f;
+        Host.Run(3);
+        breaks.MarkAsThrown(pot.transform.position);
+        pot.transform.position = new Vector3(20f, 0.4f, 20f);
+        Host.Run(3);
+        Assert.False(pot.activeSelf);
+        Host.Run(60 * 5);
+        Assert.True(pot.activeSelf);
+    }
+
+    [Fact]
+    public void TheHandPicksUpALoosePotToTheHoldPointAndDropsIt()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var pot = new GameObject("Pot") { tag = "Pots" };
+        pot.transform.position = new Vector3(0f, 0.5f, 1.5f);
+        pot.AddComponent<BoxCollider>();
+        // Past the boat start, when cabin items are no longer held back for packing.
+        RaycastShowAlert.Instance.blockCabinPackItems = false;
+        RaycastShowAlert.Instance.lastHitObject = pot;
+        ToolSystem.Instance.InteractWorld();
+        Assert.True(PushPullLogic.Instance.IsHolding(pot));
+        Assert.Same(ToolSystem.Instance.holdPoint, pot.transform.parent);
+        PushPullLogic.Instance.ForceDrop();
+        Assert.False(PushPullLogic.Instance.IsCurrentlyHolding());
+        Assert.Null(pot.transform.parent);
+    }
+
+    [Fact]
+    public void StandingOnABorderRockSlidesThePlayerOffItsSide()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var rock = new GameObject("Border Rock");
+        rock.transform.position = new Vector3(30f, 1f, 30f);
+        rock.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
+        rock.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
+        playerMovement player = playerMovement.Instance;
+        Host.Run(WakeUpFrames);
+        player.transform.position = new Vector3(30.5f, 3.05f, 30f);
+        Host.Run(3);
+        Assert.True(player.IsSlidingOffBorderRock);
+        Host.Run(60);
+        Assert.True(player.transform.position.x > 32f);
+    }
+}

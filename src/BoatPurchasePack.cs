@@ -17,7 +17,6 @@ public sealed class BoatPurchasePack : MonoBehaviour
     enum Stage { Sealed, Revealing, Opened }
 
     static BoatPurchasePack focused;
-    static int handledFrame = -10;
 
     RectTransform screen, pack;
     TMP_Text prompt;
@@ -27,6 +26,7 @@ public sealed class BoatPurchasePack : MonoBehaviour
     InputAction openingAction;
     Stage stage;
     bool required, closing;
+    int handledFrame = -10;
 
     public static bool IsFocused => focused != null;
     public static bool IsRequiredRewardFocused => focused != null && focused.required;
@@ -34,7 +34,7 @@ public sealed class BoatPurchasePack : MonoBehaviour
     /// True just after the screen handled a Select, so the pointer click that came with it does not
     /// act a second time on a button underneath.
     /// </summary>
-    public static bool SuppressPointerActivation => focused != null && Time.frameCount - handledFrame <= 1;
+    public static bool SuppressPointerActivation => focused != null && Time.frameCount - focused.handledFrame <= 1;
 
     public static BoatPurchasePack ForHand(GameObject owner) =>
         owner.GetComponent<BoatPurchasePack>() ?? owner.AddComponent<BoatPurchasePack>();

@@ -34,7 +34,7 @@ public sealed class CardenSfxVoices : MonoBehaviour
         if (sound == null) return;
         if (navigationVoice == null) navigationVoice = NewVoice();
         navigationVoice.Stop();
-        Start(navigationVoice, sound, null, 1f, 1f, 3f, 22f);
+        PlayOn(navigationVoice, sound, null, 1f, 1f, 3f, 22f);
     }
 
     void Play(string groupId, Vector3? position, float gain, float pitchMultiplier, float minDistance, float maxDistance, bool debounce)
@@ -44,7 +44,7 @@ public sealed class CardenSfxVoices : MonoBehaviour
         if (sound == null) return;
         lastStarted[groupId] = Time.unscaledTime;
         AudioSource voice = voices.Find(v => v != null && !v.isPlaying) ?? NewVoice();
-        Start(voice, sound, position, gain, pitchMultiplier, minDistance, maxDistance);
+        PlayOn(voice, sound, position, gain, pitchMultiplier, minDistance, maxDistance);
     }
 
     Sound Pick(string groupId)
@@ -64,7 +64,7 @@ public sealed class CardenSfxVoices : MonoBehaviour
         return voice;
     }
 
-    void Start(AudioSource voice, Sound sound, Vector3? position, float gain, float pitchMultiplier, float minDistance, float maxDistance)
+    void PlayOn(AudioSource voice, Sound sound, Vector3? position, float gain, float pitchMultiplier, float minDistance, float maxDistance)
     {
         // A positional cue sounds in 3D at its point; otherwise the voice is 2D at the manager.
         voice.transform.position = position ?? transform.position;

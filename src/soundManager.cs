@@ -84,17 +84,22 @@ public class soundManager : MonoBehaviour
 
     /// <summary>
     /// Switches the world music to a group; at night an entry whose name mentions night is
-    /// preferred. The same group and time of day keeps the current song playing. While a record
+    /// preferred. The same group and time of day keeps the current song going. While a record
     /// plays, the group is only remembered for when the record is released.
     /// </summary>
     public void PlayMusicGroup(string groupId, bool night)
     {
-        if (musicGroup == groupId && musicNight == night && (RecordOwner != null || (musicSource != null && musicSource.isPlaying))) return;
+        if (musicGroup == groupId && musicNight == night) return;
         musicGroup = groupId; musicNight = night;
-        if (RecordOwner != null || musicSource == null) return;
-        var options = sounds.FindAll(s => s != null && s.groupId == groupId && s.clip != null);
+        if (RecordOwner == null) StartMusic();
+    }
+
+    void StartMusic()
+    {
+        if (musicSource == null) return;
+        var options = sounds.FindAll(s => s != null && s.groupId == musicGroup && s.clip != null);
         if (options.Count == 0) return;
-        Sound song = options.Find(s => (s.name ?? "").ToLowerInvariant().Contains("night") == night) ?? options[0];
+        Sound song = options.Find(s => (s.name ?? "").ToLowerInvariant().Contains("night") == musicNight) ?? options[0];
         musicSource.clip = song.clip; musicSource.volume = song.volume; musicSource.pitch = song.pitch; musicSource.loop = true;
         musicSource.Play();
         RefreshGuideMusicPause();
@@ -137,6 +142,6 @@ public class soundManager : MonoBehaviour
         if (RecordOwner != owner) return;
         RecordOwner = null; RecordClip = null;
         if (musicSource != null) musicSource.Stop();
-        if (musicGroup != null) PlayMusicGroup(musicGroup, musicNight);
+        if (musicGroup != null) StartMusic();
     }
 }

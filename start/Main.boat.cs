@@ -1,6 +1,7 @@
-// The Main scene's boat part: the boat with its hull, deck, captain, tutorial checkpoints and
-// merchant table; the dock project's terminal and manager with its stages and cameras; a small
-// boat sailing its own route; and the shop, pack and berth data the boat's jobs load.
+// The Main scene's boat part: the boat with its hull, deck, captain, tutorial checkpoints,
+// merchant tables and its arrival mark off the beach; the dock project's terminal and manager with
+// its stages and cameras; a small boat sailing its own route; and the shop, pack, confetti and
+// end-card data the boat's jobs load.
 using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -17,7 +18,8 @@ namespace GameStart
             CardID CardOf(int id) => cards != null ? cards.cardIDs.FirstOrDefault(c => c != null && c.idNumber == id) : null;
             Sprite Blank() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(.5f, .5f));
 
-            // Data: the merchant's stock (a display that can be selected on the table), and the pack artwork.
+            // Data: the merchant's stock (a display that can be selected on the table), the pack artwork,
+            // the docking confetti and the departure end card.
             var stockDisplay = Host.Prefab("Boat Stock Display", go =>
             {
                 go.AddComponent<BoxCollider>().size = new Vector3(.3f, .2f, .3f);
@@ -92,15 +94,22 @@ namespace GameStart
             boards.SetActive(false);
             var sea = new[] { new Vector3(40f, 0f, 0f), new Vector3(60f, 0f, 30f), new Vector3(80f, 0f, 0f) }
                 .Select((p, i) => { var wp = new GameObject("Boat WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray();
+            var arrive = new GameObject("Boat-Arrive-WP").transform;
+            arrive.position = new Vector3(22f, 0f, -6f);
             var voyage = boat.AddComponent<NPCBoatTest>();
             BoatSet(voyage, "loopWaypoints", sea);
+            BoatSet(voyage, "exitDestination", arrive);
             voyage.boatWalls = walls;
 
             // The captain at the helm, the tutorial checkpoints, and the suitcase carried off the boat.
-            var captain = new GameObject("Captain", typeof(SpriteRenderer));
+            var captain = new GameObject("Captain", typeof(SpriteRenderer), typeof(CapsuleCollider)) { tag = "NPC" };
             captain.transform.SetParent(boat.transform, false);
             captain.transform.localPosition = new Vector3(0f, 1f, -3f);
             captain.AddComponent<BoatCaptainMovement>().animator = captain.AddComponent<Animator>();
+            var captainData = ScriptableObject.CreateInstance<NPCDialogueData>();
+            captainData.name = captainData.npcName = captainData.saveId = "Captain";
+            captainData.NPCInkStoryJson = Resources.Load<TextAsset>("BoatCaptainSales");
+            captain.AddComponent<NPCSharedLogic>().dialogueData = captainData;
             var tutorial = new GameObject("Boat Tutorial");
             tutorial.transform.SetParent(boat.transform, false);
             var checkpoint = new GameObject("Checkpoint 1", typeof(BoxCollider));

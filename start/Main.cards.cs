@@ -21,8 +21,8 @@ namespace GameStart
                 CardsUi("Count", go.transform).AddComponent<TextMeshProUGUI>();
             }));
 
-            // The catalogue: the demo's cards that the part's jobs use. Tools wear down; food,
-            // materials and stations stack.
+            // The catalogue: the demo's cards that the jobs use (the radio and the letters are the
+            // story's). Tools wear down; food, materials and stations stack.
             var hand = Card(31, "Hand", CardID.CardType.Tool, ToolSystem.ToolType.Hand);
             var axe = Card(46, "Axe", CardID.CardType.Tool, ToolSystem.ToolType.Axe);
             var logs = Card(2, "Logs", CardID.CardType.Mineral);
@@ -33,10 +33,13 @@ namespace GameStart
             var bbq = Card(32, "BBQ", CardID.CardType.work);
             var table = Card(34, "Craft Table", CardID.CardType.work);
             var tent = Card(47, "Tent", CardID.CardType.work);
-            var rock = Card(30, "Slingshot", CardID.CardType.Tool, ToolSystem.ToolType.SlingShot);
+            var slingshot = Card(30, "Slingshot", CardID.CardType.Tool, ToolSystem.ToolType.SlingShot);
+            var rock = Card(4, "Rock", CardID.CardType.Mineral);
+            var walkie = Card(CardDatabase.WalkieTalkieCardID, "Walkie Talkie", CardID.CardType.Tool, ToolSystem.ToolType.WalkieTalkie);
+            var letter = Card(97, "Letter", CardID.CardType.nonStackingCard);
             var back = Card(24, "Back", CardID.CardType.menu);
             var coins = Card(CardID.CoinCardId, "Coins", CardID.CardType.menu);
-            axe.maximumDurability = 20; rock.maximumDurability = 20;
+            axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
             var axeRecipe = ScriptableObject.CreateInstance<RecipeScriptable>();
             axeRecipe.name = "Axe Recipe"; axeRecipe.result = axe;
@@ -46,7 +49,7 @@ namespace GameStart
                 new RecipeScriptable.Ingredient { card = stone, requiredQuantity = 1 },
             };
             axe.recipe = axeRecipe;
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, rock, back, coins };
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins };
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
@@ -54,26 +57,28 @@ namespace GameStart
             var notifications = Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include);
             var hud = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
             var hunger = Object.FindAnyObjectByType<HungerMeter>(FindObjectsInactive.Include);
-            var movement = Player != null ? Player.GetComponent<playerMovement>() : Object.FindAnyObjectByType<playerMovement>(FindObjectsInactive.Include);
-            Transform hudRoot = HudCanvas != null ? HudCanvas.transform : new GameObject("Cards HUD", typeof(RectTransform), typeof(Canvas)).transform;
+            var movement = Player.GetComponent<playerMovement>();
+            Transform hudRoot = HudCanvas.transform;
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.
             var handRoot = CardsUi("Utility Hand", hudRoot);
             var handParent = (RectTransform)CardsUi("Hand Cards", handRoot.transform).transform;
-            var heldMenu = systems != null && systems.heldCardMenu != null ? systems.heldCardMenu : (RectTransform)CardsUi("Held Card Menu", hudRoot).transform;
+            var heldMenu = systems.heldCardMenu;
             var heldCard = (RectTransform)CardsUi("Held Card", heldMenu).transform;
+            var heldBack = CardsUi("Card Back", heldCard).AddComponent<Image>();
             var heldImage = CardsUi("Card Art", heldCard).AddComponent<Image>();
             var heldName = CardsUi("Card Name", heldCard).AddComponent<TextMeshProUGUI>();
-            var heldQuantity = CardsUi("Card Quantity", heldCard).AddComponent<TextMeshProUGUI>();
+            var heldBubble = CardsUi("Quantity Bubble", heldCard);
+            var heldQuantity = CardsUi("Card Quantity", heldBubble.transform).AddComponent<TextMeshProUGUI>();
             var inventoryLabel = CardsUi("Inventory Label", handRoot.transform);
             inventoryLabel.AddComponent<TextMeshProUGUI>().text = "INVENTORY";
-            if (systems != null) systems.heldCardMenu = heldMenu;
 
             var testingHand = handRoot.AddComponent<TestingHand>();
             testingHand.handParent = handParent;
             testingHand.inventoryLabel = inventoryLabel;
+            testingHand.inventoryLabelAnimator = testingHand.InventoryLabelAnim = inventoryLabel.AddComponent<Animator>();
             Set(testingHand, "heldCardRect", heldCard);
-            Set(testingHand, "handWorldAnchor", (MainCamera != null ? MainCamera.transform : handRoot.transform));
+            Set(testingHand, "handWorldAnchor", MainCamera.transform);
             var curved = handRoot.AddComponent<CurvedHand>();
 
             // The card system: the catalogue, hand logic, actions, upgrades and the slingshot.
@@ -92,7 +97,7 @@ namespace GameStart
             manager.CardHandsLogicScript = handLogic; manager.cardActionsLogicScript = actions;
             manager.CardUpgradeLogicScript = upgrades; manager.CardHandsAnimationLogicScript = handAnimation;
             manager.spawnPoint = handParent; manager.maxHandSize = 30;
-            if (systems != null) { systems.CardManagerScript = manager; systems.CardHandsLogicScript = handLogic; }
+            systems.CardManagerScript = manager; systems.CardHandsLogicScript = handLogic; systems.CardHandsAnimationLogicScript = handAnimation;
 
             handLogic.CardHandsAnimationLogicScript = handAnimation; handLogic.cardActionsLogicScript = actions;
             handLogic.cardManagerScript = manager; handLogic.toolSystemScript = tools; handLogic.actionMapManagerScript = actionMaps;
@@ -111,21 +116,26 @@ namespace GameStart
             actions.NotificationManagerScript = notifications; actions.HungerMeterScript = hunger; actions.HUDLogicScript = hud;
             actions.playerMovementScript = movement; actions.Player = Player;
             actions.HandCardID = hand; actions.rockCardID = rock; actions.CardID = hand;
-            actions.targetImage = heldImage; actions.HeldCardName = heldName; actions.HeldCardQuantity = heldQuantity;
-            actions.heldCardNameLabel = heldName; actions.heldCardQuantityLabel = heldQuantity; actions.heldCardMenu = heldMenu;
+            actions.targetImage = heldImage; actions.targetImageBack = heldBack; actions.HeldCardName = heldName; actions.HeldCardQuantity = heldQuantity;
+            actions.heldCardNameLabel = heldName; actions.heldCardQuantityLabel = heldQuantity; actions.heldCardMenu = heldMenu; actions.quantityHeldCardBubble = heldBubble;
             var spawn = new GameObject("Station Spawn Point").transform;
-            if (Player != null) { spawn.SetParent(Player.transform, false); spawn.localPosition = new Vector3(0f, 0f, 2f); }
+            spawn.SetParent(Player.transform, false); spawn.localPosition = new Vector3(0f, 0f, 2f);
             actions.PlayerSpawnPoint = spawn; actions.SpawnPoint = spawn;
-            actions.HoldPointNonInteraction = MainCamera != null ? MainCamera.transform : spawn;
+            // Held tools (the slingshot, nature's rod) hang from a point in front of the camera.
+            var toolHold = new GameObject("Tool Hold Point");
+            toolHold.transform.SetParent(MainCamera.transform, false); toolHold.transform.localPosition = new Vector3(.3f, -.3f, .8f);
+            actions.HoldPointNonInteraction = toolHold.transform;
+            actions.SlingShotSpawn = actions.FishingRodSpawn = toolHold;
+            actions.SlingShot = Host.Prefab("Slingshot", go => go.AddComponent<Animator>());
             actions.fishIngredientPrefab = Ingredient("Fish Ingredient", rawFish, cookedFish);
             actions.tentPrefab = Host.Prefab("Tent", go => go.AddComponent<BoxCollider>());
             actions.craftingTable = Host.Prefab("Portable Craft Table", go => go.AddComponent<BoxCollider>());
 
             upgrades.CardHandsLogicScript = handLogic; upgrades.cardIDList = new List<CardID>(catalogue);
-            upgrades.cardParent = handParent; upgrades.axeScriptable = axe;
+            upgrades.cardParent = handParent; upgrades.axeScriptable = axe; upgrades.currentCardData = axe;
             images.CardHandsAnimationLogicScript = handAnimation; images.cardIDs = catalogue;
             sling.cardActionsLogicScript = actions; sling.CardHandsAnimationLogicScript = handAnimation;
-            sling.SpawnPoint = spawn; sling.projectileParent = cardSystem.transform;
+            sling.SpawnPoint = toolHold.transform; sling.projectileParent = cardSystem.transform;
             sling.RockPrefab = Host.Prefab("Sling Rock", go => { go.AddComponent<SphereCollider>(); go.AddComponent<Rigidbody>(); });
 
             // The crafting table: its recipe browser reads the catalogue's recipes.
@@ -153,33 +163,30 @@ namespace GameStart
             crafting.craftAnimSlots = new Image[0];
 
             // What world built reads the card system; card 32 places a portable grill that cooks.
-            if (tools != null)
-            {
-                tools.cardActionsLogicScript = actions; tools.CardHandsAnimationLogicScript = handAnimation;
-                tools.CardManagerScript = manager; tools.craftingTableScript = crafting; tools.VelocityThrowCardLogicScript = sling;
-                if (tools.BBQPrefabSpawn == null) tools.BBQPrefabSpawn = Grill();
-            }
-            if (movement != null) movement.CardHandsAnimationLogicScript = handAnimation;
+            tools.cardActionsLogicScript = actions; tools.CardHandsAnimationLogicScript = handAnimation;
+            tools.CardManagerScript = manager; tools.craftingTableScript = crafting; tools.VelocityThrowCardLogicScript = sling;
+            if (tools.BBQPrefabSpawn == null) tools.BBQPrefabSpawn = Grill();
+            movement.CardHandsAnimationLogicScript = handAnimation;
+            var nav = Object.FindAnyObjectByType<defaultMapNav>(FindObjectsInactive.Include);
+            nav.cardActionsLogicScript = actions; nav.VelocityThrowCardLogicScript = sling; nav.CardUpgradeLogicScript = upgrades; nav.craftingTableScript = crafting;
+            hud.craftingHUD = craftRoot; hud.craftTableHUDAnimator = craftRoot.AddComponent<Animator>(); hud.HeldCard = heldMenu.gameObject;
 
             // Widgets (field guide, camera, map keys) with the anvil repair, and trash pickup.
             var widgets = new GameObject("Widgets").AddComponent<WidgetLogic>();
             widgets.HUDLogicScript = hud;
             widgets.spawnPoint = spawn; widgets.anvilToolSpawnPoint = spawn; widgets.anvilHealthSpawnPoint = spawn;
             var trash = new GameObject("Trash Collecting").AddComponent<trashCollecting>();
-            trash.holdPoint = MainCamera != null ? MainCamera.transform : spawn;
-            if (Player != null) trash.transform.SetParent(Player.transform, false);
+            trash.holdPoint = toolHold.transform;
+            trash.transform.SetParent(Player.transform, false);
 
-            if (PlayerInput != null)
-            {
-                InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
-                InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);
-                InputDriver.Wire(PlayerInput, "DefaultMap", widgets);
-                InputDriver.Wire(PlayerInput, "UseToolMap", widgets);
-                InputDriver.Wire(PlayerInput, "CraftMap/Select", crafting.craftConfirm);
-                InputDriver.Wire(PlayerInput, "CraftMap/Forward", crafting.NavigateForward);
-                InputDriver.Wire(PlayerInput, "CraftMap/Backward", crafting.NavigateBackward);
-                InputDriver.Wire(PlayerInput, "DefaultMap/Interact", trash.OnPickup);
-            }
+            InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
+            InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);
+            InputDriver.Wire(PlayerInput, "DefaultMap", widgets);
+            InputDriver.Wire(PlayerInput, "UseToolMap", widgets);
+            InputDriver.Wire(PlayerInput, "CraftMap/Select", crafting.craftConfirm);
+            InputDriver.Wire(PlayerInput, "CraftMap/Forward", crafting.NavigateForward);
+            InputDriver.Wire(PlayerInput, "CraftMap/Backward", crafting.NavigateBackward);
+            InputDriver.Wire(PlayerInput, "DefaultMap/Interact", trash.OnPickup);
         }
 
         /// A card asset with its hand view: a card-sized rect with the card's info and an outlined art child.

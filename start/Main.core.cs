@@ -5,11 +5,14 @@ using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using Unity.Cinemachine;
+using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
+using UnityEngine.SceneManagement;
+using UnityEngine.Splines;
 using UnityEngine.UI;
 using UnityStandIn;
 
@@ -42,7 +45,7 @@ namespace GameStart
                 "Coins", "CoinsLong", "CoinsFollowUp", "QuestStart", "QuestComplete", "AchievementComplete",
                 "UIConfirm", "UICancel", "UISuccess", "UIDenied", "UIOpenDialog", "UIVolume", "UINavigateForward",
                 "UINavigateBack", "UIOpenBook", "UICloseBook", "SFX001", "SFX044", "SFX074", "SFX076", "SFX091", "SFX095" })
-                sound.sounds.Add(new Sound { name = group, groupId = group, clip = CoreClip(group) });
+                sound.sounds.Add(new Sound { name = group, groupId = group, clip = new AudioClip { name = group } });
 
             // The HUD hub: input ownership, the views hub, the default-map actions and the developer menu.
             var systems = new GameObject("SystemManager");
@@ -74,7 +77,7 @@ namespace GameStart
             InputDriver.Wire(input, "DefaultMap", nav);
             InputDriver.Wire(input, "DeveloperMap", developer);
             InputDriver.Wire(input, "DefaultMap/ToggleUtilityHandBtn", hub.OnToggle);
-            InputDriver.Wire(input, "UtilityHandMap/ToggleUtilityHandBtn", hub.OnToggle);
+            InputDriver.Wire(input, "UseToolMap/ToggleUtilityHandBtn", hub.OnToggle);
             InputDriver.Wire(input, "CameraMap/QuitCameraInput", hub.OnQuitCameraInput);
 
             // Day and night, sleep and its receipt.
@@ -150,6 +153,7 @@ namespace GameStart
             // HUD prompts, a bug zone, ambience and the camera helpers.
             CoreUi("ControlPrompts", HudCanvas.transform).AddComponent<LiveControlPromptRow>();
             var zone = new GameObject("BugZone");
+            zone.transform.position = new Vector3(-40f, 0f, 0f);
             zone.AddComponent<BoxCollider>().isTrigger = true;
             zone.GetComponent<BoxCollider>().size = new Vector3(30f, 4f, 30f);
             zone.AddComponent<ZoneTrigger>().groundSpawnPoints = new[] { zone.transform };
@@ -159,7 +163,56 @@ namespace GameStart
             rain.cueId = 95; rain.weatherControlled = true;
             new GameObject("MushroomCaveReveal").AddComponent<MushroomCaveReveal>();
             new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
+
+            // The filming trolley (F8): a camera cart along a route, shown through its own camera.
+            var trolley = new GameObject("FilmingTrolley").AddComponent<CardenFilmingTrolley>();
+            trolley.route = trolley.gameObject.AddComponent<SplineContainer>();
+            trolley.route.Spline.Add(new float3(0f, 0f, -20f));
+            trolley.route.Spline.Add(new float3(0f, 0f, 20f));
+            trolley.cart = new GameObject("Trolley Cart").AddComponent<CinemachineSplineCart>();
+            trolley.cart.Spline = trolley.route;
+            trolley.cart.enabled = false;
+            trolley.filmingCamera = new GameObject("Trolley Camera").AddComponent<CinemachineCamera>();
+            trolley.filmingCamera.enabled = false;
+            var output = new GameObject("Trolley Output Camera");
+            trolley.outputCamera = output.AddComponent<Camera>();
+            trolley.outputCamera.enabled = false;
+            output.AddComponent<AudioListener>().enabled = false;
+            trolley.brain = output.AddComponent<CinemachineBrain>();
+            SceneManager.sceneLoaded += CoreLinkLaterParts;
         }
+
+        // Core's components also read objects that the parts built after it create. The scene file
+        // held those references, so they are handed over once the whole scene is built, before
+        // anything starts (a reference a later part already set is kept).
+        static void CoreLinkLaterParts(Scene scene, LoadSceneMode mode)
+        {
+            SceneManager.sceneLoaded -= CoreLinkLaterParts;
+            var hub = CoreFind<systemManager>();
+            hub.ToolSystemScript ??= CoreFind<ToolSystem>();
+            hub.PlayerMovementScript ??= CoreFind<playerMovement>();
+            hub.HUDLogicScript ??= CoreFind<HUDLogic>();
+            hub.HelpOverLayLogicScript ??= CoreFind<HelpOverLayLogic>();
+            hub.CardHandsLogicScript ??= CoreFind<CardHandsLogic>();
+            hub.CardHandsAnimationLogicScript ??= CoreFind<CardHandsAnimationLogic>();
+            hub.CardManagerScript ??= CoreFind<CardManager>();
+            hub.FieldGuideNavScript ??= CoreFind<FieldGuideNav>();
+            hub.PhotographyLogicScript ??= CoreFind<PhotographyLogic>();
+            var nav = CoreFind<defaultMapNav>();
+            nav.ToolSystemScript ??= hub.ToolSystemScript;
+            nav.HUDLogicScript ??= hub.HUDLogicScript;
+            nav.cardActionsLogicScript ??= CoreFind<cardActionsLogic>();
+            nav.VelocityThrowCardLogicScript ??= CoreFind<VelocityThrowCardLogic>();
+            nav.CardUpgradeLogicScript ??= CoreFind<CardUpgradeLogic>();
+            nav.craftingTableScript ??= CoreFind<craftingTable>();
+            nav.FishRevealSystemScript ??= CoreFind<FishRevealSystem>();
+            CoreFind<HungerMeter>().PlayerMovementScript ??= hub.PlayerMovementScript;
+            var map = CoreFind<MapManager>();
+            if (map.player == null && hub.PlayerMovementScript != null) map.player = hub.PlayerMovementScript.transform;
+            CoreFind<lightingManager>().WeatherLogicScript ??= CoreFind<WeatherLogic>();
+        }
+
+        static T CoreFind<T>() where T : Object => Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
 
         // ---- small makers for the scenes' objects (core, and the three non-Main scenes) ----
         static Camera CoreCamera()
@@ -222,11 +275,6 @@ namespace GameStart
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             return go.AddComponent<Light>();
-        }
-
-        static AudioClip CoreClip(string name)
-        {
-            return new AudioClip { name = name };
         }
 
         // Sets a private serialized field, as the scene file did.

@@ -71,7 +71,8 @@ namespace GameStart
             HomeChild("InnerCam", bed.transform).AddComponent<CinemachineCamera>().gameObject.SetActive(false);
             HomeChild("CameraComp", bed.transform).AddComponent<CinemachineCamera>().gameObject.SetActive(false);
 
-            // The two wall photo slots on the back wall, facing into the room.
+            // The two wall photo slots on the back wall, facing into the room; each frame hangs
+            // from its own anchor, which pinning moves.
             var photos = new GameObject("HQWallPhotoDisplay").AddComponent<HQWallPhotoDisplay>();
             photos.hq3 = hq3; photos.interior = room;
             photos.gallery = Object.FindAnyObjectByType<PolaroidPhotoManager>(FindObjectsInactive.Include);
@@ -79,9 +80,10 @@ namespace GameStart
             photos.frames = new SpriteRenderer[2]; photos.photographs = new SpriteRenderer[2];
             for (int i = 0; i < 2; i++)
             {
-                photos.frames[i] = HomeChild("Frame " + i, hq3.transform).AddComponent<SpriteRenderer>();
-                photos.frames[i].transform.position = HQCenter + new Vector3(i == 0 ? -2f : 2f, 2f, 4.95f);
-                photos.photographs[i] = HomeChild("Photo", photos.frames[i].transform).AddComponent<SpriteRenderer>();
+                var anchor = HomeChild("Photo Anchor " + i, hq3.transform);
+                anchor.transform.position = HQCenter + new Vector3(i == 0 ? -2f : 2f, 2f, 4.95f);
+                photos.frames[i] = HomeChild("Frame", anchor.transform).AddComponent<SpriteRenderer>();
+                photos.photographs[i] = HomeChild("Photo", anchor.transform).AddComponent<SpriteRenderer>();
             }
 
             // The editor: zone list, cameras and bounds named by the editor, the hand label and the

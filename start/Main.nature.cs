@@ -18,7 +18,16 @@ namespace GameStart
             fish.availableInDemo = true; fish.pond = true;
             var bug = ScriptableObject.CreateInstance<BugData>();
             bug.name = "Ladybug"; bug.bugName = "Ladybug"; bug.bugID = 1; bug.availableInDemo = true; bug.RepathMax = 3;
-            bug.bugPrefab = Host.Prefab("Ladybug", go => { go.AddComponent<BoxCollider>(); go.AddComponent<Animator>(); });
+            // Art is a blank placeholder sprite; the field guide draws stickers from body and fish sprites.
+            var art = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+            fish.mainImage = art;
+            bug.bugPrefab = Host.Prefab("Ladybug", go =>
+            {
+                go.AddComponent<BoxCollider>(); go.AddComponent<Animator>();
+                var body = new GameObject("Bug Body").AddComponent<SpriteRenderer>();
+                body.transform.SetParent(go.transform, false);
+                body.sprite = art;
+            });
             var bugs = ScriptableObject.CreateInstance<BugCategory>();
             bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug };
             var collector = ScriptableObject.CreateInstance<BugCollector>();
@@ -56,13 +65,18 @@ namespace GameStart
             var pond = new GameObject("Pond") { tag = "WaterPoint" };
             pond.transform.position = new Vector3(0f, 0f, 20f);
             pond.AddComponent<BoxCollider>().isTrigger = true;
-            pond.GetComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
-            pond.AddComponent<FishingWaterZone>().habitat = FishVarietiesManager.Habitat.Pond;
+            pond.GetComponent<BoxCollider>().size = new Vector3(20f, 4f, 20f);
+            var water = pond.AddComponent<FishingWaterZone>();
+            water.habitat = FishVarietiesManager.Habitat.Pond;
+            var surface = new GameObject("Water Surface").AddComponent<MeshRenderer>();
+            surface.transform.SetParent(pond.transform, false);
+            surface.localBounds = new Bounds(Vector3.zero, new Vector3(20f, 0f, 20f));
+            water.waterSurface = surface;
             pond.AddComponent<PondFishSchools>().schoolCenters = new[] { pond.transform.position };
 
             // Bugs: the spawner, the player's catch detector, and the meadow's bugs on core's zones.
             var spawner = new GameObject("BugSpawnManager").AddComponent<BugSpawnManager>();
-            spawner.lightingManagerScript = Object.FindAnyObjectByType<lightingManager>();
+            spawner.lightingManagerScript = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
             var detector = (Player != null ? Player : new GameObject("PlayerBugDetector")).AddComponent<PlayerBugDetector>();
             detector.bugCollector = collector;
             foreach (var zone in Object.FindObjectsByType<ZoneTrigger>(FindObjectsInactive.Include, FindObjectsSortMode.None))
@@ -96,11 +110,21 @@ namespace GameStart
             nav.SettingsMenu = new List<GameObject>();
             foreach (var entry in new[] { "Music", "Controls", "Language", "Quit", "Home" }) nav.SettingsMenu.Add(NatureUi(entry, nav.SettingsMainSelectPanel.transform));
             nav.SettingsMusicPanel = NatureUi("Music Panel", music);
+            nav.SettingsMusicPanel.AddComponent<Canvas>();
+            spreadBook.controlsHost = NatureUi("Controls Host", book.transform).transform;
             nav.MusicSubMenuOptions = new List<GameObject>();
             foreach (var entry in new[] { "Master -", "Master +", "Background -", "Background +", "SFX -", "SFX +", "Back" }) nav.MusicSubMenuOptions.Add(NatureUi(entry, nav.SettingsMusicPanel.transform));
-            nav.MasterMusicSlider = NatureUi("Master Volume", music).AddComponent<Slider>();
-            nav.BackgroundMusicSlider = NatureUi("Background Volume", music).AddComponent<Slider>();
-            nav.SFXMusicSlider = NatureUi("SFX Volume", music).AddComponent<Slider>();
+            // A volume row holds its title and, one level down, its slider.
+            NatureUi("Title", nav.SettingsMusicPanel.transform).AddComponent<TextMeshProUGUI>();
+            Slider VolumeRow(string title)
+            {
+                var row = NatureUi(title, nav.SettingsMusicPanel.transform);
+                NatureUi(title, row.transform).AddComponent<TextMeshProUGUI>();
+                return NatureUi("Slider", NatureUi("Slider Part", row.transform).transform).AddComponent<Slider>();
+            }
+            nav.MasterMusicSlider = VolumeRow("Master Control-Title");
+            nav.BackgroundMusicSlider = VolumeRow("BackGroundMusic-Title");
+            nav.SFXMusicSlider = VolumeRow("SoundFX-Title");
             foreach (var slider in new[] { nav.MasterMusicSlider, nav.BackgroundMusicSlider, nav.SFXMusicSlider }) slider.maxValue = 20f;
             nav.MainMenu = new List<GameObject>();
             foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Settings" }) nav.MainMenu.Add(NatureUi(entry, spreadBook.spreads[0].left));
@@ -133,10 +157,19 @@ namespace GameStart
             nav.pageCount2 = NatureUi("Right Page Number", galleryPage).AddComponent<TextMeshProUGUI>();
             // The camera's alert bubble and shot counter sit on the HUD.
             var hudRoot = HudCanvas != null ? HudCanvas.transform : photography.transform;
+            var system = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             camera.emptyPhotoAlert = NatureUi("Photo Alert", hudRoot);
             camera.emptyPhotoAlertLabel = NatureUi("Label", camera.emptyPhotoAlert.transform).AddComponent<TextMeshProUGUI>();
             camera.emptyPhotoAlert.SetActive(false);
             camera.photoHUDCount = NatureUi("Photo Count", hudRoot).AddComponent<TextMeshProUGUI>();
+            // The viewfinder's frame, corners, centre mark and aim highlight sit in core's camera HUD.
+            var finder = system != null && system.cameraHUDFrame != null ? system.cameraHUDFrame.transform : hudRoot;
+            camera.photoHUDFrame = NatureUi("Photo Frame", finder);
+            camera.photoHUDCorners = NatureUi("Photo Corners", finder);
+            NatureSet(camera, "photoCenterPoint", NatureUi("Photo Center", finder));
+            NatureSet(camera, "highlightImage", NatureUi("Photo Highlight", finder).AddComponent<Image>());
+            NatureSet(camera, "playerCamera", MainCamera);
+            NatureSet(camera, "HUDLogicScript", Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include));
             camera.galleryPhotoHUD = NatureUi("GalleryPhotoHUD", book.transform);
             var viewer = NatureUi("Viewer", camera.galleryPhotoHUD.transform);
             camera.EnlargedPhoto = NatureUi("Enlarged Photo", viewer.transform).AddComponent<Image>();
@@ -149,26 +182,25 @@ namespace GameStart
             nav.PolaroidPhotoManagerScript = photos;
             nav.cardVaultScript = book.AddComponent<FieldGuideCardVaultLogic>();
             nav.cardCollectionLogicScript = book.AddComponent<cardCollectionLogic>();
-            nav.systemManagerScript = camera.systemManagerScript = Object.FindAnyObjectByType<systemManager>();
-            nav.ActionMapManagerScript = Object.FindAnyObjectByType<ActionMapManager>();
-            nav.HUDLogicScript = Object.FindAnyObjectByType<HUDLogic>();
-            nav.HelpOverLayLogicScript = Object.FindAnyObjectByType<HelpOverLayLogic>();
-            nav.CardHandsAnimationLogicScript = Object.FindAnyObjectByType<CardHandsAnimationLogic>();
+            nav.systemManagerScript = camera.systemManagerScript = system;
+            nav.ActionMapManagerScript = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
+            nav.HUDLogicScript = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
+            nav.HelpOverLayLogicScript = Object.FindAnyObjectByType<HelpOverLayLogic>(FindObjectsInactive.Include);
+            nav.CardHandsAnimationLogicScript = Object.FindAnyObjectByType<CardHandsAnimationLogic>(FindObjectsInactive.Include);
             foreach (var root in new[] { fishing, pond, spawner.gameObject, view, photography, rodPrefab, manager.baitPrefabs[0] }) NatureSerialized(root);
             view.SetActive(false);
 
             // What the other parts' scene objects held of this part.
-            var system = nav.systemManagerScript;
             if (system != null) { system.FieldGuideNavScript = nav; system.PhotographyLogicScript = camera; }
-            var defaultNav = Object.FindAnyObjectByType<defaultMapNav>();
+            var defaultNav = Object.FindAnyObjectByType<defaultMapNav>(FindObjectsInactive.Include);
             if (defaultNav != null) defaultNav.FishRevealSystemScript = reveal;
-            var cards = Object.FindAnyObjectByType<cardActionsLogic>();
+            var cards = Object.FindAnyObjectByType<cardActionsLogic>(FindObjectsInactive.Include);
             if (cards != null && (cards.FishingRod == null || cards.FishingRod.GetComponent<FishingRod>() == null)) cards.FishingRod = rodPrefab;
-            var tools = Object.FindAnyObjectByType<ToolSystem>();
+            var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
             if (tools != null) { tools.PhotographyLogicScript = camera; tools.RockBugCollection = collector; }
-            var hud = Object.FindAnyObjectByType<mainHUDAnimationLogic>();
+            var hud = Object.FindAnyObjectByType<mainHUDAnimationLogic>(FindObjectsInactive.Include);
             if (hud != null) hud.PhotographyLogicScript = camera;
-            var hands = Object.FindAnyObjectByType<CardHandsAnimationLogic>();
+            var hands = Object.FindAnyObjectByType<CardHandsAnimationLogic>(FindObjectsInactive.Include);
             if (hands != null) hands.PhotographyLogicScript = camera;
 
             if (PlayerInput != null)
@@ -194,11 +226,11 @@ namespace GameStart
             NatureUi("Photo Caption", paper.transform).AddComponent<TextMeshProUGUI>();
         }
 
-        // Unity deserializes a scene component's serialized lists, arrays and strings as empty, never null.
+        // Unity deserializes a game component's serialized lists, arrays and strings as empty, never null.
         static void NatureSerialized(GameObject root)
         {
             foreach (var component in root.GetComponentsInChildren<MonoBehaviour>(true))
-                for (var type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+                for (var type = component.GetType(); type.Assembly == typeof(FieldGuideNav).Assembly; type = type.BaseType)
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (field.GetValue(component) != null || field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)) continue;

@@ -1,6 +1,7 @@
 // The Main scene's story part: Cecil (NPC, mover, quest giver), the dialogue HUD and manager, the
-// tutorial managers, the walkie-talkie, the quest managers and log, mail and the letter table, the
-// help sign, the look-at raycaster and the compass, with the references the scene held.
+// tutorial managers and checklist, the walkie-talkie, the quest managers and log, mail (letter table,
+// mailbox), the help sign, the look-at raycaster, the compass and the bridge survey's viewpoints, with
+// the references the scene held.
 using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
@@ -15,7 +16,7 @@ namespace GameStart
     {
         static partial void BuildStory()
         {
-            Transform hud = HudCanvas != null ? HudCanvas.transform : new GameObject("Story Canvas", typeof(RectTransform), typeof(Canvas)).transform;
+            Transform hud = HudCanvas.transform;
 
             // Cecil: the tutorial's guide, with his story, waypoints and tutorial quests.
             var cecilData = ScriptableObject.CreateInstance<NPCDialogueData>();
@@ -177,8 +178,8 @@ namespace GameStart
             var look = new GameObject("RaycastShowAlert").AddComponent<RaycastShowAlert>();
             StorySet(look, "interactableLayers", (LayerMask)~0);
             var compass = StoryUi("NPC Compass", hud).AddComponent<NPCCompassBar>();
-            compass.player = Player != null ? Player.transform : null;
-            compass.playerCamera = MainCamera != null ? MainCamera.transform : null;
+            compass.player = Player.transform;
+            compass.playerCamera = MainCamera.transform;
             compass.npcTarget = cecil.transform;
             compass.marker = StoryUi("Marker", compass.transform).GetComponent<RectTransform>();
             checklist.raycast = look;

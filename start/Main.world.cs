@@ -18,7 +18,7 @@ namespace GameStart
             var notifications = Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include);
             var lighting = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
             var sounds = Object.FindAnyObjectByType<soundManager>(FindObjectsInactive.Include);
-            Transform hudRoot = HudCanvas != null ? HudCanvas.transform : new GameObject("World HUD", typeof(RectTransform), typeof(Canvas)).transform;
+            Transform hudRoot = HudCanvas.transform;
 
             // The ground: a 200 m terrain with grass and the dirt layer that resource paint uses.
             var terrainObject = new GameObject("Terrain");
@@ -32,7 +32,7 @@ namespace GameStart
 
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.
             Player = new GameObject("Player") { tag = "Player" };
-            Player.transform.position = new Vector3(0f, 1f, 0f);
+            Player.transform.position = new Vector3(0f, 1f, -5f);
             Player.AddComponent<CharacterController>();
             var cameraRig = new GameObject("Player Camera");
             cameraRig.transform.SetParent(Player.transform, false);
@@ -141,14 +141,10 @@ namespace GameStart
             }
 
             // Map pins: MapNavLogic sits on the map that core's systemManager animates.
-            MapNavLogic mapNav = null;
-            if (systems != null && systems.MapAnimator != null)
-            {
-                mapNav = systems.MapAnimator.gameObject.AddComponent<MapNavLogic>();
-                mapNav.MapPinnedPositions = new SpriteRenderer[3];
-                for (int i = 0; i < 3; i++)
-                    mapNav.MapPinnedPositions[i] = WorldChild("Map Pin " + (i + 1), mapNav.transform).AddComponent<SpriteRenderer>();
-            }
+            var mapNav = systems.MapAnimator.gameObject.AddComponent<MapNavLogic>();
+            mapNav.MapPinnedPositions = new SpriteRenderer[3];
+            for (int i = 0; i < 3; i++)
+                mapNav.MapPinnedPositions[i] = WorldChild("Map Pin " + (i + 1), mapNav.transform).AddComponent<SpriteRenderer>();
 
             // Something to work on near the start: a tree, a rock and bamboo.
             var tree = WorldResource("Tree", "Tree-Interactive", new Vector3(6f, 0f, 6f), tools, hud);
@@ -159,14 +155,11 @@ namespace GameStart
             WorldResource("Rock", "Rock-Interactive", new Vector3(-6f, 0f, 6f), tools, hud);
             WorldResource("Bamboo", "Bamboo-Interactive", new Vector3(0f, 0f, 9f), tools, hud);
 
-            if (PlayerInput != null)
-            {
-                InputDriver.Wire(PlayerInput, "MoveMap", movement);
-                InputDriver.Wire(PlayerInput, "UseToolMap/UseAnyTool", router.UseAnyTool);
-                InputDriver.Wire(PlayerInput, "UseToolMap/Close", ctx => { if (ctx.performed) tools.OnClose(); });
-                InputDriver.Wire(PlayerInput, "DefaultMap", help);
-                if (mapNav != null) InputDriver.Wire(PlayerInput, "MapMap", mapNav);
-            }
+            InputDriver.Wire(PlayerInput, "MoveMap", movement);
+            InputDriver.Wire(PlayerInput, "UseToolMap/UseAnyTool", router.UseAnyTool);
+            InputDriver.Wire(PlayerInput, "UseToolMap/Close", ctx => { if (ctx.performed) tools.OnClose(); });
+            InputDriver.Wire(PlayerInput, "DefaultMap", help);
+            InputDriver.Wire(PlayerInput, "MapMap", mapNav);
         }
 
         static GameObject WorldUi(string name, Transform parent)

@@ -17,6 +17,7 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve

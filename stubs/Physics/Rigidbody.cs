@@ -164,9 +164,10 @@ namespace UnityEngine
                     ground = c; groundY = y; gp = at;
                 }
                 float newBottom = bottom + dy;
-                if (ground != null && newBottom <= groundY + 1e-4f)
+                // Ground within the skin width counts as contact, as the controller rests on its skin.
+                if (ground != null && newBottom <= groundY + Math.Max(skinWidth, 1e-4f))
                 {
-                    newBottom = groundY; flags |= CollisionFlags.Below;
+                    newBottom = Math.Max(newBottom, groundY); flags |= CollisionFlags.Below;
                     hits.Add(Hit(ground, gp, ground is TerrainCollider t2 ? t2.Normal(gp) : Vector3.up, motion));
                 }
                 pos.y += newBottom - bottom;

@@ -60,6 +60,37 @@ public class NatureTests
     }
 
     [Fact]
+    public void EnteringABugZoneSpawnsItsBugsAndNoneIsCaughtWithoutTheNet()
+    {
+        TestWorld.Boot();
+        BugSpawnManager.Instance.ZoneEntered(Find<ZoneTrigger>());
+        Host.Run(30);
+        var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Single();
+        Assert.Equal("Ladybug", bug.baseData.bugName);
+        Assert.True(bug.CompareTag("QuickGroundBug"));
+        Assert.NotNull(bug.GetComponent<CardenGroundBugAudio>());
+
+        Assert.False(PlayerBugDetector.Instance.TryCatchBug(bug.gameObject));
+        Host.Run(1);
+        Assert.True(bug != null && bug.gameObject.activeSelf);
+        Assert.Equal(0, FieldGuideProgress.BugCatchCount(1));
+    }
+
+    [Fact]
+    public void TheCollectionsSpreadGivesEachSpecimenACutLineStickerHiddenUntilCaught()
+    {
+        TestWorld.Boot();
+        var nav = Find<FieldGuideNav>();
+        nav.PrepareSection(GuidebookSection.CardVault);
+        // One slot per specimen (the meadow's bug and the pond's fish), its name taped over until caught.
+        var names = nav.spreadBook.Find(GuidebookSection.CardVault).root.GetComponentsInChildren<GuidebookStickerOutline>(true)
+            .Where(o => o.transform.parent.gameObject.activeSelf)
+            .Select(o => o.transform.parent.Find("Name tape").GetComponentInChildren<TMP_Text>(true).text);
+        Assert.Equal(new[] { "????", "????" }, names);
+        Assert.False(CollectionRevealProgress.IsCaught(true, 1));
+    }
+
+    [Fact]
     public void ATitleTypedInTheGalleryIsSavedWithThePhotoAndWrittenOnItsCaption()
     {
         TestWorld.Boot();

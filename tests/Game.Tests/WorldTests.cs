@@ -7,8 +7,8 @@ using Xunit;
 
 public class WorldTests
 {
-    // The boat wake-up intro holds the player still until the screen has opened (at most ~9 s).
-    const int WakeUpFrames = 600;
+    // The boat wake-up intro holds the player still until they have settled and its eyes opened.
+    const int WakeUpFrames = 120;
 
     static breakableLogic Resource(string tag) =>
         Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(b => b.CompareTag(tag));
@@ -108,6 +108,26 @@ public class WorldTests
         plot.instancePlotData.canHarvest = false;
         plot.instancePlotData.currentWaterLevel = 0f;
         Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
+    }
+
+    [Fact]
+    public void TheAxeWidgetShowsTheAxeCardsDurabilityAndNoWidgetHidesIt()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        HUDLogic hud = HUDLogic.Instance;
+        hud.axeCard = CardManager.Instance.GetCardById(46);
+        hud.axeCard.durability = 3;
+        hud.currentWidgetHUD = HUDLogic.WidgetHUDState.Axe;
+        hud.widgetBarUpdate();
+        Assert.True(hud.toolDurabilityLabelGO.activeSelf);
+        Assert.Equal("3", hud.toolDurabilityLabel.text);
+        hud.ChangeDurability(-5);
+        Assert.Equal("0", hud.toolDurabilityLabel.text);
+        hud.currentWidgetHUD = HUDLogic.WidgetHUDState.None;
+        hud.widgetBarUpdate();
+        Assert.False(hud.toolDurabilityLabelGO.activeSelf);
+        Assert.False(hud.widgetSlot1.enabled);
     }
 
     [Fact]

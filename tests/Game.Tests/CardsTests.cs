@@ -1,0 +1,389 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityStandIn;
+using Xunit;
+
+public class CardsTests
+{
+    static CardID Card(int id) => CardManager.Instance.GetCardById(id);
+
+    static int[] HandIds(TestingHand hand) =>
+        hand.cards.Where(c => c != null).Select(c => c.GetComponentInChildren<cardInfo>(true).cardID.idNumber).ToArray();
+
+    /// Boots Main, gives the cards, and opens the inventory hand as systemManager's toggle does.
+    static TestingHand BootWithOpenHand(params (int id, int amount)[] give)
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        foreach (var (id, amount) in give) CardManager.Instance.AddQuantityToCard(id, amount);
+        // Discovering a card pays coins; with none left the coin card stays out of the groups.
+        coinFXScript.SetBalance(0);
+        // The groups are one shared object kept for the whole process; each test starts from its own save.
+        typeof(CardHandGroups).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(CardHandGroups.Shared, null);
+        CardHandGroups.Shared.Close();
+        CardManager.Instance.OpenMasterInventoryHand();
+        Host.Run(60);
+        return TestingHand.Instance;
+    }
+
+    static void Tap(string key) { InputDriver.Press(key); Host.Run(2); }
+
+    [Fact]
+    public void TheInventoryHandOpensWithTheOwnedCardsAndForwardMovesTheSelection()
+    {
+        var hand = BootWithOpenHand((2, 3), (11, 2));
+        Assert.NotNull(cardActionsLogic.Instance);
+        Assert.NotNull(craftingTable.Instance);
+        Assert.Equal(TestingHand.HandState.InventoryOpen, hand.CurrentState);
+        Assert.Contains(2, HandIds(hand));
+        Assert.Contains(11, HandIds(hand));
+        Assert.DoesNotContain(46, HandIds(hand));
+        var first = hand.CurrentSelectedCard;
+        Tap("<Gamepad>/rightShoulder");
+        Assert.NotNull(hand.CurrentSelectedCard);
+        Assert.NotSame(first, hand.CurrentSelectedCard);
+    }
+
+    [Fact]
+    public void HoldingSelectStartsAGroupAndSelectingTheOtherCardSavesItInOneSlot()
+    {
+        var hand = BootWithOpenHand((2, 3), (1, 2));
+        Tap("<Gamepad>/rightShoulder");
+        Assert.Equal(2, hand.CurrentSelectedCard.idNumber);
+        InputDriver.Hold("<Gamepad>/buttonSouth");
+        Host.Run(30);
+        InputDriver.Release("<Gamepad>/buttonSouth");
+        Host.Run(2);
+        Assert.True(CardHandGroups.Shared.IsGrouping);
+        Tap("<Gamepad>/rightShoulder");
+        Assert.Equal(1, hand.CurrentSelectedCard.idNumber);
+        Tap("<Gamepad>/buttonSouth");
+        // Marking the last eligible card finishes the group.
+        Assert.False(CardHandGroups.Shared.IsGrouping);
+        Assert.Contains("\"ids\":[2,1]", CardenSave.GetString("CardHandGroups.v1", ""));
+        CardHandGroups.Shared.Layout(hand.cards, out int[] slots, out _, out _);
+        Assert.Equal(slots[HandIds(hand).ToList().IndexOf(2)], slots[HandIds(hand).ToList().IndexOf(1)]);
+    }
+
+    [Fact]
+    public void GroupToggleUnmarksWholeUnitsCancelsWhenEmptyAndFinishesWhenEveryCardIsMarked()
+    {
+        var hand = BootWithOpenHand((2, 3), (1, 2), (11, 1));
+        var groups = CardHandGroups.Shared;
+        groups.Begin(Card(2), hand.cards);
+        groups.Toggle(Card(2));
+        Assert.False(groups.IsGrouping);
+        Assert.Equal("", CardenSave.GetString("CardHandGroups.v1", ""));
+
+        groups.Begin(Card(2), hand.cards);
+        groups.Toggle(Card(1));
+        Assert.True(groups.IsGrouping);
+        groups.Toggle(Card(11));
+        Assert.False(groups.IsGrouping);
+        Assert.True(groups.Expand(Card(1)));
+        Assert.True(groups.InExpandedGroup(hand.cards[HandIds(hand).ToList().IndexOf(11)]));
+    }
+
+    [Fact]
+    public void TheEditNoteRemovesACardFromTheOpenGroupOnlyWhenRemoveIsChosen()
+    {
+        var hand = BootWithOpenHand((2, 3), (1, 2), (11, 1));
+        var groups = CardHandGroups.Shared;
+        groups.Begin(Card(2), hand.cards); groups.Toggle(Card(1)); groups.Toggle(Card(11)); groups.Finish();
+        Assert.True(groups.Expand(Card(2)));
+        var edit = CardHandsLogic.Instance.gameObject.AddComponent<GroupCardEditUI>();
+        int removed = 0;
+        edit.Ask(Card(1), () => removed++);
+        Assert.True(edit.BlocksInput);
+        edit.ConfirmSelection();
+        Assert.Equal(0, removed);
+        Assert.False(edit.BlocksInput);
+
+        edit.Ask(Card(1), () => removed++);
+        edit.MoveChoice();
+        edit.ConfirmSelection();
+        Assert.Equal(1, removed);
+        Assert.True(groups.HasExpandedGroup);
+        Assert.False(groups.InExpandedGroup(hand.cards.First(c => c.GetComponentInChildren<cardInfo>(true).cardID.idNumber == 1)));
+    }
+
+    [Fact]
+    public void GroupBadgesAndStacksAreMadeOnlyWhenShown()
+    {
+        var card = (RectTransform)new GameObject("Card", typeof(RectTransform)).transform;
+        GroupCardEditUI.ShowBadge(card, false, true, false);
+        GroupCardEditUI.ShowExistingGroupStack(card, 0);
+        Assert.Equal(0, card.childCount);
+        GroupCardEditUI.ShowBadge(card, true, true, true);
+        GroupCardEditUI.ShowExistingGroupStack(card, 5);
+        Assert.Equal(4, card.childCount);
+        GroupCardEditUI.ShowExistingGroupStack(card, 1);
+        Assert.Equal(1, Enumerable.Range(0, card.childCount).Count(i => card.GetChild(i).name.StartsWith("Group stack") && card.GetChild(i).gameObject.activeSelf));
+    }
+
+    [Fact]
+    public void SelectingAnAppleEatsOneUnlessTheHungerMeterIsFull()
+    {
+        var hand = BootWithOpenHand((11, 2));
+        HungerMeter.Instance.currentHunger = 10f;
+        Tap("<Gamepad>/rightShoulder");
+        Assert.Equal(11, hand.CurrentSelectedCard.idNumber);
+        Tap("<Gamepad>/buttonSouth");
+        Assert.Equal(1, Card(11).quantity);
+        Assert.True(HungerMeter.Instance.currentHunger > 10f);
+
+        Host.Run(60);
+        HungerMeter.Instance.currentHunger = HungerMeter.Instance.maxHunger;
+        Tap("<Gamepad>/buttonSouth");
+        Assert.Equal(1, Card(11).quantity);
+    }
+
+    [Fact]
+    public void LootIsCollectedOnceIntoTheCardAndPaysItsCoins()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        int coins = coinFXScript.Balance;
+        var loot = new GameObject("Log Drop").AddComponent<LootPickup>();
+        Assert.True(loot.TryCollectCard(Card(2)));
+        Assert.False(loot.TryCollectCard(Card(2)));
+        Assert.Equal(1, Card(2).quantity);
+        Assert.True(coinFXScript.Balance >= coins + 3);
+    }
+
+    [Fact]
+    public void TrashThrownIntoTheCanIsCollectedButOtherObjectsAreNot()
+    {
+        TestWorld.Boot();
+        var can = new GameObject("Trash Can") { tag = "TrashCan" };
+        can.AddComponent<BoxCollider>().isTrigger = true;
+        can.AddComponent<TrashCanCollect>();
+        var trash = new GameObject("Can") { tag = "TrashItem" };
+        trash.AddComponent<BoxCollider>();
+        trash.AddComponent<Rigidbody>();
+        var prop = new GameObject("Crate");
+        prop.AddComponent<BoxCollider>();
+        prop.AddComponent<Rigidbody>();
+        Host.Run(5);
+        Assert.True(trash == null);
+        Assert.True(prop != null);
+    }
+
+    [Fact]
+    public void ASlingshotShotSpendsOneRockAndWearsTheSlingshotOnlyWithTheHandClosed()
+    {
+        var hand = BootWithOpenHand((30, 1), (4, 3));
+        Tap("<Gamepad>/rightShoulder");
+        Assert.Equal(30, hand.CurrentSelectedCard.idNumber);
+        Tap("<Gamepad>/buttonSouth");
+        Host.Run(60);
+        Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
+        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+        var sling = ToolSystem.Instance.VelocityThrowCardLogicScript;
+        int durability = Card(30).durability;
+        sling.PrepareRock();
+        sling.StartVelocityCharge();
+        Host.Run(40);
+        sling.ReleaseProjectile();
+        Assert.Equal(2, Card(4).quantity);
+        Assert.Equal(durability - 1, Card(30).durability);
+
+        // With the inventory open the slingshot does not load.
+        CardManager.Instance.OpenMasterInventoryHand();
+        Host.Run(90);
+        sling.PrepareRock();
+        sling.StartVelocityCharge();
+        Host.Run(40);
+        sling.ReleaseProjectile();
+        Assert.Equal(2, Card(4).quantity);
+    }
+
+    [Fact]
+    public void AStorageBoxKeepsDepositedCardsUnderItsKeyAndGivesThemBack()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardManager.Instance.AddQuantityToCard(2, 5);
+        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
+        Host.Run(2);
+        Assert.True(box.TryDeposit(Card(2), 3));
+        Assert.Equal(2, Card(2).quantity);
+        Assert.Equal(3, box.StoredCount(2));
+        Assert.Contains("\"cardId\":2", CardenSave.GetString(box.saveKey, ""));
+        Assert.False(box.TryDeposit(Card(2), 5));
+        Assert.False(box.TryDeposit(Card(CardID.CoinCardId), 1));
+        Assert.True(box.TryWithdraw(0, 2));
+        Assert.Equal(4, Card(2).quantity);
+        Assert.Equal(1, box.StoredCount(2));
+    }
+
+    [Fact]
+    public void AimingAtAStorageBoxShowsItsPromptOnlyWhileTheHandIsClosed()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
+        box.transform.position = playerMovement.Instance.transform.position + playerMovement.Instance.transform.forward;
+        RaycastShowAlert.Instance.allowRaycast = true;
+        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
+        Host.Run(2);
+        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
+        box.RefreshAimIndicator();
+        Assert.True(box.IsHoverHintVisible);
+        CardManager.Instance.OpenMasterInventoryHand();
+        Host.Run(60);
+        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
+        box.RefreshAimIndicator();
+        Assert.False(box.IsHoverHintVisible);
+    }
+
+    [Fact]
+    public void TheThirdWidgetKeyOpensTheMapOnceTheSuitcaseIsUnpacked()
+    {
+        TestWorld.Boot();
+        Host.Run(30);
+        playerMovement.Instance.CanMove = playerMovement.Instance.CanLook = true;
+        TutorialDialogueManager.Instance.hasFullyUnpacked = false;
+        Tap("<Keyboard>/3");
+        Assert.False(systemManager.Instance.mapOpen);
+        TutorialDialogueManager.Instance.hasFullyUnpacked = true;
+        Tap("<Keyboard>/3");
+        Assert.True(systemManager.Instance.mapOpen);
+    }
+
+    [Fact]
+    public void ARecipeSpendsItsIngredientsForItsResultAndRefusesWhenShort()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardManager.Instance.AddQuantityToCard(2, 3);
+        CardManager.Instance.AddQuantityToCard(1, 1);
+        var recipe = Card(46).recipe;
+        Assert.Contains(recipe, craftingTable.Instance.allRecipes);
+        Assert.True(recipe.TryCraft());
+        Assert.Equal(1, Card(46).quantity);
+        Assert.Equal(1, Card(2).quantity);
+        Assert.Equal(0, Card(1).quantity);
+        Assert.False(recipe.TryCraft());
+        Assert.Equal(1, Card(46).quantity);
+        Assert.Equal(1, Card(2).quantity);
+    }
+
+    static (CookingManager grill, CookableIngredient fish) GrillWithFish()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardManager.Instance.AddQuantityToCard(36, 1);
+        var grill = Object.Instantiate(ToolSystem.Instance.BBQPrefabSpawn).GetComponent<CookingManager>();
+        Host.Run(1);
+        grill.AddIngredient(cardActionsLogic.Instance.fishIngredientPrefab);
+        Assert.Equal(0, Card(36).quantity);
+        grill.TryStartCooking();
+        return (grill, grill.GetActiveIngredients().Single());
+    }
+
+    [Fact]
+    public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
+    {
+        var (grill, fish) = GrillWithFish();
+        Host.Run(330);
+        Assert.True(fish.flipWindowOpen);
+        fish.Flip();
+        Assert.Equal(CookableIngredient.IngredientState.Cooked, fish.state);
+        Host.Run(1000);
+        Assert.Equal(1, Card(77).quantity);
+        Assert.False(grill.IsCooking);
+    }
+
+    [Fact]
+    public void AnUnflippedFishBurnsAndAFlipOutsideTheWindowDoesNothing()
+    {
+        var (grill, fish) = GrillWithFish();
+        fish.Flip();
+        Assert.Equal(CookableIngredient.IngredientState.Raw, fish.state);
+        Host.Run(700);
+        Assert.Equal(CookableIngredient.IngredientState.Burnt, fish.state);
+        Host.Run(600);
+        Assert.Equal(0, Card(77).quantity);
+    }
+
+    [Fact]
+    public void OwnedCardsAreWrittenToTheInventorySave()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardManager.Instance.AddQuantityToCard(46, 1);
+        CardManager.Instance.GetComponent<InventoryProgress>().SaveNow();
+        string saved = CardenSave.GetString(InventoryProgress.SaveKey, "");
+        var snapshot = JsonUtility.FromJson<InventoryProgress.Snapshot>(saved);
+        Assert.Equal(1, snapshot.cards.Single(e => e.id == 46).quantity);
+        Assert.DoesNotContain(snapshot.cards, e => e.id == CardID.CoinCardId);
+    }
+
+    [Fact]
+    public void ALootedCardPaysItsTableValueInCoins()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        int before = coinFXScript.Balance;
+        CardenLootRewards.AwardCard(Card(2), 2);
+        Assert.Equal(before + 6, coinFXScript.Balance);
+    }
+
+    [Fact]
+    public void TheFirstNightPresetSeedsTheInventoryAndPlayerLocation()
+    {
+        TestWorld.Boot();
+        CardenFirstNightStart.Seed();
+        var inventory = JsonUtility.FromJson<InventoryProgress.Snapshot>(CardenSave.GetString("Inventory.v1", ""));
+        Assert.Contains(inventory.cards, e => e.id == 46 && e.quantity == 1);
+        Assert.Contains("\"scene\":\"Main\"", CardenSave.GetString("PlayerLocation.v1", ""));
+        Assert.Equal(1, CardenSave.GetInt("Tutorial.Resume.Phase.v1", 0));
+    }
+
+    [Fact]
+    public void AStorageLidSwingsOpenAndShutOverItsSwingTime()
+    {
+        TestWorld.Boot();
+        CardStorageLid box = null;
+        // Built as a scene holds it: the references are set before the lid wakes.
+        Host.Build(() =>
+        {
+            box = new GameObject("Box").AddComponent<CardStorageLid>();
+            box.lid = new GameObject("Lid").transform;
+            box.lid.SetParent(box.transform, false);
+            box.body = box.gameObject.AddComponent<MeshRenderer>();
+        });
+        box.SetOpen(true);
+        Host.Run(5);
+        Assert.InRange(box.OpenAmount, .01f, .99f);
+        Host.Run(30);
+        Assert.Equal(1f, box.OpenAmount);
+        Assert.NotEqual(Quaternion.identity, box.lid.localRotation);
+        box.SetOpen(false);
+        Host.Run(30);
+        Assert.Equal(0f, box.OpenAmount);
+        Assert.Equal(Quaternion.identity, box.lid.localRotation);
+    }
+
+    [Fact]
+    public void ACarriedBoxStopsShortOfAWallButLeavesAStartingOverlap()
+    {
+        TestWorld.Boot();
+        // High above the ground, so only the wall is in the way.
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+        wall.transform.position = new Vector3(0, 100, 5);
+        wall.size = new Vector3(10, 10, 1);
+        var box = new GameObject("Box").AddComponent<BoxCollider>();
+        box.transform.position = new Vector3(0, 100, 0);
+        Host.Run(1);
+        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 10), Quaternion.identity, null);
+        Assert.InRange(box.transform.position.z, 3f, 4f);
+
+        box.transform.position = new Vector3(0, 100, 5);
+        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 6), Quaternion.identity, null);
+        Assert.Equal(6f, box.transform.position.z);
+    }
+}

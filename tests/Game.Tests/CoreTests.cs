@@ -1,0 +1,550 @@
+using System.Linq;
+using GameStart;
+using RenneLio.SoundShapes;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityStandIn;
+using Xunit;
+
+// The core part: the start menu and scene flow, sound, the pause menu, input, achievements and
+// earning, coins and the daily tally, day and sleep, saving and settings, map pins, notifications,
+// hunger, the grill timer, bug zones, the camera guard and the sound-shape and water helpers.
+public class CoreTests
+{
+    // How many of the sound manager's voices are playing the given clip.
+    static int Playing(string clip) =>
+        soundManager.Instance.GetComponentsInChildren<AudioSource>().Count(s => s.isPlaying && s.clip != null && s.clip.name == clip);
+
+    [Fact]
+    public void NewGameReadsTheLetterIntoMainAndContinueGoesThroughLoading()
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        Assert.False(Object.FindAnyObjectByType<CardenStartMenu>().continueButton.gameObject.activeSelf);
+        Program.Command("click NewGame");
+        Assert.Equal("NewGameBeginning", SceneManager.GetActiveScene().name);
+        Host.Run(200); Program.Command("click LetterButton");
+        Host.Run(200); Program.Command("click LetterButton");
+        Host.Run(300);
+        Assert.Equal("Main", SceneManager.GetActiveScene().name);
+        Assert.Equal(1, CardenSave.GetInt(NewGameLetterCinematic.CompletedKey));
+
+        SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
+        Assert.True(Object.FindAnyObjectByType<CardenStartMenu>().continueButton.gameObject.activeSelf);
+        Program.Command("click Continue");
+        Assert.Equal("LoadingScene", SceneManager.GetActiveScene().name);
+        Host.Run(10);
+        Assert.Equal("Main", SceneManager.GetActiveScene().name);
+        Assert.Equal(1, CardenSave.GetInt(NewGameLetterCinematic.CompletedKey));
+    }
+
+    [Fact]
+    public void NumberedCuesPlayTheirGroupDebouncedAndLoopsFollowSet()
+    {
+        TestWorld.Boot();
+        CardenSfx.Play(CardenSfxId.GrillTimerComplete);
+        CardenSfx.Play(CardenSfxId.GrillTimerComplete);
+        Assert.Equal(1, Playing("SFX076"));
+        CardenSfx.PlaySpatial(76, Vector3.one * 5f);
+        Assert.Equal(2, Playing("SFX076"));
+
+        var grill = new GameObject("Grill");
+        CardenSfxLoop.Set(grill, CardenSfxId.GrillCookingLoop, true);
+        var loop = grill.GetComponentInChildren<AudioSource>();
+        Assert.True(loop.isPlaying && loop.loop && loop.clip.name == "SFX074");
+        CardenSfxLoop.Set(grill, CardenSfxId.GrillCookingLoop, false);
+        Assert.False(loop.isPlaying);
+
+        // Paused, numbered cues are dropped but menu cues still sound.
+        Time.timeScale = 0f;
+        CardenSfx.Play(1);
+        Assert.Equal(0, Playing("SFX001"));
+        CardenUiSfx.Confirm();
+        Assert.Equal("UIConfirm", soundManager.Instance.sfxSource.lastOneShotClip.name);
+        Time.timeScale = 1f;
+    }
+
+    [Fact]
+    public void MusicYieldsToTheRecordAndHoldsWhileSleeping()
+    {
+        TestWorld.Boot();
+        var sound = soundManager.Instance;
+        sound.PlayMusicGroup("MusicDay", false);
+        Assert.True(sound.musicSource.isPlaying);
+        Assert.Equal("MusicDay", sound.musicSource.clip.name);
+
+        var owner = new GameObject("Record").AddComponent<CardenBugBuzz>();
+        var other = new GameObject("Other").AddComponent<CardenBugBuzz>();
+        var song = new AudioClip { name = "Song" };
+        sound.ReserveRecord(owner);
+        Assert.False(sound.musicSource.isPlaying);
+        sound.PlayMusicGroup("ClearNight", true);
+        sound.PlayRecord(other, new AudioClip { name = "Other" });
+        sound.PlayRecord(owner, song);
+        Assert.Equal(song, sound.musicSource.clip);
+        Assert.Same(owner, sound.RecordOwner);
+        sound.ReleaseRecord(other);
+        Assert.Same(owner, sound.RecordOwner);
+        sound.ReleaseRecord(owner);
+        Assert.Equal("ClearNight", sound.musicSource.clip.name);
+
+        sound.SuspendMusicForSleep();
+        Assert.False(sound.musicSource.isPlaying);
+        sound.ResumeMusicAfterSleep();
+        Assert.True(sound.musicSource.isPlaying);
+    }
+
+    [Fact]
+    public void PauseMenuFreezesTimeSavesVolumeAndQuitsToTheStartMenu()
+    {
+        TestWorld.Boot();
+        Host.Run(5);
+        var menu = Object.FindAnyObjectByType<CardenPauseMenu>();
+        menu.Pause();
+        Assert.True(CardenPauseMenu.IsPaused);
+        Assert.Equal(0f, Time.timeScale);
+        Assert.True(menu.menu.activeSelf);
+
+        menu.masterSlider.value = 5f;
+        Assert.Equal(5, CardenSave.GetInt("MasterVolume"));
+        Assert.True(soundManager.Instance.audioMixer.GetFloat("MasterVolume", out float db));
+        Assert.Equal(-6.02f, db, 2);
+
+        menu.Resume();
+        Assert.False(CardenPauseMenu.IsPaused);
+        Assert.Equal(1f, Time.timeScale);
+
+        menu.Pause();
+        Assert.True(menu.TrySaveAndReturnToMenu());
+        Host.Run(1);
+        Assert.Equal("StartMenu", SceneManager.GetActiveScene().name);
+        Assert.False(CardenPauseMenu.IsPaused);
+    }
+
+    [Fact]
+    public void InputMapsSwitchByMode()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var actions = Scenes.PlayerInput.actions;
+        Assert.True(actions.FindActionMap("UseToolMap").enabled && actions.FindActionMap("MoveMap").enabled);
+        ActionMapManager.Instance.FieldGuideMapActive();
+        Assert.True(actions.FindActionMap("FieldGuideMap").enabled);
+        Assert.False(actions.FindActionMap("UseToolMap").enabled);
+        Assert.Equal("FieldGuideMap", ActionMapManager.Instance.actionMap1Name);
+        ActionMapManager.Instance.EnableDefaultMap();
+        Assert.False(actions.FindActionMap("FieldGuideMap").enabled);
+    }
+
+    static AchievementData Achievement(AchievementData.AchievementType type, int target, int coins)
+    {
+        var a = ScriptableObject.CreateInstance<AchievementData>();
+        a.type = type; a.targetValue = target; a.coinReward = coins; a.achievementName = type.ToString();
+        var category = ScriptableObject.CreateInstance<AchievementsCategory>();
+        category.achievements = new[] { a };
+        AchievementManager.Instance.categories = AchievementManager.Instance.categories.Append(category).ToArray();
+        return a;
+    }
+
+    [Fact]
+    public void AchievementsCompleteOncePayCoinsAndCountEachSpeciesOnce()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardenSave.SetInt("Tutorial.Explanations.v1", 16);
+        var fish = Achievement(AchievementData.AchievementType.Fish, 2, 40);
+        var species = Achievement(AchievementData.AchievementType.FishCollection, 2, 10);
+        int coins = coinFXScript.Balance;
+
+        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish);
+        Assert.Equal(1, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Progress"));
+        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish, 5);
+        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish);
+        Assert.Equal(1, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Done"));
+        Assert.Equal(CardenEarningEvents.Day, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Day"));
+        Assert.Equal(coins + 40, coinFXScript.Balance);
+
+        CardenEarningEvents.Species(true, "81");
+        CardenEarningEvents.Species(true, "81");
+        CardenEarningEvents.Species(false, "82");
+        Assert.Equal(1, species.currentValue);
+        CardenEarningEvents.Species(true, "83");
+        Assert.True(species.isCompleted);
+        Assert.Equal(coins + 50, coinFXScript.Balance);
+        Assert.Contains(AchievementManager.Instance.GetTodaysAchievements(), a => a == species);
+    }
+
+    [Fact]
+    public void CoinsAndTheDailyTallyRollOverWithTheDay()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        coinFXScript.SetBalance(20);
+        Assert.False(coinFXScript.TrySpendCoins(30));
+        Assert.True(coinFXScript.TrySpendCoins(15));
+        coinFXScript.AwardCoins(7);
+        Assert.Equal(12, coinFXScript.Balance);
+        Assert.Equal(7, DailyActivityRecap.Read().entries.Single(e => e.key == "coins").count);
+
+        var light = lightingManager.Instance;
+        int day = CardenEarningEvents.Day;
+        light.WakeUpNextDay();
+        Assert.Equal(day, light.currentDay);
+        light.isDaytime = false;
+        light.WakeUpNextDay();
+        Assert.Equal(day + 1, CardenEarningEvents.Day);
+        Assert.True(light.isDaytime);
+        Assert.Empty(DailyActivityRecap.Read().entries);
+        Assert.Equal(day + 1, WorldCycleSave.Read().day);
+    }
+
+    static void Restart(string data)
+    {
+        Host.Reset();
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
+        Scenes.RegisterAll();
+        Host.Boot(Scenes.StartMenu);
+    }
+
+    [Fact]
+    public void SavesSurviveARestartUnlessTheTutorialNeverStarted()
+    {
+        string data = TestWorld.Boot();
+        CardenSave.SetInt("CountDollar", 77);
+        CardenDisplaySettings.SetTarget(30);
+        Assert.Equal(30, Application.targetFrameRate);
+        Assert.True(CardenSave.SaveNow());
+        // A save still at tutorial phase 0 is wiped at launch: the run starts fresh.
+        Restart(data);
+        Assert.Equal(0, coinFXScript.Balance);
+
+        CardenSave.SetInt("CountDollar", 77);
+        CardenDisplaySettings.SetTarget(30);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        Assert.True(CardenSave.SaveNow());
+        Restart(data);
+        Assert.Equal(77, coinFXScript.Balance);
+        Assert.Equal(30, CardenDisplaySettings.Target);
+
+        DeveloperSaveReset.ClearStoredData();
+        Restart(data);
+        Assert.Equal(0, coinFXScript.Balance);
+        Assert.Equal(60, CardenDisplaySettings.Target);
+    }
+
+    [Fact]
+    public void EarningIdsAreStableAndUniqueTagsCountOnce()
+    {
+        TestWorld.Boot();
+        var rock = new GameObject("Rock");
+        rock.transform.position = new Vector3(1.234f, 0f, -5f);
+        Assert.Equal("Main.123_0_-500", CardenEarningEvents.WorldId(rock.transform));
+        Assert.True(CardenEarningEvents.Unique("Test", "a"));
+        Assert.False(CardenEarningEvents.Unique("Test", "a"));
+        Assert.True(CardenEarningEvents.Unique("Other", "a"));
+        Assert.False(CardenEarningEvents.Unique("Test", ""));
+    }
+
+    [Fact]
+    public void OptionalAnimatorBoolTouchesOnlyDeclaredParameters()
+    {
+        TestWorld.Boot();
+        var animator = new GameObject("Map").AddComponent<Animator>();
+        var radar = new OptionalAnimatorBool("radar");
+        radar.Set(animator, true);
+        Assert.False(radar.Get(animator));
+        var controller = new RuntimeAnimatorController();
+        controller.parameters.Add(new AnimatorControllerParameter { name = "radar", type = AnimatorControllerParameterType.Bool });
+        animator.runtimeAnimatorController = controller;
+        radar.Set(animator, true);
+        Assert.True(radar.Get(animator));
+        Assert.True(animator.GetBool("radar"));
+    }
+
+    [Fact]
+    public void AudioZonesFollowTheNearestTargetInsideTheirShape()
+    {
+        TestWorld.Boot();
+        var player = new GameObject("Listener");
+        player.transform.position = new Vector3(10f, 0f, 0f);
+        var go = new GameObject("Zone");
+        var source = new GameObject("Source").AddComponent<AudioSource>();
+        var zone = go.AddComponent<AudioZone>();
+        zone.audioSource = source; zone.boxSize = new Vector3(4f, 4f, 4f);
+        zone.trackingMode = AudioZone.TrackingMode.Object; zone.trackingObject = player.transform;
+        Assert.Equal(new Vector3(2f, 0f, 0f), zone.ClosestPoint(player.transform.position));
+        Assert.Equal(new Vector3(1f, 1f, 1f), zone.ClosestPoint(Vector3.one));
+        Host.Run(5);
+        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
+        player.transform.position = new Vector3(100f, 0f, 0f);
+        Host.Run(5);
+        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
+
+        var shape = new GameObject("Shape", typeof(MeshFilter));
+        shape.transform.position = new Vector3(0f, 0f, 50f);
+        shape.GetComponent<MeshFilter>().sharedMesh = new Mesh
+        {
+            vertices = new Vector3[] { new(-1,-1,-1), new(1,-1,-1), new(1,1,-1), new(-1,1,-1), new(-1,-1,1), new(1,-1,1), new(1,1,1), new(-1,1,1) },
+            triangles = new[] { 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5 },
+        };
+        zone.mode = AudioZone.ZoneMode.Mesh;
+        zone.meshFilters.Add(shape.GetComponent<MeshFilter>());
+        Assert.Equal(new Vector3(0.5f, 0f, 50f), zone.ClosestPoint(new Vector3(0.5f, 0f, 50f)));
+        Assert.Equal(new Vector3(1f, 0.5f, 50f), zone.ClosestPoint(new Vector3(4f, 0.5f, 50f)));
+    }
+
+    [Fact]
+    public void WaterVolumeBuildsOneTopFacePerColumnOfTiles()
+    {
+        TestWorld.Boot();
+        var go = new GameObject("Water", typeof(MeshFilter));
+        var box = new GameObject("Box").transform;
+        box.SetParent(go.transform, false);
+        box.localPosition = new Vector3(2f, 0f, 2f);
+        box.localScale = new Vector3(3f, 2f, 2f);
+        var water = go.AddComponent<Bradador.VFX.StylisedWater.WaterVolumeTransforms>();
+        water.Rebuild();
+        Assert.Equal(3 * 2 * 4, go.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+    }
+
+    [Fact]
+    public void SleepingAtCampAtNightWakesOnTheNextDay()
+    {
+        TestWorld.Boot();
+        Host.Run(5);
+        var camp = new GameObject("Camp") { tag = "Camp" };
+        var bed = new GameObject("Bed") { tag = "SleepZone" };
+        bed.transform.SetParent(camp.transform);
+        foreach (var view in new[] { "InnerCam", "CameraComp" })
+        {
+            var shot = new GameObject(view);
+            shot.transform.SetParent(camp.transform);
+            shot.AddComponent<Unity.Cinemachine.CinemachineCamera>();
+            shot.SetActive(false);
+        }
+        RaycastShowAlert.Instance.lastHitObject = bed;
+        var sleep = SleepManager.Instance;
+        int day = lightingManager.Instance.currentDay;
+
+        sleep.EnterSleep();
+        Assert.False(sleep.isSleeping);
+        lightingManager.Instance.isDaytime = false;
+        sleep.EnterSleep();
+        Assert.True(sleep.isSleeping);
+        Host.Run(600);
+        Assert.True(sleep.TryWakeUp());
+        Host.Run(600);
+        Assert.False(sleep.isSleeping);
+        Assert.Equal(day + 1, lightingManager.Instance.currentDay);
+        Assert.Equal(1, CardenSave.GetInt("Tutorial.HasCompletedSleep.v1"));
+    }
+
+    [Fact]
+    public void ItemPopupsShowTheirLabelAndExpireEvenWhilePaused()
+    {
+        TestWorld.Boot();
+        var notes = NotificationManager.Instance;
+        notes.InstantiatePrefab("Apple", null);
+        var popup = notes.parentUIObject.GetChild(0);
+        Assert.Equal("Apple", popup.GetChild(3).GetComponent<TMPro.TMP_Text>().text);
+        Time.timeScale = 0f;
+        Host.Run((int)(notes.destroyDelay * 60f) + 5);
+        Time.timeScale = 1f;
+        Assert.True(popup == null);
+    }
+
+    [Fact]
+    public void RebindingAControlInUseAsksFirstThenSwaps()
+    {
+        TestWorld.Boot();
+        var asset = Scenes.PlayerInput.actions;
+        var jump = asset.FindAction("MoveMap/Jump");
+        int slot = Enumerable.Range(0, jump.bindings.Count).First(i => jump.bindings[i].path.StartsWith("<Keyboard>"));
+        string oldPath = jump.bindings[slot].effectivePath;
+        var sprint = asset.FindAction("MoveMap/Sprint");
+        int taken = Enumerable.Range(0, sprint.bindings.Count).First(i => sprint.bindings[i].path.StartsWith("<Keyboard>"));
+        string wanted = sprint.bindings[taken].effectivePath;
+
+        Assert.False(ControlBindingSettings.TryApply(asset, jump, slot, "<Keyboard>/escape", out _));
+        Assert.False(ControlBindingSettings.TryApply(asset, jump, slot, "<Gamepad>/buttonSouth", out _));
+        Assert.False(ControlBindingSettings.TryApply(asset, jump, slot, wanted, out string message));
+        Assert.StartsWith("Used by Sprint", message);
+        Assert.Equal(wanted, ControlBindingSettings.ConflictingPath);
+        Assert.True(ControlBindingSettings.TryApply(asset, jump, slot, wanted, out _, true));
+        Assert.Equal(wanted, jump.bindings[slot].effectivePath);
+        Assert.Equal(oldPath, sprint.bindings[taken].effectivePath);
+        Assert.Contains(wanted.Substring(1, 8), CardenSave.GetString("Controls.Profiles.v2.KeyboardMouse"));
+    }
+
+    [Fact]
+    public void OutsideTheEditorTheDeveloperMenuStaysOffAndChimesAreOncePerKey()
+    {
+        TestWorld.Boot();
+        Assert.False(Object.FindAnyObjectByType<developerMenu>().enabled);
+        Assert.False(Object.FindAnyObjectByType<defaultMapNav>().developerMenu.activeSelf);
+        Assert.Equal("Quest sequence off. Load the Quest sequence save point.", DeveloperQuestSequence.Status);
+
+        var sfx = soundManager.Instance.sfxSource;
+        CardenCompletionSfx.Play(true, "Achievement.v2.a");
+        CardenCompletionSfx.Play(true, "Achievement.v2.a");
+        Assert.Equal(1, sfx.oneShotCount);
+        Assert.Equal("AchievementComplete", sfx.lastOneShotClip.name);
+        CardenCompletionSfx.Play(false);
+        CardenCompletionSfx.Play(false);
+        Assert.Equal(3, sfx.oneShotCount);
+        Assert.Equal("QuestComplete", sfx.lastOneShotClip.name);
+    }
+
+    [Fact]
+    public void LocationPinsNeedTheFinishedTutorialFillFreeSlotsAndAreSaved()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var data = ScriptableObject.CreateInstance<HelpSignsSO>();
+        data.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 3, SignName = "Beach" }, new HelpSignsSO.HelpSignEntry { id = 13, SignName = "Hidden" } };
+        HelpSign Sign(int id) { var sign = new GameObject("Sign " + id).AddComponent<HelpSign>(); sign.signId = id; sign.helpSignsData = data; return sign; }
+        var beach = Sign(3);
+        var map = MapManager.Instance;
+
+        TutorialDialogueManager.Instance.isTutorialComplete = false;
+        Assert.False(map.TryPinLocation(beach));
+        TutorialDialogueManager.Instance.isTutorialComplete = true;
+        Assert.True(map.TryPinLocation(beach));
+        Assert.True(map.TryPinLocation(Sign(3)));
+        Assert.False(map.TryPinLocation(Sign(13)));
+        Assert.True(map.HasSavedLocation(0));
+        Assert.False(map.HasSavedLocation(1));
+        Assert.StartsWith("{\"ids\":[3,-2147483648,", CardenSave.GetString("Map.LocationPins.v1"));
+        Assert.True(map.RemovePin(0));
+        Assert.False(map.HasSavedLocation(0));
+    }
+
+    [Fact]
+    public void TheSignMapStepsThroughTheHelpMenuAndSelectsTheChosenCard()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var map = MapManager.Instance;
+        var clicks = new int[3];
+        for (int i = 0; i < 3; i++)
+        {
+            int index = i;
+            var button = new GameObject("Help " + i).AddComponent<UnityEngine.UI.Button>();
+            button.onClick.AddListener(() => clicks[index]++);
+            map.helpSignMenuButtons.Add(button);
+        }
+        ActionMapManager.Instance.SignMapActive();
+        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
+        Assert.Equal(0, clicks.Sum());
+
+        map.isHelpMenuActive = true;
+        InputDriver.Press("<Keyboard>/a"); Host.Run(1);
+        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
+        Assert.Equal(new[] { 0, 0, 1 }, clicks);
+        InputDriver.Press("<Keyboard>/d"); Host.Run(1);
+        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
+        Assert.Equal(new[] { 1, 0, 1 }, clicks);
+    }
+
+    [Fact]
+    public void EnteringAndLeavingABugZoneTellsTheSpawner()
+    {
+        TestWorld.Boot();
+        var zone = Object.FindAnyObjectByType<ZoneTrigger>();
+        var visitor = new GameObject("Visitor") { tag = "Player" };
+        visitor.AddComponent<SphereCollider>();
+        visitor.AddComponent<Rigidbody>().isKinematic = true;
+        visitor.transform.position = zone.transform.position;
+        Host.Run(3);
+        Assert.Same(zone, BugSpawnManager.Instance.currentZone);
+        visitor.transform.position = zone.transform.position + Vector3.right * 100f;
+        Host.Run(30);
+        Assert.Null(BugSpawnManager.Instance.currentZone);
+    }
+
+    [Fact]
+    public void ASecondMainCameraInMainIsSwitchedOff()
+    {
+        TestWorld.Boot();
+        var duplicate = new GameObject("Main Camera") { tag = "MainCamera" };
+        var camera = duplicate.AddComponent<Camera>();
+        var brain = duplicate.AddComponent<Unity.Cinemachine.CinemachineBrain>();
+        var listener = duplicate.AddComponent<AudioListener>();
+        Scenes.MainCamera.GetComponent<MainCameraOutputGuard>().SuppressDuplicates();
+        Assert.False(camera.enabled || brain.enabled || listener.enabled);
+        Assert.True(Scenes.MainCamera.enabled);
+    }
+
+    [Fact]
+    public void TabOpensTheInventoryHandOnceTheHandIsUnlockedAndClosesItAgain()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var hand = TestingHand.Instance;
+        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+
+        TutorialDialogueManager.Instance.hasActivatedHand = true;
+        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.InventoryOpen, hand.CurrentState);
+        Assert.Equal("UtilityHandMap", ActionMapManager.Instance.actionMap1Name);
+        Assert.True(systemManager.Instance.IsAnyMenuOpen);
+        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+    }
+
+    [Fact]
+    public void HungerDrainsWhileWalkingAndIsSaved()
+    {
+        TestWorld.Boot();
+        Host.Run(5);
+        var hunger = HungerMeter.Instance;
+        hunger.hungerData.hungerDecayRateWalking = 0.5f;
+        InputDriver.Hold("<Keyboard>/w");
+        Host.Run(120);
+        // Nothing drains before the tutorial is done.
+        Assert.Equal(100f, CardenSave.GetFloat(HungerMeter.HungerKey));
+        TutorialDialogueManager.Instance.isTutorialComplete = true;
+        InputDriver.Hold("<Keyboard>/w");
+        Host.Run(120);
+        InputDriver.Release("<Keyboard>/w");
+        float walked = CardenSave.GetFloat(HungerMeter.HungerKey);
+        Assert.InRange(walked, 94f, 98f);
+        Assert.Equal(walked, hunger.currentHunger);
+    }
+
+    [Fact]
+    public void TheGrillTimerRunsItsLengthOrFasterWhenSpedUpAndChimesOnce()
+    {
+        TestWorld.Boot();
+        var grill = Object.Instantiate(ToolSystem.Instance.BBQPrefabSpawn).GetComponent<BBQSlider>();
+        grill.mainDuration = 2f;
+        grill.SpeedUpMainTimer(4f);
+        grill.StartBBQCookTimer();
+        Host.Run(60);
+        Assert.True(grill.isRunning);
+        Assert.False(grill.TimerComplete);
+        // Sped up four times, the last second takes a quarter of it.
+        grill.SpeedUpMainTimer(4f);
+        Host.Run(20);
+        Assert.True(grill.TimerComplete);
+        Assert.Equal(1, Playing("SFX076"));
+        grill.CloseBBQ();
+        Assert.False(grill.isRunning || grill.TimerComplete);
+    }
+
+    [Fact]
+    public void F8FilmsAlongTheTrolleyRouteAndEscapeGivesTheGameBack()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var trolley = Object.FindAnyObjectByType<CardenFilmingTrolley>();
+        InputDriver.Press("<Keyboard>/f8"); Host.Run(60);
+        Assert.True(trolley.IsFilming);
+        Assert.False(Scenes.MainCamera.enabled);
+        Assert.InRange(trolley.distance, 4f, 6f);
+        InputDriver.Press("<Keyboard>/escape"); Host.Run(1);
+        Assert.False(trolley.IsFilming);
+        Assert.True(Scenes.MainCamera.enabled);
+        Assert.False(trolley.outputCamera.enabled);
+    }
+}

@@ -1,0 +1,265 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityStandIn;
+using Xunit;
+
+// The home part: the camp/HQ editor, its views, layouts, the HQ upgrade terminal and HQ's bed.
+public class HomeTests
+{
+    const string CampKey = "EDITOR_SAVE_PlayerBaseEditorZone";
+
+    static HomeEditorManager Boot()
+    {
+        TestWorld.Boot();
+        Host.Run(30);
+        return HomeEditorManager.Instance;
+    }
+
+    static ZoneEditor Zone(HomeEditorManager editor, string id) => editor.allZones.First(z => z.zoneID == id);
+
+    // Opens the camp editor with one clothing line card in hand.
+    static (HomeEditorManager editor, ZoneEditor camp, CardID card) OpenCamp()
+    {
+        var editor = Boot();
+        WorldEditorProgression.UnlockHomePlot();
+        var card = CardManager.Instance.GetCardById(95);
+        card.SetQuantity(1);
+        var camp = Zone(editor, "PlayerBaseEditorZone");
+        Assert.True(editor.TryEnterAreaFromFieldGuide(camp, out _));
+        // The brain reaches the editor camera once its blend ends.
+        Host.Run(180);
+        return (editor, camp, card);
+    }
+
+    static GameObject Place(HomeEditorManager editor, ZoneEditor camp)
+    {
+        Assert.True(editor.TrySpawnByID(95));
+        Host.Run(5);
+        InputDriver.Press("<Keyboard>/enter");
+        Host.Run(5);
+        return camp.placedObjects.Last();
+    }
+
+    [Fact]
+    public void EditorOpensOnceCecilUnlocksItAndClosesSavingTheLayout()
+    {
+        var editor = Boot();
+        var camp = Zone(editor, "PlayerBaseEditorZone");
+        Assert.False(editor.TryEnterAreaFromFieldGuide(camp, out string failure));
+        Assert.Equal("Receive your field guide to unlock camp editing.", failure);
+
+        WorldEditorProgression.UnlockHomePlot();
+        bool couldMove = playerMovement.Instance.CanMove;
+        Assert.True(editor.TryEnterAreaFromFieldGuide(camp, out failure));
+        Assert.True(editor.isEditorOpen);
+        Assert.False(playerMovement.Instance.CanMove);
+        Assert.Equal(HUDLogic.WidgetHUDState.HomeEditor, HUDLogic.Instance.currentWidgetHUD);
+        Host.Run(180);
+        Assert.Equal(camp.editorCamera.transform.position, Camera.main.transform.position);
+        Assert.NotNull(Object.FindAnyObjectByType<HomeEditorControlsHUD>());
+
+        editor.ExitEditor();
+        Assert.False(editor.isEditorOpen);
+        Assert.Equal(couldMove, playerMovement.Instance.CanMove);
+        Assert.True(CardenSave.HasKey(CampKey));
+    }
+
+    [Fact]
+    public void PlacingACardSpendsItSavesTheLayoutAndUndoesAndRedoes()
+    {
+        var (editor, camp, card) = OpenCamp();
+        var line = Place(editor, camp);
+        Assert.Equal(0, card.quantity);
+        Assert.True(line.GetComponent<PlacedObject>().isPlaced);
+        Assert.Contains("\"cardID\":95", CardenSave.GetString(CampKey));
+
+        Assert.True(editor.UndoEditorAction());
+        Assert.Empty(camp.placedObjects);
+        Assert.Equal(1, card.quantity);
+        Assert.DoesNotContain("\"cardID\":95", CardenSave.GetString(CampKey));
+        Assert.True(editor.RedoEditorAction());
+        Assert.Single(camp.placedObjects);
+        Assert.Equal(0, card.quantity);
+    }
+
+    [Fact]
+    public void SpawningIsRefusedWithoutTheCardOrOutsideItsZone()
+    {
+        var (editor, camp, card) = OpenCamp();
+        card.SetQuantity(0);
+        Assert.False(editor.TrySpawnByID(95));
+        card.SetQuantity(1);
+        // The clothing line is outdoor-only, so the HQ3 room refuses it.
+        CardenSave.SetInt("Upgrades.HQ.Level", 2);
+        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
+        Assert.True(editor.SwitchEditorZone(Zone(editor, "HQInterior")));
+        Assert.False(editor.TrySpawnByID(95));
+        Assert.Equal(1, card.quantity);
+    }
+
+    [Fact]
+    public void HeldDeleteAsksOnANoteThenReturnsTheItemToTheCards()
+    {
+        var (editor, camp, card) = OpenCamp();
+        var line = Place(editor, camp);
+        Assert.Same(line, editor.GetComponent<HQWallItemSelection>().SelectedItem);
+
+        // Held for a second, delete only opens the note; Escape cancels it.
+        InputDriver.Hold("<Keyboard>/x"); Host.Run(70); InputDriver.Release("<Keyboard>/x"); Host.Run(2);
+        Assert.True(editor.DeleteConfirmationPending);
+        InputDriver.Press("<Keyboard>/escape"); Host.Run(2);
+        Assert.False(editor.DeleteConfirmationPending);
+        Assert.True(line.activeSelf);
+
+        // Asked again, moving to Confirm and pressing place returns it.
+        InputDriver.Hold("<Keyboard>/x"); Host.Run(70); InputDriver.Release("<Keyboard>/x"); Host.Run(2);
+        InputDriver.Press("<Keyboard>/a"); Host.Run(2);
+        InputDriver.Press("<Keyboard>/enter"); Host.Run(3);
+        Assert.False(line.activeSelf);
+        Assert.Empty(camp.placedObjects);
+        Assert.Equal(1, card.quantity);
+    }
+
+    [Fact]
+    public void ASavedLayoutIsRebuiltWhenMainLoadsAgain()
+    {
+        var (editor, camp, _) = OpenCamp();
+        Vector3 at = Place(editor, camp).transform.position;
+        editor.ExitEditor();
+
+        SceneManager.LoadScene("Main");
+        Host.Run(5);
+        var reloaded = Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone");
+        var line = Assert.Single(reloaded.placedObjects);
+        Assert.Equal(95, line.GetComponent<PlacedObject>().cardID.idNumber);
+        Assert.Equal(at, line.transform.position);
+    }
+
+    [Fact]
+    public void HQRoomViewsHideWhatStandsBetweenTheCameraAndTheEditedWall()
+    {
+        var editor = Boot();
+        WorldEditorProgression.UnlockHomePlot();
+        CardenSave.SetInt("Upgrades.HQ.Level", 2);
+        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
+        var room = Zone(editor, "HQInterior");
+        var view = room.interiorView;
+        Renderer back = view.walls[0], left = view.walls[1], right = view.walls[2], roof = view.ceiling[0];
+
+        // Entering HQ3 frames its back wall: only that wall shows.
+        Assert.True(editor.TryEnterAreaFromFieldGuide(room, out _));
+        Host.Run(2);
+        Assert.Equal(HomeEditorManager.WallView.Back, editor.ActiveCameraView);
+        Assert.False(back.forceRenderingOff);
+        Assert.True(left.forceRenderingOff && right.forceRenderingOff && roof.forceRenderingOff);
+
+        view.CycleWall(1);
+        Assert.Equal(HomeEditorManager.WallView.LowerRight, editor.ActiveCameraView);
+        Assert.True(back.forceRenderingOff);
+        Assert.False(right.forceRenderingOff);
+
+        view.ShowOverheadFurniture();
+        Assert.Equal(HomeEditorManager.WallView.Room, editor.ActiveCameraView);
+        Assert.True(view.walls.All(w => w.forceRenderingOff));
+
+        // The options note takes the pointer while it is open.
+        view.ToggleHQViewMenu();
+        Assert.True(editor.OptionsFocused && HQInteriorEditorView.BlocksPointer);
+        view.ToggleHQViewMenu();
+        Assert.False(HQInteriorEditorView.BlocksPointer);
+
+        editor.ExitEditor();
+        Assert.True(view.walls.Concat(view.ceiling).All(r => !r.forceRenderingOff));
+    }
+
+    [Fact]
+    public void TerminalTakesLogsCoalAndCoinsThenBuildsStageTwoWhileTheBedWaits()
+    {
+        Boot();
+        // Cecil shows the terminal once he has explained it.
+        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include);
+        CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+        terminal.gameObject.SetActive(true);
+        var bed = terminal.level3.transform.Find("Bed").gameObject;
+        Assert.NotNull(bed.GetComponentInParent<HQTentSleep>(true).InnerCamera);
+        for (int i = 0; i < 5; i++) Assert.True(terminal.TryAddFromCard("Log"));
+        Assert.False(terminal.TryAddFromCard("Log"));
+        Assert.Equal(5, CardenSave.GetInt("Upgrades.HQ.Logs"));
+        for (int i = 0; i < 5; i++) terminal.TryAddFromCard("Coal");
+        coinFXScript.SetBalance(100);
+        Assert.True(terminal.TryContributeCoins(100));
+        Assert.Equal(40, coinFXScript.Balance);
+
+        // All three piles full: level 1, and the stage-two cutscene runs.
+        Assert.Equal(1, CardenSave.GetInt("Upgrades.HQ.Level"));
+        Assert.Equal(0, CardenSave.GetInt("Upgrades.HQ.Logs"));
+        Host.Run(2);
+        Assert.True(terminal.IsBuilding);
+        Assert.True(HQTentSleep.IsUpgradeBlocked(bed));
+        Host.Run(900);
+        Assert.False(terminal.IsBuilding);
+        Assert.True(terminal.level2.activeSelf);
+        Assert.False(terminal.basic.activeSelf);
+        Assert.False(HQTentSleep.IsUpgradeBlocked(bed));
+    }
+
+    [Fact]
+    public void AGalleryPrintPinsOnTheHQ3WallAndUnpinningIsUndoable()
+    {
+        var editor = Boot();
+        var photos = HQWallPhotoDisplay.Instance;
+        string path = System.IO.Path.Combine(Application.persistentDataPath, "print.png");
+        System.IO.File.WriteAllBytes(path, new Texture2D(2, 2).EncodeToPNG());
+        photos.gallery.savedPhotoPaths.Add(path);
+        Assert.True(photos.gallery.TryDevelopPhoto(path));
+        // Before HQ3 there is no wall to pin on.
+        Assert.False(photos.TryPinPhoto(0, path));
+
+        WorldEditorProgression.UnlockHomePlot();
+        CardenSave.SetInt("Upgrades.HQ.Level", 2);
+        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
+        Assert.True(editor.TryEnterAreaFromFieldGuide(Zone(editor, "HQInterior"), out _));
+        Assert.True(photos.TryPinPhoto(0, path));
+        Assert.Equal(path, CardenSave.GetString(HQWallPhotoDisplay.LeftKey));
+        Assert.True(photos.TryUnpinPhoto(0));
+        Assert.False(CardenSave.HasKey(HQWallPhotoDisplay.LeftKey));
+        Assert.True(editor.UndoEditorAction());
+        Assert.Equal(path, CardenSave.GetString(HQWallPhotoDisplay.LeftKey));
+    }
+
+    [Fact]
+    public void EditorAreasOpenWithTheHomePlotAndHQStageThree()
+    {
+        Boot();
+        Assert.False(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.Home));
+        WorldEditorProgression.UnlockHomePlot();
+        Assert.True(WorldEditorProgression.IsEditorAvailable);
+        Assert.True(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.Home));
+        Assert.False(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.HQInterior));
+        CardenSave.SetInt("Upgrades.HQ.Level", 1);
+        Assert.False(WorldEditorProgression.IsUnlocked);
+        CardenSave.SetInt("Upgrades.HQ.Level", 2);
+        Assert.True(WorldEditorProgression.IsUnlocked);
+        Assert.True(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.HQLeft));
+        Assert.False(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.Unknown));
+    }
+
+    [Fact]
+    public void AnEditorBushSwapsToItsPickedLookAndBack()
+    {
+        Boot();
+        var bush = new GameObject("Bush") { tag = "Editor-Bush" };
+        var whole = new GameObject("Whole"); var picked = new GameObject("Picked");
+        new GameObject("Base").transform.SetParent(bush.transform);
+        whole.transform.SetParent(bush.transform); picked.transform.SetParent(bush.transform);
+        picked.SetActive(false);
+        Assert.True(EditorInteractiveManager.Instance.HandleEditorBush(bush));
+        Host.Run(1);
+        Assert.True(picked.activeSelf && !whole.activeSelf);
+        Host.Run(150);
+        Assert.True(whole.activeSelf && !picked.activeSelf);
+        Assert.False(EditorInteractiveManager.Instance.HandleEditorBush(new GameObject("Rock")));
+    }
+}

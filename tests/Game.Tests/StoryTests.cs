@@ -1,0 +1,337 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+public class StoryTests
+{
+    static NPCSharedLogic Cecil => TutorialDialogueManager.Instance.NPCCecil.GetComponent<NPCSharedLogic>();
+
+    static QuestSO Quest(string id, params (string item, int amount)[] requirements)
+    {
+        var quest = ScriptableObject.CreateInstance<QuestSO>();
+        quest.name = quest.questName = id;
+        typeof(QuestSO).GetField("rewardId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(quest, id);
+        foreach (var (item, amount) in requirements)
+            quest.requirements.Add(new QuestRequirement { itemId = item, requirementName = item, requiredAmount = amount });
+        return quest;
+    }
+
+    // Boots Main and runs frames until the startup eyes-opening cover lets conversations start.
+    static void BootMain()
+    {
+        TestWorld.Boot();
+        for (int i = 0; i < 1200 && (i < 2 || BoatWakeUpIntro.BlocksConversation); i++) Host.Run(1);
+    }
+
+    // Presses the dialogue's continue key until the conversation ends, giving each line time to type.
+    static void TalkThrough()
+    {
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++)
+        {
+            Host.Run(120);
+            InputDriver.Press("<Keyboard>/enter");
+            Host.Run(2);
+        }
+    }
+
+    [Fact]
+    public void TalkingToCecilAcceptsHisFirstQuestAndSavesTheStoryProgress()
+    {
+        BootMain();
+        var cecil = Cecil;
+        ToolSystem.Instance.currentNPC = cecil;
+        DialogueManager.Instance.StartDialogue(cecil.dialogueData);
+        Assert.True(DialogueManager.Instance.IsDialogueActive);
+        TalkThrough();
+        Assert.False(DialogueManager.Instance.IsDialogueActive);
+        Assert.Contains(cecil.GetComponent<QuestGiver>().quests[0].quest, QuestManager.Instance.activeQuests);
+        Assert.Equal(1, DialogueManager.Instance.npcStoryProgress[cecil.dialogueData]);
+        CardenSave.SaveNow();
+        Assert.Contains("\"progress\":1", CardenSave.GetString(NPCDialogueProgress.Key(cecil.dialogueData)));
+    }
+
+    [Fact]
+    public void ReachingTheBeachCheckpointsTheTutorialUntilItCompletes()
+    {
+        TestWorld.Boot();
+        Assert.Equal(TutorialResumeProgress.Start, TutorialResumeProgress.Phase);
+        TutorialResumeProgress.ReachBeach();
+        Assert.Equal(TutorialResumeProgress.Middle, CardenSave.GetInt(TutorialResumeProgress.PhaseKey));
+        Assert.NotEqual("", CardenSave.GetString(TutorialResumeProgress.CheckpointKey));
+        TutorialResumeProgress.Complete();
+        Assert.Equal(2, TutorialResumeProgress.Phase);
+        Assert.False(CardenSave.HasKey(TutorialResumeProgress.CheckpointKey));
+    }
+
+    [Fact]
+    public void TutorialBarriersOpenWithCecilsQuestsAndStayOpen()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var dialogue = DialogueManager.Instance;
+        Cecil.GetComponent<QuestGiver>().currentQuestIndex = 1;
+        TutorialBarrierProgress.RestoreMilestones(dialogue);
+        Assert.True(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.Mushroom));
+        Assert.False(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.Berry));
+        dialogue.tutorialBlock1.SetActive(true);
+        Assert.False(dialogue.tutorialBlock1.activeSelf);
+    }
+
+    [Fact]
+    public void ADueRadioCallConnectsCecilsStoryAndIsDeliveredOnce()
+    {
+        BootMain();
+        CardManager.Instance.GetCardById(CardDatabase.WalkieTalkieCardID).quantity = 1;
+        var radio = WalkieTalkieManager.Instance;
+        radio.ScheduleIncomingCall("Cecil.Test", 0f);
+        Host.Run(30);
+        Assert.Equal(WalkieTalkieManager.WalkieState.InIncomingCall, radio.currentState);
+        Assert.True(DialogueManager.Instance.IsRadioDialogue);
+        TalkThrough();
+        Assert.Equal(WalkieTalkieManager.WalkieState.Idle, radio.currentState);
+        Assert.Equal(0, radio.PendingCallCount);
+        radio.ScheduleIncomingCall("Cecil.Test", 0f);
+        Assert.Equal(0, radio.PendingCallCount);
+    }
+
+    [Fact]
+    public void TheNetLessonCountsEachBugTypeOnceAndCompletesItsQuest()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardenSave.SetInt("Story.Cecil.PhaseTwo.v1.88.Stage", 3);
+        CecilMeetupQuests.Record("met:88");
+        var quest = CecilBugLesson.Quest;
+        CecilMeetupQuests.Configure(quest, CecilBugLesson.QuestId);
+        QuestManager.AcceptQuest(quest);
+        int coins = coinFXScript.Balance;
+        foreach (var type in new[] { BugData.BugType.Ground, BugData.BugType.Ground, BugData.BugType.Flying })
+        {
+            var bug = ScriptableObject.CreateInstance<BugData>();
+            bug.bugType = type;
+            CecilBugLesson.RecordCaught(bug);
+        }
+        Assert.Equal(2, CecilBugLesson.Count);
+        Assert.False(CecilBugLesson.Complete);
+        var third = ScriptableObject.CreateInstance<BugData>();
+        third.bugType = BugData.BugType.Water;
+        CecilBugLesson.RecordCaught(third);
+        Assert.True(CecilBugLesson.Complete);
+        Assert.Contains(quest, QuestLog.Instance.GetCompletedQuests());
+        Assert.Equal(coins + quest.coinCount, coinFXScript.Balance);
+    }
+
+    [Fact]
+    public void IntroducingTheJourneysStepAcceptsAndPinsItsQuest()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        TutorialResumeProgress.Complete();
+        Host.Run(2);
+        GuidedIslandProgression.IntroduceCurrentStep();
+        var quest = Resources.Load<QuestSO>("IslandJourney/Quest" + (int)GuidedIslandProgression.Current);
+        Assert.Contains(quest, QuestManager.Instance.activeQuests);
+        Assert.True(QuestPins.IsPinned(quest));
+        Assert.True(QuestIntroductions.WasIntroduced(quest));
+    }
+
+    [Fact]
+    public void BridgePhotosCountOncePerMarkedViewpointAfterTheSurveyIsGiven()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var side = System.Array.Find(Object.FindAnyObjectByType<BridgeSurveySubject>().photoPoints, p => p.view == BridgeSurveyQuest.View.Side);
+        Assert.True(side.Contains(side.transform.position + new Vector3(1f, 0.5f, 1f)));
+        Assert.False(side.Contains(side.transform.position + new Vector3(4f, 0f, 0f)));
+        Assert.False(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
+        BridgeSurveyQuest.AcceptAndPin();
+        Host.Run(40);
+        Assert.True(side.marker.activeSelf);
+        Assert.True(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
+        Assert.False(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
+        Assert.False(side.marker.activeSelf);
+        Assert.Equal(1, BridgeSurveyQuest.Quest.requirements.Find(r => r.itemId == "survey:bridge:side").currentAmount);
+        Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
+    }
+
+    [Fact]
+    public void CecilWalksToTheWaypointInkNames()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var mover = Cecil.GetComponent<NPCMoveTest>();
+        bool arrived = false;
+        mover.OnArrivedAtDestination += () => arrived = Vector3.Distance(mover.transform.position, mover.GardenPoint.position) < 1f;
+        mover.MoveFromInk("GardenWP");
+        Host.Run(600);
+        Assert.True(arrived);
+    }
+
+    [Fact]
+    public void CollectingEveryItemCompletesAQuestIntoTheLogAndKeepsItAfterReload()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var quest = Quest("Test.Logs", ("logs", 2), ("stone", 1));
+        quest.coinCount = 5;
+        int coins = coinFXScript.Balance;
+        QuestManager.AcceptQuest(quest);
+        Assert.Contains(quest, QuestLog.Instance.GetActiveQuests());
+        QuestManager.Instance.OnItemCollected("logs", 5);
+        Assert.Equal(2, quest.requirements[0].currentAmount);
+        Assert.False(quest.IsQuestComplete);
+        QuestManager.Instance.OnItemCollected("stone", 1);
+        Assert.True(QuestManager.HasCompletedQuest(quest));
+        Assert.Contains(quest, QuestLog.Instance.GetCompletedQuests());
+        Assert.Equal(coins + 5, coinFXScript.Balance);
+
+        // A fresh copy of the asset in the next session reads the saved completion and progress.
+        var again = Quest("Test.Logs", ("logs", 2), ("stone", 1));
+        Assert.True(QuestManager.HasCompletedQuest(again));
+        QuestManager.AcceptQuest(again);
+        Assert.True(again.IsQuestComplete);
+        Assert.Equal(2, again.requirements[0].currentAmount);
+    }
+
+    [Fact]
+    public void DeliveryQuestsNeedEveryCardAndGiversOnlyConfirmTheirOwnFinishedQuests()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var dirt = ScriptableObject.CreateInstance<CardID>();
+        dirt.idNumber = 9001;
+        dirt.quantity = 1;
+        var delivery = Quest("Test.Delivery", ("dirt", 2));
+        delivery.deliveryQuest = true;
+        delivery.requirements[0].deliveryCard = dirt;
+        QuestManager.AcceptQuest(delivery);
+        Assert.False(QuestManager.Instance.TryDeliver(delivery));
+        Assert.Equal(1, dirt.quantity);
+        dirt.quantity = 3;
+        Assert.True(QuestManager.Instance.TryDeliver(delivery));
+        Assert.Equal(1, dirt.quantity);
+        Assert.True(delivery.IsQuestComplete);
+
+        var giverQuest = Cecil.GetComponent<QuestGiver>().quests[0].quest;
+        var stranger = Quest("Test.Stranger", ("fish", 1));
+        QuestManager.AcceptQuest(giverQuest);
+        QuestManager.AcceptQuest(stranger);
+        Assert.False(QuestManager.Instance.ConfirmQuest(giverQuest, Cecil));
+        QuestManager.Instance.OnItemCollected("fish", 1);
+        Assert.True(stranger.IsQuestComplete);
+        foreach (var requirement in giverQuest.requirements) requirement.currentAmount = requirement.requiredAmount;
+        Assert.False(QuestManager.Instance.ConfirmQuest(Quest("Test.Other", ("x", 1)), Cecil));
+        Assert.True(QuestManager.Instance.ConfirmQuest(giverQuest, Cecil));
+        Assert.True(giverQuest.IsQuestComplete);
+    }
+
+    [Fact]
+    public void CheckingTheMailboxCollectsDeliveredLetters()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var mail = MailSystemInteractions.Instance;
+        var letter = CardManager.Instance.GetCardById(97);
+        int before = letter.quantity;
+        mail.AddLetter();
+        mail.CheckMailBox(mail.gameObject);
+        Assert.Equal(before + 1, letter.quantity);
+        Assert.Equal(0, mail.mailboxData.letterCount);
+    }
+
+    [Fact]
+    public void AHelpSignShowsItsEntryInTheSignPanel()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var sign = Object.FindAnyObjectByType<HelpSign>();
+        sign.ShowHelpSign();
+        Assert.True(sign.signPanel.activeSelf);
+        Assert.Equal("Camp", MapManager.Instance.NameText.text);
+        Assert.True(MapManager.Instance.isHelpMenuActive);
+    }
+
+    [Fact]
+    public void LookingAtCecilTargetsHimUntilHeLeavesTheView()
+    {
+        BootMain();
+        var cecil = Cecil.gameObject;
+        var eye = Camera.main.transform;
+        cecil.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(eye.position + eye.forward * 2f);
+        Host.Run(2);
+        Assert.Same(cecil, ToolSystem.Instance.collidingObj);
+        Assert.Same(cecil, RaycastShowAlert.Instance.lastHitObject);
+        cecil.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(eye.position - eye.forward * 20f);
+        Host.Run(6);
+        Assert.Null(RaycastShowAlert.Instance.lastHitObject);
+        Assert.NotSame(cecil, ToolSystem.Instance.collidingObj);
+    }
+
+    [Fact]
+    public void DialogueControlTokensReadAsTheBoundKey()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        string line = DialogueControlText.Resolve("Press <control:DialogueMap/ContinueStory> to go on.");
+        Assert.DoesNotContain("<control:", line);
+        Assert.StartsWith("Press ", line);
+    }
+
+    [Fact]
+    public void CecilsCardGiftsArriveOncePerKeyAndHoldRadioCallsUntilOpened()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var card = CardManager.Instance.GetCardById(34);
+        Assert.True(CecilCardGifts.Queue(card, 1, "Test.Gift"));
+        Assert.False(CecilCardGifts.Queue(card, 1, "Test.Gift"));
+        Assert.True(CecilCardGifts.HasPending);
+        Assert.Equal(1, PurchasedCardPacks.PendingQuantity(34));
+        Assert.False(CecilCardGifts.Queue(null, 1, "Test.Other"));
+    }
+
+    [Fact]
+    public void TheCallCooldownRunsDownToZeroAndTheMonitorShowsIt()
+    {
+        TestWorld.Boot();
+        Assert.Equal(0f, CecilCallPacing.Remaining);
+        CecilCallPacing.ConversationStarted();
+        Assert.Equal("1:00", CecilCallMonitor.Clock(CecilCallPacing.Remaining));
+        CecilCallPacing.Tick(59.5f);
+        Assert.Equal("0:01", CecilCallMonitor.Clock(CecilCallPacing.Remaining));
+        CecilCallPacing.Tick(5f);
+        Assert.Equal(0f, CecilCallPacing.Remaining);
+        Assert.Equal("Little Island Neighbours", CecilCallMonitor.CallName("Cecil.PhaseTwo.88"));
+        Assert.Equal("FirstToolBreak", CecilCallMonitor.CallName("Cecil.FirstToolBreak"));
+    }
+
+    [Fact]
+    public void ACheckpointTalkReleasesItsBarrierForGood()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var barrier = new GameObject("Boat Exit Barrier");
+        var checkpoint = new GameObject("Checkpoint").AddComponent<CheckpointTrigger>();
+        checkpoint.transform.position = new Vector3(300f, 0f, 300f);
+        var zone = checkpoint.gameObject.AddComponent<BoxCollider>();
+        zone.isTrigger = true;
+        zone.size = Vector3.one * 4f;
+        checkpoint.barrier = barrier;
+        checkpoint.RestoreBarrierProgress();
+        Assert.True(barrier.activeSelf);
+        var visitor = new GameObject("Visitor") { tag = "Player" };
+        visitor.AddComponent<SphereCollider>();
+        visitor.AddComponent<Rigidbody>().isKinematic = true;
+        visitor.transform.position = checkpoint.transform.position;
+        Host.Run(3);
+        Assert.True(checkpoint.tutPointActive);
+        Assert.Same(checkpoint, DialogueManager.Instance.currentTutorialTrigger);
+        checkpoint.CompleteFromDialogue();
+        Assert.False(checkpoint.tutPointActive);
+        Assert.False(barrier.activeSelf);
+        checkpoint.RestoreBarrierProgress();
+        Assert.False(barrier.activeSelf);
+        Assert.True(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.BoatExit));
+    }
+}

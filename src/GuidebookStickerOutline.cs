@@ -70,7 +70,8 @@ public sealed class GuidebookStickerOutline : MaskableGraphic
             for (float t = 0f; t < length;)
             {
                 float phase = along % (dash + gap);
-                float step = Mathf.Min(length - t, phase < dash ? dash - phase : dash + gap - phase);
+                if (dash + gap - phase < 1e-4f) phase = 0f; // rounding left a sliver of the last gap
+                float step = Mathf.Max(1e-4f, Mathf.Min(length - t, phase < dash ? dash - phase : dash + gap - phase));
                 if (solid || phase < dash) Segment(mesh, Vector2.Lerp(from, to, t / length), Vector2.Lerp(from, to, (t + step) / length), width);
                 t += step;
                 along += step;

@@ -2,6 +2,7 @@
 // actions, the crafting table, upgrades, widgets, trash pickup and the slingshot, with the
 // references the scene held.
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -39,6 +40,18 @@ namespace GameStart
             var letter = Card(97, "Letter", CardID.CardType.nonStackingCard);
             var back = Card(24, "Back", CardID.CardType.menu);
             var coins = Card(CardID.CoinCardId, "Coins", CardID.CardType.menu);
+            // The other cards that the story's quests and the tools look up by id.
+            var more = new[]
+            {
+                Card(90, "Dirt", CardID.CardType.Mineral), Card(12, "Coal", CardID.CardType.Mineral),
+                Card(35, "Fishing Rod", CardID.CardType.Tool, ToolSystem.ToolType.FishingRod),
+                Card(45, "Pickaxe", CardID.CardType.Tool, ToolSystem.ToolType.PickAxe),
+                Card(49, "Shovel", CardID.CardType.Tool, ToolSystem.ToolType.Shovel),
+                Card(59, "Water Can", CardID.CardType.Tool, ToolSystem.ToolType.WaterCan),
+                Card(70, "Garden Plot", CardID.CardType.placePlot),
+                Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
+                Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
+            };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
             var axeRecipe = ScriptableObject.CreateInstance<RecipeScriptable>();
@@ -49,7 +62,7 @@ namespace GameStart
                 new RecipeScriptable.Ingredient { card = stone, requiredQuantity = 1 },
             };
             axe.recipe = axeRecipe;
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins };
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);

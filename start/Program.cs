@@ -8,6 +8,7 @@
 // Every other line runs one frame. Debug.Log prints to standard output.
 using System;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityStandIn;
 
@@ -18,6 +19,7 @@ namespace GameStart
         public static void Main(string[] args)
         {
             Scenes.RegisterAll();
+            SceneManager.sceneLoaded += (scene, mode) => Debug.Log("Start: scene " + scene.name + " loaded");
             Host.Boot(Scenes.StartMenu);
             string line;
             while (!Application.QuitRequested && (line = Console.ReadLine()) != null)

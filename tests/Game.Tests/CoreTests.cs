@@ -496,7 +496,8 @@ public class CoreTests
     public void HungerDrainsWhileWalkingAndIsSaved()
     {
         TestWorld.Boot();
-        Host.Run(5);
+        // The wake-up intro holds the player still for its first second or two.
+        Host.Run(180);
         var hunger = HungerMeter.Instance;
         hunger.hungerData.hungerDecayRateWalking = 0.5f;
         InputDriver.Hold("<Keyboard>/w");

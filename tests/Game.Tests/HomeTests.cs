@@ -17,6 +17,14 @@ public class HomeTests
         return HomeEditorManager.Instance;
     }
 
+    static Renderer Block(string name, Vector3 position, Vector3 size)
+    {
+        var renderer = new GameObject(name).AddComponent<MeshRenderer>();
+        renderer.transform.position = position;
+        renderer.localBounds = new Bounds(Vector3.zero, size);
+        return renderer;
+    }
+
     static ZoneEditor Zone(HomeEditorManager editor, string id) => editor.allZones.First(z => z.zoneID == id);
 
     // Opens the camp editor with one clothing line card in hand.
@@ -147,13 +155,22 @@ public class HomeTests
         var room = Zone(editor, "HQInterior");
         var view = room.interiorView;
         Renderer back = view.walls[0], left = view.walls[1], right = view.walls[2], roof = view.ceiling[0];
+        var cabinet = Block("Cabinet", new Vector3(40f, 1f, 3.5f), new Vector3(1.5f, 2f, 1f));
+        cabinet.gameObject.AddComponent<PlacedObject>().isPlaced = true;
+        room.placedObjects.Add(cabinet.gameObject);
 
-        // Entering HQ3 frames its back wall: only that wall shows.
+        // Entering HQ3 frames its back wall: only that wall shows, and the cabinet standing
+        // before it is hidden but still keeps wall items off its outline.
         Assert.True(editor.TryEnterAreaFromFieldGuide(room, out _));
         Host.Run(2);
         Assert.Equal(HomeEditorManager.WallView.Back, editor.ActiveCameraView);
         Assert.False(back.forceRenderingOff);
         Assert.True(left.forceRenderingOff && right.forceRenderingOff && roof.forceRenderingOff);
+        Assert.True(cabinet.forceRenderingOff);
+        var shelf = Block("Shelf", new Vector3(40f, 1.5f, 4.9f), new Vector3(1f, .3f, .2f)).gameObject;
+        Assert.True(view.BlocksWallPlacement(shelf, false));
+        shelf.transform.position = new Vector3(43.5f, 1.5f, 4.9f);
+        Assert.False(view.BlocksWallPlacement(shelf, false));
 
         view.CycleWall(1);
         Assert.Equal(HomeEditorManager.WallView.LowerRight, editor.ActiveCameraView);
@@ -163,6 +180,7 @@ public class HomeTests
         view.ShowOverheadFurniture();
         Assert.Equal(HomeEditorManager.WallView.Room, editor.ActiveCameraView);
         Assert.True(view.walls.All(w => w.forceRenderingOff));
+        Assert.False(cabinet.forceRenderingOff);
 
         // The options note takes the pointer while it is open.
         view.ToggleHQViewMenu();

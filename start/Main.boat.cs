@@ -97,8 +97,8 @@ namespace GameStart
             var arrive = new GameObject("Boat-Arrive-WP").transform;
             arrive.position = new Vector3(22f, 0f, -6f);
             var voyage = boat.AddComponent<NPCBoatTest>();
-            BoatSet(voyage, "loopWaypoints", sea);
-            BoatSet(voyage, "exitDestination", arrive);
+            Set(voyage, "loopWaypoints", sea);
+            Set(voyage, "exitDestination", arrive);
             voyage.boatWalls = walls;
 
             // The captain at the helm, the tutorial checkpoints, and the suitcase carried off the boat.
@@ -116,7 +116,7 @@ namespace GameStart
             checkpoint.transform.SetParent(tutorial.transform, false);
             checkpoint.GetComponent<BoxCollider>().isTrigger = true;
             checkpoint.AddComponent<CheckpointTrigger>().barrier = deck.Find("NonExitPoint").gameObject;
-            BoatSet(tutorial.AddComponent<boatTutorialManager>(), "checkpoints", new[] { checkpoint });
+            Set(tutorial.AddComponent<boatTutorialManager>(), "checkpoints", new[] { checkpoint });
             var suitcase = new GameObject("Suitcase", typeof(BoxCollider));
             suitcase.transform.SetParent(boat.transform, false);
             suitcase.transform.localPosition = new Vector3(-1f, 1.2f, 1f);
@@ -149,7 +149,7 @@ namespace GameStart
             // A small boat sailing its own route off the coast.
             var skiff = new GameObject("Boat Nav");
             skiff.transform.position = new Vector3(-60f, 0f, 60f);
-            BoatSet(skiff.AddComponent<BoatNav>(), "waypoints", new[] { new Vector3(-60f, 0f, 60f), new Vector3(-20f, 0f, 80f) }
+            Set(skiff.AddComponent<BoatNav>(), "waypoints", new[] { new Vector3(-60f, 0f, 60f), new Vector3(-20f, 0f, 80f) }
                 .Select((p, i) => { var wp = new GameObject("Skiff WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray());
         }
 
@@ -183,8 +183,5 @@ namespace GameStart
             go.SetActive(false);
             return go;
         }
-
-        static void BoatSet(object target, string field, object value) =>
-            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
     }
 }

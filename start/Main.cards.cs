@@ -256,8 +256,5 @@ namespace GameStart
             if (parent != null) go.transform.SetParent(parent, false);
             return go;
         }
-
-        static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
     }
 }

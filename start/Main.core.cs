@@ -51,7 +51,7 @@ namespace GameStart
             var systems = new GameObject("SystemManager");
             var maps = systems.AddComponent<ActionMapManager>();
             maps.actionAsset = input.actions;
-            CoreSet(maps, "playerInput", input);
+            Set(maps, "playerInput", input);
             var hub = systems.AddComponent<systemManager>();
             hub.ActionMapManagerScript = maps;
             hub.MapAnimator = CoreUi("Map", HudCanvas.transform).AddComponent<Animator>();
@@ -122,15 +122,15 @@ namespace GameStart
             notes.questNotificationAnim = CoreUi("QuestNotification", HudCanvas.transform).AddComponent<Animator>();
             notes.TutorialNotificationAnim = CoreUi("TutorialNotification", HudCanvas.transform).AddComponent<Animator>();
             notes.tutorialMenuAnim = notes.TutorialNotificationAnim;
-            CoreSet(notes, "notificationPanel", notes.questNotificationAnim.GetComponent<RectTransform>());
-            CoreSet(notes, "questNotificationLabel", CoreText("QuestLabel", notes.questNotificationAnim.transform, ""));
-            CoreSet(notes, "questNotificationTitleLabel", CoreText("QuestTitle", notes.questNotificationAnim.transform, ""));
-            CoreSet(notes, "TutorialNotificationLabel", CoreText("TutorialLabel", notes.TutorialNotificationAnim.transform, ""));
-            CoreSet(notes, "TutorialNotificationTitleLabel", CoreText("TutorialTitle", notes.TutorialNotificationAnim.transform, ""));
+            Set(notes, "notificationPanel", notes.questNotificationAnim.GetComponent<RectTransform>());
+            Set(notes, "questNotificationLabel", CoreText("QuestLabel", notes.questNotificationAnim.transform, ""));
+            Set(notes, "questNotificationTitleLabel", CoreText("QuestTitle", notes.questNotificationAnim.transform, ""));
+            Set(notes, "TutorialNotificationLabel", CoreText("TutorialLabel", notes.TutorialNotificationAnim.transform, ""));
+            Set(notes, "TutorialNotificationTitleLabel", CoreText("TutorialTitle", notes.TutorialNotificationAnim.transform, ""));
             var hunger = new GameObject("HungerMeter").AddComponent<HungerMeter>();
             hunger.hungerData = ScriptableObject.CreateInstance<hungerData>();
             var coins = CoreUi("Coins", HudCanvas.transform).AddComponent<coinFXScript>();
-            CoreSet(coins, "counter", CoreText("CoinCount", coins.transform, "0"));
+            Set(coins, "counter", CoreText("CoinCount", coins.transform, "0"));
 
             // The pause menu: home page and settings page with the volume sliders.
             var pause = CoreUi("PauseMenu", HudCanvas.transform);
@@ -276,9 +276,5 @@ namespace GameStart
             go.transform.SetParent(parent, false);
             return go.AddComponent<Light>();
         }
-
-        // Sets a private serialized field, as the scene file did.
-        static void CoreSet(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
     }
 }

@@ -166,10 +166,10 @@ namespace GameStart
             var finder = system != null && system.cameraHUDFrame != null ? system.cameraHUDFrame.transform : hudRoot;
             camera.photoHUDFrame = NatureUi("Photo Frame", finder);
             camera.photoHUDCorners = NatureUi("Photo Corners", finder);
-            NatureSet(camera, "photoCenterPoint", NatureUi("Photo Center", finder));
-            NatureSet(camera, "highlightImage", NatureUi("Photo Highlight", finder).AddComponent<Image>());
-            NatureSet(camera, "playerCamera", MainCamera);
-            NatureSet(camera, "HUDLogicScript", Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include));
+            Set(camera, "photoCenterPoint", NatureUi("Photo Center", finder));
+            Set(camera, "highlightImage", NatureUi("Photo Highlight", finder).AddComponent<Image>());
+            Set(camera, "playerCamera", MainCamera);
+            Set(camera, "HUDLogicScript", Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include));
             camera.galleryPhotoHUD = NatureUi("GalleryPhotoHUD", book.transform);
             var viewer = NatureUi("Viewer", camera.galleryPhotoHUD.transform);
             camera.EnlargedPhoto = NatureUi("Enlarged Photo", viewer.transform).AddComponent<Image>();
@@ -177,7 +177,7 @@ namespace GameStart
             camera.galleryPhotoHUD.AddComponent<GalleryWallPinMenu>();
             camera.galleryPhotoHUD.SetActive(false);
             camera.FieldGuideNavScript = nav;
-            NatureSet(camera, "PolaroidPhotoManager", photos);
+            Set(camera, "PolaroidPhotoManager", photos);
             nav.PhotographyLogicScript = camera;
             nav.PolaroidPhotoManagerScript = photos;
             nav.cardVaultScript = book.AddComponent<FieldGuideCardVaultLogic>();
@@ -240,8 +240,5 @@ namespace GameStart
                         else if (kind.IsGenericType && kind.GetGenericTypeDefinition() == typeof(List<>)) field.SetValue(component, System.Activator.CreateInstance(kind));
                     }
         }
-
-        static void NatureSet(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
     }
 }

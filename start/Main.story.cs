@@ -27,14 +27,14 @@ namespace GameStart
             cecil.AddComponent<CapsuleCollider>();
             cecil.AddComponent<NavMeshAgent>();
             var mover = cecil.AddComponent<NPCMoveTest>();
-            StorySet(mover, "NPCAnim", cecil.AddComponent<Animator>());
+            Set(mover, "NPCAnim", cecil.AddComponent<Animator>());
             int w = 0;
             foreach (var field in new[] { "GardenPoint", "StartBeachPoint", "DockStationPoint", "BaseStairsPoint", "TopStairsPoint",
                 "MainWorldStartPoint", "PlayerCampPoint", "CampPondPoint", "CampBasePoint", "FirePitBasePoint" })
             {
                 var point = new GameObject(field.Replace("Point", "WP")).transform;
                 point.position = new Vector3(10f * (w % 5), 0f, 12f * (w++ / 5) - 6f);
-                StorySet(mover, field, point);
+                Set(mover, field, point);
             }
             cecil.AddComponent<NPCSharedLogic>().dialogueData = cecilData;
             var giver = cecil.AddComponent<QuestGiver>();
@@ -55,9 +55,9 @@ namespace GameStart
             dialogue.npcNameText = StoryText("NPC Name", bubble.transform);
             dialogue.DialogSignMainContainer = StoryUi("Dialogue Sign", dialogueHud.transform);
             var character = StoryUi("Character", dialogue.DialogSignMainContainer.transform);
-            StorySet(dialogue, "DialogShowRadioSign", StoryUi("Radio Sign", dialogue.DialogSignMainContainer.transform));
-            StorySet(dialogue, "DialogSignLocationNote", StoryUi("Location Note", dialogue.DialogSignMainContainer.transform));
-            StorySet(dialogue, "DialogSignCharacterMaster", character);
+            Set(dialogue, "DialogShowRadioSign", StoryUi("Radio Sign", dialogue.DialogSignMainContainer.transform));
+            Set(dialogue, "DialogSignLocationNote", StoryUi("Location Note", dialogue.DialogSignMainContainer.transform));
+            Set(dialogue, "DialogSignCharacterMaster", character);
             dialogue.NPCHead = StoryUi("Head", character.transform).AddComponent<Image>();
             dialogue.NPCBody = StoryUi("Body", character.transform).AddComponent<Image>();
             dialogue.NPCArm = StoryUi("Arm", character.transform).AddComponent<Image>();
@@ -68,7 +68,7 @@ namespace GameStart
                 go.AddComponent<RectTransform>(); go.AddComponent<Image>(); go.AddComponent<Button>();
                 StoryText("Label", go.transform);
             });
-            StorySet(dialogue, "cecilMover", mover);
+            Set(dialogue, "cecilMover", mover);
             dialogue.tutorialBlock1 = new GameObject("Mushroom Wall", typeof(BoxCollider));
             dialogue.tutorialBlock2 = new GameObject("Berry Wall", typeof(BoxCollider));
             dialogue.playerBaseCampBlocker = new GameObject("Camp Boundary", typeof(BoxCollider));
@@ -78,17 +78,17 @@ namespace GameStart
             // Tutorial: the boat-to-camp flow, the land hints and the story phase.
             var tutorial = new GameObject("TutorialDialogueManager").AddComponent<TutorialDialogueManager>();
             tutorial.NPCCecil = cecil.transform;
-            StorySet(tutorial, "CecilStoryLine", cecilData);
+            Set(tutorial, "CecilStoryLine", cecilData);
             tutorial.cabinLock = new GameObject("Cabin Lock", typeof(BoxCollider));
             tutorial.tutorialCardHUD = StoryUi("Tutorial Card HUD", hud);
             tutorial.suitCaseAnimator = new GameObject("Suitcase").AddComponent<Animator>();
             tutorial.suitCaseItemsAnimator = new GameObject("Suitcase Items").AddComponent<Animator>();
             foreach (var field in new[] { "shoreTeleportPoint", "baseCampTeleportPoint", "activityPointTeleportPoint" })
-                StorySet(tutorial, field, new GameObject(field).transform);
+                Set(tutorial, field, new GameObject(field).transform);
             tutorial.skipTutorialHUD = StoryUi("Skip Tutorial HUD", hud);
             InputDriver.Wire(PlayerInput, "DefaultMap/OnHoldTutorial", tutorial.OnHoldTutorial);
             var land = tutorial.gameObject.AddComponent<LandTutorialManager>();
-            StorySet(land, "cecilStory", cecilData);
+            Set(land, "cecilStory", cecilData);
             land.messages = new List<string> { "Talk to Cecil.", "Gather three mushrooms.", "Pick three berries.",
                 "Bring the berries to Cecil.", "Meet Cecil at camp.", "Wait for night.", "Sleep in your tent.",
                 "Craft at your table.", "Return to Cecil at your camp.", "Unpack your suitcase." };
@@ -127,7 +127,7 @@ namespace GameStart
             quests.AddComponent<DeadFoliageManager>();
             var alert = quests.AddComponent<QuestAlertLogic>();
             alert.QuestDropDownIcon = StoryUi("Quest Dropdown Icon", hud).AddComponent<Image>();
-            StorySet(alert, "QuestAlertTxt", StoryText("Quest Alert", hud));
+            Set(alert, "QuestAlertTxt", StoryText("Quest Alert", hud));
             var page = StoryUi("Quest Log Page", hud);
             var log = page.AddComponent<UI_QuestLog>();
             log.listTransform = StoryUi("Quest List", page.transform).GetComponent<RectTransform>();
@@ -176,7 +176,7 @@ namespace GameStart
 
             // Looking and locating: the raycaster, the compass and Cecil's breadcrumbs.
             var look = new GameObject("RaycastShowAlert").AddComponent<RaycastShowAlert>();
-            StorySet(look, "interactableLayers", (LayerMask)~0);
+            Set(look, "interactableLayers", (LayerMask)~0);
             var compass = StoryUi("NPC Compass", hud).AddComponent<NPCCompassBar>();
             compass.player = Player.transform;
             compass.playerCamera = MainCamera.transform;
@@ -200,8 +200,8 @@ namespace GameStart
                 bridge.photoPoints[i] = point;
             }
             var crumbs = new GameObject("NPCBreadCrumb").AddComponent<NPCBreadCrumb>();
-            StorySet(crumbs, "breadcrumbPrefab", Host.Prefab("Footprint"));
-            StorySet(crumbs, "markerPrefab", Host.Prefab("Trail Marker"));
+            Set(crumbs, "breadcrumbPrefab", Host.Prefab("Footprint"));
+            Set(crumbs, "markerPrefab", Host.Prefab("Trail Marker"));
         }
 
         static QuestSO StoryQuest(string name, string item, int amount)
@@ -209,7 +209,7 @@ namespace GameStart
             var quest = ScriptableObject.CreateInstance<QuestSO>();
             quest.name = quest.questName = name;
             quest.QuestGiverName = "Cecil";
-            StorySet(quest, "rewardId", "Tutorial." + item);
+            Set(quest, "rewardId", "Tutorial." + item);
             quest.requirements.Add(new QuestRequirement { itemId = item, requirementName = name, requiredAmount = amount });
             return quest;
         }
@@ -222,8 +222,5 @@ namespace GameStart
         }
 
         static TextMeshProUGUI StoryText(string name, Transform parent) => StoryUi(name, parent).AddComponent<TextMeshProUGUI>();
-
-        static void StorySet(object target, string name, object value) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
     }
 }

@@ -1,4 +1,5 @@
 // The scenes that the game's code loads by name, each built as the scene file would hold it.
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityStandIn;
@@ -68,6 +69,10 @@ namespace GameStart
         {
             BuildCore(); BuildWorld(); BuildCards(); BuildStory(); BuildNature(); BuildHome(); BuildBoat();
         }
+
+        // Sets a private serialized field, as the scene file did.
+        static void Set(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         static partial void BuildCore();
         static partial void BuildStory();

@@ -141,6 +141,10 @@ namespace GameStart
             var photography = new GameObject("Photography");
             var photos = photography.AddComponent<PolaroidPhotoManager>();
             var camera = photography.AddComponent<PhotographyLogic>();
+            // The camera's film, a card of the catalogue (the scene's photoCardID).
+            camera.photoCardID = Card(60, "Film", CardID.CardType.Mineral);
+            var catalogue = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
+            if (catalogue != null) catalogue.cardIDs = new List<CardID>(catalogue.cardIDs) { camera.photoCardID }.ToArray();
             var galleryPage = spreadBook.spreads[(int)GuidebookSection.Gallery].left;
             for (int i = 0; i < 6; i++)
             {
@@ -197,7 +201,14 @@ namespace GameStart
             var cards = Object.FindAnyObjectByType<cardActionsLogic>(FindObjectsInactive.Include);
             if (cards != null && (cards.FishingRod == null || cards.FishingRod.GetComponent<FishingRod>() == null)) cards.FishingRod = rodPrefab;
             var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
-            if (tools != null) { tools.PhotographyLogicScript = camera; tools.RockBugCollection = collector; }
+            if (tools != null)
+            {
+                tools.PhotographyLogicScript = camera; tools.RockBugCollection = collector;
+                // The polaroid camera held up in front of the player while the camera is open.
+                tools.polaroidCamera = new GameObject("Polaroid Camera");
+                tools.polaroidCamera.transform.SetParent(Player.transform, false);
+                tools.polaroidCamera.SetActive(false);
+            }
             var hud = Object.FindAnyObjectByType<mainHUDAnimationLogic>(FindObjectsInactive.Include);
             if (hud != null) hud.PhotographyLogicScript = camera;
             var hands = Object.FindAnyObjectByType<CardHandsAnimationLogic>(FindObjectsInactive.Include);

@@ -114,6 +114,7 @@ namespace GameStart
             var weather = new GameObject("Weather").AddComponent<WeatherLogic>();
             weather.LightingManagerScript = lighting;
             weather.soundManagerScript = sounds;
+            weather.gameObject.AddComponent<GroundRainPuddles>();
             weather.fogWeather = new GameObject("Fog"); weather.fogWeather.SetActive(false);
             weather.rainWeather = new GameObject("Rain"); weather.rainWeather.SetActive(false);
             weather.windWeather = new GameObject("Wind"); weather.windWeather.SetActive(false);

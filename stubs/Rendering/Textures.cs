@@ -149,12 +149,13 @@ namespace UnityEngine
             ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
             var ihdr = new MemoryStream(); BE(ihdr, (uint)w); BE(ihdr, (uint)h); ihdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
             Chunk(ms, "IHDR", ihdr.ToArray());
-            var raw = new MemoryStream();
+            // Whole rows (filter byte 0, then RGBA) go to zlib at once: byte-by-byte deflate made a screen-sized encode take seconds.
+            var raw = new MemoryStream(); var row = new byte[1 + 4 * w];
             using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Fastest, true))
                 for (int y = h - 1; y >= 0; y--)
                 {
-                    z.WriteByte(0);
-                    for (int x = 0; x < w; x++) { var c = y * w + x < px.Length ? px[y * w + x] : default; z.WriteByte(c.r); z.WriteByte(c.g); z.WriteByte(c.b); z.WriteByte(c.a); }
+                    for (int x = 0; x < w; x++) { var c = y * w + x < px.Length ? px[y * w + x] : default; row[1 + 4 * x] = c.r; row[2 + 4 * x] = c.g; row[3 + 4 * x] = c.b; row[4 + 4 * x] = c.a; }
+                    z.Write(row, 0, row.Length);
                 }
             Chunk(ms, "IDAT", raw.ToArray()); Chunk(ms, "IEND", new byte[0]);
             return ms.ToArray();

@@ -548,4 +548,21 @@ public class CoreTests
         Assert.True(Scenes.MainCamera.enabled);
         Assert.False(trolley.outputCamera.enabled);
     }
+
+    [Fact]
+    public void RainLeavesSavedPuddlesOnTheGroundThatDryOutAfterARainFreeDay()
+    {
+        TestWorld.Boot();
+        Host.Run(5);
+        var puddles = GroundRainPuddles.Instance;
+        puddles.Advance(true, 1, true, 0.2f, 60f);
+        Assert.Equal(0.5f, puddles.Wetness, 3);
+        Assert.Contains("\"wetness\":0.5", CardenSave.GetString(GroundRainPuddles.SaveKey, ""));
+        puddles.RefreshSurface();
+        Assert.True(puddles.PatchCount > 0);
+        puddles.Advance(false, 1, true, 0.9f, 1f);
+        Assert.Equal(0.5f, puddles.Wetness, 3);
+        puddles.Advance(false, 2, true, 0.56f, 1f);
+        Assert.Equal(0f, puddles.Wetness);
+    }
 }

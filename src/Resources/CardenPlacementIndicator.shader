@@ -1,0 +1,1 @@
+// Blank placeholder for the CardenPlacementIndicator shader (the dashed placement circle and the mushroom hint glow).

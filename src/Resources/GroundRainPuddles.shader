@@ -1,0 +1,1 @@
+// Blank placeholder for the GroundRainPuddles shader (the puddles that rain leaves on the ground).

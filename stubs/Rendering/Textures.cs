@@ -149,7 +149,7 @@ namespace UnityEngine
             ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
             var ihdr = new MemoryStream(); BE(ihdr, (uint)w); BE(ihdr, (uint)h); ihdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
             Chunk(ms, "IHDR", ihdr.ToArray());
-            // Whole rows (filter byte 0, then RGBA) go to zlib at once: byte-by-byte deflate made a screen-sized encode take seconds.
+            // Whole rows (filter byte 0, then RGBA) go to zlib at once: byte-by-byte deflate made a screen-sized encode outlast 300 stand-in frames.
             var raw = new MemoryStream(); var row = new byte[1 + 4 * w];
             using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Fastest, true))
                 for (int y = h - 1; y >= 0; y--)

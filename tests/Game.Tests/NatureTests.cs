@@ -91,6 +91,29 @@ public class NatureTests
     }
 
     [Fact]
+    public void AShotTakenThroughTheOpenCameraIsSavedAndSpendsOneRollShot()
+    {
+        TestWorld.Boot();
+        Host.Run(900);
+        TutorialDialogueManager.Instance.hasFullyUnpacked = true;
+        Object.FindAnyObjectByType<systemManager>().OnCameraOpen();
+        Host.Run(120);
+        var photos = Find<PolaroidPhotoManager>();
+        var film = Find<PhotographyLogic>().photoCardID;
+        int quantity = film.quantity;
+        InputDriver.Press("<Mouse>/leftButton");
+        // The PNG encode runs on a worker thread, which takes wall time the frames don't.
+        for (int i = 0; i < 5000 && photos.savedPhotoPaths.Count == 0; i++) Host.Run(1);
+        Host.Run(120);
+        Assert.Single(photos.savedPhotoPaths);
+        Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos")));
+        Assert.False(Find<PhotographyLogic>().IsBusy);
+        // Demo film is not charged; the roll loses one of its five shots.
+        Assert.Equal(quantity, film.quantity);
+        Assert.Equal(4, CardenSave.GetInt("Camera.RollShots.v1", 5));
+    }
+
+    [Fact]
     public void ATitleTypedInTheGalleryIsSavedWithThePhotoAndWrittenOnItsCaption()
     {
         TestWorld.Boot();

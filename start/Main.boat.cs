@@ -45,6 +45,13 @@ namespace GameStart
                 go.AddComponent<ParticleSystem>();
                 go.AddComponent<ParticleSystemRenderer>();
             }));
+            // The built dock's refined boards (marked by their DockPlankLayout) and their reveal.
+            Assets.Register(DockPlankLayout.BoardsResource, () => Host.Prefab("Refined Dock Boards", go =>
+            {
+                go.AddComponent<DockPlankLayout>();
+                BoatBox("Boards", go.transform, Vector3.zero, new Vector3(6f, .2f, 2f));
+            }));
+            Assets.Register(DockPlankLayout.ControllerResource, () => new RuntimeAnimatorController { name = "Reveal" });
             Assets.Register("BoatDepartureEndCardAssets", () =>
             {
                 var assets = ScriptableObject.CreateInstance<BoatDepartureEndCardAssets>();
@@ -133,6 +140,9 @@ namespace GameStart
             terminal.level3 = new GameObject("Built Dock"); terminal.level3.transform.SetParent(dockRoot.transform, false);
             var berth = terminal.level3.transform;
             foreach (var part in new[] { "BuiltDock", "AnimLayer", "Boat Dock" }) { var child = new GameObject(part).transform; child.SetParent(berth, false); berth = child; }
+            // The generic boards that the refined ones replace, on the animated layer of the built dock.
+            berth.parent.gameObject.AddComponent<Animator>();
+            new GameObject("Build Bridge").transform.SetParent(berth.parent, false);
             terminal.level1Animator = terminal.basic.AddComponent<Animator>();
             terminal.level2Animator = terminal.level2.AddComponent<Animator>();
             Transform dockHud = HudCanvas != null ? HudCanvas.transform : dockRoot.transform;

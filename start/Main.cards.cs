@@ -1,6 +1,6 @@
 // The Main scene's cards part: the card catalogue, the inventory hand and its held card, card
-// actions, the crafting table, upgrades, widgets, trash pickup and the slingshot, with the
-// references the scene held.
+// actions, the crafting table, upgrades, widgets, trash pickup with its bin, the garden plot's bars
+// and the slingshot, with the references the scene held.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -191,6 +191,32 @@ namespace GameStart
             var trash = new GameObject("Trash Collecting").AddComponent<trashCollecting>();
             trash.holdPoint = toolHold.transform;
             trash.transform.SetParent(Player.transform, false);
+            trash.confettiPoof = new GameObject("Confetti Poof");
+            trash.confettiPoof.transform.SetParent(trash.transform, false); trash.confettiPoof.SetActive(false);
+            // A bin near the start takes thrown trash (and the suitcase tutorial's discards) with a
+            // poof; a piece of litter lies by the path.
+            var bin = new GameObject("Trash Can") { tag = "TrashCan" };
+            bin.transform.position = new Vector3(4f, 0.5f, -2f);
+            bin.AddComponent<BoxCollider>().isTrigger = true;
+            Set(bin.AddComponent<TrashCanCollect>(), "poofPrefab", Host.Prefab("Trash Poof"));
+            var litter = new GameObject("Litter") { tag = "TrashItem" };
+            litter.transform.position = new Vector3(-3f, 0.5f, -3f);
+            litter.AddComponent<BoxCollider>().size = new Vector3(.3f, .3f, .3f);
+            litter.AddComponent<Rigidbody>();
+            litter.AddComponent<TrashableItem>().trashCollectingScript = trash;
+
+            // World's garden plot shows its growth and water bars and a water status icon; the
+            // gardening widget reads the same bars.
+            var plotLock = Object.FindAnyObjectByType<PlotFinalSetupLogic>(FindObjectsInactive.Include).gameObject.AddComponent<FarmPlotLockHandler>();
+            plotLock.parentSlider = CardsUi("Plot Progress", plotLock.transform);
+            plotLock.parentSlider.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            plotLock.growthSlider = CardsUi("Growth", plotLock.parentSlider.transform).AddComponent<Slider>();
+            plotLock.waterSlider = CardsUi("Water", plotLock.parentSlider.transform).AddComponent<Slider>();
+            plotLock.waterStatusIcon = CardsUi("Water Status", plotLock.parentSlider.transform).AddComponent<Image>();
+            Sprite Icon() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(.5f, .5f));
+            plotLock.iconSeedNotFull = Icon(); plotLock.iconLowWater = Icon(); plotLock.iconHighWater = Icon();
+            plotLock.iconDead = Icon(); plotLock.iconHarvestDying = Icon(); plotLock.iconHarvestReady = Icon();
+            hud.FarmPlotLockHandlerScript = plotLock;
 
             InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
             InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);

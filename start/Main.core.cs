@@ -44,7 +44,8 @@ namespace GameStart
             foreach (var group in new[] { "MusicDay", "ClearNight", "Raining", "UISinglePop", "OpenCamera", "CloseCamera",
                 "Coins", "CoinsLong", "CoinsFollowUp", "QuestStart", "QuestComplete", "AchievementComplete",
                 "UIConfirm", "UICancel", "UISuccess", "UIDenied", "UIOpenDialog", "UIVolume", "UINavigateForward",
-                "UINavigateBack", "UIOpenBook", "UICloseBook", "SFX001", "SFX044", "SFX074", "SFX076", "SFX091", "SFX095" })
+                "UINavigateBack", "UIOpenBook", "UICloseBook", "SFX001", "SFX044", "SFX074", "SFX076", "SFX091", "SFX095",
+                "NearbyTreeWind", "BoatMotorHum" })
                 sound.sounds.Add(new Sound { name = group, groupId = group, clip = new AudioClip { name = group } });
 
             // The HUD hub: input ownership, the views hub, the default-map actions and the developer menu.
@@ -162,6 +163,18 @@ namespace GameStart
             var rain = new GameObject("RainAmbience", typeof(AudioSource)).AddComponent<CardenAmbientSfx>();
             rain.cueId = 95; rain.weatherControlled = true;
             new GameObject("MushroomCaveReveal").AddComponent<MushroomCaveReveal>();
+            new GameObject("FPSManager").AddComponent<FPSManager>();
+            // The south shore's sea (world's "Sea" at z -60): its water volume (one box of tiles) and
+            // the shore breaker at sea level, whose local +Z points north, up the beach.
+            var sea = new GameObject("Sea Water Volume", typeof(MeshFilter), typeof(MeshRenderer));
+            sea.transform.position = new Vector3(0f, -0.4f, -60f);
+            var seaBox = new GameObject("Box").transform;
+            seaBox.SetParent(sea.transform, false);
+            seaBox.localScale = new Vector3(40f, 1f, 30f);
+            sea.AddComponent<Bradador.VFX.StylisedWater.WaterVolumeTransforms>();
+            var shore = new GameObject("Shore Breaker", typeof(MeshFilter), typeof(MeshRenderer));
+            shore.transform.position = new Vector3(0f, 0.6f, -45f);
+            shore.AddComponent<ShoreBreakingWave>();
             new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
 
             // The filming trolley (F8): a camera cart along a route, shown through its own camera.
@@ -210,6 +223,26 @@ namespace GameStart
             var map = CoreFind<MapManager>();
             if (map.player == null && hub.PlayerMovementScript != null) map.player = hub.PlayerMovementScript.transform;
             CoreFind<lightingManager>().WeatherLogicScript ??= CoreFind<WeatherLogic>();
+            // Sound and presentation the scene kept on other parts' objects: the nearby-tree wind
+            // voice, the boat's motor hum, the swaying help sign and its fitted panel, and the
+            // splashes of the rain.
+            new GameObject("NearbyTreeAudio").AddComponent<CardenNearbyTreeAudio>().trees =
+                Object.FindObjectsByType<AnchoredTreeWind>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            var boat = CoreFind<NPCBoatTest>();
+            if (boat != null)
+            {
+                boat.gameObject.AddComponent<AudioSource>();
+                boat.gameObject.AddComponent<CardenBoatMotorAudio>().boat = boat.transform;
+            }
+            var sign = CoreFind<HelpSign>();
+            if (sign != null)
+            {
+                sign.gameObject.AddComponent<AnchoredSignSway>();
+                if (sign.signPanel != null) sign.signPanel.AddComponent<ResponsivePanelFit>();
+            }
+            var weather = CoreFind<WeatherLogic>();
+            if (weather != null && weather.rainWeather != null)
+                weather.rainWeather.AddComponent<RainSplashSpawner>().splashPrefab = Host.Prefab("Rain Splash", go => { });
         }
 
         static T CoreFind<T>() where T : Object => Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);

@@ -120,6 +120,12 @@ namespace GameStart
                 go.AddComponent<PlacedObject>();
                 HomeBlock("Model", go.transform, new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, .4f));
                 HomeChild("Outline", go.transform).SetActive(false);
+                // Its proximity shell, clear of the ground, turns red while it overlaps furniture
+                // on the Default layer.
+                var shell = HomeBlock("Proximity", go.transform, new Vector3(0f, 1.05f, 0f), new Vector3(2.2f, 1.9f, .6f));
+                shell.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+                shell.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+                shell.gameObject.AddComponent<PlacementProximity>().placementBlockLayers = 1;
             });
             var cards = Object.FindAnyObjectByType<CardManager>();
             if (cards != null) cards.cardIDs = new List<CardID>(cards.cardIDs) { line }.ToArray();

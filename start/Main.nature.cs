@@ -24,14 +24,26 @@ namespace GameStart
             bug.bugPrefab = Host.Prefab("Ladybug", go =>
             {
                 go.AddComponent<BoxCollider>(); go.AddComponent<Animator>();
+                // A ground bug walks the navmesh around its spawn point and is kept on the ground.
+                go.AddComponent<UnityEngine.AI.NavMeshAgent>(); go.AddComponent<BugMovement>(); go.AddComponent<GroundBugGrounding>();
+                var body = new GameObject("Bug Body").AddComponent<SpriteRenderer>();
+                body.transform.SetParent(go.transform, false);
+                body.sprite = art;
+            });
+            // The meadow's flying bug wanders through the air above its spawn point.
+            var flyer = ScriptableObject.CreateInstance<BugData>();
+            flyer.name = "Butterfly"; flyer.bugName = "Butterfly"; flyer.bugID = 2; flyer.availableInDemo = true; flyer.isFlying = true; flyer.RepathMax = 3;
+            flyer.bugPrefab = Host.Prefab("Butterfly", go =>
+            {
+                go.AddComponent<BoxCollider>(); go.AddComponent<Animator>(); go.AddComponent<FlyingBugWander>();
                 var body = new GameObject("Bug Body").AddComponent<SpriteRenderer>();
                 body.transform.SetParent(go.transform, false);
                 body.sprite = art;
             });
             var bugs = ScriptableObject.CreateInstance<BugCategory>();
-            bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug };
+            bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug, flyer };
             var collector = ScriptableObject.CreateInstance<BugCollector>();
-            collector.allBugs.Add(bug);
+            collector.allBugs.Add(bug); collector.allBugs.Add(flyer);
 
             // Fishing: the manager with its catch catalogue and reveal card, the rod view, the pond.
             var fishing = new GameObject("FishingManager");
@@ -178,6 +190,9 @@ namespace GameStart
             var viewer = NatureUi("Viewer", camera.galleryPhotoHUD.transform);
             camera.EnlargedPhoto = NatureUi("Enlarged Photo", viewer.transform).AddComponent<Image>();
             NatureCaption(viewer.transform);
+            // The viewer's shake-to-develop hint, and its blurred copy of the screen behind the photo.
+            NatureUi("Shake Hint", viewer.transform).AddComponent<PhotoShakeHintGraphic>();
+            camera.galleryPhotoHUD.AddComponent<PhotoFocusBackdrop>();
             camera.galleryPhotoHUD.AddComponent<GalleryWallPinMenu>();
             camera.galleryPhotoHUD.SetActive(false);
             camera.FieldGuideNavScript = nav;

@@ -86,6 +86,9 @@ namespace GameStart
             foreach (var field in new[] { "shoreTeleportPoint", "baseCampTeleportPoint", "activityPointTeleportPoint" })
                 Set(tutorial, field, new GameObject(field).transform);
             tutorial.skipTutorialHUD = StoryUi("Skip Tutorial HUD", hud);
+            // The tutorial panels fade out while Cecil talks, the player sleeps or a menu is open.
+            foreach (var panel in new[] { tutorial.tutorialCardHUD, Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include).tutorialMenuAnim.gameObject })
+                panel.AddComponent<TutorialConversationVisibility>();
             InputDriver.Wire(PlayerInput, "DefaultMap/OnHoldTutorial", tutorial.OnHoldTutorial);
             var land = tutorial.gameObject.AddComponent<LandTutorialManager>();
             Set(land, "cecilStory", cecilData);
@@ -93,6 +96,25 @@ namespace GameStart
                 "Bring the berries to Cecil.", "Meet Cecil at camp.", "Wait for night.", "Sleep in your tent.",
                 "Craft at your table.", "Return to Cecil at your camp.", "Unpack your suitcase." };
             new GameObject("MainStoryManager").AddComponent<MainStoryManager>();
+            // Tutorial trigger zones: where Cecil, walking ahead, opens the tutorial's left menu, and the
+            // cabin's drop-off that clears carried items with a poof (its second child).
+            var hudLogic = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
+            hudLogic.LeftMenu ??= StoryUi("Left Menu", hudLogic.LeftHUD.transform);
+            var hudZone = new GameObject("HUD Enabler Zone");
+            hudZone.transform.position = new Vector3(-20f, 0f, 20f);
+            var hudTrigger = hudZone.AddComponent<BoxCollider>();
+            hudTrigger.isTrigger = true;
+            hudTrigger.size = Vector3.one * 4f;
+            hudZone.AddComponent<Rigidbody>().isKinematic = true;
+            hudZone.AddComponent<HUDEnablerTutorial>();
+            var cabin = new GameObject("Cabin Drop-off");
+            cabin.transform.position = new Vector3(-30f, 0f, -20f);
+            cabin.AddComponent<BoxCollider>().isTrigger = true;
+            new GameObject("Cabin Sign").transform.SetParent(cabin.transform, false);
+            var poof = new GameObject("Poof");
+            poof.transform.SetParent(cabin.transform, false);
+            poof.SetActive(false);
+            cabin.AddComponent<TutorialCabinLogic>();
             var checklist = StoryUi("Tutorial Checklist", hud).AddComponent<TutorialCollectionChecklist>();
             checklist.panel = StoryUi("Checklist Panel", checklist.transform);
             checklist.heading = StoryText("Heading", StoryUi("Heading Tape", checklist.panel.transform).transform);
@@ -157,6 +179,7 @@ namespace GameStart
             letters.approvalSign = StoryUi("Approval Sign", letters.LetterTableHUD.transform);
             letters.Stickers = StoryUi("Stickers", letters.LetterTableHUD.transform);
             letters.allLetters = new List<LetterSO>();
+            letters.LetterTableHUD.AddComponent<LetterArtworkNightTint>();
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
             var mailbox = new GameObject("Mailbox", typeof(BoxCollider));

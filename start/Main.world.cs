@@ -28,6 +28,8 @@ namespace GameStart
             var terrain = terrainObject.AddComponent<Terrain>();
             terrain.terrainData = data;
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
+            // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
+            terrainObject.AddComponent<UnclimbableSurface>();
             new GameObject("Foliage Wind").AddComponent<FoliageWindSettings>();
 
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.
@@ -48,6 +50,8 @@ namespace GameStart
             magnet.NotificationManagerScript = notifications;
             magnet.validTags = new List<string> { "Loot" };
             Player.AddComponent<SwimmingWake>().ripplePrefab = Host.Prefab("Ripple", go => { });
+            var camp = Player.AddComponent<SleepCampLogic>();
+            camp.lightingManagerScript = lighting;
 
             // The HUD: side and bottom panels with the three widget slots, and the help bar.
             var left = WorldUi("Left HUD", hudRoot);
@@ -93,7 +97,9 @@ namespace GameStart
             tools.playerMovementScript = movement;
             tools.holdPoint = holdPoint;
             // Awake takes the slingshot's animator from the tool system's children.
-            WorldChild("SlingShot", toolObject.transform).AddComponent<Animator>();
+            var slingShot = WorldChild("SlingShot", toolObject.transform);
+            slingShot.AddComponent<Animator>();
+            tools.UseSlingShotScript = slingShot.AddComponent<UseSlingShot>();
             tools.fillImage = WorldUi("Tool Fill", bottom.transform).AddComponent<Image>();
             tools.fillSprites = new[] { WorldSprite("Fill Low"), WorldSprite("Fill Mid"), WorldSprite("Fill High") };
             tools.HealthSlider = WorldUi("Tool Health", bottom.transform).AddComponent<Slider>();
@@ -101,11 +107,16 @@ namespace GameStart
             tools.axePrefab = Host.Prefab("Axe", go => go.AddComponent<Animator>().gameObject.AddComponent<useAxeTool>());
             tools.pickAxePrefab = Host.Prefab("PickAxe", go => go.AddComponent<Animator>().gameObject.AddComponent<UsePickAxeTool>());
             tools.shovelPrefab = Host.Prefab("Shovel", go => go.AddComponent<Animator>().gameObject.AddComponent<UseShovelTool>());
-            tools.HammerPrefab = Host.Prefab("Hammer", go => go.AddComponent<Animator>().gameObject.AddComponent<UseHammerTool>());
+            tools.HammerPrefab = Host.Prefab("Hammer", go => { go.AddComponent<Animator>().gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
             tools.waterCanPrefab = Host.Prefab("WaterCan", go => go.AddComponent<Animator>().gameObject.AddComponent<useWaterCanTool>());
             tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go => { go.tag = "EmptyHole-Interactive"; go.AddComponent<BoxCollider>().isTrigger = true; });
-            tools.SeedPrefab = Host.Prefab("Planted Seed", go => go.AddComponent<BoxCollider>());
+            tools.SeedPrefab = Host.Prefab("Planted Seed", go =>
+            {
+                go.AddComponent<BoxCollider>();
+                go.AddComponent<SeedPlantingPresentation>().seedling = WorldChild("Seedling", go.transform).transform;
+            });
             tools.poof = Host.Prefab("Poof", go => { });
+            camp.closeSmoke = tools.poof;
             magnet.ToolSystemScript = tools;
             carry.Player = Player;
             carry.holdPosition = holdPoint;
@@ -129,17 +140,40 @@ namespace GameStart
             // A built garden plot with its six crop spots (the farm tools plant in FarmFinalRow plots).
             var plotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
             plotData.lockDuration = 20f;
-            var garden = new GameObject("Garden Plot") { tag = "FarmFinalRow" };
+            var garden = new GameObject("Garden Plot");
             garden.transform.position = new Vector3(-8f, 0f, -6f);
-            garden.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
-            var plot = garden.AddComponent<PlotFinalSetupLogic>();
-            plot.basePlotData = plotData;
-            plot.spawnPoints = new Transform[plotData.maxFill];
-            for (int i = 0; i < plot.spawnPoints.Length; i++)
+            WorldGardenPlot(garden, plotData);
+
+            // A plot for sale beside it: bought with coins it becomes a build chest for dirt and a
+            // branch, which once filled turns into a garden plot like the one above.
+            var build = ScriptableObject.CreateInstance<FarmPlotConstructionScriptable>();
+            build.buildPackRow = Host.Prefab("Row Plot", go => WorldGardenPlot(go, plotData));
+            build.isPreFinalRowPlot = build.NeedsDirt = build.NeedsBranch = true;
+            build.RequiredDirt = 2; build.RequiredBranch = 1;
+            var sale = ScriptableObject.CreateInstance<farmPlotBreakableScriptable>();
+            sale.Durability = sale.maxDurability = 1;
+            sale.FlagStages = new Sprite[0];
+            sale.BrokeObject = Host.Prefab("Row Plot Build", go =>
             {
-                plot.spawnPoints[i] = WorldChild("Crop Spot " + (i + 1), garden.transform).transform;
-                plot.spawnPoints[i].localPosition = new Vector3(i % 3 - 1f, 0f, i / 3 - 0.5f);
-            }
+                go.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
+                go.AddComponent<farmPlotBuildStats>().baseData = build;
+                var chest = WorldChild("Chest", go.transform);
+                chest.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.zero, Vector3.one * 0.6f) };
+                chest.AddComponent<MeshRenderer>();
+                var presentation = go.AddComponent<FarmChestPresentation>();
+                presentation.chestRoot = chest.transform;
+                presentation.circleSprite = presentation.dirtIcon = presentation.branchIcon = WorldSprite("Resource Icon");
+                presentation.completionSmoke = tools.poof;
+            });
+            var forSale = new GameObject("Plot For Sale") { tag = "Farm4SalePlot" };
+            forSale.transform.position = new Vector3(-12f, 0f, -6f);
+            forSale.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
+            var salePlot = forSale.AddComponent<FarmPlotbreakableLogic>();
+            salePlot.breakableItem = sale;
+            salePlot.flag = WorldChild("Flag", forSale.transform);
+            salePlot.flag.AddComponent<SpriteRenderer>();
+            salePlot.Outline = WorldChild("Outline", forSale.transform);
+            salePlot.particlePrefab = tools.poof;
 
             // Map pins: MapNavLogic sits on the map that core's systemManager animates.
             var mapNav = systems.MapAnimator.gameObject.AddComponent<MapNavLogic>();
@@ -153,8 +187,65 @@ namespace GameStart
             chopCamera.gameObject.SetActive(false);
             tree.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", tree.transform).transform, Vector3.up * 1.2f);
             tree.AddComponent<TreeAppleDrop>();
+            // The felled trunk in the tree's broken prefab falls, then poofs away.
+            var fallen = WorldChild("Fallen Tree", tree.GetComponent<breakableLogic>().breakableItem.BrokeObject.transform);
+            fallen.AddComponent<BrokenTreeScript>().objectToInstantiate = tools.poof;
             WorldResource("Rock", "Rock-Interactive", new Vector3(-6f, 0f, 6f), tools, hud);
             WorldResource("Bamboo", "Bamboo-Interactive", new Vector3(0f, 0f, 9f), tools, hud);
+
+            // A vine across the path, cut by three hand hits or one axe swing.
+            var vine = new GameObject("Vine");
+            vine.transform.position = new Vector3(-3f, 1f, 3f);
+            vine.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.3f);
+            vine.AddComponent<VineAxeCuttable>().Configure(tools.poof);
+
+            // A garden gate: its leaf swings on the pivot of the animator that has GateOpen.
+            var gate = new GameObject("Garden Gate");
+            gate.transform.position = new Vector3(12f, 0f, -5f);
+            var gateAnimator = WorldChild("Gate Leaf", gate.transform).AddComponent<Animator>();
+            gateAnimator.runtimeAnimatorController = new RuntimeAnimatorController
+            {
+                parameters = { new AnimatorControllerParameter { name = "GateOpen", type = AnimatorControllerParameterType.Bool } },
+            };
+            var innerGate = WorldChild("Inner Gate", WorldChild("Pivot Point", gateAnimator.transform).transform);
+            innerGate.AddComponent<BoxCollider>().size = new Vector3(2f, 1.2f, 0.1f);
+            gate.AddComponent<GateInteract>().anim = gateAnimator;
+
+            // The sea off the south shore: a flat surface mesh over a trigger volume.
+            var sea = new GameObject("Sea");
+            sea.transform.position = new Vector3(0f, 0.6f, -60f);
+            sea.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Sea", bounds = new Bounds(Vector3.zero, new Vector3(40f, 0f, 30f)) };
+            var seaVolume = WorldChild("Sea Volume", sea.transform);
+            var seaCollider = seaVolume.AddComponent<BoxCollider>();
+            seaCollider.isTrigger = true;
+            seaCollider.center = Vector3.down * 1f;
+            seaCollider.size = new Vector3(40f, 2f, 30f);
+            seaVolume.AddComponent<Swimming>();
+
+            // A loose clay pot by the camp: carried by hand, it shatters on a hard landing and comes back.
+            var pot = new GameObject("Clay Pot") { tag = "Pots" };
+            pot.transform.position = new Vector3(2.5f, 0.5f, -7f);
+            pot.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.6f, 0.5f);
+            pot.AddComponent<Rigidbody>();
+            pot.AddComponent<WorldObjRespawn>().HitEffect = tools.poof;
+            pot.AddComponent<BreakOnDrop>();
+
+            // The camp's record player (the HQ room is built later by home): a disc on a deck with
+            // its tonearm; a hand press changes the record on the sound manager's record slot.
+            var recordPlayer = new GameObject("Record Player");
+            recordPlayer.transform.position = new Vector3(-4f, 0.8f, -8f);
+            recordPlayer.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.2f, 0.5f);
+            var record = WorldChild("Record", recordPlayer.transform);
+            var vinyl = WorldChild("Vinyl", record.transform);
+            vinyl.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Vinyl", bounds = new Bounds(Vector3.zero, new Vector3(0.3f, 0.01f, 0.3f)) };
+            vinyl.AddComponent<MeshRenderer>();
+            var tonearm = WorldChild("Tonearm", recordPlayer.transform);
+            tonearm.transform.localPosition = new Vector3(0.2f, 0.05f, 0.15f);
+            var deck = recordPlayer.AddComponent<RecordPlayerInteraction>();
+            deck.record = record.transform;
+            deck.tonearm = tonearm.transform;
+            deck.tonearmNeedle = new Vector3(-0.15f, 0f, -0.1f);
+            deck.songs = new[] { new AudioClip { name = "Record 1" }, new AudioClip { name = "Record 2" } };
 
             InputDriver.Wire(PlayerInput, "MoveMap", movement);
             InputDriver.Wire(PlayerInput, "UseToolMap/UseAnyTool", router.UseAnyTool);
@@ -182,6 +273,21 @@ namespace GameStart
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             return go;
+        }
+
+        // A built garden plot (tag FarmFinalRow, where the farm tools plant) with its crop spots.
+        static void WorldGardenPlot(GameObject garden, PlotSetupFinalScriptable plotData)
+        {
+            garden.tag = "FarmFinalRow";
+            garden.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
+            var plot = garden.AddComponent<PlotFinalSetupLogic>();
+            plot.basePlotData = plotData;
+            plot.spawnPoints = new Transform[plotData.maxFill];
+            for (int i = 0; i < plot.spawnPoints.Length; i++)
+            {
+                plot.spawnPoints[i] = WorldChild("Crop Spot " + (i + 1), garden.transform).transform;
+                plot.spawnPoints[i].localPosition = new Vector3(i % 3 - 1f, 0f, i / 3 - 0.5f);
+            }
         }
 
         static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud)

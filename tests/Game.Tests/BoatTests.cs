@@ -100,6 +100,22 @@ public class BoatTests
     }
 
     [Fact]
+    public void TheBuiltDockTakesTheRefinedBoardsAndTheirRevealOnceShorewardOfItsPlace()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var built = Find<DockUpgradeTerminal>().level3;
+        var layer = built.transform.Find("BuiltDock/AnimLayer");
+        Assert.NotNull(layer.Find("Build Bridge").GetComponent<DockPlankLayout>());
+        Assert.Equal("Reveal", layer.GetComponent<Animator>().runtimeAnimatorController.name);
+        Assert.Equal(new Vector3(28.5f, 0f, 0f), layer.parent.position);
+        DockPlankLayout.Ensure(built);
+        Host.Run(1);
+        Assert.Single(built.GetComponentsInChildren<DockPlankLayout>(true));
+        Assert.Equal(new Vector3(28.5f, 0f, 0f), layer.parent.position);
+    }
+
+    [Fact]
     public void ADockBuiltEarlierMoorsTheBoatAtLoadAndTheShopRestocksEachNewDay()
     {
         TestWorld.Boot();

@@ -172,6 +172,41 @@ public class CardsTests
     }
 
     [Fact]
+    public void CarryingTheLitterIntoTheBinCollectsItWithConfetti()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var litter = Object.FindAnyObjectByType<TrashableItem>().gameObject;
+        var trash = trashCollecting.Instance;
+        RaycastShowAlert.Instance.lastHitObject = litter;
+        trash.HandlePickup();
+        Assert.True(trash.isHoldingTrash);
+        GameObject.Find("Trash Can").transform.position = trash.holdPoint.position;
+        Host.Run(5);
+        Assert.True(litter == null);
+        Assert.True(trash.confettiPoof.activeSelf);
+    }
+
+    [Fact]
+    public void TheGardenPlotBarsFollowItsWaterAndGrowth()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var bars = Object.FindAnyObjectByType<FarmPlotLockHandler>();
+        Assert.Same(bars, Object.FindAnyObjectByType<HUDLogic>().FarmPlotLockHandlerScript);
+        bars.plotData.currentWaterLevel = 0f;
+        Host.Run(1);
+        Assert.Same(bars.iconDead, bars.waterStatusIcon.sprite);
+        bars.plotData.currentWaterLevel = 80f; bars.plotData.filledAmount = bars.plotData.maxFill;
+        bars.BeginLockCountdown(20f);
+        Host.Run(1);
+        Assert.Equal(80f, bars.waterSlider.value);
+        Assert.Same(bars.iconHighWater, bars.waterStatusIcon.sprite);
+        Assert.Equal(20f, bars.growthSlider.maxValue);
+        Assert.True(bars.growthSlider.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void ASlingshotShotSpendsOneRockAndWearsTheSlingshotOnlyWithTheHandClosed()
     {
         var hand = BootWithOpenHand((30, 1), (4, 3));

@@ -565,4 +565,28 @@ public class CoreTests
         puddles.Advance(false, 2, true, 0.56f, 1f);
         Assert.Equal(0f, puddles.Wetness);
     }
+
+    [Fact]
+    public void BoatHumsOnlyWhileMovingAndTheNearestTreeIsVoiced()
+    {
+        TestWorld.Boot();
+        Host.Run(5);
+        var motor = Object.FindAnyObjectByType<CardenBoatMotorAudio>();
+        var hum = motor.GetComponent<AudioSource>();
+        motor.GetComponent<NPCBoatTest>().enabled = false;
+        Host.Run(120);
+        Assert.False(hum.isPlaying);
+        motor.boat.position += Vector3.right * 5f;
+        Host.Run(1);
+        Assert.True(hum.isPlaying);
+        Assert.Equal("BoatMotorHum", hum.clip.name);
+
+        var trees = Object.FindAnyObjectByType<CardenNearbyTreeAudio>();
+        var tree = trees.trees[0];
+        tree.transform.position = Camera.main.transform.position;
+        Host.Run(90);
+        var voice = trees.GetComponentInChildren<AudioSource>();
+        Assert.True(voice.isPlaying);
+        Assert.Equal("NearbyTreeWind", voice.clip.name);
+    }
 }

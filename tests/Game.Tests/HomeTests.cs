@@ -93,6 +93,29 @@ public class HomeTests
     }
 
     [Fact]
+    public void APreviewShellTurnsRedOnlyWhileItOverlapsOtherFurniture()
+    {
+        var (editor, _, _) = OpenCamp();
+        Assert.True(editor.TrySpawnByID(95));
+        Host.Run(5);
+        var shell = editor.EditingObject.GetComponentInChildren<PlacementProximity>();
+        var tint = shell.GetComponent<Renderer>().material;
+        // Its own model and collider never count.
+        Assert.False(shell.IsOverlapping);
+
+        var crate = new GameObject("Crate").AddComponent<BoxCollider>();
+        crate.transform.position = shell.transform.position;
+        Host.Run(2);
+        Assert.True(shell.IsOverlapping);
+        Assert.Equal(new Color(1, 0, 0, 0.4f), tint.color);
+
+        crate.transform.position += new Vector3(0f, 0f, 20f);
+        Host.Run(2);
+        Assert.False(shell.IsOverlapping);
+        Assert.NotEqual(new Color(1, 0, 0, 0.4f), tint.color);
+    }
+
+    [Fact]
     public void SpawningIsRefusedWithoutTheCardOrOutsideItsZone()
     {
         var (editor, camp, card) = OpenCamp();

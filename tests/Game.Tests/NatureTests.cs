@@ -63,7 +63,9 @@ public class NatureTests
     public void EnteringABugZoneSpawnsItsBugsAndNoneIsCaughtWithoutTheNet()
     {
         TestWorld.Boot();
-        BugSpawnManager.Instance.ZoneEntered(Find<ZoneTrigger>());
+        var zone = Find<ZoneTrigger>();
+        zone.BugCategory.possibleBugs.RemoveAll(b => b.isFlying);
+        BugSpawnManager.Instance.ZoneEntered(zone);
         Host.Run(30);
         var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Single();
         Assert.Equal("Ladybug", bug.baseData.bugName);
@@ -77,16 +79,30 @@ public class NatureTests
     }
 
     [Fact]
+    public void AFlyingBugRisesIntoItsFlightBandAboveTheGround()
+    {
+        TestWorld.Boot();
+        var zone = Find<ZoneTrigger>();
+        zone.BugCategory.possibleBugs.RemoveAll(b => !b.isFlying);
+        BugSpawnManager.Instance.ZoneEntered(zone);
+        Host.Run(30);
+        var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Single();
+        Assert.Equal("Butterfly", bug.baseData.bugName);
+        Assert.NotNull(bug.GetComponent<CardenFlyingBugFlapAudio>());
+        Assert.InRange(bug.transform.position.y, 3.5f, 5.5f);
+    }
+
+    [Fact]
     public void TheCollectionsSpreadGivesEachSpecimenACutLineStickerHiddenUntilCaught()
     {
         TestWorld.Boot();
         var nav = Find<FieldGuideNav>();
         nav.PrepareSection(GuidebookSection.CardVault);
-        // One slot per specimen (the meadow's bug and the pond's fish), its name taped over until caught.
+        // One slot per specimen (the meadow's two bugs and the pond's fish), its name taped over until caught.
         var names = nav.spreadBook.Find(GuidebookSection.CardVault).root.GetComponentsInChildren<GuidebookStickerOutline>(true)
             .Where(o => o.transform.parent.gameObject.activeSelf)
             .Select(o => o.transform.parent.Find("Name tape").GetComponentInChildren<TMP_Text>(true).text);
-        Assert.Equal(new[] { "????", "????" }, names);
+        Assert.Equal(new[] { "????", "????", "????" }, names);
         Assert.False(CollectionRevealProgress.IsCaught(true, 1));
     }
 
@@ -145,6 +161,25 @@ public class NatureTests
         hud.GetComponentInChildren<TMP_InputField>(true).text = "Other";
         editor.Cancel();
         Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
+    }
+
+    [Fact]
+    public void AnOpenedPhotoSitsOverABlurredCopyOfTheScreenUntilClosed()
+    {
+        TestWorld.Boot();
+        var hud = Find<FieldGuideNav>().PhotographyLogicScript.galleryPhotoHUD;
+        hud.transform.root.gameObject.SetActive(true);
+        hud.SetActive(true);
+        Host.Run(2);
+        var backdrop = GameObject.Find("Photo Focus Backdrop");
+        Assert.NotNull(backdrop);
+        Assert.True(backdrop.GetComponentInChildren<RawImage>().texture != null);
+        Assert.True(hud.GetComponent<Canvas>().sortingOrder > backdrop.GetComponent<Canvas>().sortingOrder);
+        Assert.Equal(1f, hud.GetComponent<CanvasGroup>().alpha);
+
+        hud.SetActive(false);
+        Host.Run(1);
+        Assert.True(backdrop == null);
     }
 
     [Fact]

@@ -334,4 +334,48 @@ public class StoryTests
         Assert.False(barrier.activeSelf);
         Assert.True(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.BoatExit));
     }
+
+    [Fact]
+    public void CecilReachingTheHudZoneOpensTheTutorialMenuOnce()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        HUDLogic.Instance.LeftMenu.SetActive(false);
+        var zone = GameObject.Find("HUD Enabler Zone");
+        Cecil.transform.position = zone.transform.position;
+        Host.Run(3);
+        Assert.True(HUDLogic.Instance.LeftMenu.activeSelf);
+        Assert.Null(GameObject.Find("HUD Enabler Zone"));
+    }
+
+    [Fact]
+    public void ACarriedItemDroppedInTheCabinIsClearedWithAPoof()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        var cabin = GameObject.Find("Cabin Drop-off");
+        PushPullLogic.Instance.pickedup = true;
+        var item = new GameObject("Pot") { tag = "Pots" };
+        item.AddComponent<SphereCollider>();
+        item.AddComponent<Rigidbody>().isKinematic = true;
+        item.transform.position = cabin.transform.position;
+        Host.Run(3);
+        Assert.Null(GameObject.Find("Pot"));
+        Assert.False(PushPullLogic.Instance.pickedup);
+        Assert.True(cabin.transform.GetChild(1).gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void TutorialPanelsFadeWhileCecilTalks()
+    {
+        BootMain();
+        var panel = TutorialDialogueManager.Instance.tutorialCardHUD.GetComponent<CanvasGroup>();
+        ToolSystem.Instance.currentNPC = Cecil;
+        DialogueManager.Instance.StartDialogue(Cecil.dialogueData);
+        Host.Run(2);
+        Assert.Equal(0f, panel.alpha);
+        TalkThrough();
+        panel.gameObject.SetActive(true);
+        Assert.Equal(1f, panel.alpha);
+    }
 }

@@ -222,4 +222,99 @@ public class WorldTests
         Host.Run(60);
         Assert.True(player.transform.position.x > 32f);
     }
+
+    [Fact]
+    public void ThreeHandHitsBreakTheVineAndTheCutIsSaved()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        VineAxeCuttable vine = Object.FindAnyObjectByType<VineAxeCuttable>();
+        string key = vine.GetComponent<ResourceWorldProgress>().SaveKey;
+        RaycastShowAlert.Instance.lastHitObject = vine.gameObject;
+        for (int hit = 0; hit < VineAxeCuttable.HandHitsRequired; hit++) ToolSystem.Instance.InteractWorld();
+        Host.Run(30);
+        Assert.True(vine == null);
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
+    }
+
+    [Fact]
+    public void TheGardenGateOpensForThePlayerAndClosesAfterTheyLeave()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        GateInteract gate = Object.FindAnyObjectByType<GateInteract>();
+        Assert.False(gate.IsOpen());
+        Scenes.Player.transform.position = gate.transform.position + Vector3.back * 1.5f + Vector3.up;
+        Host.Run(10);
+        Assert.True(gate.IsOpen());
+        Scenes.Player.transform.position = gate.transform.position + Vector3.back * 20f + Vector3.up;
+        Host.Run(150);
+        Assert.False(gate.IsOpen());
+    }
+
+    [Fact]
+    public void ThePlayerSwimsInTheSeaAndStopsOnLeavingIt()
+    {
+        TestWorld.Boot();
+        Host.Run(WakeUpFrames);
+        playerMovement player = playerMovement.Instance;
+        player.transform.position = new Vector3(0f, 0.2f, -60f);
+        Host.Run(5);
+        Assert.True(player.isInWater);
+        player.transform.position = new Vector3(0f, 1f, -5f);
+        Host.Run(5);
+        Assert.False(player.isInWater);
+    }
+
+    [Fact]
+    public void AHandPressOnTheRecordPlayerPutsOnTheNextRecord()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        RecordPlayerInteraction deck = Object.FindAnyObjectByType<RecordPlayerInteraction>();
+        RaycastShowAlert.Instance.lastHitObject = deck.gameObject;
+        ToolSystem.Instance.InteractWorld();
+        Assert.True(deck.IsChanging);
+        Host.Run(150);
+        Assert.True(deck.IsPlaying);
+        Assert.Same(deck.songs[0], soundManager.Instance.RecordClip);
+    }
+
+    [Fact]
+    public void APlotForSaleIsBoughtWithCoinsAndItsFilledBuildChestBecomesAGardenPlot()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        FarmPlotbreakableLogic sale = Object.FindAnyObjectByType<FarmPlotbreakableLogic>();
+        Vector3 spot = sale.transform.position;
+        int price = sale.PurchasePrice;
+        coinFXScript.SetBalance(price - 1);
+        Assert.False(sale.TryPurchase(sale.gameObject));
+        coinFXScript.SetBalance(price);
+        Assert.True(sale.TryPurchase(sale.gameObject));
+        Assert.True(coinFXScript.Balance < price);
+        Host.Run(2);
+        farmPlotBuildStats chest = Object.FindAnyObjectByType<farmPlotBuildStats>();
+        Assert.Equal(spot, chest.transform.position);
+        Assert.False(chest.AddMaterial("Clay"));
+        Assert.True(chest.AddMaterial("Dirt", 2) && chest.AddMaterial("Branch"));
+        Host.Run(2);
+        Assert.Contains(Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None), p => p.transform.position == spot);
+    }
+
+    [Fact]
+    public void APlantedSeedDropsThenItsSeedlingPopsUp()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        GameObject planted = Object.Instantiate(ToolSystem.Instance.SeedPrefab, new Vector3(3f, 0f, -4f), Quaternion.identity);
+        var planting = planted.GetComponent<SeedPlantingPresentation>();
+        Host.Run(2);
+        Assert.True(planting.IsPlanting);
+        Assert.False(planting.seedling.gameObject.activeSelf);
+        Host.Run(60 * 3);
+        Assert.False(planting.IsPlanting);
+        Assert.True(planting.seedling.gameObject.activeSelf);
+        Assert.Equal(Vector3.one, planting.seedling.localScale);
+    }
 }

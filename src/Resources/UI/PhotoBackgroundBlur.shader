@@ -1,0 +1,1 @@
+// Blank placeholder for the UI/PhotoBackgroundBlur shader (the soft blur behind a photo opened in the gallery).

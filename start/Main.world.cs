@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using UnityStandIn;
 
@@ -39,7 +40,14 @@ namespace GameStart
             var cameraRig = new GameObject("Player Camera");
             cameraRig.transform.SetParent(Player.transform, false);
             cameraRig.AddComponent<CinemachineCamera>();
-            cameraRig.AddComponent<CinemachineInputAxisController>();
+            // Look pans and tilts the view: mouse deltas are per frame, so they cancel the frame's time.
+            cameraRig.AddComponent<CinemachinePanTilt>();
+            var look = InputActionReference.Create(PlayerInput.actions.FindAction("MoveMap/Look", true));
+            cameraRig.AddComponent<CinemachineInputAxisController>().Controllers = new List<CinemachineInputAxisController.Controller>
+            {
+                new() { Name = "Look X (Pan)", Input = new() { InputAction = look, CancelDeltaTime = true } },
+                new() { Name = "Look Y (Tilt)", Input = new() { InputAction = look, Gain = -1f, CancelDeltaTime = true } },
+            };
             var holdPoint = new GameObject("Hold Point").transform;
             holdPoint.SetParent(cameraRig.transform, false);
             holdPoint.localPosition = new Vector3(0f, -0.3f, 1.2f);

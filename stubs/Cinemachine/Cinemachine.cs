@@ -134,7 +134,11 @@ namespace Unity.Cinemachine
         public abstract Transform Follow { get; set; }
         public abstract Transform LookAt { get; set; }
         public bool IsLive => CinemachineCore.IsLive(this);
-        public virtual void ForceCameraPosition(Vector3 pos, Quaternion rot) { transform.SetPositionAndRotation(pos, rot); PreviousStateIsValid = false; }
+        public virtual void ForceCameraPosition(Vector3 pos, Quaternion rot)
+        {
+            transform.SetPositionAndRotation(pos, rot); PreviousStateIsValid = false;
+            GetComponent<CinemachinePanTilt>()?.Force(rot);
+        }
         internal override void OnStandInAdded() { base.OnStandInAdded(); if (!CinemachineCore.cameras.Contains(this)) CinemachineCore.cameras.Add(this); }
         internal override void OnStandInDestroyed() { CinemachineCore.cameras.Remove(this); base.OnStandInDestroyed(); }
         void OnEnable() { activatedAt = ++CinemachineCore.activationStamp; PreviousStateIsValid = false; }
@@ -157,6 +161,8 @@ namespace Unity.Cinemachine
                 var t = Follow; var yaw = Quaternion.Euler(0, t.rotation.eulerAngles.y, 0);
                 transform.position = t.position + yaw * follow.FollowOffset;
             }
+            var panTilt = GetComponent<CinemachinePanTilt>();
+            if (panTilt != null && panTilt.enabled) panTilt.Aim();
             var composer = GetComponent<CinemachineRotationComposer>();
             if (LookAt != null && composer != null && composer.enabled)
             {
@@ -272,7 +278,35 @@ namespace Unity.Cinemachine
     public class CinemachineFollow : MonoBehaviour { public Vector3 FollowOffset = new Vector3(0, 0, -10); }
     public class CinemachineRotationComposer : MonoBehaviour { public Vector3 TargetOffset; }
 
-    // ---- input axis controllers: the per-axis settings the game tunes ----
+    // ---- pan and tilt: the camera's rotation in its parent's frame, from two input axes ----
+    [Serializable]
+    public struct InputAxis
+    {
+        public float Value;
+        public Vector2 Range;
+        public bool Wrap;
+        internal void Set(float v)
+        {
+            float span = Range.y - Range.x;
+            Value = Wrap ? Range.x + Mathf.Repeat(v - Range.x, span) : Mathf.Clamp(v, Range.x, Range.y);
+        }
+    }
+    public class CinemachinePanTilt : MonoBehaviour
+    {
+        public InputAxis PanAxis = new InputAxis { Range = new Vector2(-180f, 180f), Wrap = true };
+        public InputAxis TiltAxis = new InputAxis { Range = new Vector2(-70f, 70f) };
+        Quaternion Frame => transform.parent != null ? transform.parent.rotation : Quaternion.identity;
+        internal ref InputAxis Axis(string name) => ref name == "Look Y (Tilt)" ? ref TiltAxis : ref PanAxis;
+        internal void Aim() => transform.rotation = Frame * Quaternion.Euler(TiltAxis.Value, PanAxis.Value, 0f);
+        // A forced rotation becomes the axes' values.
+        internal void Force(Quaternion rot)
+        {
+            var e = (Quaternion.Inverse(Frame) * rot).eulerAngles;
+            PanAxis.Set(e.y); TiltAxis.Set(e.x > 180f ? e.x - 360f : e.x);
+        }
+    }
+
+    // ---- input axis controllers: each frame every enabled controller reads its action into its axis ----
     public abstract class InputAxisControllerBase<T> : MonoBehaviour where T : IInputAxisReader, new()
     {
         [Serializable]
@@ -285,13 +319,34 @@ namespace Unity.Cinemachine
             public DefaultInputAxisDriver Driver = DefaultInputAxisDriver.Default;
         }
         public List<Controller> Controllers = new List<Controller>();
+
+        void Update()
+        {
+            var owner = GetComponent<CinemachinePanTilt>();
+            if (owner == null) return;
+            foreach (var c in Controllers)
+            {
+                if (!c.Enabled) continue;
+                ref var axis = ref owner.Axis(c.Name);
+                c.InputValue = c.Input.Read(c.Name == "Look Y (Tilt)");
+                c.Driver.Process(ref axis, c.InputValue, Time.deltaTime);
+            }
+        }
     }
-    public interface IInputAxisReader { }
+    public interface IInputAxisReader { float Read(bool y); }
     [Serializable]
     public struct DefaultInputAxisDriver
     {
         public float AccelTime, DecelTime;
+        float speed;
         public static DefaultInputAxisDriver Default => new DefaultInputAxisDriver { AccelTime = 0.2f, DecelTime = 0.2f };
+        // The axis moves at a speed that eases toward the input over the accel (or decel) time.
+        internal void Process(ref InputAxis axis, float input, float dt)
+        {
+            float time = Mathf.Abs(input) < Mathf.Abs(speed) ? DecelTime : AccelTime;
+            speed += time > 0f ? (input - speed) * (1f - Mathf.Exp(-4.6f * dt / time)) : input - speed;
+            axis.Set(axis.Value + speed * dt);
+        }
     }
     public class CinemachineInputAxisController : InputAxisControllerBase<CinemachineInputAxisController.Reader>
     {
@@ -300,6 +355,16 @@ namespace Unity.Cinemachine
         {
             public InputActionReference InputAction;
             public float Gain = 1f;
+            public bool CancelDeltaTime;
+            // A Vector2 action gives its x to a horizontal axis and its y to a vertical one.
+            public float Read(bool y)
+            {
+                var action = InputAction == null ? null : InputAction.action;
+                if (action == null || !action.enabled) return 0f;
+                var v = action.ReadValue<Vector2>();
+                float value = (y ? v.y : v.x) * Gain;
+                return CancelDeltaTime && Time.deltaTime > 0f ? value / Time.deltaTime : value;
+            }
         }
     }
 

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using GameStart;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -15,5 +17,38 @@ public class StartTests
         Assert.True(Program.Command("wait 3"));
         Assert.Equal(before + 3, Time.frameCount);
         Assert.False(Program.Command("quit"));
+    }
+
+    // What the typed lines print, standard output caught.
+    static string Typed(params string[] lines)
+    {
+        var old = Console.Out; var caught = new StringWriter();
+        Console.SetOut(caught);
+        try { foreach (var line in lines) Program.Command(line); }
+        finally { Console.SetOut(old); }
+        return caught.ToString();
+    }
+
+    [Fact]
+    public void ScreenShowsTheNewGamesLetterAndItsButton()
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        string shown = Typed("click NewGame", "wait 120", "screen");
+        Assert.Contains("Screen: Label: Tap to open", shown);
+        Assert.Contains("Screen: button LetterButton", shown);
+        Assert.DoesNotContain("button NewGame", shown);
+    }
+
+    [Fact]
+    public void MovingTheMouseTurnsThePlayersAim()
+    {
+        TestWorld.Boot();
+        Program.Command("wait 300");
+        Vector3 before = Camera.main.transform.forward;
+        Program.Command("move <Mouse>/delta 90 -30");
+        Program.Command("wait 60");
+        Vector3 after = Camera.main.transform.forward;
+        Assert.Equal(90f, Vector3.SignedAngle(new Vector3(before.x, 0, before.z), new Vector3(after.x, 0, after.z), Vector3.up), 1);
+        Assert.Equal(-30f, (float)(Math.Asin(after.y) * 180 / Math.PI), 1);
     }
 }

@@ -211,6 +211,7 @@ namespace UnityEngine.InputSystem
         internal void Evaluate()
         {
             Measure(out var v, out var m, out var control);
+            if (m <= 0) control = null; // at rest no control is actuated: a release reports the one that was
             bool pressed = m >= PressPoint;
             if (pressed && !lastPressed) pressedFrame = InputDriverState.Frame;
             if (!pressed && lastPressed) releasedFrame = InputDriverState.Frame;

@@ -99,9 +99,10 @@ namespace UnityEngine
                 if (inactive || t.m_gameObject.activeInHierarchy) t.m_gameObject.Collect(l);
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        // The object called on is always searched; its children only when active, unless includeInactive.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            return includeInactive || activeInHierarchy ? FirstDown<T>(includeInactive) : default;
+            return includeInactive || activeInHierarchy ? FirstDown<T>(includeInactive) : GetComponent<T>();
         }
         T FirstDown<T>(bool inactive)
         {
@@ -115,7 +116,7 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
-            if (includeInactive || activeInHierarchy) CollectDown(results, includeInactive);
+            if (includeInactive || activeInHierarchy) CollectDown(results, includeInactive); else Collect(results);
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)

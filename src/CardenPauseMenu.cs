@@ -248,7 +248,7 @@ public sealed class CardenPauseMenu : MonoBehaviour
     void ShowHome()
     {
         ConfigureNavigation();
-        if (saveButton != null) saveButton.GetComponentInChildren<TMP_Text>().text = "Save";
+        if (saveButton != null) saveButton.GetComponentInChildren<TMP_Text>(true).text = "Save";
         PauseMusicSettingsPresentation.SetVisible(this, false);
         homePage.SetActive(true);
         events?.SetSelectedGameObject(resumeButton.gameObject);

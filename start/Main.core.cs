@@ -137,8 +137,11 @@ namespace GameStart
             var pause = CoreUi("PauseMenu", HudCanvas.transform);
             var menu = pause.AddComponent<CardenPauseMenu>();
             menu.menu = CoreUi("Menu", pause.transform);
-            menu.homePage = CoreUi("HomePage", menu.menu.transform);
-            menu.settingsPage = CoreUi("SettingsPage", menu.menu.transform);
+            // The panel (its paper) holds the content that the pages move into.
+            var content = CoreUi("Content", CoreUi("Panel", menu.menu.transform).transform);
+            content.transform.parent.gameObject.AddComponent<Image>();
+            menu.homePage = CoreUi("HomePage", content.transform);
+            menu.settingsPage = CoreUi("SettingsPage", content.transform);
             menu.resumeButton = CoreButton("Resume", menu.homePage.transform, "Resume");
             menu.settingsButton = CoreButton("Settings", menu.homePage.transform, "Settings");
             menu.saveButton = CoreButton("Save", menu.homePage.transform, "Save");
@@ -148,7 +151,7 @@ namespace GameStart
             menu.musicSlider = CoreSlider("MusicVolume", menu.settingsPage.transform);
             menu.sfxSlider = CoreSlider("SFXVolume", menu.settingsPage.transform);
             menu.presentation = pause.AddComponent<PauseSleepPresentation>();
-            menu.presentation.menuContent = menu.menu.transform;
+            menu.presentation.menuContent = content.transform;
             menu.presentation.gameplayHUD = HudCanvas.gameObject.AddComponent<CanvasGroup>();
 
             // HUD prompts, a bug zone, ambience and the camera helpers.

@@ -94,27 +94,31 @@ public class CoreTests
     }
 
     [Fact]
-    public void PauseMenuFreezesTimeSavesVolumeAndQuitsToTheStartMenu()
+    public void PauseMenuFreezesTimeSettingsSaveVolumeAndQuitsToTheStartMenu()
     {
         TestWorld.Boot();
         Host.Run(5);
         var menu = Object.FindAnyObjectByType<CardenPauseMenu>();
-        menu.Pause();
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
         Assert.True(CardenPauseMenu.IsPaused);
         Assert.Equal(0f, Time.timeScale);
-        Assert.True(menu.menu.activeSelf);
-
-        menu.masterSlider.value = 5f;
-        Assert.Equal(5, CardenSave.GetInt("MasterVolume"));
+        Program.Command("click Settings");
+        Assert.True(CardenPauseMenu.IsPaused);
+        Assert.True(menu.settingsPage.activeInHierarchy);
+        Program.Command("click Volume minus 0");
+        Assert.Equal(9, CardenSave.GetInt("MasterVolume"));
         Assert.True(soundManager.Instance.audioMixer.GetFloat("MasterVolume", out float db));
-        Assert.Equal(-6.02f, db, 2);
+        Assert.Equal(-0.92f, db, 2);
 
-        menu.Resume();
+        // Esc leaves Settings for the home page, then resumes; the menu opens again after.
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
+        Assert.True(CardenPauseMenu.IsPaused && menu.homePage.activeInHierarchy);
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
         Assert.False(CardenPauseMenu.IsPaused);
         Assert.Equal(1f, Time.timeScale);
-
-        menu.Pause();
-        Assert.True(menu.TrySaveAndReturnToMenu());
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
+        Assert.True(CardenPauseMenu.IsPaused);
+        Program.Command("click Quit");
         Host.Run(1);
         Assert.Equal("StartMenu", SceneManager.GetActiveScene().name);
         Assert.False(CardenPauseMenu.IsPaused);

@@ -110,7 +110,7 @@ namespace GameStart
             map.mainText = CoreText("HelpMain", HudCanvas.transform, "");
             map.NameText = CoreText("HelpName", HudCanvas.transform, "");
             InputDriver.Wire(input, "SignMap", map);
-            new GameObject("AchievementManager").AddComponent<AchievementManager>().categories = new AchievementsCategory[0];
+            new GameObject("AchievementManager").AddComponent<AchievementManager>().categories = new[] { Resources.Load<AchievementsCategory>("Achievements/Island") };
             var notes = HudCanvas.gameObject.AddComponent<NotificationManager>();
             notes.parentUIObject = CoreUi("ItemPopups", HudCanvas.transform).GetComponent<RectTransform>();
             // The item popup: background, bubble, icon (child 2) and label (child 3).

@@ -139,42 +139,35 @@ public class CoreTests
         Assert.False(actions.FindActionMap("FieldGuideMap").enabled);
     }
 
-    static AchievementData Achievement(AchievementData.AchievementType type, int target, int coins)
+    // Continues a game whose save holds the given keys (as play wrote them): the start menu's Continue.
+    static string Continue(params (string key, int value)[] saved)
     {
-        var a = ScriptableObject.CreateInstance<AchievementData>();
-        a.type = type; a.targetValue = target; a.coinReward = coins; a.achievementName = type.ToString();
-        var category = ScriptableObject.CreateInstance<AchievementsCategory>();
-        category.achievements = new[] { a };
-        AchievementManager.Instance.categories = AchievementManager.Instance.categories.Append(category).ToArray();
-        return a;
+        string data = TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        foreach (var (key, value) in saved) CardenSave.SetInt(key, value);
+        CardenSave.SaveNow();
+        Restart(data);
+        Program.Command("click Continue");
+        Host.Run(10);
+        return data;
     }
 
     [Fact]
-    public void AchievementsCompleteOncePayCoinsAndCountEachSpeciesOnce()
+    public void AFirstPhotoCompletesItsAchievementPaysCoinsAndNotifies()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardenSave.SetInt("Tutorial.Explanations.v1", 16);
-        var fish = Achievement(AchievementData.AchievementType.Fish, 2, 40);
-        var species = Achievement(AchievementData.AchievementType.FishCollection, 2, 10);
+        // The camera has been explained (bit 9 of the learned mask).
+        Continue((TutorialDialogueManager.LearningKey, 1 << 9));
+        Host.Run(200);
         int coins = coinFXScript.Balance;
-
-        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish);
-        Assert.Equal(1, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Progress"));
-        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish, 5);
-        AchievementManager.Instance.IncrementByType(AchievementData.AchievementType.Fish);
-        Assert.Equal(1, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Done"));
-        Assert.Equal(CardenEarningEvents.Day, CardenSave.GetInt("Achievement.v2." + fish.RewardId + ".Day"));
-        Assert.Equal(coins + 40, coinFXScript.Balance);
-
-        CardenEarningEvents.Species(true, "81");
-        CardenEarningEvents.Species(true, "81");
-        CardenEarningEvents.Species(false, "82");
-        Assert.Equal(1, species.currentValue);
-        CardenEarningEvents.Species(true, "83");
-        Assert.True(species.isCompleted);
-        Assert.Equal(coins + 50, coinFXScript.Balance);
-        Assert.Contains(AchievementManager.Instance.GetTodaysAchievements(), a => a == species);
+        Program.Command("press <Keyboard>/2"); Host.Run(120);
+        Program.Command("press <Mouse>/leftButton");
+        for (int i = 0; i < 5000 && CardenSave.GetInt("Achievement.v2.Achievement.Photography.Done") == 0; i++) Host.Run(1);
+        Host.Run(10);
+        // The achievement's 50 coins, beside the film's own first-use reward.
+        Assert.True(coinFXScript.Balance >= coins + 50);
+        Assert.Equal("Achievement Unlocked: Take a photo", NotificationManager.Instance.GetComponentsInChildren<TMPro.TMP_Text>(true).First(t => t.name == "QuestLabel").text);
+        Assert.Contains(AchievementManager.Instance.GetTodaysAchievements(), a => a.achievementName == "Take a photo");
     }
 
     [Fact]

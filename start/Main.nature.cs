@@ -55,6 +55,11 @@ namespace GameStart
             foreach (var part in new[] { "BackCard", "SunRays" }) NatureUi(part, manager.FishRevealMenu.transform).AddComponent<Image>();
             manager.FishRevealMenu.SetActive(false);
             manager.FishRevealAnim = manager.FishRevealMenu.AddComponent<Animator>();
+            // The reveal card names the catch, its count and art.
+            reveal.fishNameLabel = NatureUi("Fish Name", manager.FishRevealMenu.transform).AddComponent<TextMeshProUGUI>();
+            reveal.fishDescriptionLabel = NatureUi("Fish Description", manager.FishRevealMenu.transform).AddComponent<TextMeshProUGUI>();
+            reveal.timesCaughtLabel = NatureUi("Times Caught", manager.FishRevealMenu.transform).AddComponent<TextMeshProUGUI>();
+            reveal.mainImage = NatureUi("Fish Image", manager.FishRevealMenu.transform).AddComponent<Image>();
             manager.baitPrefabs = new[] { Host.Prefab("Bobber", go =>
             {
                 go.AddComponent<SphereCollider>(); go.AddComponent<Rigidbody>(); go.AddComponent<LineRenderer>();
@@ -68,9 +73,11 @@ namespace GameStart
                 var rod = go.AddComponent<FishingRod>();
                 rod.animator = go.AddComponent<Animator>();
                 rod.lineSpawnPoint = new GameObject("Line Spawn").transform; rod.lineSpawnPoint.SetParent(go.transform, false);
-                NatureUi("Cast Power", go.transform).AddComponent<Slider>();
+                // The cast power and reel meters run from 0 to 100.
+                NatureUi("Cast Power", go.transform).AddComponent<Slider>().maxValue = 100f;
                 rod.FishingTimerObj = NatureUi("FishingTimer", go.transform);
                 rod.progressBar = rod.FishingTimerObj.AddComponent<Slider>();
+                rod.progressBar.maxValue = 100f;
                 rod.bubble = NatureUi("Bubble", rod.FishingTimerObj.transform).AddComponent<Image>();
                 rod.FishingTimerObj.SetActive(false);
             });
@@ -82,6 +89,8 @@ namespace GameStart
             water.habitat = FishVarietiesManager.Habitat.Pond;
             var surface = new GameObject("Water Surface").AddComponent<MeshRenderer>();
             surface.transform.SetParent(pond.transform, false);
+            // The water stands a little above the pond's bed (the flat ground).
+            surface.transform.localPosition = new Vector3(0f, 0.1f, 0f);
             surface.localBounds = new Bounds(Vector3.zero, new Vector3(20f, 0f, 20f));
             water.waterSurface = surface;
             pond.AddComponent<PondFishSchools>().schoolCenters = new[] { pond.transform.position };
@@ -227,7 +236,12 @@ namespace GameStart
             var hud = Object.FindAnyObjectByType<mainHUDAnimationLogic>(FindObjectsInactive.Include);
             if (hud != null) hud.PhotographyLogicScript = camera;
             var hands = Object.FindAnyObjectByType<CardHandsAnimationLogic>(FindObjectsInactive.Include);
-            if (hands != null) hands.PhotographyLogicScript = camera;
+            if (hands != null) { hands.PhotographyLogicScript = camera; hands.caughtFishCardAnimator = manager.FishRevealAnim; }
+            reveal.CardHandsAnimationLogicScript = hands;
+            // While fishing, the held card shows the rod, and the reel card on a bite.
+            manager.heldCard = cards != null ? cards.targetImage : null;
+            manager.reelCard = art;
+            manager.FishingRodSprite = catalogue != null ? catalogue.GetCardById(35)?.cardNormal : null;
 
             if (PlayerInput != null)
             {

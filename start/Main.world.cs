@@ -31,6 +31,14 @@ namespace GameStart
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
+            // Border rocks ring the island at the terrain's edges; none of their faces can be climbed.
+            foreach (var (x, z, width, depth) in new[] { (0f, -100f, 200f, 1f), (0f, 100f, 200f, 1f), (-100f, 0f, 1f, 200f), (100f, 0f, 1f, 200f) })
+            {
+                var rocks = new GameObject("Border Rocks");
+                rocks.transform.position = new Vector3(x, 10f, z);
+                rocks.AddComponent<BoxCollider>().size = new Vector3(width, 20f, depth);
+                rocks.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
+            }
             new GameObject("Foliage Wind").AddComponent<FoliageWindSettings>();
 
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.

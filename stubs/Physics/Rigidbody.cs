@@ -15,7 +15,7 @@ namespace UnityEngine
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
     [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-    // Moves by its velocity each fixed step (gravity when useGravity); nothing stops it.
+    // Moves by its velocity each fixed step (gravity when useGravity); a falling body comes to rest on the collider below.
     public class Rigidbody : Component
     {
         Vector3 v, w; bool sleeping;
@@ -64,9 +64,45 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0;
             if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0;
             if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
-            if (v != Vector3.zero) transform.position += v * dt;
+            Vector3 step = v * dt;
+            if (step.y < 0 && Lands(ref step)) v = w = Vector3.zero;
+            if (step != Vector3.zero) transform.position += step;
             float ang = w.magnitude * dt * Mathf.Rad2Deg;
             if (ang > 0) transform.rotation = Quaternion.AngleAxis(ang, w.normalized) * transform.rotation;
+        }
+
+        // A falling body stops on the highest solid top under its colliders' footprint that its bottom
+        // would pass (a terrain's surface always counts: nothing rests under it).
+        bool Lands(ref Vector3 step)
+        {
+            var own = new List<Collider>();
+            foreach (var c in GetComponentsInChildren<Collider>()) if (c.Live && !c.isTrigger && c.attachedRigidbody == this) own.Add(c);
+            if (own.Count == 0) return false;
+            Vector3 mn = Vector3.one * float.PositiveInfinity, mx = Vector3.one * float.NegativeInfinity;
+            foreach (var c in own) { c.Shape().Aabb(out var a, out var b); mn = Vector3.Min(mn, a); mx = Vector3.Max(mx, b); }
+            mn.x += step.x; mx.x += step.x; mn.z += step.z; mx.z += step.z;
+            float ground = float.NegativeInfinity;
+            foreach (var c in PhysicsWorld.Colliders())
+            {
+                if (own.Contains(c) || !c.Live || c.isTrigger || PhysicsWorld.Ignored(own[0], c)) continue;
+                float top;
+                if (c is TerrainCollider t)
+                {
+                    var at = (mn + mx) * 0.5f;
+                    if (!t.InRect(at)) continue;
+                    top = t.Surface(at);
+                }
+                else
+                {
+                    c.Shape().Aabb(out var a, out var b);
+                    if (b.x < mn.x || a.x > mx.x || b.z < mn.z || a.z > mx.z || b.y > mn.y + 1e-3f) continue;
+                    top = b.y;
+                }
+                ground = Math.Max(ground, top);
+            }
+            if (mn.y + step.y > ground) return false;
+            step.y = ground - mn.y;
+            return true;
         }
     }
 

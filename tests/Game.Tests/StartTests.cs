@@ -51,4 +51,27 @@ public class StartTests
         Assert.Equal(90f, Vector3.SignedAngle(new Vector3(before.x, 0, before.z), new Vector3(after.x, 0, after.z), Vector3.up), 1);
         Assert.Equal(-30f, (float)(Math.Asin(after.y) * 180 / Math.PI), 1);
     }
+
+    [Fact]
+    public void LooseBodiesComeToRestOnTheGround()
+    {
+        TestWorld.Boot();
+        Program.Command("wait 120");
+        foreach (string name in new[] { "Clay Pot", "Litter" })
+        {
+            var body = GameObject.Find(name).GetComponent<Rigidbody>();
+            Assert.Equal(0f, body.GetComponent<Collider>().bounds.min.y, 3);
+            Assert.Equal(Vector3.zero, body.linearVelocity);
+        }
+    }
+
+    [Fact]
+    public void SprintingBackwardsStopsAtTheIslandsBorderRocks()
+    {
+        TestWorld.Boot();
+        foreach (string line in new[] { "wait 300", "hold <Keyboard>/leftShift", "hold <Keyboard>/s", "wait 900" }) Program.Command(line);
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.InRange(at.z, -100f, -95f);
+        Assert.InRange(at.y, 0f, 2f);
+    }
 }

@@ -120,10 +120,25 @@ namespace GameStart
             tools.fillSprites = new[] { WorldSprite("Fill Low"), WorldSprite("Fill Mid"), WorldSprite("Fill High") };
             tools.HealthSlider = WorldUi("Tool Health", bottom.transform).AddComponent<Slider>();
             tools.HealthSlider.gameObject.SetActive(false);
-            tools.axePrefab = Host.Prefab("Axe", go => go.AddComponent<Animator>().gameObject.AddComponent<useAxeTool>());
-            tools.pickAxePrefab = Host.Prefab("PickAxe", go => go.AddComponent<Animator>().gameObject.AddComponent<UsePickAxeTool>());
-            tools.shovelPrefab = Host.Prefab("Shovel", go => go.AddComponent<Animator>().gameObject.AddComponent<UseShovelTool>());
-            tools.HammerPrefab = Host.Prefab("Hammer", go => { go.AddComponent<Animator>().gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
+            // The tools' controllers: Idle, then the use state that ToolSystem plays, whose clip calls
+            // the impact relay at the swing's peak where the swing lands by an event.
+            Animator ToolAnimator(GameObject go, string use, string parameter = null, AnimatorControllerParameterType type = default, string impact = null)
+            {
+                var clip = new AnimationClip { name = use };
+                if (impact != null) clip.AddEvent(new AnimationEvent { functionName = impact, time = 0.35f * clip.length });
+                var animator = go.AddComponent<Animator>();
+                animator.runtimeAnimatorController = new RuntimeAnimatorController
+                {
+                    animationClips = new[] { clip },
+                    parameters = parameter == null ? new List<AnimatorControllerParameter>() : new List<AnimatorControllerParameter> { new AnimatorControllerParameter { name = parameter, type = type } },
+                    states = { new RuntimeAnimatorController.State { name = "Idle" }, new RuntimeAnimatorController.State { name = use, clip = clip } },
+                };
+                return animator;
+            }
+            tools.axePrefab = Host.Prefab("Axe", go => ToolAnimator(go, "AxeToolChop", "UseAxe", AnimatorControllerParameterType.Trigger, impact: "OnTreeChopImpact").gameObject.AddComponent<useAxeTool>());
+            tools.pickAxePrefab = Host.Prefab("PickAxe", go => ToolAnimator(go, "PickAxeChop", "UsePickAxe", AnimatorControllerParameterType.Bool).gameObject.AddComponent<UsePickAxeTool>());
+            tools.shovelPrefab = Host.Prefab("Shovel", go => ToolAnimator(go, "shovelToolDigAnim").gameObject.AddComponent<UseShovelTool>());
+            tools.HammerPrefab = Host.Prefab("Hammer", go => { ToolAnimator(go, "HammerAnim", "UseHammer", AnimatorControllerParameterType.Bool, impact: "OnFenceHammerImpact").gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
             tools.waterCanPrefab = Host.Prefab("WaterCan", go => go.AddComponent<Animator>().gameObject.AddComponent<useWaterCanTool>());
             tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go => { go.tag = "EmptyHole-Interactive"; go.AddComponent<BoxCollider>().isTrigger = true; });
             tools.SeedPrefab = Host.Prefab("Planted Seed", go =>

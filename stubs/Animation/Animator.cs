@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine (animation module): plain replacement so the game's scripts run without Unity.
 // An Animator keeps its parameters and, per layer, the state it was told to play; the state's
-// normalized time advances each frame (after Update) by deltaTime * speed / clip length. There is
-// no state machine: states change only through Play/Rebind.
+// normalized time advances each frame (after Update) by deltaTime * speed / clip length, firing the
+// events of the clip it passes. There is no state machine: states change only through Play/Rebind.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -23,12 +23,22 @@ namespace UnityEngine
         public bool defaultBool { get; set; }
     }
 
+    // A call that a clip makes at its time (seconds) to the methods of that name on the Animator's GameObject.
+    public class AnimationEvent
+    {
+        public string functionName { get; set; } = "";
+        public float time { get; set; }
+    }
+
     public class AnimationClip : Object
     {
+        readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
         public float length { get; set; } = 1f; // a setting: the clip's length in seconds
         public bool legacy { get; set; }
         public bool isLooping { get; set; } // a setting: whether the clip loops
         public void SampleAnimation(GameObject go, float time) { } // no curves: sampling poses nothing
+        public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
+        public void AddEvent(AnimationEvent evt) { if (evt != null) m_Events.Add(evt); }
     }
 
     // What the controller asset would declare: parameters, layers and the states of each layer
@@ -236,7 +246,27 @@ namespace UnityEngine
         void Advance(float dt)
         {
             if (controller == null) return;
-            for (int i = 0; i < layerCount; i++) { var l = L(i); l.time += dt * speed * (l.state?.speed ?? 1f) / LengthOf(l); }
+            for (int i = 0; i < layerCount; i++)
+            {
+                var l = L(i); float from = l.time;
+                l.time += dt * speed * (l.state?.speed ?? 1f) / LengthOf(l);
+                FireEvents(l, from, l.time);
+            }
+        }
+        // Each event whose time the state's clip passed in (from, to] (a state's start counts) calls its
+        // function on this GameObject; a looping state passes it once a cycle.
+        void FireEvents(Layer l, float from, float to)
+        {
+            var clip = ClipOf(l);
+            if (clip == null || to <= from) return;
+            bool loop = l.state?.loop ?? clip.isLooping;
+            float len = LengthOf(l);
+            foreach (var e in clip.events)
+            {
+                float at = e.time / len;
+                for (float cycle = loop ? Mathf.Floor(from) : 0f; cycle + at <= to && (loop || cycle == 0f); cycle++)
+                    if (cycle + at > from || from == 0 && at == 0) gameObject.SendMessage(e.functionName, null, SendMessageOptions.RequireReceiver);
+            }
         }
     }
 }

@@ -1,14 +1,17 @@
 using UnityEngine;
+using UnityEngine.Events;
 
 /// <summary>
 /// A tutorial checkpoint: an NPC with a trigger zone. While the player stands in the zone the NPC
-/// can be talked to; finishing that conversation releases the checkpoint's barrier for good.
+/// can be talked to; finishing that conversation releases the checkpoint's barrier for good and
+/// runs what the scene wired to it (the boat tutorial's next checkpoint and the voyage).
 /// </summary>
 public class CheckpointTrigger : MonoBehaviour
 {
     public GameObject barrier;
     public string barrierId = TutorialBarrierProgress.BoatExit;
     public bool tutPointActive;
+    public UnityEvent onComplete = new UnityEvent();
 
     void OnTriggerEnter(Collider other)
     {
@@ -36,6 +39,7 @@ public class CheckpointTrigger : MonoBehaviour
     {
         Leave();
         TutorialBarrierProgress.Release(barrier, barrierId);
+        onComplete.Invoke();
     }
 
     /// <summary>Blocks with the barrier again unless a saved release says it is open.</summary>

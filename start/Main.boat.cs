@@ -102,7 +102,7 @@ namespace GameStart
             var sea = new[] { new Vector3(40f, 0f, 0f), new Vector3(60f, 0f, 30f), new Vector3(80f, 0f, 0f) }
                 .Select((p, i) => { var wp = new GameObject("Boat WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray();
             var arrive = new GameObject("Boat-Arrive-WP").transform;
-            arrive.position = new Vector3(22f, 0f, -6f);
+            arrive.position = new Vector3(34f, 0f, 8f);
             var voyage = boat.AddComponent<NPCBoatTest>();
             Set(voyage, "loopWaypoints", sea);
             Set(voyage, "exitDestination", arrive);
@@ -123,7 +123,25 @@ namespace GameStart
             checkpoint.transform.SetParent(tutorial.transform, false);
             checkpoint.GetComponent<BoxCollider>().isTrigger = true;
             checkpoint.AddComponent<CheckpointTrigger>().barrier = deck.Find("NonExitPoint").gameObject;
-            Set(tutorial.AddComponent<boatTutorialManager>(), "checkpoints", new[] { checkpoint });
+            var checkpoints = tutorial.AddComponent<boatTutorialManager>();
+            Set(checkpoints, "checkpoints", new[] { checkpoint });
+            // The checkpoint is the captain's mate by the rail, in front of where the player wakes (aboard,
+            // a child of the boat): talking to him in his zone (the deck about him) opens the boat's exit, shows the next
+            // checkpoint and sets the boat for the island, as the scene wired the checkpoint.
+            checkpoint.tag = "NPC";
+            checkpoint.transform.localPosition = new Vector3(0f, 1.2f, 1.5f);
+            checkpoint.GetComponent<BoxCollider>().size = new Vector3(4f, 1f, 6f);
+            var mate = ScriptableObject.CreateInstance<NPCDialogueData>();
+            mate.name = mate.npcName = "Captain's Mate";
+            mate.saveId = "BoatCheckpoint";
+            mate.NPCInkStoryJson = Resources.Load<TextAsset>("Story/BoatCheckpoint");
+            checkpoint.AddComponent<CapsuleCollider>().center = Vector3.up;
+            checkpoint.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            Set(checkpoint.AddComponent<NPCMoveTest>(), "NPCAnim", checkpoint.AddComponent<Animator>());
+            checkpoint.AddComponent<NPCSharedLogic>().dialogueData = mate;
+            checkpoint.GetComponent<CheckpointTrigger>().onComplete.AddListener(checkpoints.AdvanceCheckpoint);
+            checkpoint.GetComponent<CheckpointTrigger>().onComplete.AddListener(() => voyage.SetExitDestination(arrive));
+            if (Player != null) Player.transform.SetParent(boat.transform, true);
             var suitcase = new GameObject("Suitcase", typeof(BoxCollider));
             suitcase.transform.SetParent(boat.transform, false);
             suitcase.transform.localPosition = new Vector3(-1f, 1.2f, 1f);

@@ -22,8 +22,9 @@ namespace GameStart
             var cecilData = ScriptableObject.CreateInstance<NPCDialogueData>();
             cecilData.name = cecilData.npcName = cecilData.saveId = "Cecil";
             cecilData.NPCInkStoryJson = Resources.Load<TextAsset>("Story/Cecil");
+            // He waits on the beach where the boat comes in (the boat lands at x 34, z 8, west of it the island).
             var cecil = new GameObject("Cecil") { tag = "NPC" };
-            cecil.transform.position = new Vector3(6f, 0f, 6f);
+            cecil.transform.position = new Vector3(23f, 1f, 5.6f);
             cecil.AddComponent<CapsuleCollider>();
             cecil.AddComponent<NavMeshAgent>();
             var mover = cecil.AddComponent<NPCMoveTest>();

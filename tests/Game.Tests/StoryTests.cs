@@ -264,7 +264,7 @@ public class StoryTests
         Assert.Same(cecil, RaycastShowAlert.Instance.lastHitObject);
         cecil.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(eye.position - eye.forward * 20f);
         Host.Run(6);
-        Assert.Null(RaycastShowAlert.Instance.lastHitObject);
+        Assert.NotSame(cecil, RaycastShowAlert.Instance.lastHitObject);
         Assert.NotSame(cecil, ToolSystem.Instance.collidingObj);
     }
 

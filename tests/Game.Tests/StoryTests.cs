@@ -36,22 +36,6 @@ public class StoryTests
     }
 
     [Fact]
-    public void TalkingToCecilAcceptsHisFirstQuestAndSavesTheStoryProgress()
-    {
-        BootMain();
-        var cecil = Cecil;
-        ToolSystem.Instance.currentNPC = cecil;
-        DialogueManager.Instance.StartDialogue(cecil.dialogueData);
-        Assert.True(DialogueManager.Instance.IsDialogueActive);
-        TalkThrough();
-        Assert.False(DialogueManager.Instance.IsDialogueActive);
-        Assert.Contains(cecil.GetComponent<QuestGiver>().quests[0].quest, QuestManager.Instance.activeQuests);
-        Assert.Equal(1, DialogueManager.Instance.npcStoryProgress[cecil.dialogueData]);
-        CardenSave.SaveNow();
-        Assert.Contains("\"progress\":1", CardenSave.GetString(NPCDialogueProgress.Key(cecil.dialogueData)));
-    }
-
-    [Fact]
     public void ReachingTheBeachCheckpointsTheTutorialUntilItCompletes()
     {
         TestWorld.Boot();

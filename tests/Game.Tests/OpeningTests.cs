@@ -1,0 +1,36 @@
+using GameStart;
+using UnityStandIn;
+using Xunit;
+
+public class OpeningTests
+{
+    // The typed lines of a new game up to the end of Cecil's first talk on the beach: the letter, the
+    // talk with the captain's mate aboard, the voyage, the walk ashore, Cecil's talk and its choice.
+    public static readonly string[] NewGameToCecil =
+    {
+        "click NewGame", "wait 120", "click LetterButton", "wait 200", "click LetterButton", "wait 300",
+        "press <Mouse>/leftButton", "wait 100", "press <Keyboard>/enter", "wait 100", "press <Keyboard>/enter", "wait 1200",
+        "hold <Keyboard>/w", "wait 60", "release <Keyboard>/w", "wait 20",
+        "press <Mouse>/leftButton", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
+        "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
+    };
+
+    static void Play(params string[] lines)
+    {
+        foreach (string line in lines) Program.Command(line);
+    }
+
+    [Fact]
+    public void ANewGameSailsToTheIslandAndCecilsFirstTalkUnlocksTheHand()
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        Play(NewGameToCecil);
+        Assert.Equal(MainStoryManager.StoryPhase.ArriveIsland, MainStoryManager.Instance.CurrentPhase);
+        Assert.Equal(TutorialResumeProgress.Middle, TutorialResumeProgress.Phase);
+        Assert.False(DialogueManager.Instance.IsDialogueActive);
+        Assert.True(systemManager.IsInventoryUnlocked);
+        var cecil = TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>();
+        Assert.Contains(cecil.quests[0].quest, QuestManager.Instance.activeQuests);
+        Assert.Equal(1, DialogueManager.Instance.npcStoryProgress[TutorialDialogueManager.Instance.CecilDialogueData]);
+    }
+}

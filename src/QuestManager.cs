@@ -22,6 +22,15 @@ public class QuestManager : MonoBehaviour
         Instance = this;
     }
 
+    // Quests that the scene's givers handed out come back active on a load, with their saved progress.
+    private void Start()
+    {
+        foreach (QuestGiver giver in FindObjectsByType<QuestGiver>(FindObjectsSortMode.None))
+            foreach (QuestEntry entry in giver.quests)
+                if (entry != null && entry.quest != null && CardenSave.GetInt(ActiveKey(entry.quest), 0) == 1)
+                    AcceptQuest(entry.quest);
+    }
+
     private void OnDestroy()
     {
         if (Instance == this) Instance = null;

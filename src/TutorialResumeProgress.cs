@@ -326,12 +326,14 @@ public static class TutorialResumeProgress
             // The nth call with one key this run matches the nth recorded call with that key, so
             // repeated calls replay in order.
             if (match++ != seen) continue;
-            // Re-run only these presentational commands while returning saved results.
+            // Re-run only these presentational commands, and the hand-out of the current quest (the
+            // quest log is not saved with the story), while returning saved results.
             if (name == "MoveNPC" || name == "LeadPlayer"
                 || name == "showControlHelp" || name == "NextLandTutorial"
                 || name == "StartLandTutorial" || name == "EnableNPCLocator"
                 || name == "ReturnToCecilTutorial" || name == "UnpackSuitCase"
-                || name == "EnableBoatPickupItems" || name == "DropSuitCase")
+                || name == "EnableBoatPickupItems" || name == "DropSuitCase"
+                || name == "EnableCurrentQuest")
                 function(args);
             // Void calls are stored as "void" and replay as null.
             return call.type == "bool" ? (object)bool.Parse(call.value)

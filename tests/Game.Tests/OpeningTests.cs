@@ -21,7 +21,7 @@ public class OpeningTests
     }
 
     [Fact]
-    public void ANewGameSailsToTheIslandAndCecilsFirstTalkUnlocksTheHand()
+    public void ANewGameSailsToTheIslandCecilsFirstTalkUnlocksTheHandAndContinueKeepsHisQuest()
     {
         TestWorld.Boot(Scenes.StartMenu);
         Play(NewGameToCecil);
@@ -32,5 +32,10 @@ public class OpeningTests
         var cecil = TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>();
         Assert.Contains(cecil.quests[0].quest, QuestManager.Instance.activeQuests);
         Assert.Equal(1, DialogueManager.Instance.npcStoryProgress[TutorialDialogueManager.Instance.CecilDialogueData]);
+
+        Play("press <Keyboard>/escape", "wait 5", "click Quit", "wait 10", "click Continue", "wait 300");
+        Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.True(systemManager.IsInventoryUnlocked);
+        Assert.Contains(TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>().quests[0].quest, QuestManager.Instance.activeQuests);
     }
 }

@@ -916,9 +916,10 @@ public class CardManager : MonoBehaviour
     void Start()
     {
         MailProgress.RestoreInventory(GetCardById(97));
-        // Card 31 is unlocked with one copy at every start, after Awake has reset all runtime
-        // data.
-        Instance.UnlockCard(31, 1);
+        // Card 31 is unlocked with one copy at every start, after Awake has restored the saved
+        // inventory, unless the save already holds it.
+        CardID hand = GetCardById(31);
+        if (hand != null && hand.quantity < 1) Instance.UnlockCard(31, 1);
         if (acquiredStarterPack == false)
         {
             acquiredStarterPack = true;

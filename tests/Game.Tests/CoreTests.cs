@@ -171,6 +171,20 @@ public class CoreTests
     }
 
     [Fact]
+    public void TheHandStaysOneCardThroughSavesAndLoads()
+    {
+        string data = Continue();
+        for (int load = 0; load < 2; load++)
+        {
+            Program.Command("press <Keyboard>/escape"); Host.Run(1);
+            Program.Command("click Save");
+            Restart(data);
+            Program.Command("click Continue"); Host.Run(10);
+        }
+        Assert.Equal(1, CardManager.Instance.GetCardById(31).quantity);
+    }
+
+    [Fact]
     public void CoinsAndTheDailyTallyRollOverWithTheDay()
     {
         TestWorld.Boot();

@@ -140,18 +140,23 @@ public class CoreTests
     }
 
     // Continues a game whose save holds the given keys (as play wrote them): the start menu's Continue.
-    static string Continue(params (string key, int value)[] saved)
+    static string Continue(params (string key, object value)[] saved)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
-        foreach (var (key, value) in saved) CardenSave.SetInt(key, value);
+        foreach (var (key, value) in saved)
+            if (value is int number) CardenSave.SetInt(key, number); else CardenSave.SetString(key, (string)value);
         CardenSave.SaveNow();
         Restart(data);
         Program.Command("click Continue");
         Host.Run(10);
         return data;
     }
+
+    // A saved spot in Main: where the player stood, facing the given heading.
+    static (string, object) StandingAt(float x, float z, float heading) => (PlayerLocationProgress.SaveKey,
+        $"{{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{{\"x\":{x},\"y\":1,\"z\":{z}}},\"rotation\":{{\"x\":0,\"y\":{heading},\"z\":0}}}}");
 
     [Fact]
     public void AFirstPhotoCompletesItsAchievementPaysCoinsAndNotifies()
@@ -318,35 +323,20 @@ public class CoreTests
     }
 
     [Fact]
-    public void SleepingAtCampAtNightWakesOnTheNextDay()
+    public void SleepingAtTheCampAtNightWakesOnTheNextDay()
     {
-        TestWorld.Boot();
-        Host.Run(5);
-        var camp = new GameObject("Camp") { tag = "Camp" };
-        var bed = new GameObject("Bed") { tag = "SleepZone" };
-        bed.transform.SetParent(camp.transform);
-        foreach (var view in new[] { "InnerCam", "CameraComp" })
-        {
-            var shot = new GameObject(view);
-            shot.transform.SetParent(camp.transform);
-            shot.AddComponent<Unity.Cinemachine.CinemachineCamera>();
-            shot.SetActive(false);
-        }
-        RaycastShowAlert.Instance.lastHitObject = bed;
-        var sleep = SleepManager.Instance;
-        int day = lightingManager.Instance.currentDay;
-
-        sleep.EnterSleep();
-        Assert.False(sleep.isSleeping);
-        lightingManager.Instance.isDaytime = false;
-        sleep.EnterSleep();
-        Assert.True(sleep.isSleeping);
+        // Late on the first day, facing the base camp's campfire from the beach.
+        Continue(StandingAt(20f, 10f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"));
+        Host.Run(200);
+        Program.Command("press <Mouse>/leftButton");
         Host.Run(600);
-        Assert.True(sleep.TryWakeUp());
+        Assert.True(SleepManager.Instance.isSleeping);
+        Program.Command("press <Keyboard>/space");
         Host.Run(600);
-        Assert.False(sleep.isSleeping);
-        Assert.Equal(day + 1, lightingManager.Instance.currentDay);
-        Assert.Equal(1, CardenSave.GetInt("Tutorial.HasCompletedSleep.v1"));
+        Assert.False(SleepManager.Instance.isSleeping);
+        Assert.Equal(2, lightingManager.Instance.currentDay);
+        Assert.Equal(1, CardenSave.GetInt(SleepManager.CompletedSleepKey));
+        Assert.True(GameObject.Find("Camp") == null);
     }
 
     [Fact]

@@ -196,6 +196,8 @@ namespace GameStart
             shore.transform.position = new Vector3(0f, 0.6f, -45f);
             shore.AddComponent<ShoreBreakingWave>();
             new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
+            // The sea's ambience: a sound zone over the water east of the island, heard from the beach.
+            CoreAudioZone("Sea Ambience", null, new Vector3(55f, 0f, 0f), new Vector3(40f, 6f, 200f), 12f, sound);
 
             // The filming trolley (F8): a camera cart along a route, shown through its own camera.
             var trolley = new GameObject("FilmingTrolley").AddComponent<CardenFilmingTrolley>();
@@ -260,9 +262,29 @@ namespace GameStart
                 sign.gameObject.AddComponent<AnchoredSignSway>();
                 if (sign.signPanel != null) sign.signPanel.AddComponent<ResponsivePanelFit>();
             }
+            // The pond's ambience: a sound zone over its water, heard from its banks.
+            var pond = CoreFind<FishingWaterZone>();
+            if (pond != null && pond.TryGetComponent(out BoxCollider water))
+                CoreAudioZone("Pond Ambience", pond.transform, water.center, water.size, 8f, soundManager.Instance);
             var weather = CoreFind<WeatherLogic>();
             if (weather != null && weather.rainWeather != null)
                 weather.rainWeather.AddComponent<RainSplashSpawner>().splashPrefab = Host.Prefab("Rain Splash", go => { });
+        }
+
+        // A box-shaped sound zone whose looping source follows the player's nearest point inside it.
+        static void CoreAudioZone(string name, Transform parent, Vector3 position, Vector3 size, float reach, soundManager sound)
+        {
+            var zone = new GameObject(name + " Zone").AddComponent<RenneLio.SoundShapes.AudioZone>();
+            zone.transform.SetParent(parent, false);
+            zone.transform.localPosition = position;
+            zone.boxSize = size;
+            Set(zone, "triggerDistance", reach);
+            zone.audioSource = new GameObject(name).AddComponent<AudioSource>();
+            zone.audioSource.transform.SetParent(zone.transform, false);
+            zone.audioSource.clip = new AudioClip { name = name };
+            zone.audioSource.loop = true;
+            zone.audioSource.playOnAwake = false;
+            zone.audioSource.outputAudioMixerGroup = sound.sfxGroup;
         }
 
         static T CoreFind<T>() where T : Object => Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);

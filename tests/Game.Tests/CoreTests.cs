@@ -1,6 +1,5 @@
 using System.Linq;
 using GameStart;
-using RenneLio.SoundShapes;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
@@ -277,35 +276,20 @@ public class CoreTests
     }
 
     [Fact]
-    public void AudioZonesFollowTheNearestTargetInsideTheirShape()
+    public void TheSeaIsHeardFromTheBeachAndFallsSilentInland()
     {
-        TestWorld.Boot();
-        var player = new GameObject("Listener");
-        player.transform.position = new Vector3(10f, 0f, 0f);
-        var go = new GameObject("Zone");
-        var source = new GameObject("Source").AddComponent<AudioSource>();
-        var zone = go.AddComponent<AudioZone>();
-        zone.audioSource = source; zone.boxSize = new Vector3(4f, 4f, 4f);
-        zone.trackingMode = AudioZone.TrackingMode.Object; zone.trackingObject = player.transform;
-        Assert.Equal(new Vector3(2f, 0f, 0f), zone.ClosestPoint(player.transform.position));
-        Assert.Equal(new Vector3(1f, 1f, 1f), zone.ClosestPoint(Vector3.one));
+        // On the beach, facing west, inland.
+        Continue(StandingAt(30f, 8f, 270f));
+        var sea = GameObject.Find("Sea Ambience").GetComponent<AudioSource>();
+        Host.Run(10);
+        Assert.True(sea.isPlaying);
+        Assert.Equal(35f, sea.transform.position.x, 1);
+        Program.Command("hold <Keyboard>/w");
+        for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > 18f; i++) Host.Run(1);
+        Program.Command("release <Keyboard>/w");
         Host.Run(5);
-        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
-        player.transform.position = new Vector3(100f, 0f, 0f);
-        Host.Run(5);
-        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
-
-        var shape = new GameObject("Shape", typeof(MeshFilter));
-        shape.transform.position = new Vector3(0f, 0f, 50f);
-        shape.GetComponent<MeshFilter>().sharedMesh = new Mesh
-        {
-            vertices = new Vector3[] { new(-1,-1,-1), new(1,-1,-1), new(1,1,-1), new(-1,1,-1), new(-1,-1,1), new(1,-1,1), new(1,1,1), new(-1,1,1) },
-            triangles = new[] { 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5 },
-        };
-        zone.mode = AudioZone.ZoneMode.Mesh;
-        zone.meshFilters.Add(shape.GetComponent<MeshFilter>());
-        Assert.Equal(new Vector3(0.5f, 0f, 50f), zone.ClosestPoint(new Vector3(0.5f, 0f, 50f)));
-        Assert.Equal(new Vector3(1f, 0.5f, 50f), zone.ClosestPoint(new Vector3(4f, 0.5f, 50f)));
+        Assert.True(playerMovement.Instance.transform.position.x <= 18f);
+        Assert.False(sea.isPlaying);
     }
 
     [Fact]

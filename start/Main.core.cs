@@ -103,6 +103,23 @@ namespace GameStart
             sleep.sleepUIRoot.SetActive(false);
             nav.SleepReceipt = sleep.sleepUIRoot;
             InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
+            // The base camp's campfire above the beach where the boat comes in: its trigger (the player's
+            // SleepCampLogic shows child 0, the outline, and child 1, a look camera), the bed that the
+            // hand sleeps at, and the sleeping and receipt cameras.
+            var camp = new GameObject("Camp") { tag = "Camp" };
+            camp.transform.position = new Vector3(20f, 0f, 14f);
+            var campArea = camp.AddComponent<BoxCollider>();
+            campArea.isTrigger = true; campArea.center = new Vector3(0f, 1f, 0f); campArea.size = new Vector3(6f, 2f, 6f);
+            foreach (var part in new[] { "Outline", "CampCamera", "InnerCam", "CameraComp" })
+            {
+                var child = new GameObject(part);
+                child.transform.SetParent(camp.transform, false);
+                if (part != "Outline") child.AddComponent<CinemachineCamera>();
+                child.SetActive(false);
+            }
+            var bed = new GameObject("Bed") { tag = "SleepZone" };
+            bed.transform.SetParent(camp.transform, false);
+            bed.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
 
             // Map pins and help signs, achievements, notifications, hunger and coins.
             var map = new GameObject("MapManager").AddComponent<MapManager>();
@@ -179,6 +196,8 @@ namespace GameStart
             shore.transform.position = new Vector3(0f, 0.6f, -45f);
             shore.AddComponent<ShoreBreakingWave>();
             new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
+            // The sea's ambience: a sound zone over the water east of the island, heard from the beach.
+            CoreAudioZone("Sea Ambience", null, new Vector3(55f, 0f, 0f), new Vector3(40f, 6f, 200f), 12f, sound);
 
             // The filming trolley (F8): a camera cart along a route, shown through its own camera.
             var trolley = new GameObject("FilmingTrolley").AddComponent<CardenFilmingTrolley>();
@@ -243,9 +262,29 @@ namespace GameStart
                 sign.gameObject.AddComponent<AnchoredSignSway>();
                 if (sign.signPanel != null) sign.signPanel.AddComponent<ResponsivePanelFit>();
             }
+            // The pond's ambience: a sound zone over its water, heard from its banks.
+            var pond = CoreFind<FishingWaterZone>();
+            if (pond != null && pond.TryGetComponent(out BoxCollider water))
+                CoreAudioZone("Pond Ambience", pond.transform, water.center, water.size, 8f, soundManager.Instance);
             var weather = CoreFind<WeatherLogic>();
             if (weather != null && weather.rainWeather != null)
                 weather.rainWeather.AddComponent<RainSplashSpawner>().splashPrefab = Host.Prefab("Rain Splash", go => { });
+        }
+
+        // A box-shaped sound zone whose looping source follows the player's nearest point inside it.
+        static void CoreAudioZone(string name, Transform parent, Vector3 position, Vector3 size, float reach, soundManager sound)
+        {
+            var zone = new GameObject(name + " Zone").AddComponent<RenneLio.SoundShapes.AudioZone>();
+            zone.transform.SetParent(parent, false);
+            zone.transform.localPosition = position;
+            zone.boxSize = size;
+            Set(zone, "triggerDistance", reach);
+            zone.audioSource = new GameObject(name).AddComponent<AudioSource>();
+            zone.audioSource.transform.SetParent(zone.transform, false);
+            zone.audioSource.clip = new AudioClip { name = name };
+            zone.audioSource.loop = true;
+            zone.audioSource.playOnAwake = false;
+            zone.audioSource.outputAudioMixerGroup = sound.sfxGroup;
         }
 
         static T CoreFind<T>() where T : Object => Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);

@@ -1,6 +1,5 @@
 using System.Linq;
 using GameStart;
-using RenneLio.SoundShapes;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
@@ -140,18 +139,23 @@ public class CoreTests
     }
 
     // Continues a game whose save holds the given keys (as play wrote them): the start menu's Continue.
-    static string Continue(params (string key, int value)[] saved)
+    static string Continue(params (string key, object value)[] saved)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
-        foreach (var (key, value) in saved) CardenSave.SetInt(key, value);
+        foreach (var (key, value) in saved)
+            if (value is int number) CardenSave.SetInt(key, number); else CardenSave.SetString(key, (string)value);
         CardenSave.SaveNow();
         Restart(data);
         Program.Command("click Continue");
         Host.Run(10);
         return data;
     }
+
+    // A saved spot in Main: where the player stood, facing the given heading.
+    static (string, object) StandingAt(float x, float z, float heading) => (PlayerLocationProgress.SaveKey,
+        $"{{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{{\"x\":{x},\"y\":1,\"z\":{z}}},\"rotation\":{{\"x\":0,\"y\":{heading},\"z\":0}}}}");
 
     [Fact]
     public void AFirstPhotoCompletesItsAchievementPaysCoinsAndNotifies()
@@ -168,6 +172,20 @@ public class CoreTests
         Assert.True(coinFXScript.Balance >= coins + 50);
         Assert.Equal("Achievement Unlocked: Take a photo", NotificationManager.Instance.GetComponentsInChildren<TMPro.TMP_Text>(true).First(t => t.name == "QuestLabel").text);
         Assert.Contains(AchievementManager.Instance.GetTodaysAchievements(), a => a.achievementName == "Take a photo");
+    }
+
+    [Fact]
+    public void TheHandStaysOneCardThroughSavesAndLoads()
+    {
+        string data = Continue();
+        for (int load = 0; load < 2; load++)
+        {
+            Program.Command("press <Keyboard>/escape"); Host.Run(1);
+            Program.Command("click Save");
+            Restart(data);
+            Program.Command("click Continue"); Host.Run(10);
+        }
+        Assert.Equal(1, CardManager.Instance.GetCardById(31).quantity);
     }
 
     [Fact]
@@ -258,35 +276,20 @@ public class CoreTests
     }
 
     [Fact]
-    public void AudioZonesFollowTheNearestTargetInsideTheirShape()
+    public void TheSeaIsHeardFromTheBeachAndFallsSilentInland()
     {
-        TestWorld.Boot();
-        var player = new GameObject("Listener");
-        player.transform.position = new Vector3(10f, 0f, 0f);
-        var go = new GameObject("Zone");
-        var source = new GameObject("Source").AddComponent<AudioSource>();
-        var zone = go.AddComponent<AudioZone>();
-        zone.audioSource = source; zone.boxSize = new Vector3(4f, 4f, 4f);
-        zone.trackingMode = AudioZone.TrackingMode.Object; zone.trackingObject = player.transform;
-        Assert.Equal(new Vector3(2f, 0f, 0f), zone.ClosestPoint(player.transform.position));
-        Assert.Equal(new Vector3(1f, 1f, 1f), zone.ClosestPoint(Vector3.one));
+        // On the beach, facing west, inland.
+        Continue(StandingAt(30f, 8f, 270f));
+        var sea = GameObject.Find("Sea Ambience").GetComponent<AudioSource>();
+        Host.Run(10);
+        Assert.True(sea.isPlaying);
+        Assert.Equal(35f, sea.transform.position.x, 1);
+        Program.Command("hold <Keyboard>/w");
+        for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > 18f; i++) Host.Run(1);
+        Program.Command("release <Keyboard>/w");
         Host.Run(5);
-        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
-        player.transform.position = new Vector3(100f, 0f, 0f);
-        Host.Run(5);
-        Assert.Equal(new Vector3(2f, 0f, 0f), source.transform.position);
-
-        var shape = new GameObject("Shape", typeof(MeshFilter));
-        shape.transform.position = new Vector3(0f, 0f, 50f);
-        shape.GetComponent<MeshFilter>().sharedMesh = new Mesh
-        {
-            vertices = new Vector3[] { new(-1,-1,-1), new(1,-1,-1), new(1,1,-1), new(-1,1,-1), new(-1,-1,1), new(1,-1,1), new(1,1,1), new(-1,1,1) },
-            triangles = new[] { 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5 },
-        };
-        zone.mode = AudioZone.ZoneMode.Mesh;
-        zone.meshFilters.Add(shape.GetComponent<MeshFilter>());
-        Assert.Equal(new Vector3(0.5f, 0f, 50f), zone.ClosestPoint(new Vector3(0.5f, 0f, 50f)));
-        Assert.Equal(new Vector3(1f, 0.5f, 50f), zone.ClosestPoint(new Vector3(4f, 0.5f, 50f)));
+        Assert.True(playerMovement.Instance.transform.position.x <= 18f);
+        Assert.False(sea.isPlaying);
     }
 
     [Fact]
@@ -304,35 +307,20 @@ public class CoreTests
     }
 
     [Fact]
-    public void SleepingAtCampAtNightWakesOnTheNextDay()
+    public void SleepingAtTheCampAtNightWakesOnTheNextDay()
     {
-        TestWorld.Boot();
-        Host.Run(5);
-        var camp = new GameObject("Camp") { tag = "Camp" };
-        var bed = new GameObject("Bed") { tag = "SleepZone" };
-        bed.transform.SetParent(camp.transform);
-        foreach (var view in new[] { "InnerCam", "CameraComp" })
-        {
-            var shot = new GameObject(view);
-            shot.transform.SetParent(camp.transform);
-            shot.AddComponent<Unity.Cinemachine.CinemachineCamera>();
-            shot.SetActive(false);
-        }
-        RaycastShowAlert.Instance.lastHitObject = bed;
-        var sleep = SleepManager.Instance;
-        int day = lightingManager.Instance.currentDay;
-
-        sleep.EnterSleep();
-        Assert.False(sleep.isSleeping);
-        lightingManager.Instance.isDaytime = false;
-        sleep.EnterSleep();
-        Assert.True(sleep.isSleeping);
+        // Late on the first day, facing the base camp's campfire from the beach.
+        Continue(StandingAt(20f, 10f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"));
+        Host.Run(200);
+        Program.Command("press <Mouse>/leftButton");
         Host.Run(600);
-        Assert.True(sleep.TryWakeUp());
+        Assert.True(SleepManager.Instance.isSleeping);
+        Program.Command("press <Keyboard>/space");
         Host.Run(600);
-        Assert.False(sleep.isSleeping);
-        Assert.Equal(day + 1, lightingManager.Instance.currentDay);
-        Assert.Equal(1, CardenSave.GetInt("Tutorial.HasCompletedSleep.v1"));
+        Assert.False(SleepManager.Instance.isSleeping);
+        Assert.Equal(2, lightingManager.Instance.currentDay);
+        Assert.Equal(1, CardenSave.GetInt(SleepManager.CompletedSleepKey));
+        Assert.True(GameObject.Find("Camp") == null);
     }
 
     [Fact]

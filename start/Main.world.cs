@@ -1,6 +1,7 @@
 // The Main scene's world part: the player on the island's terrain, the tool system with its tools,
 // the HUD and help bar, the weather, the map, and a tree, a rock, bamboo and a garden plot to work on.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -17,7 +18,6 @@ namespace GameStart
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var notifications = Object.FindAnyObjectByType<NotificationManager>(FindObjectsInactive.Include);
             var lighting = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
-            var sounds = Object.FindAnyObjectByType<soundManager>(FindObjectsInactive.Include);
             Transform hudRoot = HudCanvas.transform;
 
             // The ground: a 200 m terrain with grass and the dirt layer that resource paint uses.
@@ -73,6 +73,7 @@ namespace GameStart
             hud.widget3Text = hud.widget3TextObj.AddComponent<TextMeshProUGUI>();
             hud.toolDurabilityLabelGO = WorldUi("Tool Durability", widgetBar.transform);
             hud.toolDurabilityLabel = hud.toolDurabilityLabelGO.AddComponent<TextMeshProUGUI>();
+            hud.waterCanData = ScriptableObject.CreateInstance<WaterCanStorage>();
             var help = hudRoot.gameObject.AddComponent<HelpOverLayLogic>();
             help.HUDLogicScript = hud;
             hud.HelpOverLayLogicScript = help;
@@ -90,12 +91,25 @@ namespace GameStart
             var tools = toolObject.AddComponent<ToolSystem>();
             var router = toolObject.AddComponent<PlayerInputRouter>();
             var carry = toolObject.AddComponent<PushPullLogic>();
-            toolObject.AddComponent<FarmToolSystem>();
+            // The farm tools track the plots for sale, being built and built.
+            toolObject.AddComponent<FarmToolSystem>().interactiveFarmPlotTags = new List<string> { "Farm4SalePlot", "FarmConstructionRow", "FarmFinalRow" };
             tools.ActionMapManagerScript = actionMaps;
             tools.SystemManagerScript = systems;
             tools.NotificationManagerScript = notifications;
             tools.playerMovementScript = movement;
             tools.holdPoint = holdPoint;
+            // The tags that the scene's objects carry, by the tool that works on them.
+            tools.interactiveAxeTags = new List<string> { "Tree-Interactive", "DeadTree-Interactive", "Bamboo-Interactive", "AnvilRepairTable" };
+            tools.interactivePickAxeTags = new List<string> { "Rock-Interactive", "AnvilRepairTable" };
+            tools.interactiveShovelTags = new List<string> { "DeadFoliage-Interactive", "Grass-Interactive", "Mushroom-Interactive" };
+            tools.interactiveHammerTags = new List<string> { "BrokenFence" };
+            tools.interactiveWaterCanTags = new List<string> { "WaterPoint", "Water-Dirt-Interactive" };
+            tools.interactiveSeedTags = new List<string> { "EmptyHole-Interactive" };
+            tools.interactiveNetTags = new List<string> { "QuickGroundBug" };
+            tools.interactiveHandTags = new List<string> { "Grass-Interactive", "Mushroom-Interactive", "Bush-Interactive", "Rock-Interactive", "DeadFoliage-Interactive", "Pots", "PickUp", "TrashItem" };
+            tools.interactiveMasterList = tools.interactiveAxeTags.Concat(tools.interactivePickAxeTags).Concat(tools.interactiveShovelTags)
+                .Concat(tools.interactiveHammerTags).Concat(tools.interactiveWaterCanTags).Concat(tools.interactiveSeedTags)
+                .Concat(tools.interactiveNetTags).Concat(tools.interactiveHandTags).Distinct().ToList();
             // Awake takes the slingshot's animator from the tool system's children.
             var slingShot = WorldChild("SlingShot", toolObject.transform);
             slingShot.AddComponent<Animator>();
@@ -121,24 +135,13 @@ namespace GameStart
             carry.Player = Player;
             carry.holdPosition = holdPoint;
 
-            // Weather, with its fog/rain/wind objects and the day and night icons.
-            var weather = new GameObject("Weather").AddComponent<WeatherLogic>();
-            weather.LightingManagerScript = lighting;
-            weather.soundManagerScript = sounds;
-            weather.gameObject.AddComponent<GroundRainPuddles>();
-            weather.fogWeather = new GameObject("Fog"); weather.fogWeather.SetActive(false);
-            weather.rainWeather = new GameObject("Rain"); weather.rainWeather.SetActive(false);
-            weather.windWeather = new GameObject("Wind"); weather.windWeather.SetActive(false);
-            weather.dayTimeWeatherIcon = WorldUi("Day Weather", right.transform).AddComponent<Image>();
-            weather.nightTimeWeatherIcon = WorldUi("Night Weather", right.transform).AddComponent<Image>();
-
             new GameObject("World Object Respawn").AddComponent<interactiveWorldObjRespawn>();
             var compass = WorldUi("Map Compass", right.transform).AddComponent<MapCompassLogic>();
             compass.player = Player.transform;
             compass.distanceLabel = WorldUi("Distance", compass.transform).AddComponent<TextMeshProUGUI>();
 
             // A built garden plot with its six crop spots (the farm tools plant in FarmFinalRow plots).
-            var plotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
+            var plotData = worldPlotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
             plotData.lockDuration = 20f;
             var garden = new GameObject("Garden Plot");
             garden.transform.position = new Vector3(-8f, 0f, -6f);
@@ -157,6 +160,7 @@ namespace GameStart
             {
                 go.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
                 go.AddComponent<farmPlotBuildStats>().baseData = build;
+                go.tag = "FarmConstructionRow";
                 var chest = WorldChild("Chest", go.transform);
                 chest.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.zero, Vector3.one * 0.6f) };
                 chest.AddComponent<MeshRenderer>();
@@ -186,12 +190,40 @@ namespace GameStart
             var chopCamera = WorldChild("Chop Camera", tree.transform).AddComponent<CinemachineCamera>();
             chopCamera.gameObject.SetActive(false);
             tree.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", tree.transform).transform, Vector3.up * 1.2f);
-            tree.AddComponent<TreeAppleDrop>();
+            tree.AddComponent<TreeAppleDrop>().applePrefab = WorldLoot("Apple", 11);
             // The felled trunk in the tree's broken prefab falls, then poofs away.
             var fallen = WorldChild("Fallen Tree", tree.GetComponent<breakableLogic>().breakableItem.BrokeObject.transform);
             fallen.AddComponent<BrokenTreeScript>().objectToInstantiate = tools.poof;
             WorldResource("Rock", "Rock-Interactive", new Vector3(-6f, 0f, 6f), tools, hud);
             WorldResource("Bamboo", "Bamboo-Interactive", new Vector3(0f, 0f, 9f), tools, hud);
+            // A second tree beside the first: a region lets half of its trees be felled and dug out.
+            Object.Instantiate(tree, tree.transform.position + new Vector3(3f, 0f, -2f), Quaternion.identity).name = "Tree";
+            // Shaken trees drop nuts and branches; a dig turns up dirt; the camp's recovery
+            // supplies are branches, pebbles and logs.
+            var shakeLoot = ScriptableObject.CreateInstance<TreeShakeLootTable>();
+            shakeLoot.nut = WorldLoot("Nut", 17);
+            shakeLoot.branch = WorldLoot("Branch", 1);
+            Assets.Register("TreeShakeLoot", () => shakeLoot);
+            var dirt = WorldLoot("Dirt", CardDatabase.DirtCardID);
+            Assets.Register("Loot/DigDirt", () => dirt);
+            Assets.Register("ToolRecovery/Branch", () => shakeLoot.branch);
+            var pebble = WorldLoot("Pebble", 3);
+            Assets.Register("ToolRecovery/Pebble", () => pebble);
+            var log = WorldLoot("Log", 2);
+            Assets.Register("ToolRecovery/Log", () => log);
+
+            // Dead foliage that the shovel digs out, and a broken fence that the hammer mends.
+            var foliage = new GameObject("Dead Foliage") { tag = "DeadFoliage-Interactive" };
+            foliage.transform.position = new Vector3(-9f, 0f, 2f);
+            foliage.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
+            foliage.AddComponent<DeadFoliage>();
+            var fence = WorldResource("Broken Fence", "BrokenFence", new Vector3(9f, 0f, -1f), tools, hud);
+            fence.GetComponent<breakableLogic>().breakableItem.AllRockPrefabs = new[] { Host.Prefab("Fence", go =>
+            {
+                go.AddComponent<BoxCollider>().size = new Vector3(2f, 1.2f, 0.2f);
+                go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Fence", bounds = new Bounds(Vector3.up * 0.6f, new Vector3(2f, 1.2f, 0.2f)) };
+                go.AddComponent<MeshRenderer>();
+            }) };
 
             // A vine across the path, cut by three hand hits or one axe swing.
             var vine = new GameObject("Vine");
@@ -254,6 +286,72 @@ namespace GameStart
             InputDriver.Wire(PlayerInput, "MapMap", mapNav);
         }
 
+        // The farm's crop cards: a seed card plants its crop, a harvest gives the crop's card.
+        static CardID[] WorldCropCards()
+        {
+            var seeds = new[] { (73, "Mushroom Seed", CropType.Mushroom), (74, "Carrot Seed", CropType.Carrot), (75, "Pepper Seed", CropType.Pepper) };
+            var crops = new[] { Card(18, "Mushroom", CardID.CardType.food), Card(29, "Carrot", CardID.CardType.food), Card(138, "Pepper", CardID.CardType.food) };
+            return seeds.Select(seed =>
+            {
+                var card = Card(seed.Item1, seed.Item2, CardID.CardType.Ingredient);
+                card.cropType = seed.Item3;
+                card.cropPrefab = Host.Prefab(seed.Item3 + " Crop", go => go.AddComponent<MeshRenderer>());
+                return card;
+            }).Concat(crops).ToArray();
+        }
+
+        static PlotSetupFinalScriptable worldPlotData;
+
+        static void WorldHarvest(PlotSetupFinalScriptable data, CardManager cards)
+        {
+            data.carrotHarvest = cards.GetCardById(29);
+            data.mushroomHarvest = cards.GetCardById(18);
+            data.pepperHarvest = cards.GetCardById(138);
+        }
+
+        // The loot pickups' cards come from the card catalogue, built after the world: they are
+        // handed over in BuildWorldLate.
+        static readonly List<(cardInfo info, int card)> worldLootCards = new List<(cardInfo, int)>();
+
+        // A loose pickup of one card: it falls, the magnet pulls it ("Loot") and a tap collects it.
+        static GameObject WorldLoot(string name, int card)
+        {
+            return Host.Prefab(name, go =>
+            {
+                go.tag = "Loot";
+                go.AddComponent<SphereCollider>().radius = 0.2f;
+                go.AddComponent<Rigidbody>();
+                go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.zero, Vector3.one * 0.3f) };
+                go.AddComponent<MeshRenderer>();
+                worldLootCards.Add((go.AddComponent<cardInfo>(), card));
+            });
+        }
+
+        // The world's objects that start after the story's: the weather asks at its start whether the
+        // tutorial is done (which the tutorial manager's start restores); and the loot's cards.
+        static partial void BuildWorldLate()
+        {
+            var lighting = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
+            var right = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include).RightHUD;
+            // Weather, with its fog/rain/wind objects and the day and night icons.
+            var weather = new GameObject("Weather").AddComponent<WeatherLogic>();
+            weather.LightingManagerScript = lighting;
+            weather.soundManagerScript = Object.FindAnyObjectByType<soundManager>(FindObjectsInactive.Include);
+            weather.gameObject.AddComponent<GroundRainPuddles>();
+            weather.fogWeather = new GameObject("Fog"); weather.fogWeather.SetActive(false);
+            weather.rainWeather = new GameObject("Rain"); weather.rainWeather.SetActive(false);
+            weather.windWeather = new GameObject("Wind"); weather.windWeather.SetActive(false);
+            weather.dayTimeWeatherIcon = WorldUi("Day Weather", right.transform).AddComponent<Image>();
+            weather.nightTimeWeatherIcon = WorldUi("Night Weather", right.transform).AddComponent<Image>();
+            var cards = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
+            foreach (var (info, card) in worldLootCards) info.cardID = cards.GetCardById(card);
+            // The garden plot took its copy of the plot data when it woke; built plots copy it later.
+            foreach (var plot in Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (plot.basePlotData == worldPlotData && plot.instancePlotData != null) WorldHarvest(plot.instancePlotData, cards);
+            WorldHarvest(worldPlotData, cards);
+            worldLootCards.Clear();
+        }
+
         static GameObject WorldUi(string name, Transform parent)
         {
             var go = new GameObject(name, typeof(RectTransform));
@@ -275,35 +373,64 @@ namespace GameStart
             return go;
         }
 
-        // A built garden plot (tag FarmFinalRow, where the farm tools plant) with its crop spots.
+        // A built garden plot (tag FarmFinalRow, where the farm tools plant): its highlight (child 0)
+        // and its row of crop spots (child 1).
         static void WorldGardenPlot(GameObject garden, PlotSetupFinalScriptable plotData)
         {
             garden.tag = "FarmFinalRow";
             garden.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
             var plot = garden.AddComponent<PlotFinalSetupLogic>();
             plot.basePlotData = plotData;
+            WorldChild("Highlight", garden.transform).SetActive(false);
+            var row = WorldChild("Final Row", garden.transform);
             plot.spawnPoints = new Transform[plotData.maxFill];
             for (int i = 0; i < plot.spawnPoints.Length; i++)
             {
-                plot.spawnPoints[i] = WorldChild("Crop Spot " + (i + 1), garden.transform).transform;
+                plot.spawnPoints[i] = WorldChild("Crop Spot " + (i + 1), row.transform).transform;
                 plot.spawnPoints[i].localPosition = new Vector3(i % 3 - 1f, 0f, i / 3 - 0.5f);
             }
         }
 
+        // A resource to break, its children as the tools read them: 0 the outline (with the health
+        // slider), 1 the hit effect, 2 the model, 3 the tool camera with its hold point. Broken, it
+        // drops two pickups: logs from a tree, bamboo from bamboo, rocks from a rock.
         static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud)
         {
             var item = ScriptableObject.CreateInstance<BreakableScriptable>();
             item.name = name;
             item.respawnDelay = 30f;
-            item.BrokeObject = Host.Prefab(name + " Broken", go => { });
+            GameObject loot = WorldLoot(name + " Loot", tag == "Rock-Interactive" ? 4 : tag == "Bamboo-Interactive" ? 10 : 2);
+            item.BrokeObject = Host.Prefab(name + " Broken", go =>
+            {
+                var drops = go.AddComponent<particleLogic>();
+                drops.guaranteedObjects = new[] { loot, loot };
+                drops.dropsPerBreak = 0;
+                // A felled tree leaves its stump, which the shovel digs and the water can waters.
+                if (tag == "Tree-Interactive") go.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 1f);
+            });
             item.AllRockPrefabs = new[] { Host.Prefab(name + " Regrown", go => { go.tag = tag; go.AddComponent<BoxCollider>(); }) };
             var resource = new GameObject(name) { tag = tag };
             resource.transform.position = position;
-            resource.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
-            var model = new GameObject("Model");
-            model.transform.SetParent(resource.transform, false);
+            var body = resource.AddComponent<BoxCollider>();
+            body.center = Vector3.up * 1.5f;
+            body.size = new Vector3(1f, 3f, 1f);
+            var outline = WorldChild("Outline", resource.transform);
+            outline.SetActive(false);
+            var health = WorldUi("Health", outline.transform);
+            health.tag = "HealthSlider";
+            var slider = health.AddComponent<Slider>();
+            slider.maxValue = item.maxDurability;
+            slider.fillRect = WorldUi("Fill", health.transform).GetComponent<RectTransform>();
+            slider.fillRect.gameObject.AddComponent<Image>();
+            WorldChild("Hit Effect", resource.transform).SetActive(false);
+            var model = WorldChild("Model", resource.transform);
             model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
             model.AddComponent<MeshRenderer>();
+            var toolCamera = WorldChild("Tool Camera", resource.transform);
+            toolCamera.transform.localPosition = new Vector3(0f, 1.2f, -2f);
+            toolCamera.AddComponent<CinemachineCamera>();
+            toolCamera.SetActive(false);
+            WorldChild("Hold Point", toolCamera.transform).transform.localPosition = new Vector3(0f, -0.2f, 1.2f);
             var breakable = resource.AddComponent<breakableLogic>();
             breakable.breakableItem = item;
             breakable.ToolSystemScript = tools;

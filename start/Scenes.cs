@@ -67,7 +67,7 @@ namespace GameStart
         // The Main scene: each part adds its objects in start/Main.<part>.cs.
         static void BuildMain()
         {
-            BuildCore(); BuildWorld(); BuildCards(); BuildStory(); BuildNature(); BuildHome(); BuildBoat();
+            BuildCore(); BuildWorld(); BuildCards(); BuildStory(); BuildWorldLate(); BuildNature(); BuildHome(); BuildBoat();
         }
 
         // Sets a private serialized field, as the scene file did.
@@ -77,6 +77,7 @@ namespace GameStart
         static partial void BuildCore();
         static partial void BuildStory();
         static partial void BuildWorld();
+        static partial void BuildWorldLate();
         static partial void BuildCards();
         static partial void BuildNature();
         static partial void BuildHome();

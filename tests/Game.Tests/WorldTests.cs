@@ -1,5 +1,6 @@
 using System.Linq;
 using GameStart;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
@@ -11,7 +12,7 @@ public class WorldTests
     const int WakeUpFrames = 120;
 
     static breakableLogic Resource(string tag) =>
-        Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(b => b.CompareTag(tag));
+        Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(b => b.CompareTag(tag));
 
     static float DirtAt(Vector3 world)
     {
@@ -22,6 +23,40 @@ public class WorldTests
         int y = Mathf.RoundToInt(local.z / data.size.z * (data.alphamapHeight - 1));
         return data.GetAlphamaps(x, y, 1, 1)[0, 0, 1];
     }
+
+    // Continues a game saved past the tutorial (every tool's lesson learned) with the given cards,
+    // the player standing at `at` and looking along `yaw`, as the game saves them.
+    static void ContinueWith(Vector3 at, float yaw, params (int id, int quantity)[] cards)
+    {
+        string data = TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, -1);
+        var inventory = new InventoryProgress.Snapshot();
+        foreach (var (id, quantity) in cards)
+            inventory.cards.Add(new InventoryProgress.Entry { id = id, quantity = quantity, durability = 20, acquired = true });
+        CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(inventory));
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, JsonUtility.ToJson(new PlayerLocationProgress.State
+        { scene = "Assets/Scenes/Main.unity", position = at, rotation = new Vector3(0f, yaw, 0f) }));
+        Assert.True(CardenSave.SaveNow());
+        Host.Reset();
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
+        Scenes.RegisterAll();
+        Host.Boot(Scenes.StartMenu);
+        Type("click Continue", "wait 200");
+    }
+
+    static void Type(params string[] lines) { foreach (string line in lines) Assert.True(Program.Command(line)); }
+
+    // Opens the hand, steps to the card'th card and chooses it.
+    static void Choose(int card)
+    {
+        Type("press <Keyboard>/tab", "wait 200");
+        for (int i = 0; i < card; i++) Type("press <Gamepad>/rightShoulder", "wait 30");
+        Type("press <Mouse>/leftButton", "wait 60");
+    }
+
+    static int Owned(int id) => CardManager.Instance.GetCardById(id).quantity;
 
     [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()

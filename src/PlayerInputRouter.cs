@@ -34,8 +34,10 @@ public class PlayerInputRouter : MonoBehaviour
 			switch (currentTool)
 			{
 				case ToolSystem.ToolType.Hand:
+				case ToolSystem.ToolType.SlingShot:
 					// The hand is the map-navigation tool - holding it over a location
-					// icon and clicking visits that Defaultmap.
+					// icon and clicking visits that Defaultmap. The slingshot's pull and
+					// release are handled there too.
 					if (defaultMapNav.Instance != null)
 						defaultMapNav.Instance.OnSelect(context);
 					break;

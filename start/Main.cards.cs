@@ -72,8 +72,8 @@ namespace GameStart
             var hunger = Object.FindAnyObjectByType<HungerMeter>(FindObjectsInactive.Include);
             var movement = Player.GetComponent<playerMovement>();
             Transform hudRoot = HudCanvas.transform;
-            // The farm's seed and crop cards (the world part's).
-            catalogue = catalogue.Concat(WorldCropCards()).ToArray();
+            // The world part's cards: its loot and the farm's seeds and crops.
+            catalogue = catalogue.Concat(WorldCards()).ToArray();
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.
             var handRoot = CardsUi("Utility Hand", hudRoot);

@@ -198,7 +198,7 @@ namespace GameStart
             var chopCamera = WorldChild("Chop Camera", tree.transform).AddComponent<CinemachineCamera>();
             chopCamera.gameObject.SetActive(false);
             tree.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", tree.transform).transform, Vector3.up * 1.2f);
-            tree.AddComponent<TreeAppleDrop>().applePrefab = WorldLoot("Apple", 11);
+            tree.AddComponent<TreeAppleDrop>().applePrefab = worldApple = WorldLoot("Apple", 11);
             // The felled trunk in the tree's broken prefab falls, then poofs away.
             var fallen = WorldChild("Fallen Tree", tree.GetComponent<breakableLogic>().breakableItem.BrokeObject.transform);
             fallen.AddComponent<BrokenTreeScript>().objectToInstantiate = tools.poof;
@@ -208,7 +208,7 @@ namespace GameStart
             Object.Instantiate(tree, tree.transform.position + new Vector3(3f, 0f, -2f), Quaternion.identity).name = "Tree";
             // Shaken trees drop nuts and branches; a dig turns up dirt; the camp's recovery
             // supplies are branches, pebbles and logs.
-            var shakeLoot = ScriptableObject.CreateInstance<TreeShakeLootTable>();
+            var shakeLoot = worldShakeLoot = ScriptableObject.CreateInstance<TreeShakeLootTable>();
             shakeLoot.nut = WorldLoot("Nut", 17);
             shakeLoot.branch = WorldLoot("Branch", 1);
             Assets.Register("TreeShakeLoot", () => shakeLoot);
@@ -294,11 +294,13 @@ namespace GameStart
             InputDriver.Wire(PlayerInput, "MapMap", mapNav);
         }
 
-        // The farm's crop cards: a seed card plants its crop, a harvest gives the crop's card.
-        static CardID[] WorldCropCards()
+        // The world's cards: bamboo and nuts that break and shake loot gives; the farm's seed cards
+        // (each plants its crop) and the crops that a harvest gives.
+        static CardID[] WorldCards()
         {
             var seeds = new[] { (73, "Mushroom Seed", CropType.Mushroom), (74, "Carrot Seed", CropType.Carrot), (75, "Pepper Seed", CropType.Pepper) };
-            var crops = new[] { Card(18, "Mushroom", CardID.CardType.food), Card(29, "Carrot", CardID.CardType.food), Card(138, "Pepper", CardID.CardType.food) };
+            var crops = new[] { Card(10, "Bamboo", CardID.CardType.Mineral), Card(17, "Nuts", CardID.CardType.food),
+                Card(18, "Mushroom", CardID.CardType.food), Card(29, "Carrot", CardID.CardType.food), Card(138, "Pepper", CardID.CardType.food) };
             return seeds.Select(seed =>
             {
                 var card = Card(seed.Item1, seed.Item2, CardID.CardType.Ingredient);
@@ -309,6 +311,8 @@ namespace GameStart
         }
 
         static PlotSetupFinalScriptable worldPlotData;
+        static TreeShakeLootTable worldShakeLoot;
+        static GameObject worldApple;
 
         static void WorldHarvest(PlotSetupFinalScriptable data, CardManager cards)
         {
@@ -358,6 +362,11 @@ namespace GameStart
                 if (plot.basePlotData == worldPlotData && plot.instancePlotData != null) WorldHarvest(plot.instancePlotData, cards);
             WorldHarvest(worldPlotData, cards);
             worldLootCards.Clear();
+
+            // The slingshot's rock (cards builds the slingshot): a tree it hits drops an apple, a nut
+            // or a branch.
+            var slingRock = Object.FindAnyObjectByType<VelocityThrowCardLogic>(FindObjectsInactive.Include).RockPrefab;
+            slingRock.AddComponent<slingRockDestroy>().treeLoot = new[] { worldShakeLoot.nut, worldShakeLoot.branch, worldApple };
         }
 
         static GameObject WorldUi(string name, Transform parent)

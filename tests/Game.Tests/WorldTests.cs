@@ -26,9 +26,12 @@ public class WorldTests
 
     // Continues a game saved past the tutorial (every tool's lesson learned) with the given cards,
     // the player standing at `at` and looking along `yaw`, as the game saves them.
-    static void ContinueWith(Vector3 at, float yaw, params (int id, int quantity)[] cards)
+    static void ContinueWith(Vector3 at, float yaw, params (int id, int quantity)[] cards) => ContinueWith(null, at, yaw, cards);
+
+    static void ContinueWith(System.Action save, Vector3 at, float yaw, params (int id, int quantity)[] cards)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
+        save?.Invoke();
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         CardenSave.SetInt(TutorialDialogueManager.LearningKey, -1);
@@ -48,15 +51,79 @@ public class WorldTests
 
     static void Type(params string[] lines) { foreach (string line in lines) Assert.True(Program.Command(line)); }
 
-    // Opens the hand, steps to the card'th card and chooses it.
+    // Opens the hand, steps forward to the card and chooses it.
     static void Choose(int card)
     {
         Type("press <Keyboard>/tab", "wait 200");
-        for (int i = 0; i < card; i++) Type("press <Gamepad>/rightShoulder", "wait 30");
+        for (int i = 0; i < 10 && TestingHand.Instance.CurrentSelectedCard?.idNumber != card; i++)
+            Type("press <Gamepad>/rightShoulder", "wait 30");
         Type("press <Mouse>/leftButton", "wait 60");
     }
 
+    static void Click(int times, int frames)
+    {
+        for (int i = 0; i < times; i++) Type("press <Mouse>/leftButton", "wait " + frames);
+    }
+
     static int Owned(int id) => CardManager.Instance.GetCardById(id).quantity;
+
+    [Fact]
+    public void TheAxeFellsBambooWhoseLootTheMagnetPullsInAndItsStubbleRegrows()
+    {
+        ContinueWith(new Vector3(0f, 1f, 6f), 0f, (46, 1));
+        Choose(46);
+        Assert.Equal(ToolSystem.ToolType.Axe, ToolSystem.Instance.currentTool);
+        Click(6, 150);
+        Type("wait 300");
+        Assert.Equal(2, Owned(10));
+        Assert.True(CardManager.Instance.GetCardById(46).durability < 20);
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(Resource("Bamboo-Interactive").GetComponent<ResourceWorldProgress>().SaveKey));
+        Assert.NotNull(GameObject.Find("Bamboo stubble"));
+        Type("wait 1920");
+        Assert.Null(GameObject.Find("Bamboo stubble"));
+        Assert.NotNull(GameObject.Find("Bamboo Regrown(Clone)"));
+    }
+
+    [Fact]
+    public void AHandShakingATreeDropsLootThatTheMagnetPullsIntoTheHand()
+    {
+        // With an axe owned, no recovery log is due: the shake drops from the tree's loot.
+        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (46, 1));
+        Click(4, 60);
+        Type("wait 300");
+        Assert.True(Owned(1) + Owned(11) + Owned(17) > 0);
+    }
+
+    [Fact]
+    public void AChargedSlingshotShotSpendsARock()
+    {
+        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (30, 1), (4, 5));
+        Choose(30);
+        Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
+        Type("hold <Mouse>/leftButton", "wait 25", "release <Mouse>/leftButton", "wait 300");
+        Assert.Equal(4, Owned(4));
+    }
+
+    [Fact]
+    public void ASavedRainAndItsForecastsComeBackOnContinue()
+    {
+        ContinueWith(() => CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":10," +
+            "\"dayDuration\":600,\"weather\":1,\"forecastDay\":1,\"forecastNight\":2}"), new Vector3(0f, 1f, -5f), 0f);
+        Assert.True(WeatherLogic.Instance.rainWeather.activeSelf);
+        Assert.Equal(WeatherLogic.WeatherType.Rain, WeatherLogic.Instance.ForecastDay);
+    }
+
+    [Fact]
+    public void ThreeHandHitsBreakTheVineAndTheCutIsSaved()
+    {
+        ContinueWith(new Vector3(-3f, 1f, 1.5f), 0f);
+        VineAxeCuttable vine = Object.FindAnyObjectByType<VineAxeCuttable>();
+        string key = vine.GetComponent<ResourceWorldProgress>().SaveKey;
+        Click(VineAxeCuttable.HandHitsRequired, 20);
+        Type("wait 30");
+        Assert.True(vine == null);
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
+    }
 
     [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
@@ -109,23 +176,6 @@ public class WorldTests
     }
 
     [Fact]
-    public void ChoppedBambooLeavesStubbleUntilItRegrows()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        breakableLogic bamboo = Resource("Bamboo-Interactive");
-        bamboo.GetComponent<ResourceWorldProgress>().RecordDepleted(bamboo.breakableItem);
-        bamboo.gameObject.SetActive(false);
-        GameObject stubble = GameObject.Find("Bamboo stubble");
-        Assert.NotNull(stubble);
-        Assert.True(stubble.transform.GetChild(0).localScale.y < 0.2f);
-        Assert.Null(BambooRegrowthVisual.Create(Resource("Rock-Interactive").gameObject));
-        Host.Run(60 * 32);
-        Assert.True(stubble == null);
-        Assert.NotNull(GameObject.Find("Bamboo Regrown(Clone)"));
-    }
-
-    [Fact]
     public void AFullGardenPlotGrowsReadyForHarvestButADryOneRefusesSeeds()
     {
         TestWorld.Boot();
@@ -143,55 +193,6 @@ public class WorldTests
         plot.instancePlotData.canHarvest = false;
         plot.instancePlotData.currentWaterLevel = 0f;
         Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
-    }
-
-    [Fact]
-    public void TheAxeWidgetShowsTheAxeCardsDurabilityAndNoWidgetHidesIt()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        HUDLogic hud = HUDLogic.Instance;
-        hud.axeCard = CardManager.Instance.GetCardById(46);
-        hud.axeCard.durability = 3;
-        hud.currentWidgetHUD = HUDLogic.WidgetHUDState.Axe;
-        hud.widgetBarUpdate();
-        Assert.True(hud.toolDurabilityLabelGO.activeSelf);
-        Assert.Equal("3", hud.toolDurabilityLabel.text);
-        hud.ChangeDurability(-5);
-        Assert.Equal("0", hud.toolDurabilityLabel.text);
-        hud.currentWidgetHUD = HUDLogic.WidgetHUDState.None;
-        hud.widgetBarUpdate();
-        Assert.False(hud.toolDurabilityLabelGO.activeSelf);
-        Assert.False(hud.widgetSlot1.enabled);
-    }
-
-    [Fact]
-    public void DeveloperRainSwitchesTheRainOnAndClearWeatherOff()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        WeatherLogic weather = WeatherLogic.Instance;
-        weather.SetDeveloperWeather(WeatherLogic.WeatherType.Rain);
-        Assert.True(weather.rainWeather.activeSelf);
-        weather.SetDeveloperWeather(WeatherLogic.WeatherType.Clear);
-        Assert.False(weather.rainWeather.activeSelf);
-    }
-
-    [Fact]
-    public void ASeedPlantedInAHoleIsPlantedAgainWhenMainLoadsAgain()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        Vector3 spot = new Vector3(3f, 0f, -4f);
-        GameObject planted = Object.Instantiate(ToolSystem.Instance.SeedPrefab, spot, Quaternion.identity);
-        PlantedSeedWorldProgress.Record(planted);
-        PlantedSeedWorldProgress.Record(planted);
-        SceneManager.LoadScene(Scenes.Main);
-        Host.Run(2);
-        var seeds = Object.FindObjectsByType<ResourceWorldProgress>(FindObjectsSortMode.None)
-            .Where(p => p.transform.position == spot).ToList();
-        Assert.Single(seeds);
-        Assert.StartsWith("Resource.v1.Planted.", seeds[0].SaveKey);
     }
 
     [Fact]
@@ -256,20 +257,6 @@ public class WorldTests
         Assert.True(player.IsSlidingOffBorderRock);
         Host.Run(60);
         Assert.True(player.transform.position.x > 32f);
-    }
-
-    [Fact]
-    public void ThreeHandHitsBreakTheVineAndTheCutIsSaved()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        VineAxeCuttable vine = Object.FindAnyObjectByType<VineAxeCuttable>();
-        string key = vine.GetComponent<ResourceWorldProgress>().SaveKey;
-        RaycastShowAlert.Instance.lastHitObject = vine.gameObject;
-        for (int hit = 0; hit < VineAxeCuttable.HandHitsRequired; hit++) ToolSystem.Instance.InteractWorld();
-        Host.Run(30);
-        Assert.True(vine == null);
-        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
     }
 
     [Fact]

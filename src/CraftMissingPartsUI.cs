@@ -188,7 +188,7 @@ public sealed class CraftMissingPartsUI : MonoBehaviour
         if (table == null || offer == null) return;
         bool gamepad = PlayerInput.all.Count > 0 &&
             PlayerInput.all[0].currentControlScheme == "Gamepad";
-        offer.GetComponentInChildren<TMP_Text>().text =
+        offer.GetComponentInChildren<TMP_Text>(true).text =
             DemoKeyboardInput.Hint("CraftMap/AutoCraft",
             available != null && available.IsEmergency
                 ? "EMERGENCY CRAFT" : "AUTO CRAFT", gamepad);

@@ -227,11 +227,11 @@ public sealed class CraftingMenuControls : MonoBehaviour
         }
         // Only the first PlayerInput decides whether gamepad hints are shown.
         bool gamepad = PlayerInput.all.Count > 0 && PlayerInput.all[0].currentControlScheme == "Gamepad";
-        mainMenu.GetComponentInChildren<TMP_Text>().text = DemoKeyboardInput.Hint("CraftMap/MainMenu", "MAIN MENU", gamepad);
-        max.GetComponentInChildren<TMP_Text>().text = DemoKeyboardInput.Hint("CraftMap/CraftMaximum", "CRAFT MAX", gamepad);
+        mainMenu.GetComponentInChildren<TMP_Text>(true).text = DemoKeyboardInput.Hint("CraftMap/MainMenu", "MAIN MENU", gamepad);
+        max.GetComponentInChildren<TMP_Text>(true).text = DemoKeyboardInput.Hint("CraftMap/CraftMaximum", "CRAFT MAX", gamepad);
         // On gamepad the back hint shows the exit binding, though the keyboard press below still
         // reads BrowserBack.
-        back.GetComponentInChildren<TMP_Text>().text = DemoKeyboardInput.Hint(gamepad ? "DefaultMap/Exit" : "CraftMap/BrowserBack", "BACK", gamepad);
+        back.GetComponentInChildren<TMP_Text>(true).text = DemoKeyboardInput.Hint(gamepad ? "DefaultMap/Exit" : "CraftMap/BrowserBack", "BACK", gamepad);
 
         // Hints still update while an animation runs, but key presses are ignored until the table
         // is idle, matching the disabled buttons above.

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using TMPro;
+using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
@@ -52,17 +53,20 @@ namespace GameStart
                 Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
                 Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
             };
+            // Cards that the loot table, Cecil's starter pack and the grill's hand look up.
+            var looked = new[]
+            {
+                Card(3, "Pebble", CardID.CardType.Mineral), Card(16, "Apple", CardID.CardType.food),
+                Card(43, "Kabob", CardID.CardType.Ingredient), Card(53, "Steak", CardID.CardType.Ingredient),
+            };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
-            var axeRecipe = ScriptableObject.CreateInstance<RecipeScriptable>();
-            axeRecipe.name = "Axe Recipe"; axeRecipe.result = axe;
-            axeRecipe.ingredients = new[]
-            {
-                new RecipeScriptable.Ingredient { card = logs, requiredQuantity = 2 },
-                new RecipeScriptable.Ingredient { card = stone, requiredQuantity = 1 },
-            };
-            axe.recipe = axeRecipe;
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).ToArray();
+            // The tools' recipes: logs for the handle, stone for the head.
+            var axeRecipe = Recipe(axe, logs, 2, stone, 1);
+            CardID Tool(int id) => more.Single(c => c.idNumber == id);
+            Recipe(Tool(45), logs, 2, stone, 2); Recipe(Tool(49), logs, 2, stone, 1);
+            Recipe(Tool(59), stone, 2, logs, 1); Recipe(Tool(76), logs, 1, stone, 2);
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
@@ -142,7 +146,20 @@ namespace GameStart
             actions.SlingShot = Host.Prefab("Slingshot", go => go.AddComponent<Animator>());
             actions.fishIngredientPrefab = Ingredient("Fish Ingredient", rawFish, cookedFish);
             actions.tentPrefab = Host.Prefab("Tent", go => go.AddComponent<BoxCollider>());
-            actions.craftingTable = Host.Prefab("Portable Craft Table", go => go.AddComponent<BoxCollider>());
+            // The portable craft table: its outline (child 0), the table model, and the camera that
+            // the crafting view moves to (child 3).
+            actions.craftingTable = Host.Prefab("Portable Craft Table", go =>
+            {
+                go.tag = "CraftTable";
+                StationBody(go, new Vector3(1.2f, 1f, .8f));
+                CardsChild("Outline", go.transform).SetActive(false);
+                StationModel("Table", CardsChild("CraftTable", CardsChild("AnimLayer", go.transform).transform).transform, new Vector3(1.2f, 1f, .8f));
+                CardsChild("Crafted Item Point", go.transform);
+                StationCamera(go.transform);
+            });
+            // The dot in the middle of the screen shows where the player aims.
+            actions.cursorHUDPoint = CardsUi("Cursor Point", hudRoot);
+            actions.cursorHUDPoint.AddComponent<Image>();
 
             upgrades.CardHandsLogicScript = handLogic; upgrades.cardIDList = new List<CardID>(catalogue);
             upgrades.cardParent = handParent; upgrades.axeScriptable = axe; upgrades.currentCardData = axe;
@@ -155,22 +172,26 @@ namespace GameStart
             var craftRoot = CardsUi("Craft Table HUD", hudRoot);
             var validator = craftRoot.AddComponent<recipeValidator>();
             var crafting = craftRoot.AddComponent<craftingTable>();
+            // The panel that the table's interaction shows and hides.
+            var craftPanel = CardsUi("Crafting Panel", craftRoot.transform);
+            craftPanel.SetActive(false);
+            tools.craftingTableHUD = craftPanel;
             crafting.validatorScript = validator; crafting.HUDLogicScript = hud; crafting.ToolSystemScript = tools;
             crafting.ActionMapManagerScript = actionMaps; crafting.playerMovementScript = movement; crafting.NotificationManagerScript = notifications;
             crafting.allRecipes = new List<RecipeScriptable> { axeRecipe };
             // Four ingredient slots and the result: card art with a count badge and a name.
             for (int i = 1; i <= 5; i++)
             {
-                var slot = CardsUi(i < 5 ? "Slot " + i : "Result", craftRoot.transform);
+                var slot = CardsUi(i < 5 ? "Slot " + i : "Result", craftPanel.transform);
                 var art = CardsUi("Art", slot.transform).AddComponent<Image>();
                 var count = CardsUi("Count", CardsUi("Badge", slot.transform).AddComponent<Image>().transform).AddComponent<TextMeshProUGUI>();
                 var title = CardsUi("Name", slot.transform).AddComponent<TextMeshProUGUI>();
                 if (i == 5) { crafting.craftResultSlot = art; crafting.ResultCount = count; crafting.ResultName = title; continue; }
                 Set(crafting, "slot" + i, art); Set(crafting, "Slot" + i + "Count", count); Set(crafting, "Slot" + i + "Name", title);
             }
-            crafting.sleeveCard = CardsUi("Sleeve Card", craftRoot.transform).AddComponent<Image>();
-            crafting.totalRecipesCountLabel = CardsUi("Recipe Count", craftRoot.transform).AddComponent<TextMeshProUGUI>();
-            crafting.ingredientLabelParent = CardsUi("Ingredients", craftRoot.transform).transform;
+            crafting.sleeveCard = CardsUi("Sleeve Card", craftPanel.transform).AddComponent<Image>();
+            crafting.totalRecipesCountLabel = CardsUi("Count", CardsUi("Recipe Count", craftPanel.transform).transform).AddComponent<TextMeshProUGUI>();
+            crafting.ingredientLabelParent = CardsUi("Ingredients", craftPanel.transform).transform;
             crafting.ingredientLabelPrefab = Host.Prefab("Ingredient Label", go => { go.AddComponent<RectTransform>(); go.AddComponent<TextMeshProUGUI>(); });
             crafting.ingredientSpacerPrefab = Host.Prefab("Ingredient Spacer", go => go.AddComponent<RectTransform>());
             crafting.craftAnimSlots = new Image[0];
@@ -218,6 +239,15 @@ namespace GameStart
             plotLock.iconDead = Icon(); plotLock.iconHarvestDying = Icon(); plotLock.iconHarvestReady = Icon();
             hud.FarmPlotLockHandlerScript = plotLock;
 
+            // Storage: the chest editor card places a box of three shelves; the boat's editor card
+            // stock shows its cards in the same boxes.
+            var chest = Card(101, "Storage Chest", CardID.CardType.Editor);
+            chest.editorGroup = CardID.EditorGroup.Storage;
+            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround, CardID.EditorStacking.Stackable);
+            chest.editorPrefab = StorageBox("Storage Chest", chest);
+            manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
+            Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));
+
             InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
             InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);
             InputDriver.Wire(PlayerInput, "DefaultMap", widgets);
@@ -248,6 +278,20 @@ namespace GameStart
             return card;
         }
 
+        /// A card's recipe from its ingredients and their amounts, set on the card.
+        static RecipeScriptable Recipe(CardID result, CardID first, int firstAmount, CardID second, int secondAmount)
+        {
+            var recipe = ScriptableObject.CreateInstance<RecipeScriptable>();
+            recipe.name = result.cardName + " Recipe"; recipe.result = result;
+            recipe.ingredients = new[]
+            {
+                new RecipeScriptable.Ingredient { card = first, requiredQuantity = firstAmount },
+                new RecipeScriptable.Ingredient { card = second, requiredQuantity = secondAmount },
+            };
+            result.recipe = recipe; result.isCraftable = true;
+            return recipe;
+        }
+
         /// A grill ingredient prefab: the raw card it costs and the cooked card it gives.
         static GameObject Ingredient(string name, CardID raw, CardID cooked) => Host.Prefab(name, go =>
         {
@@ -255,26 +299,82 @@ namespace GameStart
             cookable.RawCard = raw; cookable.CookedCard = cooked;
         });
 
-        /// The portable grill: its cook and flip timers and three ingredient slots.
+        /// The portable grill: its cook and flip timers (child 0), its model, three ingredient slots
+        /// on the grate and the camera that cooking moves to (child 3).
         static GameObject Grill() => Host.Prefab("Portable BBQ", go =>
         {
             go.tag = "BBQFire";
-            go.AddComponent<BoxCollider>();
+            StationBody(go, new Vector3(1f, 1f, .6f));
             var slider = go.AddComponent<BBQSlider>();
             slider.BBQAnimator = go.AddComponent<Animator>();
             slider.BBQTimer = CardsUi("BBQ Timer", go.transform);
             slider.mainSlider = CardsUi("Cook", slider.BBQTimer.transform).AddComponent<Slider>();
             slider.FlipSlider = CardsUi("Flip", slider.BBQTimer.transform).AddComponent<Slider>();
+            StationModel("Grill", go.transform, new Vector3(1f, 1f, .6f));
+            var grate = CardsChild("Grate", go.transform);
+            StationCamera(go.transform);
             var cooking = go.AddComponent<CookingManager>();
             cooking.stationTag = "BBQFire";
             cooking.spawnPoints = new Transform[3];
             for (int i = 0; i < 3; i++)
             {
-                cooking.spawnPoints[i] = new GameObject("Slot " + (i + 1)).transform;
-                cooking.spawnPoints[i].SetParent(go.transform, false);
+                cooking.spawnPoints[i] = CardsChild("Slot " + (i + 1), grate.transform).transform;
                 cooking.spawnPoints[i].localPosition = new Vector3((i - 1) * .3f, 1f, 0f);
             }
         });
+
+        /// A card storage box: its body (the storage volume) and the lid hinged at its back; a placed
+        /// object of the editor when it comes from an editor card.
+        static GameObject StorageBox(string name, CardID editorCard) => Host.Prefab(name, go =>
+        {
+            var size = new Vector3(.9f, .5f, .6f);
+            StationBody(go, size);
+            var body = CardsChild("Body", go.transform);
+            body.transform.localPosition = Vector3.up * size.y / 2;
+            var bodyRenderer = body.AddComponent<MeshRenderer>();
+            bodyRenderer.localBounds = new Bounds(Vector3.zero, size);
+            var lid = CardsChild("Lid", go.transform);
+            lid.transform.localPosition = new Vector3(0f, size.y, size.z / 2);
+            lid.AddComponent<MeshRenderer>().localBounds = new Bounds(new Vector3(0f, .02f, -size.z / 2), new Vector3(size.x, .04f, size.z));
+            var hinge = go.AddComponent<CardStorageLid>();
+            hinge.body = bodyRenderer; hinge.lid = lid.transform;
+            var box = go.AddComponent<CardStorageBox>();
+            box.sectionCount = 3; box.saveKey = "";
+            if (editorCard != null) go.AddComponent<PlacedObject>().cardID = editorCard;
+        });
+
+        /// A station's solid box, standing on its base.
+        static void StationBody(GameObject go, Vector3 size)
+        {
+            var box = go.AddComponent<BoxCollider>();
+            box.size = size; box.center = Vector3.up * size.y / 2;
+        }
+
+        /// A station's model: a blank mesh of its size, which placement measures.
+        static void StationModel(string name, Transform parent, Vector3 size)
+        {
+            var model = CardsChild(name, parent);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * size.y / 2, size) };
+            model.AddComponent<MeshRenderer>();
+        }
+
+        /// A station's close-up camera, off until used, with the hold point below it.
+        static void StationCamera(Transform station)
+        {
+            var camera = CardsChild("Station Camera", station);
+            camera.transform.localPosition = new Vector3(0f, 1.8f, -1.2f);
+            camera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
+            camera.AddComponent<CinemachineCamera>();
+            CardsChild("Hold Point", camera.transform).transform.localPosition = Vector3.forward;
+            camera.SetActive(false);
+        }
+
+        static GameObject CardsChild(string name, Transform parent)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go;
+        }
 
         static GameObject CardsUi(string name, Transform parent)
         {

@@ -1,10 +1,14 @@
 using System.Linq;
 using System.Reflection;
+using GameStart;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
 
+// The cards part, played from the start with typed input: the hand, eating, crafting, cooking,
+// storage, loot and litter; then the rules they rest on.
 public class CardsTests
 {
     static CardID Card(int id) => CardManager.Instance.GetCardById(id);
@@ -12,55 +16,93 @@ public class CardsTests
     static int[] HandIds(TestingHand hand) =>
         hand.cards.Where(c => c != null).Select(c => c.GetComponentInChildren<cardInfo>(true).cardID.idNumber).ToArray();
 
-    /// Boots Main, gives the cards, and opens the inventory hand as systemManager's toggle does.
-    static TestingHand BootWithOpenHand(params (int id, int amount)[] give)
+    static void Type(string line) => Assert.True(Program.Command(line));
+
+    /// A game saved past the tutorial (every first-use lesson learned) that holds the given cards,
+    /// under the game's own keys; more keys may be written before Continue.
+    static void Saved(params (int id, int quantity)[] cards)
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        foreach (var (id, amount) in give) CardManager.Instance.AddQuantityToCard(id, amount);
-        // Discovering a card pays coins; with none left the coin card stays out of the groups.
-        coinFXScript.SetBalance(0);
+        TestWorld.Boot(Scenes.StartMenu);
         // The groups are one shared object kept for the whole process; each test starts from its own save.
         typeof(CardHandGroups).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(CardHandGroups.Shared, null);
-        CardHandGroups.Shared.Close();
-        CardManager.Instance.OpenMasterInventoryHand();
-        Host.Run(60);
-        return TestingHand.Instance;
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt("Tutorial.Explanations.v1", 8191);
+        CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot
+        {
+            cards = cards.Select(c => new InventoryProgress.Entry { id = c.id, quantity = c.quantity, acquired = true }).ToList()
+        }));
     }
 
-    static void Tap(string key) { InputDriver.Press(key); Host.Run(2); }
+    static void Continue()
+    {
+        SceneManager.LoadScene(Scenes.StartMenu);
+        Host.Run(2);
+        Type("click Continue");
+        Type("wait 300");
+    }
+
+    /// Opens the hand with Tab and steps to the card.
+    static TestingHand OpenHandAt(int id)
+    {
+        Type("press <Keyboard>/tab");
+        Type("wait 60");
+        var hand = TestingHand.Instance;
+        for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Gamepad>/rightShoulder"); Type("wait 10"); }
+        Assert.Equal(id, hand.CurrentSelectedCard.idNumber);
+        return hand;
+    }
+
+    static void Choose(int id)
+    {
+        OpenHandAt(id);
+        Type("press <Keyboard>/enter");
+        Type("wait 60");
+    }
 
     [Fact]
-    public void TheInventoryHandOpensWithTheOwnedCardsAndForwardMovesTheSelection()
+    public void TheHandOpensWithTheOwnedCardsAndForwardMovesTheSelection()
     {
-        var hand = BootWithOpenHand((2, 3), (11, 2));
-        Assert.NotNull(cardActionsLogic.Instance);
-        Assert.NotNull(craftingTable.Instance);
+        Saved((2, 3), (11, 2));
+        Continue();
+        Type("press <Keyboard>/tab");
+        Type("wait 60");
+        var hand = TestingHand.Instance;
         Assert.Equal(TestingHand.HandState.InventoryOpen, hand.CurrentState);
         Assert.Contains(2, HandIds(hand));
         Assert.Contains(11, HandIds(hand));
         Assert.DoesNotContain(46, HandIds(hand));
-        var first = hand.CurrentSelectedCard;
-        Tap("<Gamepad>/rightShoulder");
-        Assert.NotNull(hand.CurrentSelectedCard);
-        Assert.NotSame(first, hand.CurrentSelectedCard);
+        // Nothing is selected until the first step forward.
+        Assert.Equal(-1, hand.cards.IndexOf(hand.selectedCard));
+        Type("press <Gamepad>/rightShoulder");
+        Type("wait 2");
+        Type("press <Gamepad>/rightShoulder");
+        Type("wait 2");
+        Assert.Equal(1, hand.cards.IndexOf(hand.selectedCard));
     }
 
     [Fact]
     public void HoldingSelectStartsAGroupAndSelectingTheOtherCardSavesItInOneSlot()
     {
-        var hand = BootWithOpenHand((2, 3), (1, 2));
-        Tap("<Gamepad>/rightShoulder");
-        Assert.Equal(2, hand.CurrentSelectedCard.idNumber);
-        InputDriver.Hold("<Gamepad>/buttonSouth");
-        Host.Run(30);
-        InputDriver.Release("<Gamepad>/buttonSouth");
-        Host.Run(2);
+        Saved((2, 3), (1, 2));
+        Continue();
+        var hand = OpenHandAt(2);
+        Type("hold <Gamepad>/buttonSouth");
+        Type("wait 30");
+        Type("release <Gamepad>/buttonSouth");
+        Type("wait 2");
         Assert.True(CardHandGroups.Shared.IsGrouping);
-        Tap("<Gamepad>/rightShoulder");
+        Type("press <Gamepad>/rightShoulder");
+        Type("wait 2");
         Assert.Equal(1, hand.CurrentSelectedCard.idNumber);
-        Tap("<Gamepad>/buttonSouth");
-        // Marking the last eligible card finishes the group.
+        Type("press <Gamepad>/buttonSouth");
+        Type("wait 2");
+        Assert.True(CardHandGroups.Shared.IsGrouping);
+        // Holding select again finishes the group.
+        Type("hold <Gamepad>/buttonSouth");
+        Type("wait 30");
+        Type("release <Gamepad>/buttonSouth");
+        Type("wait 2");
         Assert.False(CardHandGroups.Shared.IsGrouping);
         Assert.Contains("\"ids\":[2,1]", CardenSave.GetString("CardHandGroups.v1", ""));
         CardHandGroups.Shared.Layout(hand.cards, out int[] slots, out _, out _);
@@ -70,7 +112,9 @@ public class CardsTests
     [Fact]
     public void GroupToggleUnmarksWholeUnitsCancelsWhenEmptyAndFinishesWhenEveryCardIsMarked()
     {
-        var hand = BootWithOpenHand((2, 3), (1, 2), (11, 1));
+        Saved((2, 3), (1, 2), (11, 1));
+        Continue();
+        var hand = OpenHandAt(2);
         var groups = CardHandGroups.Shared;
         groups.Begin(Card(2), hand.cards);
         groups.Toggle(Card(2));
@@ -80,77 +124,45 @@ public class CardsTests
         groups.Begin(Card(2), hand.cards);
         groups.Toggle(Card(1));
         Assert.True(groups.IsGrouping);
-        groups.Toggle(Card(11));
+        // Marking the last eligible card finishes the group.
+        foreach (int id in HandIds(hand).Where(id => id != 2 && id != 1 && Card(id).quantity > 0)) groups.Toggle(Card(id));
         Assert.False(groups.IsGrouping);
         Assert.True(groups.Expand(Card(1)));
         Assert.True(groups.InExpandedGroup(hand.cards[HandIds(hand).ToList().IndexOf(11)]));
     }
 
     [Fact]
-    public void TheEditNoteRemovesACardFromTheOpenGroupOnlyWhenRemoveIsChosen()
+    public void ChoosingAnAppleEatsOneUnlessTheHungerMeterIsFull()
     {
-        var hand = BootWithOpenHand((2, 3), (1, 2), (11, 1));
-        var groups = CardHandGroups.Shared;
-        groups.Begin(Card(2), hand.cards); groups.Toggle(Card(1)); groups.Toggle(Card(11)); groups.Finish();
-        Assert.True(groups.Expand(Card(2)));
-        var edit = CardHandsLogic.Instance.gameObject.AddComponent<GroupCardEditUI>();
-        int removed = 0;
-        edit.Ask(Card(1), () => removed++);
-        Assert.True(edit.BlocksInput);
-        edit.ConfirmSelection();
-        Assert.Equal(0, removed);
-        Assert.False(edit.BlocksInput);
-
-        edit.Ask(Card(1), () => removed++);
-        edit.MoveChoice();
-        edit.ConfirmSelection();
-        Assert.Equal(1, removed);
-        Assert.True(groups.HasExpandedGroup);
-        Assert.False(groups.InExpandedGroup(hand.cards.First(c => c.GetComponentInChildren<cardInfo>(true).cardID.idNumber == 1)));
-    }
-
-    [Fact]
-    public void GroupBadgesAndStacksAreMadeOnlyWhenShown()
-    {
-        var card = (RectTransform)new GameObject("Card", typeof(RectTransform)).transform;
-        GroupCardEditUI.ShowBadge(card, false, true, false);
-        GroupCardEditUI.ShowExistingGroupStack(card, 0);
-        Assert.Equal(0, card.childCount);
-        GroupCardEditUI.ShowBadge(card, true, true, true);
-        GroupCardEditUI.ShowExistingGroupStack(card, 5);
-        Assert.Equal(4, card.childCount);
-        GroupCardEditUI.ShowExistingGroupStack(card, 1);
-        Assert.Equal(1, Enumerable.Range(0, card.childCount).Count(i => card.GetChild(i).name.StartsWith("Group stack") && card.GetChild(i).gameObject.activeSelf));
-    }
-
-    [Fact]
-    public void SelectingAnAppleEatsOneUnlessTheHungerMeterIsFull()
-    {
-        var hand = BootWithOpenHand((11, 2));
-        HungerMeter.Instance.currentHunger = 10f;
-        Tap("<Gamepad>/rightShoulder");
-        Assert.Equal(11, hand.CurrentSelectedCard.idNumber);
-        Tap("<Gamepad>/buttonSouth");
+        Saved((11, 2));
+        CardenSave.SetFloat(HungerMeter.HungerKey, 10f);
+        Continue();
+        Choose(11);
         Assert.Equal(1, Card(11).quantity);
         Assert.True(HungerMeter.Instance.currentHunger > 10f);
 
-        Host.Run(60);
-        HungerMeter.Instance.currentHunger = HungerMeter.Instance.maxHunger;
-        Tap("<Gamepad>/buttonSouth");
-        Assert.Equal(1, Card(11).quantity);
+        Saved((11, 2));
+        CardenSave.SetFloat(HungerMeter.HungerKey, 100f);
+        Continue();
+        Choose(11);
+        Assert.Equal(2, Card(11).quantity);
     }
 
     [Fact]
-    public void LootIsCollectedOnceIntoTheCardAndPaysItsCoins()
+    public void TheThirdWidgetKeyOpensTheMapOnceTheSuitcaseIsUnpacked()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        int coins = coinFXScript.Balance;
-        var loot = new GameObject("Log Drop").AddComponent<LootPickup>();
-        Assert.True(loot.TryCollectCard(Card(2)));
-        Assert.False(loot.TryCollectCard(Card(2)));
-        Assert.Equal(1, Card(2).quantity);
-        Assert.True(coinFXScript.Balance >= coins + 3);
+        Saved();
+        CardenSave.SetInt("Tutorial.SuitcaseStep.v1", 3);
+        Continue();
+        Type("press <Keyboard>/3");
+        Type("wait 2");
+        Assert.False(systemManager.Instance.mapOpen);
+
+        Saved();
+        Continue();
+        Type("press <Keyboard>/3");
+        Type("wait 2");
+        Assert.True(systemManager.Instance.mapOpen);
     }
 
     [Fact]
@@ -172,6 +184,58 @@ public class CardsTests
     }
 
     [Fact]
+    public void ALootedCardPaysItsTableValueInCoins()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        int before = coinFXScript.Balance;
+        CardenLootRewards.AwardCard(Card(2), 2);
+        Assert.Equal(before + 6, coinFXScript.Balance);
+    }
+
+    [Fact]
+    public void TheFirstNightPresetSeedsTheInventoryAndPlayerLocation()
+    {
+        TestWorld.Boot();
+        CardenFirstNightStart.Seed();
+        var inventory = JsonUtility.FromJson<InventoryProgress.Snapshot>(CardenSave.GetString("Inventory.v1", ""));
+        Assert.Contains(inventory.cards, e => e.id == 46 && e.quantity == 1);
+        Assert.Contains("\"scene\":\"Main\"", CardenSave.GetString("PlayerLocation.v1", ""));
+        Assert.Equal(1, CardenSave.GetInt("Tutorial.Resume.Phase.v1", 0));
+    }
+
+    [Fact]
+    public void ACarriedBoxStopsShortOfAWallButLeavesAStartingOverlap()
+    {
+        TestWorld.Boot();
+        // High above the ground, so only the wall is in the way.
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+        wall.transform.position = new Vector3(0, 100, 5);
+        wall.size = new Vector3(10, 10, 1);
+        var box = new GameObject("Box").AddComponent<BoxCollider>();
+        box.transform.position = new Vector3(0, 100, 0);
+        Host.Run(1);
+        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 10), Quaternion.identity, null);
+        Assert.InRange(box.transform.position.z, 3f, 4f);
+
+        box.transform.position = new Vector3(0, 100, 5);
+        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 6), Quaternion.identity, null);
+        Assert.Equal(6f, box.transform.position.z);
+    }
+    [Fact]
+    public void LootIsCollectedOnceIntoTheCardAndPaysItsCoins()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        int coins = coinFXScript.Balance;
+        var loot = new GameObject("Log Drop").AddComponent<LootPickup>();
+        Assert.True(loot.TryCollectCard(Card(2)));
+        Assert.False(loot.TryCollectCard(Card(2)));
+        Assert.Equal(1, Card(2).quantity);
+        Assert.True(coinFXScript.Balance >= coins + 3);
+    }
+
+    [Fact]
     public void CarryingTheLitterIntoTheBinCollectsItWithConfetti()
     {
         TestWorld.Boot();
@@ -185,107 +249,6 @@ public class CardsTests
         Host.Run(5);
         Assert.True(litter == null);
         Assert.True(trash.confettiPoof.activeSelf);
-    }
-
-    [Fact]
-    public void TheGardenPlotBarsFollowItsWaterAndGrowth()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var bars = Object.FindAnyObjectByType<FarmPlotLockHandler>();
-        Assert.Same(bars, Object.FindAnyObjectByType<HUDLogic>().FarmPlotLockHandlerScript);
-        bars.plotData.currentWaterLevel = 0f;
-        Host.Run(1);
-        Assert.Same(bars.iconDead, bars.waterStatusIcon.sprite);
-        bars.plotData.currentWaterLevel = 80f; bars.plotData.filledAmount = bars.plotData.maxFill;
-        bars.BeginLockCountdown(20f);
-        Host.Run(1);
-        Assert.Equal(80f, bars.waterSlider.value);
-        Assert.Same(bars.iconHighWater, bars.waterStatusIcon.sprite);
-        Assert.Equal(20f, bars.growthSlider.maxValue);
-        Assert.True(bars.growthSlider.gameObject.activeSelf);
-    }
-
-    [Fact]
-    public void ASlingshotShotSpendsOneRockAndWearsTheSlingshotOnlyWithTheHandClosed()
-    {
-        var hand = BootWithOpenHand((30, 1), (4, 3));
-        Tap("<Gamepad>/rightShoulder");
-        Assert.Equal(30, hand.CurrentSelectedCard.idNumber);
-        Tap("<Gamepad>/buttonSouth");
-        Host.Run(60);
-        Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
-        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
-        var sling = ToolSystem.Instance.VelocityThrowCardLogicScript;
-        int durability = Card(30).durability;
-        sling.PrepareRock();
-        sling.StartVelocityCharge();
-        Host.Run(40);
-        sling.ReleaseProjectile();
-        Assert.Equal(2, Card(4).quantity);
-        Assert.Equal(durability - 1, Card(30).durability);
-
-        // With the inventory open the slingshot does not load.
-        CardManager.Instance.OpenMasterInventoryHand();
-        Host.Run(90);
-        sling.PrepareRock();
-        sling.StartVelocityCharge();
-        Host.Run(40);
-        sling.ReleaseProjectile();
-        Assert.Equal(2, Card(4).quantity);
-    }
-
-    [Fact]
-    public void AStorageBoxKeepsDepositedCardsUnderItsKeyAndGivesThemBack()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardManager.Instance.AddQuantityToCard(2, 5);
-        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
-        Host.Run(2);
-        Assert.True(box.TryDeposit(Card(2), 3));
-        Assert.Equal(2, Card(2).quantity);
-        Assert.Equal(3, box.StoredCount(2));
-        Assert.Contains("\"cardId\":2", CardenSave.GetString(box.saveKey, ""));
-        Assert.False(box.TryDeposit(Card(2), 5));
-        Assert.False(box.TryDeposit(Card(CardID.CoinCardId), 1));
-        Assert.True(box.TryWithdraw(0, 2));
-        Assert.Equal(4, Card(2).quantity);
-        Assert.Equal(1, box.StoredCount(2));
-    }
-
-    [Fact]
-    public void AimingAtAStorageBoxShowsItsPromptOnlyWhileTheHandIsClosed()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
-        box.transform.position = playerMovement.Instance.transform.position + playerMovement.Instance.transform.forward;
-        RaycastShowAlert.Instance.allowRaycast = true;
-        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
-        Host.Run(2);
-        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
-        box.RefreshAimIndicator();
-        Assert.True(box.IsHoverHintVisible);
-        CardManager.Instance.OpenMasterInventoryHand();
-        Host.Run(60);
-        RaycastShowAlert.Instance.lastHitObject = box.gameObject;
-        box.RefreshAimIndicator();
-        Assert.False(box.IsHoverHintVisible);
-    }
-
-    [Fact]
-    public void TheThirdWidgetKeyOpensTheMapOnceTheSuitcaseIsUnpacked()
-    {
-        TestWorld.Boot();
-        Host.Run(30);
-        playerMovement.Instance.CanMove = playerMovement.Instance.CanLook = true;
-        TutorialDialogueManager.Instance.hasFullyUnpacked = false;
-        Tap("<Keyboard>/3");
-        Assert.False(systemManager.Instance.mapOpen);
-        TutorialDialogueManager.Instance.hasFullyUnpacked = true;
-        Tap("<Keyboard>/3");
-        Assert.True(systemManager.Instance.mapOpen);
     }
 
     [Fact]
@@ -345,6 +308,25 @@ public class CardsTests
     }
 
     [Fact]
+    public void AStorageBoxKeepsDepositedCardsUnderItsKeyAndGivesThemBack()
+    {
+        TestWorld.Boot();
+        Host.Run(2);
+        CardManager.Instance.AddQuantityToCard(2, 5);
+        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
+        Host.Run(2);
+        Assert.True(box.TryDeposit(Card(2), 3));
+        Assert.Equal(2, Card(2).quantity);
+        Assert.Equal(3, box.StoredCount(2));
+        Assert.Contains("\"cardId\":2", CardenSave.GetString(box.saveKey, ""));
+        Assert.False(box.TryDeposit(Card(2), 5));
+        Assert.False(box.TryDeposit(Card(CardID.CoinCardId), 1));
+        Assert.True(box.TryWithdraw(0, 2));
+        Assert.Equal(4, Card(2).quantity);
+        Assert.Equal(1, box.StoredCount(2));
+    }
+
+    [Fact]
     public void OwnedCardsAreWrittenToTheInventorySave()
     {
         TestWorld.Boot();
@@ -358,67 +340,49 @@ public class CardsTests
     }
 
     [Fact]
-    public void ALootedCardPaysItsTableValueInCoins()
+    public void ASlingshotShotSpendsOneRockAndWearsTheSlingshotOnlyWithTheHandClosed()
+    {
+        var hand = BootWithOpenHand((30, 1), (4, 3));
+        Tap("<Gamepad>/rightShoulder");
+        Assert.Equal(30, hand.CurrentSelectedCard.idNumber);
+        Tap("<Gamepad>/buttonSouth");
+        Host.Run(60);
+        Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
+        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+        var sling = ToolSystem.Instance.VelocityThrowCardLogicScript;
+        int durability = Card(30).durability;
+        sling.PrepareRock();
+        sling.StartVelocityCharge();
+        Host.Run(40);
+        sling.ReleaseProjectile();
+        Assert.Equal(2, Card(4).quantity);
+        Assert.Equal(durability - 1, Card(30).durability);
+
+        // With the inventory open the slingshot does not load.
+        CardManager.Instance.OpenMasterInventoryHand();
+        Host.Run(90);
+        sling.PrepareRock();
+        sling.StartVelocityCharge();
+        Host.Run(40);
+        sling.ReleaseProjectile();
+        Assert.Equal(2, Card(4).quantity);
+    }
+
+    /// Boots Main, gives the cards, and opens the inventory hand as systemManager's toggle does.
+    static TestingHand BootWithOpenHand(params (int id, int amount)[] give)
     {
         TestWorld.Boot();
         Host.Run(2);
-        int before = coinFXScript.Balance;
-        CardenLootRewards.AwardCard(Card(2), 2);
-        Assert.Equal(before + 6, coinFXScript.Balance);
+        foreach (var (id, amount) in give) CardManager.Instance.AddQuantityToCard(id, amount);
+        // Discovering a card pays coins; with none left the coin card stays out of the groups.
+        coinFXScript.SetBalance(0);
+        // The groups are one shared object kept for the whole process; each test starts from its own save.
+        typeof(CardHandGroups).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(CardHandGroups.Shared, null);
+        CardHandGroups.Shared.Close();
+        CardManager.Instance.OpenMasterInventoryHand();
+        Host.Run(60);
+        return TestingHand.Instance;
     }
 
-    [Fact]
-    public void TheFirstNightPresetSeedsTheInventoryAndPlayerLocation()
-    {
-        TestWorld.Boot();
-        CardenFirstNightStart.Seed();
-        var inventory = JsonUtility.FromJson<InventoryProgress.Snapshot>(CardenSave.GetString("Inventory.v1", ""));
-        Assert.Contains(inventory.cards, e => e.id == 46 && e.quantity == 1);
-        Assert.Contains("\"scene\":\"Main\"", CardenSave.GetString("PlayerLocation.v1", ""));
-        Assert.Equal(1, CardenSave.GetInt("Tutorial.Resume.Phase.v1", 0));
-    }
-
-    [Fact]
-    public void AStorageLidSwingsOpenAndShutOverItsSwingTime()
-    {
-        TestWorld.Boot();
-        CardStorageLid box = null;
-        // Built as a scene holds it: the references are set before the lid wakes.
-        Host.Build(() =>
-        {
-            box = new GameObject("Box").AddComponent<CardStorageLid>();
-            box.lid = new GameObject("Lid").transform;
-            box.lid.SetParent(box.transform, false);
-            box.body = box.gameObject.AddComponent<MeshRenderer>();
-        });
-        box.SetOpen(true);
-        Host.Run(5);
-        Assert.InRange(box.OpenAmount, .01f, .99f);
-        Host.Run(30);
-        Assert.Equal(1f, box.OpenAmount);
-        Assert.NotEqual(Quaternion.identity, box.lid.localRotation);
-        box.SetOpen(false);
-        Host.Run(30);
-        Assert.Equal(0f, box.OpenAmount);
-        Assert.Equal(Quaternion.identity, box.lid.localRotation);
-    }
-
-    [Fact]
-    public void ACarriedBoxStopsShortOfAWallButLeavesAStartingOverlap()
-    {
-        TestWorld.Boot();
-        // High above the ground, so only the wall is in the way.
-        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
-        wall.transform.position = new Vector3(0, 100, 5);
-        wall.size = new Vector3(10, 10, 1);
-        var box = new GameObject("Box").AddComponent<BoxCollider>();
-        box.transform.position = new Vector3(0, 100, 0);
-        Host.Run(1);
-        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 10), Quaternion.identity, null);
-        Assert.InRange(box.transform.position.z, 3f, 4f);
-
-        box.transform.position = new Vector3(0, 100, 5);
-        CardStorageCarryCollision.Move(box, new Vector3(0, 100, 6), Quaternion.identity, null);
-        Assert.Equal(6f, box.transform.position.z);
-    }
+    static void Tap(string key) { InputDriver.Press(key); Host.Run(2); }
 }

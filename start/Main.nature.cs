@@ -147,13 +147,32 @@ namespace GameStart
             nav.BackgroundMusicSlider = VolumeRow("BackGroundMusic-Title");
             nav.SFXMusicSlider = VolumeRow("SoundFX-Title");
             foreach (var slider in new[] { nav.MasterMusicSlider, nav.BackgroundMusicSlider, nav.SFXMusicSlider }) slider.maxValue = 20f;
+            // The contents list: each entry is a label with its highlight below it (entry 4 opens the editor).
             nav.MainMenu = new List<GameObject>();
-            foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Settings" }) nav.MainMenu.Add(NatureUi(entry, spreadBook.spreads[0].left));
+            foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Editor", "Settings" })
+            {
+                var choice = NatureUi(entry, spreadBook.spreads[0].left);
+                choice.AddComponent<TextMeshProUGUI>().text = entry.ToUpperInvariant();
+                nav.MainMenu.Add(NatureUi("Highlight", choice.transform));
+            }
             // The quest page lists the rows of story's quest log and details the selected one.
             var questPage = spreadBook.spreads[(int)GuidebookSection.Quests];
             var questLog = Object.FindAnyObjectByType<UI_QuestLog>(FindObjectsInactive.Include);
             nav.questParent = nav.questContent = questLog != null ? questLog.listTransform : NatureUi("Quest List", questPage.left).GetComponent<RectTransform>();
-            nav.questDetailsScript = questPage.right.gameObject.AddComponent<QuestDetails>();
+            var details = nav.questDetailsScript = questPage.right.gameObject.AddComponent<QuestDetails>();
+            details.QuestNameLabel = NatureUi("Quest Name", questPage.right).AddComponent<TextMeshProUGUI>();
+            details.QuestDescriptionLabel = NatureUi("Quest Description", questPage.right).AddComponent<TextMeshProUGUI>();
+            details.NPCNameLabel = NatureUi("NPC Name", questPage.right).AddComponent<TextMeshProUGUI>();
+            details.ProgressCountLabel = NatureUi("Progress Count", questPage.right).AddComponent<TextMeshProUGUI>();
+            details.stars = new Image[5];
+            for (int i = 0; i < details.stars.Length; i++) details.stars[i] = NatureUi("Star " + i, questPage.right).AddComponent<Image>();
+            nav.questGiverLabel = NatureUi("Quest Giver", questPage.right).AddComponent<TextMeshProUGUI>();
+            // The footer: back, then the Active, All and Completed filters.
+            var footer = book.AddComponent<QuestFooterPresentation>();
+            footer.background = footer.arrow = footer.circle = footer.checkmark = art;
+            nav.questFooterButtons = new List<GameObject>();
+            foreach (var entry in new[] { "Back", "Active", "All", "Completed" }) nav.questFooterButtons.Add(NatureUi(entry, questPage.left));
+            foreach (var button in nav.questFooterButtons) button.AddComponent<Image>();
             nav.questPhoto = NatureUi("Quest Photo", questPage.right).AddComponent<Image>();
             nav.questTotalCount = NatureUi("Quest Count", questPage.left).AddComponent<TextMeshProUGUI>();
             nav.trashConfirmHUD = NatureUi("TrashConfirm", book.transform); nav.trashConfirmHUD.SetActive(false);
@@ -203,6 +222,10 @@ namespace GameStart
             NatureUi("Shake Hint", viewer.transform).AddComponent<PhotoShakeHintGraphic>();
             camera.galleryPhotoHUD.AddComponent<PhotoFocusBackdrop>();
             camera.galleryPhotoHUD.AddComponent<GalleryWallPinMenu>();
+            // The viewer's actions by index (delete, close, title, pin), each outlined when chosen.
+            nav.enlargedPhotoMenu = new List<GameObject>();
+            foreach (var entry in new[] { "Delete", "Close", "Title", "Pin" }) nav.enlargedPhotoMenu.Add(NatureUi(entry, viewer.transform));
+            nav.outlineObjects = nav.enlargedPhotoMenu.ConvertAll(action => NatureUi("Outline", action.transform)).ToArray();
             camera.galleryPhotoHUD.SetActive(false);
             camera.FieldGuideNavScript = nav;
             Set(camera, "PolaroidPhotoManager", photos);
@@ -216,7 +239,6 @@ namespace GameStart
             nav.HelpOverLayLogicScript = Object.FindAnyObjectByType<HelpOverLayLogic>(FindObjectsInactive.Include);
             nav.CardHandsAnimationLogicScript = Object.FindAnyObjectByType<CardHandsAnimationLogic>(FindObjectsInactive.Include);
             foreach (var root in new[] { fishing, pond, spawner.gameObject, view, photography, rodPrefab, manager.baitPrefabs[0] }) NatureSerialized(root);
-            view.SetActive(false);
 
             // What the other parts' scene objects held of this part.
             if (system != null) { system.FieldGuideNavScript = nav; system.PhotographyLogicScript = camera; }

@@ -1109,12 +1109,15 @@ public class FieldGuideNav : MonoBehaviour
                             return;
                         }
                         // Enlarged-view actions by index: 0 deletes, 2 renames, 3 pins to the
-                        // wall, and any other index closes the view. The view opens with 1
+                        // wall or a waiting frame, and any other index closes the view. The view opens with 1
                         // selected.
                         if(enlargedPhotoSelected == 3)
                         {
                             CancelPhotoDelete();
-                            WallPinMenu?.Open();
+                            if (HQFramePhotoPicker.IsChoosing)
+                                HQFramePhotoPicker.Current.TryChoose(PolaroidPhotoManagerScript.GalleryPhotoPaths[PhotographyLogicScript.MasterGalleryIndex]);
+                            else
+                                WallPinMenu?.Open();
                         }
                         else if (enlargedPhotoSelected == 2)
                         {

@@ -79,21 +79,21 @@ public sealed class GalleryWallPinMenu : MonoBehaviour
     public void SelectFocused()
     {
         if (!IsChoosingSlot) return;
+        // The wall display pins and unpins, so the wall shows the change at once.
+        var wall = HQWallPhotoDisplay.Instance;
         int from = Side(photo);
-        if (from == focused)
-            CardenSave.DeleteKey(Key(focused));
-        else
+        // The photo the chosen wall held moves to the wall this one leaves (or back to the gallery).
+        string replaced = Pinned(focused);
+        if (wall == null || !(from == focused ? wall.TryUnpinPhoto(focused) : wall.TryPinPhoto(focused, photo)))
         {
-            // The photo the chosen wall held moves to the wall this one leaves (or back to the gallery).
-            string replaced = Pinned(focused);
-            CardenSave.SetString(Key(focused), photo);
-            if (from >= 0)
-            {
-                if (replaced.Length > 0) CardenSave.SetString(Key(from), replaced);
-                else CardenSave.DeleteKey(Key(from));
-            }
+            CardenUiSfx.Denied();
+            return;
         }
-        CardenSave.RequestCheckpoint();
+        if (from >= 0 && from != focused)
+        {
+            if (replaced.Length > 0) wall.TryPinPhoto(from, replaced);
+            else wall.TryUnpinPhoto(from);
+        }
         CardenUiSfx.Confirm();
         Cancel();
         // The gallery lists every photo but the hanging ones, so it is reloaded around the change.

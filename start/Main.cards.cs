@@ -62,7 +62,7 @@ namespace GameStart
                 new RecipeScriptable.Ingredient { card = stone, requiredQuantity = 1 },
             };
             axe.recipe = axeRecipe;
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).ToArray();
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);

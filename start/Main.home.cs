@@ -1,6 +1,7 @@
 // The Main scene's home part: the editor manager with its five editing zones and their cameras, the
 // HQ with its three upgrade stages, the upgrade terminal and its rings, the HQ3 room (walls, roof,
-// bed, wall photos) and the editor bush manager, with the references the scene held.
+// bed, wall photos) and the editor bush manager, with the references the scene held; and the
+// editor's cards for the catalogue.
 using System.Collections.Generic;
 using TMPro;
 using Unity.Cinemachine;
@@ -25,10 +26,15 @@ namespace GameStart
             var hq3 = HomeChild("HQ-003", stages);
             level2.SetActive(false); hq3.SetActive(false);
 
-            var terminalObject = new GameObject("HQ Terminal");
+            var terminalObject = new GameObject("HQ Terminal") { tag = "HQUpgradeTerminal" };
             terminalObject.transform.position = HQCenter + new Vector3(0f, 0f, -8f);
-            terminalObject.AddComponent<BoxCollider>();
+            var terminalBox = terminalObject.AddComponent<BoxCollider>();
+            terminalBox.center = new Vector3(0f, 1f, 0f); terminalBox.size = new Vector3(1.5f, 2f, 1f);
             HomeChild("Outline", terminalObject.transform);
+            // Its storage chest opens while the terminal's hand is up.
+            var chest = HomeChild("StorageChest", terminalObject.transform).AddComponent<Animator>();
+            var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
+            if (tools != null) tools.HQTerminal = chest;
             var terminal = terminalObject.AddComponent<HQUpgradeTerminal>();
             terminal.upgradeData = ScriptableObject.CreateInstance<HQUpgradeData>();
             terminal.basic = basic; terminal.level2 = level2; terminal.level3 = hq3;
@@ -47,9 +53,9 @@ namespace GameStart
             }
             terminal.logsSlider = sliders[0]; terminal.coalSlider = sliders[1]; terminal.coinsSlider = sliders[2];
 
-            // The editing zones: the player camp, the HQ's left and right fields, its front garden
-            // and the walkable HQ3 room.
-            var camp = HomeZone("PlayerBaseEditorZone", WorldEditorArea.Home, false, new Vector3(-30f, 0f, 0f), new Vector3(16f, 6f, 16f));
+            // The editing zones: the player camp (south of the meadow), the HQ's left and right
+            // fields, its front garden and the walkable HQ3 room.
+            var camp = HomeZone("PlayerBaseEditorZone", WorldEditorArea.Home, false, new Vector3(-10f, 0f, -24f), new Vector3(16f, 6f, 16f));
             var left = HomeZone("LeftZone", WorldEditorArea.HQLeft, false, HQCenter + new Vector3(-14f, 0f, 0f), new Vector3(10f, 6f, 14f));
             var right = HomeZone("HQRight", WorldEditorArea.HQRight, false, HQCenter + new Vector3(14f, 0f, 0f), new Vector3(10f, 6f, 14f));
             var garden = HomeZone("HQ Front Garden", WorldEditorArea.HQInterior, false, HQCenter + new Vector3(0f, 0f, -11f), new Vector3(18f, 6f, 10f));
@@ -106,9 +112,13 @@ namespace GameStart
             editor.pictureFrameHUD.SetActive(false);
 
             new GameObject("EditorInteractiveManager").AddComponent<EditorInteractiveManager>();
+        }
 
-            // An editor card for the camp: the clothing line (the id the editor gives authored
-            // clothing lines), standing furniture with its editor prefab.
+        // The home editor's cards, for the catalogue: the clothing line for the camp (the id the
+        // editor gives authored clothing lines), standing furniture with its editor prefab, and
+        // three picture frames for the HQ3 walls, each showing its photo on its glass part.
+        static CardID[] HomeEditorCards()
+        {
             var line = Card(95, "Clothing Line", CardID.CardType.Editor);
             line.editorGroup = CardID.EditorGroup.Furniture;
             line.itemSupport = CardID.ItemSupport.CannotSupportItems;
@@ -127,8 +137,25 @@ namespace GameStart
                 shell.gameObject.AddComponent<BoxCollider>().isTrigger = true;
                 shell.gameObject.AddComponent<PlacementProximity>().placementBlockLayers = 1;
             });
-            var cards = Object.FindAnyObjectByType<CardManager>();
-            if (cards != null) cards.cardIDs = new List<CardID>(cards.cardIDs) { line }.ToArray();
+            var cards = new List<CardID> { line };
+            foreach (var (id, prefab, glass) in new[] { (171, "Frame1", "Body_06"), (172, "Frame2", "Body_05"), (173, "Frame3", "frame2") })
+            {
+                var frame = Card(id, "Picture " + prefab, CardID.CardType.Editor);
+                frame.editorGroup = CardID.EditorGroup.WallArt;
+                frame.itemSupport = CardID.ItemSupport.CannotSupportItems;
+                frame.ConfigureEditorPlacement(CardID.EditorEnvironment.IndoorOnly, CardID.EditorSurface.Wall, CardID.EditorStacking.Stackable);
+                frame.editorPrefab = Host.Prefab(prefab, go =>
+                {
+                    go.AddComponent<BoxCollider>().size = new Vector3(.6f, .6f, .06f);
+                    go.AddComponent<PlacedObject>();
+                    HomeBlock("Model", go.transform, Vector3.zero, new Vector3(.6f, .6f, .06f));
+                    HomeChild(glass, go.transform).AddComponent<MeshFilter>().sharedMesh =
+                        new Mesh { name = glass, bounds = new Bounds(Vector3.zero, new Vector3(.5f, .5f, .02f)) };
+                    HomeChild("Outline", go.transform).SetActive(false);
+                });
+                cards.Add(frame);
+            }
+            return cards.ToArray();
         }
 
         static GameObject HomeChild(string name, Transform parent)
@@ -150,7 +177,7 @@ namespace GameStart
 
         static ZoneEditor HomeZone(string id, WorldEditorArea area, bool indoor, Vector3 center, Vector3 size)
         {
-            var zone = new GameObject("Zone " + id).AddComponent<ZoneEditor>();
+            var zone = new GameObject("Zone " + id) { tag = "EditorZone", layer = LayerMask.NameToLayer("EditorZone") }.AddComponent<ZoneEditor>();
             zone.transform.position = center;
             zone.zoneID = id; zone.editArea = area; zone.indoorOnly = indoor;
             zone.zoneBounds = zone.gameObject.AddComponent<BoxCollider>();

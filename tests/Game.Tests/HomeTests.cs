@@ -1,4 +1,5 @@
 using System.Linq;
+using GameStart;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -23,6 +24,41 @@ public class HomeTests
         renderer.transform.position = position;
         renderer.localBounds = new Bounds(Vector3.zero, size);
         return renderer;
+    }
+
+    // Continues a saved game into Main, its progress written first under the game's own keys.
+    static void Continue(System.Action save)
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        save();
+        SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
+        Program.Command("click Continue");
+        Host.Run(300);
+    }
+
+    static string Inventory(params (int id, int quantity)[] cards) => "{\"version\":1,\"cards\":[" +
+        string.Join(",", cards.Select(c => $"{{\"id\":{c.id},\"quantity\":{c.quantity},\"acquired\":true}}")) + "]}";
+
+    // Where the player stood, facing north.
+    static string Standing(float x, float z) =>
+        $"{{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{{\"x\":{x},\"y\":1.05,\"z\":{z}}}}}";
+
+    // Typed presses, a key name or a full control path each.
+    static void Keys(string keys)
+    {
+        foreach (string key in keys.Split(' '))
+        {
+            Program.Command("press " + (key.StartsWith("<") ? key : "<Keyboard>/" + key));
+            Host.Run(30);
+        }
+    }
+
+    static void Hold(string control)
+    {
+        Program.Command("hold " + control); Host.Run(120);
+        Program.Command("release " + control); Host.Run(20);
     }
 
     static ZoneEditor Zone(HomeEditorManager editor, string id) => editor.allZones.First(z => z.zoneID == id);
@@ -216,34 +252,39 @@ public class HomeTests
     }
 
     [Fact]
-    public void TerminalTakesLogsCoalAndCoinsThenBuildsStageTwoWhileTheBedWaits()
+    public void TheTerminalTakesLogsCoalAndCoinsAndBuildsLevelOneThenTwo()
     {
-        Boot();
-        // Cecil shows the terminal once he has explained it.
-        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include);
-        CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
-        terminal.gameObject.SetActive(true);
+        // Cecil has shown the terminal; the player stands before it with a dozen logs and coal.
+        Continue(() =>
+        {
+            CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+            CardenSave.SetInt("CountDollar", 200);
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((2, 12), (12, 12)));
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(40f, -10.5f));
+        });
+        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>();
         var bed = terminal.level3.transform.Find("Bed").gameObject;
-        Assert.NotNull(bed.GetComponentInParent<HQTentSleep>(true).InnerCamera);
-        for (int i = 0; i < 5; i++) Assert.True(terminal.TryAddFromCard("Log"));
-        Assert.False(terminal.TryAddFromCard("Log"));
+        // The first press picks the logs; five fill their pile, and a sixth is refused.
+        Keys("<Mouse>/leftButton enter enter enter enter enter enter enter");
         Assert.Equal(5, CardenSave.GetInt("Upgrades.HQ.Logs"));
-        for (int i = 0; i < 5; i++) terminal.TryAddFromCard("Coal");
-        coinFXScript.SetBalance(100);
-        Assert.True(terminal.TryContributeCoins(100));
-        Assert.Equal(40, coinFXScript.Balance);
-
-        // All three piles full: level 1, and the stage-two cutscene runs.
+        Assert.Equal(7, CardManager.Instance.GetCardById(2).quantity);
+        // Five coal, then a held press on the coins pays the rest: level 1, and the cutscene builds it.
+        Keys("enter enter enter enter enter enter enter");
+        Hold("<Keyboard>/enter");
         Assert.Equal(1, CardenSave.GetInt("Upgrades.HQ.Level"));
-        Assert.Equal(0, CardenSave.GetInt("Upgrades.HQ.Logs"));
-        Host.Run(2);
-        Assert.True(terminal.IsBuilding);
-        Assert.True(HQTentSleep.IsUpgradeBlocked(bed));
-        Host.Run(900);
-        Assert.False(terminal.IsBuilding);
-        Assert.True(terminal.level2.activeSelf);
-        Assert.False(terminal.basic.activeSelf);
+        Assert.True(terminal.IsBuilding && HQTentSleep.IsUpgradeBlocked(bed));
+        Host.Run(1200);
+        Assert.True(terminal.level2.activeSelf && !terminal.basic.activeSelf);
         Assert.False(HQTentSleep.IsUpgradeBlocked(bed));
+
+        // Opened again on the coins: they fill first, then the logs and the coal build level 2.
+        Keys("<Mouse>/leftButton enter");
+        Hold("<Keyboard>/enter");
+        Keys("<Gamepad>/leftShoulder enter enter enter enter enter enter <Gamepad>/leftShoulder enter enter enter enter enter");
+        Assert.Equal(2, CardenSave.GetInt("Upgrades.HQ.Level"));
+        Host.Run(1200);
+        Assert.True(terminal.level3.activeSelf && !terminal.level2.activeSelf);
+        Assert.False(terminal.gameObject.activeSelf);
     }
 
     [Fact]

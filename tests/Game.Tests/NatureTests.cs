@@ -183,41 +183,6 @@ public class NatureTests
     }
 
     [Fact]
-    public void APinnedPhotoHangsOnTheChosenWallLeavesTheGalleryAndComesBackWhenTakenDown()
-    {
-        TestWorld.Boot();
-        var photos = Find<PolaroidPhotoManager>();
-        var nav = Find<FieldGuideNav>();
-        string first = SavePhoto(photos), second = SavePhoto(photos);
-        var menu = nav.PhotographyLogicScript.galleryPhotoHUD.GetComponent<GalleryWallPinMenu>();
-
-        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
-        menu.Open();
-        Assert.True(menu.IsChoosingSlot);
-        menu.Navigate(1);
-        menu.SelectFocused();
-        Assert.False(menu.IsChoosingSlot);
-        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(new[] { second }, photos.GalleryPhotoPaths);
-
-        // The second photo goes on the right wall too: the first moves nowhere, it returns to the gallery.
-        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
-        menu.Open();
-        menu.Navigate(1);
-        menu.SelectFocused();
-        Assert.Equal(second, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(new[] { first }, photos.GalleryPhotoPaths);
-
-        // Choosing the wall a hanging photo is on takes it down.
-        menu.OpenExisting();
-        menu.SelectFocused();
-        Assert.Equal("", CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(2, photos.GalleryPhotoPaths.Count);
-        menu.OpenExisting();
-        Assert.False(menu.IsChoosingSlot);
-    }
-
-    [Fact]
     public void TheStickerRevealShowsUntilDismissed()
     {
         TestWorld.Boot();

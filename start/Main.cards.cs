@@ -66,7 +66,7 @@ namespace GameStart
             CardID Tool(int id) => more.Single(c => c.idNumber == id);
             Recipe(Tool(45), logs, 2, stone, 2); Recipe(Tool(49), logs, 2, stone, 1);
             Recipe(Tool(59), stone, 2, logs, 1); Recipe(Tool(76), logs, 1, stone, 2);
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).ToArray();
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);

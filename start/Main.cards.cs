@@ -100,6 +100,11 @@ namespace GameStart
             var handLogic = cardSystem.AddComponent<CardHandsLogic>();
             var handAnimation = cardSystem.AddComponent<CardHandsAnimationLogic>();
             var actions = cardSystem.AddComponent<cardActionsLogic>();
+            // The first use of each tool opens its short tutorial story.
+            foreach (var (field, story) in new[] { ("tutorialAxeInk", "Axe"), ("tutorialPickAxeInk", "PickAxe"), ("tutorialShovelInk", "Shovel"),
+                ("tutorialFishingRodlInk", "FishingRod"), ("tutorialNetInk", "Net"), ("tutorialBBQInk", "BBQ"), ("tutorialCraftTableInk", "CraftTable"),
+                ("tutorialSeedInk", "Seed"), ("tutorialCameraInk", "Camera"), ("tutorialFieldGuideInk", "FieldGuide"), ("tutorialMapInk", "Map") })
+                Set(actions, field, Resources.Load<TextAsset>("Story/Tutorials/" + story));
             var upgrades = cardSystem.AddComponent<CardUpgradeLogic>();
             var images = cardSystem.AddComponent<cardUpgradeImageManager>();
             var sling = cardSystem.AddComponent<VelocityThrowCardLogic>();

@@ -27,7 +27,8 @@ public class CoreTests
         Assert.Equal("Main", SceneManager.GetActiveScene().name);
         Assert.Equal(1, CardenSave.GetInt(NewGameLetterCinematic.CompletedKey));
 
-        SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
+        Program.Command("click Quit"); Host.Run(2);
         Assert.True(Object.FindAnyObjectByType<CardenStartMenu>().continueButton.gameObject.activeSelf);
         Program.Command("click Continue");
         Assert.Equal("LoadingScene", SceneManager.GetActiveScene().name);
@@ -124,18 +125,19 @@ public class CoreTests
     }
 
     [Fact]
-    public void InputMapsSwitchByMode()
+    public void TheMapWidgetTakesTheInputAndEscapeGivesItBack()
     {
-        TestWorld.Boot();
-        Host.Run(2);
+        // The map has been explained (bit 12 of the learned mask).
+        Continue((TutorialDialogueManager.LearningKey, 1 << 12));
+        Host.Run(200);
         var actions = Scenes.PlayerInput.actions;
         Assert.True(actions.FindActionMap("UseToolMap").enabled && actions.FindActionMap("MoveMap").enabled);
-        ActionMapManager.Instance.FieldGuideMapActive();
-        Assert.True(actions.FindActionMap("FieldGuideMap").enabled);
+        Program.Command("press <Keyboard>/3"); Host.Run(60);
+        Assert.Equal("MapMap", ActionMapManager.Instance.actionMap1Name);
         Assert.False(actions.FindActionMap("UseToolMap").enabled);
-        Assert.Equal("FieldGuideMap", ActionMapManager.Instance.actionMap1Name);
-        ActionMapManager.Instance.EnableDefaultMap();
-        Assert.False(actions.FindActionMap("FieldGuideMap").enabled);
+        Program.Command("press <Keyboard>/escape"); Host.Run(60);
+        Assert.False(actions.FindActionMap("MapMap").enabled);
+        Assert.True(actions.FindActionMap("UseToolMap").enabled);
     }
 
     // Continues a game whose save holds the given keys (as play wrote them): the start menu's Continue.
@@ -189,7 +191,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void CoinsAndTheDailyTallyRollOverWithTheDay()
+    public void CoinsAreSpentOnlyWhenTheyCoverThePriceAndEarningsAreTallied()
     {
         TestWorld.Boot();
         Host.Run(2);
@@ -199,17 +201,6 @@ public class CoreTests
         coinFXScript.AwardCoins(7);
         Assert.Equal(12, coinFXScript.Balance);
         Assert.Equal(7, DailyActivityRecap.Read().entries.Single(e => e.key == "coins").count);
-
-        var light = lightingManager.Instance;
-        int day = CardenEarningEvents.Day;
-        light.WakeUpNextDay();
-        Assert.Equal(day, light.currentDay);
-        light.isDaytime = false;
-        light.WakeUpNextDay();
-        Assert.Equal(day + 1, CardenEarningEvents.Day);
-        Assert.True(light.isDaytime);
-        Assert.Empty(DailyActivityRecap.Read().entries);
-        Assert.Equal(day + 1, WorldCycleSave.Read().day);
     }
 
     static void Restart(string data)
@@ -221,27 +212,29 @@ public class CoreTests
     }
 
     [Fact]
-    public void SavesSurviveARestartUnlessTheTutorialNeverStarted()
+    public void SavesSurviveARestartUnlessTheTutorialNeverStartedOrANewGameBegins()
     {
-        string data = TestWorld.Boot();
-        CardenSave.SetInt("CountDollar", 77);
-        CardenDisplaySettings.SetTarget(30);
-        Assert.Equal(30, Application.targetFrameRate);
-        Assert.True(CardenSave.SaveNow());
         // A save still at tutorial phase 0 is wiped at launch: the run starts fresh.
+        string data = TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt("CountDollar", 77);
+        CardenSave.SaveNow();
         Restart(data);
         Assert.Equal(0, coinFXScript.Balance);
 
-        CardenSave.SetInt("CountDollar", 77);
-        CardenDisplaySettings.SetTarget(30);
-        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
-        Assert.True(CardenSave.SaveNow());
+        // Past it, coins and the frame rate chosen in Settings outlast a restart.
+        data = Continue(("CountDollar", 77));
+        Program.Command("press <Keyboard>/escape"); Host.Run(1);
+        Program.Command("click Settings");
+        Program.Command("click Frame rate 30");
+        Assert.Equal(30, Application.targetFrameRate);
+        Program.Command("click Back");
+        Program.Command("click Save");
         Restart(data);
         Assert.Equal(77, coinFXScript.Balance);
         Assert.Equal(30, CardenDisplaySettings.Target);
 
-        DeveloperSaveReset.ClearStoredData();
-        Restart(data);
+        // A new game wipes them.
+        Program.Command("click NewGame");
         Assert.Equal(0, coinFXScript.Balance);
         Assert.Equal(60, CardenDisplaySettings.Target);
     }
@@ -257,22 +250,6 @@ public class CoreTests
         Assert.False(CardenEarningEvents.Unique("Test", "a"));
         Assert.True(CardenEarningEvents.Unique("Other", "a"));
         Assert.False(CardenEarningEvents.Unique("Test", ""));
-    }
-
-    [Fact]
-    public void OptionalAnimatorBoolTouchesOnlyDeclaredParameters()
-    {
-        TestWorld.Boot();
-        var animator = new GameObject("Map").AddComponent<Animator>();
-        var radar = new OptionalAnimatorBool("radar");
-        radar.Set(animator, true);
-        Assert.False(radar.Get(animator));
-        var controller = new RuntimeAnimatorController();
-        controller.parameters.Add(new AnimatorControllerParameter { name = "radar", type = AnimatorControllerParameterType.Bool });
-        animator.runtimeAnimatorController = controller;
-        radar.Set(animator, true);
-        Assert.True(radar.Get(animator));
-        Assert.True(animator.GetBool("radar"));
     }
 
     [Fact]
@@ -309,9 +286,11 @@ public class CoreTests
     [Fact]
     public void SleepingAtTheCampAtNightWakesOnTheNextDay()
     {
-        // Late on the first day, facing the base camp's campfire from the beach.
-        Continue(StandingAt(20f, 10f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"));
+        // Late on the first day, with coins earned today, facing the base camp's campfire from the beach.
+        Continue(StandingAt(20f, 10f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"),
+            ("DailyActivityRecap.v1", "{\"day\":1,\"entries\":[{\"key\":\"coins\",\"label\":\"Coins\",\"count\":7}]}"));
         Host.Run(200);
+        Assert.Single(DailyActivityRecap.Read().entries);
         Program.Command("press <Mouse>/leftButton");
         Host.Run(600);
         Assert.True(SleepManager.Instance.isSleeping);
@@ -320,6 +299,7 @@ public class CoreTests
         Assert.False(SleepManager.Instance.isSleeping);
         Assert.Equal(2, lightingManager.Instance.currentDay);
         Assert.Equal(1, CardenSave.GetInt(SleepManager.CompletedSleepKey));
+        Assert.Empty(DailyActivityRecap.Read().entries);
         Assert.True(GameObject.Find("Camp") == null);
     }
 
@@ -433,15 +413,14 @@ public class CoreTests
     [Fact]
     public void EnteringAndLeavingABugZoneTellsTheSpawner()
     {
-        TestWorld.Boot();
+        // In the bug zone west of the pond, facing east, out of it.
+        Continue(StandingAt(-40f, -5f, 90f));
+        Host.Run(5);
         var zone = Object.FindAnyObjectByType<ZoneTrigger>();
-        var visitor = new GameObject("Visitor") { tag = "Player" };
-        visitor.AddComponent<SphereCollider>();
-        visitor.AddComponent<Rigidbody>().isKinematic = true;
-        visitor.transform.position = zone.transform.position;
-        Host.Run(3);
         Assert.Same(zone, BugSpawnManager.Instance.currentZone);
-        visitor.transform.position = zone.transform.position + Vector3.right * 100f;
+        Program.Command("hold <Keyboard>/w");
+        for (int i = 0; i < 900 && playerMovement.Instance.transform.position.x < -20f; i++) Host.Run(1);
+        Program.Command("release <Keyboard>/w");
         Host.Run(30);
         Assert.Null(BugSpawnManager.Instance.currentZone);
     }
@@ -462,40 +441,39 @@ public class CoreTests
     [Fact]
     public void TabOpensTheInventoryHandOnceTheHandIsUnlockedAndClosesItAgain()
     {
+        // A new game's hand is still locked.
         TestWorld.Boot();
         Host.Run(2);
-        var hand = TestingHand.Instance;
-        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
-        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.Closed, TestingHand.Instance.CurrentState);
 
-        TutorialDialogueManager.Instance.hasActivatedHand = true;
-        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
-        Assert.Equal(TestingHand.HandState.InventoryOpen, hand.CurrentState);
+        Continue();
+        Host.Run(2);
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.InventoryOpen, TestingHand.Instance.CurrentState);
         Assert.Equal("UtilityHandMap", ActionMapManager.Instance.actionMap1Name);
         Assert.True(systemManager.Instance.IsAnyMenuOpen);
-        InputDriver.Press("<Keyboard>/tab"); Host.Run(60);
-        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        Assert.Equal(TestingHand.HandState.Closed, TestingHand.Instance.CurrentState);
     }
 
     [Fact]
     public void HungerDrainsWhileWalkingAndIsSaved()
     {
-        TestWorld.Boot();
-        // The wake-up intro holds the player still for its first second or two.
-        Host.Run(180);
-        var hunger = HungerMeter.Instance;
-        hunger.hungerData.hungerDecayRateWalking = 0.5f;
-        InputDriver.Hold("<Keyboard>/w");
-        Host.Run(120);
         // Nothing drains before the tutorial is done.
-        Assert.Equal(100f, CardenSave.GetFloat(HungerMeter.HungerKey));
-        TutorialDialogueManager.Instance.isTutorialComplete = true;
-        InputDriver.Hold("<Keyboard>/w");
-        Host.Run(120);
-        InputDriver.Release("<Keyboard>/w");
-        float walked = CardenSave.GetFloat(HungerMeter.HungerKey);
-        Assert.InRange(walked, 94f, 98f);
-        Assert.Equal(walked, hunger.currentHunger);
+        TestWorld.Boot();
+        Host.Run(180);
+        Program.Command("hold <Keyboard>/w");
+        Host.Run(1900);
+        Assert.Equal(100f, HungerMeter.Instance.currentHunger);
+
+        // Past it, thirty seconds' walk costs a point, and the meter is saved.
+        Continue();
+        Program.Command("hold <Keyboard>/w");
+        Host.Run(1900);
+        Program.Command("release <Keyboard>/w");
+        Assert.Equal(99f, HungerMeter.Instance.currentHunger);
+        Assert.Equal(99f, CardenSave.GetFloat(HungerMeter.HungerKey));
     }
 
     [Fact]

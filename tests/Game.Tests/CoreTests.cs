@@ -344,8 +344,10 @@ public class CoreTests
     public void OutsideTheEditorTheDeveloperMenuStaysOffAndChimesAreOncePerKey()
     {
         TestWorld.Boot();
-        Assert.False(Object.FindAnyObjectByType<developerMenu>().enabled);
+        Host.Run(2);
+        Program.Command("press <Keyboard>/backquote"); Host.Run(2);
         Assert.False(Object.FindAnyObjectByType<defaultMapNav>().developerMenu.activeSelf);
+        Assert.NotEqual("DeveloperMap", ActionMapManager.Instance.actionMap1Name);
         Assert.Equal("Quest sequence off. Load the Quest sequence save point.", DeveloperQuestSequence.Status);
 
         var sfx = soundManager.Instance.sfxSource;

@@ -151,7 +151,8 @@ namespace GameStart
             Set(coins, "counter", CoreText("CoinCount", coins.transform, "0"));
 
             // The pause menu: home page and settings page with the volume sliders.
-            var pause = CoreUi("PauseMenu", HudCanvas.transform);
+            // Its own canvas: pausing fades and switches off the gameplay HUD's canvas.
+            var pause = CoreUi("PauseMenu", CoreCanvas("Pause Canvas").transform);
             var menu = pause.AddComponent<CardenPauseMenu>();
             menu.menu = CoreUi("Menu", pause.transform);
             // The panel (its paper) holds the content that the pages move into.

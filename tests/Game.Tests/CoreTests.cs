@@ -102,6 +102,8 @@ public class CoreTests
         Program.Command("press <Keyboard>/escape"); Host.Run(1);
         Assert.True(CardenPauseMenu.IsPaused);
         Assert.Equal(0f, Time.timeScale);
+        // The gameplay HUD is hidden; the menu is not.
+        Assert.True(menu.GetComponentInParent<Canvas>().isActiveAndEnabled);
         Program.Command("click Settings");
         Assert.True(CardenPauseMenu.IsPaused);
         Assert.True(menu.settingsPage.activeInHierarchy);

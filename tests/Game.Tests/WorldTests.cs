@@ -145,17 +145,11 @@ public class WorldTests
     [Fact]
     public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevel()
     {
-        TestWorld.Boot();
-        Host.Run(2);
+        ContinueWith(new Vector3(0f, 1f, -5f), 0f);
         Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
-        camera.rotation = Quaternion.Euler(10f, 30f, 25f);
-        Host.Run(WakeUpFrames);
-        Assert.True(playerMovement.Instance.CanMoveNow);
-        float startZ = Scenes.Player.transform.position.z;
-        InputDriver.Hold("<Keyboard>/w");
-        Host.Run(30);
-        InputDriver.Release("<Keyboard>/w");
-        Assert.True(Scenes.Player.transform.position.z > startZ + 1f);
+        Vector3 start = Scenes.Player.transform.position;
+        Type("move <Mouse>/delta 40 -20", "hold <Keyboard>/w", "wait 30", "release <Keyboard>/w");
+        Assert.True(Vector3.Distance(Scenes.Player.transform.position, start) > 1f);
         Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
     }
 

@@ -55,6 +55,12 @@ public class WorldTests
     static void Choose(int card)
     {
         Type("press <Keyboard>/tab", "wait 200");
+        Pick(card);
+    }
+
+    // Steps forward through the open hand to the card and chooses it.
+    static void Pick(int card)
+    {
         for (int i = 0; i < 10 && TestingHand.Instance.CurrentSelectedCard?.idNumber != card; i++)
             Type("press <Gamepad>/rightShoulder", "wait 30");
         Type("press <Mouse>/leftButton", "wait 60");
@@ -125,6 +131,39 @@ public class WorldTests
         Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
     }
 
+    // Before the plot for sale, looking down at it.
+    static void ContinueAtThePlotForSale(int coins, params (int id, int quantity)[] cards)
+    {
+        ContinueWith(() => CardenSave.SetInt("CountDollar", coins), new Vector3(-12f, 1f, -8.5f), 0f, cards);
+        Type("move <Mouse>/delta 0 -40", "wait 5");
+    }
+
+    [Fact]
+    public void APlotIsBoughtWithEnoughCoinsBuiltPlantedAndHarvested()
+    {
+        ContinueAtThePlotForSale(10);
+        Click(1, 200);
+        Pick(70);
+        Assert.Equal(10, coinFXScript.Balance);
+        Assert.NotNull(Object.FindAnyObjectByType<FarmPlotbreakableLogic>());
+
+        ContinueAtThePlotForSale(100, (90, 2), (1, 1), (74, 6));
+        Click(1, 200);
+        Pick(70);
+        Assert.Equal(55, coinFXScript.Balance);
+        Click(1, 200);
+        Pick(90); Pick(90); Pick(1);
+        Assert.Equal(0, Owned(90) + Owned(1));
+        Type("wait 60");
+        Click(1, 200);
+        for (int seed = 0; seed < 6; seed++) Pick(74);
+        Pick(24);
+        Assert.Equal(0, Owned(74));
+        Type("wait 1300");
+        Click(1, 200);
+        Assert.Equal(6, Owned(29));
+    }
+
     [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
     {
@@ -167,26 +206,6 @@ public class WorldTests
         Assert.Equal(0f, DirtAt(spot));
         string key = rock.GetComponent<ResourceWorldProgress>().SaveKey;
         Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
-    }
-
-    [Fact]
-    public void AFullGardenPlotGrowsReadyForHarvestButADryOneRefusesSeeds()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        PlotFinalSetupLogic plot = Object.FindAnyObjectByType<PlotFinalSetupLogic>();
-        GameObject carrot = Host.Prefab("Carrot Crop");
-        for (int slot = 0; slot < 6; slot++) Assert.True(plot.TryPlaceCrop(CropType.Carrot, carrot));
-        Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
-        Assert.True(plot.instancePlotData.isLocked);
-        Host.Run(60 * 21);
-        Assert.True(plot.instancePlotData.canHarvest);
-        Assert.Equal(6, plot.spawnPoints.Count(spot => spot.childCount == 1));
-
-        plot.instancePlotData.ClearAllCrops();
-        plot.instancePlotData.canHarvest = false;
-        plot.instancePlotData.currentWaterLevel = 0f;
-        Assert.False(plot.TryPlaceCrop(CropType.Carrot, carrot));
     }
 
     [Fact]
@@ -294,28 +313,6 @@ public class WorldTests
         Host.Run(150);
         Assert.True(deck.IsPlaying);
         Assert.Same(deck.songs[0], soundManager.Instance.RecordClip);
-    }
-
-    [Fact]
-    public void APlotForSaleIsBoughtWithCoinsAndItsFilledBuildChestBecomesAGardenPlot()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        FarmPlotbreakableLogic sale = Object.FindAnyObjectByType<FarmPlotbreakableLogic>();
-        Vector3 spot = sale.transform.position;
-        int price = sale.PurchasePrice;
-        coinFXScript.SetBalance(price - 1);
-        Assert.False(sale.TryPurchase(sale.gameObject));
-        coinFXScript.SetBalance(price);
-        Assert.True(sale.TryPurchase(sale.gameObject));
-        Assert.True(coinFXScript.Balance < price);
-        Host.Run(2);
-        farmPlotBuildStats chest = Object.FindAnyObjectByType<farmPlotBuildStats>();
-        Assert.Equal(spot, chest.transform.position);
-        Assert.False(chest.AddMaterial("Clay"));
-        Assert.True(chest.AddMaterial("Dirt", 2) && chest.AddMaterial("Branch"));
-        Host.Run(2);
-        Assert.Contains(Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None), p => p.transform.position == spot);
     }
 
     [Fact]

@@ -243,7 +243,8 @@ namespace GameStart
             // stock shows its cards in the same boxes.
             var chest = Card(101, "Storage Chest", CardID.CardType.Editor);
             chest.editorGroup = CardID.EditorGroup.Storage;
-            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround, CardID.EditorStacking.Stackable);
+            chest.itemSupport = CardID.ItemSupport.CannotSupportItems;
+            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
             chest.editorPrefab = StorageBox("Storage Chest", chest);
             manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
             Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));

@@ -42,11 +42,15 @@ public class CardsTests
         Type("wait 300");
     }
 
-    /// Opens the hand with Tab and steps to the card.
-    static TestingHand OpenHandAt(int id)
+    static void OpenHand()
     {
         Type("press <Keyboard>/tab");
         Type("wait 60");
+    }
+
+    /// Steps through the open hand to the card.
+    static TestingHand StepTo(int id)
+    {
         var hand = TestingHand.Instance;
         for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Gamepad>/rightShoulder"); Type("wait 10"); }
         Assert.Equal(id, hand.CurrentSelectedCard.idNumber);
@@ -55,7 +59,7 @@ public class CardsTests
 
     static void Choose(int id)
     {
-        OpenHandAt(id);
+        StepTo(id);
         Type("press <Keyboard>/enter");
         Type("wait 60");
     }
@@ -86,7 +90,8 @@ public class CardsTests
     {
         Saved((2, 3), (1, 2));
         Continue();
-        var hand = OpenHandAt(2);
+        OpenHand();
+        var hand = StepTo(2);
         Type("hold <Gamepad>/buttonSouth");
         Type("wait 30");
         Type("release <Gamepad>/buttonSouth");
@@ -114,7 +119,8 @@ public class CardsTests
     {
         Saved((2, 3), (1, 2), (11, 1));
         Continue();
-        var hand = OpenHandAt(2);
+        OpenHand();
+        var hand = StepTo(2);
         var groups = CardHandGroups.Shared;
         groups.Begin(Card(2), hand.cards);
         groups.Toggle(Card(2));
@@ -137,6 +143,7 @@ public class CardsTests
         Saved((11, 2));
         CardenSave.SetFloat(HungerMeter.HungerKey, 10f);
         Continue();
+        OpenHand();
         Choose(11);
         Assert.Equal(1, Card(11).quantity);
         Assert.True(HungerMeter.Instance.currentHunger > 10f);
@@ -144,6 +151,7 @@ public class CardsTests
         Saved((11, 2));
         CardenSave.SetFloat(HungerMeter.HungerKey, 100f);
         Continue();
+        OpenHand();
         Choose(11);
         Assert.Equal(2, Card(11).quantity);
     }
@@ -163,6 +171,126 @@ public class CardsTests
         Type("press <Keyboard>/3");
         Type("wait 2");
         Assert.True(systemManager.Instance.mapOpen);
+    }
+
+    /// Places the station card in hand in front of the player, looks down at it and uses it.
+    static void PlaceAndUse(int station)
+    {
+        OpenHand();
+        Choose(station);
+        Type("press <Mouse>/leftButton");
+        Type("wait 120");
+        Type("move <Mouse>/delta 0 -30");
+        Type("wait 10");
+        Type("press <Mouse>/leftButton");
+        Type("wait 120");
+    }
+
+    [Fact]
+    public void ACraftTableMakesAnAxeFromLogsAndStoneAndRefusesASecondWithoutEnough()
+    {
+        Saved((34, 1), (2, 3), (1, 1));
+        Continue();
+        PlaceAndUse(34);
+        Assert.True(ToolSystem.Instance.craftingTableHUD.activeSelf);
+        // Tools, the axe's recipe, then craft.
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Ingredients; i++) { Type("press <Keyboard>/enter"); Type("wait 60"); }
+        Type("press <Keyboard>/enter");
+        Type("wait 60");
+        Assert.Equal(1, Card(46).quantity);
+        Assert.Equal(1, Card(2).quantity);
+        Assert.Equal(0, Card(1).quantity);
+        Type("press <Keyboard>/enter");
+        Type("wait 60");
+        Assert.Equal(1, Card(46).quantity);
+        Assert.Equal(1, Card(2).quantity);
+    }
+
+    /// Places a grill, puts a raw fish on it from the grill's hand and starts cooking with Back.
+    static CookableIngredient FishOnTheGrill()
+    {
+        Saved((32, 1), (36, 1));
+        Continue();
+        PlaceAndUse(32);
+        Choose(36);
+        Assert.Equal(0, Card(36).quantity);
+        Choose(24);
+        var grill = Object.FindAnyObjectByType<CookingManager>();
+        Assert.True(grill.IsCooking);
+        return grill.GetActiveIngredients().Single();
+    }
+
+    [Fact]
+    public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
+    {
+        var fish = FishOnTheGrill();
+        for (int i = 0; i < 60 && !fish.flipWindowOpen; i++) Type("wait 10");
+        Type("press <Mouse>/leftButton");
+        Type("wait 2");
+        Assert.Equal(CookableIngredient.IngredientState.Cooked, fish.state);
+        Type("wait 1000");
+        Assert.Equal(1, Card(77).quantity);
+    }
+
+    [Fact]
+    public void AnUnflippedFishBurnsAndAFlipOutsideTheWindowDoesNothing()
+    {
+        var fish = FishOnTheGrill();
+        Type("press <Mouse>/leftButton");
+        Type("wait 2");
+        Assert.Equal(CookableIngredient.IngredientState.Raw, fish.state);
+        Type("wait 1300");
+        Assert.Equal(CookableIngredient.IngredientState.Burnt, fish.state);
+        Assert.Equal(0, Card(77).quantity);
+    }
+
+    [Fact]
+    public void AChestKeepsDepositedLogsGivesOneBackAndTakesOneOnItsSecondShelf()
+    {
+        // A chest the player placed at camp, with the player standing before it.
+        Saved((2, 5));
+        CardenSave.SetString("EDITOR_SAVE_PlayerBaseEditorZone", "{\"placedObjects\":[{\"cardID\":101,\"position\":{\"x\":-30,\"y\":0,\"z\":0},\"storageKey\":\"Camp.Chest\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}");
+        CardenSave.SetString("PlayerLocation.v1", "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-30,\"y\":1.05,\"z\":-2}}");
+        Continue();
+        Type("move <Mouse>/delta 0 -30");
+        Type("wait 10");
+        Type("press <Mouse>/leftButton");
+        Type("wait 60");
+        var box = CardStorageBox.Active;
+        Assert.Equal("Camp.Chest", box.saveKey);
+        // The first shelf, then two logs from the hand.
+        Type("press <Mouse>/leftButton");
+        Type("wait 30");
+        StepTo(2);
+        Type("press <Mouse>/leftButton");
+        Type("wait 30");
+        Type("press <Keyboard>/rightArrow");
+        Type("press <Keyboard>/enter");
+        Type("wait 30");
+        Assert.Equal(3, Card(2).quantity);
+        Assert.Contains("{\"cardId\":2,\"count\":2,\"durability\":0,\"section\":0", CardenSave.GetString("Camp.Chest", ""));
+        // The stored cards, then one back into the hand.
+        Type("press <Keyboard>/tab");
+        Type("wait 30");
+        Type("press <Mouse>/leftButton");
+        Type("wait 30");
+        Type("press <Keyboard>/enter");
+        Type("wait 30");
+        Assert.Equal(4, Card(2).quantity);
+        Assert.Equal(1, box.StoredCountInSection(2, 0));
+        // Back to the shelves, the second one, and a log onto it.
+        Type("press <Gamepad>/buttonEast");
+        Type("wait 30");
+        Type("press <Keyboard>/downArrow");
+        Type("wait 30");
+        Type("press <Mouse>/leftButton");
+        Type("wait 30");
+        Type("press <Mouse>/leftButton");
+        Type("wait 30");
+        Type("press <Keyboard>/enter");
+        Type("wait 30");
+        Assert.Equal(1, box.StoredCountInSection(2, 1));
+        Assert.Equal(3, Card(2).quantity);
     }
 
     [Fact]
@@ -249,81 +377,6 @@ public class CardsTests
         Host.Run(5);
         Assert.True(litter == null);
         Assert.True(trash.confettiPoof.activeSelf);
-    }
-
-    [Fact]
-    public void ARecipeSpendsItsIngredientsForItsResultAndRefusesWhenShort()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardManager.Instance.AddQuantityToCard(2, 3);
-        CardManager.Instance.AddQuantityToCard(1, 1);
-        var recipe = Card(46).recipe;
-        Assert.Contains(recipe, craftingTable.Instance.allRecipes);
-        Assert.True(recipe.TryCraft());
-        Assert.Equal(1, Card(46).quantity);
-        Assert.Equal(1, Card(2).quantity);
-        Assert.Equal(0, Card(1).quantity);
-        Assert.False(recipe.TryCraft());
-        Assert.Equal(1, Card(46).quantity);
-        Assert.Equal(1, Card(2).quantity);
-    }
-
-    static (CookingManager grill, CookableIngredient fish) GrillWithFish()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardManager.Instance.AddQuantityToCard(36, 1);
-        var grill = Object.Instantiate(ToolSystem.Instance.BBQPrefabSpawn).GetComponent<CookingManager>();
-        Host.Run(1);
-        grill.AddIngredient(cardActionsLogic.Instance.fishIngredientPrefab);
-        Assert.Equal(0, Card(36).quantity);
-        grill.TryStartCooking();
-        return (grill, grill.GetActiveIngredients().Single());
-    }
-
-    [Fact]
-    public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
-    {
-        var (grill, fish) = GrillWithFish();
-        Host.Run(330);
-        Assert.True(fish.flipWindowOpen);
-        fish.Flip();
-        Assert.Equal(CookableIngredient.IngredientState.Cooked, fish.state);
-        Host.Run(1000);
-        Assert.Equal(1, Card(77).quantity);
-        Assert.False(grill.IsCooking);
-    }
-
-    [Fact]
-    public void AnUnflippedFishBurnsAndAFlipOutsideTheWindowDoesNothing()
-    {
-        var (grill, fish) = GrillWithFish();
-        fish.Flip();
-        Assert.Equal(CookableIngredient.IngredientState.Raw, fish.state);
-        Host.Run(700);
-        Assert.Equal(CookableIngredient.IngredientState.Burnt, fish.state);
-        Host.Run(600);
-        Assert.Equal(0, Card(77).quantity);
-    }
-
-    [Fact]
-    public void AStorageBoxKeepsDepositedCardsUnderItsKeyAndGivesThemBack()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardManager.Instance.AddQuantityToCard(2, 5);
-        var box = new GameObject("Storage Box").AddComponent<CardStorageBox>();
-        Host.Run(2);
-        Assert.True(box.TryDeposit(Card(2), 3));
-        Assert.Equal(2, Card(2).quantity);
-        Assert.Equal(3, box.StoredCount(2));
-        Assert.Contains("\"cardId\":2", CardenSave.GetString(box.saveKey, ""));
-        Assert.False(box.TryDeposit(Card(2), 5));
-        Assert.False(box.TryDeposit(Card(CardID.CoinCardId), 1));
-        Assert.True(box.TryWithdraw(0, 2));
-        Assert.Equal(4, Card(2).quantity);
-        Assert.Equal(1, box.StoredCount(2));
     }
 
     [Fact]

@@ -66,7 +66,7 @@ namespace GameStart
             CardID Tool(int id) => more.Single(c => c.idNumber == id);
             Recipe(Tool(45), logs, 2, stone, 2); Recipe(Tool(49), logs, 2, stone, 1);
             Recipe(Tool(59), stone, 2, logs, 1); Recipe(Tool(76), logs, 1, stone, 2);
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).ToArray();
+            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);
@@ -76,6 +76,8 @@ namespace GameStart
             var hunger = Object.FindAnyObjectByType<HungerMeter>(FindObjectsInactive.Include);
             var movement = Player.GetComponent<playerMovement>();
             Transform hudRoot = HudCanvas.transform;
+            // The world part's cards: its loot and the farm's seeds and crops.
+            catalogue = catalogue.Concat(WorldCards()).ToArray();
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.
             var handRoot = CardsUi("Utility Hand", hudRoot);

@@ -28,11 +28,16 @@ public class CardsTests
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         CardenSave.SetInt("Tutorial.Explanations.v1", 8191);
+        StandAt(0f, -5f);
         CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot
         {
             cards = cards.Select(c => new InventoryProgress.Entry { id = c.id, quantity = c.quantity, acquired = true }).ToList()
         }));
     }
+
+    /// The player saved standing on the island at x, z, facing north.
+    static void StandAt(float x, float z) => CardenSave.SetString("PlayerLocation.v1",
+        "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":" + x + ",\"y\":1.05,\"z\":" + z + "}}");
 
     static void Continue()
     {
@@ -250,7 +255,7 @@ public class CardsTests
         // A chest the player placed at camp, with the player standing before it.
         Saved((2, 5));
         CardenSave.SetString("EDITOR_SAVE_PlayerBaseEditorZone", "{\"placedObjects\":[{\"cardID\":101,\"position\":{\"x\":-30,\"y\":0,\"z\":0},\"storageKey\":\"Camp.Chest\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}");
-        CardenSave.SetString("PlayerLocation.v1", "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-30,\"y\":1.05,\"z\":-2}}");
+        StandAt(-30f, -2f);
         Continue();
         Type("move <Mouse>/delta 0 -30");
         Type("wait 10");

@@ -222,9 +222,9 @@ namespace GameStart
             NatureUi("Shake Hint", viewer.transform).AddComponent<PhotoShakeHintGraphic>();
             camera.galleryPhotoHUD.AddComponent<PhotoFocusBackdrop>();
             camera.galleryPhotoHUD.AddComponent<GalleryWallPinMenu>();
-            // The viewer's actions by index (delete, close, title, pin), each outlined when chosen.
+            // The viewer's action buttons by index (delete, close, title, pin), each outlined when chosen.
             nav.enlargedPhotoMenu = new List<GameObject>();
-            foreach (var entry in new[] { "Delete", "Close", "Title", "Pin" }) nav.enlargedPhotoMenu.Add(NatureUi(entry, viewer.transform));
+            foreach (var entry in new[] { "Trash", "Close", "Title", "Pin" }) nav.enlargedPhotoMenu.Add(NatureUi(entry + " Button", camera.galleryPhotoHUD.transform));
             nav.outlineObjects = nav.enlargedPhotoMenu.ConvertAll(action => NatureUi("Outline", action.transform)).ToArray();
             camera.galleryPhotoHUD.SetActive(false);
             camera.FieldGuideNavScript = nav;

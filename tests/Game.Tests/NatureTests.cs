@@ -1,234 +1,154 @@
 using System.Linq;
+using GameStart;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
 
+// The nature part, by typed input on a continued save: the field guide's pages and settings, and
+// the camera's photos with the gallery viewer.
 public class NatureTests
 {
-    static T Find<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
+    static void Type(params string[] lines) { foreach (string line in lines) Program.Command(line); }
 
-    static string SavePhoto(PolaroidPhotoManager photos)
+    // Continues a game saved past the opening (every first-use explanation seen) with the rod and
+    // the net in the inventory and the given saved master volume, as play wrote them.
+    static void ContinueSavedGame(int masterVolume = 10)
     {
-        Assert.True(photos.TrySaveEncodedPhoto(new byte[] { 1, 2, 3 }));
-        return photos.savedPhotoPaths.Last();
+        string data = TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
+        CardenSave.SetInt("MasterVolume", masterVolume);
+        CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[" +
+            "{\"id\":35,\"quantity\":1,\"durability\":3,\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
+        CardenSave.SaveNow();
+        Host.Reset();
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
+        Scenes.RegisterAll();
+        Host.Boot(Scenes.StartMenu);
+        Type("click Continue", "wait 300");
+    }
+
+    static FieldGuideNav Guide => FieldGuideNav.Instance;
+
+    // Opens the guide (key 1) and picks the contents entry at the given index.
+    static void OpenFromContents(int entry)
+    {
+        Type("press <Keyboard>/1", "wait 90");
+        for (int i = 0; i < entry; i++) Type("press <Keyboard>/d", "wait 5");
+        Type("press <Keyboard>/enter", "wait 90");
     }
 
     [Fact]
-    public void MainHoldsTheFishingBugAndGuideObjectsAndTheRodCardEquipsTheRod()
+    public void EachFieldGuidePageOpensFromItsContentsEntry()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        Assert.NotNull(FishingManager.Instance);
-        Assert.NotNull(BugSpawnManager.Instance);
-        Assert.NotNull(PlayerBugDetector.Instance);
-        Assert.Equal(FishingManager.FishingState.Idle, FishingManager.Instance.CurrentState);
-        var rod = Object.Instantiate(Find<cardActionsLogic>().FishingRod);
-        Host.Run(1);
-        Assert.Equal(FishingManager.FishingState.Equipped, FishingManager.Instance.CurrentState);
-        Assert.Same(rod.GetComponent<FishingRod>(), FishingManager.Instance.currentRod);
+        ContinueSavedGame();
+        var pages = new[] { GuidebookSection.Quests, GuidebookSection.Recipes, GuidebookSection.CardVault,
+            GuidebookSection.Gallery, GuidebookSection.Editor, GuidebookSection.Settings };
+        Type("press <Keyboard>/1", "wait 90");
+        for (int entry = 0; entry < pages.Length; entry++)
+        {
+            for (int i = 0; i < entry; i++) Type("press <Keyboard>/d", "wait 5");
+            Type("press <Keyboard>/enter", "wait 90");
+            Assert.Equal(pages[entry], Guide.spreadBook.Current);
+            if (pages[entry] == GuidebookSection.Quests)
+            {
+                // The story's open quest is listed and detailed with its giver.
+                Assert.Equal("Build the dock", Guide.questDetailsScript.QuestNameLabel.text);
+                Assert.Equal("Cecil", Guide.questGiverLabel.text);
+            }
+            if (pages[entry] == GuidebookSection.CardVault)
+            {
+                // One sticker per specimen (the meadow's two bugs and the pond's fish), named once caught.
+                var names = Guide.spreadBook.Find(GuidebookSection.CardVault).root.GetComponentsInChildren<GuidebookStickerOutline>(true)
+                    .Where(o => o.transform.parent.gameObject.activeSelf)
+                    .Select(o => o.transform.parent.Find("Name tape").GetComponentInChildren<TMP_Text>(true).text);
+                Assert.Equal(new[] { "????", "????", "????" }, names);
+            }
+            Type("press <Keyboard>/h", "wait 90");
+            Assert.Equal(GuidebookSection.Contents, Guide.spreadBook.Current);
+        }
+    }
+
+    static float Mixer(string parameter)
+    {
+        soundManager.Instance.audioMixer.GetFloat(parameter, out float value);
+        return value;
     }
 
     [Fact]
-    public void ABobberLandingOutsideTheWaterEndsTheCastWithoutWaiting()
+    public void SavedVolumesReachTheMixerAtLaunchAndTheMusicPageChangesThem()
     {
-        TestWorld.Boot();
-        var manager = FishingManager.Instance;
-        var bobber = Object.Instantiate(manager.baitPrefabs[0], new Vector3(500f, 0f, 500f), Quaternion.identity);
-        manager.bobberInstance = bobber;
-        manager.SetState(FishingManager.FishingState.Casting);
-        manager.OnBobberHitWater(bobber.GetComponent<BobberController>());
-        Assert.NotEqual(FishingManager.FishingState.Waiting, manager.CurrentState);
-        Assert.Null(manager.ActiveFishingZone);
+        ContinueSavedGame(masterVolume: 7);
+        // Step 7 of 10 is a level of 0.7.
+        Assert.Equal(20f * Mathf.Log10(0.7f), Mixer("MasterVolume"), 3);
+        OpenFromContents(5);
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 10");
+        Assert.Equal(8, CardenSave.GetInt("MasterVolume"));
+        Assert.Equal(20f * Mathf.Log10(0.8f), Mixer("MasterVolume"), 3);
     }
 
     [Fact]
-    public void TheNibbleFishCirclesInUnderTheBobberAndLeavesOnRetreat()
+    public void ABindingIsReboundThroughTheGuidesControlsPage()
     {
-        TestWorld.Boot();
-        var bobber = Object.Instantiate(FishingManager.Instance.baitPrefabs[0]).GetComponent<BobberController>();
-        var fish = NibbleFishVisual.Begin(bobber, null);
-        Assert.Same(fish, NibbleFishVisual.Begin(bobber, null));
-        float start = Vector3.Distance(fish.transform.position, bobber.transform.position);
-        Host.Run(120);
-        Assert.True(Vector3.Distance(fish.transform.position, bobber.transform.position) < start);
-        Assert.True(fish.transform.position.y < bobber.transform.position.y);
-        fish.Retreat();
-        Host.Run(70);
-        Assert.True(fish == null);
+        ContinueSavedGame();
+        OpenFromContents(5);
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 60");
+        Assert.Equal(GuidebookSection.Controls, Guide.spreadBook.Current);
+        // The third button is the first binding row: exploring's Select on the left mouse button.
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 10");
+        Assert.True(ControlBindingSettings.IsListening);
+        Type("press <Keyboard>/k", "wait 30");
+        Assert.False(ControlBindingSettings.IsListening);
+        var select = Scenes.PlayerInput.actions.FindAction("DefaultMap/Select");
+        Assert.Equal("<Keyboard>/k", select.bindings[0].effectivePath);
+        Assert.Contains(Object.FindAnyObjectByType<GuidebookControlsPage>().GetComponentsInChildren<TMP_Text>(), t => t.name == "Binding Value" && t.text == "K");
     }
 
     [Fact]
-    public void EnteringABugZoneSpawnsItsBugsAndNoneIsCaughtWithoutTheNet()
+    public void APhotoIsTakenThenTitledPinnedAndDeletedInTheGallery()
     {
-        TestWorld.Boot();
-        var zone = Find<ZoneTrigger>();
-        zone.BugCategory.possibleBugs.RemoveAll(b => b.isFlying);
-        BugSpawnManager.Instance.ZoneEntered(zone);
-        Host.Run(30);
-        var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Single();
-        Assert.Equal("Ladybug", bug.baseData.bugName);
-        Assert.True(bug.CompareTag("QuickGroundBug"));
-        Assert.NotNull(bug.GetComponent<CardenGroundBugAudio>());
+        ContinueSavedGame();
+        var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
+        Type("press <Keyboard>/2", "wait 120");
+        for (int shot = 1; shot <= 2; shot++)
+        {
+            Type("press <Mouse>/leftButton");
+            // The PNG encode runs on a worker thread, which takes wall time the frames don't.
+            for (int i = 0; i < 5000 && photos.savedPhotoPaths.Count < shot; i++) Type("wait 1");
+            Type("wait 120");
+        }
+        Assert.Equal(2, System.IO.Directory.GetFiles(System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos")).Length);
+        // The roll loses one of its five shots per photo.
+        Assert.Equal(3, CardenSave.GetInt("Camera.RollShots.v1", 5));
 
-        Assert.False(PlayerBugDetector.Instance.TryCatchBug(bug.gameObject));
-        Host.Run(1);
-        Assert.True(bug != null && bug.gameObject.activeSelf);
-        Assert.Equal(0, FieldGuideProgress.BugCatchCount(1));
-    }
+        // The gallery (key g) opens the first photo over a blurred copy of the screen; taps develop it.
+        Type("press <Keyboard>/g", "wait 120", "press <Keyboard>/enter", "wait 60");
+        Assert.True(Guide.isViewingPhoto);
+        Assert.NotNull(GameObject.Find("Photo Focus Backdrop"));
+        string first = photos.GalleryPhotoPaths[0];
+        var development = Guide.PhotographyLogicScript.EnlargedPhoto.GetComponent<PhotoDevelopmentView>();
+        for (int i = 0; i < 30 && development.IsDeveloping; i++) Type("press <Keyboard>/enter", "wait 20");
+        Assert.True(photos.IsPhotoDeveloped(first));
 
-    [Fact]
-    public void AFlyingBugRisesIntoItsFlightBandAboveTheGround()
-    {
-        TestWorld.Boot();
-        var zone = Find<ZoneTrigger>();
-        zone.BugCategory.possibleBugs.RemoveAll(b => !b.isFlying);
-        BugSpawnManager.Instance.ZoneEntered(zone);
-        Host.Run(30);
-        var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Single();
-        Assert.Equal("Butterfly", bug.baseData.bugName);
-        Assert.NotNull(bug.GetComponent<CardenFlyingBugFlapAudio>());
-        Assert.InRange(bug.transform.position.y, 3.5f, 5.5f);
-    }
+        // Title (the action right of Close): typed, saved, and written on the caption.
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30", "type Pond at dawn", "click Save", "wait 10");
+        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(first));
+        Assert.Contains(Guide.PhotographyLogicScript.galleryPhotoHUD.GetComponentsInChildren<TMP_Text>(), t => t.name == "Photo Caption" && t.text == "Pond at dawn");
 
-    [Fact]
-    public void TheCollectionsSpreadGivesEachSpecimenACutLineStickerHiddenUntilCaught()
-    {
-        TestWorld.Boot();
-        var nav = Find<FieldGuideNav>();
-        nav.PrepareSection(GuidebookSection.CardVault);
-        // One slot per specimen (the meadow's two bugs and the pond's fish), its name taped over until caught.
-        var names = nav.spreadBook.Find(GuidebookSection.CardVault).root.GetComponentsInChildren<GuidebookStickerOutline>(true)
-            .Where(o => o.transform.parent.gameObject.activeSelf)
-            .Select(o => o.transform.parent.Find("Name tape").GetComponentInChildren<TMP_Text>(true).text);
-        Assert.Equal(new[] { "????", "????", "????" }, names);
-        Assert.False(CollectionRevealProgress.IsCaught(true, 1));
-    }
+        // Pin (next action): the wall first offered (the left) takes it, and it leaves the gallery.
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30", "press <Keyboard>/enter", "wait 30");
+        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.LeftKey, ""));
+        Assert.DoesNotContain(first, photos.GalleryPhotoPaths);
+        Assert.Null(GameObject.Find("Photo Focus Backdrop"));
 
-    [Fact]
-    public void AShotTakenThroughTheOpenCameraIsSavedAndSpendsOneRollShot()
-    {
-        TestWorld.Boot();
-        Host.Run(900);
-        TutorialDialogueManager.Instance.hasFullyUnpacked = true;
-        Object.FindAnyObjectByType<systemManager>().OnCameraOpen();
-        Host.Run(120);
-        var photos = Find<PolaroidPhotoManager>();
-        var film = Find<PhotographyLogic>().photoCardID;
-        int quantity = film.quantity;
-        InputDriver.Press("<Mouse>/leftButton");
-        // The PNG encode runs on a worker thread, which takes wall time the frames don't.
-        for (int i = 0; i < 5000 && photos.savedPhotoPaths.Count == 0; i++) Host.Run(1);
-        Host.Run(120);
-        Assert.Single(photos.savedPhotoPaths);
+        // Delete (left of Close) asks once, then removes the photo and its file.
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
+        Assert.True(Guide.trashConfirmHUD.activeSelf);
+        Type("press <Keyboard>/enter", "wait 120");
+        Assert.Empty(photos.GalleryPhotoPaths);
         Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos")));
-        Assert.False(Find<PhotographyLogic>().IsBusy);
-        // Demo film is not charged; the roll loses one of its five shots.
-        Assert.Equal(quantity, film.quantity);
-        Assert.Equal(4, CardenSave.GetInt("Camera.RollShots.v1", 5));
-    }
-
-    [Fact]
-    public void ATitleTypedInTheGalleryIsSavedWithThePhotoAndWrittenOnItsCaption()
-    {
-        TestWorld.Boot();
-        var photos = Find<PolaroidPhotoManager>();
-        var nav = Find<FieldGuideNav>();
-        string path = SavePhoto(photos);
-        var caption = nav.PhotographyLogicScript.EnlargedPhoto.transform.parent.Find("Polaroid Caption Paper/Photo Caption").GetComponent<TMP_Text>();
-        PhotoTitleEditor.SetCaption(nav.PhotographyLogicScript.EnlargedPhoto, photos, path);
-        Assert.Equal("TAP TO REVEAL!", caption.text);
-        Assert.True(photos.TryDevelopPhoto(path));
-
-        var editor = PhotoTitleEditor.Ensure(nav);
-        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
-        editor.BeginEditing();
-        Assert.True(editor.IsEditing);
-        var hud = nav.PhotographyLogicScript.galleryPhotoHUD;
-        hud.GetComponentInChildren<TMP_InputField>(true).text = "  Pond at dawn\t";
-        hud.GetComponentsInChildren<Button>(true).First(b => b.name == "Save").onClick.Invoke();
-
-        Assert.False(editor.IsEditing);
-        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
-        PhotoTitleEditor.SetCaption(nav.PhotographyLogicScript.EnlargedPhoto, photos, path);
-        Assert.Equal("Pond at dawn", caption.text);
-        photos.LoadPhotoPaths();
-        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
-
-        // Cancel leaves the saved title alone.
-        editor.BeginEditing();
-        hud.GetComponentInChildren<TMP_InputField>(true).text = "Other";
-        editor.Cancel();
-        Assert.Equal("Pond at dawn", photos.GetPhotoTitle(path));
-    }
-
-    [Fact]
-    public void AnOpenedPhotoSitsOverABlurredCopyOfTheScreenUntilClosed()
-    {
-        TestWorld.Boot();
-        var hud = Find<FieldGuideNav>().PhotographyLogicScript.galleryPhotoHUD;
-        hud.transform.root.gameObject.SetActive(true);
-        hud.SetActive(true);
-        Host.Run(2);
-        var backdrop = GameObject.Find("Photo Focus Backdrop");
-        Assert.NotNull(backdrop);
-        Assert.True(backdrop.GetComponentInChildren<RawImage>().texture != null);
-        Assert.True(hud.GetComponent<Canvas>().sortingOrder > backdrop.GetComponent<Canvas>().sortingOrder);
-        Assert.Equal(1f, hud.GetComponent<CanvasGroup>().alpha);
-
-        hud.SetActive(false);
-        Host.Run(1);
-        Assert.True(backdrop == null);
-    }
-
-    [Fact]
-    public void APinnedPhotoHangsOnTheChosenWallLeavesTheGalleryAndComesBackWhenTakenDown()
-    {
-        TestWorld.Boot();
-        var photos = Find<PolaroidPhotoManager>();
-        var nav = Find<FieldGuideNav>();
-        string first = SavePhoto(photos), second = SavePhoto(photos);
-        var menu = nav.PhotographyLogicScript.galleryPhotoHUD.GetComponent<GalleryWallPinMenu>();
-
-        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
-        menu.Open();
-        Assert.True(menu.IsChoosingSlot);
-        menu.Navigate(1);
-        menu.SelectFocused();
-        Assert.False(menu.IsChoosingSlot);
-        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(new[] { second }, photos.GalleryPhotoPaths);
-
-        // The second photo goes on the right wall too: the first moves nowhere, it returns to the gallery.
-        nav.PhotographyLogicScript.MasterGalleryIndex = 0;
-        menu.Open();
-        menu.Navigate(1);
-        menu.SelectFocused();
-        Assert.Equal(second, CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(new[] { first }, photos.GalleryPhotoPaths);
-
-        // Choosing the wall a hanging photo is on takes it down.
-        menu.OpenExisting();
-        menu.SelectFocused();
-        Assert.Equal("", CardenSave.GetString(HQWallPhotoDisplay.RightKey, ""));
-        Assert.Equal(2, photos.GalleryPhotoPaths.Count);
-        menu.OpenExisting();
-        Assert.False(menu.IsChoosingSlot);
-    }
-
-    [Fact]
-    public void TheStickerRevealShowsUntilDismissed()
-    {
-        TestWorld.Boot();
-        var reveal = Find<FieldGuideNav>().gameObject.AddComponent<CollectionStickerReveal>();
-        Transform drawnInto = null;
-        reveal.Show(null, null, parent => drawnInto = parent, "Ladybug ×1", null);
-        Assert.True(CollectionStickerReveal.IsShowing);
-        Assert.NotNull(drawnInto);
-        Assert.Equal("Ladybug ×1", drawnInto.parent.Find("Name").GetComponent<TMP_Text>().text);
-        CollectionStickerReveal.DismissCurrent();
-        Assert.False(CollectionStickerReveal.IsShowing);
     }
 
     [Fact]

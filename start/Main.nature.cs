@@ -129,7 +129,7 @@ namespace GameStart
             var settings = spreadBook.spreads[(int)GuidebookSection.Settings].left;
             nav.SettingsMainSelectPanel = NatureUi("Settings Menu", settings);
             nav.SettingsMenu = new List<GameObject>();
-            foreach (var entry in new[] { "Music", "Controls", "Language", "Quit", "Home" }) nav.SettingsMenu.Add(NatureUi(entry, nav.SettingsMainSelectPanel.transform));
+            foreach (var entry in new[] { "Music", "Controller", "Language", "Quit", "Home" }) nav.SettingsMenu.Add(NatureMenuEntry(entry, nav.SettingsMainSelectPanel.transform));
             nav.SettingsMusicPanel = NatureUi("Music Panel", music);
             nav.SettingsMusicPanel.AddComponent<Canvas>();
             spreadBook.controlsHost = NatureUi("Controls Host", book.transform).transform;
@@ -149,12 +149,7 @@ namespace GameStart
             foreach (var slider in new[] { nav.MasterMusicSlider, nav.BackgroundMusicSlider, nav.SFXMusicSlider }) slider.maxValue = 20f;
             // The contents list: each entry is a label with its highlight below it (entry 4 opens the editor).
             nav.MainMenu = new List<GameObject>();
-            foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Editor", "Settings" })
-            {
-                var choice = NatureUi(entry, spreadBook.spreads[0].left);
-                choice.AddComponent<TextMeshProUGUI>().text = entry.ToUpperInvariant();
-                nav.MainMenu.Add(NatureUi("Highlight", choice.transform));
-            }
+            foreach (var entry in new[] { "Quests", "Recipes", "Collections", "Gallery", "Editor", "Settings" }) nav.MainMenu.Add(NatureMenuEntry(entry, spreadBook.spreads[0].left));
             // The quest page lists the rows of story's quest log and details the selected one.
             var questPage = spreadBook.spreads[(int)GuidebookSection.Quests];
             var questLog = Object.FindAnyObjectByType<UI_QuestLog>(FindObjectsInactive.Include);
@@ -280,6 +275,14 @@ namespace GameStart
             if (parent != null) go.transform.SetParent(parent, false);
             ((RectTransform)go.transform).sizeDelta = new Vector2(300f, 300f);
             return go;
+        }
+
+        // A menu entry: its label, and below it the highlight that the guide switches on when chosen.
+        static GameObject NatureMenuEntry(string label, Transform parent)
+        {
+            var choice = NatureUi(label, parent);
+            choice.AddComponent<TextMeshProUGUI>().text = label.ToUpperInvariant();
+            return NatureUi("Highlight", choice.transform);
         }
 
         static void NatureCaption(Transform card)

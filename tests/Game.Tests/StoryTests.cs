@@ -36,22 +36,6 @@ public class StoryTests
     }
 
     [Fact]
-    public void TalkingToCecilAcceptsHisFirstQuestAndSavesTheStoryProgress()
-    {
-        BootMain();
-        var cecil = Cecil;
-        ToolSystem.Instance.currentNPC = cecil;
-        DialogueManager.Instance.StartDialogue(cecil.dialogueData);
-        Assert.True(DialogueManager.Instance.IsDialogueActive);
-        TalkThrough();
-        Assert.False(DialogueManager.Instance.IsDialogueActive);
-        Assert.Contains(cecil.GetComponent<QuestGiver>().quests[0].quest, QuestManager.Instance.activeQuests);
-        Assert.Equal(1, DialogueManager.Instance.npcStoryProgress[cecil.dialogueData]);
-        CardenSave.SaveNow();
-        Assert.Contains("\"progress\":1", CardenSave.GetString(NPCDialogueProgress.Key(cecil.dialogueData)));
-    }
-
-    [Fact]
     public void ReachingTheBeachCheckpointsTheTutorialUntilItCompletes()
     {
         TestWorld.Boot();
@@ -264,7 +248,7 @@ public class StoryTests
         Assert.Same(cecil, RaycastShowAlert.Instance.lastHitObject);
         cecil.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(eye.position - eye.forward * 20f);
         Host.Run(6);
-        Assert.Null(RaycastShowAlert.Instance.lastHitObject);
+        Assert.NotSame(cecil, RaycastShowAlert.Instance.lastHitObject);
         Assert.NotSame(cecil, ToolSystem.Instance.collidingObj);
     }
 

@@ -13,7 +13,7 @@ namespace GameStart
 {
     public static partial class Scenes
     {
-        static readonly Vector3 HQCenter = new Vector3(40f, 0f, 0f);
+        static readonly Vector3 HQCenter = new Vector3(-60f, 0f, -60f);
 
         static partial void BuildHome()
         {

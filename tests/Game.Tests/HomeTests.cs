@@ -45,6 +45,28 @@ public class HomeTests
     static string Standing(float x, float z) =>
         $"{{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{{\"x\":{x},\"y\":1.05,\"z\":{z}}}}}";
 
+    // HQ at stage 3 with the editor handed over, the player in its room facing the back wall.
+    static void InHQ3()
+    {
+        CardenSave.SetInt("Upgrades.HQ.Level", 2);
+        CardenSave.SetInt(WorldEditorProgression.HomePlotKey, 1);
+        CardenSave.SetInt(WorldEditorProgression.EditorKey, 1);
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-60f, -60f));
+    }
+
+    // A photo the camera saved and the gallery developed, as their files hold it.
+    static string DevelopedPhoto()
+    {
+        string folder = System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos");
+        System.IO.Directory.CreateDirectory(folder);
+        string photo = System.IO.Path.Combine(folder, "photo_1.png");
+        System.IO.File.WriteAllBytes(photo, new Texture2D(4, 3).EncodeToPNG());
+        var paths = new System.Collections.Generic.List<string> { photo };
+        System.IO.File.WriteAllText(System.IO.Path.Combine(CardenSave.PersistentDataPath, "photoPaths.json"),
+            JsonUtility.ToJson(new PolaroidPhotoManager.StringListWrapper { version = 3, list = paths, developed = paths }));
+        return photo;
+    }
+
     // Typed presses, a key name or a full control path each.
     static void Keys(string keys)
     {
@@ -214,7 +236,7 @@ public class HomeTests
         var room = Zone(editor, "HQInterior");
         var view = room.interiorView;
         Renderer back = view.walls[0], left = view.walls[1], right = view.walls[2], roof = view.ceiling[0];
-        var cabinet = Block("Cabinet", new Vector3(40f, 1f, 3.5f), new Vector3(1.5f, 2f, 1f));
+        var cabinet = Block("Cabinet", new Vector3(-60f, 1f, -56.5f), new Vector3(1.5f, 2f, 1f));
         cabinet.gameObject.AddComponent<PlacedObject>().isPlaced = true;
         room.placedObjects.Add(cabinet.gameObject);
 
@@ -226,9 +248,9 @@ public class HomeTests
         Assert.False(back.forceRenderingOff);
         Assert.True(left.forceRenderingOff && right.forceRenderingOff && roof.forceRenderingOff);
         Assert.True(cabinet.forceRenderingOff);
-        var shelf = Block("Shelf", new Vector3(40f, 1.5f, 4.9f), new Vector3(1f, .3f, .2f)).gameObject;
+        var shelf = Block("Shelf", new Vector3(-60f, 1.5f, -55.1f), new Vector3(1f, .3f, .2f)).gameObject;
         Assert.True(view.BlocksWallPlacement(shelf, false));
-        shelf.transform.position = new Vector3(43.5f, 1.5f, 4.9f);
+        shelf.transform.position = new Vector3(-56.5f, 1.5f, -55.1f);
         Assert.False(view.BlocksWallPlacement(shelf, false));
 
         view.CycleWall(1);
@@ -260,7 +282,7 @@ public class HomeTests
             CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
             CardenSave.SetInt("CountDollar", 200);
             CardenSave.SetString(InventoryProgress.SaveKey, Inventory((2, 12), (12, 12)));
-            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(40f, -10.5f));
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-60f, -70.5f));
         });
         var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>();
         var bed = terminal.level3.transform.Find("Bed").gameObject;
@@ -288,27 +310,44 @@ public class HomeTests
     }
 
     [Fact]
-    public void AGalleryPrintPinsOnTheHQ3WallAndUnpinningIsUndoable()
+    public void APhotoPinnedFromTheGalleryShowsOnTheHQ3WallAtOnce()
     {
-        var editor = Boot();
-        var photos = HQWallPhotoDisplay.Instance;
-        string path = System.IO.Path.Combine(Application.persistentDataPath, "print.png");
-        System.IO.File.WriteAllBytes(path, new Texture2D(2, 2).EncodeToPNG());
-        photos.gallery.savedPhotoPaths.Add(path);
-        Assert.True(photos.gallery.TryDevelopPhoto(path));
-        // Before HQ3 there is no wall to pin on.
-        Assert.False(photos.TryPinPhoto(0, path));
+        string photo = null;
+        Continue(() => { InHQ3(); photo = DevelopedPhoto(); });
+        // The guide's gallery, the photo opened, its PLACE IN FRAME action, then the left wall.
+        Keys("1 d d d enter enter d d enter enter");
+        Assert.Equal(photo, CardenSave.GetString(HQWallPhotoDisplay.LeftKey));
+        Assert.True(HQWallPhotoDisplay.Instance.photographs[0].enabled);
+        Assert.NotNull(HQWallPhotoDisplay.Instance.photographs[0].sprite);
+    }
 
-        WorldEditorProgression.UnlockHomePlot();
-        CardenSave.SetInt("Upgrades.HQ.Level", 2);
-        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
-        Assert.True(editor.TryEnterAreaFromFieldGuide(Zone(editor, "HQInterior"), out _));
-        Assert.True(photos.TryPinPhoto(0, path));
-        Assert.Equal(path, CardenSave.GetString(HQWallPhotoDisplay.LeftKey));
-        Assert.True(photos.TryUnpinPhoto(0));
-        Assert.False(CardenSave.HasKey(HQWallPhotoDisplay.LeftKey));
-        Assert.True(editor.UndoEditorAction());
-        Assert.Equal(path, CardenSave.GetString(HQWallPhotoDisplay.LeftKey));
+    [Fact]
+    public void APhotoChosenForAPlacedFrameStaysInItAfterARestart()
+    {
+        string photo = null;
+        Continue(() =>
+        {
+            InHQ3();
+            photo = DevelopedPhoto();
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((171, 1)));
+        });
+        // The guide's Editor entry opens HQ3; the catalogue's frame goes on the back wall.
+        Keys("1 d d d d enter"); Host.Run(180);
+        Keys("tab"); Host.Run(60);
+        Keys("enter"); Host.Run(60);
+        Keys("enter");
+        var frame = Assert.Single(Zone(HomeEditorManager.Instance, "HQInterior").placedObjects);
+        // Its photo action opens the gallery, where the opened photo's PLACE IN FRAME fills it.
+        Keys("p"); Host.Run(120);
+        Keys("enter d d enter");
+        Assert.Equal(photo, frame.GetComponent<PlacedObject>().photoPath);
+        Host.Run(120);
+
+        SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
+        Program.Command("click Continue"); Host.Run(300);
+        frame = Assert.Single(Zone(HomeEditorManager.Instance, "HQInterior").placedObjects);
+        Assert.Equal(photo, frame.GetComponent<PlacedObject>().photoPath);
+        Assert.Contains(frame.GetComponentsInChildren<MeshFilter>(), f => f.name == "Framed photograph");
     }
 
     [Fact]

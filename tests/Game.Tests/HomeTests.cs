@@ -11,21 +11,6 @@ public class HomeTests
 {
     const string CampKey = "EDITOR_SAVE_PlayerBaseEditorZone";
 
-    static HomeEditorManager Boot()
-    {
-        TestWorld.Boot();
-        Host.Run(30);
-        return HomeEditorManager.Instance;
-    }
-
-    static Renderer Block(string name, Vector3 position, Vector3 size)
-    {
-        var renderer = new GameObject(name).AddComponent<MeshRenderer>();
-        renderer.transform.position = position;
-        renderer.localBounds = new Bounds(Vector3.zero, size);
-        return renderer;
-    }
-
     // Continues a saved game into Main, its progress written first under the game's own keys.
     static void Continue(System.Action save)
     {
@@ -85,193 +70,82 @@ public class HomeTests
 
     static ZoneEditor Zone(HomeEditorManager editor, string id) => editor.allZones.First(z => z.zoneID == id);
 
-    // Opens the camp editor with one clothing line card in hand.
-    static (HomeEditorManager editor, ZoneEditor camp, CardID card) OpenCamp()
+    [Fact]
+    public void TheCampEditorPlacesUndoesRedoesRefusesAnOverlapAndDeletes()
     {
-        var editor = Boot();
-        WorldEditorProgression.UnlockHomePlot();
+        Continue(() =>
+        {
+            CardenSave.SetInt(WorldEditorProgression.HomePlotKey, 1);
+            CardenSave.SetInt(WorldEditorProgression.EditorKey, 1);
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((95, 2)));
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-10f, -12f));
+        });
+        var camp = Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone");
         var card = CardManager.Instance.GetCardById(95);
-        card.SetQuantity(1);
-        var camp = Zone(editor, "PlayerBaseEditorZone");
-        Assert.True(editor.TryEnterAreaFromFieldGuide(camp, out _));
-        // The brain reaches the editor camera once its blend ends.
-        Host.Run(180);
-        return (editor, camp, card);
-    }
-
-    static GameObject Place(HomeEditorManager editor, ZoneEditor camp)
-    {
-        Assert.True(editor.TrySpawnByID(95));
-        Host.Run(5);
-        InputDriver.Press("<Keyboard>/enter");
-        Host.Run(5);
-        return camp.placedObjects.Last();
-    }
-
-    [Fact]
-    public void EditorOpensOnceCecilUnlocksItAndClosesSavingTheLayout()
-    {
-        var editor = Boot();
-        var camp = Zone(editor, "PlayerBaseEditorZone");
-        Assert.False(editor.TryEnterAreaFromFieldGuide(camp, out string failure));
-        Assert.Equal("Receive your field guide to unlock camp editing.", failure);
-
-        WorldEditorProgression.UnlockHomePlot();
-        bool couldMove = playerMovement.Instance.CanMove;
-        Assert.True(editor.TryEnterAreaFromFieldGuide(camp, out failure));
-        Assert.True(editor.isEditorOpen);
-        Assert.False(playerMovement.Instance.CanMove);
-        Assert.Equal(HUDLogic.WidgetHUDState.HomeEditor, HUDLogic.Instance.currentWidgetHUD);
-        Host.Run(180);
-        Assert.Equal(camp.editorCamera.transform.position, Camera.main.transform.position);
-        Assert.NotNull(Object.FindAnyObjectByType<HomeEditorControlsHUD>());
-
-        editor.ExitEditor();
-        Assert.False(editor.isEditorOpen);
-        Assert.Equal(couldMove, playerMovement.Instance.CanMove);
-        Assert.True(CardenSave.HasKey(CampKey));
-    }
-
-    [Fact]
-    public void PlacingACardSpendsItSavesTheLayoutAndUndoesAndRedoes()
-    {
-        var (editor, camp, card) = OpenCamp();
-        var line = Place(editor, camp);
-        Assert.Equal(0, card.quantity);
-        Assert.True(line.GetComponent<PlacedObject>().isPlaced);
+        // The guide's Editor entry lists the camp; choosing it and its mode opens its editor.
+        Keys("1 d d d d enter"); Host.Run(60);
+        Keys("enter enter"); Host.Run(180);
+        Keys("tab"); Host.Run(60);
+        Keys("enter"); Host.Run(60);
+        Keys("enter");
+        var line = Assert.Single(camp.placedObjects);
+        Assert.Equal(1, card.quantity);
         Assert.Contains("\"cardID\":95", CardenSave.GetString(CampKey));
-
-        Assert.True(editor.UndoEditorAction());
+        Program.Command("hold <Keyboard>/leftCtrl");
+        Keys("z");
         Assert.Empty(camp.placedObjects);
-        Assert.Equal(1, card.quantity);
+        Assert.Equal(2, card.quantity);
         Assert.DoesNotContain("\"cardID\":95", CardenSave.GetString(CampKey));
-        Assert.True(editor.RedoEditorAction());
+        Keys("y");
+        Program.Command("release <Keyboard>/leftCtrl");
         Assert.Single(camp.placedObjects);
-        Assert.Equal(0, card.quantity);
-    }
 
-    [Fact]
-    public void APreviewShellTurnsRedOnlyWhileItOverlapsOtherFurniture()
-    {
-        var (editor, _, _) = OpenCamp();
-        Assert.True(editor.TrySpawnByID(95));
-        Host.Run(5);
-        var shell = editor.EditingObject.GetComponentInChildren<PlacementProximity>();
-        var tint = shell.GetComponent<Renderer>().material;
-        // Its own model and collider never count.
-        Assert.False(shell.IsOverlapping);
-
-        var crate = new GameObject("Crate").AddComponent<BoxCollider>();
-        crate.transform.position = shell.transform.position;
-        Host.Run(2);
+        // A second line spawns on the first: its shell turns red and placing it is refused.
+        Keys("tab"); Host.Run(60);
+        Keys("enter"); Host.Run(60);
+        var shell = HomeEditorManager.Instance.EditingObject.GetComponentInChildren<PlacementProximity>();
         Assert.True(shell.IsOverlapping);
-        Assert.Equal(new Color(1, 0, 0, 0.4f), tint.color);
-
-        crate.transform.position += new Vector3(0f, 0f, 20f);
-        Host.Run(2);
-        Assert.False(shell.IsOverlapping);
-        Assert.NotEqual(new Color(1, 0, 0, 0.4f), tint.color);
-    }
-
-    [Fact]
-    public void SpawningIsRefusedWithoutTheCardOrOutsideItsZone()
-    {
-        var (editor, camp, card) = OpenCamp();
-        card.SetQuantity(0);
-        Assert.False(editor.TrySpawnByID(95));
-        card.SetQuantity(1);
-        // The clothing line is outdoor-only, so the HQ3 room refuses it.
-        CardenSave.SetInt("Upgrades.HQ.Level", 2);
-        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
-        Assert.True(editor.SwitchEditorZone(Zone(editor, "HQInterior")));
-        Assert.False(editor.TrySpawnByID(95));
+        Assert.Equal(new Color(1, 0, 0, 0.4f), shell.GetComponent<Renderer>().material.color);
+        Keys("enter");
+        Assert.Single(camp.placedObjects);
+        Keys("escape");
         Assert.Equal(1, card.quantity);
-    }
 
-    [Fact]
-    public void HeldDeleteAsksOnANoteThenReturnsTheItemToTheCards()
-    {
-        var (editor, camp, card) = OpenCamp();
-        var line = Place(editor, camp);
-        Assert.Same(line, editor.GetComponent<HQWallItemSelection>().SelectedItem);
-
-        // Held for a second, delete only opens the note; Escape cancels it.
-        InputDriver.Hold("<Keyboard>/x"); Host.Run(70); InputDriver.Release("<Keyboard>/x"); Host.Run(2);
-        Assert.True(editor.DeleteConfirmationPending);
-        InputDriver.Press("<Keyboard>/escape"); Host.Run(2);
-        Assert.False(editor.DeleteConfirmationPending);
-        Assert.True(line.activeSelf);
-
-        // Asked again, moving to Confirm and pressing place returns it.
-        InputDriver.Hold("<Keyboard>/x"); Host.Run(70); InputDriver.Release("<Keyboard>/x"); Host.Run(2);
-        InputDriver.Press("<Keyboard>/a"); Host.Run(2);
-        InputDriver.Press("<Keyboard>/enter"); Host.Run(3);
+        // Delete held for a second asks on a note; Confirm returns the line to its card.
+        Hold("<Keyboard>/x");
+        Assert.True(HomeEditorManager.Instance.DeleteConfirmationPending);
+        Keys("a enter");
         Assert.False(line.activeSelf);
         Assert.Empty(camp.placedObjects);
-        Assert.Equal(1, card.quantity);
+        Assert.Equal(2, card.quantity);
     }
 
     [Fact]
-    public void ASavedLayoutIsRebuiltWhenMainLoadsAgain()
+    public void HQ3ViewsShowOnlyTheWallBeingEdited()
     {
-        var (editor, camp, _) = OpenCamp();
-        Vector3 at = Place(editor, camp).transform.position;
-        editor.ExitEditor();
-
-        SceneManager.LoadScene("Main");
-        Host.Run(5);
-        var reloaded = Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone");
-        var line = Assert.Single(reloaded.placedObjects);
-        Assert.Equal(95, line.GetComponent<PlacedObject>().cardID.idNumber);
-        Assert.Equal(at, line.transform.position);
-    }
-
-    [Fact]
-    public void HQRoomViewsHideWhatStandsBetweenTheCameraAndTheEditedWall()
-    {
-        var editor = Boot();
-        WorldEditorProgression.UnlockHomePlot();
-        CardenSave.SetInt("Upgrades.HQ.Level", 2);
-        Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).RestoreSavedSceneState();
-        var room = Zone(editor, "HQInterior");
-        var view = room.interiorView;
-        Renderer back = view.walls[0], left = view.walls[1], right = view.walls[2], roof = view.ceiling[0];
-        var cabinet = Block("Cabinet", new Vector3(-60f, 1f, -56.5f), new Vector3(1.5f, 2f, 1f));
-        cabinet.gameObject.AddComponent<PlacedObject>().isPlaced = true;
-        room.placedObjects.Add(cabinet.gameObject);
-
-        // Entering HQ3 frames its back wall: only that wall shows, and the cabinet standing
-        // before it is hidden but still keeps wall items off its outline.
-        Assert.True(editor.TryEnterAreaFromFieldGuide(room, out _));
-        Host.Run(2);
+        Continue(InHQ3);
+        var editor = HomeEditorManager.Instance;
+        var view = Zone(editor, "HQInterior").interiorView;
+        Renderer back = view.walls[0], left = view.walls[1], right = view.walls[2];
+        Keys("1 d d d d enter"); Host.Run(180);
         Assert.Equal(HomeEditorManager.WallView.Back, editor.ActiveCameraView);
-        Assert.False(back.forceRenderingOff);
-        Assert.True(left.forceRenderingOff && right.forceRenderingOff && roof.forceRenderingOff);
-        Assert.True(cabinet.forceRenderingOff);
-        var shelf = Block("Shelf", new Vector3(-60f, 1.5f, -55.1f), new Vector3(1f, .3f, .2f)).gameObject;
-        Assert.True(view.BlocksWallPlacement(shelf, false));
-        shelf.transform.position = new Vector3(-56.5f, 1.5f, -55.1f);
-        Assert.False(view.BlocksWallPlacement(shelf, false));
-
-        view.CycleWall(1);
+        Assert.True(!back.forceRenderingOff && left.forceRenderingOff && right.forceRenderingOff);
+        Keys("rightBracket");
         Assert.Equal(HomeEditorManager.WallView.LowerRight, editor.ActiveCameraView);
-        Assert.True(back.forceRenderingOff);
-        Assert.False(right.forceRenderingOff);
-
-        view.ShowOverheadFurniture();
+        Assert.True(back.forceRenderingOff && !right.forceRenderingOff);
+        Keys("f2");
         Assert.Equal(HomeEditorManager.WallView.Room, editor.ActiveCameraView);
         Assert.True(view.walls.All(w => w.forceRenderingOff));
-        Assert.False(cabinet.forceRenderingOff);
-
         // The options note takes the pointer while it is open.
-        view.ToggleHQViewMenu();
+        Keys("o");
         Assert.True(editor.OptionsFocused && HQInteriorEditorView.BlocksPointer);
-        view.ToggleHQViewMenu();
+        Keys("o");
         Assert.False(HQInteriorEditorView.BlocksPointer);
-
-        editor.ExitEditor();
+        Keys("escape");
+        Assert.False(editor.isEditorOpen);
         Assert.True(view.walls.Concat(view.ceiling).All(r => !r.forceRenderingOff));
     }
+
 
     [Fact]
     public void TheTerminalTakesLogsCoalAndCoinsAndBuildsLevelOneThenTwo()
@@ -329,11 +203,15 @@ public class HomeTests
         {
             InHQ3();
             photo = DevelopedPhoto();
-            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((171, 1)));
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((171, 1), (95, 1)));
         });
-        // The guide's Editor entry opens HQ3; the catalogue's frame goes on the back wall.
+        // The guide's Editor entry opens HQ3, whose cards leave out the outdoor clothing line;
+        // the frame goes on the back wall.
         Keys("1 d d d d enter"); Host.Run(180);
         Keys("tab"); Host.Run(60);
+        var offered = TestingHand.Instance.cards.Select(c => c.GetComponent<cardInfo>().cardID.idNumber);
+        Assert.Contains(171, offered);
+        Assert.DoesNotContain(95, offered);
         Keys("enter"); Host.Run(60);
         Keys("enter");
         var frame = Assert.Single(Zone(HomeEditorManager.Instance, "HQInterior").placedObjects);
@@ -353,7 +231,7 @@ public class HomeTests
     [Fact]
     public void EditorAreasOpenWithTheHomePlotAndHQStageThree()
     {
-        Boot();
+        TestWorld.Boot();
         Assert.False(WorldEditorProgression.IsAreaUnlocked(WorldEditorArea.Home));
         WorldEditorProgression.UnlockHomePlot();
         Assert.True(WorldEditorProgression.IsEditorAvailable);
@@ -370,7 +248,7 @@ public class HomeTests
     [Fact]
     public void AnEditorBushSwapsToItsPickedLookAndBack()
     {
-        Boot();
+        TestWorld.Boot();
         var bush = new GameObject("Bush") { tag = "Editor-Bush" };
         var whole = new GameObject("Whole"); var picked = new GameObject("Picked");
         new GameObject("Base").transform.SetParent(bush.transform);

@@ -32,6 +32,15 @@ namespace GameStart
                     if (CardOf(id) != null) catalog.items.Add(new BoatShopCatalog.Item { card = CardOf(id), displayPrefab = stockDisplay, coins = coins, quantity = 1 });
                 return catalog;
             });
+            // The produce barrels that replace the flower ladder (the mystery packs and the apples).
+            Assets.Register(BoatDailyMerchantRoutine.ProduceCatalogPath, () =>
+            {
+                var catalog = ScriptableObject.CreateInstance<BoatShopCatalog>();
+                if (CardOf(16) != null) catalog.items.Add(new BoatShopCatalog.Item { card = CardOf(16), displayPrefab = stockDisplay, coins = 2, quantity = 1 });
+                return catalog;
+            });
+            Assets.Register("Story/BoatProduceBarrel", () => Host.Prefab("Produce Barrel", go =>
+                BoatBox("Body_Barrel", go.transform, Vector3.zero, new Vector3(1f, 1f, .5f))));
             Assets.Register("UI/BoatPurchasePackAssets", () =>
             {
                 var assets = ScriptableObject.CreateInstance<BoatPurchasePackAssets>();
@@ -93,6 +102,10 @@ namespace GameStart
                 spot.SetParent(table, false);
                 spot.localPosition = new Vector3((i - 1) * .4f, .05f, 0f);
             }
+            var ladder = new GameObject("Flower Ladder").transform;
+            ladder.SetParent(docked.transform, false);
+            ladder.localPosition = new Vector3(0f, 1.4f, 3.8f);
+            BoatBox("Body_Ladder", ladder, Vector3.zero, new Vector3(2.6f, .8f, .8f));
             docked.SetActive(false);
             var boards = new GameObject("Walk on Boards");
             boards.transform.SetParent(boat.transform, false);
@@ -131,8 +144,15 @@ namespace GameStart
 
             // The dock: its three stages (broken, under construction, built with the boat's berth),
             // the terminal with its sliders and cinematic cameras, and the manager that starts it.
-            var dockRoot = new GameObject("Dock Terminal");
+            var dockRoot = new GameObject("Dock Terminal") { tag = "DockUpgradeTerminal" };
             dockRoot.transform.position = new Vector3(30f, 0f, 0f);
+            // Its first child is the outline that aiming shows; the storage chest opens on use.
+            new GameObject("Outline").transform.SetParent(dockRoot.transform, false);
+            var chestLayer = new GameObject("AnimLayer").transform;
+            chestLayer.SetParent(dockRoot.transform, false);
+            var chest = BoatBox("StorageChest", chestLayer, new Vector3(0f, .5f, 0f), new Vector3(1.2f, 1f, .8f));
+            var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
+            if (tools != null) tools.DockTerminal = chest.AddComponent<Animator>();
             var terminal = dockRoot.AddComponent<DockUpgradeTerminal>();
             terminal.upgradeData = ScriptableObject.CreateInstance<DockUpgradeData>();
             terminal.basic = new GameObject("Basic Dock"); terminal.basic.transform.SetParent(dockRoot.transform, false);

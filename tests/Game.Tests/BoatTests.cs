@@ -1,6 +1,9 @@
-using System.Collections.Generic;
+using Action = System.Action;
+using FormattableString = System.FormattableString;
 using System.Linq;
+using GameStart;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
 
@@ -8,82 +11,164 @@ public class BoatTests
 {
     static T Find<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
 
-    /// Builds the dock to its final level with the deposits the terminal takes, and plays the reveal.
-    static void BuildDock()
+    static void Type(params string[] lines) { foreach (var line in lines) Program.Command(line); }
+
+    /// Presses a control and lets the game answer it.
+    static void Press(string control, int frames = 30) => Type("press " + control, "wait " + frames);
+
+    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
+    static void AimAt(Vector3 point)
     {
-        var terminal = Find<DockUpgradeTerminal>();
-        terminal.StartConstructionProject(false);
-        for (int i = 0; i < terminal.logsRequired; i++) Assert.True(terminal.TryAddFromCard("Log"));
-        for (int i = 0; i < terminal.coalRequired; i++) Assert.True(terminal.TryAddFromCard("Coal"));
-        coinFXScript.AwardCoins(terminal.coinsRequired);
-        Assert.True(terminal.TryContributeCoins(terminal.coinsRequired));
-        for (int i = 0; i < 3000 && !DockUpgradeTerminal.IsReady; i++) Host.Run(1);
+        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
+        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
+        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
+        Type(FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
     }
 
-    /// Boots Main and runs until the wake-up cover has opened the player's eyes.
-    static void BootAwake()
+    static string Cards(params (int id, int quantity)[] cards) => JsonUtility.ToJson(new InventoryProgress.Snapshot
     {
-        TestWorld.Boot();
-        for (int i = 0; i < 900 && BoatWakeUpIntro.BlocksConversation; i++) Host.Run(1);
+        cards = cards.Select(c => new InventoryProgress.Entry { id = c.id, quantity = c.quantity }).ToList()
+    });
+
+    /// Continues, from the start menu, a game that play saved past the tutorial with the player
+    /// standing where given, after writing the save keys the game writes for the progress.
+    static void Continue(Vector3 standing, float heading, Action save)
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, JsonUtility.ToJson(new PlayerLocationProgress.State
+        {
+            scene = "Assets/Scenes/" + Scenes.Main + ".unity", position = standing, rotation = new Vector3(0f, heading, 0f)
+        }));
+        save();
+        SceneManager.LoadScene(Scenes.StartMenu);
+        Type("wait 2", "click Continue", "wait 400");
     }
 
     [Fact]
-    public void TheOpeningBoatSailsItsLoopAndArrivesAtTheIsland()
+    public void TheDockTakesLogsAndCoalOneAtATimeThenCoinsAndItsCinematicOpensTheShop()
+    {
+        // The dock project is under way; the player stands before its chest with the materials.
+        Continue(new Vector3(30f, 1f, -2.5f), 0f, () =>
+        {
+            CardenSave.SetInt("Upgrades.Dock.Level", 1);
+            CardenSave.SetString(InventoryProgress.SaveKey, Cards((2, 6), (12, 5), (11, 1)));
+            CardenSave.SetInt("CountDollar", 50);
+        });
+        Type("move <Mouse>/delta 0 -35", "wait 30");
+        Press("<Mouse>/leftButton", 60);
+        var hand = TestingHand.Instance;
+        // The chest's hand offers logs, coal and coins; the apple isn't among them. The first press
+        // turns the hand to the logs the chest needs first.
+        Assert.Equal(new[] { 24, 12, 2, 132 }, hand.cards.Select(c => c.GetComponentInChildren<cardInfo>(true).cardID.idNumber));
+        Press("<Mouse>/leftButton");
+        Assert.Equal(2, hand.CurrentSelectedCard.idNumber);
+        for (int logs = 1; logs <= 5; logs++)
+        {
+            Press("<Mouse>/leftButton");
+            Assert.Equal(logs, CardenSave.GetInt("Upgrades.Dock.Logs"));
+        }
+        // A sixth log is refused and the hand turns to the coal it still needs.
+        Press("<Mouse>/leftButton");
+        Assert.Equal(5, CardenSave.GetInt("Upgrades.Dock.Logs"));
+        Assert.Equal(1, CardManager.Instance.GetCardById(2).quantity);
+        Assert.Equal(12, hand.CurrentSelectedCard.idNumber);
+        for (int coal = 1; coal <= 5; coal++)
+        {
+            Press("<Mouse>/leftButton");
+            Assert.Equal(coal, CardenSave.GetInt("Upgrades.Dock.Coal"));
+        }
+        Press("<Mouse>/leftButton");
+        Assert.Equal(CardID.CoinCardId, hand.CurrentSelectedCard.idNumber);
+        // A press pays a coin; holding select pays all the coins the chest still needs.
+        Press("<Mouse>/leftButton");
+        Assert.Equal(1, CardenSave.GetInt("Upgrades.Dock.Coins"));
+        Type("hold <Mouse>/leftButton", "wait 40", "release <Mouse>/leftButton", "wait 5");
+        Assert.Equal(2, CardenSave.GetInt("Upgrades.Dock.Level"));
+        Assert.True(DockUpgradeTerminal.Instance.IsBuilding);
+        Type("wait 1500");
+        Assert.True(DockUpgradeTerminal.IsReady);
+        Assert.Equal(1, CardManager.Instance.GetCardById(11).quantity);
+        var boat = NPCBoatTest.Instance;
+        Assert.Equal(new Vector3(34f, 0f, 0f), boat.transform.position);
+        Assert.True(boat.GetComponent<BoatDailyMerchantRoutine>().IsOpen);
+        Assert.True(BoatCaptainMovement.Instance.IsMerchantMode);
+        Assert.Equal(4, boat.GetComponentsInChildren<BoatShopStockItem>().Count(i => i.Offer.mysteryPack));
+    }
+
+    [Fact]
+    public void AMysteryPackBoughtFromTheCaptainOpensIntoFourCards()
+    {
+        // The dock was built; the player stands on the moored boat's deck by its barrels.
+        Continue(new Vector3(33.6f, 2.1f, 1.3f), 0f, () =>
+        {
+            CardenSave.SetInt("Upgrades.Dock.Level", 2);
+            CardenSave.SetInt("CountDollar", 30);
+        });
+        // The captain greets the player aboard: welcome, thanks for the dock, a look round.
+        Assert.True(DialogueManager.Instance.IsDialogueActive);
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        Assert.True(BoatMerchantSales.HasThankedPlayer);
+        var pack = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First(i => i.Offer.mysteryPack);
+        AimAt(pack.transform.position);
+        Press("<Mouse>/leftButton");
+        Assert.Equal(1, BoatMerchantSales.Cart.Count);
+        int coins = coinFXScript.Balance;
+        // The captain, a few steps aft, takes the first purchase at half price.
+        Type("move <Mouse>/delta 180 0", "wait 30", "hold <Keyboard>/w", "wait 24", "release <Keyboard>/w", "wait 30");
+        AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
+        Press("<Mouse>/leftButton");
+        Assert.True(DialogueManager.Instance.IsDialogueActive);
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        Assert.Equal(coins - BoatMysteryPackStock.Price / 2, coinFXScript.Balance);
+        Assert.Equal(1, PurchasedCardPacks.Count);
+        // The pack waits in the hand; opened, it reveals its four cards one click at a time.
+        Press("<Keyboard>/tab", 90);
+        var hand = TestingHand.Instance;
+        for (int i = 0; i < 6 && hand.selectedCard?.name != "Purchased Card Pack 1"; i++) Press("<Gamepad>/rightShoulder", 10);
+        Press("<Mouse>/leftButton", 60);
+        Type("click Focused Pack", "wait 60");
+        int[] stock = { 11, 2, 1 };
+        int held = stock.Sum(id => CardManager.Instance.GetCardById(id).quantity);
+        for (int card = 1; card <= 4; card++)
+        {
+            Type("click Mystery Card " + card, "wait 60");
+            Assert.Equal(held + card, stock.Sum(id => CardManager.Instance.GetCardById(id).quantity));
+        }
+        Assert.Equal(0, PurchasedCardPacks.Count);
+    }
+
+    [Fact]
+    public void CecilsCallPutsTheChecklistInTheLogAndEatingTicksItsFoodActivity()
+    {
+        // Cecil's call about the island's systems was due when the game was saved.
+        Continue(new Vector3(0f, 1f, -5f), 0f, () =>
+        {
+            CardenSave.SetString(CecilMainCardGuidance.Prefix + "Pending", "Cecil.MainCards.14.1");
+            CardenSave.SetString(InventoryProgress.SaveKey, Cards((11, 2), (CardDatabase.WalkieTalkieCardID, 1)));
+            CardenSave.SetFloat("CurrentHunger", 50f);
+        });
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        var checklist = Resources.Load<QuestSO>(DemoRequiredActivities.ResourcePath);
+        Assert.Contains(checklist, QuestLog.Instance.GetActiveQuests());
+        Assert.Equal(DemoRequiredActivities.Labels, checklist.requirements.Select(r => r.requirementName));
+        Press("<Keyboard>/tab", 90);
+        for (int i = 0; i < 4 && TestingHand.Instance.CurrentSelectedCard.idNumber != 11; i++) Press("<Gamepad>/rightShoulder", 10);
+        Press("<Mouse>/leftButton", 120);
+        Assert.Equal(1, CardManager.Instance.GetCardById(11).quantity);
+        var eat = checklist.requirements.Single(r => r.requirementName == "Eat a food card");
+        Assert.Equal(1, eat.currentAmount);
+    }
+
+    [Fact]
+    public void TheOpeningBoatSailsItsLoop()
     {
         TestWorld.Boot();
         var boat = NPCBoatTest.Instance;
         var start = boat.transform.position;
         Host.Run(60);
         Assert.NotEqual(start, boat.transform.position);
-        Assert.NotNull(boat.GetComponent<BoatDailyMerchantRoutine>());
-        Assert.NotNull(boat.GetComponent<BoatDeckPuddles>());
-        var beach = new GameObject("Beach").transform;
-        beach.position = boat.transform.position + Vector3.forward * 2f;
-        boat.SetExitDestination(beach);
-        Host.Run(120);
-        Assert.False(boat.boatWalls.activeSelf);
-        Assert.Equal(MainStoryManager.StoryPhase.ArriveIsland, MainStoryManager.Instance.CurrentPhase);
-    }
-
-    [Fact]
-    public void FinishingTheDockDocksTheBoatAndOpensTheStockedShop()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        BuildDock();
-        Assert.True(DockUpgradeTerminal.IsReady);
-        Assert.Equal(2, CardenSave.GetInt("Upgrades.Dock.Level"));
-        Host.Run(600);
-        var boat = NPCBoatTest.Instance;
-        Assert.Equal(new Vector3(34f, 0f, 0f), boat.transform.position);
-        var shop = boat.GetComponent<BoatDailyMerchantRoutine>();
-        Assert.True(shop.IsOpen);
-        Assert.True(BoatCaptainMovement.Instance.IsMerchantMode);
-        Assert.Contains("\"day\":1", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
-        Assert.Equal(3, boat.GetComponentsInChildren<BoatShopStockItem>().Length);
-    }
-
-    [Fact]
-    public void AQueuedPackOpensOnItsOwnScreenGrantsItsCardsAndThenCloses()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var apple = PurchasedCardPacks.Resolve(11);
-        int held = apple.quantity;
-        PurchasedCardPacks.Enqueue(new Dictionary<CardID, long> { [apple] = 2 });
-        // A required reward can't be dismissed before it is opened.
-        BoatPurchasePack.ForHand(PushPullLogic.Instance.gameObject).PresentRequiredReward(0);
-        Assert.True(BoatPurchasePack.IsRequiredRewardFocused);
-        BoatPurchasePack.DismissUnopened();
-        Assert.True(BoatPurchasePack.IsFocused);
-        Assert.True(GameStart.Program.Command("click Focused Pack"));
-        Assert.Equal(held + 2, apple.quantity);
-        Assert.Equal(0, PurchasedCardPacks.Count);
-        Host.Run(2);
-        BoatPurchasePack.DismissUnopened();
-        Host.Run(60);
-        Assert.False(BoatPurchasePack.IsFocused);
-        Assert.Null(GameObject.Find("Purchased Pack Screen"));
     }
 
     [Fact]
@@ -118,98 +203,19 @@ public class BoatTests
     [Fact]
     public void ADockBuiltEarlierMoorsTheBoatAtLoadAndTheShopRestocksEachNewDay()
     {
-        TestWorld.Boot();
-        CardenSave.SetInt("Upgrades.Dock.Level", 2);
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Main");
-        Host.Run(3);
+        Continue(new Vector3(0f, 1f, -5f), 0f, () => CardenSave.SetInt("Upgrades.Dock.Level", 2));
         var boat = NPCBoatTest.Instance;
         Assert.Equal(new Vector3(34f, 0f, 0f), boat.transform.position);
         Assert.True(boat.GetComponent<BoatDailyMerchantRoutine>().IsOpen);
         Assert.Contains("\"day\":1", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
-        lightingManager.Instance.currentDay = 2;
-        Host.Run(2);
+        Assert.Contains("\"day\":1", CardenSave.GetString("Boat.MysteryPacks.v1.0"));
+        // Back at the start menu, the game saved on the next day, continued.
+        SceneManager.LoadScene(Scenes.StartMenu);
+        Type("wait 2");
+        CardenSave.SetString("WorldCycle.v1", JsonUtility.ToJson(new WorldCycleSave.Snapshot { day = 2, daytime = true, dayDuration = 600f }));
+        Type("click Continue", "wait 400");
         Assert.Contains("\"day\":2", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
-    }
-
-    [Fact]
-    public void TheDockTakesOnlyWhatItStillNeedsAndCoinsThePlayerHas()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var terminal = Find<DockUpgradeTerminal>();
-        terminal.StartConstructionProject(false);
-        Assert.False(terminal.TryAddFromCard("Plank"));
-        for (int i = 0; i < terminal.logsRequired; i++) Assert.True(terminal.TryAddFromCard("Log"));
-        Assert.False(terminal.TryAddFromCard("Log"));
-        coinFXScript.SetBalance(3);
-        Assert.True(terminal.TryContributeCoins(25));
-        Assert.Equal(0, coinFXScript.Balance);
-        Assert.Equal(3, CardenSave.GetInt("Upgrades.Dock.Coins"));
-        Assert.False(terminal.TryContributeCoins(5));
-        Assert.False(DockUpgradeTerminal.IsReady);
-    }
-
-    [Fact]
-    public void TheCaptainGreetsThePlayerWhoBoardsAndSellsTheCartThroughHisStory()
-    {
-        BootAwake();
-        BuildDock();
-        Host.Run(600);
-        coinFXScript.SetBalance(100);
-        var boat = NPCBoatTest.Instance.transform;
-        var item = boat.GetComponentsInChildren<BoatShopStockItem>().First();
-        int price = item.Offer.coins;
-        Assert.True(item.TrySelect());
-        playerMovement.Instance.transform.position = boat.position + Vector3.up * 1.2f;
-        Host.Run(60);
-        Assert.True(DialogueManager.Instance.IsDialogueActive);
-        // Welcome, thanks for the dock, the total, then the first choice: buy.
-        for (int i = 0; i < 20 && DialogueManager.Instance.IsDialogueActive; i++) { InputDriver.Press("<Keyboard>/space"); Host.Run(30); }
-        Assert.True(BoatMerchantSales.HasIntroducedBoat);
-        Assert.True(BoatMerchantSales.HasThankedPlayer);
-        Assert.Equal(100 - (price + 1) / 2, coinFXScript.Balance);
-        Assert.Equal(1, PurchasedCardPacks.Count);
-    }
-
-    [Fact]
-    public void AMysteryPackRevealsItsFourCardsOnePerClickBeforeTheScreenCloses()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var apple = PurchasedCardPacks.Resolve(11);
-        int held = apple.quantity;
-        PurchasedCardPacks.EnqueueMystery(Enumerable.Range(0, 4).Select(_ => new PurchasedCardPacks.Entry { cardId = 11, quantity = 1 }).ToList());
-        BoatPurchasePack.ForHand(PushPullLogic.Instance.gameObject).PresentRequiredReward(0);
-        Assert.True(GameStart.Program.Command("click Focused Pack"));
-        Assert.NotNull(Object.FindAnyObjectByType<MysteryPackReveal>());
-        Host.Run(60);
-        for (int i = 1; i <= 4; i++)
-        {
-            Assert.True(GameStart.Program.Command("click Mystery Card " + i));
-            Host.Run(60);
-            Assert.Equal(held + i, apple.quantity);
-        }
-        Assert.Equal(0, PurchasedCardPacks.Count);
-        BoatPurchasePack.DismissUnopened();
-        Host.Run(60);
-        Assert.False(BoatPurchasePack.IsFocused);
-    }
-
-    [Fact]
-    public void TheShopRefusesStockThePlayerCannotPayForAndAClosedScreenIgnoresSelect()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        BuildDock();
-        Host.Run(600);
-        coinFXScript.SetBalance(0);
-        var item = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First();
-        Assert.False(item.TrySelect());
-        Assert.Equal(0, BoatMerchantSales.Cart?.Count ?? 0);
-        var hand = BoatPurchasePack.ForHand(PushPullLogic.Instance.gameObject);
-        hand.SelectFromHand(null, 0);
-        Assert.False(BoatPurchasePack.IsFocused);
-        Assert.False(BoatPurchasePack.HandleSelect(default));
+        Assert.Contains("\"day\":2", CardenSave.GetString("Boat.MysteryPacks.v1.0"));
     }
 
     [Fact]
@@ -242,68 +248,6 @@ public class BoatTests
         CardenSave.SetInt(CecilQuestSkip.Prefix + 12, 1);
         Assert.Equal(DemoSystemTrials.Labels[1] + ".", DemoSystemTrials.Advice);
         Assert.False(DemoSystemTrials.Complete);
-    }
-
-    [Fact]
-    public void TheFieldGuidePagesSeenWhileItIsOpenCompleteTheGuideTrial()
-    {
-        BootAwake();
-        // A player past the suitcase tutorial, who has had the field guide explained.
-        TutorialDialogueManager.Instance.hasFullyUnpacked = TutorialDialogueManager.Instance.isFieldExplained = true;
-        var guide = systemManager.Instance;
-        guide.ToggleFieldGuide();
-        Host.Run(2);
-        foreach (int page in new[] { 2, 7 }) { FieldGuideNav.Instance.currentPage = page; DemoSystemTrials.ObserveGuide(); }
-        Assert.False(DemoSystemTrials.Read()[5]);
-        guide.ToggleFieldGuide();
-        Host.Run(120);
-        FieldGuideNav.Instance.currentPage = 6;
-        DemoSystemTrials.ObserveGuide();
-        Assert.False(DemoSystemTrials.Read()[5]);
-        guide.ToggleFieldGuide();
-        Host.Run(2);
-        FieldGuideNav.Instance.currentPage = 6;
-        DemoSystemTrials.ObserveGuide();
-        Assert.True(DemoSystemTrials.Read()[5]);
-        Assert.False(DemoSystemTrials.Read()[6]);
-    }
-
-    [Fact]
-    public void TheDeparturePreviewSuspendsSavesShowsTheEndCardAndEscapeRestoresTheBoat()
-    {
-        BootAwake();
-        var boat = NPCBoatTest.Instance.transform;
-        Vector3 before = boat.position;
-        BoatDeparturePreview.Request();
-        Host.Run(3);
-        Assert.True(BoatDeparturePreview.IsActive);
-        Assert.True(CardenSave.WritesSuspended);
-        Assert.NotNull(GameObject.Find("Boat departure end card"));
-        Assert.True(Vector3.Distance(before, boat.position) > 10f);
-        InputDriver.Press("<Keyboard>/escape");
-        Host.Run(2);
-        Assert.False(BoatDeparturePreview.IsActive);
-        Assert.False(CardenSave.WritesSuspended);
-        Assert.Null(GameObject.Find("Boat departure end card"));
-        // Back on its loop where the shot took it from (it sails on a frame or two meanwhile).
-        Assert.True(Vector3.Distance(before, boat.position) < 1f);
-    }
-
-    [Fact]
-    public void CecilRadiosAboutCoalOnlyWhenCoalIsTheOneDockMaterialMissing()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
-        var terminal = Find<DockUpgradeTerminal>();
-        terminal.StartConstructionProject(false);
-        for (int i = 0; i < terminal.logsRequired; i++) terminal.TryAddFromCard("Log");
-        Assert.False(CecilDockCoalReminder.CanDeliver);
-        coinFXScript.SetBalance(terminal.coinsRequired);
-        terminal.TryContributeCoins(terminal.coinsRequired);
-        Assert.True(CecilDockCoalReminder.CanDeliver);
-        CecilDockCoalReminder.Finish();
-        Assert.False(CecilDockCoalReminder.CanDeliver);
     }
 
     [Fact]

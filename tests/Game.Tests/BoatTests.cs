@@ -108,7 +108,7 @@ public class BoatTests
         });
         // The captain greets the player aboard: welcome, thanks for the dock, a look round.
         Assert.True(DialogueManager.Instance.IsDialogueActive);
-        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
         Assert.True(BoatMerchantSales.HasThankedPlayer);
         var pack = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First(i => i.Offer.mysteryPack);
         AimAt(pack.transform.position);
@@ -120,7 +120,7 @@ public class BoatTests
         AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Press("<Mouse>/leftButton");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
-        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
         Assert.Equal(coins - BoatMysteryPackStock.Price / 2, coinFXScript.Balance);
         Assert.Equal(1, PurchasedCardPacks.Count);
         // The pack waits in the hand; opened, it reveals its four cards one click at a time.
@@ -149,7 +149,7 @@ public class BoatTests
             CardenSave.SetString(InventoryProgress.SaveKey, Cards((11, 2), (CardDatabase.WalkieTalkieCardID, 1)));
             CardenSave.SetFloat("CurrentHunger", 50f);
         });
-        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/space");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
         var checklist = Resources.Load<QuestSO>(DemoRequiredActivities.ResourcePath);
         Assert.Contains(checklist, QuestLog.Instance.GetActiveQuests());
         Assert.Equal(DemoRequiredActivities.Labels, checklist.requirements.Select(r => r.requirementName));

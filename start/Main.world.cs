@@ -32,8 +32,10 @@ namespace GameStart
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
-            // Border rocks ring the island at the terrain's edges; none of their faces can be climbed.
-            foreach (var (x, z, width, depth) in new[] { (0f, -100f, 200f, 1f), (0f, 100f, 200f, 1f), (-100f, 0f, 1f, 200f), (100f, 0f, 1f, 200f) })
+            // Border rocks line the island's south, north and west edges (the east coast is the boat's sea);
+            // none of their faces can be climbed.
+            float midX = -100f + data.size.x / 2f;
+            foreach (var (x, z, width, depth) in new[] { (midX, -100f, data.size.x, 1f), (midX, 100f, data.size.x, 1f), (-100f, 0f, 1f, 200f) })
             {
                 var rocks = new GameObject("Border Rocks");
                 rocks.transform.position = new Vector3(x, 10f, z);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using GameStart;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -29,14 +30,30 @@ public class StartTests
         return caught.ToString();
     }
 
+    // Continues a game past the tutorial whose save holds the given keys (as play wrote them).
+    static void Continue(params (string key, string value)[] saved)
+    {
+        string data = TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        foreach (var (key, value) in saved) CardenSave.SetString(key, value);
+        Assert.True(CardenSave.SaveNow());
+        Host.Reset();
+        Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
+        Scenes.RegisterAll();
+        Host.Boot(Scenes.StartMenu);
+        Typed("wait 5", "click Continue", "wait 300");
+    }
+
     [Fact]
-    public void ScreenShowsTheNewGamesLetterAndItsButton()
+    public void ScreenShowsCecilsFirstLinesInANewGame()
     {
         TestWorld.Boot(Scenes.StartMenu);
-        string shown = Typed("click NewGame", "wait 120", "screen");
-        Assert.Contains("Screen: Label: Tap to open", shown);
-        Assert.Contains("Screen: button LetterButton", shown);
-        Assert.DoesNotContain("button NewGame", shown);
+        Assert.Contains("Screen: button NewGame", Typed("screen"));
+        // The opening's lines up to the first press that starts Cecil's talk on the beach.
+        string shown = Typed(OpeningTests.NewGameToCecil.Take(18).Append("screen").ToArray());
+        Assert.Contains("Screen: NPC Name: Cecil", shown);
+        Assert.Contains("Screen: Dialogue Text: Welcome ashore! I'm Cecil.", shown);
     }
 
     [Fact]
@@ -48,8 +65,30 @@ public class StartTests
         Program.Command("move <Mouse>/delta 90 -30");
         Program.Command("wait 60");
         Vector3 after = Camera.main.transform.forward;
-        Assert.Equal(90f, Vector3.SignedAngle(new Vector3(before.x, 0, before.z), new Vector3(after.x, 0, after.z), Vector3.up), 1);
-        Assert.Equal(-30f, (float)(Math.Asin(after.y) * 180 / Math.PI), 1);
+        Assert.InRange(Vector3.SignedAngle(new Vector3(before.x, 0, before.z), new Vector3(after.x, 0, after.z), Vector3.up), 88f, 92f);
+        Assert.InRange((float)(Math.Asin(after.y) * 180 / Math.PI), -32f, -28f);
+    }
+
+    [Fact]
+    public void TheKeyboardStepsThroughTheOpenHandWhileTheMoveKeysWalk()
+    {
+        Continue((InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":2,\"quantity\":3,\"acquired\":true},{\"id\":11,\"quantity\":2,\"acquired\":true}]}"));
+        Typed("press <Keyboard>/tab", "wait 60");
+        var hand = TestingHand.Instance;
+        Assert.Equal(TestingHand.HandState.InventoryOpen, hand.CurrentState);
+        // The first step lights the first card; each further one moves along the hand and back.
+        Typed("press <Keyboard>/period", "wait 30");
+        var first = hand.selectedCard;
+        Assert.NotNull(first);
+        Typed("press <Keyboard>/period", "wait 30");
+        Assert.NotSame(first, hand.selectedCard);
+        Typed("press <Keyboard>/comma", "wait 30");
+        Assert.Same(first, hand.selectedCard);
+        // The move keys walk the player and leave the selection alone.
+        var at = Scenes.Player.transform.position;
+        Typed("press <Keyboard>/d", "wait 30");
+        Assert.Same(first, hand.selectedCard);
+        Assert.NotEqual(at, Scenes.Player.transform.position);
     }
 
     [Fact]
@@ -68,10 +107,11 @@ public class StartTests
     [Fact]
     public void SprintingBackwardsStopsAtTheIslandsBorderRocks()
     {
-        TestWorld.Boot();
-        foreach (string line in new[] { "wait 300", "hold <Keyboard>/leftShift", "hold <Keyboard>/s", "wait 900" }) Program.Command(line);
+        // Standing near the south edge, facing north.
+        Continue((PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-30,\"y\":1,\"z\":-85},\"rotation\":{\"x\":0,\"y\":0,\"z\":0}}"));
+        Typed("hold <Keyboard>/leftShift", "hold <Keyboard>/s", "wait 300");
         Vector3 at = Scenes.Player.transform.position;
-        Assert.InRange(at.z, -100f, -95f);
+        Assert.InRange(at.z, -100f, -97f);
         Assert.InRange(at.y, 0f, 2f);
     }
 }

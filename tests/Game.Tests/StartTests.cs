@@ -30,12 +30,13 @@ public class StartTests
         return caught.ToString();
     }
 
-    // Continues a game past the tutorial whose save holds the given keys (as play wrote them).
+    // Continues a game past the tutorial (every lesson learned) whose save holds the given keys (as play wrote them).
     static void Continue(params (string key, string value)[] saved)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, -1);
         foreach (var (key, value) in saved) CardenSave.SetString(key, value);
         Assert.True(CardenSave.SaveNow());
         Host.Reset();
@@ -113,5 +114,25 @@ public class StartTests
         Vector3 at = Scenes.Player.transform.position;
         Assert.InRange(at.z, -100f, -97f);
         Assert.InRange(at.y, 0f, 2f);
+    }
+
+    static string StandingAt(float x, float z) =>
+        "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":" + x + ",\"y\":1,\"z\":" + z + "},\"rotation\":{\"x\":0,\"y\":0,\"z\":0}}";
+
+    [Fact]
+    public void AxeSwingsLandOnTheTreeAtTheirClipsImpactEvent()
+    {
+        // Before the tree with an axe: choose it from the hand, then swing until the tree falls.
+        Continue((InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":46,\"quantity\":1,\"durability\":20,\"acquired\":true}]}"),
+            (PlayerLocationProgress.SaveKey, StandingAt(6f, 3f)));
+        var tree = GameObject.Find("Tree").GetComponent<breakableLogic>();
+        int before = tree.currentDurability;
+        Typed("press <Keyboard>/tab", "wait 60", "press <Keyboard>/period", "wait 10", "press <Keyboard>/period", "wait 10", "press <Mouse>/leftButton", "wait 60");
+        Assert.Equal(ToolSystem.ToolType.Axe, ToolSystem.Instance.currentTool);
+        Typed("press <Mouse>/leftButton", "wait 60", "press <Mouse>/leftButton", "wait 10");
+        // The swing is under way but its impact (a third of the clip) has not come yet.
+        Assert.Equal(before, tree.currentDurability);
+        Typed("wait 50");
+        Assert.Equal(before - 1, tree.currentDurability);
     }
 }

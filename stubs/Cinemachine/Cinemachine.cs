@@ -1,5 +1,6 @@
 // Stand-in for Unity.Cinemachine (version 3): plain replacement so the game's scripts run without Unity.
-// The brain follows the highest-priority live camera, blends between cameras over the blend's time, and places its Camera.
+// The brain follows the highest-priority live camera, blends between cameras over the blend's time, and places its Camera;
+// input axis controllers pan and tilt their camera from the bound input actions.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

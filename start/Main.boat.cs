@@ -62,7 +62,7 @@ namespace GameStart
             // The boat: hull and deck, the exit barrier, the rails, the walls that keep the player
             // aboard, the accessories of the voyage and of the docked shop, and the boarding boards.
             var boat = new GameObject("Boat");
-            boat.transform.position = new Vector3(40f, 0f, 0f);
+            boat.transform.position = new Vector3(75f, 0f, 20f);
             var model = new GameObject("Model").transform;
             model.SetParent(boat.transform, false);
             BoatBox("Body_28", model, new Vector3(0f, .5f, 0f), new Vector3(4f, 1f, 10f));
@@ -99,10 +99,10 @@ namespace GameStart
             boards.transform.localPosition = new Vector3(3f, 1f, 0f);
             BoatBox("Plank", boards.transform, Vector3.zero, new Vector3(2f, .1f, 1f));
             boards.SetActive(false);
-            var sea = new[] { new Vector3(40f, 0f, 0f), new Vector3(60f, 0f, 30f), new Vector3(80f, 0f, 0f) }
+            var sea = new[] { new Vector3(75f, 0f, 20f), new Vector3(95f, 0f, 50f), new Vector3(115f, 0f, 20f) }
                 .Select((p, i) => { var wp = new GameObject("Boat WP " + (i + 1)).transform; wp.position = p; return wp; }).ToArray();
             var arrive = new GameObject("Boat-Arrive-WP").transform;
-            arrive.position = new Vector3(34f, 0f, 8f);
+            arrive.position = new Vector3(61f, 0f, 22f);
             var voyage = boat.AddComponent<NPCBoatTest>();
             Set(voyage, "loopWaypoints", sea);
             Set(voyage, "exitDestination", arrive);

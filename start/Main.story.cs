@@ -22,29 +22,63 @@ namespace GameStart
             var cecilData = ScriptableObject.CreateInstance<NPCDialogueData>();
             cecilData.name = cecilData.npcName = cecilData.saveId = "Cecil";
             cecilData.NPCInkStoryJson = Resources.Load<TextAsset>("Story/Cecil");
-            // He waits on the beach where the boat comes in (the boat lands at x 34, z 8, west of it the island).
+            // He waits on the beach where the boat comes in (it runs ashore at x 61, z 22; west of x 60 the island).
             var cecil = new GameObject("Cecil") { tag = "NPC" };
-            cecil.transform.position = new Vector3(23f, 1f, 5.6f);
-            cecil.AddComponent<CapsuleCollider>();
+            cecil.transform.position = new Vector3(52f, 0f, 20f);
+            cecil.AddComponent<CapsuleCollider>().center = Vector3.up;
             cecil.AddComponent<NavMeshAgent>();
             var mover = cecil.AddComponent<NPCMoveTest>();
             Set(mover, "NPCAnim", cecil.AddComponent<Animator>());
-            int w = 0;
-            foreach (var field in new[] { "GardenPoint", "StartBeachPoint", "DockStationPoint", "BaseStairsPoint", "TopStairsPoint",
-                "MainWorldStartPoint", "PlayerCampPoint", "CampPondPoint", "CampBasePoint", "FirePitBasePoint" })
+            // His waypoints along the tutorial's way: the beach, the dock station where he takes the
+            // mushrooms, the stairs past the mushroom wall where he takes the berries, the player's camp
+            // (the home plot, west of the berry wall) with its base, fire pit and pond, and the garden.
+            foreach (var (field, x, z) in new[] { ("GardenPoint", -8f, -6f), ("StartBeachPoint", 54f, 20f), ("DockStationPoint", 46f, 12f),
+                ("BaseStairsPoint", 30f, 24f), ("TopStairsPoint", 26f, 34f), ("MainWorldStartPoint", 10f, 20f), ("PlayerCampPoint", -30f, 0f),
+                ("CampPondPoint", -34f, 6f), ("CampBasePoint", -26f, 4f), ("FirePitBasePoint", -30f, 4f) })
             {
                 var point = new GameObject(field.Replace("Point", "WP")).transform;
-                point.position = new Vector3(10f * (w % 5), 0f, 12f * (w++ / 5) - 6f);
+                point.position = new Vector3(x, 0f, z);
                 Set(mover, field, point);
             }
             cecil.AddComponent<NPCSharedLogic>().dialogueData = cecilData;
             var giver = cecil.AddComponent<QuestGiver>();
+            var cardManager = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
             giver.quests = new List<QuestEntry>
             {
-                new QuestEntry { quest = StoryQuest("Gather mushrooms", "Mushroom", 3) },
-                new QuestEntry { quest = StoryQuest("Pick berries", "Berry", 3) },
+                new QuestEntry { quest = StoryQuest("Gather mushrooms", "Mushroom", 3, cardManager.GetCardById(18)) },
+                new QuestEntry { quest = StoryQuest("Pick berries", "Berry", 3, cardManager.GetCardById(15)) },
                 new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:34", 1) },
             };
+            // What the first two ask for grows on the way: three mushrooms up from the beach and three
+            // berry bushes past the mushroom wall, each picked by hand into its card.
+            var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
+            var hudLogic = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
+            foreach (var tag in new[] { "Mushroom-Interactive", "Bush-Interactive" })
+                if (!tools.interactiveHandTags.Contains(tag)) tools.interactiveHandTags.Add(tag);
+            foreach (var (name, tag, card, spot) in new[] { ("Mushroom", "Mushroom-Interactive", 18, new Vector3(50f, 0f, 23.3f)),
+                ("Berry Bush", "Bush-Interactive", 15, new Vector3(26f, 0f, 20f)) })
+            {
+                var pickup = Host.Prefab(name + " Pickup", go =>
+                {
+                    go.tag = "Loot";
+                    go.AddComponent<SphereCollider>().radius = .2f;
+                    go.AddComponent<Rigidbody>();
+                    go.AddComponent<cardInfo>().cardID = cardManager.GetCardById(card);
+                });
+                var picked = Host.Prefab(name + " Picked", go =>
+                {
+                    var drop = new GameObject("Drop").AddComponent<particleLogic>();
+                    drop.transform.SetParent(go.transform, false);
+                    drop.dropsPerBreak = 0;
+                    drop.guaranteedObjects = new[] { pickup };
+                });
+                for (int i = 0; i < 3; i++)
+                {
+                    var item = WorldResource(name, tag, spot + new Vector3(-2f * i, 0f, 0f), tools, hudLogic).GetComponent<breakableLogic>().breakableItem;
+                    item.Durability = item.maxDurability = 1;
+                    item.BrokeObject = picked;
+                }
+            }
 
             // Dialogue: the HUD bubble with portrait, name, text and choices.
             var dialogueHud = StoryUi("Dialogue HUD", hud);
@@ -70,9 +104,11 @@ namespace GameStart
                 StoryText("Label", go.transform);
             });
             Set(dialogue, "cecilMover", mover);
-            dialogue.tutorialBlock1 = new GameObject("Mushroom Wall", typeof(BoxCollider));
-            dialogue.tutorialBlock2 = new GameObject("Berry Wall", typeof(BoxCollider));
-            dialogue.playerBaseCampBlocker = new GameObject("Camp Boundary", typeof(BoxCollider));
+            // The tutorial's walls across the way west: past the mushrooms, past the berries, and round
+            // the camp's east side until the suitcase is unpacked.
+            dialogue.tutorialBlock1 = StoryWall("Mushroom Wall", new Vector3(36f, 2f, 54f), 92f);
+            dialogue.tutorialBlock2 = StoryWall("Berry Wall", new Vector3(16f, 2f, 54f), 92f);
+            dialogue.playerBaseCampBlocker = StoryWall("Camp Boundary", new Vector3(-20f, 2f, 0f), 40f);
             InputDriver.Wire(PlayerInput, "DialogueMap", dialogue);
             InputDriver.Wire(PlayerInput, "DialogueMap/ContinueStory", dialogue.OnSelectOrAdvance);
 
@@ -93,13 +129,13 @@ namespace GameStart
             InputDriver.Wire(PlayerInput, "DefaultMap/OnHoldTutorial", tutorial.OnHoldTutorial);
             var land = tutorial.gameObject.AddComponent<LandTutorialManager>();
             Set(land, "cecilStory", cecilData);
-            land.messages = new List<string> { "Talk to Cecil.", "Gather three mushrooms.", "Pick three berries.",
-                "Bring the berries to Cecil.", "Meet Cecil at camp.", "Wait for night.", "Sleep in your tent.",
-                "Craft at your table.", "Return to Cecil at your camp.", "Unpack your suitcase." };
+            // One hint for each step of Cecil's story (LandTutorialManager.MessageIndexForProgress).
+            land.messages = new List<string> { "Gather three mushrooms and bring them to Cecil.", "Talk to Cecil.", "Pick three berries and bring them to Cecil.",
+                "Follow Cecil to your camp.", "Explore your camp.", "Wait for night, then sleep in your tent.", "Return to Cecil.",
+                "Craft something at your table and show Cecil.", "Return to Cecil at your camp.", "Unpack your suitcase." };
             new GameObject("MainStoryManager").AddComponent<MainStoryManager>();
             // Tutorial trigger zones: where Cecil, walking ahead, opens the tutorial's left menu, and the
             // cabin's drop-off that clears carried items with a poof (its second child).
-            var hudLogic = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
             hudLogic.LeftMenu ??= StoryUi("Left Menu", hudLogic.LeftHUD.transform);
             var hudZone = new GameObject("HUD Enabler Zone");
             hudZone.transform.position = new Vector3(-20f, 0f, 20f);
@@ -170,6 +206,7 @@ namespace GameStart
 
             // Mail: the letter table with its HUD, the mailbox, and the help sign.
             var table = new GameObject("Letter Table", typeof(BoxCollider));
+            table.transform.position = new Vector3(-28f, 0f, -4f);
             var letters = table.AddComponent<LetterTableManager>();
             letters.LetterTableHUD = StoryUi("Letter Table HUD", hud);
             letters.LetterTableAnim = letters.LetterTableHUD.AddComponent<Animator>();
@@ -184,12 +221,14 @@ namespace GameStart
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
             var mailbox = new GameObject("Mailbox", typeof(BoxCollider));
+            mailbox.transform.position = new Vector3(-24f, 0f, -6f);
             new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
             mailbox.AddComponent<MailboxFlap>();
             var mail = mailbox.AddComponent<MailSystemInteractions>();
             mail.mailboxData = ScriptableObject.CreateInstance<MailBoxSO>();
             mail.mailboxAnimator = mailbox.AddComponent<Animator>();
             var sign = new GameObject("Help Sign") { tag = "HelpSign" }.AddComponent<HelpSign>();
+            sign.transform.position = new Vector3(-24f, 0f, 6f);
             sign.gameObject.AddComponent<BoxCollider>();
             sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
             sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };
@@ -228,14 +267,24 @@ namespace GameStart
             Set(crumbs, "markerPrefab", Host.Prefab("Trail Marker"));
         }
 
-        static QuestSO StoryQuest(string name, string item, int amount)
+        // A quest of Cecil's; one that names a card is handed in with that card (a delivery).
+        static QuestSO StoryQuest(string name, string item, int amount, CardID card = null)
         {
             var quest = ScriptableObject.CreateInstance<QuestSO>();
             quest.name = quest.questName = name;
             quest.QuestGiverName = "Cecil";
+            quest.deliveryQuest = card != null;
             Set(quest, "rewardId", "Tutorial." + item);
-            quest.requirements.Add(new QuestRequirement { itemId = item, requirementName = name, requiredAmount = amount });
+            quest.requirements.Add(new QuestRequirement { itemId = item, requirementName = name, requiredAmount = amount, deliveryCard = card });
             return quest;
+        }
+
+        static GameObject StoryWall(string name, Vector3 position, float length)
+        {
+            var wall = new GameObject(name);
+            wall.transform.position = position;
+            wall.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, length);
+            return wall;
         }
 
         static GameObject StoryUi(string name, Transform parent)

@@ -21,11 +21,11 @@ namespace GameStart
             var sounds = Object.FindAnyObjectByType<soundManager>(FindObjectsInactive.Include);
             Transform hudRoot = HudCanvas.transform;
 
-            // The ground: a 131 by 200 m island with grass and the dirt layer that resource paint uses; its
-            // east coast (x 31) leaves the boat's sea route (x 33 and beyond) open water.
+            // The ground: a 160 by 200 m island with grass and the dirt layer that resource paint uses; its
+            // east coast (x 60) leaves the boat's sea route (x 62 and beyond) open water.
             var terrainObject = new GameObject("Terrain");
             terrainObject.transform.position = new Vector3(-100f, 0f, -100f);
-            var data = new TerrainData { size = new Vector3(131f, 20f, 200f), alphamapResolution = 257 };
+            var data = new TerrainData { size = new Vector3(160f, 20f, 200f), alphamapResolution = 257 };
             data.terrainLayers = new[] { new TerrainLayer { name = "Grass-Default" }, new TerrainLayer { name = "Dirt-Default" } };
             var terrain = terrainObject.AddComponent<Terrain>();
             terrain.terrainData = data;
@@ -37,7 +37,7 @@ namespace GameStart
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.
             // A new game begins aboard the boat (the boat's builder makes it the player's parent).
             Player = new GameObject("Player") { tag = "Player" };
-            Player.transform.position = new Vector3(40f, 2f, -1f);
+            Player.transform.position = new Vector3(75f, 2f, 19f);
             Player.AddComponent<CharacterController>();
             var cameraRig = new GameObject("Player Camera");
             cameraRig.transform.SetParent(Player.transform, false);

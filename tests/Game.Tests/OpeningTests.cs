@@ -5,13 +5,14 @@ using Xunit;
 public class OpeningTests
 {
     // The typed lines of a new game up to the end of Cecil's first talk on the beach: the letter, the
-    // talk with the captain's mate aboard, the voyage, the walk ashore, Cecil's talk and its choice.
+    // talk with the captain's mate aboard, the voyage, the walk ashore where Cecil greets the player,
+    // his lines and the choice that takes his quest.
     public static readonly string[] NewGameToCecil =
     {
         "click NewGame", "wait 120", "click LetterButton", "wait 200", "click LetterButton", "wait 300",
-        "press <Mouse>/leftButton", "wait 100", "press <Keyboard>/enter", "wait 100", "press <Keyboard>/enter", "wait 1200",
-        "hold <Keyboard>/w", "wait 60", "release <Keyboard>/w", "wait 20",
-        "press <Mouse>/leftButton", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
+        "press <Mouse>/leftButton", "wait 100", "press <Keyboard>/enter", "wait 100", "press <Keyboard>/enter", "wait 1100",
+        "move <Mouse>/delta 26.2 0", "wait 5", "move <Mouse>/delta 0 0", "hold <Keyboard>/w", "wait 40", "release <Keyboard>/w",
+        "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
         "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
     };
 

@@ -146,8 +146,8 @@ public class StoryTests
         Host.Run(2);
         var mover = Cecil.GetComponent<NPCMoveTest>();
         bool arrived = false;
-        mover.OnArrivedAtDestination += () => arrived = Vector3.Distance(mover.transform.position, mover.GardenPoint.position) < 1f;
-        mover.MoveFromInk("GardenWP");
+        mover.OnArrivedAtDestination += () => arrived = Vector3.Distance(mover.transform.position, mover.DockStationPoint.position) < 1f;
+        mover.MoveFromInk("DockStationWP");
         Host.Run(600);
         Assert.True(arrived);
     }
@@ -204,7 +204,8 @@ public class StoryTests
         Assert.False(QuestManager.Instance.ConfirmQuest(giverQuest, Cecil));
         QuestManager.Instance.OnItemCollected("fish", 1);
         Assert.True(stranger.IsQuestComplete);
-        foreach (var requirement in giverQuest.requirements) requirement.currentAmount = requirement.requiredAmount;
+        // Cecil's first quest is handed in with the mushrooms it asks for.
+        foreach (var requirement in giverQuest.requirements) requirement.deliveryCard.quantity = requirement.requiredAmount;
         Assert.False(QuestManager.Instance.ConfirmQuest(Quest("Test.Other", ("x", 1)), Cecil));
         Assert.True(QuestManager.Instance.ConfirmQuest(giverQuest, Cecil));
         Assert.True(giverQuest.IsQuestComplete);

@@ -165,6 +165,34 @@ public class WorldTests
     }
 
     [Fact]
+    public void TheWaterCanFillsAtThePondAndPoursOnAPlantedPlot()
+    {
+        ContinueWith(new Vector3(3f, 1f, 7.5f), 0f, (59, 1));
+        Choose(59);
+        Click(3, 120);
+        Assert.Equal(3, HUDLogic.Instance.waterCanData.currentWaterLevel);
+
+        // A clear day, so no rain tops the plot up.
+        ContinueWith(() =>
+        {
+            CardenSave.SetInt(WaterCanStorage.SaveKey, 3);
+            CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600}");
+        }, new Vector3(-8f, 1f, -8.5f), 0f, (59, 1), (74, 1));
+        Type("move <Mouse>/delta 0 -40", "wait 5");
+        Click(1, 200);
+        Pick(74);
+        Pick(24);
+        Type("wait 120");
+        PlotFinalSetupLogic plot = Object.FindAnyObjectByType<PlotFinalSetupLogic>();
+        float dried = plot.instancePlotData.currentWaterLevel;
+        Assert.True(dried < 100f);
+        Choose(59);
+        Click(1, 200);
+        Assert.Equal(2, HUDLogic.Instance.waterCanData.currentWaterLevel);
+        Assert.True(plot.instancePlotData.currentWaterLevel > dried);
+    }
+
+    [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
     {
         TestWorld.Boot();

@@ -303,42 +303,34 @@ public class WorldTests
     [Fact]
     public void TheGardenGateOpensForThePlayerAndClosesAfterTheyLeave()
     {
-        TestWorld.Boot();
-        Host.Run(2);
+        ContinueWith(new Vector3(12f, 1f, -20f), 0f);
         GateInteract gate = Object.FindAnyObjectByType<GateInteract>();
         Assert.False(gate.IsOpen());
-        Scenes.Player.transform.position = gate.transform.position + Vector3.back * 1.5f + Vector3.up;
-        Host.Run(10);
+        Type("hold <Keyboard>/w", "wait 150", "release <Keyboard>/w", "wait 10");
         Assert.True(gate.IsOpen());
-        Scenes.Player.transform.position = gate.transform.position + Vector3.back * 20f + Vector3.up;
-        Host.Run(150);
+        Type("hold <Keyboard>/s", "wait 200", "release <Keyboard>/s", "wait 150");
         Assert.False(gate.IsOpen());
     }
 
     [Fact]
     public void ThePlayerSwimsInTheSeaAndStopsOnLeavingIt()
     {
-        TestWorld.Boot();
-        Host.Run(WakeUpFrames);
-        playerMovement player = playerMovement.Instance;
-        player.transform.position = new Vector3(0f, 0.2f, -60f);
-        Host.Run(5);
-        Assert.True(player.isInWater);
-        player.transform.position = new Vector3(0f, 1f, -5f);
-        Host.Run(5);
-        Assert.False(player.isInWater);
+        ContinueWith(new Vector3(0f, 1f, -43f), 180f);
+        Type("hold <Keyboard>/w", "wait 60", "release <Keyboard>/w", "wait 5");
+        Assert.True(playerMovement.Instance.isInWater);
+        Type("hold <Keyboard>/s", "wait 120", "release <Keyboard>/s", "wait 5");
+        Assert.False(playerMovement.Instance.isInWater);
     }
 
     [Fact]
     public void AHandPressOnTheRecordPlayerPutsOnTheNextRecord()
     {
-        TestWorld.Boot();
-        Host.Run(2);
+        ContinueWith(new Vector3(-4f, 1f, -10f), 0f);
+        Type("move <Mouse>/delta 0 -30", "wait 5");
         RecordPlayerInteraction deck = Object.FindAnyObjectByType<RecordPlayerInteraction>();
-        RaycastShowAlert.Instance.lastHitObject = deck.gameObject;
-        ToolSystem.Instance.InteractWorld();
+        Click(1, 5);
         Assert.True(deck.IsChanging);
-        Host.Run(150);
+        Type("wait 150");
         Assert.True(deck.IsPlaying);
         Assert.Same(deck.songs[0], soundManager.Instance.RecordClip);
     }

@@ -106,6 +106,11 @@ namespace GameStart
             var handLogic = cardSystem.AddComponent<CardHandsLogic>();
             var handAnimation = cardSystem.AddComponent<CardHandsAnimationLogic>();
             var actions = cardSystem.AddComponent<cardActionsLogic>();
+            // The first use of each tool opens its short tutorial story.
+            foreach (var (field, story) in new[] { ("tutorialAxeInk", "Axe"), ("tutorialPickAxeInk", "PickAxe"), ("tutorialShovelInk", "Shovel"),
+                ("tutorialFishingRodlInk", "FishingRod"), ("tutorialNetInk", "Net"), ("tutorialBBQInk", "BBQ"), ("tutorialCraftTableInk", "CraftTable"),
+                ("tutorialSeedInk", "Seed"), ("tutorialCameraInk", "Camera"), ("tutorialFieldGuideInk", "FieldGuide"), ("tutorialMapInk", "Map") })
+                Set(actions, field, Resources.Load<TextAsset>("Story/Tutorials/" + story));
             var upgrades = cardSystem.AddComponent<CardUpgradeLogic>();
             var images = cardSystem.AddComponent<cardUpgradeImageManager>();
             var sling = cardSystem.AddComponent<VelocityThrowCardLogic>();
@@ -245,7 +250,8 @@ namespace GameStart
             // stock shows its cards in the same boxes.
             var chest = Card(101, "Storage Chest", CardID.CardType.Editor);
             chest.editorGroup = CardID.EditorGroup.Storage;
-            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround, CardID.EditorStacking.Stackable);
+            chest.itemSupport = CardID.ItemSupport.CannotSupportItems;
+            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
             chest.editorPrefab = StorageBox("Storage Chest", chest);
             manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
             Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));

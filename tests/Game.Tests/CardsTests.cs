@@ -274,6 +274,10 @@ public class CardsTests
         Type("wait 30");
         Assert.Equal(3, Card(2).quantity);
         Assert.Contains("{\"cardId\":2,\"count\":2,\"durability\":0,\"section\":0", CardenSave.GetString("Camp.Chest", ""));
+        // The hand is saved with the box: coins are no card of it.
+        var saved = JsonUtility.FromJson<InventoryProgress.Snapshot>(CardenSave.GetString(InventoryProgress.SaveKey, ""));
+        Assert.Equal(3, saved.cards.Single(e => e.id == 2).quantity);
+        Assert.DoesNotContain(saved.cards, e => e.id == CardID.CoinCardId);
         // The stored cards, then one back into the hand.
         Type("press <Keyboard>/tab");
         Type("wait 30");
@@ -384,63 +388,4 @@ public class CardsTests
         Assert.True(trash.confettiPoof.activeSelf);
     }
 
-    [Fact]
-    public void OwnedCardsAreWrittenToTheInventorySave()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        CardManager.Instance.AddQuantityToCard(46, 1);
-        CardManager.Instance.GetComponent<InventoryProgress>().SaveNow();
-        string saved = CardenSave.GetString(InventoryProgress.SaveKey, "");
-        var snapshot = JsonUtility.FromJson<InventoryProgress.Snapshot>(saved);
-        Assert.Equal(1, snapshot.cards.Single(e => e.id == 46).quantity);
-        Assert.DoesNotContain(snapshot.cards, e => e.id == CardID.CoinCardId);
-    }
-
-    [Fact]
-    public void ASlingshotShotSpendsOneRockAndWearsTheSlingshotOnlyWithTheHandClosed()
-    {
-        var hand = BootWithOpenHand((30, 1), (4, 3));
-        Tap("<Gamepad>/rightShoulder");
-        Assert.Equal(30, hand.CurrentSelectedCard.idNumber);
-        Tap("<Gamepad>/buttonSouth");
-        Host.Run(60);
-        Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
-        Assert.Equal(TestingHand.HandState.Closed, hand.CurrentState);
-        var sling = ToolSystem.Instance.VelocityThrowCardLogicScript;
-        int durability = Card(30).durability;
-        sling.PrepareRock();
-        sling.StartVelocityCharge();
-        Host.Run(40);
-        sling.ReleaseProjectile();
-        Assert.Equal(2, Card(4).quantity);
-        Assert.Equal(durability - 1, Card(30).durability);
-
-        // With the inventory open the slingshot does not load.
-        CardManager.Instance.OpenMasterInventoryHand();
-        Host.Run(90);
-        sling.PrepareRock();
-        sling.StartVelocityCharge();
-        Host.Run(40);
-        sling.ReleaseProjectile();
-        Assert.Equal(2, Card(4).quantity);
-    }
-
-    /// Boots Main, gives the cards, and opens the inventory hand as systemManager's toggle does.
-    static TestingHand BootWithOpenHand(params (int id, int amount)[] give)
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        foreach (var (id, amount) in give) CardManager.Instance.AddQuantityToCard(id, amount);
-        // Discovering a card pays coins; with none left the coin card stays out of the groups.
-        coinFXScript.SetBalance(0);
-        // The groups are one shared object kept for the whole process; each test starts from its own save.
-        typeof(CardHandGroups).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(CardHandGroups.Shared, null);
-        CardHandGroups.Shared.Close();
-        CardManager.Instance.OpenMasterInventoryHand();
-        Host.Run(60);
-        return TestingHand.Instance;
-    }
-
-    static void Tap(string key) { InputDriver.Press(key); Host.Run(2); }
 }

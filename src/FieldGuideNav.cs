@@ -1109,8 +1109,8 @@ public class FieldGuideNav : MonoBehaviour
                             return;
                         }
                         // Enlarged-view actions by index: 0 deletes, 2 renames, 3 pins to the
-                        // wall or a waiting frame, and any other index closes the view. The view opens with 1
-                        // selected.
+                        // wall or a waiting frame, and any other index closes the view. The view
+                        // opens with 1 selected.
                         if(enlargedPhotoSelected == 3)
                         {
                             CancelPhotoDelete();

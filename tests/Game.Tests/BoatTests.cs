@@ -58,6 +58,7 @@ public class BoatTests
         });
         Type("move <Mouse>/delta 0 -35", "wait 30");
         Press("<Mouse>/leftButton", 60);
+        Assert.True(ToolSystem.Instance.DockTerminal.GetBool("Open"));
         var hand = TestingHand.Instance;
         // The chest's hand offers logs, coal and coins; the apple isn't among them. The first press
         // turns the hand to the logs the chest needs first.
@@ -159,6 +160,24 @@ public class BoatTests
         Assert.Equal(1, CardManager.Instance.GetCardById(11).quantity);
         var eat = checklist.requirements.Single(r => r.requirementName == "Eat a food card");
         Assert.Equal(1, eat.currentAmount);
+    }
+
+    [Fact]
+    public void CecilRadiosWhenCoalIsTheOneDockMaterialMissing()
+    {
+        // The chest holds all its logs and coins; the player has no coal and no pickaxe, but a radio.
+        Continue(new Vector3(30f, 1f, -2.5f), 0f, () =>
+        {
+            CardenSave.SetInt("Upgrades.Dock.Level", 1);
+            CardenSave.SetInt("Upgrades.Dock.Logs", 5);
+            CardenSave.SetInt("Upgrades.Dock.Coins", 40);
+            CardenSave.SetString(InventoryProgress.SaveKey, Cards((CardDatabase.WalkieTalkieCardID, 1)));
+        });
+        Type("wait 240");
+        Assert.True(DialogueManager.Instance.IsDialogueActive);
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
+        Assert.Equal(1, CardenSave.GetInt(CecilDockCoalReminder.DeliveredKey));
+        Assert.False(CecilDockCoalReminder.CanDeliver);
     }
 
     [Fact]

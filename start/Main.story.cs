@@ -169,7 +169,21 @@ namespace GameStart
             page.SetActive(false);
 
             // Mail: the letter table with its HUD, the mailbox, and the help sign.
-            var table = new GameObject("Letter Table", typeof(BoxCollider));
+            var table = new GameObject("Letter Table", typeof(BoxCollider)) { tag = "LetterTable" };
+            // The table's animated letter, whose labels EnsureStationReferences finds under it.
+            var letterAnim = StoryUi("Letter Table", table.transform);
+            letterAnim.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            letterAnim.AddComponent<Animator>();
+            foreach (var path in new[] { "Right Letter/TopPivot/Top/TopText/Dear x", "Right Letter/Middle/MiddleText", "Right Letter/BottomPivot/Bottom/BottomText" })
+            {
+                Transform parent = letterAnim.transform;
+                foreach (var part in path.Split('/')) parent = parent.Find(part) ?? StoryUi(part, parent).transform;
+                parent.gameObject.AddComponent<TextMeshProUGUI>();
+            }
+            StoryUi("Approval", letterAnim.transform.Find("Right Letter/Middle"));
+            var stickers = StoryUi("Stickers", letterAnim.transform);
+            StoryUi("Sticker1", stickers.transform).AddComponent<Image>();
+            StoryUi("Sticker2", stickers.transform).AddComponent<Image>();
             var letters = table.AddComponent<LetterTableManager>();
             letters.LetterTableHUD = StoryUi("Letter Table HUD", hud);
             letters.LetterTableAnim = letters.LetterTableHUD.AddComponent<Animator>();
@@ -183,7 +197,7 @@ namespace GameStart
             letters.LetterTableHUD.AddComponent<LetterArtworkNightTint>();
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
-            var mailbox = new GameObject("Mailbox", typeof(BoxCollider));
+            var mailbox = new GameObject("Mailbox", typeof(BoxCollider)) { tag = "MailBox" };
             new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
             mailbox.AddComponent<MailboxFlap>();
             var mail = mailbox.AddComponent<MailSystemInteractions>();

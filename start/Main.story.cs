@@ -137,7 +137,8 @@ namespace GameStart
             // Radio: the walkie-talkie with its story library.
             var radio = new GameObject("WalkieTalkieManager");
             var library = radio.AddComponent<WalkieTalkieStoryLibrary>();
-            library.incomingStory = library.outgoingStory = Resources.Load<TextAsset>("IslandJourney/CecilMainCards");
+            library.incomingStory = Resources.Load<TextAsset>("Story/RadioIncoming");
+            library.outgoingStory = Resources.Load<TextAsset>("Story/RadioOutgoing");
             var walkie = radio.AddComponent<WalkieTalkieManager>();
             walkie.heldCard = StoryUi("Held Walkie", hud);
             walkie.heldCardImage = walkie.heldCard.AddComponent<Image>();

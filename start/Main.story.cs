@@ -173,7 +173,8 @@ namespace GameStart
             // Radio: the walkie-talkie with its story library.
             var radio = new GameObject("WalkieTalkieManager");
             var library = radio.AddComponent<WalkieTalkieStoryLibrary>();
-            library.incomingStory = library.outgoingStory = Resources.Load<TextAsset>("IslandJourney/CecilMainCards");
+            library.incomingStory = Resources.Load<TextAsset>("Story/RadioIncoming");
+            library.outgoingStory = Resources.Load<TextAsset>("Story/RadioOutgoing");
             var walkie = radio.AddComponent<WalkieTalkieManager>();
             walkie.heldCard = StoryUi("Held Walkie", hud);
             walkie.heldCardImage = walkie.heldCard.AddComponent<Image>();
@@ -205,8 +206,22 @@ namespace GameStart
             page.SetActive(false);
 
             // Mail: the letter table with its HUD, the mailbox, and the help sign.
-            var table = new GameObject("Letter Table", typeof(BoxCollider));
+            var table = new GameObject("Letter Table", typeof(BoxCollider)) { tag = "LetterTable" };
             table.transform.position = new Vector3(-28f, 0f, -4f);
+            // The table's animated letter, whose labels EnsureStationReferences finds under it.
+            var letterAnim = StoryUi("Letter Table", table.transform);
+            letterAnim.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            letterAnim.AddComponent<Animator>();
+            foreach (var path in new[] { "Right Letter/TopPivot/Top/TopText/Dear x", "Right Letter/Middle/MiddleText", "Right Letter/BottomPivot/Bottom/BottomText" })
+            {
+                Transform parent = letterAnim.transform;
+                foreach (var part in path.Split('/')) parent = parent.Find(part) ?? StoryUi(part, parent).transform;
+                parent.gameObject.AddComponent<TextMeshProUGUI>();
+            }
+            StoryUi("Approval", letterAnim.transform.Find("Right Letter/Middle"));
+            var stickers = StoryUi("Stickers", letterAnim.transform);
+            StoryUi("Sticker1", stickers.transform).AddComponent<Image>();
+            StoryUi("Sticker2", stickers.transform).AddComponent<Image>();
             var letters = table.AddComponent<LetterTableManager>();
             letters.LetterTableHUD = StoryUi("Letter Table HUD", hud);
             letters.LetterTableAnim = letters.LetterTableHUD.AddComponent<Animator>();
@@ -220,7 +235,7 @@ namespace GameStart
             letters.LetterTableHUD.AddComponent<LetterArtworkNightTint>();
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
-            var mailbox = new GameObject("Mailbox", typeof(BoxCollider));
+            var mailbox = new GameObject("Mailbox", typeof(BoxCollider)) { tag = "MailBox" };
             mailbox.transform.position = new Vector3(-24f, 0f, -6f);
             new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
             mailbox.AddComponent<MailboxFlap>();

@@ -57,7 +57,7 @@ public class CardsTests
     static TestingHand StepTo(int id)
     {
         var hand = TestingHand.Instance;
-        for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Gamepad>/rightShoulder"); Type("wait 10"); }
+        for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Keyboard>/period"); Type("wait 10"); }
         Assert.Equal(id, hand.CurrentSelectedCard.idNumber);
         return hand;
     }
@@ -83,9 +83,9 @@ public class CardsTests
         Assert.DoesNotContain(46, HandIds(hand));
         // Nothing is selected until the first step forward.
         Assert.Equal(-1, hand.cards.IndexOf(hand.selectedCard));
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
         Assert.Equal(1, hand.cards.IndexOf(hand.selectedCard));
     }
@@ -102,7 +102,7 @@ public class CardsTests
         Type("release <Gamepad>/buttonSouth");
         Type("wait 2");
         Assert.True(CardHandGroups.Shared.IsGrouping);
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
         Assert.Equal(1, hand.CurrentSelectedCard.idNumber);
         Type("press <Gamepad>/buttonSouth");

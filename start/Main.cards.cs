@@ -52,13 +52,13 @@ namespace GameStart
                 Card(70, "Garden Plot", CardID.CardType.placePlot),
                 Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
                 Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
-                // Cecil's tutorial: the mushrooms and berries his first quests ask for, and the apples of his starter pack.
-                Card(18, "Mushroom", CardID.CardType.food), Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
+                // Cecil's tutorial: the berries his first quests ask for (the world's mushrooms too), and the apples of his starter pack.
+                Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
             };
-            // Cards that the loot table, Cecil's starter pack and the grill's hand look up.
+            // Cards that the loot table and the grill's hand look up.
             var looked = new[]
             {
-                Card(3, "Pebble", CardID.CardType.Mineral), Card(16, "Apple", CardID.CardType.food),
+                Card(3, "Pebble", CardID.CardType.Mineral),
                 Card(43, "Kabob", CardID.CardType.Ingredient), Card(53, "Steak", CardID.CardType.Ingredient),
             };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;

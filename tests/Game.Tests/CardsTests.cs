@@ -303,6 +303,16 @@ public class CardsTests
     }
 
     [Fact]
+    public void EachCardOfTheCatalogueHasItsOwnId()
+    {
+        TestWorld.Boot();
+        // A second card under one id would split its quantity from the one that lookups find.
+        var ids = CardManager.Instance.cardIDs.Select(c => c.idNumber).ToArray();
+        Assert.Equal(ids.Distinct().Count(), ids.Length);
+        foreach (int id in new[] { 3, 16, 43, 53 }) Assert.NotNull(Card(id));
+    }
+
+    [Fact]
     public void TrashThrownIntoTheCanIsCollectedButOtherObjectsAreNot()
     {
         TestWorld.Boot();

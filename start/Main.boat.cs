@@ -92,7 +92,10 @@ namespace GameStart
             var docked = new GameObject("Docked-Accessories");
             docked.transform.SetParent(boat.transform, false);
             // The first table holds the editor cards' boxes; the second shows the day's stock.
-            new GameObject("Table 1").transform.SetParent(docked.transform, false);
+            var editorTable = new GameObject("Table 1").transform;
+            editorTable.SetParent(docked.transform, false);
+            editorTable.localPosition = new Vector3(1.2f, 1f, 0f);
+            BoatBox("Body_01", editorTable, new Vector3(0f, .8f, 0f), new Vector3(1.2f, .1f, .8f));
             var table = new GameObject("Table 2").transform;
             table.SetParent(docked.transform, false);
             table.localPosition = new Vector3(0f, 1f, 2f);

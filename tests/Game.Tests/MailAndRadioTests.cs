@@ -1,0 +1,105 @@
+using Action = System.Action;
+using FormattableString = System.FormattableString;
+using GameStart;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityStandIn;
+using Xunit;
+
+public class MailAndRadioTests
+{
+    // What the typed lines print, standard output caught.
+    static string Type(params string[] lines)
+    {
+        var old = System.Console.Out; var caught = new System.IO.StringWriter();
+        System.Console.SetOut(caught);
+        try { foreach (var line in lines) Program.Command(line); }
+        finally { System.Console.SetOut(old); }
+        return caught.ToString();
+    }
+
+    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
+    static void AimAt(Vector3 point)
+    {
+        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
+        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
+        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
+        Type(FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
+    }
+
+    /// Continues, from the start menu, a game that play saved past the tutorial with the player
+    /// standing at the given spot, facing north, after writing the save keys the game writes.
+    static void Continue(float x, float z, Action save)
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, JsonUtility.ToJson(new PlayerLocationProgress.State
+        {
+            scene = "Assets/Scenes/" + Scenes.Main + ".unity", position = new Vector3(x, 1f, z), rotation = Vector3.zero
+        }));
+        save();
+        SceneManager.LoadScene(Scenes.StartMenu);
+        Type("wait 2", "click Continue", "wait 400");
+    }
+
+    [Fact]
+    public void TheMailboxHandsOverItsLettersThenSaysItIsEmpty()
+    {
+        // Two letters came while the player was away; the mailbox stands two steps north.
+        Continue(-24f, -8f, () => CardenSave.SetString("Mail.v1", "{\"version\":1,\"pending\":2,\"owned\":0,\"lastDay\":1,\"acquired\":false}"));
+        AimAt(GameObject.Find("Mailbox").transform.position);
+        Assert.Contains("Screen: Label: Mail x2", Type("press <Mouse>/leftButton", "wait 10", "screen"));
+        Assert.Contains("\"owned\":2", CardenSave.GetString("Mail.v1"));
+        Assert.Contains("Screen: Label: No mail yet. Check again tomorrow.", Type("wait 400", "press <Mouse>/leftButton", "wait 10", "screen"));
+    }
+
+    /// Every activity of the checklist done or skipped, as play saves them: the skippable ones
+    /// skipped, the dock built and HQ upgraded.
+    static void EveryActivityDone()
+    {
+        for (int activity = 1; activity < DemoRequiredActivities.Labels.Length; activity++)
+            CardenSave.SetInt(CecilQuestSkip.Prefix + activity, 1);
+        CardenSave.SetInt("Upgrades.Dock.Level", 2);
+        CardenSave.SetInt("Upgrades.HQ.Level", 3);
+    }
+
+    [Fact]
+    public void TheLetterTableGivesTheHintUntilEveryActivityIsDone()
+    {
+        Continue(-28f, -6f, () => { });
+        AimAt(GameObject.Find("Letter Table").transform.position);
+        string shown = Type("press <Mouse>/leftButton", "wait 10", "screen");
+        Assert.Contains("Screen: QuestLabel: Finish the remaining activities in your field guide.", shown);
+        Assert.DoesNotContain("Screen: MiddleText:", shown);
+    }
+
+    [Fact]
+    public void TheLetterTableOpensTheEndingLetterAndAcceptingItRollsTheCredits()
+    {
+        Continue(-28f, -6f, EveryActivityDone);
+        AimAt(GameObject.Find("Letter Table").transform.position);
+        Assert.Contains("Screen: MiddleText: Thank you for everything you did on the island.", Type("press <Mouse>/leftButton", "wait 60", "screen"));
+        string shown = Type("press <Keyboard>/enter", "wait 300", "screen");
+        Assert.Contains("Screen: Reply Decision: ACCEPTED", shown);
+        Assert.Contains("Screen: Credits Text:", shown);
+        Assert.True(GuidedIslandProgression.EndingReached);
+    }
+
+    [Fact]
+    public void TheWalkieCallsCecilWhoAnswersFromTheRadioStory()
+    {
+        // The walkie (card 89) is in the hand; every first-use lesson is learned.
+        Continue(0f, -5f, () =>
+        {
+            CardenSave.SetInt("Tutorial.Explanations.v1", 8191);
+            CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":89,\"quantity\":1,\"acquired\":true}]}");
+        });
+        Type("press <Keyboard>/tab", "wait 60");
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 89; i++) Type("press <Gamepad>/rightShoulder", "wait 10");
+        // Cecil answers the call; his visits haven't begun, so he asks to get the player settled first.
+        string shown = Type("press <Keyboard>/enter", "wait 200", "screen");
+        Assert.Contains("Screen: NPC Name: Cecil · Radio", shown);
+        Assert.Contains("Screen: Dialogue Text: Let's finish getting you settled first.", shown);
+    }
+}

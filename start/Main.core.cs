@@ -103,8 +103,8 @@ namespace GameStart
             sleep.sleepUIRoot.SetActive(false);
             nav.SleepReceipt = sleep.sleepUIRoot;
             InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
-            // The base camp's campfire above the beach where the boat comes in: its trigger (the player's
-            // SleepCampLogic shows child 0, the outline, and child 1, a look camera), the bed that the
+            // The base camp above the beach where the boat comes in: its trigger (the player's
+            // SleepCampLogic shows child 0, the outline, and child 1, a look camera), the tent that the
             // hand sleeps at, and the sleeping and receipt cameras.
             var camp = new GameObject("Camp") { tag = "Camp" };
             camp.transform.position = new Vector3(20f, 0f, 14f);
@@ -117,9 +117,9 @@ namespace GameStart
                 if (part != "Outline") child.AddComponent<CinemachineCamera>();
                 child.SetActive(false);
             }
-            var bed = new GameObject("Bed") { tag = "SleepZone" };
-            bed.transform.SetParent(camp.transform, false);
-            bed.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+            var tent = new GameObject("Tent") { tag = "SleepZone" }.AddComponent<BoxCollider>();
+            tent.transform.SetParent(camp.transform, false);
+            tent.center = new Vector3(0f, 1f, 0f); tent.size = new Vector3(2f, 2f, 2f);
 
             // Map pins and help signs, achievements, notifications, hunger and coins.
             var map = new GameObject("MapManager").AddComponent<MapManager>();

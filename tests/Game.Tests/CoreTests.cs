@@ -302,6 +302,7 @@ public class CoreTests
         Assert.Equal(2, lightingManager.Instance.currentDay);
         Assert.Equal(1, CardenSave.GetInt(SleepManager.CompletedSleepKey));
         Assert.Empty(DailyActivityRecap.Read().entries);
+        Assert.NotEqual("SleepMap", ActionMapManager.Instance.actionMap1Name);
         Assert.True(GameObject.Find("Camp") == null);
     }
 

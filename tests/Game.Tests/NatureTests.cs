@@ -11,17 +11,20 @@ public class NatureTests
 {
     static void Type(params string[] lines) { foreach (string line in lines) Program.Command(line); }
 
-    // Continues a game saved past the opening (every first-use explanation seen) with the rod and
-    // the net in the inventory and the given saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10)
+    // Continues a game saved past the opening (every first-use explanation seen), standing south of
+    // the pond, with the rod (of the given durability) and the net in the inventory and the given
+    // saved master volume, as play wrote them.
+    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
         CardenSave.SetInt("MasterVolume", masterVolume);
-        CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[" +
-            "{\"id\":35,\"quantity\":1,\"durability\":3,\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
+        CardenSave.SetString(PlayerLocationProgress.SaveKey,
+            "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":3,\"y\":1,\"z\":-5}}");
+        CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":" +
+            rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
         CardenSave.SaveNow();
         Host.Reset();
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
@@ -31,6 +34,59 @@ public class NatureTests
     }
 
     static FieldGuideNav Guide => FieldGuideNav.Instance;
+
+    // Opens the hand (tab), steps to the card with the given id and plays it.
+    static void PlayCard(int id)
+    {
+        Type("press <Keyboard>/tab", "wait 60");
+        for (int i = 0; i < 6 && TestingHand.Instance.CurrentSelectedCard.idNumber != id; i++) Type("press <Gamepad>/rightShoulder", "wait 10");
+        Type("press <Keyboard>/enter", "wait 60");
+    }
+
+    [Fact]
+    public void TheRodCastsOntoTheGroundForFreeThenCatchesAndRevealsFishUntilItBreaks()
+    {
+        ContinueSavedGame(rodDurability: 4);
+        var fishing = FishingManager.Instance;
+        PlayCard(35);
+        Assert.Equal(FishingManager.FishingState.Equipped, fishing.CurrentState);
+        var rod = CardManager.Instance.GetCardById(35);
+
+        // A tap casts short: the bobber lands on the ground, the cast ends and costs nothing.
+        Type("hold <Mouse>/leftButton", "wait 1", "release <Mouse>/leftButton", "wait 120");
+        Assert.Equal(FishingManager.FishingState.Equipped, fishing.CurrentState);
+        Assert.Equal(4, rod.durability);
+
+        // Each held cast reaches the pond and costs a point; a hooked fish may still slip the line
+        // (one in ten), so the casts go on until the rod's last point is spent.
+        int casts = 0, catches = 0;
+        while (rod.quantity > 0 && casts < 4)
+        {
+            Type("hold <Mouse>/leftButton", "wait 37", "release <Mouse>/leftButton");
+            for (int i = 0; i < 300 && fishing.CurrentState == FishingManager.FishingState.Casting; i++) Type("wait 1");
+            Assert.Equal(FishingManager.FishingState.Waiting, fishing.CurrentState);
+            Assert.Equal(4 - ++casts, rod.durability);
+            // The fish nibbles, then the reel meter opens; quick taps fill it faster than it drains.
+            for (int i = 0; i < 1500 && !fishing.canReelFish; i++) Type("wait 1");
+            for (int i = 0; i < 40 && fishing.CurrentState is FishingManager.FishingState.Nibbling or FishingManager.FishingState.Reeling; i++)
+                Type("press <Mouse>/leftButton", "wait 5");
+            if (fishing.CurrentState != FishingManager.FishingState.Caught) { Type("wait 120"); continue; }
+            Assert.True(fishing.FishRevealMenu.activeSelf);
+
+            // A click reveals the catch (named and counted, a raw fish card), the next one dismisses it.
+            Type("press <Mouse>/leftButton", "wait 30");
+            catches++;
+            Assert.Equal("Bluegill", fishing.catchCatalog.fishNameLabel.text);
+            Assert.Equal(catches.ToString(), fishing.catchCatalog.timesCaughtLabel.text);
+            Assert.Equal(catches, CardManager.Instance.GetCardById(36).quantity);
+            Assert.Equal(catches, CardenSave.GetInt("FieldGuide.v1.Fish.1.Count"));
+            Type("press <Mouse>/leftButton", "wait 120");
+        }
+        Assert.True(catches >= 2);
+        // The last cast spent the rod's last point: it breaks and the hand comes back.
+        Assert.Equal(0, rod.quantity);
+        Assert.Equal(ToolSystem.ToolType.Hand, ToolSystem.Instance.currentTool);
+    }
 
     // Opens the guide (key 1) and picks the contents entry at the given index.
     static void OpenFromContents(int entry)
@@ -107,7 +163,7 @@ public class NatureTests
     }
 
     [Fact]
-    public void APhotoIsTakenThenTitledPinnedAndDeletedInTheGallery()
+    public void APhotoIsTakenThenTitledOfferedToTheWallAndDeletedInTheGallery()
     {
         ContinueSavedGame();
         var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
@@ -137,18 +193,20 @@ public class NatureTests
         Assert.Equal("Pond at dawn", photos.GetPhotoTitle(first));
         Assert.Contains(Guide.PhotographyLogicScript.galleryPhotoHUD.GetComponentsInChildren<TMP_Text>(), t => t.name == "Photo Caption" && t.text == "Pond at dawn");
 
-        // Pin (next action): the wall first offered (the left) takes it, and it leaves the gallery.
-        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30", "press <Keyboard>/enter", "wait 30");
-        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.LeftKey, ""));
-        Assert.DoesNotContain(first, photos.GalleryPhotoPaths);
-        Assert.Null(GameObject.Find("Photo Focus Backdrop"));
+        // Pin (next action) asks which HQ wall takes it (the wall display pins it, from inside the HQ).
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30");
+        var pin = Guide.PhotographyLogicScript.galleryPhotoHUD.GetComponent<GalleryWallPinMenu>();
+        Assert.True(pin.IsChoosingSlot);
+        Type("press <Keyboard>/escape", "wait 10");
+        Assert.False(pin.IsChoosingSlot);
 
         // Delete (left of Close) asks once, then removes the photo and its file.
-        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
+        Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
         Assert.True(Guide.trashConfirmHUD.activeSelf);
         Type("press <Keyboard>/enter", "wait 120");
-        Assert.Empty(photos.GalleryPhotoPaths);
+        Assert.NotEqual(first, Assert.Single(photos.GalleryPhotoPaths));
         Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos")));
+        Assert.Null(GameObject.Find("Photo Focus Backdrop"));
     }
 
     [Fact]

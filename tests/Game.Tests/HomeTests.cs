@@ -17,6 +17,7 @@ public class HomeTests
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
         save();
         SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
         Program.Command("click Continue");

@@ -13,9 +13,15 @@ public class NatureTests
 
     // Continues a game saved past the opening (every first-use explanation seen) with the rod and
     // the net in the inventory and the given saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10)
+    static void ContinueSavedGame(int masterVolume = 10, bool inHQ3 = false)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
+        // Photos pin on HQ3's walls: HQ at stage 3, the player in its room.
+        if (inHQ3)
+        {
+            CardenSave.SetInt("Upgrades.HQ.Level", 2);
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-60,\"y\":1.05,\"z\":-60}}");
+        }
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
@@ -109,7 +115,7 @@ public class NatureTests
     [Fact]
     public void APhotoIsTakenThenTitledPinnedAndDeletedInTheGallery()
     {
-        ContinueSavedGame();
+        ContinueSavedGame(inHQ3: true);
         var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
         Type("press <Keyboard>/2", "wait 120");
         for (int shot = 1; shot <= 2; shot++)

@@ -1,12 +1,12 @@
 using System.Linq;
 using GameStart;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
 
-// The home part: the camp/HQ editor, its views, layouts, the HQ upgrade terminal and HQ's bed.
+// The home part: the camp/HQ editor, its views and layouts, the HQ upgrade terminal, and the photos
+// on HQ3's walls and in its frames.
 public class HomeTests
 {
     const string CampKey = "EDITOR_SAVE_PlayerBaseEditorZone";

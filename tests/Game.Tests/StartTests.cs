@@ -51,8 +51,8 @@ public class StartTests
     {
         TestWorld.Boot(Scenes.StartMenu);
         Assert.Contains("Screen: button NewGame", Typed("screen"));
-        // The opening's lines up to the first press that starts Cecil's talk on the beach.
-        string shown = Typed(OpeningTests.NewGameToCecil.Take(18).Append("screen").ToArray());
+        // The opening's lines, the screen looked at after each.
+        string shown = Typed(OpeningTests.NewGameToCecil.SelectMany(line => new[] { line, "screen" }).ToArray());
         Assert.Contains("Screen: NPC Name: Cecil", shown);
         Assert.Contains("Screen: Dialogue Text: Welcome ashore! I'm Cecil.", shown);
     }

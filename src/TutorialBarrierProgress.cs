@@ -65,6 +65,11 @@ public static class TutorialBarrierProgress
             if (phase == 2 || tutorial != null && WidgetUnlockProgress.FullyUnpacked(tutorial.CecilDialogueData)) Release(dialogue.playerBaseCampBlocker, Camp);
         }
 
+        // Past Cecil's first quest carrying stays open, as his first quest's check opened it before a
+        // load blocked it again.
+        if (RaycastShowAlert.Instance != null && (phase == 2 || quest != null && quest.currentQuestIndex >= 1))
+            RaycastShowAlert.Instance.blockCabinPackItems = false;
+
         if (tutorial != null)
         {
             Bind(tutorial.cabinLock, Cabin);

@@ -52,8 +52,8 @@ namespace GameStart
                 Card(70, "Garden Plot", CardID.CardType.placePlot),
                 Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
                 Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
-                // Cecil's tutorial: the mushrooms and berries his first quests ask for, and the apples of his starter pack.
-                Card(18, "Mushroom", CardID.CardType.food), Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
+                // Cecil's tutorial: the berries his second quest asks for.
+                Card(15, "Berry", CardID.CardType.food),
             };
             // Cards that the loot table, Cecil's starter pack and the grill's hand look up.
             var looked = new[]

@@ -53,8 +53,6 @@ namespace GameStart
             // berry bushes past the mushroom wall, each picked by hand into its card.
             var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
             var hudLogic = Object.FindAnyObjectByType<HUDLogic>(FindObjectsInactive.Include);
-            foreach (var tag in new[] { "Mushroom-Interactive", "Bush-Interactive" })
-                if (!tools.interactiveHandTags.Contains(tag)) tools.interactiveHandTags.Add(tag);
             foreach (var (name, tag, card, spot) in new[] { ("Mushroom", "Mushroom-Interactive", 18, new Vector3(50f, 0f, 23.3f)),
                 ("Berry Bush", "Bush-Interactive", 15, new Vector3(26f, 0f, 20f)) })
             {

@@ -11,9 +11,9 @@ public class OpeningTests
     {
         "click NewGame", "wait 120", "click LetterButton", "wait 200", "click LetterButton", "wait 300",
         "press <Mouse>/leftButton", "wait 100", "press <Keyboard>/enter", "wait 100", "press <Keyboard>/enter", "wait 1100",
-        "move <Mouse>/delta 26.2 0", "wait 5", "move <Mouse>/delta 0 0", "hold <Keyboard>/w", "wait 40", "release <Keyboard>/w",
+        "move <Mouse>/delta 26.2 0", "wait 5", "hold <Keyboard>/w", "wait 40", "release <Keyboard>/w", "wait 130",
         "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
-        "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
+        "press <Keyboard>/enter", "wait 130",
     };
 
     static void Play(params string[] lines)
@@ -38,5 +38,18 @@ public class OpeningTests
         Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.True(systemManager.IsInventoryUnlocked);
         Assert.Contains(TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>().quests[0].quest, QuestManager.Instance.activeQuests);
+    }
+
+    [Fact]
+    public void AContinuePastCecilsFirstQuestKeepsCarryingOpen()
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
+        CardenSave.SetString("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":1,\"questId\":\"Tutorial.Berry\"}");
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
+        Play("wait 2", "click Continue", "wait 300");
+        Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.False(RaycastShowAlert.Instance.blockCabinPackItems);
     }
 }

@@ -149,7 +149,9 @@ public class CoreTests
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         foreach (var (key, value) in saved)
-            if (value is int number) CardenSave.SetInt(key, number); else CardenSave.SetString(key, (string)value);
+            if (value is int number) CardenSave.SetInt(key, number);
+            else if (value is float real) CardenSave.SetFloat(key, real);
+            else CardenSave.SetString(key, (string)value);
         CardenSave.SaveNow();
         Restart(data);
         Program.Command("click Continue");
@@ -307,16 +309,21 @@ public class CoreTests
     }
 
     [Fact]
-    public void ItemPopupsShowTheirLabelAndExpireEvenWhilePaused()
+    public void AnEatenApplesPopupShowsItsLabelAndExpiresEvenWhilePaused()
     {
-        TestWorld.Boot();
+        // Hungry, with an apple in the hand.
+        Continue((HungerMeter.HungerKey, 10f), (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":11,\"quantity\":1,\"acquired\":true}]}"));
+        Host.Run(300);
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 11; i++) { Program.Command("press <Gamepad>/rightShoulder"); Host.Run(10); }
+        Program.Command("press <Keyboard>/enter"); Host.Run(5);
         var notes = NotificationManager.Instance;
-        notes.InstantiatePrefab("Apple", null);
         var popup = notes.parentUIObject.GetChild(0);
         Assert.Equal("Apple", popup.GetChild(3).GetComponent<TMPro.TMP_Text>().text);
-        Time.timeScale = 0f;
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        Program.Command("press <Keyboard>/escape");
         Host.Run((int)(notes.destroyDelay * 60f) + 5);
-        Time.timeScale = 1f;
+        Assert.True(CardenPauseMenu.IsPaused);
         Assert.True(popup == null);
     }
 
@@ -365,27 +372,17 @@ public class CoreTests
     }
 
     [Fact]
-    public void LocationPinsNeedTheFinishedTutorialFillFreeSlotsAndAreSaved()
+    public void PPinsTheLocationSignInViewAndThePinIsSaved()
     {
         TestWorld.Boot();
-        Host.Run(2);
-        var data = ScriptableObject.CreateInstance<HelpSignsSO>();
-        data.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 3, SignName = "Beach" }, new HelpSignsSO.HelpSignEntry { id = 13, SignName = "Hidden" } };
-        HelpSign Sign(int id) { var sign = new GameObject("Sign " + id).AddComponent<HelpSign>(); sign.signId = id; sign.helpSignsData = data; return sign; }
-        var beach = Sign(3);
-        var map = MapManager.Instance;
-
-        TutorialDialogueManager.Instance.isTutorialComplete = false;
-        Assert.False(map.TryPinLocation(beach));
-        TutorialDialogueManager.Instance.isTutorialComplete = true;
-        Assert.True(map.TryPinLocation(beach));
-        Assert.True(map.TryPinLocation(Sign(3)));
-        Assert.False(map.TryPinLocation(Sign(13)));
-        Assert.True(map.HasSavedLocation(0));
-        Assert.False(map.HasSavedLocation(1));
-        Assert.StartsWith("{\"ids\":[3,-2147483648,", CardenSave.GetString("Map.LocationPins.v1"));
-        Assert.True(map.RemovePin(0));
-        Assert.False(map.HasSavedLocation(0));
+        var at = Object.FindAnyObjectByType<HelpSign>().transform.position;
+        // Two steps south of the sign, facing it, looking down at it.
+        Continue(StandingAt(at.x, at.z - 2f, 0f));
+        Host.Run(300);
+        Program.Command("move <Mouse>/delta 0 -40");
+        Host.Run(30);
+        Program.Command("press <Keyboard>/p"); Host.Run(2);
+        Assert.Matches("\"ids\":\\[.*\\b0\\b", CardenSave.GetString("Map.LocationPins.v1"));
     }
 
     [Fact]

@@ -52,11 +52,13 @@ namespace GameStart
                 Card(70, "Garden Plot", CardID.CardType.placePlot),
                 Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
                 Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
+                // Cecil's tutorial: the berries his first quests ask for (the world's mushrooms too), and the apples of his starter pack.
+                Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
             };
-            // Cards that the loot table, Cecil's starter pack and the grill's hand look up.
+            // Cards that the loot table and the grill's hand look up.
             var looked = new[]
             {
-                Card(3, "Pebble", CardID.CardType.Mineral), Card(16, "Apple", CardID.CardType.food),
+                Card(3, "Pebble", CardID.CardType.Mineral),
                 Card(43, "Kabob", CardID.CardType.Ingredient), Card(53, "Steak", CardID.CardType.Ingredient),
             };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
@@ -106,6 +108,11 @@ namespace GameStart
             var handLogic = cardSystem.AddComponent<CardHandsLogic>();
             var handAnimation = cardSystem.AddComponent<CardHandsAnimationLogic>();
             var actions = cardSystem.AddComponent<cardActionsLogic>();
+            // The first use of each tool opens its short tutorial story.
+            foreach (var (field, story) in new[] { ("tutorialAxeInk", "Axe"), ("tutorialPickAxeInk", "PickAxe"), ("tutorialShovelInk", "Shovel"),
+                ("tutorialFishingRodlInk", "FishingRod"), ("tutorialNetInk", "Net"), ("tutorialBBQInk", "BBQ"), ("tutorialCraftTableInk", "CraftTable"),
+                ("tutorialSeedInk", "Seed"), ("tutorialCameraInk", "Camera"), ("tutorialFieldGuideInk", "FieldGuide"), ("tutorialMapInk", "Map") })
+                Set(actions, field, Resources.Load<TextAsset>("Story/Tutorials/" + story));
             var upgrades = cardSystem.AddComponent<CardUpgradeLogic>();
             var images = cardSystem.AddComponent<cardUpgradeImageManager>();
             var sling = cardSystem.AddComponent<VelocityThrowCardLogic>();
@@ -245,7 +252,8 @@ namespace GameStart
             // stock shows its cards in the same boxes.
             var chest = Card(101, "Storage Chest", CardID.CardType.Editor);
             chest.editorGroup = CardID.EditorGroup.Storage;
-            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround, CardID.EditorStacking.Stackable);
+            chest.itemSupport = CardID.ItemSupport.CannotSupportItems;
+            chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
             chest.editorPrefab = StorageBox("Storage Chest", chest);
             manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
             Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));

@@ -21,19 +21,21 @@ namespace GameStart
             var lighting = Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include);
             Transform hudRoot = HudCanvas.transform;
 
-            // The ground: a 131 by 200 m island with grass and the dirt layer that resource paint uses; its
-            // east coast (x 31) leaves the boat's sea route (x 33 and beyond) open water.
+            // The ground: a 160 by 200 m island with grass and the dirt layer that resource paint uses; its
+            // east coast (x 60) leaves the boat's sea route (x 62 and beyond) open water.
             var terrainObject = new GameObject("Terrain");
             terrainObject.transform.position = new Vector3(-100f, 0f, -100f);
-            var data = new TerrainData { size = new Vector3(131f, 20f, 200f), alphamapResolution = 257 };
+            var data = new TerrainData { size = new Vector3(160f, 20f, 200f), alphamapResolution = 257 };
             data.terrainLayers = new[] { new TerrainLayer { name = "Grass-Default" }, new TerrainLayer { name = "Dirt-Default" } };
             var terrain = terrainObject.AddComponent<Terrain>();
             terrain.terrainData = data;
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
-            // Border rocks ring the island at the terrain's edges; none of their faces can be climbed.
-            foreach (var (x, z, width, depth) in new[] { (0f, -100f, 200f, 1f), (0f, 100f, 200f, 1f), (-100f, 0f, 1f, 200f), (100f, 0f, 1f, 200f) })
+            // Border rocks line the island's south, north and west edges (the east coast is the boat's sea);
+            // none of their faces can be climbed.
+            float midX = -100f + data.size.x / 2f;
+            foreach (var (x, z, width, depth) in new[] { (midX, -100f, data.size.x, 1f), (midX, 100f, data.size.x, 1f), (-100f, 0f, 1f, 200f) })
             {
                 var rocks = new GameObject("Border Rocks");
                 rocks.transform.position = new Vector3(x, 10f, z);
@@ -45,7 +47,7 @@ namespace GameStart
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.
             // A new game begins aboard the boat (the boat's builder makes it the player's parent).
             Player = new GameObject("Player") { tag = "Player" };
-            Player.transform.position = new Vector3(40f, 2f, -1f);
+            Player.transform.position = new Vector3(75f, 2f, 19f);
             Player.AddComponent<CharacterController>();
             var cameraRig = new GameObject("Player Camera");
             cameraRig.transform.SetParent(Player.transform, false);
@@ -136,10 +138,25 @@ namespace GameStart
             tools.fillSprites = new[] { WorldSprite("Fill Low"), WorldSprite("Fill Mid"), WorldSprite("Fill High") };
             tools.HealthSlider = WorldUi("Tool Health", bottom.transform).AddComponent<Slider>();
             tools.HealthSlider.gameObject.SetActive(false);
-            tools.axePrefab = Host.Prefab("Axe", go => go.AddComponent<Animator>().gameObject.AddComponent<useAxeTool>());
-            tools.pickAxePrefab = Host.Prefab("PickAxe", go => go.AddComponent<Animator>().gameObject.AddComponent<UsePickAxeTool>());
-            tools.shovelPrefab = Host.Prefab("Shovel", go => go.AddComponent<Animator>().gameObject.AddComponent<UseShovelTool>());
-            tools.HammerPrefab = Host.Prefab("Hammer", go => { go.AddComponent<Animator>().gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
+            // The tools' controllers: Idle, then the use state that ToolSystem plays, whose clip calls
+            // the impact relay at the swing's peak where the swing lands by an event.
+            Animator ToolAnimator(GameObject go, string use, string parameter = null, AnimatorControllerParameterType type = default, string impact = null)
+            {
+                var clip = new AnimationClip { name = use };
+                if (impact != null) clip.AddEvent(new AnimationEvent { functionName = impact, time = 0.35f * clip.length });
+                var animator = go.AddComponent<Animator>();
+                animator.runtimeAnimatorController = new RuntimeAnimatorController
+                {
+                    animationClips = new[] { clip },
+                    parameters = parameter == null ? new List<AnimatorControllerParameter>() : new List<AnimatorControllerParameter> { new AnimatorControllerParameter { name = parameter, type = type } },
+                    states = { new RuntimeAnimatorController.State { name = "Idle" }, new RuntimeAnimatorController.State { name = use, clip = clip } },
+                };
+                return animator;
+            }
+            tools.axePrefab = Host.Prefab("Axe", go => ToolAnimator(go, "AxeToolChop", "UseAxe", AnimatorControllerParameterType.Trigger, impact: "OnTreeChopImpact").gameObject.AddComponent<useAxeTool>());
+            tools.pickAxePrefab = Host.Prefab("PickAxe", go => ToolAnimator(go, "PickAxeChop", "UsePickAxe", AnimatorControllerParameterType.Bool).gameObject.AddComponent<UsePickAxeTool>());
+            tools.shovelPrefab = Host.Prefab("Shovel", go => ToolAnimator(go, "shovelToolDigAnim").gameObject.AddComponent<UseShovelTool>());
+            tools.HammerPrefab = Host.Prefab("Hammer", go => { ToolAnimator(go, "HammerAnim", "UseHammer", AnimatorControllerParameterType.Bool, impact: "OnFenceHammerImpact").gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
             tools.waterCanPrefab = Host.Prefab("WaterCan", go => go.AddComponent<Animator>().gameObject.AddComponent<useWaterCanTool>());
             tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go => { go.tag = "EmptyHole-Interactive"; go.AddComponent<BoxCollider>().isTrigger = true; });
             tools.SeedPrefab = Host.Prefab("Planted Seed", go =>

@@ -35,9 +35,9 @@ public class CardsTests
         }));
     }
 
-    /// The player saved standing on the island at x, z, facing north.
-    static void StandAt(float x, float z) => CardenSave.SetString("PlayerLocation.v1",
-        "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":" + x + ",\"y\":1.05,\"z\":" + z + "}}");
+    /// The player saved standing on the island at x, z, facing yaw degrees east of north.
+    static void StandAt(float x, float z, float yaw = 0f) => CardenSave.SetString(PlayerLocationProgress.SaveKey, JsonUtility.ToJson(
+        new PlayerLocationProgress.State { version = 1, scene = "Assets/Scenes/Main.unity", position = new Vector3(x, 1.05f, z), rotation = new Vector3(0f, yaw, 0f) }));
 
     static void Continue()
     {
@@ -429,19 +429,25 @@ public class CardsTests
     }
 
     [Fact]
-    public void CarryingTheLitterIntoTheBinCollectsItWithConfetti()
+    public void LitterCarriedIntoTheBinIsTakenWithAPoof()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        var litter = Object.FindAnyObjectByType<TrashableItem>().gameObject;
-        var trash = trashCollecting.Instance;
-        RaycastShowAlert.Instance.lastHitObject = litter;
-        trash.HandlePickup();
-        Assert.True(trash.isHoldingTrash);
-        GameObject.Find("Trash Can").transform.position = trash.holdPoint.position;
-        Host.Run(5);
+        // Standing west of the litter, with the bin beyond it.
+        Saved();
+        StandAt(-4.98f, -3.28f, 81.9f);
+        Continue();
+        var litter = GameObject.Find("Litter");
+        Type("move <Mouse>/delta 0 -40");
+        Type("wait 10");
+        Type("press <Mouse>/leftButton");
+        Type("wait 10");
+        Assert.True(PushPullLogic.Instance.IsHolding(litter));
+        Type("move <Mouse>/delta 0 -20");
+        Type("hold <Keyboard>/w");
+        Type("wait 90");
+        Type("release <Keyboard>/w");
+        Type("wait 30");
         Assert.True(litter == null);
-        Assert.True(trash.confettiPoof.activeSelf);
+        Assert.NotNull(GameObject.Find("Trash Poof(Clone)"));
     }
 
 }

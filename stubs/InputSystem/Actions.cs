@@ -208,6 +208,7 @@ namespace UnityEngine.InputSystem
             return float.TryParse(num, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0.4f;
         }
 
+        // An action reset (disabled) by its own Started callback goes no further with that press.
         internal void Evaluate()
         {
             Measure(out var v, out var m, out var control);
@@ -229,11 +230,11 @@ namespace UnityEngine.InputSystem
                         else if ((phase == InputActionPhase.Started || phase == InputActionPhase.Performed) && !pressed) { Fire(InputActionPhase.Canceled, control); phase = InputActionPhase.Waiting; }
                         return;
                     }
-                    if (phase == InputActionPhase.Waiting && pressed) { Fire(InputActionPhase.Started, control); if (on) Fire(InputActionPhase.Performed, control); }
+                    if (phase == InputActionPhase.Waiting && pressed) { Fire(InputActionPhase.Started, control); if (on && phase == InputActionPhase.Started) Fire(InputActionPhase.Performed, control); }
                     else if (phase == InputActionPhase.Performed && !pressed) { Fire(InputActionPhase.Canceled, control); if (on) phase = InputActionPhase.Waiting; }
                     break;
                 case InputActionType.Value:
-                    if (phase == InputActionPhase.Waiting && m > 0) { Fire(InputActionPhase.Started, control); if (on) Fire(InputActionPhase.Performed, control, InputActionPhase.Started); }
+                    if (phase == InputActionPhase.Waiting && m > 0) { Fire(InputActionPhase.Started, control); if (on && phase == InputActionPhase.Started) Fire(InputActionPhase.Performed, control, InputActionPhase.Started); }
                     else if (phase == InputActionPhase.Started && m > 0 && !Equals(prev, v)) Fire(InputActionPhase.Performed, control, InputActionPhase.Started);
                     else if (phase == InputActionPhase.Started && m <= 0) { Fire(InputActionPhase.Canceled, control); if (on) phase = InputActionPhase.Waiting; }
                     break;

@@ -1,6 +1,7 @@
 // The Main scene's cards part: the card catalogue, the inventory hand and its held card, card
-// actions, the crafting table, upgrades, widgets, trash pickup with its bin, the garden plot's bars
-// and the slingshot, with the references the scene held.
+// actions with the portable craft table and grill, the crafting table's HUD, upgrades, widgets,
+// trash pickup with its bin, the garden plot's bars, the slingshot and the storage chest, with the
+// references the scene held.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

@@ -273,11 +273,11 @@ public class CardsTests
         Type("wait 60");
         var box = CardStorageBox.Active;
         Assert.Equal("Camp.Chest", box.saveKey);
-        // The first shelf, then two logs from the hand.
-        Type("press <Mouse>/leftButton");
+        // The first shelf, then two logs from the hand (Enter acts on its release).
+        Type("press <Keyboard>/enter");
         Type("wait 30");
         StepTo(2);
-        Type("press <Mouse>/leftButton");
+        Type("press <Keyboard>/enter");
         Type("wait 30");
         Type("press <Keyboard>/rightArrow");
         Type("press <Keyboard>/enter");

@@ -70,24 +70,37 @@ namespace GameStart
 
             // The boat: hull and deck, the exit barrier, the rails, the walls that keep the player
             // aboard, the accessories of the voyage and of the docked shop, and the boarding boards.
+            // Its deck lies 0.89 below the boat's origin (where the boarding ramp meets it), and the
+            // boat rides that high, so the deck is level with the island's ground and the dock.
             var boat = new GameObject("Boat");
-            boat.transform.position = new Vector3(75f, 0f, 20f);
+            boat.transform.position = new Vector3(75f, .89f, 20f);
             var model = new GameObject("Model").transform;
             model.SetParent(boat.transform, false);
-            BoatBox("Body_28", model, new Vector3(0f, .5f, 0f), new Vector3(4f, 1f, 10f));
+            BoatBox("Body_28", model, new Vector3(0f, -1.39f, 0f), new Vector3(4f, 1f, 10f));
             var deck = new GameObject("Upper Deck").transform;
             deck.SetParent(boat.transform, false);
             foreach (var point in new[] { "NonExitPoint", "ExitPoint" })
             {
                 var barrier = new GameObject(point, typeof(BoxCollider));
                 barrier.transform.SetParent(deck, false);
-                barrier.transform.localPosition = new Vector3(2f, 1.5f, 0f);
+                barrier.transform.localPosition = new Vector3(2f, -.39f, 0f);
                 barrier.GetComponent<BoxCollider>().size = new Vector3(.2f, 2f, 3f);
             }
-            new GameObject("SideRail", typeof(BoxCollider)).transform.SetParent(boat.transform, false);
-            var walls = new GameObject("Boat Safe Walls", typeof(BoxCollider));
+            // The rail on the dock side (port, -x: the dock lies west of the berth) gives way to the
+            // boards once moored; so does that side's safe wall (OpenDockFacingColliders).
+            var rail = new GameObject("SideRail", typeof(BoxCollider));
+            rail.transform.SetParent(boat.transform, false);
+            rail.transform.localPosition = new Vector3(-1.95f, -.39f, 0f);
+            rail.GetComponent<BoxCollider>().size = new Vector3(.1f, 1f, 8f);
+            var walls = new GameObject("Boat Safe Walls");
             walls.transform.SetParent(boat.transform, false);
-            walls.GetComponent<BoxCollider>().size = new Vector3(4.2f, 2f, 10.2f);
+            foreach (var (center, size) in new[] { (new Vector3(-2.05f, .11f, 0f), new Vector3(.1f, 2f, 10f)), (new Vector3(2.05f, .11f, 0f), new Vector3(.1f, 2f, 10f)),
+                (new Vector3(0f, .11f, 5.05f), new Vector3(4.2f, 2f, .1f)), (new Vector3(0f, .11f, -5.05f), new Vector3(4.2f, 2f, .1f)) })
+            {
+                var wall = walls.AddComponent<BoxCollider>();
+                wall.center = center;
+                wall.size = size;
+            }
             new GameObject("StartAccessories").transform.SetParent(boat.transform, false);
             var docked = new GameObject("Docked-Accessories");
             docked.transform.SetParent(boat.transform, false);
@@ -95,7 +108,7 @@ namespace GameStart
             new GameObject("Table 1").transform.SetParent(docked.transform, false);
             var table = new GameObject("Table 2").transform;
             table.SetParent(docked.transform, false);
-            table.localPosition = new Vector3(0f, 1f, 2f);
+            table.localPosition = new Vector3(0f, -.89f, 2f);
             for (int i = 0; i < BoatTableStock.SpotsPerTable; i++)
             {
                 var spot = new GameObject("Merchant Spot " + (i + 1)).transform;
@@ -104,12 +117,13 @@ namespace GameStart
             }
             var ladder = new GameObject("Flower Ladder").transform;
             ladder.SetParent(docked.transform, false);
-            ladder.localPosition = new Vector3(0f, 1.4f, 3.8f);
+            ladder.localPosition = new Vector3(0f, -.49f, 3.8f);
             BoatBox("Body_Ladder", ladder, Vector3.zero, new Vector3(2.6f, .8f, .8f));
             docked.SetActive(false);
+            // The boarding boards, hidden until the boat moors: on the dock side, at the deck's height.
             var boards = new GameObject("Walk on Boards");
             boards.transform.SetParent(boat.transform, false);
-            boards.transform.localPosition = new Vector3(3f, 1f, 0f);
+            boards.transform.localPosition = new Vector3(-3f, -.94f, 0f);
             BoatBox("Plank", boards.transform, Vector3.zero, new Vector3(2f, .1f, 1f));
             boards.SetActive(false);
             var sea = new[] { new Vector3(75f, 0f, 20f), new Vector3(95f, 0f, 50f), new Vector3(115f, 0f, 20f) }
@@ -124,7 +138,7 @@ namespace GameStart
             // The captain at the helm, the tutorial checkpoints, and the suitcase carried off the boat.
             var captain = new GameObject("Captain", typeof(SpriteRenderer), typeof(CapsuleCollider)) { tag = "NPC" };
             captain.transform.SetParent(boat.transform, false);
-            captain.transform.localPosition = new Vector3(0f, 1f, -3f);
+            captain.transform.localPosition = new Vector3(0f, -.89f, -3f);
             captain.AddComponent<BoatCaptainMovement>().animator = captain.AddComponent<Animator>();
             var captainData = ScriptableObject.CreateInstance<NPCDialogueData>();
             captainData.name = captainData.npcName = captainData.saveId = "Captain";
@@ -142,7 +156,7 @@ namespace GameStart
             // a child of the boat): talking to him in his zone (the deck about him) opens the boat's exit, shows the next
             // checkpoint and sets the boat for the island, as the scene wired the checkpoint.
             checkpoint.tag = "NPC";
-            checkpoint.transform.localPosition = new Vector3(0f, 1.2f, 1.5f);
+            checkpoint.transform.localPosition = new Vector3(0f, -.69f, 1.5f);
             checkpoint.GetComponent<BoxCollider>().size = new Vector3(4f, 1f, 6f);
             var mate = ScriptableObject.CreateInstance<NPCDialogueData>();
             mate.name = mate.npcName = "Captain's Mate";
@@ -155,20 +169,23 @@ namespace GameStart
             checkpoint.GetComponent<CheckpointTrigger>().onComplete.AddListener(checkpoints.AdvanceCheckpoint);
             checkpoint.GetComponent<CheckpointTrigger>().onComplete.AddListener(() => voyage.SetExitDestination(arrive));
             if (Player != null) Player.transform.SetParent(boat.transform, true);
+            // Standing on the deck (the controller's middle a metre above it), where the world put him.
+            if (Player != null) Player.transform.localPosition = new Vector3(Player.transform.localPosition.x, .11f, Player.transform.localPosition.z);
             var suitcase = new GameObject("Suitcase", typeof(BoxCollider));
             suitcase.transform.SetParent(boat.transform, false);
-            suitcase.transform.localPosition = new Vector3(-1f, 1.2f, 1f);
+            suitcase.transform.localPosition = new Vector3(-1f, -.69f, 1f);
             suitcase.AddComponent<BoatPickupMarker>();
 
             // The dock: its three stages (broken, under construction, built with the boat's berth),
             // the terminal with its sliders and cinematic cameras, and the manager that starts it.
             var dockRoot = new GameObject("Dock Terminal") { tag = "DockUpgradeTerminal" };
             dockRoot.transform.position = new Vector3(30f, 0f, 0f);
-            // Its first child is the outline that aiming shows; the storage chest opens on use.
+            // Its first child is the outline that aiming shows; the storage chest opens on use. The chest
+            // stands beside the dock's boards (z -1 to 1), clear of the walk to the boat.
             new GameObject("Outline").transform.SetParent(dockRoot.transform, false);
             var chestLayer = new GameObject("AnimLayer").transform;
             chestLayer.SetParent(dockRoot.transform, false);
-            var chest = BoatBox("StorageChest", chestLayer, new Vector3(0f, .5f, 0f), new Vector3(1.2f, 1f, .8f));
+            var chest = BoatBox("StorageChest", chestLayer, new Vector3(0f, .5f, -1.6f), new Vector3(1.2f, 1f, .8f));
             var tools = Object.FindAnyObjectByType<ToolSystem>(FindObjectsInactive.Include);
             if (tools != null) tools.DockTerminal = chest.AddComponent<Animator>();
             var terminal = dockRoot.AddComponent<DockUpgradeTerminal>();

@@ -50,7 +50,7 @@ public class BoatTests
     public void TheDockTakesLogsAndCoalOneAtATimeThenCoinsAndItsCinematicOpensTheShop()
     {
         // The dock project is under way; the player stands before its chest with the materials.
-        Continue(new Vector3(30f, 1f, -2.5f), 0f, () =>
+        Continue(new Vector3(30f, 1f, -4.1f), 0f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 1);
             CardenSave.SetString(InventoryProgress.SaveKey, Cards((2, 6), (12, 5), (11, 1)));
@@ -92,7 +92,7 @@ public class BoatTests
         Assert.True(DockUpgradeTerminal.IsReady);
         Assert.Equal(1, CardManager.Instance.GetCardById(11).quantity);
         var boat = NPCBoatTest.Instance;
-        Assert.Equal(new Vector3(34f, 0f, 0f), boat.transform.position);
+        Assert.Equal(new Vector3(34f, .89f, 0f), boat.transform.position);
         Assert.True(boat.GetComponent<BoatDailyMerchantRoutine>().IsOpen);
         Assert.True(BoatCaptainMovement.Instance.IsMerchantMode);
         Assert.Equal(4, boat.GetComponentsInChildren<BoatShopStockItem>().Count(i => i.Offer.mysteryPack));
@@ -101,23 +101,30 @@ public class BoatTests
     [Fact]
     public void AMysteryPackBoughtFromTheCaptainOpensIntoFourCards()
     {
-        // The dock was built; the player stands on the moored boat's deck by its barrels.
-        Continue(new Vector3(33.6f, 2.1f, 1.3f), 0f, () =>
+        // The dock was built; the player stands on it, facing the moored boat.
+        Continue(new Vector3(28f, 1.1f, -.2f), 90f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 2);
             CardenSave.SetInt("CountDollar", 30);
         });
-        // The captain greets the player aboard: welcome, thanks for the dock, a look round.
+        Assert.False(DialogueManager.Instance.IsDialogueActive);
+        // Walking down the dock onto the boat, the captain greets the player coming aboard: welcome,
+        // thanks for the dock, a look round.
+        Type("hold <Keyboard>/w", "wait 80", "release <Keyboard>/w", "wait 30");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
         Assert.True(BoatMerchantSales.HasThankedPlayer);
+        Type("hold <Keyboard>/w", "wait 20", "release <Keyboard>/w", "wait 30");
+        Assert.True(playerMovement.Instance.transform.position.x > 32f);
+        // On deck, the player steps up to the barrels and takes a pack.
         var pack = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First(i => i.Offer.mysteryPack);
+        AimAt(pack.transform.position);
+        Type("hold <Keyboard>/w", "wait 20", "release <Keyboard>/w", "wait 30");
         AimAt(pack.transform.position);
         Press("<Mouse>/leftButton");
         Assert.Equal(1, BoatMerchantSales.Cart.Count);
         int coins = coinFXScript.Balance;
         // The captain, a few steps aft, takes the first purchase at half price.
-        Type("move <Mouse>/delta 180 0", "wait 30", "hold <Keyboard>/w", "wait 24", "release <Keyboard>/w", "wait 30");
         AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Press("<Mouse>/leftButton");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
@@ -166,7 +173,7 @@ public class BoatTests
     public void CecilRadiosWhenCoalIsTheOneDockMaterialMissing()
     {
         // The chest holds all its logs and coins; the player has no coal and no pickaxe, but a radio.
-        Continue(new Vector3(30f, 1f, -2.5f), 0f, () =>
+        Continue(new Vector3(30f, 1f, -4.1f), 0f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 1);
             CardenSave.SetInt("Upgrades.Dock.Logs", 5);
@@ -224,7 +231,7 @@ public class BoatTests
     {
         Continue(new Vector3(0f, 1f, -5f), 0f, () => CardenSave.SetInt("Upgrades.Dock.Level", 2));
         var boat = NPCBoatTest.Instance;
-        Assert.Equal(new Vector3(34f, 0f, 0f), boat.transform.position);
+        Assert.Equal(new Vector3(34f, .89f, 0f), boat.transform.position);
         Assert.True(boat.GetComponent<BoatDailyMerchantRoutine>().IsOpen);
         Assert.Contains("\"day\":1", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
         Assert.Contains("\"day\":1", CardenSave.GetString("Boat.MysteryPacks.v1.0"));

@@ -205,7 +205,7 @@ namespace GameStart
 
             // Mail: the letter table with its HUD, the mailbox, and the help sign.
             var table = new GameObject("Letter Table", typeof(BoxCollider)) { tag = "LetterTable" };
-            table.transform.position = new Vector3(-28f, 0f, -4f);
+            table.transform.position = new Vector3(-30f, 0f, 10f);
             // The table's animated letter, whose labels EnsureStationReferences finds under it.
             var letterAnim = StoryUi("Letter Table", table.transform);
             letterAnim.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
@@ -234,14 +234,14 @@ namespace GameStart
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
             var mailbox = new GameObject("Mailbox", typeof(BoxCollider)) { tag = "MailBox" };
-            mailbox.transform.position = new Vector3(-24f, 0f, -6f);
+            mailbox.transform.position = new Vector3(-26f, 0f, 12f);
             new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
             mailbox.AddComponent<MailboxFlap>();
             var mail = mailbox.AddComponent<MailSystemInteractions>();
             mail.mailboxData = ScriptableObject.CreateInstance<MailBoxSO>();
             mail.mailboxAnimator = mailbox.AddComponent<Animator>();
             var sign = new GameObject("Help Sign") { tag = "HelpSign" }.AddComponent<HelpSign>();
-            sign.transform.position = new Vector3(-24f, 0f, 6f);
+            sign.transform.position = new Vector3(-34f, 0f, 12f);
             sign.gameObject.AddComponent<BoxCollider>();
             sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
             sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };

@@ -102,11 +102,11 @@ namespace GameStart
                 StoryText("Label", go.transform);
             });
             Set(dialogue, "cecilMover", mover);
-            // The tutorial's walls across the way west: past the mushrooms, past the berries, and round
-            // the camp's east side until the suitcase is unpacked.
+            // The tutorial's walls across the way west: past the mushrooms, past the berries, and on the
+            // camp's far side until the suitcase is unpacked.
             dialogue.tutorialBlock1 = StoryWall("Mushroom Wall", new Vector3(36f, 2f, 54f), 92f);
             dialogue.tutorialBlock2 = StoryWall("Berry Wall", new Vector3(16f, 2f, 54f), 92f);
-            dialogue.playerBaseCampBlocker = StoryWall("Camp Boundary", new Vector3(-20f, 2f, 0f), 40f);
+            dialogue.playerBaseCampBlocker = StoryWall("Camp Boundary", new Vector3(-44f, 2f, 0f), 40f);
             InputDriver.Wire(PlayerInput, "DialogueMap", dialogue);
             InputDriver.Wire(PlayerInput, "DialogueMap/ContinueStory", dialogue.OnSelectOrAdvance);
 
@@ -132,6 +132,27 @@ namespace GameStart
                 "Follow Cecil to your camp.", "Explore your camp.", "Wait for night, then sleep in your tent.", "Return to Cecil.",
                 "Craft something at your table and show Cecil.", "Return to Cecil at your camp.", "Unpack your suitcase." };
             new GameObject("MainStoryManager").AddComponent<MainStoryManager>();
+            // The suitcase that Cecil brings up to camp (DropSuitCase shows it): the hand takes its things out
+            // one by one (the walkie, the field guide, the map, the camera, the glasses, the book and the
+            // game), and the HUD's widget icons show what they unlock.
+            var campCase = new GameObject("Camp Suitcase") { tag = "PickUp-SuitCase" };
+            campCase.transform.position = new Vector3(-22f, 0.5f, 2f);
+            campCase.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
+            tools.unpackSuitCaseAnim = campCase.AddComponent<Animator>();
+            foreach (var (field, thing) in new[] { ("SuitCaseRadio", "Walkie"), ("SuitCaseFieldBook", "Field Guide"), ("SuitCaseMap", "Map"),
+                ("SuitCaseCamera", "Camera"), ("SuitCaseGlasses", "Glasses"), ("SuitCaseBook", "Book"), ("SuitGameSystem", "Game") })
+            {
+                var item = new GameObject(thing).transform;
+                item.SetParent(campCase.transform, false);
+                Set(tools, field, item.gameObject);
+            }
+            Object.FindAnyObjectByType<lightingManager>(FindObjectsInactive.Include).unPackSuitCase = campCase;
+            campCase.SetActive(false);
+            tools.WidgetIcon1 = StoryUi("Widget Icon 1", hudLogic.RightHUD.transform);
+            tools.WidgetIcon2 = StoryUi("Widget Icon 2", hudLogic.RightHUD.transform);
+            tools.WidgetIcon3 = StoryUi("Widget Icon 3", hudLogic.RightHUD.transform);
+            foreach (var icon in new[] { tools.WidgetIcon1, tools.WidgetIcon2, tools.WidgetIcon3 }) icon.SetActive(false);
+
             // Tutorial trigger zones: where Cecil, walking ahead, opens the tutorial's left menu, and the
             // cabin's drop-off that clears carried items with a poof (its second child).
             hudLogic.LeftMenu ??= StoryUi("Left Menu", hudLogic.LeftHUD.transform);

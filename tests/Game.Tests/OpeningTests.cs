@@ -52,4 +52,24 @@ public class OpeningTests
         Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.False(RaycastShowAlert.Instance.blockCabinPackItems);
     }
+
+    [Fact]
+    public void CecilsMorningTalkBringsTheSuitcaseWhoseFirstThingIsTheWalkie()
+    {
+        // Saved on the morning after the first night: Cecil's story at his morning talk, the player by him.
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
+        CardenSave.SetString("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":7,\"knot\":\"start\",\"met\":true}");
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":47,\"y\":1,\"z\":16},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}");
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
+        Play("wait 2", "click Continue", "wait 300", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130");
+        Assert.Equal(8, DialogueManager.Instance.npcStoryProgress[TutorialDialogueManager.Instance.CecilDialogueData]);
+        // Off to the camp, where the suitcase stands, and one press of the hand on it.
+        Play("move <Mouse>/delta 180 0", "wait 5", "hold <Keyboard>/w", "wait 461", "release <Keyboard>/w",
+            "move <Mouse>/delta -90 0", "wait 5", "hold <Keyboard>/w", "wait 78", "release <Keyboard>/w",
+            "move <Mouse>/delta 0 -30", "wait 5", "press <Mouse>/leftButton", "wait 60");
+        Assert.Equal(1, ToolSystem.Instance.suitcaseStep);
+        Assert.Equal(1, CardManager.Instance.GetCardById(CardDatabase.WalkieTalkieCardID).quantity);
+    }
 }

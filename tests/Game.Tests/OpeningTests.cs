@@ -21,6 +21,17 @@ public class OpeningTests
         foreach (string line in lines) Program.Command(line);
     }
 
+    // Continues a game saved during Cecil's tutorial, with these keys as the game writes them.
+    static void ContinueTutorial(params (string key, string value)[] saved)
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
+        foreach (var (key, value) in saved) CardenSave.SetString(key, value);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
+        Play("wait 2", "click Continue", "wait 300");
+    }
+
     [Fact]
     public void ANewGameSailsToTheIslandCecilsFirstTalkUnlocksTheHandAndContinueKeepsHisQuest()
     {
@@ -43,12 +54,7 @@ public class OpeningTests
     [Fact]
     public void AContinuePastCecilsFirstQuestKeepsCarryingOpen()
     {
-        TestWorld.Boot(Scenes.StartMenu);
-        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
-        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
-        CardenSave.SetString("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":1,\"questId\":\"Tutorial.Berry\"}");
-        UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
-        Play("wait 2", "click Continue", "wait 300");
+        ContinueTutorial(("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":1,\"questId\":\"Tutorial.Berry\"}"));
         Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.False(RaycastShowAlert.Instance.blockCabinPackItems);
     }
@@ -57,13 +63,9 @@ public class OpeningTests
     public void CecilsMorningTalkBringsTheSuitcaseWhoseFirstThingIsTheWalkie()
     {
         // Saved on the morning after the first night: Cecil's story at his morning talk, the player by him.
-        TestWorld.Boot(Scenes.StartMenu);
-        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
-        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
-        CardenSave.SetString("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":7,\"knot\":\"start\",\"met\":true}");
-        CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":47,\"y\":1,\"z\":16},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}");
-        UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
-        Play("wait 2", "click Continue", "wait 300", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130");
+        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":7,\"knot\":\"start\",\"met\":true}"),
+            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":47,\"y\":1,\"z\":16},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}"));
+        Play("press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130");
         Assert.Equal(8, DialogueManager.Instance.npcStoryProgress[TutorialDialogueManager.Instance.CecilDialogueData]);
         // Off to the camp, where the suitcase stands, and one press of the hand on it.
         Play("move <Mouse>/delta 180 0", "wait 5", "hold <Keyboard>/w", "wait 461", "release <Keyboard>/w",

@@ -57,7 +57,7 @@ public class CardsTests
     static TestingHand StepTo(int id)
     {
         var hand = TestingHand.Instance;
-        for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Gamepad>/rightShoulder"); Type("wait 10"); }
+        for (int i = 0; i < 12 && hand.CurrentSelectedCard?.idNumber != id; i++) { Type("press <Keyboard>/period"); Type("wait 10"); }
         Assert.Equal(id, hand.CurrentSelectedCard.idNumber);
         return hand;
     }
@@ -83,9 +83,9 @@ public class CardsTests
         Assert.DoesNotContain(46, HandIds(hand));
         // Nothing is selected until the first step forward.
         Assert.Equal(-1, hand.cards.IndexOf(hand.selectedCard));
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
         Assert.Equal(1, hand.cards.IndexOf(hand.selectedCard));
     }
@@ -102,7 +102,7 @@ public class CardsTests
         Type("release <Gamepad>/buttonSouth");
         Type("wait 2");
         Assert.True(CardHandGroups.Shared.IsGrouping);
-        Type("press <Gamepad>/rightShoulder");
+        Type("press <Keyboard>/period");
         Type("wait 2");
         Assert.Equal(1, hand.CurrentSelectedCard.idNumber);
         Type("press <Gamepad>/buttonSouth");
@@ -300,6 +300,16 @@ public class CardsTests
         Type("wait 30");
         Assert.Equal(1, box.StoredCountInSection(2, 1));
         Assert.Equal(3, Card(2).quantity);
+    }
+
+    [Fact]
+    public void EachCardOfTheCatalogueHasItsOwnId()
+    {
+        TestWorld.Boot();
+        // A second card under one id would split its quantity from the one that lookups find.
+        var ids = CardManager.Instance.cardIDs.Select(c => c.idNumber).ToArray();
+        Assert.Equal(ids.Distinct().Count(), ids.Length);
+        foreach (int id in new[] { 3, 16, 43, 53 }) Assert.NotNull(Card(id));
     }
 
     [Fact]

@@ -226,7 +226,7 @@ namespace GameStart
 
             // Mail: the letter table with its HUD, the mailbox, and the help sign.
             var table = new GameObject("Letter Table", typeof(BoxCollider)) { tag = "LetterTable" };
-            table.transform.position = new Vector3(-30f, 0f, 10f);
+            table.transform.position = new Vector3(-28f, 0f, -3.4f);
             // The table's animated letter, whose labels EnsureStationReferences finds under it.
             var letterAnim = StoryUi("Letter Table", table.transform);
             letterAnim.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
@@ -255,14 +255,14 @@ namespace GameStart
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);
             var mailbox = new GameObject("Mailbox", typeof(BoxCollider)) { tag = "MailBox" };
-            mailbox.transform.position = new Vector3(-26f, 0f, 12f);
+            mailbox.transform.position = new Vector3(-24f, 0f, -6.6f);
             new GameObject("Mailbox Flap Hinge").transform.SetParent(mailbox.transform, false);
             mailbox.AddComponent<MailboxFlap>();
             var mail = mailbox.AddComponent<MailSystemInteractions>();
             mail.mailboxData = ScriptableObject.CreateInstance<MailBoxSO>();
             mail.mailboxAnimator = mailbox.AddComponent<Animator>();
             var sign = new GameObject("Help Sign") { tag = "HelpSign" }.AddComponent<HelpSign>();
-            sign.transform.position = new Vector3(-34f, 0f, 12f);
+            sign.transform.position = new Vector3(-24f, 0f, 6f);
             sign.gameObject.AddComponent<BoxCollider>();
             sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
             sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };

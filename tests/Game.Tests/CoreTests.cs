@@ -415,13 +415,13 @@ public class CoreTests
     [Fact]
     public void EnteringAndLeavingABugZoneTellsTheSpawner()
     {
-        // In the bug zone west of the pond, facing east, out of it.
-        Continue(StandingAt(-40f, -5f, 90f));
+        // In the bug zone in the west of the island, facing further west, out of it.
+        Continue(StandingAt(-40f, -5f, 270f));
         Host.Run(5);
         var zone = Object.FindAnyObjectByType<ZoneTrigger>();
         Assert.Same(zone, BugSpawnManager.Instance.currentZone);
         Program.Command("hold <Keyboard>/w");
-        for (int i = 0; i < 900 && playerMovement.Instance.transform.position.x < -20f; i++) Host.Run(1);
+        for (int i = 0; i < 900 && playerMovement.Instance.transform.position.x > -60f; i++) Host.Run(1);
         Program.Command("release <Keyboard>/w");
         Host.Run(30);
         Assert.Null(BugSpawnManager.Instance.currentZone);

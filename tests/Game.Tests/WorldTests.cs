@@ -193,6 +193,57 @@ public class WorldTests
     }
 
     [Fact]
+    public void TheAxeFellsTheTreeAndItsLogsAreCollected()
+    {
+        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (46, 1));
+        Choose(46);
+        Click(12, 150);
+        Type("wait 300");
+        Assert.Equal(2, Owned(2));
+        Assert.NotNull(GameObject.Find("Tree_Broken"));
+        Assert.True(CardManager.Instance.GetCardById(46).durability < 20);
+    }
+
+    [Fact]
+    public void ThePickaxeMinesTheRockItsDirtGoesAndItsRocksAreCollected()
+    {
+        ContinueWith(new Vector3(-6f, 1f, 3f), 0f, (45, 1));
+        breakableLogic rock = Resource("Rock-Interactive");
+        Assert.True(DirtAt(rock.transform.position) > 0.5f);
+        Choose(45);
+        Click(8, 150);
+        Type("wait 300");
+        Assert.Equal(2, Owned(4));
+        Assert.Equal(0f, DirtAt(rock.transform.position));
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(rock.GetComponent<ResourceWorldProgress>().SaveKey));
+    }
+
+    [Fact]
+    public void TheShovelDigsOutDeadFoliageLeavingAHoleAndDirt()
+    {
+        ContinueWith(new Vector3(-9f, 1f, 0f), 0f, (49, 1));
+        Type("move <Mouse>/delta 0 -30", "wait 5");
+        Choose(49);
+        Click(1, 200);
+        Type("wait 300");
+        Assert.Null(GameObject.Find("Dead Foliage"));
+        Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
+        Assert.Equal(1, Owned(CardDatabase.DirtCardID));
+    }
+
+    [Fact]
+    public void TheHammerMendsTheBrokenFence()
+    {
+        ContinueWith(new Vector3(9f, 1f, -3f), 0f, (76, 1));
+        Choose(76);
+        Click(8, 150);
+        Type("wait 300");
+        Assert.Null(GameObject.Find("Broken Fence"));
+        Assert.NotNull(GameObject.Find("Fence(Clone)"));
+        Assert.True(CardManager.Instance.GetCardById(76).durability < 20);
+    }
+
+    [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
     {
         TestWorld.Boot();
@@ -218,22 +269,6 @@ public class WorldTests
         Type("move <Mouse>/delta 40 -20", "hold <Keyboard>/w", "wait 30", "release <Keyboard>/w");
         Assert.True(Vector3.Distance(Scenes.Player.transform.position, start) > 1f);
         Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
-    }
-
-    [Fact]
-    public void ARockPaintsDirtUnderItUntilItIsMinedAwayAndItsDepletionIsSaved()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        breakableLogic rock = Resource("Rock-Interactive");
-        Vector3 spot = rock.transform.position;
-        Assert.True(DirtAt(spot) > 0.5f);
-        for (int hit = 0; hit < 10 && !rock.hasTriggeredBreak; hit++) rock.DecreaseDurability(rock.gameObject);
-        Host.Run(2);
-        Assert.True(rock.hasTriggeredBreak);
-        Assert.Equal(0f, DirtAt(spot));
-        string key = rock.GetComponent<ResourceWorldProgress>().SaveKey;
-        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
     }
 
     [Fact]

@@ -193,15 +193,21 @@ public class WorldTests
     }
 
     [Fact]
-    public void TheAxeFellsTheTreeAndItsLogsAreCollected()
+    public void TheAxeFellsTheTreeItsLogsAreCollectedAndTheShovelDigsOutItsStump()
     {
-        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (46, 1));
+        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (46, 1), (49, 1));
         Choose(46);
         Click(12, 150);
         Type("wait 300");
         Assert.Equal(2, Owned(2));
-        Assert.NotNull(GameObject.Find("Tree_Broken"));
         Assert.True(CardManager.Instance.GetCardById(46).durability < 20);
+        // One of the region's two trees may be cleared for good.
+        Assert.NotNull(Object.FindAnyObjectByType<TreeStumpRegrowth>());
+        Choose(49);
+        Type("move <Mouse>/delta 0 -34", "wait 5");
+        Click(1, 300);
+        Assert.Null(Object.FindAnyObjectByType<TreeStumpRegrowth>());
+        Assert.Equal(1, Owned(CardDatabase.DirtCardID));
     }
 
     [Fact]

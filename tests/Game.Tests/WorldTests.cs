@@ -159,7 +159,11 @@ public class WorldTests
         for (int seed = 0; seed < 6; seed++) Pick(74);
         Pick(24);
         Assert.Equal(0, Owned(74));
-        Type("wait 1300");
+        // Looking away switches off the plot's highlight, not its crops.
+        Type("move <Mouse>/delta 90 0", "wait 5");
+        PlotFinalSetupLogic plot = Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None).Single(p => p.name == "Row Plot(Clone)");
+        Assert.All(plot.spawnPoints, spot => Assert.True(spot.GetChild(0).gameObject.activeInHierarchy));
+        Type("move <Mouse>/delta -90 0", "wait 1300");
         Click(1, 200);
         Assert.Equal(6, Owned(29));
     }

@@ -1,12 +1,12 @@
 using System.Linq;
 using GameStart;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
 
-// The home part: the camp/HQ editor, its views, layouts, the HQ upgrade terminal and HQ's bed.
+// The home part: the camp/HQ editor, its views and layouts, the HQ upgrade terminal, and the photos
+// on HQ3's walls and in its frames.
 public class HomeTests
 {
     const string CampKey = "EDITOR_SAVE_PlayerBaseEditorZone";
@@ -17,6 +17,7 @@ public class HomeTests
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
         save();
         SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
         Program.Command("click Continue");

@@ -14,7 +14,7 @@ public class NatureTests
     // Continues a game saved past the opening (every first-use explanation seen), standing south of
     // the pond, with the rod (of the given durability) and the net in the inventory and the given
     // saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3)
+    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, bool inHQ3 = false)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
@@ -25,6 +25,12 @@ public class NatureTests
             "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":3,\"y\":1,\"z\":-5}}");
         CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":" +
             rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
+        // Photos pin on HQ3's walls: HQ at stage 3, the player in its room.
+        if (inHQ3)
+        {
+            CardenSave.SetInt("Upgrades.HQ.Level", 2);
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-60,\"y\":1.05,\"z\":-60}}");
+        }
         CardenSave.SaveNow();
         Host.Reset();
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
@@ -165,7 +171,7 @@ public class NatureTests
     [Fact]
     public void APhotoIsTakenThenTitledOfferedToTheWallAndDeletedInTheGallery()
     {
-        ContinueSavedGame();
+        ContinueSavedGame(inHQ3: true);
         var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
         Type("press <Keyboard>/2", "wait 120");
         for (int shot = 1; shot <= 2; shot++)

@@ -282,49 +282,29 @@ public class WorldTests
     }
 
     [Fact]
-    public void APotBreaksOnLandingAfterAThrowOrAHighDropButNotAfterALowDrop()
+    public void TheHandCarriesThePotWhichStaysWholeDroppedStandingButBreaksDroppedFromAJump()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        var floor = new GameObject("Floor");
-        floor.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-        floor.transform.position = new Vector3(20f, -0.5f, 20f);
-        var pot = new GameObject("Pot") { tag = "Pots" };
-        pot.transform.position = new Vector3(20f, 0.4f, 20f);
-        pot.AddComponent<BoxCollider>();
-        pot.AddComponent<Rigidbody>().useGravity = false;
-        pot.AddComponent<WorldObjRespawn>();
-        var breaks = pot.AddComponent<BreakOnDrop>();
-        breaks.MarkAsDropped(pot.transform.position + Vector3.up * 0.5f);
-        Host.Run(3);
-        Assert.True(pot.activeSelf);
-        pot.transform.position += Vector3.up * 3f;
-        Host.Run(3);
-        breaks.MarkAsThrown(pot.transform.position);
-        pot.transform.position = new Vector3(20f, 0.4f, 20f);
-        Host.Run(3);
-        Assert.False(pot.activeSelf);
-        Host.Run(60 * 5);
-        Assert.True(pot.activeSelf);
-    }
-
-    [Fact]
-    public void TheHandPicksUpALoosePotToTheHoldPointAndDropsIt()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var pot = new GameObject("Pot") { tag = "Pots" };
-        pot.transform.position = new Vector3(0f, 0.5f, 1.5f);
-        pot.AddComponent<BoxCollider>();
-        // Past the boat start, when cabin items are no longer held back for packing.
-        RaycastShowAlert.Instance.blockCabinPackItems = false;
-        RaycastShowAlert.Instance.lastHitObject = pot;
-        ToolSystem.Instance.InteractWorld();
+        ContinueWith(new Vector3(2.5f, 1f, -9f), 0f);
+        GameObject pot = GameObject.Find("Clay Pot");
+        // Picked up looking down at it, carried looking ahead, dropped where the player stands.
+        Type("move <Mouse>/delta 0 -35", "wait 5");
+        Click(1, 30);
         Assert.True(PushPullLogic.Instance.IsHolding(pot));
         Assert.Same(ToolSystem.Instance.holdPoint, pot.transform.parent);
-        PushPullLogic.Instance.ForceDrop();
+        Type("move <Mouse>/delta 0 35", "wait 5");
+        Click(1, 90);
+        Assert.True(pot.activeSelf);
         Assert.False(PushPullLogic.Instance.IsCurrentlyHolding());
         Assert.Null(pot.transform.parent);
+        // Again, now let go at the top of a jump.
+        Type("move <Mouse>/delta 0 -35", "wait 5");
+        Click(1, 30);
+        Assert.True(PushPullLogic.Instance.IsHolding(pot));
+        Type("move <Mouse>/delta 0 35", "wait 5", "press <Keyboard>/space", "wait 12");
+        Click(1, 90);
+        Assert.False(pot.activeSelf);
+        Type("wait 300");
+        Assert.True(pot.activeSelf);
     }
 
     [Fact]

@@ -11,18 +11,19 @@ public class NatureTests
 {
     static void Type(params string[] lines) { foreach (string line in lines) Program.Command(line); }
 
-    // Continues a game saved past the opening (every first-use explanation seen), standing south of
-    // the pond, with the rod (of the given durability) and the net in the inventory and the given
-    // saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3)
+    // Continues a game saved past the opening (every first-use explanation seen) on a clear day,
+    // standing south of the pond (or where given), with the rod (of the given durability) and the
+    // net in the inventory and the given saved master volume, as play wrote them.
+    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, string at = "\"x\":3,\"y\":1,\"z\":-5", float yaw = 0f)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
         CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
         CardenSave.SetInt("MasterVolume", masterVolume);
-        CardenSave.SetString(PlayerLocationProgress.SaveKey,
-            "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":3,\"y\":1,\"z\":-5}}");
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{" + at +
+            "},\"rotation\":{\"x\":0,\"y\":" + yaw + ",\"z\":0}}");
+        CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600,\"weather\":0}");
         CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":" +
             rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
         CardenSave.SaveNow();
@@ -86,6 +87,45 @@ public class NatureTests
         // The last cast spent the rod's last point: it breaks and the hand comes back.
         Assert.Equal(0, rod.quantity);
         Assert.Equal(ToolSystem.ToolType.Hand, ToolSystem.Instance.currentTool);
+    }
+
+    static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+
+    // Turns the view (mouse movement, a degree a unit) toward a point, only sideways when told.
+    static void LookAt(Vector3 point, bool level = false)
+    {
+        Transform view = Camera.main.transform;
+        Vector3 to = point - view.position;
+        float yaw = Vector3.SignedAngle(Flat(view.forward), Flat(to), Vector3.up);
+        float pitch = level ? 0f : (float)((System.Math.Asin(to.normalized.y) - System.Math.Asin(view.forward.y)) * 180 / System.Math.PI);
+        Type(string.Format(System.Globalization.CultureInfo.InvariantCulture, "move <Mouse>/delta {0} {1}", yaw, pitch), "wait 5");
+    }
+
+    [Fact]
+    public void TheNetCatchesTwoOfTheMeadowsBugs()
+    {
+        // At the meadow's edge, facing west into it: entering it sets its bugs about.
+        ContinueSavedGame(at: "\"x\":-30,\"y\":1,\"z\":0", yaw: 270f);
+        PlayCard(88);
+        Assert.Equal(ToolSystem.ToolType.Net, ToolSystem.Instance.currentTool);
+        int Caught() => FieldGuideProgress.BugCatchCount(1) + FieldGuideProgress.BugCatchCount(2);
+        // Each try: turn to the nearest bug, creep (crouched) under it, aim and swing.
+        for (int attempt = 0; attempt < 10 && Caught() < 2; attempt++)
+        {
+            var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None)
+                .OrderBy(b => Vector3.Distance(b.transform.position, Camera.main.transform.position)).FirstOrDefault();
+            if (bug == null) { Type("wait 120"); continue; }
+            LookAt(bug.transform.position, level: true);
+            Type("hold <Keyboard>/c", "hold <Keyboard>/w");
+            for (int i = 0; i < 300 && bug != null && Vector3.Distance(Flat(playerMovement.Instance.transform.position), Flat(bug.transform.position)) > 1.5f; i++)
+                Type("wait 1");
+            Type("release <Keyboard>/w", "wait 5");
+            if (bug != null) LookAt(bug.GetComponent<Collider>().bounds.center);
+            Type("press <Mouse>/leftButton", "wait 60", "release <Keyboard>/c", "wait 30");
+        }
+        Assert.Equal(2, Caught());
+        // Each catch wears the net by one.
+        Assert.Equal(8, CardManager.Instance.GetCardById(88).durability);
     }
 
     // Opens the guide (key 1) and picks the contents entry at the given index.

@@ -12,9 +12,9 @@ public class NatureTests
     static void Type(params string[] lines) { foreach (string line in lines) Program.Command(line); }
 
     // Continues a game saved past the opening (every first-use explanation seen) on a clear day,
-    // standing south of the pond (or where given), with the rod (of the given durability) and the
-    // net in the inventory and the given saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, string at = "\"x\":3,\"y\":1,\"z\":-5", float yaw = 0f)
+    // standing south of the pond (or where given, or in HQ3's room), with the rod (of the given
+    // durability) and the net in the inventory and the given saved master volume, as play wrote them.
+    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, string at = "\"x\":3,\"y\":1,\"z\":-5", float yaw = 0f, bool inHQ3 = false)
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
@@ -26,6 +26,12 @@ public class NatureTests
         CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600,\"weather\":0}");
         CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":" +
             rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
+        // Photos pin on HQ3's walls: HQ at stage 3, the player in its room.
+        if (inHQ3)
+        {
+            CardenSave.SetInt("Upgrades.HQ.Level", 2);
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-60,\"y\":1.05,\"z\":-60}}");
+        }
         CardenSave.SaveNow();
         Host.Reset();
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
@@ -205,7 +211,7 @@ public class NatureTests
     [Fact]
     public void APhotoIsTakenThenTitledOfferedToTheWallAndDeletedInTheGallery()
     {
-        ContinueSavedGame();
+        ContinueSavedGame(inHQ3: true);
         var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
         Type("press <Keyboard>/2", "wait 120");
         for (int shot = 1; shot <= 2; shot++)

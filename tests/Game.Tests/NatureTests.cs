@@ -209,7 +209,7 @@ public class NatureTests
     }
 
     [Fact]
-    public void APhotoIsTakenThenTitledOfferedToTheWallAndDeletedInTheGallery()
+    public void APhotoIsTakenThenTitledPinnedAndDeletedInTheGallery()
     {
         ContinueSavedGame(inHQ3: true);
         var photos = Object.FindAnyObjectByType<PolaroidPhotoManager>();
@@ -239,18 +239,16 @@ public class NatureTests
         Assert.Equal("Pond at dawn", photos.GetPhotoTitle(first));
         Assert.Contains(Guide.PhotographyLogicScript.galleryPhotoHUD.GetComponentsInChildren<TMP_Text>(), t => t.name == "Photo Caption" && t.text == "Pond at dawn");
 
-        // Pin (next action) asks which HQ wall takes it (the wall display pins it, from inside the HQ).
-        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30");
-        var pin = Guide.PhotographyLogicScript.galleryPhotoHUD.GetComponent<GalleryWallPinMenu>();
-        Assert.True(pin.IsChoosingSlot);
-        Type("press <Keyboard>/escape", "wait 10");
-        Assert.False(pin.IsChoosingSlot);
+        // Pin (next action): the wall first offered (the left) takes it, and it leaves the gallery.
+        Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 30", "press <Keyboard>/enter", "wait 30");
+        Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.LeftKey, ""));
+        Assert.DoesNotContain(first, photos.GalleryPhotoPaths);
 
-        // Delete (left of Close) asks once, then removes the photo and its file.
-        Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
+        // Delete (left of Close) on the other photo asks once, then removes it and its file.
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
         Assert.True(Guide.trashConfirmHUD.activeSelf);
         Type("press <Keyboard>/enter", "wait 120");
-        Assert.NotEqual(first, Assert.Single(photos.GalleryPhotoPaths));
+        Assert.Empty(photos.GalleryPhotoPaths);
         Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(CardenSave.PersistentDataPath, "SavedPhotos")));
         Assert.Null(GameObject.Find("Photo Focus Backdrop"));
     }

@@ -103,11 +103,11 @@ namespace GameStart
             sleep.sleepUIRoot.SetActive(false);
             nav.SleepReceipt = sleep.sleepUIRoot;
             InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
-            // The base camp above the beach where the boat comes in: its trigger (the player's
+            // A camp on the beach where the boat comes in, south of Cecil: its trigger (the player's
             // SleepCampLogic shows child 0, the outline, and child 1, a look camera), the tent that the
             // hand sleeps at, and the sleeping and receipt cameras.
             var camp = new GameObject("Camp") { tag = "Camp" };
-            camp.transform.position = new Vector3(20f, 0f, 14f);
+            camp.transform.position = new Vector3(50f, 0f, 4f);
             var campArea = camp.AddComponent<BoxCollider>();
             campArea.isTrigger = true; campArea.center = new Vector3(0f, 1f, 0f); campArea.size = new Vector3(6f, 2f, 6f);
             foreach (var part in new[] { "Outline", "CampCamera", "InnerCam", "CameraComp" })
@@ -198,7 +198,7 @@ namespace GameStart
             shore.AddComponent<ShoreBreakingWave>();
             new GameObject("PlayerSpawnPoint").AddComponent<SurfaceLockedSpawnPoint>();
             // The sea's ambience: a sound zone over the water east of the island, heard from the beach.
-            CoreAudioZone("Sea Ambience", null, new Vector3(55f, 0f, 0f), new Vector3(40f, 6f, 200f), 12f, sound);
+            CoreAudioZone("Sea Ambience", null, new Vector3(95f, 0f, 0f), new Vector3(66f, 6f, 200f), 12f, sound);
 
             // The filming trolley (F8): a camera cart along a route, shown through its own camera.
             var trolley = new GameObject("FilmingTrolley").AddComponent<CardenFilmingTrolley>();

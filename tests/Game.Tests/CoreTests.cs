@@ -260,16 +260,16 @@ public class CoreTests
     public void TheSeaIsHeardFromTheBeachAndFallsSilentInland()
     {
         // On the beach, facing west, inland.
-        Continue(StandingAt(30f, 8f, 270f));
+        Continue(StandingAt(58f, 12f, 270f));
         var sea = GameObject.Find("Sea Ambience").GetComponent<AudioSource>();
         Host.Run(10);
         Assert.True(sea.isPlaying);
-        Assert.Equal(35f, sea.transform.position.x, 1);
+        Assert.Equal(62f, sea.transform.position.x, 1);
         Program.Command("hold <Keyboard>/w");
-        for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > 18f; i++) Host.Run(1);
+        for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > 45f; i++) Host.Run(1);
         Program.Command("release <Keyboard>/w");
         Host.Run(5);
-        Assert.True(playerMovement.Instance.transform.position.x <= 18f);
+        Assert.True(playerMovement.Instance.transform.position.x <= 45f);
         Assert.False(sea.isPlaying);
     }
 
@@ -290,8 +290,8 @@ public class CoreTests
     [Fact]
     public void SleepingAtTheCampAtNightWakesOnTheNextDay()
     {
-        // Late on the first day, with coins earned today, facing the base camp's campfire from the beach.
-        Continue(StandingAt(20f, 10f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"),
+        // Late on the first day, with coins earned today, facing the beach camp's tent.
+        Continue(StandingAt(50f, 0f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"),
             ("DailyActivityRecap.v1", "{\"day\":1,\"entries\":[{\"key\":\"coins\",\"label\":\"Coins\",\"count\":7}]}"));
         Host.Run(200);
         Assert.Single(DailyActivityRecap.Read().entries);

@@ -8,9 +8,6 @@ using Xunit;
 
 public class WorldTests
 {
-    // The boat wake-up intro holds the player still until they have settled and its eyes opened.
-    const int WakeUpFrames = 120;
-
     static breakableLogic Resource(string tag) =>
         Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(b => b.CompareTag(tag));
 
@@ -310,19 +307,10 @@ public class WorldTests
     [Fact]
     public void StandingOnABorderRockSlidesThePlayerOffItsSide()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        var rock = new GameObject("Border Rock");
-        rock.transform.position = new Vector3(30f, 1f, 30f);
-        rock.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
-        rock.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
-        playerMovement player = playerMovement.Instance;
-        Host.Run(WakeUpFrames);
-        player.transform.position = new Vector3(30.5f, 3.05f, 30f);
-        Host.Run(3);
-        Assert.True(player.IsSlidingOffBorderRock);
-        Host.Run(60);
-        Assert.True(player.transform.position.x > 32f);
+        // Saved standing on the west border rock's top (x -100.5 to -99.5, 20 m high).
+        ContinueWith(new Vector3(-99.8f, 21.1f, 0f), 90f);
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.True(at.x > -99.5f && at.y < 2f);
     }
 
     [Fact]

@@ -280,6 +280,22 @@ namespace GameStart
             var crumbs = new GameObject("NPCBreadCrumb").AddComponent<NPCBreadCrumb>();
             Set(crumbs, "breadcrumbPrefab", Host.Prefab("Footprint"));
             Set(crumbs, "markerPrefab", Host.Prefab("Trail Marker"));
+
+            // The vined gate behind the farm, where Cecil meets the player for the net lesson
+            // (CecilBugLesson.TryMeetingPoint looks for a gate with a vine under it).
+            var vinedGate = new GameObject("Vined Gate");
+            vinedGate.transform.position = new Vector3(-10f, 0f, -12f);
+            var vinedLeaf = WorldChild("Gate Leaf", vinedGate.transform).AddComponent<Animator>();
+            vinedLeaf.runtimeAnimatorController = new RuntimeAnimatorController
+            {
+                parameters = { new AnimatorControllerParameter { name = "GateOpen", type = AnimatorControllerParameterType.Bool } },
+            };
+            WorldChild("Inner Gate", WorldChild("Pivot Point", vinedLeaf.transform).transform).AddComponent<BoxCollider>().size = new Vector3(2f, 1.2f, 0.1f);
+            vinedGate.AddComponent<GateInteract>().anim = vinedLeaf;
+            var gateVine = WorldChild("Vine", vinedGate.transform);
+            gateVine.transform.localPosition = Vector3.up;
+            gateVine.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.3f);
+            gateVine.AddComponent<VineAxeCuttable>();
         }
 
         // A quest of Cecil's; one that names a card is handed in with that card (a delivery).

@@ -1,0 +1,109 @@
+using System.Linq;
+using GameStart;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// Cecil's activities, once the island is open: his visits (after the HQ terminal talk) bring each
+// lesson in turn, ringing the walkie when he has arrived at its meeting point.
+public class ActivityTests
+{
+    static void Type(params string[] lines) { foreach (var line in lines) Program.Command(line); }
+
+    static void Press(string control, int frames = 30) => Type("press " + control, "wait " + frames);
+
+    static DialogueManager Dialogue => DialogueManager.Instance;
+
+    static Transform Cecil => TutorialDialogueManager.Instance.NPCCecil;
+
+    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
+    static void AimAt(Vector3 point)
+    {
+        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
+        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
+        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
+        Type(System.FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
+    }
+
+    /// Continues, from the start menu, a game that play saved with the dock built, the first
+    /// purchase made, HQ at stage 1 and Cecil's HQ terminal talk done (so his visits run the
+    /// lessons), the walkie in hand, the given lessons skipped in the field guide, and the player
+    /// standing where given.
+    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped)
+    {
+        TestWorld.Boot(Scenes.StartMenu);
+        CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
+        CardenSave.SetInt(TutorialResumeProgress.PhaseKey, 2);
+        CardenSave.SetString(PlayerLocationProgress.SaveKey, JsonUtility.ToJson(new PlayerLocationProgress.State
+        {
+            scene = "Assets/Scenes/" + Scenes.Main + ".unity", position = standing, rotation = new Vector3(0f, heading, 0f)
+        }));
+        CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot
+        {
+            cards = { new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 } }
+        }));
+        CardenSave.SetInt("Upgrades.Dock.Level", 2);
+        CardenSave.SetInt("Upgrades.HQ.Level", 1);
+        CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
+        CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
+        CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+        foreach (int activity in skipped) CardenSave.SetInt(CecilQuestSkip.Prefix + activity, 1);
+        SceneManager.LoadScene(Scenes.StartMenu);
+        Type("wait 2", "click Continue", "wait 400");
+    }
+
+    /// Plays on, closing Cecil's hint notes and answering the walkie, until Cecil radios that he
+    /// has arrived for a lesson; returns what he said.
+    static string AnswerArrival()
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            Type("wait 120");
+            if (CecilHintNote.IsVisible) Press("<Keyboard>/backspace", 10);
+            if (!Dialogue.IsDialogueActive) continue;
+            bool arrival = WalkieTalkieManager.Instance.ActiveCallId?.StartsWith("Cecil.Visit.Arrival") == true;
+            string said = "";
+            for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) { Press("<Keyboard>/enter", 150); said += Dialogue.dialogueText.text; }
+            if (arrival) return said;
+        }
+        return null;
+    }
+
+    /// Walks up to Cecil, who greets the player with the lesson, and talks it through.
+    static void TalkToCecil()
+    {
+        AimAt(Cecil.position + Vector3.up * .8f);
+        Type("hold <Keyboard>/w");
+        for (int i = 0; i < 80 && !Dialogue.IsDialogueActive && Vector3.Distance(playerMovement.Instance.transform.position, Cecil.position) > 2.5f; i++)
+            Type("wait 5");
+        Type("release <Keyboard>/w", "wait 30");
+        if (!Dialogue.IsDialogueActive) { AimAt(Cecil.position + Vector3.up * .8f); Press("<Mouse>/leftButton"); }
+        Assert.True(Dialogue.IsDialogueActive);
+        for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+    }
+
+    [Fact]
+    public void CecilVisitsTheVinedGateForTheNetLessonAndHandsOverItsQuestAndNet()
+    {
+        // The axe, pickaxe, shovel, crafting and hammer lessons are skipped: the net lesson is next.
+        ContinueAfterHQTalk(new Vector3(-8.6f, 1f, -3f), 180f, 1, 2, 3, 4, 12);
+        Assert.Contains("by the vined gate", AnswerArrival());
+        Assert.True(Vector3.Distance(Cecil.position, Object.FindObjectsByType<GateInteract>(FindObjectsSortMode.None)
+            .Single(g => g.GetComponentInChildren<VineAxeCuttable>() != null).transform.position) < 7f);
+        TalkToCecil();
+        Assert.True(CecilBugLesson.LessonActive);
+        Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
+        Assert.True(QuestToolPreparation.Available(CecilBugLesson.QuestId));
+    }
+
+    [Fact]
+    public void CecilVisitsTheGardenForTheGardenLessonAndStartsIt()
+    {
+        ContinueAfterHQTalk(new Vector3(-8.6f, 1f, 0f), 180f, 1, 2, 3, 4, 6, 12);
+        Assert.Contains("at the garden", AnswerArrival());
+        TalkToCecil();
+        Assert.True(CecilGardenQuest.LessonActive);
+        Assert.Contains(CecilGardenQuest.Quest, QuestManager.Instance.activeQuests);
+        Assert.True(QuestToolPreparation.Available(49) && QuestToolPreparation.Available(59));
+    }
+}

@@ -29,7 +29,7 @@ namespace GameStart
             var hand = Card(31, "Hand", CardID.CardType.Tool, ToolSystem.ToolType.Hand);
             var axe = Card(46, "Axe", CardID.CardType.Tool, ToolSystem.ToolType.Axe);
             var logs = Card(2, "Logs", CardID.CardType.Mineral);
-            var stone = Card(1, "Stone", CardID.CardType.Mineral);
+            var branch = Card(1, "Branch", CardID.CardType.Mineral);
             var apple = Card(11, "Apple", CardID.CardType.food);
             var rawFish = Card(36, "Raw Fish", CardID.CardType.Ingredient);
             var cookedFish = Card(77, "Cooked Fish", CardID.CardType.food);
@@ -64,12 +64,12 @@ namespace GameStart
             };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
-            // The tools' recipes: logs for the handle, stone for the head.
-            var axeRecipe = Recipe(axe, logs, 2, stone, 1);
+            // The tools' recipes: logs and branches.
+            var axeRecipe = Recipe(axe, logs, 2, branch, 1);
             CardID Tool(int id) => more.Single(c => c.idNumber == id);
-            Recipe(Tool(45), logs, 2, stone, 2); Recipe(Tool(49), logs, 2, stone, 1);
-            Recipe(Tool(59), stone, 2, logs, 1); Recipe(Tool(76), logs, 1, stone, 2);
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
+            Recipe(Tool(45), logs, 2, branch, 2); Recipe(Tool(49), logs, 2, branch, 1);
+            Recipe(Tool(59), branch, 2, logs, 1); Recipe(Tool(76), logs, 1, branch, 2);
+            var catalogue = new[] { hand, axe, logs, branch, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);

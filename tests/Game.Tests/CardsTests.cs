@@ -202,7 +202,7 @@ public class CardsTests
     }
 
     [Fact]
-    public void ACraftTableMakesAnAxeFromLogsAndStoneAndRefusesASecondWithoutEnough()
+    public void ACraftTableMakesAnAxeFromLogsAndABranchAndRefusesASecondWithoutEnough()
     {
         Saved((34, 1), (2, 3), (1, 1));
         Continue();

@@ -22,12 +22,13 @@ public class OpeningTests
     }
 
     // Continues a game saved during Cecil's tutorial, with these keys as the game writes them.
-    static void ContinueTutorial(params (string key, string value)[] saved)
+    static void ContinueTutorial(params (string key, object value)[] saved)
     {
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
         CardenSave.SetInt(TutorialResumeProgress.PhaseKey, TutorialResumeProgress.Middle);
-        foreach (var (key, value) in saved) CardenSave.SetString(key, value);
+        foreach (var (key, value) in saved)
+            if (value is int number) CardenSave.SetInt(key, number); else CardenSave.SetString(key, (string)value);
         UnityEngine.SceneManagement.SceneManager.LoadScene(Scenes.StartMenu);
         Play("wait 2", "click Continue", "wait 300");
     }
@@ -73,5 +74,23 @@ public class OpeningTests
             "move <Mouse>/delta 0 -30", "wait 5", "press <Mouse>/leftButton", "wait 60");
         Assert.Equal(1, ToolSystem.Instance.suitcaseStep);
         Assert.Equal(1, CardManager.Instance.GetCardById(CardDatabase.WalkieTalkieCardID).quantity);
+    }
+
+    [Fact]
+    public void CecilsLastTalkGivesTheStarterPackStartsTheDockProjectAndEndsTheTutorial()
+    {
+        // Saved with the table placed and his crafting quest done, the player a step from Cecil.
+        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":10,\"knot\":\"start\",\"met\":true}"),
+            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:34\"}"),
+            ("Quest.Active.Tutorial.cecil:craft:34", 1), ("Quest.Completed.v1.Tutorial.cecil:craft:34", 1), ("Milestones.v1.Card.34", 1),
+            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":49.5,\"y\":1,\"z\":20},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}"));
+        Play("press <Mouse>/leftButton", "wait 130", "press <Keyboard>/enter", "wait 130");
+        Assert.True(BoatPurchasePack.IsFocused);
+        Play("press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
+            "press <Keyboard>/enter", "wait 130");
+        Assert.False(DialogueManager.Instance.IsDialogueActive);
+        Assert.Equal(2, TutorialResumeProgress.Phase);
+        Assert.Equal(1, CardenSave.GetInt(TutorialDialogueManager.HQStarterPackKey));
+        Assert.Contains(QuestManager.Instance.activeQuests, q => q.questName == "Build the dock");
     }
 }

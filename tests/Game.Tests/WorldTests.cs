@@ -8,9 +8,6 @@ using Xunit;
 
 public class WorldTests
 {
-    // The boat wake-up intro holds the player still until they have settled and its eyes opened.
-    const int WakeUpFrames = 120;
-
     static breakableLogic Resource(string tag) =>
         Object.FindObjectsByType<breakableLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(b => b.CompareTag(tag));
 
@@ -159,7 +156,11 @@ public class WorldTests
         for (int seed = 0; seed < 6; seed++) Pick(74);
         Pick(24);
         Assert.Equal(0, Owned(74));
-        Type("wait 1300");
+        // Looking away switches off the plot's highlight, not its crops.
+        Type("move <Mouse>/delta 90 0", "wait 5");
+        PlotFinalSetupLogic plot = Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None).Single(p => p.name == "Row Plot(Clone)");
+        Assert.All(plot.spawnPoints, spot => Assert.True(spot.GetChild(0).gameObject.activeInHierarchy));
+        Type("move <Mouse>/delta -90 0", "wait 1300");
         Click(1, 200);
         Assert.Equal(6, Owned(29));
     }
@@ -193,6 +194,63 @@ public class WorldTests
     }
 
     [Fact]
+    public void TheAxeFellsTheTreeItsLogsAreCollectedAndTheShovelDigsOutItsStump()
+    {
+        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (46, 1), (49, 1));
+        Choose(46);
+        Click(12, 150);
+        Type("wait 300");
+        Assert.Equal(2, Owned(2));
+        Assert.True(CardManager.Instance.GetCardById(46).durability < 20);
+        // One of the region's two trees may be cleared for good.
+        Assert.NotNull(Object.FindAnyObjectByType<TreeStumpRegrowth>());
+        Choose(49);
+        Type("move <Mouse>/delta 0 -34", "wait 5");
+        Click(1, 300);
+        Assert.Null(Object.FindAnyObjectByType<TreeStumpRegrowth>());
+        Assert.Equal(1, Owned(CardDatabase.DirtCardID));
+    }
+
+    [Fact]
+    public void ThePickaxeMinesTheRockItsDirtGoesAndItsRocksAreCollected()
+    {
+        ContinueWith(new Vector3(-6f, 1f, 3f), 0f, (45, 1));
+        breakableLogic rock = Resource("Rock-Interactive");
+        Assert.True(DirtAt(rock.transform.position) > 0.5f);
+        Choose(45);
+        Click(8, 150);
+        Type("wait 300");
+        Assert.Equal(2, Owned(4));
+        Assert.Equal(0f, DirtAt(rock.transform.position));
+        Assert.Contains("\"depleted\":true", CardenSave.GetString(rock.GetComponent<ResourceWorldProgress>().SaveKey));
+    }
+
+    [Fact]
+    public void TheShovelDigsOutDeadFoliageLeavingAHoleAndDirt()
+    {
+        ContinueWith(new Vector3(-9f, 1f, 0f), 0f, (49, 1));
+        Type("move <Mouse>/delta 0 -30", "wait 5");
+        Choose(49);
+        Click(1, 200);
+        Type("wait 300");
+        Assert.Null(GameObject.Find("Dead Foliage"));
+        Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
+        Assert.Equal(1, Owned(CardDatabase.DirtCardID));
+    }
+
+    [Fact]
+    public void TheHammerMendsTheBrokenFence()
+    {
+        ContinueWith(new Vector3(9f, 1f, -3f), 0f, (76, 1));
+        Choose(76);
+        Click(8, 150);
+        Type("wait 300");
+        Assert.Null(GameObject.Find("Broken Fence"));
+        Assert.NotNull(GameObject.Find("Fence(Clone)"));
+        Assert.True(CardManager.Instance.GetCardById(76).durability < 20);
+    }
+
+    [Fact]
     public void MainHoldsThePlayerOnTheTerrainWithTheHandToolAndTreesWithWindLodAndProgress()
     {
         TestWorld.Boot();
@@ -221,83 +279,38 @@ public class WorldTests
     }
 
     [Fact]
-    public void ARockPaintsDirtUnderItUntilItIsMinedAwayAndItsDepletionIsSaved()
+    public void TheHandCarriesThePotWhichStaysWholeDroppedStandingButBreaksDroppedFromAJump()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        breakableLogic rock = Resource("Rock-Interactive");
-        Vector3 spot = rock.transform.position;
-        Assert.True(DirtAt(spot) > 0.5f);
-        for (int hit = 0; hit < 10 && !rock.hasTriggeredBreak; hit++) rock.DecreaseDurability(rock.gameObject);
-        Host.Run(2);
-        Assert.True(rock.hasTriggeredBreak);
-        Assert.Equal(0f, DirtAt(spot));
-        string key = rock.GetComponent<ResourceWorldProgress>().SaveKey;
-        Assert.Contains("\"depleted\":true", CardenSave.GetString(key));
-    }
-
-    [Fact]
-    public void APotBreaksOnLandingAfterAThrowOrAHighDropButNotAfterALowDrop()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var floor = new GameObject("Floor");
-        floor.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-        floor.transform.position = new Vector3(20f, -0.5f, 20f);
-        var pot = new GameObject("Pot") { tag = "Pots" };
-        pot.transform.position = new Vector3(20f, 0.4f, 20f);
-        pot.AddComponent<BoxCollider>();
-        pot.AddComponent<Rigidbody>().useGravity = false;
-        pot.AddComponent<WorldObjRespawn>();
-        var breaks = pot.AddComponent<BreakOnDrop>();
-        breaks.MarkAsDropped(pot.transform.position + Vector3.up * 0.5f);
-        Host.Run(3);
-        Assert.True(pot.activeSelf);
-        pot.transform.position += Vector3.up * 3f;
-        Host.Run(3);
-        breaks.MarkAsThrown(pot.transform.position);
-        pot.transform.position = new Vector3(20f, 0.4f, 20f);
-        Host.Run(3);
-        Assert.False(pot.activeSelf);
-        Host.Run(60 * 5);
-        Assert.True(pot.activeSelf);
-    }
-
-    [Fact]
-    public void TheHandPicksUpALoosePotToTheHoldPointAndDropsIt()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var pot = new GameObject("Pot") { tag = "Pots" };
-        pot.transform.position = new Vector3(0f, 0.5f, 1.5f);
-        pot.AddComponent<BoxCollider>();
-        // Past the boat start, when cabin items are no longer held back for packing.
-        RaycastShowAlert.Instance.blockCabinPackItems = false;
-        RaycastShowAlert.Instance.lastHitObject = pot;
-        ToolSystem.Instance.InteractWorld();
+        ContinueWith(new Vector3(2.5f, 1f, -9f), 0f);
+        GameObject pot = GameObject.Find("Clay Pot");
+        // Picked up looking down at it, carried looking ahead, dropped where the player stands.
+        Type("move <Mouse>/delta 0 -35", "wait 5");
+        Click(1, 30);
         Assert.True(PushPullLogic.Instance.IsHolding(pot));
         Assert.Same(ToolSystem.Instance.holdPoint, pot.transform.parent);
-        PushPullLogic.Instance.ForceDrop();
+        Type("move <Mouse>/delta 0 35", "wait 5");
+        Click(1, 90);
+        Assert.True(pot.activeSelf);
         Assert.False(PushPullLogic.Instance.IsCurrentlyHolding());
         Assert.Null(pot.transform.parent);
+        // Again, now let go at the top of a jump.
+        Type("move <Mouse>/delta 0 -35", "wait 5");
+        Click(1, 30);
+        Assert.True(PushPullLogic.Instance.IsHolding(pot));
+        Type("move <Mouse>/delta 0 35", "wait 5", "press <Keyboard>/space", "wait 12");
+        Click(1, 90);
+        Assert.False(pot.activeSelf);
+        Type("wait 300");
+        Assert.True(pot.activeSelf);
     }
 
     [Fact]
     public void StandingOnABorderRockSlidesThePlayerOffItsSide()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        var rock = new GameObject("Border Rock");
-        rock.transform.position = new Vector3(30f, 1f, 30f);
-        rock.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
-        rock.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
-        playerMovement player = playerMovement.Instance;
-        Host.Run(WakeUpFrames);
-        player.transform.position = new Vector3(30.5f, 3.05f, 30f);
-        Host.Run(3);
-        Assert.True(player.IsSlidingOffBorderRock);
-        Host.Run(60);
-        Assert.True(player.transform.position.x > 32f);
+        // Saved standing on the west border rock's top (x -100.5 to -99.5, 20 m high).
+        ContinueWith(new Vector3(-99.8f, 21.1f, 0f), 90f);
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.True(at.x > -99.5f && at.y < 2f);
     }
 
     [Fact]

@@ -47,7 +47,7 @@ namespace GameStart
             {
                 new QuestEntry { quest = StoryQuest("Gather mushrooms", "Mushroom", 3, cardManager.GetCardById(18)) },
                 new QuestEntry { quest = StoryQuest("Pick berries", "Berry", 3, cardManager.GetCardById(15)) },
-                new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:34", 1) },
+                new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:46", 1) },
             };
             // What the first two ask for grows on the way: three mushrooms up from the beach and three
             // berry bushes past the mushroom wall, each picked by hand into its card.

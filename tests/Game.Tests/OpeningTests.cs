@@ -77,12 +77,33 @@ public class OpeningTests
     }
 
     [Fact]
+    public void AnAxeCraftedAtTheTableCompletesCecilsCraftingQuest()
+    {
+        // Saved with his crafting quest taken, the table, two logs and a branch in the inventory, every
+        // first use explained.
+        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":9,\"knot\":\"start\",\"met\":true}"),
+            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:46\"}"),
+            ("Quest.Active.Tutorial.cecil:craft:46", 1), (TutorialDialogueManager.LearningKey, 8191),
+            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":0,\"y\":1,\"z\":-5}}"),
+            (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":34,\"quantity\":1,\"acquired\":true},{\"id\":2,\"quantity\":2,\"acquired\":true},{\"id\":1,\"quantity\":1,\"acquired\":true}]}"));
+        var quest = TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>().quests[2].quest;
+        Assert.False(quest.IsQuestComplete);
+        // The table from the hand, placed ahead, looked at and used; then Tools, the axe's recipe, craft.
+        Play("press <Keyboard>/tab", "wait 60");
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 34; i++) Play("press <Gamepad>/rightShoulder", "wait 10");
+        Play("press <Keyboard>/enter", "wait 60", "press <Mouse>/leftButton", "wait 120", "move <Mouse>/delta 0 -30", "wait 10", "press <Mouse>/leftButton", "wait 120");
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Ingredients; i++) Play("press <Keyboard>/enter", "wait 60");
+        Play("press <Keyboard>/enter", "wait 60");
+        Assert.True(quest.IsQuestComplete);
+    }
+
+    [Fact]
     public void CecilsLastTalkGivesTheStarterPackStartsTheDockProjectAndEndsTheTutorial()
     {
         // Saved with the table placed and his crafting quest done, the player a step from Cecil.
         ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":10,\"knot\":\"start\",\"met\":true}"),
-            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:34\"}"),
-            ("Quest.Active.Tutorial.cecil:craft:34", 1), ("Quest.Completed.v1.Tutorial.cecil:craft:34", 1), ("Milestones.v1.Card.34", 1),
+            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:46\"}"),
+            ("Quest.Active.Tutorial.cecil:craft:46", 1), ("Quest.Completed.v1.Tutorial.cecil:craft:46", 1), ("Milestones.v1.Card.34", 1),
             (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":49.5,\"y\":1,\"z\":20},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}"));
         Play("press <Mouse>/leftButton", "wait 130", "press <Keyboard>/enter", "wait 130");
         Assert.True(BoatPurchasePack.IsFocused);

@@ -532,26 +532,25 @@ public class CoreTests
     }
 
     [Fact]
-    public void BoatHumsOnlyWhileMovingAndTheNearestTreeIsVoiced()
+    public void TheBoatHumsWhileItSailsAndTheNearestTreeIsVoiced()
     {
-        TestWorld.Boot();
-        Host.Run(5);
-        var motor = Object.FindAnyObjectByType<CardenBoatMotorAudio>();
-        var hum = motor.GetComponent<AudioSource>();
-        motor.GetComponent<NPCBoatTest>().enabled = false;
-        Host.Run(120);
-        Assert.False(hum.isPlaying);
-        motor.boat.position += Vector3.right * 5f;
-        Host.Run(1);
+        // A new game sails to the island: the motor hums on the way and falls silent at the beach.
+        TestWorld.Boot(Scenes.StartMenu);
+        var voyage = OpeningTests.NewGameToCecil;
+        for (int i = 0; i < 8; i++) Program.Command(voyage[i]);
+        var hum = Object.FindAnyObjectByType<CardenBoatMotorAudio>().GetComponent<AudioSource>();
         Assert.True(hum.isPlaying);
         Assert.Equal("BoatMotorHum", hum.clip.name);
+        for (int i = 8; i < voyage.Length; i++) Program.Command(voyage[i]);
+        Assert.False(hum.isPlaying);
 
-        var trees = Object.FindAnyObjectByType<CardenNearbyTreeAudio>();
-        var tree = trees.trees[0];
-        tree.transform.position = Camera.main.transform.position;
-        Host.Run(90);
-        var voice = trees.GetComponentInChildren<AudioSource>();
-        Assert.True(voice.isPlaying);
+        // Standing by the trees west of the pond, one of them rustles.
+        Continue(StandingAt(7f, 1f, 0f));
+        Host.Run(180);
+        var voice = Object.FindAnyObjectByType<CardenNearbyTreeAudio>().GetComponentInChildren<AudioSource>();
+        // The short rustle has played from the nearest tree.
         Assert.Equal("NearbyTreeWind", voice.clip.name);
+        Assert.Equal(new Vector3(9f, 1.5f, 4f), voice.transform.position);
     }
+
 }

@@ -55,12 +55,12 @@ public class CoreTests
         Assert.False(loop.isPlaying);
 
         // Paused, numbered cues are dropped but menu cues still sound.
-        Time.timeScale = 0f;
+        Host.Run(5);
+        Program.Command("press <Keyboard>/escape");
         CardenSfx.Play(1);
         Assert.Equal(0, Playing("SFX001"));
         CardenUiSfx.Confirm();
         Assert.Equal("UIConfirm", soundManager.Instance.sfxSource.lastOneShotClip.name);
-        Time.timeScale = 1f;
     }
 
     [Fact]

@@ -155,7 +155,14 @@ namespace GameStart
             actions.SlingShotSpawn = actions.FishingRodSpawn = toolHold;
             actions.SlingShot = Host.Prefab("Slingshot", go => go.AddComponent<Animator>());
             actions.fishIngredientPrefab = Ingredient("Fish Ingredient", rawFish, cookedFish);
-            actions.tentPrefab = Host.Prefab("Tent", go => go.AddComponent<BoxCollider>());
+            // The tent: a camp like the beach one, its tent (the sleep spot, with a blank mesh that
+            // placement measures) under the animation layer.
+            actions.tentPrefab = Host.Prefab("Tent", go =>
+            {
+                var tent = Camp(go);
+                tent.transform.SetParent(CardsChild("AnimLayer", go.transform).transform, false);
+                StationModel("Model", tent.transform, new Vector3(2f, 2f, 2f));
+            });
             // The portable craft table: its outline (child 0), the table model, and the camera that
             // the crafting view moves to (child 3).
             actions.craftingTable = Host.Prefab("Portable Craft Table", go =>

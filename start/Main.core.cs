@@ -103,23 +103,10 @@ namespace GameStart
             sleep.sleepUIRoot.SetActive(false);
             nav.SleepReceipt = sleep.sleepUIRoot;
             InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
-            // A camp on the beach where the boat comes in, south of Cecil: its trigger (the player's
-            // SleepCampLogic shows child 0, the outline, and child 1, a look camera), the tent that the
-            // hand sleeps at, and the sleeping and receipt cameras.
-            var camp = new GameObject("Camp") { tag = "Camp" };
+            // A camp on the beach where the boat comes in, south of Cecil.
+            var camp = new GameObject("Camp");
             camp.transform.position = new Vector3(50f, 0f, 4f);
-            var campArea = camp.AddComponent<BoxCollider>();
-            campArea.isTrigger = true; campArea.center = new Vector3(0f, 1f, 0f); campArea.size = new Vector3(6f, 2f, 6f);
-            foreach (var part in new[] { "Outline", "CampCamera", "InnerCam", "CameraComp" })
-            {
-                var child = new GameObject(part);
-                child.transform.SetParent(camp.transform, false);
-                if (part != "Outline") child.AddComponent<CinemachineCamera>();
-                child.SetActive(false);
-            }
-            var tent = new GameObject("Tent") { tag = "SleepZone" }.AddComponent<BoxCollider>();
-            tent.transform.SetParent(camp.transform, false);
-            tent.center = new Vector3(0f, 1f, 0f); tent.size = new Vector3(2f, 2f, 2f);
+            Camp(camp);
 
             // Map pins and help signs, achievements, notifications, hunger and coins.
             var map = new GameObject("MapManager").AddComponent<MapManager>();
@@ -295,6 +282,27 @@ namespace GameStart
         static T CoreFind<T>() where T : Object => Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
 
         // ---- small makers for the scenes' objects (core, and the three non-Main scenes) ----
+        /// A camp as the sleep code meets it: tagged Camp, its trigger (the player's SleepCampLogic
+        /// shows child 0, the outline, and child 1, a look camera), the sleeping and receipt
+        /// cameras, and the tent that the hand sleeps at, which is returned.
+        static GameObject Camp(GameObject camp)
+        {
+            camp.tag = "Camp";
+            var campArea = camp.AddComponent<BoxCollider>();
+            campArea.isTrigger = true; campArea.center = new Vector3(0f, 1f, 0f); campArea.size = new Vector3(6f, 2f, 6f);
+            foreach (var part in new[] { "Outline", "CampCamera", "InnerCam", "CameraComp" })
+            {
+                var child = new GameObject(part);
+                child.transform.SetParent(camp.transform, false);
+                if (part != "Outline") child.AddComponent<CinemachineCamera>();
+                child.SetActive(false);
+            }
+            var tent = new GameObject("Tent") { tag = "SleepZone" }.AddComponent<BoxCollider>();
+            tent.transform.SetParent(camp.transform, false);
+            tent.center = new Vector3(0f, 1f, 0f); tent.size = new Vector3(2f, 2f, 2f);
+            return tent.gameObject;
+        }
+
         static Camera CoreCamera()
         {
             var go = new GameObject("Main Camera") { tag = "MainCamera" };

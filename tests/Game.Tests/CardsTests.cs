@@ -260,6 +260,28 @@ public class CardsTests
     }
 
     [Fact]
+    public void ATentPlacedFromTheHandAtDuskIsSleptInUntilTheNextDay()
+    {
+        Saved((47, 1));
+        CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}");
+        Continue();
+        OpenHand();
+        Choose(47);
+        Type("press <Mouse>/leftButton");
+        // The camp's look camera shows the new tent for four seconds; then look down at it and sleep.
+        Type("wait 300");
+        Type("move <Mouse>/delta 0 -30");
+        Type("wait 30");
+        Type("press <Mouse>/leftButton");
+        Type("wait 600");
+        Assert.True(SleepManager.Instance.isSleeping);
+        Type("press <Keyboard>/space");
+        Type("wait 600");
+        Assert.False(SleepManager.Instance.isSleeping);
+        Assert.Equal(2, lightingManager.Instance.currentDay);
+    }
+
+    [Fact]
     public void AChestKeepsDepositedLogsGivesOneBackAndTakesOneOnItsSecondShelf()
     {
         // A chest the player placed at camp, with the player standing before it.

@@ -296,6 +296,9 @@ namespace GameStart
             gateVine.transform.localPosition = Vector3.up;
             gateVine.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.3f);
             gateVine.AddComponent<VineAxeCuttable>();
+            // The net's recipe, which Cecil's net invitation sends to the field guide (it is offered
+            // only for a card with a recipe).
+            Recipe(cardManager.GetCardById(88), cardManager.GetCardById(2), 2, cardManager.GetCardById(1), 1);
         }
 
         // A quest of Cecil's; one that names a card is handed in with that card (a delivery).

@@ -25,11 +25,9 @@ public class ActivityTests
         Type(System.FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
     }
 
-    /// Continues, from the start menu, a game that play saved with the dock built, the first
-    /// purchase made, HQ at stage 1 and Cecil's HQ terminal talk done (so his visits run the
-    /// lessons), the walkie in hand, the given lessons skipped in the field guide, and the player
-    /// standing where given.
-    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped)
+    /// Continues, from the start menu, a game that play saved past the tutorial with the walkie in
+    /// hand, the given lessons skipped in the field guide, and the player standing where given.
+    static void Continue(Vector3 standing, float heading, System.Action save, params int[] skipped)
     {
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
@@ -42,26 +40,33 @@ public class ActivityTests
         {
             cards = { new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 } }
         }));
-        CardenSave.SetInt("Upgrades.Dock.Level", 2);
-        CardenSave.SetInt("Upgrades.HQ.Level", 1);
-        CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
-        CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
-        CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+        save();
         foreach (int activity in skipped) CardenSave.SetInt(CecilQuestSkip.Prefix + activity, 1);
         SceneManager.LoadScene(Scenes.StartMenu);
         Type("wait 2", "click Continue", "wait 400");
     }
 
-    /// Plays on, closing Cecil's hint notes and answering the walkie, until Cecil radios that he
-    /// has arrived for a lesson; returns what he said.
-    static string AnswerArrival()
+    /// The same, with the dock built, the first purchase made, HQ at stage 1 and Cecil's HQ
+    /// terminal talk done, so that his visits run the lessons.
+    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped) => Continue(standing, heading, () =>
+    {
+        CardenSave.SetInt("Upgrades.Dock.Level", 2);
+        CardenSave.SetInt("Upgrades.HQ.Level", 1);
+        CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
+        CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
+        CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+    }, skipped);
+
+    /// Plays on, closing Cecil's hint notes and answering the walkie, until Cecil makes the call
+    /// (by default, that he has arrived for a lesson); returns what he said.
+    static string AnswerArrival(string call = "Cecil.Visit.Arrival")
     {
         for (int i = 0; i < 100; i++)
         {
             Type("wait 120");
             if (CecilHintNote.IsVisible) Press("<Keyboard>/backspace", 10);
             if (!Dialogue.IsDialogueActive) continue;
-            bool arrival = WalkieTalkieManager.Instance.ActiveCallId?.StartsWith("Cecil.Visit.Arrival") == true;
+            bool arrival = WalkieTalkieManager.Instance.ActiveCallId?.StartsWith(call) == true;
             string said = "";
             for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) { Press("<Keyboard>/enter", 150); said += Dialogue.dialogueText.text; }
             if (arrival) return said;
@@ -105,5 +110,30 @@ public class ActivityTests
         Assert.True(CecilGardenQuest.LessonActive);
         Assert.Contains(CecilGardenQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestToolPreparation.Available(49) && QuestToolPreparation.Available(59));
+    }
+
+    [Fact]
+    public void CecilMeetsThePlayerAtHQToAskForTheBridgeSurvey()
+    {
+        // Every lesson before the bridge survey is skipped; HQ stands at stage 1, which it needs.
+        ContinueAfterHQTalk(new Vector3(-60f, 1f, -58f), 180f, 1, 2, 3, 4, 5, 6, 7, 12, 13, 14);
+        Assert.Contains("at HQ", AnswerArrival());
+        TalkToCecil();
+        Assert.Contains(BridgeSurveyQuest.Quest, QuestManager.Instance.activeQuests);
+        Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
+    }
+
+
+    [Fact]
+    public void BeforeTheHQTalkCecilRadiosTheNetInvitationAndMeetsThePlayerAtTheVinedGate()
+    {
+        // The axe, pickaxe and shovel are skipped: Cecil's next main card is the net.
+        Continue(new Vector3(-8.6f, 1f, -3f), 180f, () => { }, 1, 2, 3);
+        Assert.Contains("meet me by the vined gate", AnswerArrival("Cecil.MainCards.3."));
+        Assert.Contains("Option: Little Island Neighbours (stage 2)", Object.FindAnyObjectByType<CecilPhaseTwo>().CallMonitorText);
+        Type("wait 300");
+        TalkToCecil();
+        Assert.True(CecilBugLesson.LessonActive);
+        Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
     }
 }

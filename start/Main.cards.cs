@@ -1,6 +1,7 @@
 // The Main scene's cards part: the card catalogue, the inventory hand and its held card, card
-// actions, the crafting table, upgrades, widgets, trash pickup with its bin, the garden plot's bars
-// and the slingshot, with the references the scene held.
+// actions with the portable craft table and grill, the crafting table's HUD, upgrades, widgets,
+// trash pickup with its bin, the garden plot's bars, the slingshot and the storage chest, with the
+// references the scene held.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -28,7 +29,7 @@ namespace GameStart
             var hand = Card(31, "Hand", CardID.CardType.Tool, ToolSystem.ToolType.Hand);
             var axe = Card(46, "Axe", CardID.CardType.Tool, ToolSystem.ToolType.Axe);
             var logs = Card(2, "Logs", CardID.CardType.Mineral);
-            var stone = Card(1, "Stone", CardID.CardType.Mineral);
+            var branch = Card(1, "Branch", CardID.CardType.Mineral);
             var apple = Card(11, "Apple", CardID.CardType.food);
             var rawFish = Card(36, "Raw Fish", CardID.CardType.Ingredient);
             var cookedFish = Card(77, "Cooked Fish", CardID.CardType.food);
@@ -52,23 +53,23 @@ namespace GameStart
                 Card(70, "Garden Plot", CardID.CardType.placePlot),
                 Card(76, "Hammer", CardID.CardType.Tool, ToolSystem.ToolType.Hammer),
                 Card(88, "Net", CardID.CardType.Tool, ToolSystem.ToolType.Net),
-                // Cecil's tutorial: the mushrooms and berries his first quests ask for, and the apples of his starter pack.
-                Card(18, "Mushroom", CardID.CardType.food), Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
+                // Cecil's tutorial: the berries his first quests ask for (the world's mushrooms too), and the apples of his starter pack.
+                Card(15, "Berry", CardID.CardType.food), Card(16, "Apples", CardID.CardType.food),
             };
-            // Cards that the loot table, Cecil's starter pack and the grill's hand look up.
+            // Cards that the loot table and the grill's hand look up.
             var looked = new[]
             {
-                Card(3, "Pebble", CardID.CardType.Mineral), Card(16, "Apple", CardID.CardType.food),
+                Card(3, "Pebble", CardID.CardType.Mineral),
                 Card(43, "Kabob", CardID.CardType.Ingredient), Card(53, "Steak", CardID.CardType.Ingredient),
             };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
-            // The tools' recipes: logs for the handle, stone for the head.
-            var axeRecipe = Recipe(axe, logs, 2, stone, 1);
+            // The tools' recipes: logs and branches.
+            var axeRecipe = Recipe(axe, logs, 2, branch, 1);
             CardID Tool(int id) => more.Single(c => c.idNumber == id);
-            Recipe(Tool(45), logs, 2, stone, 2); Recipe(Tool(49), logs, 2, stone, 1);
-            Recipe(Tool(59), stone, 2, logs, 1); Recipe(Tool(76), logs, 1, stone, 2);
-            var catalogue = new[] { hand, axe, logs, stone, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
+            Recipe(Tool(45), logs, 2, branch, 2); Recipe(Tool(49), logs, 2, branch, 1);
+            Recipe(Tool(59), branch, 2, logs, 1); Recipe(Tool(76), logs, 1, branch, 2);
+            var catalogue = new[] { hand, axe, logs, branch, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);
             var actionMaps = Object.FindAnyObjectByType<ActionMapManager>(FindObjectsInactive.Include);

@@ -4,8 +4,9 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// Cecil's activities, once the island is open: his visits (after the HQ terminal talk) bring each
-// lesson in turn, ringing the walkie when he has arrived at its meeting point.
+// Cecil's activities, once the island is open: before his HQ terminal talk he radios invitations
+// (the net lesson's among them); after it his visits bring each lesson in turn, ringing the walkie
+// when he has arrived at its meeting point.
 public class ActivityTests
 {
     static void Type(params string[] lines) { foreach (var line in lines) Program.Command(line); }
@@ -122,7 +123,6 @@ public class ActivityTests
         Assert.Contains(BridgeSurveyQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
     }
-
 
     [Fact]
     public void BeforeTheHQTalkCecilRadiosTheNetInvitationAndMeetsThePlayerAtTheVinedGate()

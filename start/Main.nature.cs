@@ -32,7 +32,7 @@ namespace GameStart
             });
             // The meadow's flying bug wanders through the air above its spawn point.
             var flyer = ScriptableObject.CreateInstance<BugData>();
-            flyer.name = "Butterfly"; flyer.bugName = "Butterfly"; flyer.bugID = 2; flyer.availableInDemo = true; flyer.isFlying = true; flyer.RepathMax = 3;
+            flyer.name = "Butterfly"; flyer.bugName = "Butterfly"; flyer.bugID = 2; flyer.availableInDemo = true; flyer.isFlying = true; flyer.bugType = BugData.BugType.Flying; flyer.RepathMax = 3;
             flyer.bugPrefab = Host.Prefab("Butterfly", go =>
             {
                 go.AddComponent<BoxCollider>(); go.AddComponent<Animator>(); go.AddComponent<FlyingBugWander>();

@@ -17,14 +17,6 @@ public class ActivityTests
 
     static Transform Cecil => TutorialDialogueManager.Instance.NPCCecil;
 
-    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
-    static void AimAt(Vector3 point)
-    {
-        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
-        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
-        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
-        Type(System.FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
-    }
 
     /// Continues, from the start menu, a game that play saved past the tutorial with the walkie in
     /// hand, the given lessons skipped in the field guide, and the player standing where given.
@@ -78,12 +70,12 @@ public class ActivityTests
     /// Walks up to Cecil, who greets the player with the lesson, and talks it through.
     static void TalkToCecil()
     {
-        AimAt(Cecil.position + Vector3.up * .8f);
+        TestWorld.AimAt(Cecil.position + Vector3.up * .8f);
         Type("hold <Keyboard>/w");
         for (int i = 0; i < 80 && !Dialogue.IsDialogueActive && Vector3.Distance(playerMovement.Instance.transform.position, Cecil.position) > 2.5f; i++)
             Type("wait 5");
         Type("release <Keyboard>/w", "wait 30");
-        if (!Dialogue.IsDialogueActive) { AimAt(Cecil.position + Vector3.up * .8f); Press("<Mouse>/leftButton"); }
+        if (!Dialogue.IsDialogueActive) { TestWorld.AimAt(Cecil.position + Vector3.up * .8f); Press("<Mouse>/leftButton"); }
         Assert.True(Dialogue.IsDialogueActive);
         for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
     }

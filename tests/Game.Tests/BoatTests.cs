@@ -16,14 +16,6 @@ public class BoatTests
     /// Presses a control and lets the game answer it.
     static void Press(string control, int frames = 30) => Type("press " + control, "wait " + frames);
 
-    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
-    static void AimAt(Vector3 point)
-    {
-        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
-        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
-        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
-        Type(FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
-    }
 
     static string Cards(params (int id, int quantity)[] cards) => JsonUtility.ToJson(new InventoryProgress.Snapshot
     {
@@ -118,14 +110,14 @@ public class BoatTests
         Assert.True(playerMovement.Instance.transform.position.x > 32f);
         // On deck, the player steps up to the barrels and takes a pack.
         var pack = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First(i => i.Offer.mysteryPack);
-        AimAt(pack.transform.position);
+        TestWorld.AimAt(pack.transform.position);
         Type("hold <Keyboard>/w", "wait 20", "release <Keyboard>/w", "wait 30");
-        AimAt(pack.transform.position);
+        TestWorld.AimAt(pack.transform.position);
         Press("<Mouse>/leftButton");
         Assert.Equal(1, BoatMerchantSales.Cart.Count);
         int coins = coinFXScript.Balance;
         // The captain, a few steps aft, takes the first purchase at half price.
-        AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
+        TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Press("<Mouse>/leftButton");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");

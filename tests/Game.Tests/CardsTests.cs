@@ -178,15 +178,6 @@ public class CardsTests
         Assert.True(systemManager.Instance.mapOpen);
     }
 
-    /// Moves the mouse until the point is under the crosshair.
-    static void LookAt(Vector3 point)
-    {
-        Vector3 now = Camera.main.transform.forward, to = (point - Camera.main.transform.position).normalized;
-        float yaw = Mathf.DeltaAngle(Mathf.Atan2(now.x, now.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
-        float pitch = (System.MathF.Asin(to.y) - System.MathF.Asin(now.y)) * Mathf.Rad2Deg;
-        Type(System.FormattableString.Invariant($"move <Mouse>/delta {yaw:0.0} {pitch:0.0}"));
-        Type("wait 30");
-    }
 
     /// Places the station card in hand in front of the player, looks down at it and uses it.
     static void PlaceAndUse(int station)
@@ -346,7 +337,7 @@ public class CardsTests
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) { Type("press <Keyboard>/enter"); Type("wait 30"); }
         // The box of furniture and storage cards is at the right, a little down.
         var box = Object.FindObjectsByType<CardStorageBox>(FindObjectsSortMode.None).Single(b => b.StoredCount(101) > 0);
-        LookAt(box.GetComponent<CardStorageLid>().BodyBounds.center);
+        TestWorld.AimAt(box.GetComponent<CardStorageLid>().BodyBounds.center);
         // Open it, its first shelf, the chest, into the cart.
         foreach (string key in new[] { "<Mouse>/leftButton", "<Mouse>/leftButton", "<Keyboard>/downArrow", "<Keyboard>/enter" }) { Type("press " + key); Type("wait 60"); }
         Assert.Equal(9, box.StoredCount(101));
@@ -354,7 +345,7 @@ public class CardsTests
         int coins = coinFXScript.Balance;
         foreach (string key in new[] { "<Keyboard>/escape", "<Gamepad>/buttonEast", "<Gamepad>/buttonEast" }) { Type("press " + key); Type("wait 30"); }
         Type("move <Mouse>/delta 180 0"); Type("hold <Keyboard>/w"); Type("wait 24"); Type("release <Keyboard>/w"); Type("wait 30");
-        LookAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
+        TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Type("press <Mouse>/leftButton");
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) { Type("press <Keyboard>/enter"); Type("wait 30"); }
         Assert.Equal(coins - 4, coinFXScript.Balance);

@@ -18,14 +18,6 @@ public class MailAndRadioTests
         return caught.ToString();
     }
 
-    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
-    static void AimAt(Vector3 point)
-    {
-        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
-        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
-        float Pitch(Vector3 v) => (float)System.Math.Asin(v.y) * Mathf.Rad2Deg;
-        Type(FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"), "wait 30");
-    }
 
     /// Continues, from the start menu, a game that play saved past the tutorial with the player
     /// standing at the given spot, facing north, after writing the save keys the game writes.
@@ -48,7 +40,7 @@ public class MailAndRadioTests
     {
         // Two letters came while the player was away; the mailbox stands two steps north.
         Continue(-24f, -8f, () => CardenSave.SetString("Mail.v1", "{\"version\":1,\"pending\":2,\"owned\":0,\"lastDay\":1,\"acquired\":false}"));
-        AimAt(GameObject.Find("Mailbox").transform.position);
+        TestWorld.AimAt(GameObject.Find("Mailbox").transform.position);
         Assert.Contains("Screen: Label: Mail x2", Type("press <Mouse>/leftButton", "wait 10", "screen"));
         Assert.Contains("\"owned\":2", CardenSave.GetString("Mail.v1"));
         Assert.Contains("Screen: Label: No mail yet. Check again tomorrow.", Type("wait 400", "press <Mouse>/leftButton", "wait 10", "screen"));
@@ -68,7 +60,7 @@ public class MailAndRadioTests
     public void TheLetterTableGivesTheHintUntilEveryActivityIsDone()
     {
         Continue(-28f, -6f, () => { });
-        AimAt(GameObject.Find("Letter Table").transform.position);
+        TestWorld.AimAt(GameObject.Find("Letter Table").transform.position);
         string shown = Type("press <Mouse>/leftButton", "wait 10", "screen");
         Assert.Contains("Screen: QuestLabel: Finish the remaining activities in your field guide.", shown);
         Assert.DoesNotContain("Screen: MiddleText:", shown);
@@ -78,7 +70,7 @@ public class MailAndRadioTests
     public void TheLetterTableOpensTheEndingLetterAndAcceptingItRollsTheCredits()
     {
         Continue(-28f, -6f, EveryActivityDone);
-        AimAt(GameObject.Find("Letter Table").transform.position);
+        TestWorld.AimAt(GameObject.Find("Letter Table").transform.position);
         Assert.Contains("Screen: MiddleText: Thank you for everything you did on the island.", Type("press <Mouse>/leftButton", "wait 60", "screen"));
         string shown = Type("press <Keyboard>/enter", "wait 300", "screen");
         Assert.Contains("Screen: Reply Decision: ACCEPTED", shown);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using GameStart;
+using UnityEngine;
 using UnityStandIn;
 
 // Each test starts a fresh world: an empty save folder, the start's scenes, and the given scene loaded.
@@ -15,5 +16,15 @@ public static class TestWorld
         Scenes.RegisterAll();
         Host.Boot(scene);
         return data;
+    }
+
+    /// Turns the view onto a point, as a player moves the mouse until it is under the crosshair.
+    public static void AimAt(Vector3 point)
+    {
+        Vector3 now = Camera.main.transform.forward, want = (point - Camera.main.transform.position).normalized;
+        float Yaw(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
+        float Pitch(Vector3 v) => (float)Math.Asin(v.y) * Mathf.Rad2Deg;
+        Program.Command(FormattableString.Invariant($"move <Mouse>/delta {Mathf.DeltaAngle(Yaw(now), Yaw(want)):0.0} {Pitch(want) - Pitch(now):0.0}"));
+        Program.Command("wait 30");
     }
 }

@@ -149,8 +149,9 @@ public class breakableLogic : MonoBehaviour
             }
         }
         // Ordinary resources restore their depleted state first and skip Initialize when Restore
-        // returns true. Trees, dead trees, vines and fences are excluded from this check.
-        if (!CompareTag("BrokenFence") && !CompareTag("Tree-Interactive") &&
+        // returns true. Trees, dead trees, vines, fences and dug holes (which share the dug object's
+        // position, so its key) are excluded from this check.
+        if (!CompareTag("BrokenFence") && !CompareTag("Tree-Interactive") && !CompareTag("EmptyHole-Interactive") &&
             GetComponent<TreeChopPresentation>() == null && GetComponent<DeadTreeBreak>() == null &&
             GetComponent<VineAxeCuttable>() == null &&
             ResourceWorldProgress.Ensure(gameObject).Restore(breakableItem))

@@ -158,7 +158,15 @@ namespace GameStart
             tools.shovelPrefab = Host.Prefab("Shovel", go => ToolAnimator(go, "shovelToolDigAnim").gameObject.AddComponent<UseShovelTool>());
             tools.HammerPrefab = Host.Prefab("Hammer", go => { ToolAnimator(go, "HammerAnim", "UseHammer", AnimatorControllerParameterType.Bool, impact: "OnFenceHammerImpact").gameObject.AddComponent<UseHammerTool>(); go.AddComponent<FenceHammerImpactRelay>(); });
             tools.waterCanPrefab = Host.Prefab("WaterCan", go => go.AddComponent<Animator>().gameObject.AddComponent<useWaterCanTool>());
-            tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go => { go.tag = "EmptyHole-Interactive"; go.AddComponent<BoxCollider>().isTrigger = true; });
+            // The hole a dig leaves: the seed plants only into a breakable with wear left.
+            var hole = ScriptableObject.CreateInstance<BreakableScriptable>();
+            hole.Durability = 1;
+            tools.EmptyHolePrefab = Host.Prefab("Empty Hole", go =>
+            {
+                go.tag = "EmptyHole-Interactive";
+                go.AddComponent<BoxCollider>().isTrigger = true;
+                go.AddComponent<breakableLogic>().breakableItem = hole;
+            });
             tools.SeedPrefab = Host.Prefab("Planted Seed", go =>
             {
                 go.AddComponent<BoxCollider>();
@@ -328,13 +336,15 @@ namespace GameStart
             var seeds = new[] { (73, "Mushroom Seed", CropType.Mushroom), (74, "Carrot Seed", CropType.Carrot), (75, "Pepper Seed", CropType.Pepper) };
             var crops = new[] { Card(10, "Bamboo", CardID.CardType.Mineral), Card(17, "Nuts", CardID.CardType.food),
                 Card(18, "Mushroom", CardID.CardType.food), Card(29, "Carrot", CardID.CardType.food), Card(138, "Pepper", CardID.CardType.food) };
+            // The tree seed (no crop) that plants into a dug hole.
+            var treeSeed = Card(5, "Seed", CardID.CardType.Ingredient, ToolSystem.ToolType.Seed);
             return seeds.Select(seed =>
             {
                 var card = Card(seed.Item1, seed.Item2, CardID.CardType.Ingredient);
                 card.cropType = seed.Item3;
                 card.cropPrefab = Host.Prefab(seed.Item3 + " Crop", go => go.AddComponent<MeshRenderer>());
                 return card;
-            }).Concat(crops).ToArray();
+            }).Concat(crops).Append(treeSeed).ToArray();
         }
 
         static PlotSetupFinalScriptable worldPlotData;

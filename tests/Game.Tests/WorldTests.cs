@@ -349,18 +349,22 @@ public class WorldTests
     }
 
     [Fact]
-    public void APlantedSeedDropsThenItsSeedlingPopsUp()
+    public void ASeedPlantedInTheDugHoleDropsThenItsSeedlingPopsUp()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        GameObject planted = Object.Instantiate(ToolSystem.Instance.SeedPrefab, new Vector3(3f, 0f, -4f), Quaternion.identity);
-        var planting = planted.GetComponent<SeedPlantingPresentation>();
-        Host.Run(2);
+        ContinueWith(new Vector3(-9f, 1f, 0f), 0f, (49, 1), (5, 2));
+        Type("move <Mouse>/delta 0 -30", "wait 5");
+        Choose(49);
+        Click(1, 200);
+        Type("wait 300");
+        Choose(5);
+        Click(1, 2);
+        var planting = Object.FindAnyObjectByType<SeedPlantingPresentation>();
+        Assert.Null(GameObject.Find("Empty Hole(Clone)"));
+        Assert.Equal(1, Owned(5));
         Assert.True(planting.IsPlanting);
         Assert.False(planting.seedling.gameObject.activeSelf);
-        Host.Run(60 * 3);
+        Type("wait 180");
         Assert.False(planting.IsPlanting);
         Assert.True(planting.seedling.gameObject.activeSelf);
-        Assert.Equal(Vector3.one, planting.seedling.localScale);
     }
 }

@@ -103,9 +103,9 @@ namespace GameStart
             sleep.sleepUIRoot.SetActive(false);
             nav.SleepReceipt = sleep.sleepUIRoot;
             InputDriver.Wire(input, "SleepMap/Select", sleep.OnWakeUp);
-            // A camp on the beach where the boat comes in, south of Cecil.
+            // The player's camp, where Cecil brings the player to rest on the first night.
             var camp = new GameObject("Camp");
-            camp.transform.position = new Vector3(50f, 0f, 4f);
+            camp.transform.position = new Vector3(-32f, 0f, -8f);
             Camp(camp);
 
             // Map pins and help signs, achievements, notifications, hunger and coins.

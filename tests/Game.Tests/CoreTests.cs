@@ -290,8 +290,8 @@ public class CoreTests
     [Fact]
     public void SleepingAtTheCampAtNightWakesOnTheNextDay()
     {
-        // Late on the first day, with coins earned today, facing the beach camp's tent.
-        Continue(StandingAt(50f, 0f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"),
+        // Late on the first day, with coins earned today, facing the camp's tent.
+        Continue(StandingAt(-32f, -12f, 0f), ("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":false,\"elapsed\":1150,\"dayDuration\":1200,\"nightBlend\":1}"),
             ("DailyActivityRecap.v1", "{\"day\":1,\"entries\":[{\"key\":\"coins\",\"label\":\"Coins\",\"count\":7}]}"));
         Host.Run(200);
         Assert.Single(DailyActivityRecap.Read().entries);

@@ -285,6 +285,10 @@ namespace GameStart
             var bridge = new GameObject("Broken Bridge").AddComponent<BridgeSurveySubject>();
             bridge.transform.position = new Vector3(-40f, 2f, 0f);
             bridge.featurePointsLocal = new[] { new Vector3(-6f, 0f, 0f), new Vector3(6f, 0f, 0f) };
+            // Its deck, the rendered geometry a photo must show.
+            var deck = new GameObject("Bridge Deck", typeof(MeshFilter), typeof(MeshRenderer));
+            deck.transform.SetParent(bridge.transform, false);
+            bridge.geometryRoots = new[] { deck.transform };
             var views = new[] { BridgeSurveyQuest.View.Opposite, BridgeSurveyQuest.View.Below, BridgeSurveyQuest.View.Side };
             bridge.photoPoints = new BridgeSurveyPoint[views.Length];
             for (int i = 0; i < views.Length; i++)

@@ -114,6 +114,29 @@ public class ActivityTests
         TalkToCecil();
         Assert.Contains(BridgeSurveyQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
+        // A photo of the bridge from inside each marked circle, then the photos shown to Cecil.
+        var bridge = Object.FindAnyObjectByType<BridgeSurveySubject>();
+        foreach (var point in bridge.photoPoints)
+        {
+            WalkTo(point.transform.position);
+            TestWorld.AimAt(bridge.Center);
+            // The camera (key 2) is explained on its first use, then opens.
+            Press("<Keyboard>/2", 120);
+            for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+            Type("press <Mouse>/leftButton");
+            for (int i = 0; i < 5000 && (BridgeSurveyQuest.Mask & (int)point.view) == 0; i++) Type("wait 1");
+            Type("wait 120", "press <Keyboard>/escape", "wait 60");
+        }
+        Assert.True(BridgeSurveyQuest.AwaitingTurnIn);
+        // Cecil strolls about HQ meanwhile: the player walks on until beside him.
+        for (int i = 0; i < 5 && Vector3.Distance(playerMovement.Instance.transform.position, Cecil.position) > 3f; i++)
+            WalkTo(Cecil.position + (playerMovement.Instance.transform.position - Cecil.position).normalized * 2f);
+        TalkToCecil();
+        Assert.True(BridgeSurveyQuest.Complete);
+        Assert.True(BridgeSurveyQuest.Quest.IsQuestComplete);
+        // The survey done, Cecil's visit ends.
+        Type("wait 120");
+        Assert.False(CecilVisits.IsVisiting);
     }
 
     [Fact]
@@ -127,5 +150,16 @@ public class ActivityTests
         TalkToCecil();
         Assert.True(CecilBugLesson.LessonActive);
         Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
+    }
+
+    /// Turns toward a point on the ground and walks until standing on it.
+    static void WalkTo(Vector3 point)
+    {
+        point.y = playerMovement.Instance.transform.position.y;
+        for (int i = 0; i < 200 && Vector3.Distance(playerMovement.Instance.transform.position, point) > .8f; i++)
+        {
+            TestWorld.AimAt(point + Vector3.up * .6f);
+            Type("hold <Keyboard>/w", "wait " + Mathf.Clamp((int)(Vector3.Distance(playerMovement.Instance.transform.position, point) * 8f), 1, 60), "release <Keyboard>/w");
+        }
     }
 }

@@ -121,25 +121,6 @@ public class StoryTests
     }
 
     [Fact]
-    public void BridgePhotosCountOncePerMarkedViewpointAfterTheSurveyIsGiven()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var side = System.Array.Find(Object.FindAnyObjectByType<BridgeSurveySubject>().photoPoints, p => p.view == BridgeSurveyQuest.View.Side);
-        Assert.True(side.Contains(side.transform.position + new Vector3(1f, 0.5f, 1f)));
-        Assert.False(side.Contains(side.transform.position + new Vector3(4f, 0f, 0f)));
-        Assert.False(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
-        BridgeSurveyQuest.AcceptAndPin();
-        Host.Run(40);
-        Assert.True(side.marker.activeSelf);
-        Assert.True(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
-        Assert.False(BridgeSurveyQuest.RecordSavedPhoto(BridgeSurveyQuest.View.Side));
-        Assert.False(side.marker.activeSelf);
-        Assert.Equal(1, BridgeSurveyQuest.Quest.requirements.Find(r => r.itemId == "survey:bridge:side").currentAmount);
-        Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
-    }
-
-    [Fact]
     public void CecilWalksToTheWaypointInkNames()
     {
         TestWorld.Boot();

@@ -179,6 +179,7 @@ public class CookingManager : MonoBehaviour
             if (ingredient != null && ingredient.state == CookableIngredient.IngredientState.Cooked)
             {
                 ingredient.MarkCompleted();
+                CecilEveningOuting.RecordCooked(ingredient.RawCard, ingredient.CookedCard, ingredient.transform.position);
                 CecilPhaseTwo.ActivityCompleted(32);
             }
         }

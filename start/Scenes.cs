@@ -67,7 +67,7 @@ namespace GameStart
         // The Main scene: each part adds its objects in start/Main.<part>.cs.
         static void BuildMain()
         {
-            BuildCore(); BuildWorld(); BuildCards(); BuildStory(); BuildWorldLate(); BuildNature(); BuildHome(); BuildBoat();
+            BuildCore(); BuildWorld(); BuildCards(); BuildStory(); BuildWorldLate(); BuildNature(); BuildHome(); BuildBoat(); BuildOuting();
         }
 
         // Sets a private serialized field, as the scene file did.
@@ -82,5 +82,6 @@ namespace GameStart
         static partial void BuildNature();
         static partial void BuildHome();
         static partial void BuildBoat();
+        static partial void BuildOuting();
     }
 }

@@ -41,14 +41,16 @@ public class ActivityTests
 
     /// The same, with the dock built, the first purchase made, HQ at stage 1 and Cecil's HQ
     /// terminal talk done, so that his visits run the lessons.
-    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped) => Continue(standing, heading, () =>
+    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped) => Continue(standing, heading, HQTalkDone, skipped);
+
+    static void HQTalkDone()
     {
         CardenSave.SetInt("Upgrades.Dock.Level", 2);
         CardenSave.SetInt("Upgrades.HQ.Level", 1);
         CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
         CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
         CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
-    }, skipped);
+    }
 
     /// Plays on, closing Cecil's hint notes and answering the walkie, until Cecil makes the call
     /// (by default, that he has arrived for a lesson); returns what he said.
@@ -122,21 +124,15 @@ public class ActivityTests
             TestWorld.AimAt(bridge.Center);
             // The camera (key 2) is explained on its first use, then opens.
             Press("<Keyboard>/2", 120);
-            for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+            ReadThrough();
             Type("press <Mouse>/leftButton");
             for (int i = 0; i < 5000 && (BridgeSurveyQuest.Mask & (int)point.view) == 0; i++) Type("wait 1");
             Type("wait 120", "press <Keyboard>/escape", "wait 60");
         }
         Assert.True(BridgeSurveyQuest.AwaitingTurnIn);
-        // Cecil strolls about HQ meanwhile: the player walks on until beside him.
-        for (int i = 0; i < 5 && Vector3.Distance(playerMovement.Instance.transform.position, Cecil.position) > 3f; i++)
-            WalkTo(Cecil.position + (playerMovement.Instance.transform.position - Cecil.position).normalized * 2f);
-        TalkToCecil();
+        MeetCecil();
         Assert.True(BridgeSurveyQuest.Complete);
-        Assert.True(BridgeSurveyQuest.Quest.IsQuestComplete);
-        // The survey done, Cecil's visit ends.
-        Type("wait 120");
-        Assert.False(CecilVisits.IsVisiting);
+        VisitEndsWith(BridgeSurveyQuest.Quest);
     }
 
     [Fact]
@@ -152,14 +148,151 @@ public class ActivityTests
         Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
     }
 
+    [Fact]
+    public void CecilMeetsThePlayerAtTheGrovePondToFishThenWalksUpToTheWaterfallToCookAndShareDinner()
+    {
+        // The second day's afternoon, shortly before dusk; every lesson before the outing is skipped.
+        Vector3 pond = CecilEveningOuting.Pond, waterfall = CecilEveningOuting.Waterfall;
+        Continue(pond + new Vector3(0f, 1f, -4f), 270f, () =>
+        {
+            HQTalkDone();
+            CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":500,\"dayDuration\":900}");
+        }, 1, 2, 3, 4, 5, 6, 12, 13, 14);
+        Assert.Contains("on the grove pond dock", AnswerArrival());
+        MeetCecil();
+        Assert.Equal(2, CecilEveningOuting.Stage);
+        // His rod comes in a gift pack; two fish from the pond west of the dock.
+        OpenGift();
+        TestWorld.AimAt(pond + new Vector3(-25f, 0f, 0f));
+        Play(35);
+        var fishing = FishingManager.Instance;
+        for (int cast = 0; cast < 10 && CecilEveningOuting.Catches < 2; cast++)
+        {
+            Type("hold <Mouse>/leftButton", "wait 37", "release <Mouse>/leftButton");
+            for (int i = 0; i < 1800 && !fishing.canReelFish; i++) Type("wait 1");
+            for (int i = 0; i < 40 && fishing.CurrentState is FishingManager.FishingState.Nibbling or FishingManager.FishingState.Reeling; i++)
+                Press("<Mouse>/leftButton", 5);
+            if (fishing.CurrentState == FishingManager.FishingState.Caught) Press("<Mouse>/leftButton");
+            Press("<Mouse>/leftButton", 120);
+        }
+        Assert.Equal(2, CecilEveningOuting.Catches);
+        // At dusk he calls: dinner at the waterfall. He walks up the grove; the player goes ahead.
+        AnswerArrival(CecilEveningOuting.DinnerCall);
+        WalkTo(Vector3.Lerp(pond, waterfall, .1f) + Vector3.Cross(waterfall - pond, Vector3.up).normalized * 4f);
+        WalkTo(waterfall + (pond - waterfall).normalized * 3f);
+        for (int i = 0; i < 30 && CecilEveningOuting.Stage < 4; i++) Type("wait 60");
+        Assert.Equal(4, CecilEveningOuting.Stage);
+        // There he hands over a grill and two raw fish; cooked beside the waterfall, dinner is shared.
+        Play(31);
+        MeetCecil();
+        OpenGift();
+        Play(32);
+        Type("press <Mouse>/leftButton", "wait 120");
+        ReadThrough();
+        var grill = Object.FindAnyObjectByType<CookingManager>();
+        for (int i = 0; i < 3 && !ToolSystem.Instance.isInteractingWithObject; i++)
+        {
+            TestWorld.AimAt(grill.transform.position);
+            Press("<Mouse>/leftButton", 120);
+        }
+        Choose(36);
+        Choose(36);
+        Choose(24);
+        foreach (var fish in grill.GetActiveIngredients())
+        {
+            for (int i = 0; i < 60 && !fish.flipWindowOpen; i++) Type("wait 10");
+            Press("<Mouse>/leftButton", 2);
+        }
+        Type("wait 1000");
+        Assert.Equal(2, CecilEveningOuting.Servings);
+        MeetCecil();
+        Assert.True(CecilEveningOuting.Complete);
+        VisitEndsWith(CecilEveningOuting.Quest);
+    }
+
+    [Fact]
+    public void CecilVisitsHQForTheAxeLessonAndTheVisitEndsOnceWoodIsChopped()
+    {
+        ContinueAfterHQTalk(new Vector3(-60f, 1f, -58f), 180f);
+        Assert.Contains("at HQ", AnswerArrival());
+        MeetCecil();
+        var quest = CecilVisits.Quest(1);
+        Assert.Contains(quest, QuestManager.Instance.activeQuests);
+        // The axe comes in a gift pack; the tree near the start is felled with it.
+        OpenGift();
+        WalkTo(new Vector3(6f, 1f, 3f));
+        TestWorld.AimAt(new Vector3(6f, 1.5f, 6f));
+        Play(46);
+        for (int i = 0; i < 12; i++) Press("<Mouse>/leftButton", 150);
+        VisitEndsWith(quest);
+    }
+
+    /// The activity's quest complete, Cecil's visit ends.
+    static void VisitEndsWith(QuestSO quest)
+    {
+        Assert.True(quest.IsQuestComplete);
+        Type("wait 300");
+        Assert.False(CecilVisits.IsVisiting);
+    }
+
     /// Turns toward a point on the ground and walks until standing on it.
     static void WalkTo(Vector3 point)
     {
-        point.y = playerMovement.Instance.transform.position.y;
-        for (int i = 0; i < 200 && Vector3.Distance(playerMovement.Instance.transform.position, point) > .8f; i++)
+        for (int i = 0; i < 200 && Vector3.Distance(playerMovement.Instance.transform.position, point) > 1f; i++)
         {
-            TestWorld.AimAt(point + Vector3.up * .6f);
+            point.y = playerMovement.Instance.transform.position.y;
+            TestWorld.AimAt(new Vector3(point.x, Camera.main.transform.position.y, point.z));
             Type("hold <Keyboard>/w", "wait " + Mathf.Clamp((int)(Vector3.Distance(playerMovement.Instance.transform.position, point) * 8f), 1, 60), "release <Keyboard>/w");
+        }
+    }
+
+    /// Walks up beside Cecil, who strolls about where he waits, and talks it through with him.
+    static void MeetCecil()
+    {
+        // From where the player comes, or another side of him where something stands in between.
+        Vector3 side = playerMovement.Instance.transform.position - Cecil.position;
+        side.y = 0f;
+        for (int i = 0; i < 8 && ToolSystem.Instance.collidingObj != Cecil.gameObject; i++)
+        {
+            WalkTo(Cecil.position + Quaternion.Euler(0f, 90f * i, 0f) * side.normalized * 1.8f);
+            TestWorld.AimAt(Cecil.position + Vector3.up * .8f);
+        }
+        Press("<Mouse>/leftButton");
+        Assert.True(Dialogue.IsDialogueActive);
+        ReadThrough();
+    }
+
+    /// Reads through what is said: a conversation, or a tool's first-use explanation where Cecil gives one.
+    static void ReadThrough()
+    {
+        for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+    }
+
+    /// Opens the hand (tab), steps to a card and plays it.
+    static void Play(int card)
+    {
+        Press("<Keyboard>/tab", 90);
+        Choose(card);
+        ReadThrough();
+    }
+
+    /// Steps through the open hand to a card and chooses it.
+    static void Choose(int card)
+    {
+        for (int i = 0; i < 8 && TestingHand.Instance.CurrentSelectedCard?.idNumber != card; i++) Press("<Gamepad>/rightShoulder", 10);
+        Press("<Keyboard>/enter", 60);
+    }
+
+    /// Opens the gift packs that Cecil's things come in, waiting in the hand.
+    static void OpenGift()
+    {
+        Type("wait 300");
+        for (int pack = 0; pack < 3 && PurchasedCardPacks.Count > 0; pack++)
+        {
+            Press("<Keyboard>/tab", 90);
+            for (int i = 0; i < 8 && TestingHand.Instance.selectedCard?.name != "Purchased Card Pack 1"; i++) Press("<Gamepad>/rightShoulder", 10);
+            Press("<Mouse>/leftButton", 60);
+            Type("click Focused Pack", "wait 120");
         }
     }
 }

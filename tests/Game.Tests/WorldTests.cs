@@ -258,7 +258,7 @@ public class WorldTests
         Assert.Same(Scenes.Player, playerMovement.Instance.gameObject);
         Assert.NotNull(Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>());
         Assert.Equal(ToolSystem.ToolType.Hand, ToolSystem.Instance.currentTool);
-        Assert.Single(Terrain.activeTerrains);
+        Assert.Equal("Terrain", Terrain.activeTerrain.name);
         GameObject tree = Resource("Tree-Interactive").gameObject;
         Assert.NotNull(tree.GetComponent<AnchoredTreeWind>());
         Assert.NotNull(tree.GetComponent<LODGroup>());

@@ -21,7 +21,7 @@ namespace GameStart
             // Art is a blank placeholder sprite; the field guide draws stickers from body and fish sprites.
             var art = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
             fish.mainImage = art;
-            bug.bugPrefab = Host.Prefab("Ladybug", go =>
+            void GroundBug(GameObject go)
             {
                 go.AddComponent<BoxCollider>(); go.AddComponent<Animator>();
                 // A ground bug walks the navmesh around its spawn point and is kept on the ground.
@@ -29,7 +29,12 @@ namespace GameStart
                 var body = new GameObject("Bug Body").AddComponent<SpriteRenderer>();
                 body.transform.SetParent(go.transform, false);
                 body.sprite = art;
-            });
+            }
+            bug.bugPrefab = Host.Prefab("Ladybug", GroundBug);
+            // The meadow's third kind, a jumping bug, keeps to the ground as the ladybug does.
+            var hopper = ScriptableObject.CreateInstance<BugData>();
+            hopper.name = "Grasshopper"; hopper.bugName = "Grasshopper"; hopper.bugID = 3; hopper.availableInDemo = true; hopper.bugType = BugData.BugType.Jumping; hopper.RepathMax = 3;
+            hopper.bugPrefab = Host.Prefab("Grasshopper", GroundBug);
             // The meadow's flying bug wanders through the air above its spawn point.
             var flyer = ScriptableObject.CreateInstance<BugData>();
             flyer.name = "Butterfly"; flyer.bugName = "Butterfly"; flyer.bugID = 2; flyer.availableInDemo = true; flyer.isFlying = true; flyer.bugType = BugData.BugType.Flying; flyer.RepathMax = 3;
@@ -41,9 +46,9 @@ namespace GameStart
                 body.sprite = art;
             });
             var bugs = ScriptableObject.CreateInstance<BugCategory>();
-            bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug, flyer };
+            bugs.GroupName = "Meadow"; bugs.possibleBugs = new List<BugData> { bug, flyer, hopper };
             var collector = ScriptableObject.CreateInstance<BugCollector>();
-            collector.allBugs.Add(bug); collector.allBugs.Add(flyer);
+            collector.allBugs.Add(bug); collector.allBugs.Add(flyer); collector.allBugs.Add(hopper);
 
             // Fishing: the manager with its catch catalogue and reveal card, the rod view, the pond.
             var fishing = new GameObject("FishingManager");
@@ -101,7 +106,21 @@ namespace GameStart
             var detector = (Player != null ? Player : new GameObject("PlayerBugDetector")).AddComponent<PlayerBugDetector>();
             detector.bugCollector = collector;
             foreach (var zone in Object.FindObjectsByType<ZoneTrigger>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (zone.BugCategory == null) zone.BugCategory = bugs;
+            {
+                if (zone.BugCategory != null) continue;
+                zone.BugCategory = bugs;
+                // The bugs come out at spawn points spread over the meadow, one a point, as many
+                // points as the zone's cap of bugs.
+                var points = new List<Transform>(zone.groundSpawnPoints);
+                for (int i = points.Count; i < zone.bugCap; i++)
+                {
+                    var point = new GameObject("Bug Spawn Point " + i).transform;
+                    point.SetParent(zone.transform, false);
+                    point.localPosition = Quaternion.Euler(0f, i * 40f, 0f) * Vector3.forward * 7f;
+                    points.Add(point);
+                }
+                zone.groundSpawnPoints = points.ToArray();
+            }
 
             // The field guide: the book and its spreads, the card vault, the gallery and the camera.
             // systemManager shows the book by switching on the view above the book's canvas.

@@ -18,8 +18,9 @@ public class ActivityTests
     static Transform Cecil => TutorialDialogueManager.Instance.NPCCecil;
 
 
-    /// Continues, from the start menu, a game that play saved past the tutorial with the walkie in
-    /// hand, the given lessons skipped in the field guide, and the player standing where given.
+    /// Continues, from the start menu, a game that play saved past the tutorial on a clear first day
+    /// with the walkie in hand, the given lessons skipped in the field guide, and the player
+    /// standing where given.
     static void Continue(Vector3 standing, float heading, System.Action save, params int[] skipped)
     {
         TestWorld.Boot(Scenes.StartMenu);
@@ -29,6 +30,7 @@ public class ActivityTests
         {
             scene = "Assets/Scenes/" + Scenes.Main + ".unity", position = standing, rotation = new Vector3(0f, heading, 0f)
         }));
+        CardenSave.SetString("WorldCycle.v1", JsonUtility.ToJson(new WorldCycleSave.Snapshot { day = 1, daytime = true, elapsed = 10f, dayDuration = 600f }));
         CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot
         {
             cards = { new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 } }
@@ -41,14 +43,16 @@ public class ActivityTests
 
     /// The same, with the dock built, the first purchase made, HQ at stage 1 and Cecil's HQ
     /// terminal talk done, so that his visits run the lessons.
-    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped) => Continue(standing, heading, () =>
+    static void ContinueAfterHQTalk(Vector3 standing, float heading, params int[] skipped) => Continue(standing, heading, HQTalkDone, skipped);
+
+    static void HQTalkDone()
     {
         CardenSave.SetInt("Upgrades.Dock.Level", 2);
         CardenSave.SetInt("Upgrades.HQ.Level", 1);
         CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
         CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
         CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
-    }, skipped);
+    }
 
     /// Plays on, closing Cecil's hint notes and answering the walkie, until Cecil makes the call
     /// (by default, that he has arrived for a lesson); returns what he said.
@@ -81,7 +85,7 @@ public class ActivityTests
     }
 
     [Fact]
-    public void CecilVisitsTheVinedGateForTheNetLessonAndHandsOverItsQuestAndNet()
+    public void CecilVisitsTheVinedGateForTheNetLessonWhichABugOfEachKindCompletes()
     {
         // The axe, pickaxe, shovel, crafting and hammer lessons are skipped: the net lesson is next.
         ContinueAfterHQTalk(new Vector3(-8.6f, 1f, -3f), 180f, 1, 2, 3, 4, 12);
@@ -92,17 +96,58 @@ public class ActivityTests
         Assert.True(CecilBugLesson.LessonActive);
         Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestToolPreparation.Available(CecilBugLesson.QuestId));
+
+        // West into the meadow with the net out: a bug of each of its three kinds completes the lesson,
+        // and Cecil's activity with it.
+        TestWorld.AimAt(new Vector3(-35f, 1f, -6f));
+        Type("hold <Keyboard>/w");
+        for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > -30f; i++) Type("wait 5");
+        Type("release <Keyboard>/w", "wait 30");
+        // Cecil's net waits in a pack in the hand until it is opened.
+        Press("<Keyboard>/tab", 60);
+        for (int i = 0; i < 6 && TestingHand.Instance.selectedCard?.name != "Purchased Card Pack 1"; i++) Press("<Gamepad>/rightShoulder", 10);
+        Press("<Mouse>/leftButton", 60);
+        Type("click Focused Pack", "wait 120");
+        // The net's first use is explained.
+        NatureTests.PlayCard(88);
+        for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+        NatureTests.SwingAtBugs(() => CecilBugLesson.Complete, b => FieldGuideProgress.BugCatchCount(b.baseData.bugID) == 0);
+        Assert.Contains(CecilBugLesson.Quest, QuestLog.Instance.GetCompletedQuests());
+        Assert.Equal(4, CecilBugLesson.Stage);
     }
 
     [Fact]
-    public void CecilVisitsTheGardenForTheGardenLessonAndStartsIt()
+    public void CecilVisitsTheGardenForTheGardenLessonWhichSixCropsGrownAndHarvestedComplete()
     {
-        ContinueAfterHQTalk(new Vector3(-8.6f, 1f, 0f), 180f, 1, 2, 3, 4, 6, 12);
+        // The player has gathered six carrot seeds (from the grass).
+        Continue(new Vector3(-8.6f, 1f, 0f), 180f, () =>
+        {
+            HQTalkDone();
+            CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot { cards = {
+                new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 }, new InventoryProgress.Entry { id = 74, quantity = 6, acquired = true } } }));
+        }, 1, 2, 3, 4, 6, 12);
         Assert.Contains("at the garden", AnswerArrival());
         TalkToCecil();
         Assert.True(CecilGardenQuest.LessonActive);
         Assert.Contains(CecilGardenQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestToolPreparation.Available(49) && QuestToolPreparation.Available(59));
+
+        // Up to the garden's plot: the six seeds planted in it grow, and their harvest completes the lesson.
+        var plot = Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None).Single();
+        TestWorld.AimAt(plot.transform.position);
+        Type("hold <Keyboard>/w");
+        for (int i = 0; i < 200 && Vector3.Distance(playerMovement.Instance.transform.position, plot.transform.position) > 2.8f; i++) Type("wait 2");
+        Type("release <Keyboard>/w", "wait 30");
+        TestWorld.AimAt(plot.transform.position);
+        Press("<Mouse>/leftButton", 200);
+        for (int i = 0; i < 12 && CardManager.Instance.GetCardById(74).quantity > 0; i++) WorldTests.Pick(74);
+        WorldTests.Pick(24);
+        Type("wait 1300");
+        TestWorld.AimAt(plot.transform.position);
+        Press("<Mouse>/leftButton", 200);
+        Assert.Equal(6, CardManager.Instance.GetCardById(29).quantity);
+        Assert.Contains(CecilGardenQuest.Quest, QuestLog.Instance.GetCompletedQuests());
+        Assert.Equal(4, CecilGardenQuest.Stage);
     }
 
     [Fact]

@@ -43,10 +43,10 @@ public class NatureTests
     static FieldGuideNav Guide => FieldGuideNav.Instance;
 
     // Opens the hand (tab), steps to the card with the given id and plays it.
-    static void PlayCard(int id)
+    internal static void PlayCard(int id)
     {
         Type("press <Keyboard>/tab", "wait 60");
-        for (int i = 0; i < 6 && TestingHand.Instance.CurrentSelectedCard.idNumber != id; i++) Type("press <Gamepad>/rightShoulder", "wait 10");
+        for (int i = 0; i < 6 && TestingHand.Instance.CurrentSelectedCard?.idNumber != id; i++) Type("press <Gamepad>/rightShoulder", "wait 10");
         Type("press <Keyboard>/enter", "wait 60");
     }
 
@@ -107,18 +107,13 @@ public class NatureTests
         Type(string.Format(System.Globalization.CultureInfo.InvariantCulture, "move <Mouse>/delta {0} {1}", yaw, pitch), "wait 5");
     }
 
-    [Fact]
-    public void TheNetCatchesTwoOfTheMeadowsBugs()
+    /// With the net out, tries (twenty times at most) until done: turns to the nearest bug (of those
+    /// wanted), creeps (crouched) under it, aims and swings.
+    internal static void SwingAtBugs(System.Func<bool> done, System.Func<BugReactionLogic, bool> wanted = null)
     {
-        // At the meadow's edge, facing west into it: entering it sets its bugs about.
-        ContinueSavedGame(at: "\"x\":-30,\"y\":1,\"z\":0", yaw: 270f);
-        PlayCard(88);
-        Assert.Equal(ToolSystem.ToolType.Net, ToolSystem.Instance.currentTool);
-        int Caught() => FieldGuideProgress.BugCatchCount(1) + FieldGuideProgress.BugCatchCount(2);
-        // Each try: turn to the nearest bug, creep (crouched) under it, aim and swing.
-        for (int attempt = 0; attempt < 10 && Caught() < 2; attempt++)
+        for (int attempt = 0; attempt < 20 && !done(); attempt++)
         {
-            var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None)
+            var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Where(b => wanted == null || wanted(b))
                 .OrderBy(b => Vector3.Distance(b.transform.position, Camera.main.transform.position)).FirstOrDefault();
             if (bug == null) { Type("wait 120"); continue; }
             LookAt(bug.transform.position, level: true);
@@ -129,6 +124,17 @@ public class NatureTests
             if (bug != null) LookAt(bug.GetComponent<Collider>().bounds.center);
             Type("press <Mouse>/leftButton", "wait 60", "release <Keyboard>/c", "wait 30");
         }
+    }
+
+    [Fact]
+    public void TheNetCatchesTwoOfTheMeadowsBugs()
+    {
+        // At the meadow's edge, facing west into it: entering it sets its bugs about.
+        ContinueSavedGame(at: "\"x\":-30,\"y\":1,\"z\":0", yaw: 270f);
+        PlayCard(88);
+        Assert.Equal(ToolSystem.ToolType.Net, ToolSystem.Instance.currentTool);
+        int Caught() => FieldGuideProgress.BugCatchCount(1) + FieldGuideProgress.BugCatchCount(2) + FieldGuideProgress.BugCatchCount(3);
+        SwingAtBugs(() => Caught() >= 2);
         Assert.Equal(2, Caught());
         // Each catch wears the net by one.
         Assert.Equal(8, CardManager.Instance.GetCardById(88).durability);
@@ -162,11 +168,11 @@ public class NatureTests
             }
             if (pages[entry] == GuidebookSection.CardVault)
             {
-                // One sticker per specimen (the meadow's two bugs and the pond's fish), named once caught.
+                // One sticker per specimen (the meadow's three bugs and the pond's fish), named once caught.
                 var names = Guide.spreadBook.Find(GuidebookSection.CardVault).root.GetComponentsInChildren<GuidebookStickerOutline>(true)
                     .Where(o => o.transform.parent.gameObject.activeSelf)
                     .Select(o => o.transform.parent.Find("Name tape").GetComponentInChildren<TMP_Text>(true).text);
-                Assert.Equal(new[] { "????", "????", "????" }, names);
+                Assert.Equal(new[] { "????", "????", "????", "????" }, names);
             }
             Type("press <Keyboard>/h", "wait 90");
             Assert.Equal(GuidebookSection.Contents, Guide.spreadBook.Current);

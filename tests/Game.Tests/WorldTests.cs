@@ -56,7 +56,7 @@ public class WorldTests
     }
 
     // Steps forward through the open hand to the card and chooses it.
-    static void Pick(int card)
+    internal static void Pick(int card)
     {
         for (int i = 0; i < 10 && TestingHand.Instance.CurrentSelectedCard?.idNumber != card; i++)
             Type("press <Gamepad>/rightShoulder", "wait 30");

@@ -18,7 +18,9 @@ public class slingRockDestroy : MonoBehaviour
 
     private void OnTriggerEnter(Collider other)
     {
-        if (impactProcessed || other == null)
+        // The rock leaves from inside the player's own loot pickup zones: only what it meets beyond
+        // the player ends its flight.
+        if (impactProcessed || other == null || other.GetComponentInParent<playerMovement>() != null)
             return;
 
         // Set before any spawning so a second trigger in the same frame, before the destroy lands,

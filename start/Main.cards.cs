@@ -183,7 +183,9 @@ namespace GameStart
             images.CardHandsAnimationLogicScript = handAnimation; images.cardIDs = catalogue;
             sling.cardActionsLogicScript = actions; sling.CardHandsAnimationLogicScript = handAnimation;
             sling.SpawnPoint = toolHold.transform; sling.projectileParent = cardSystem.transform;
-            sling.RockPrefab = Host.Prefab("Sling Rock", go => { go.AddComponent<SphereCollider>(); go.AddComponent<Rigidbody>(); });
+            // The rock's collider is a trigger: slingRockDestroy ends its flight at the first collider it
+            // enters (a tree, a pot, a target).
+            sling.RockPrefab = Host.Prefab("Sling Rock", go => { go.AddComponent<SphereCollider>().isTrigger = true; go.AddComponent<Rigidbody>(); });
 
             // The crafting table: its recipe browser reads the catalogue's recipes.
             var craftRoot = CardsUi("Craft Table HUD", hudRoot);

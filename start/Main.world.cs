@@ -204,11 +204,15 @@ namespace GameStart
                 go.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
                 go.AddComponent<farmPlotBuildStats>().baseData = build;
                 go.tag = "FarmConstructionRow";
+                // Its outline (child 0) is lit while the player looks at it, with the chest's progress.
+                var outline = WorldChild("Outline", go.transform);
+                outline.SetActive(false);
                 var chest = WorldChild("Chest", go.transform);
                 chest.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.zero, Vector3.one * 0.6f) };
                 chest.AddComponent<MeshRenderer>();
                 var presentation = go.AddComponent<FarmChestPresentation>();
                 presentation.chestRoot = chest.transform;
+                presentation.outlineRoot = outline;
                 presentation.circleSprite = presentation.dirtIcon = presentation.branchIcon = WorldSprite("Resource Icon");
                 presentation.completionSmoke = tools.poof;
             });
@@ -217,9 +221,11 @@ namespace GameStart
             forSale.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
             var salePlot = forSale.AddComponent<FarmPlotbreakableLogic>();
             salePlot.breakableItem = sale;
+            // The outline first: the farm tools light a plot's first child while the player looks at it.
+            salePlot.Outline = WorldChild("Outline", forSale.transform);
+            salePlot.Outline.SetActive(false);
             salePlot.flag = WorldChild("Flag", forSale.transform);
             salePlot.flag.AddComponent<SpriteRenderer>();
-            salePlot.Outline = WorldChild("Outline", forSale.transform);
             salePlot.particlePrefab = tools.poof;
 
             // Map pins: MapNavLogic sits on the map that core's systemManager animates.

@@ -98,13 +98,14 @@ public class WorldTests
     }
 
     [Fact]
-    public void AChargedSlingshotShotSpendsARock()
+    public void AChargedSlingshotShotAtATreeSpendsARockAndDropsLootThatTheMagnetPullsIn()
     {
         ContinueWith(new Vector3(6f, 1f, 3f), 0f, (30, 1), (4, 5));
         Choose(30);
         Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
         Type("hold <Mouse>/leftButton", "wait 25", "release <Mouse>/leftButton", "wait 300");
         Assert.Equal(4, Owned(4));
+        Assert.True(Owned(1) + Owned(11) + Owned(17) > 0);
     }
 
     [Fact]
@@ -135,10 +136,19 @@ public class WorldTests
         Type("move <Mouse>/delta 0 -40", "wait 5");
     }
 
+    // Looking away switches off a plot's outline (its first child), not the rest of it.
+    static void LookAway(string part)
+    {
+        Type("move <Mouse>/delta 90 0", "wait 40");
+        Assert.NotNull(GameObject.Find(part));
+        Type("move <Mouse>/delta -90 0", "wait 40");
+    }
+
     [Fact]
     public void APlotIsBoughtWithEnoughCoinsBuiltPlantedAndHarvested()
     {
         ContinueAtThePlotForSale(10);
+        LookAway("Flag");
         Click(1, 200);
         Pick(70);
         Assert.Equal(10, coinFXScript.Balance);
@@ -148,6 +158,7 @@ public class WorldTests
         Click(1, 200);
         Pick(70);
         Assert.Equal(55, coinFXScript.Balance);
+        LookAway("Chest");
         Click(1, 200);
         Pick(90); Pick(90); Pick(1);
         Assert.Equal(0, Owned(90) + Owned(1));
@@ -156,7 +167,6 @@ public class WorldTests
         for (int seed = 0; seed < 6; seed++) Pick(74);
         Pick(24);
         Assert.Equal(0, Owned(74));
-        // Looking away switches off the plot's highlight, not its crops.
         Type("move <Mouse>/delta 90 0", "wait 5");
         PlotFinalSetupLogic plot = Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None).Single(p => p.name == "Row Plot(Clone)");
         Assert.All(plot.spawnPoints, spot => Assert.True(spot.GetChild(0).gameObject.activeInHierarchy));

@@ -261,6 +261,21 @@ namespace GameStart
             var log = WorldLoot("Log", 2);
             Assets.Register("ToolRecovery/Log", () => log);
 
+            // Grass beside the plots, picked by hand or dug with the shovel: cut, it drops a seed (mostly
+            // a tree seed, sometimes a carrot or pepper seed) and sometimes dirt.
+            var cutGrass = Host.Prefab("Cut Grass", go =>
+            {
+                var drops = go.AddComponent<FarmGatheringDrops>();
+                drops.dirtPickup = dirt;
+                drops.cropSeedPickups = new[] { WorldLoot("Seed", 5), WorldLoot("Carrot Seed", 74), WorldLoot("Pepper Seed", 75) };
+            });
+            for (int i = 0; i < 3; i++)
+            {
+                var grass = WorldResource("Grass", "Grass-Interactive", new Vector3(-16f - 1.5f * i, 0f, 2f), tools, hud).GetComponent<breakableLogic>().breakableItem;
+                grass.Durability = grass.maxDurability = 1;
+                grass.BrokeObject = cutGrass;
+            }
+
             // Dead foliage that the shovel digs out, and a broken fence that the hammer mends.
             var foliage = new GameObject("Dead Foliage") { tag = "DeadFoliage-Interactive" };
             foliage.transform.position = new Vector3(-9f, 0f, 2f);

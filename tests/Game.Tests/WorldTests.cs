@@ -109,6 +109,15 @@ public class WorldTests
     }
 
     [Fact]
+    public void GrassPickedByHandDropsASeedThatTheMagnetPullsIn()
+    {
+        ContinueWith(new Vector3(-16f, 1f, 0f), 0f);
+        Click(1, 60);
+        Type("wait 300");
+        Assert.Equal(1, Owned(5) + Owned(74) + Owned(75));
+    }
+
+    [Fact]
     public void ASavedRainAndItsForecastsComeBackOnContinue()
     {
         ContinueWith(() => CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":10," +

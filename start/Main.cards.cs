@@ -64,11 +64,12 @@ namespace GameStart
             };
             axe.maximumDurability = 20; slingshot.maximumDurability = 20;
             axe.isBreakable = true; axe.isCraftable = true;
-            // The tools' recipes: logs and branches.
+            // The tools' recipes: logs and branches (the slingshot's, branches and a rock).
             var axeRecipe = Recipe(axe, logs, 2, branch, 1);
             CardID Tool(int id) => more.Single(c => c.idNumber == id);
             Recipe(Tool(45), logs, 2, branch, 2); Recipe(Tool(49), logs, 2, branch, 1);
             Recipe(Tool(59), branch, 2, logs, 1); Recipe(Tool(76), logs, 1, branch, 2);
+            Recipe(slingshot, branch, 2, rock, 1);
             var catalogue = new[] { hand, axe, logs, branch, apple, rawFish, cookedFish, bbq, table, tent, slingshot, rock, walkie, letter, back, coins }.Concat(more).Concat(looked).Concat(HomeEditorCards()).ToArray();
 
             var systems = Object.FindAnyObjectByType<systemManager>(FindObjectsInactive.Include);

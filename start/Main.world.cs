@@ -235,11 +235,14 @@ namespace GameStart
                 mapNav.MapPinnedPositions[i] = WorldChild("Map Pin " + (i + 1), mapNav.transform).AddComponent<SpriteRenderer>();
 
             // Something to work on near the start: a tree, a rock and bamboo.
-            var tree = WorldResource("Tree", "Tree-Interactive", new Vector3(6f, 0f, 6f), tools, hud);
-            var chopCamera = WorldChild("Chop Camera", tree.transform).AddComponent<CinemachineCamera>();
-            chopCamera.gameObject.SetActive(false);
-            tree.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", tree.transform).transform, Vector3.up * 1.2f);
-            tree.AddComponent<TreeAppleDrop>().applePrefab = worldApple = WorldLoot("Apple", 11);
+            worldApple = WorldLoot("Apple", 11);
+            var tree = WorldResource("Tree", "Tree-Interactive", new Vector3(6f, 0f, 6f), tools, hud, go =>
+            {
+                var chopCamera = WorldChild("Chop Camera", go.transform).AddComponent<CinemachineCamera>();
+                chopCamera.gameObject.SetActive(false);
+                go.AddComponent<TreeChopPresentation>().Configure(chopCamera, WorldChild("Axe Anchor", go.transform).transform, Vector3.up * 1.2f);
+                go.AddComponent<TreeAppleDrop>().applePrefab = worldApple;
+            });
             // The felled trunk in the tree's broken prefab falls, then poofs away.
             var fallen = WorldChild("Fallen Tree", tree.GetComponent<breakableLogic>().breakableItem.BrokeObject.transform);
             fallen.AddComponent<BrokenTreeScript>().objectToInstantiate = tools.poof;
@@ -468,8 +471,9 @@ namespace GameStart
 
         // A resource to break, its children as the tools read them: 0 the outline (with the health
         // slider), 1 the hit effect, 2 the model, 3 the tool camera with its hold point. Broken, it
-        // drops two pickups: logs from a tree, bamboo from bamboo, rocks from a rock.
-        static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud)
+        // drops two pickups: logs from a tree, bamboo from bamboo, rocks from a rock. It regrows as
+        // built here (with the caller's extras), workable again.
+        static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud, System.Action<GameObject> extras = null)
         {
             var item = ScriptableObject.CreateInstance<BreakableScriptable>();
             item.name = name;
@@ -483,34 +487,41 @@ namespace GameStart
                 // A felled tree leaves its stump, which the shovel digs and the water can waters.
                 if (tag == "Tree-Interactive") go.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 1f);
             });
-            item.AllRockPrefabs = new[] { Host.Prefab(name + " Regrown", go => { go.tag = tag; go.AddComponent<BoxCollider>(); }) };
-            var resource = new GameObject(name) { tag = tag };
-            resource.transform.position = position;
-            var body = resource.AddComponent<BoxCollider>();
-            body.center = Vector3.up * 1.5f;
-            body.size = new Vector3(1f, 3f, 1f);
-            var outline = WorldChild("Outline", resource.transform);
-            outline.SetActive(false);
-            var health = WorldUi("Health", outline.transform);
-            health.tag = "HealthSlider";
-            var slider = health.AddComponent<Slider>();
-            slider.maxValue = item.maxDurability;
-            slider.fillRect = WorldUi("Fill", health.transform).GetComponent<RectTransform>();
-            slider.fillRect.gameObject.AddComponent<Image>();
-            WorldChild("Hit Effect", resource.transform).SetActive(false);
-            var model = WorldChild("Model", resource.transform);
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
-            model.AddComponent<MeshRenderer>();
-            var toolCamera = WorldChild("Tool Camera", resource.transform);
-            toolCamera.transform.localPosition = new Vector3(0f, 1.2f, -2f);
-            toolCamera.AddComponent<CinemachineCamera>();
-            toolCamera.SetActive(false);
-            WorldChild("Hold Point", toolCamera.transform).transform.localPosition = new Vector3(0f, -0.2f, 1.2f);
-            var breakable = resource.AddComponent<breakableLogic>();
-            breakable.breakableItem = item;
-            breakable.ToolSystemScript = tools;
-            breakable.HUDLogicScript = hud;
-            return resource;
+            item.AllRockPrefabs = new[] { Host.Prefab(name, Build) };
+            var placed = new GameObject(name);
+            placed.transform.position = position;
+            Build(placed);
+            return placed;
+
+            void Build(GameObject resource)
+            {
+                resource.tag = tag;
+                var body = resource.AddComponent<BoxCollider>();
+                body.center = Vector3.up * 1.5f;
+                body.size = new Vector3(1f, 3f, 1f);
+                var outline = WorldChild("Outline", resource.transform);
+                outline.SetActive(false);
+                var health = WorldUi("Health", outline.transform);
+                health.tag = "HealthSlider";
+                var slider = health.AddComponent<Slider>();
+                slider.maxValue = item.maxDurability;
+                slider.fillRect = WorldUi("Fill", health.transform).GetComponent<RectTransform>();
+                slider.fillRect.gameObject.AddComponent<Image>();
+                WorldChild("Hit Effect", resource.transform).SetActive(false);
+                var model = WorldChild("Model", resource.transform);
+                model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
+                model.AddComponent<MeshRenderer>();
+                var toolCamera = WorldChild("Tool Camera", resource.transform);
+                toolCamera.transform.localPosition = new Vector3(0f, 1.2f, -2f);
+                toolCamera.AddComponent<CinemachineCamera>();
+                toolCamera.SetActive(false);
+                WorldChild("Hold Point", toolCamera.transform).transform.localPosition = new Vector3(0f, -0.2f, 1.2f);
+                var breakable = resource.AddComponent<breakableLogic>();
+                breakable.breakableItem = item;
+                breakable.ToolSystemScript = tools;
+                breakable.HUDLogicScript = hud;
+                extras?.Invoke(resource);
+            }
         }
     }
 }

@@ -84,7 +84,7 @@ public class WorldTests
         Assert.NotNull(GameObject.Find("Bamboo stubble"));
         Type("wait 1920");
         Assert.Null(GameObject.Find("Bamboo stubble"));
-        Assert.NotNull(GameObject.Find("Bamboo Regrown(Clone)"));
+        Assert.NotNull(GameObject.Find("Bamboo(Clone)"));
     }
 
     [Fact]
@@ -98,9 +98,17 @@ public class WorldTests
     }
 
     [Fact]
-    public void AChargedSlingshotShotAtATreeSpendsARockAndDropsLootThatTheMagnetPullsIn()
+    public void ASlingshotCraftedFromBranchesAndARockShotChargedAtATreeSpendsARockAndDropsLoot()
     {
-        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (30, 1), (4, 5));
+        // The table placed behind the player and used: Tools, the slingshot's recipe, craft, close.
+        ContinueWith(new Vector3(6f, 1f, 3f), 180f, (34, 1), (1, 2), (4, 6));
+        Choose(34);
+        Type("press <Mouse>/leftButton", "wait 120", "move <Mouse>/delta 0 -30", "wait 10", "press <Mouse>/leftButton", "wait 120");
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Recipes; i++) Type("press <Keyboard>/enter", "wait 60");
+        for (int i = 0; i < 6 && craftingTable.Instance.PreviewRecipe?.result.idNumber != 30; i++) Type("press <Keyboard>/d", "wait 60");
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/enter", "wait 60", "press <Keyboard>/escape", "wait 120");
+        Assert.Equal(1, Owned(30));
+        TestWorld.AimAt(new Vector3(6f, 1.5f, 6f));
         Choose(30);
         Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
         Type("hold <Mouse>/leftButton", "wait 25", "release <Mouse>/leftButton", "wait 300");
@@ -109,12 +117,16 @@ public class WorldTests
     }
 
     [Fact]
-    public void GrassPickedByHandDropsASeedThatTheMagnetPullsIn()
+    public void GrassPickedByHandDropsASeedThatTheMagnetPullsInAndRegrowsToBePickedAgain()
     {
         ContinueWith(new Vector3(-16f, 1f, 0f), 0f);
         Click(1, 60);
         Type("wait 300");
         Assert.Equal(1, Owned(5) + Owned(74) + Owned(75));
+        Type("wait 1500");
+        Click(1, 60);
+        Type("wait 300");
+        Assert.Equal(2, Owned(5) + Owned(74) + Owned(75));
     }
 
     [Fact]

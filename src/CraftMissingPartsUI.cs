@@ -367,7 +367,7 @@ public sealed class CraftMissingPartsUI : MonoBehaviour
         quote.EnableInvoiceFee();
         // Emergency descriptions can shrink to 18 pt so their longer text fits on the paper.
         details.fontSizeMin = quote.IsEmergency ? 18 : 28;
-        confirm.GetComponentInChildren<TMP_Text>().text =
+        confirm.GetComponentInChildren<TMP_Text>(true).text =
             quote.IsEmergency ? "PAY & CRAFT" : "CRAFT ITEM";
         details.text = quote.Describe();
         confirm.interactable = quote.CanAffordInvoice;

@@ -31,10 +31,12 @@ namespace GameStart
             Set(mover, "NPCAnim", cecil.AddComponent<Animator>());
             // His waypoints along the tutorial's way: the beach, the dock station where he takes the
             // mushrooms, the stairs past the mushroom wall where he takes the berries, the player's camp
-            // (the home plot, west of the berry wall) with its base, fire pit and pond, and the garden.
+            // (the home plot, west of the berry wall) with its fire pit and pond, the garden, and his
+            // own camp on the HQ's plot, in front of its terminal (the code's "CecilCamp", apart from
+            // the player's camp).
             foreach (var (field, x, z) in new[] { ("GardenPoint", -8f, -6f), ("StartBeachPoint", 54f, 20f), ("DockStationPoint", 46f, 12f),
                 ("BaseStairsPoint", 30f, 24f), ("TopStairsPoint", 26f, 34f), ("MainWorldStartPoint", 10f, 20f), ("PlayerCampPoint", -30f, 0f),
-                ("CampPondPoint", -34f, 6f), ("CampBasePoint", -26f, 4f), ("FirePitBasePoint", -30f, 4f) })
+                ("CampPondPoint", -34f, 6f), ("CampBasePoint", -56f, -70f), ("FirePitBasePoint", -30f, 4f) })
             {
                 var point = new GameObject(field.Replace("Point", "WP")).transform;
                 point.position = new Vector3(x, 0f, z);
@@ -47,7 +49,10 @@ namespace GameStart
             {
                 new QuestEntry { quest = StoryQuest("Gather mushrooms", "Mushroom", 3, cardManager.GetCardById(18)) },
                 new QuestEntry { quest = StoryQuest("Pick berries", "Berry", 3, cardManager.GetCardById(15)) },
-                new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:46", 1) },
+                // A craft that a player without an axe can make: a shaken tree drops one log
+                // (TreeLogRecovery) and the camp's supplies give branches; the axe (two logs) comes
+                // in his starter pack afterwards.
+                new QuestEntry { quest = StoryQuest("Craft at the table", "cecil:craft:76", 1) },
             };
             // What the first two ask for grows on the way: three mushrooms up from the beach and three
             // berry bushes past the mushroom wall, each picked by hand into its card.

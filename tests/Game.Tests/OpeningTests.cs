@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
 using GameStart;
 using UnityStandIn;
 using Xunit;
@@ -61,57 +64,31 @@ public class OpeningTests
     }
 
     [Fact]
-    public void CecilsMorningTalkBringsTheSuitcaseWhoseFirstThingIsTheWalkie()
+    public void FromCecilsMorningTalkTheSuitcaseCraftingAndHisLastTalkEndTheTutorial()
     {
-        // Saved on the morning after the first night: Cecil's story at his morning talk, the player by him.
+        // Saved on the first morning as play leaves it: the player by the tent, Cecil's story at his
+        // morning talk with his crafting quest next. Then the rest of start/opening.txt, the typed
+        // new game of the README: the morning talk, the suitcase, a log shaken from a tree, Cecil's
+        // call, his camp by the HQ where he gives the table, two branches, the hammer crafted at the
+        // table, and his last talk.
         ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":7,\"knot\":\"start\",\"met\":true}"),
-            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":47,\"y\":1,\"z\":16},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}"));
-        Play("press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130");
-        Assert.Equal(8, DialogueManager.Instance.npcStoryProgress[TutorialDialogueManager.Instance.CecilDialogueData]);
-        // Off to the camp, where the suitcase stands, and one press of the hand on it.
-        Play("move <Mouse>/delta 180 0", "wait 5", "hold <Keyboard>/w", "wait 461", "release <Keyboard>/w",
-            "move <Mouse>/delta -90 0", "wait 5", "hold <Keyboard>/w", "wait 78", "release <Keyboard>/w",
-            "move <Mouse>/delta 0 -30", "wait 5", "press <Mouse>/leftButton", "wait 60");
-        Assert.Equal(1, ToolSystem.Instance.suitcaseStep);
-        Assert.Equal(1, CardManager.Instance.GetCardById(CardDatabase.WalkieTalkieCardID).quantity);
-    }
-
-    [Fact]
-    public void AnAxeCraftedAtTheTableCompletesCecilsCraftingQuest()
-    {
-        // Saved with his crafting quest taken, the table, two logs and a branch in the inventory, every
-        // first use explained.
-        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":9,\"knot\":\"start\",\"met\":true}"),
-            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:46\"}"),
-            ("Quest.Active.Tutorial.cecil:craft:46", 1), (TutorialDialogueManager.LearningKey, 8191),
-            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":0,\"y\":1,\"z\":-5}}"),
-            (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":34,\"quantity\":1,\"acquired\":true},{\"id\":2,\"quantity\":2,\"acquired\":true},{\"id\":1,\"quantity\":1,\"acquired\":true}]}"));
-        var quest = TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>().quests[2].quest;
-        Assert.False(quest.IsQuestComplete);
-        // The table from the hand, placed ahead, looked at and used; then Tools, the axe's recipe, craft.
-        Play("press <Keyboard>/tab", "wait 60");
-        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 34; i++) Play("press <Gamepad>/rightShoulder", "wait 10");
-        Play("press <Keyboard>/enter", "wait 60", "press <Mouse>/leftButton", "wait 120", "move <Mouse>/delta 0 -30", "wait 10", "press <Mouse>/leftButton", "wait 120");
-        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Ingredients; i++) Play("press <Keyboard>/enter", "wait 60");
-        Play("press <Keyboard>/enter", "wait 60");
-        Assert.True(quest.IsQuestComplete);
-    }
-
-    [Fact]
-    public void CecilsLastTalkGivesTheStarterPackStartsTheDockProjectAndEndsTheTutorial()
-    {
-        // Saved with the table placed and his crafting quest done, the player a step from Cecil.
-        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":10,\"knot\":\"start\",\"met\":true}"),
-            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:46\"}"),
-            ("Quest.Active.Tutorial.cecil:craft:46", 1), ("Quest.Completed.v1.Tutorial.cecil:craft:46", 1), ("Milestones.v1.Card.34", 1),
-            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":49.5,\"y\":1,\"z\":20},\"rotation\":{\"x\":0,\"y\":90,\"z\":0}}"));
-        Play("press <Mouse>/leftButton", "wait 130", "press <Keyboard>/enter", "wait 130");
-        Assert.True(BoatPurchasePack.IsFocused);
-        Play("press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130", "press <Keyboard>/enter", "wait 130",
-            "press <Keyboard>/enter", "wait 130");
+            ("QuestGiver.v1.NPC.Dialogue.v1.Cecil", "{\"version\":1,\"index\":2,\"questId\":\"Tutorial.cecil:craft:76\"}"),
+            (SleepManager.CompletedSleepKey, 1), ("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":8,\"dayDuration\":900}"),
+            ("Cecil.Morning.v1.LastDay", 2), ("Cecil.Morning.v1.Count", 1), ("Cecil.Morning.v1.Pending", "Cecil.Morning.1.2"),
+            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-32.2,\"y\":1,\"z\":-12.56},\"rotation\":{\"x\":0,\"y\":247.11,\"z\":0}}"));
+        var lines = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Here()), "../../start/opening.txt"));
+        int morning = Array.IndexOf(lines, "press <Keyboard>/space") + 2, craft = Array.IndexOf(lines, "press <Keyboard>/escape");
+        var cecil = TutorialDialogueManager.Instance.NPCCecil.GetComponent<QuestGiver>();
+        Play("move <Mouse>/delta 112.9 0");
+        Play(lines[morning..craft]);
+        Assert.Equal(8, ToolSystem.Instance.suitcaseStep);
+        Assert.True(cecil.quests[2].quest.IsQuestComplete);
+        Play(lines[craft..]);
         Assert.False(DialogueManager.Instance.IsDialogueActive);
         Assert.Equal(2, TutorialResumeProgress.Phase);
-        Assert.Equal(1, CardenSave.GetInt(TutorialDialogueManager.HQStarterPackKey));
+        Assert.Equal(1, CardManager.Instance.GetCardById(46).quantity);
         Assert.Contains(QuestManager.Instance.activeQuests, q => q.questName == "Build the dock");
     }
+
+    static string Here([CallerFilePath] string path = "") => path;
 }

@@ -204,11 +204,15 @@ namespace GameStart
                 go.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
                 go.AddComponent<farmPlotBuildStats>().baseData = build;
                 go.tag = "FarmConstructionRow";
+                // Its outline (child 0) is lit while the player looks at it, with the chest's progress.
+                var outline = WorldChild("Outline", go.transform);
+                outline.SetActive(false);
                 var chest = WorldChild("Chest", go.transform);
                 chest.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.zero, Vector3.one * 0.6f) };
                 chest.AddComponent<MeshRenderer>();
                 var presentation = go.AddComponent<FarmChestPresentation>();
                 presentation.chestRoot = chest.transform;
+                presentation.outlineRoot = outline;
                 presentation.circleSprite = presentation.dirtIcon = presentation.branchIcon = WorldSprite("Resource Icon");
                 presentation.completionSmoke = tools.poof;
             });
@@ -217,9 +221,11 @@ namespace GameStart
             forSale.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
             var salePlot = forSale.AddComponent<FarmPlotbreakableLogic>();
             salePlot.breakableItem = sale;
+            // The outline first: the farm tools light a plot's first child while the player looks at it.
+            salePlot.Outline = WorldChild("Outline", forSale.transform);
+            salePlot.Outline.SetActive(false);
             salePlot.flag = WorldChild("Flag", forSale.transform);
             salePlot.flag.AddComponent<SpriteRenderer>();
-            salePlot.Outline = WorldChild("Outline", forSale.transform);
             salePlot.particlePrefab = tools.poof;
 
             // Map pins: MapNavLogic sits on the map that core's systemManager animates.
@@ -254,6 +260,21 @@ namespace GameStart
             Assets.Register("ToolRecovery/Pebble", () => pebble);
             var log = WorldLoot("Log", 2);
             Assets.Register("ToolRecovery/Log", () => log);
+
+            // Grass beside the plots, picked by hand or dug with the shovel: cut, it drops a seed (mostly
+            // a tree seed, sometimes a carrot or pepper seed) and sometimes dirt.
+            var cutGrass = Host.Prefab("Cut Grass", go =>
+            {
+                var drops = go.AddComponent<FarmGatheringDrops>();
+                drops.dirtPickup = dirt;
+                drops.cropSeedPickups = new[] { WorldLoot("Seed", 5), WorldLoot("Carrot Seed", 74), WorldLoot("Pepper Seed", 75) };
+            });
+            for (int i = 0; i < 3; i++)
+            {
+                var grass = WorldResource("Grass", "Grass-Interactive", new Vector3(-16f - 1.5f * i, 0f, 2f), tools, hud).GetComponent<breakableLogic>().breakableItem;
+                grass.Durability = grass.maxDurability = 1;
+                grass.BrokeObject = cutGrass;
+            }
 
             // Dead foliage that the shovel digs out, and a broken fence that the hammer mends.
             var foliage = new GameObject("Dead Foliage") { tag = "DeadFoliage-Interactive" };

@@ -56,7 +56,7 @@ public class WorldTests
     }
 
     // Steps forward through the open hand to the card and chooses it.
-    static void Pick(int card)
+    internal static void Pick(int card)
     {
         for (int i = 0; i < 10 && TestingHand.Instance.CurrentSelectedCard?.idNumber != card; i++)
             Type("press <Gamepad>/rightShoulder", "wait 30");
@@ -84,7 +84,7 @@ public class WorldTests
         Assert.NotNull(GameObject.Find("Bamboo stubble"));
         Type("wait 1920");
         Assert.Null(GameObject.Find("Bamboo stubble"));
-        Assert.NotNull(GameObject.Find("Bamboo Regrown(Clone)"));
+        Assert.NotNull(GameObject.Find("Bamboo(Clone)"));
     }
 
     [Fact]
@@ -98,13 +98,35 @@ public class WorldTests
     }
 
     [Fact]
-    public void AChargedSlingshotShotSpendsARock()
+    public void ASlingshotCraftedFromBranchesAndARockShotChargedAtATreeSpendsARockAndDropsLoot()
     {
-        ContinueWith(new Vector3(6f, 1f, 3f), 0f, (30, 1), (4, 5));
+        // The table placed behind the player and used: Tools, the slingshot's recipe, craft, close.
+        ContinueWith(new Vector3(6f, 1f, 3f), 180f, (34, 1), (1, 2), (4, 6));
+        Choose(34);
+        Type("press <Mouse>/leftButton", "wait 120", "move <Mouse>/delta 0 -30", "wait 10", "press <Mouse>/leftButton", "wait 120");
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Recipes; i++) Type("press <Keyboard>/enter", "wait 60");
+        for (int i = 0; i < 6 && craftingTable.Instance.PreviewRecipe?.result.idNumber != 30; i++) Type("press <Keyboard>/d", "wait 60");
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/enter", "wait 60", "press <Keyboard>/escape", "wait 120");
+        Assert.Equal(1, Owned(30));
+        TestWorld.AimAt(new Vector3(6f, 1.5f, 6f));
         Choose(30);
         Assert.Equal(ToolSystem.ToolType.SlingShot, ToolSystem.Instance.currentTool);
         Type("hold <Mouse>/leftButton", "wait 25", "release <Mouse>/leftButton", "wait 300");
         Assert.Equal(4, Owned(4));
+        Assert.True(Owned(1) + Owned(11) + Owned(17) > 0);
+    }
+
+    [Fact]
+    public void GrassPickedByHandDropsASeedThatTheMagnetPullsInAndRegrowsToBePickedAgain()
+    {
+        ContinueWith(new Vector3(-16f, 1f, 0f), 0f);
+        Click(1, 60);
+        Type("wait 300");
+        Assert.Equal(1, Owned(5) + Owned(74) + Owned(75));
+        Type("wait 1500");
+        Click(1, 60);
+        Type("wait 300");
+        Assert.Equal(2, Owned(5) + Owned(74) + Owned(75));
     }
 
     [Fact]
@@ -135,10 +157,19 @@ public class WorldTests
         Type("move <Mouse>/delta 0 -40", "wait 5");
     }
 
+    // Looking away switches off a plot's outline (its first child), not the rest of it.
+    static void LookAway(string part)
+    {
+        Type("move <Mouse>/delta 90 0", "wait 40");
+        Assert.NotNull(GameObject.Find(part));
+        Type("move <Mouse>/delta -90 0", "wait 40");
+    }
+
     [Fact]
     public void APlotIsBoughtWithEnoughCoinsBuiltPlantedAndHarvested()
     {
         ContinueAtThePlotForSale(10);
+        LookAway("Flag");
         Click(1, 200);
         Pick(70);
         Assert.Equal(10, coinFXScript.Balance);
@@ -148,6 +179,7 @@ public class WorldTests
         Click(1, 200);
         Pick(70);
         Assert.Equal(55, coinFXScript.Balance);
+        LookAway("Chest");
         Click(1, 200);
         Pick(90); Pick(90); Pick(1);
         Assert.Equal(0, Owned(90) + Owned(1));
@@ -156,7 +188,6 @@ public class WorldTests
         for (int seed = 0; seed < 6; seed++) Pick(74);
         Pick(24);
         Assert.Equal(0, Owned(74));
-        // Looking away switches off the plot's highlight, not its crops.
         Type("move <Mouse>/delta 90 0", "wait 5");
         PlotFinalSetupLogic plot = Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsSortMode.None).Single(p => p.name == "Row Plot(Clone)");
         Assert.All(plot.spawnPoints, spot => Assert.True(spot.GetChild(0).gameObject.activeInHierarchy));

@@ -142,9 +142,14 @@ public class ActivityTests
         Press("<Mouse>/leftButton", 200);
         for (int i = 0; i < 12 && CardManager.Instance.GetCardById(74).quantity > 0; i++) WorldTests.Pick(74);
         WorldTests.Pick(24);
+        // Grown, they are picked by hand (Cecil, come closer meanwhile, may talk first).
         Type("wait 1300");
-        TestWorld.AimAt(plot.transform.position);
-        Press("<Mouse>/leftButton", 200);
+        for (int i = 0; i < 3 && CardManager.Instance.GetCardById(29).quantity == 0; i++)
+        {
+            for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+            TestWorld.AimAt(plot.transform.position + Vector3.forward * (0.9f - 0.6f * i));
+            Press("<Mouse>/leftButton", 200);
+        }
         Assert.Equal(6, CardManager.Instance.GetCardById(29).quantity);
         Assert.Contains(CecilGardenQuest.Quest, QuestLog.Instance.GetCompletedQuests());
         Assert.Equal(4, CecilGardenQuest.Stage);

@@ -113,6 +113,7 @@ public class NatureTests
     {
         for (int attempt = 0; attempt < 20 && !done(); attempt++)
         {
+            for (int j = 0; j < 10 && DialogueManager.Instance.IsDialogueActive; j++) Type("press <Keyboard>/enter", "wait 150");
             var bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Where(b => wanted == null || wanted(b))
                 .OrderBy(b => Vector3.Distance(b.transform.position, Camera.main.transform.position)).FirstOrDefault();
             if (bug == null) { Type("wait 120"); continue; }

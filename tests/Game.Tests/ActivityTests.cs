@@ -229,9 +229,16 @@ public class ActivityTests
         Play(31);
         MeetCecil();
         OpenGift();
+        // The grill goes down on clear ground, facing away from Cecil.
+        Vector3 away = playerMovement.Instance.transform.position - Cecil.position;
+        away.y = 0f;
+        TestWorld.AimAt(playerMovement.Instance.transform.position + away.normalized * 3f + Vector3.down);
         Play(32);
-        Type("press <Mouse>/leftButton", "wait 120");
-        ReadThrough();
+        for (int i = 0; i < 3 && Object.FindAnyObjectByType<CookingManager>() == null; i++)
+        {
+            Press("<Mouse>/leftButton", 120);
+            ReadThrough();
+        }
         var grill = Object.FindAnyObjectByType<CookingManager>();
         for (int i = 0; i < 3 && !ToolSystem.Instance.isInteractingWithObject; i++)
         {

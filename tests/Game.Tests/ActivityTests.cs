@@ -71,19 +71,6 @@ public class ActivityTests
         return null;
     }
 
-    /// Walks up to Cecil, who greets the player with the lesson, and talks it through.
-    static void TalkToCecil()
-    {
-        TestWorld.AimAt(Cecil.position + Vector3.up * .8f);
-        Type("hold <Keyboard>/w");
-        for (int i = 0; i < 80 && !Dialogue.IsDialogueActive && Vector3.Distance(playerMovement.Instance.transform.position, Cecil.position) > 2.5f; i++)
-            Type("wait 5");
-        Type("release <Keyboard>/w", "wait 30");
-        if (!Dialogue.IsDialogueActive) { TestWorld.AimAt(Cecil.position + Vector3.up * .8f); Press("<Mouse>/leftButton"); }
-        Assert.True(Dialogue.IsDialogueActive);
-        for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
-    }
-
     [Fact]
     public void CecilVisitsTheVinedGateForTheNetLessonWhichABugOfEachKindCompletes()
     {
@@ -92,7 +79,7 @@ public class ActivityTests
         Assert.Contains("by the vined gate", AnswerArrival());
         Assert.True(Vector3.Distance(Cecil.position, Object.FindObjectsByType<GateInteract>(FindObjectsSortMode.None)
             .Single(g => g.GetComponentInChildren<VineAxeCuttable>() != null).transform.position) < 7f);
-        TalkToCecil();
+        MeetCecil();
         Assert.True(CecilBugLesson.LessonActive);
         Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestToolPreparation.Available(CecilBugLesson.QuestId));
@@ -127,7 +114,7 @@ public class ActivityTests
                 new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 }, new InventoryProgress.Entry { id = 74, quantity = 6, acquired = true } } }));
         }, 1, 2, 3, 4, 6, 12);
         Assert.Contains("at the garden", AnswerArrival());
-        TalkToCecil();
+        MeetCecil();
         Assert.True(CecilGardenQuest.LessonActive);
         Assert.Contains(CecilGardenQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestToolPreparation.Available(49) && QuestToolPreparation.Available(59));
@@ -161,7 +148,7 @@ public class ActivityTests
         // Every lesson before the bridge survey is skipped; HQ stands at stage 1, which it needs.
         ContinueAfterHQTalk(new Vector3(-60f, 1f, -58f), 180f, 1, 2, 3, 4, 5, 6, 7, 12, 13, 14);
         Assert.Contains("at HQ", AnswerArrival());
-        TalkToCecil();
+        MeetCecil();
         Assert.Contains(BridgeSurveyQuest.Quest, QuestManager.Instance.activeQuests);
         Assert.True(QuestPins.IsPinned(BridgeSurveyQuest.Quest));
         // A photo of the bridge from inside each marked circle, then the photos shown to Cecil.
@@ -191,7 +178,7 @@ public class ActivityTests
         Assert.Contains("meet me by the vined gate", AnswerArrival("Cecil.MainCards.3."));
         Assert.Contains("Option: Little Island Neighbours (stage 2)", Object.FindAnyObjectByType<CecilPhaseTwo>().CallMonitorText);
         Type("wait 300");
-        TalkToCecil();
+        MeetCecil();
         Assert.True(CecilBugLesson.LessonActive);
         Assert.Contains(CecilBugLesson.Quest, QuestManager.Instance.activeQuests);
     }
@@ -301,18 +288,18 @@ public class ActivityTests
         }
     }
 
-    /// Walks up beside Cecil, who strolls about where he waits, and talks it through with him.
+    /// Walks up beside Cecil, who strolls about where he waits (or greets the player on the way), and talks it through with him.
     static void MeetCecil()
     {
         // From where the player comes, or another side of him where something stands in between.
         Vector3 side = playerMovement.Instance.transform.position - Cecil.position;
         side.y = 0f;
-        for (int i = 0; i < 8 && ToolSystem.Instance.collidingObj != Cecil.gameObject; i++)
+        for (int i = 0; i < 8 && !Dialogue.IsDialogueActive && ToolSystem.Instance.collidingObj != Cecil.gameObject; i++)
         {
             WalkTo(Cecil.position + Quaternion.Euler(0f, 90f * i, 0f) * side.normalized * 1.8f);
             TestWorld.AimAt(Cecil.position + Vector3.up * .8f);
         }
-        Press("<Mouse>/leftButton");
+        if (!Dialogue.IsDialogueActive) Press("<Mouse>/leftButton");
         Assert.True(Dialogue.IsDialogueActive);
         ReadThrough();
     }

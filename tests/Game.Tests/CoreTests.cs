@@ -415,8 +415,9 @@ public class CoreTests
     [Fact]
     public void EnteringAndLeavingABugZoneTellsTheSpawner()
     {
-        // In the bug zone in the west of the island, facing further west, out of it.
-        Continue(StandingAt(-40f, -5f, 270f));
+        // In the bug zone in the west of the island, south of its ring of bug spawn points (a bug
+        // there stands in the way), facing further west, out of it.
+        Continue(StandingAt(-40f, -12f, 270f));
         Host.Run(5);
         var zone = Object.FindAnyObjectByType<ZoneTrigger>();
         Assert.Same(zone, BugSpawnManager.Instance.currentZone);

@@ -324,21 +324,8 @@ namespace GameStart
             gateVine.transform.localPosition = Vector3.up;
             gateVine.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.3f);
             gateVine.AddComponent<VineAxeCuttable>();
-            // Grass west of the garden, where the garden lesson's seeds come from: pulled by hand, a
-            // patch drops a seed (a carrot or a pepper seed one time in ten each, else a tree seed) and
-            // sometimes dirt, and grows back as it was.
-            GameObject grass = null;
-            Host.Prefab("Grass", _ => grass = WorldResource("Grass", "Grass-Interactive", Vector3.zero, tools, hudLogic));
-            var pulled = grass.GetComponent<breakableLogic>().breakableItem;
-            pulled.Durability = pulled.maxDurability = 1;
-            pulled.AllRockPrefabs = new[] { grass };
-            pulled.BrokeObject = Host.Prefab("Grass Pulled", go =>
-            {
-                var drops = go.AddComponent<FarmGatheringDrops>();
-                drops.dirtPickup = WorldLoot("Dirt", CardDatabase.DirtCardID);
-                drops.cropSeedPickups = new[] { WorldLoot("Carrot Seed", 74), WorldLoot("Pepper Seed", 75), WorldLoot("Seed", 5) };
-            });
-            for (int i = 0; i < 6; i++) Object.Instantiate(grass, new Vector3(-16f, 0f, -4f + 2f * i), Quaternion.identity).name = "Grass";
+            // Grass west of the garden, where the garden lesson's seeds come from.
+            for (int i = 0; i < 6; i++) WorldGrass(new Vector3(-16f, 0f, -4f + 2f * i), tools, hudLogic);
             // The net's recipe, which Cecil's net invitation sends to the field guide (it is offered
             // only for a card with a recipe).
             Recipe(cardManager.GetCardById(88), cardManager.GetCardById(2), 2, cardManager.GetCardById(1), 1);

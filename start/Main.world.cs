@@ -266,18 +266,13 @@ namespace GameStart
 
             // Grass beside the plots, picked by hand or dug with the shovel: cut, it drops a seed (mostly
             // a tree seed, sometimes a carrot or pepper seed) and sometimes dirt.
-            var cutGrass = Host.Prefab("Cut Grass", go =>
+            worldCutGrass = Host.Prefab("Cut Grass", go =>
             {
                 var drops = go.AddComponent<FarmGatheringDrops>();
                 drops.dirtPickup = dirt;
                 drops.cropSeedPickups = new[] { WorldLoot("Seed", 5), WorldLoot("Carrot Seed", 74), WorldLoot("Pepper Seed", 75) };
             });
-            for (int i = 0; i < 3; i++)
-            {
-                var grass = WorldResource("Grass", "Grass-Interactive", new Vector3(-16f - 1.5f * i, 0f, 2f), tools, hud).GetComponent<breakableLogic>().breakableItem;
-                grass.Durability = grass.maxDurability = 1;
-                grass.BrokeObject = cutGrass;
-            }
+            for (int i = 0; i < 3; i++) WorldGrass(new Vector3(-16f - 1.5f * i, 0f, 2f), tools, hud);
 
             // Dead foliage that the shovel digs out, and a broken fence that the hammer mends.
             var foliage = new GameObject("Dead Foliage") { tag = "DeadFoliage-Interactive" };
@@ -373,7 +368,16 @@ namespace GameStart
 
         static PlotSetupFinalScriptable worldPlotData;
         static TreeShakeLootTable worldShakeLoot;
-        static GameObject worldApple;
+        static GameObject worldApple, worldCutGrass;
+
+        // A tuft of grass (the world's and the garden lesson's): one hit cuts it into its seed and
+        // dirt drops, and it regrows.
+        static void WorldGrass(Vector3 position, ToolSystem tools, HUDLogic hud)
+        {
+            var grass = WorldResource("Grass", "Grass-Interactive", position, tools, hud).GetComponent<breakableLogic>().breakableItem;
+            grass.Durability = grass.maxDurability = 1;
+            grass.BrokeObject = worldCutGrass;
+        }
 
         static void WorldHarvest(PlotSetupFinalScriptable data, CardManager cards)
         {

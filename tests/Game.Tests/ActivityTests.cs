@@ -91,13 +91,9 @@ public class ActivityTests
         for (int i = 0; i < 600 && playerMovement.Instance.transform.position.x > -30f; i++) Type("wait 5");
         Type("release <Keyboard>/w", "wait 30");
         // Cecil's net waits in a pack in the hand until it is opened.
-        Press("<Keyboard>/tab", 60);
-        for (int i = 0; i < 6 && TestingHand.Instance.selectedCard?.name != "Purchased Card Pack 1"; i++) Press("<Gamepad>/rightShoulder", 10);
-        Press("<Mouse>/leftButton", 60);
-        Type("click Focused Pack", "wait 120");
+        OpenGift();
         // The net's first use is explained.
-        NatureTests.PlayCard(88);
-        for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+        Play(88);
         NatureTests.SwingAtBugs(() => CecilBugLesson.Complete, b => FieldGuideProgress.BugCatchCount(b.baseData.bugID) == 0);
         Assert.Contains(CecilBugLesson.Quest, QuestLog.Instance.GetCompletedQuests());
         Assert.Equal(4, CecilBugLesson.Stage);
@@ -133,7 +129,7 @@ public class ActivityTests
         Type("wait 1300");
         for (int i = 0; i < 3 && CardManager.Instance.GetCardById(29).quantity == 0; i++)
         {
-            for (int j = 0; j < 10 && Dialogue.IsDialogueActive; j++) Press("<Keyboard>/enter", 150);
+            ReadThrough();
             TestWorld.AimAt(plot.transform.position + Vector3.forward * (0.9f - 0.6f * i));
             Press("<Mouse>/leftButton", 200);
         }

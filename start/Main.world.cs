@@ -475,7 +475,7 @@ namespace GameStart
 
         // A resource to break, its children as the tools read them: 0 the outline (with the health
         // slider), 1 the hit effect, 2 the model, 3 the tool camera with its hold point. Broken, it
-        // drops two pickups: logs from a tree, bamboo from bamboo, rocks from a rock. It regrows as
+        // drops two pickups: logs from a tree, bamboo from bamboo, a rock and coal from a rock. It regrows as
         // built here (with the caller's extras), workable again.
         static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud, System.Action<GameObject> extras = null)
         {
@@ -483,10 +483,12 @@ namespace GameStart
             item.name = name;
             item.respawnDelay = 30f;
             GameObject loot = WorldLoot(name + " Loot", tag == "Rock-Interactive" ? 4 : tag == "Bamboo-Interactive" ? 10 : 2);
+            GameObject coal = tag == "Rock-Interactive" ? WorldLoot(name + " Coal", 12) : null;
             item.BrokeObject = Host.Prefab(name + " Broken", go =>
             {
                 var drops = go.AddComponent<particleLogic>();
-                drops.guaranteedObjects = new[] { loot, loot };
+                // Rocks give stone and coal, as the pickaxe lesson says.
+                drops.guaranteedObjects = tag == "Rock-Interactive" ? new[] { loot, coal } : new[] { loot, loot };
                 drops.dropsPerBreak = 0;
                 // A felled tree leaves its stump, which the shovel digs and the water can waters.
                 if (tag == "Tree-Interactive") go.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 1f);

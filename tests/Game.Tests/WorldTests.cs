@@ -243,7 +243,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void ThePickaxeMinesTheRockItsDirtGoesAndItsRocksAreCollected()
+    public void ThePickaxeMinesTheRockItsDirtGoesAndItsRockAndCoalAreCollected()
     {
         ContinueWith(new Vector3(-6f, 1f, 3f), 0f, (45, 1));
         breakableLogic rock = Resource("Rock-Interactive");
@@ -251,7 +251,8 @@ public class WorldTests
         Choose(45);
         Click(8, 150);
         Type("wait 300");
-        Assert.Equal(2, Owned(4));
+        Assert.Equal(1, Owned(4));
+        Assert.Equal(1, Owned(12));
         Assert.Equal(0f, DirtAt(rock.transform.position));
         Assert.Contains("\"depleted\":true", CardenSave.GetString(rock.GetComponent<ResourceWorldProgress>().SaveKey));
     }

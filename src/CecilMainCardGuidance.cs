@@ -243,6 +243,8 @@ public static class CecilMainCardGuidance
     public static void Introduce(string id)
     {
         if (!TryTopic(id, out var topic)) return;
+        // The tool that the call's text offers ("I've got a Pickaxe for you") is handed over.
+        QuestToolPreparation.GiveMissing(Tools(topic));
         if (topic == Topic.Net)
         {
             CecilPhaseTwo.PrepareNetReminder();
@@ -333,17 +335,18 @@ public static class CecilMainCardGuidance
                         "some more.",
                 _ => "Try something new around the island."
             };
-            // Tool cards that go with each task.
-            int[] associated = topic switch
-            {
-                Topic.Axe => new[] { 46 },
-                Topic.Pickaxe => new[] { 45 },
-                Topic.Shovel or Topic.TreeSeed => new[] { 49 },
-                Topic.WaterCan => new[] { 59 },
-                Topic.Hammer => new[] { 76 },
-                _ => System.Array.Empty<int>()
-            };
-            return QuestToolPreparation.WithTools(text, associated);
+            return QuestToolPreparation.WithTools(text, Tools(topic));
         }
     }
+
+    // Tool cards that go with each task.
+    static int[] Tools(Topic topic) => topic switch
+    {
+        Topic.Axe => new[] { 46 },
+        Topic.Pickaxe => new[] { 45 },
+        Topic.Shovel or Topic.TreeSeed => new[] { 49 },
+        Topic.WaterCan => new[] { 59 },
+        Topic.Hammer => new[] { 76 },
+        _ => System.Array.Empty<int>()
+    };
 }

@@ -250,6 +250,8 @@ namespace GameStart
             WorldResource("Bamboo", "Bamboo-Interactive", new Vector3(0f, 0f, 9f), tools, hud);
             // A second tree beside the first: a region lets half of its trees be felled and dug out.
             Object.Instantiate(tree, tree.transform.position + new Vector3(3f, 0f, -2f), Quaternion.identity).name = "Tree";
+            // A third on the way to the dock: the dock project asks for five logs, more than two trees give.
+            Object.Instantiate(tree, new Vector3(20f, 0f, -1f), Quaternion.identity).name = "Tree";
             // Shaken trees drop nuts and branches; a dig turns up dirt; the camp's recovery
             // supplies are branches, pebbles and logs.
             var shakeLoot = worldShakeLoot = ScriptableObject.CreateInstance<TreeShakeLootTable>();

@@ -91,52 +91,95 @@ public class BoatTests
     }
 
     [Fact]
-    public void AMysteryPackBoughtFromTheCaptainOpensIntoFourCards()
+    public void BoardingFromTheBuiltDockThePlayerFillsACartOnlyWithWhatTheCoinsCoverAndTheCaptainSellsIt()
     {
-        // The dock was built; the player stands on it, facing the moored boat.
+        // The dock was built and the half-price first purchase spent; the player stands on the dock,
+        // facing the moored boat, with no more coins than the dock's quest gave.
         Continue(new Vector3(28f, 1.1f, -.2f), 90f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 2);
-            CardenSave.SetInt("CountDollar", 30);
+            CardenSave.SetInt(BoatMerchantSales.DiscountUsedKey, 1);
+            CardenSave.SetInt("CountDollar", 0);
         });
-        Assert.False(DialogueManager.Instance.IsDialogueActive);
-        // Walking down the dock onto the boat, the captain greets the player coming aboard: welcome,
-        // thanks for the dock, a look round.
+        // The day's stock: a card on each spot of the table and four mystery packs in the barrels.
+        var stock = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>();
+        Assert.Equal(BoatTableStock.SpotsPerTable, stock.Count(i => i.transform.parent.name.StartsWith("Merchant Spot")));
+        Assert.Equal(4, stock.Count(i => i.Offer.mysteryPack));
+        // Down the dock and over the boarding boards, the captain greets the player coming aboard.
         Type("hold <Keyboard>/w", "wait 80", "release <Keyboard>/w", "wait 30");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
-        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
         Assert.True(BoatMerchantSales.HasThankedPlayer);
         Type("hold <Keyboard>/w", "wait 20", "release <Keyboard>/w", "wait 30");
         Assert.True(playerMovement.Instance.transform.position.x > 32f);
-        // On deck, the player steps up to the barrels and takes a pack.
-        var pack = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>().First(i => i.Offer.mysteryPack);
+        // Up to the barrels: the coins cover a mystery pack, not a card from the table as well.
+        int coins = coinFXScript.Balance;
+        var pack = stock.First(i => i.Offer.mysteryPack);
+        var card = stock.First(i => i.transform.parent.name == "Merchant Spot 2");
+        Assert.InRange(coins, pack.Offer.coins, pack.Offer.coins + card.Offer.coins - 1);
         TestWorld.AimAt(pack.transform.position);
-        Type("hold <Keyboard>/w", "wait 20", "release <Keyboard>/w", "wait 30");
+        Type("hold <Keyboard>/w", "wait 15", "release <Keyboard>/w", "wait 30");
         TestWorld.AimAt(pack.transform.position);
         Press("<Mouse>/leftButton");
         Assert.Equal(1, BoatMerchantSales.Cart.Count);
-        int coins = coinFXScript.Balance;
-        // The captain, a few steps aft, takes the first purchase at half price.
+        // The card on the table is over budget: its pill says so and a press leaves it there.
+        TestWorld.AimAt(card.transform.position);
+        Assert.Contains(Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None), t => t.isActiveAndEnabled && t.text == "OVER BUDGET");
+        Press("<Mouse>/leftButton");
+        Assert.Equal(1, BoatMerchantSales.Cart.Count);
+        Assert.True(card.IsUnpaid && !card.IsReserved);
+        // The captain, a few steps aft, sells the pack at its full price.
         TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Press("<Mouse>/leftButton");
         Assert.True(DialogueManager.Instance.IsDialogueActive);
-        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter");
-        Assert.Equal(coins - BoatMysteryPackStock.Price / 2, coinFXScript.Balance);
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
+        Assert.Equal(coins - pack.Offer.coins, coinFXScript.Balance);
         Assert.Equal(1, PurchasedCardPacks.Count);
-        // The pack waits in the hand; opened, it reveals its four cards one click at a time.
-        Press("<Keyboard>/tab", 90);
-        var hand = TestingHand.Instance;
-        for (int i = 0; i < 6 && hand.selectedCard?.name != "Purchased Card Pack 1"; i++) Press("<Gamepad>/rightShoulder", 10);
-        Press("<Mouse>/leftButton", 60);
-        Type("click Focused Pack", "wait 60");
-        int[] stock = { 11, 2, 1 };
-        int held = stock.Sum(id => CardManager.Instance.GetCardById(id).quantity);
-        for (int card = 1; card <= 4; card++)
+        Assert.Equal(0, BoatMerchantSales.Cart.Count);
+    }
+
+    [Fact]
+    public void ACardAndAMysteryPackBoughtAtHalfPriceOpenFromTheHandIntoOneCardAndFour()
+    {
+        // Aboard the moored boat, welcomed and thanked before, by the barrels with 30 coins.
+        Continue(new Vector3(34f, 1.08f, .64f), 336f, () =>
         {
-            Type("click Mystery Card " + card, "wait 60");
-            Assert.Equal(held + card, stock.Sum(id => CardManager.Instance.GetCardById(id).quantity));
+            CardenSave.SetInt("Upgrades.Dock.Level", 2);
+            CardenSave.SetInt(BoatMerchantSales.IntroductionKey, 1);
+            CardenSave.SetInt(BoatMerchantSales.ThanksKey, 1);
+            CardenSave.SetInt("CountDollar", 30);
+        });
+        var stock = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>();
+        var pack = stock.First(i => i.Offer.mysteryPack);
+        var card = stock.First(i => i.transform.parent.name == "Merchant Spot 2");
+        foreach (var item in new[] { pack, card })
+        {
+            TestWorld.AimAt(item.transform.position);
+            Press("<Mouse>/leftButton");
+        }
+        Assert.Equal(2, BoatMerchantSales.Cart.Count);
+        int coins = coinFXScript.Balance;
+        // The captain, at the helm aft, takes the first purchase at half price.
+        TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
+        Type("hold <Keyboard>/w", "wait 8", "release <Keyboard>/w", "wait 30");
+        TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
+        Press("<Mouse>/leftButton");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
+        Assert.Equal(coins - (pack.Offer.coins + card.Offer.coins + 1) / 2, coinFXScript.Balance);
+        Assert.Equal(2, PurchasedCardPacks.Count);
+        // In the hand, each pack opens: the card's pack into its card, the mystery pack one card a click.
+        int[] pool = { 11, 2, 1 };
+        int held = pool.Sum(id => CardManager.Instance.GetCardById(id).quantity), bought = CardManager.Instance.GetCardById(card.Offer.card.idNumber).quantity;
+        Press("<Keyboard>/tab", 90);
+        for (int opened = 0; opened < 2; opened++)
+        {
+            Type("click Pack Artwork", "wait 60", "click Focused Pack", "wait 60");
+            for (int i = 1; i <= 4 && GameObject.Find("Mystery Card " + i) != null; i++) Type("click Mystery Card " + i, "wait 60");
+            Press("<Keyboard>/enter", 60);
         }
         Assert.Equal(0, PurchasedCardPacks.Count);
+        Assert.Equal(held + 5, pool.Sum(id => CardManager.Instance.GetCardById(id).quantity));
+        Assert.True(CardManager.Instance.GetCardById(card.Offer.card.idNumber).quantity > bought);
     }
 
     [Fact]
@@ -159,6 +202,25 @@ public class BoatTests
         Assert.Equal(1, CardManager.Instance.GetCardById(11).quantity);
         var eat = checklist.requirements.Single(r => r.requirementName == "Eat a food card");
         Assert.Equal(1, eat.currentAmount);
+    }
+
+    [Fact]
+    public void CecilsPickaxeCallHandsOverThePickaxeHisLinesOffer()
+    {
+        // Cecil's call about the pickaxe was due when the game was saved; the player has none.
+        Continue(new Vector3(0f, 1f, -5f), 0f, () =>
+        {
+            CardenSave.SetString(CecilMainCardGuidance.Prefix + "Pending", "Cecil.MainCards.1.1");
+            CardenSave.SetString(InventoryProgress.SaveKey, Cards((CardDatabase.WalkieTalkieCardID, 1)));
+        });
+        string said = "";
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) { Press("<Keyboard>/enter", 120); said += DialogueManager.Instance.dialogueText.text; }
+        Assert.Contains("I've got a Pickaxe for you", said);
+        // His gift waits in the hand as a pack, and opens into the pickaxe.
+        Press("<Keyboard>/tab", 90);
+        Type("click Pack Artwork", "wait 60", "click Focused Pack", "wait 60");
+        Press("<Keyboard>/enter", 60);
+        Assert.Equal(1, CardManager.Instance.GetCardById(45).quantity);
     }
 
     [Fact]

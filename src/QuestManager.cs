@@ -150,7 +150,7 @@ public class QuestManager : MonoBehaviour
     // Delivery quests finish only when handed in.
     void CheckCompletion(QuestSO quest)
     {
-        if (!quest.deliveryQuest && !quest.IsQuestComplete && Met(quest)) Complete(quest);
+        if (!quest.deliveryQuest && !HasCompletedQuest(quest) && Met(quest)) Complete(quest);
     }
 
     bool Complete(QuestSO quest)

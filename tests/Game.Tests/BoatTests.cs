@@ -289,6 +289,7 @@ public class BoatTests
         Assert.True(boat.GetComponent<BoatDailyMerchantRoutine>().IsOpen);
         Assert.Contains("\"day\":1", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
         Assert.Contains("\"day\":1", CardenSave.GetString("Boat.MysteryPacks.v1.0"));
+        int coins = coinFXScript.Balance;
         // Back at the start menu, the game saved on the next day, continued.
         SceneManager.LoadScene(Scenes.StartMenu);
         Type("wait 2");
@@ -296,6 +297,8 @@ public class BoatTests
         Type("click Continue", "wait 400");
         Assert.Contains("\"day\":2", CardenSave.GetString("Boat.Stock.v1.Table 2.0"));
         Assert.Contains("\"day\":2", CardenSave.GetString("Boat.MysteryPacks.v1.0"));
+        // The dock's quest, completed, paid its coins once: loading again pays nothing.
+        Assert.Equal(coins, coinFXScript.Balance);
     }
 
     [Fact]

@@ -149,19 +149,31 @@ public class HomeTests
 
 
     [Fact]
-    public void TheTerminalTakesLogsCoalAndCoinsAndBuildsLevelOneThenTwo()
+    public void CecilsFundingTalkShowsTheTerminalWhichBuildsLevelOneAndRefusesCoinsThePlayerIsShortOf()
     {
-        // Cecil has shown the terminal; the player stands before it with a dozen logs and coal.
+        // The dock is built and the first purchase talked over with the captain; the player comes
+        // to HQ, where Cecil waits, with a dozen logs and coal and fifty coins.
         Continue(() =>
         {
-            CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
-            CardenSave.SetInt("CountDollar", 200);
+            CardenSave.SetInt("Upgrades.Dock.Level", 2);
+            CardenSave.SetInt(GuidedIslandProgression.Prefix + "Purchased", 1);
+            CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
+            CardenSave.SetInt("Story.Cecil.FirstSleepHomeCall.Delivered", 1);
+            CardenSave.SetInt("CountDollar", 50);
             CardenSave.SetString(InventoryProgress.SaveKey, Inventory((2, 12), (12, 12)));
             CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-60f, -70.5f));
         });
-        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>();
-        var bed = terminal.level3.transform.Find("Bed").gameObject;
+        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include);
+        Assert.False(terminal.gameObject.activeSelf);
+        // He greets the player and talks of funding HQ; the terminal is shown as his talk ends.
+        for (int i = 0; i < 20 && !DialogueManager.Instance.IsDialogueActive; i++) Host.Run(30);
+        Assert.Contains("fund the HQ", DialogueManager.Instance.dialogueText.text);
+        Keys("enter"); Host.Run(600);
+        Assert.Equal(1, CardenSave.GetInt("Story.Cecil.HQTerminalUnlocked"));
+        Assert.True(terminal.gameObject.activeSelf);
+
         // The first press picks the logs; five fill their pile, and a sixth is refused.
+        TestWorld.AimAt(terminal.transform.position + Vector3.up);
         Keys("<Mouse>/leftButton enter enter enter enter enter enter enter");
         Assert.Equal(5, CardenSave.GetInt("Upgrades.HQ.Logs"));
         Assert.Equal(7, CardManager.Instance.GetCardById(2).quantity);
@@ -169,18 +181,45 @@ public class HomeTests
         Keys("enter enter enter enter enter enter enter");
         Hold("<Keyboard>/enter");
         Assert.Equal(1, CardenSave.GetInt("Upgrades.HQ.Level"));
-        Assert.True(terminal.IsBuilding && HQTentSleep.IsUpgradeBlocked(bed));
+        Assert.True(terminal.IsBuilding);
         Host.Run(1200);
         Assert.True(terminal.level2.activeSelf && !terminal.basic.activeSelf);
-        Assert.False(HQTentSleep.IsUpgradeBlocked(bed));
 
-        // Opened again on the coins: they fill first, then the logs and the coal build level 2.
+        // Opened again on the coins: what the player has left goes in, short of the sixty, and
+        // the next press is refused; HQ stays at level 1.
         Keys("<Mouse>/leftButton enter");
         Hold("<Keyboard>/enter");
-        Keys("<Gamepad>/leftShoulder enter enter enter enter enter enter <Gamepad>/leftShoulder enter enter enter enter enter");
+        int paid = CardenSave.GetInt("Upgrades.HQ.Coins");
+        Assert.True(paid > 0 && paid < 60 && coinFXScript.Balance == 0);
+        Keys("enter");
+        Assert.Equal(paid, CardenSave.GetInt("Upgrades.HQ.Coins"));
+        Assert.Equal(1, CardenSave.GetInt("Upgrades.HQ.Level"));
+    }
+
+    [Fact]
+    public void TheTerminalBuildsStageThreeFromLevelOneAndIsRemoved()
+    {
+        // HQ at level 1; the player stands before the terminal with logs, coal and coins.
+        Continue(() =>
+        {
+            CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+            CardenSave.SetInt("Upgrades.HQ.Level", 1);
+            CardenSave.SetInt("CountDollar", 100);
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((2, 6), (12, 6)));
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-60f, -70.5f));
+        });
+        var terminal = Object.FindAnyObjectByType<HQUpgradeTerminal>();
+        var bed = terminal.level3.transform.Find("Bed").gameObject;
+        Assert.True(terminal.level2.activeSelf);
+        // Five logs, five coal, then a held press on the coins: level 2, and the cutscene builds stage 3.
+        Keys("<Mouse>/leftButton enter enter enter enter enter enter enter");
+        Keys("enter enter enter enter enter enter enter");
+        Hold("<Keyboard>/enter");
         Assert.Equal(2, CardenSave.GetInt("Upgrades.HQ.Level"));
+        Assert.True(terminal.IsBuilding && HQTentSleep.IsUpgradeBlocked(bed));
         Host.Run(1200);
         Assert.True(terminal.level3.activeSelf && !terminal.level2.activeSelf);
+        Assert.False(HQTentSleep.IsUpgradeBlocked(bed));
         Assert.False(terminal.gameObject.activeSelf);
     }
 

@@ -217,19 +217,26 @@ public class ActivityTests
         Play(31);
         MeetCecil();
         OpenGift();
-        // The grill goes down on clear ground, facing away from Cecil.
-        Vector3 away = playerMovement.Instance.transform.position - Cecil.position;
-        away.y = 0f;
-        TestWorld.AimAt(playerMovement.Instance.transform.position + away.normalized * 3f + Vector3.down);
+        // The grill goes down on clear ground before the player; where Cecil strolls into its
+        // spot, the player steps further from him and tries again.
         Play(32);
-        for (int i = 0; i < 3 && Object.FindAnyObjectByType<CookingManager>() == null; i++)
+        for (int i = 0; i < 4 && Object.FindAnyObjectByType<CookingManager>() == null; i++)
         {
+            Vector3 away = playerMovement.Instance.transform.position - Cecil.position;
+            away.y = 0f;
+            if (i > 0) WalkTo(playerMovement.Instance.transform.position + away.normalized * 3f);
+            TestWorld.AimAt(playerMovement.Instance.transform.position + away.normalized * 3f + Vector3.down);
             Press("<Mouse>/leftButton", 120);
             ReadThrough();
         }
         var grill = Object.FindAnyObjectByType<CookingManager>();
-        for (int i = 0; i < 3 && !ToolSystem.Instance.isInteractingWithObject; i++)
+        // It is opened from beyond it, away from Cecil, who would take the click himself.
+        for (int i = 0; i < 4 && !(ToolSystem.Instance.isInteractingWithObject && ToolSystem.Instance.collidingObj == grill.gameObject); i++)
         {
+            ReadThrough();
+            Vector3 beyond = grill.transform.position - Cecil.position;
+            beyond.y = 0f;
+            if (i > 0) WalkTo(grill.transform.position + beyond.normalized * 1.8f);
             TestWorld.AimAt(grill.transform.position);
             Press("<Mouse>/leftButton", 120);
         }

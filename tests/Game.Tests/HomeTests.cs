@@ -122,6 +122,51 @@ public class HomeTests
     }
 
     [Fact]
+    public void AStorageChestBoughtOnTheBoatIsPlacedAtCampAndKeepsWhatIsPutInIt()
+    {
+        // The chest card, opened from its pack, and a few logs; the player stands at camp.
+        Continue(() =>
+        {
+            CardenSave.SetInt(WorldEditorProgression.HomePlotKey, 1);
+            CardenSave.SetInt(WorldEditorProgression.EditorKey, 1);
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((101, 1), (2, 3)));
+            CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-10f, -12f));
+        });
+        var camp = Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone");
+        // The camp's editor, the chest card, placed.
+        Keys("1 d d d d enter"); Host.Run(60);
+        Keys("enter enter"); Host.Run(180);
+        Keys("tab"); Host.Run(60);
+        Keys("enter"); Host.Run(60);
+        Keys("enter");
+        var chest = Assert.Single(camp.placedObjects).GetComponent<CardStorageBox>();
+        Assert.Equal(0, CardManager.Instance.GetCardById(101).quantity);
+        Assert.Contains("\"cardID\":101", CardenSave.GetString(CampKey));
+        Keys("escape"); Host.Run(120);
+        Assert.False(HomeEditorManager.Instance.isEditorOpen);
+        // Walked up to, it opens: its first shelf takes one of the three logs (the stack asks how
+        // many), which it keeps under its own key.
+        TestWorld.AimAt(chest.transform.position);
+        Program.Command("hold <Keyboard>/w"); Host.Run(60);
+        Program.Command("release <Keyboard>/w"); Host.Run(20);
+        TestWorld.AimAt(chest.GetComponent<CardStorageLid>().BodyBounds.center);
+        Keys("<Mouse>/leftButton"); Host.Run(30);
+        Assert.Equal(chest, CardStorageBox.Active);
+        Keys("enter"); Host.Run(60);
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 2; i++) Keys("period");
+        Keys("enter enter");
+        Assert.Equal(2, CardManager.Instance.GetCardById(2).quantity);
+        Assert.Contains("{\"cardId\":2,\"count\":1", CardenSave.GetString(chest.saveKey, ""));
+        Keys("escape"); Host.Run(120);
+
+        // After a restart the camp's chest stands where it was placed, holding the log.
+        SceneManager.LoadScene(Scenes.StartMenu); Host.Run(2);
+        Program.Command("click Continue"); Host.Run(300);
+        chest = Assert.Single(Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone").placedObjects).GetComponent<CardStorageBox>();
+        Assert.Equal(1, chest.StoredCount(2));
+    }
+
+    [Fact]
     public void HQ3ViewsShowOnlyTheWallBeingEdited()
     {
         Continue(InHQ3);

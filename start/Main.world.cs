@@ -474,7 +474,8 @@ namespace GameStart
         }
 
         // A resource to break, its children as the tools read them: 0 the outline (with the health
-        // slider), 1 the hit effect, 2 the model, 3 the tool camera with its hold point. Broken, it
+        // slider), 1 the hit effect, 2 the model (grass's and mushrooms' with the shovel's hold
+        // point), 3 the tool camera with its hold point. Broken, it
         // drops two pickups: logs from a tree, bamboo from bamboo, a rock and coal from a rock. It regrows as
         // built here (with the caller's extras), workable again.
         static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud, System.Action<GameObject> extras = null)
@@ -517,6 +518,9 @@ namespace GameStart
                 var model = WorldChild("Model", resource.transform);
                 model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
                 model.AddComponent<MeshRenderer>();
+                // Grass and mushrooms are dug where they grow: the shovel follows this point, read
+                // before the tool camera's (inactive) hold point.
+                if (tag == "Grass-Interactive" || tag == "Mushroom-Interactive") WorldChild("Shovel Hold Point", model.transform);
                 var toolCamera = WorldChild("Tool Camera", resource.transform);
                 toolCamera.transform.localPosition = new Vector3(0f, 1.2f, -2f);
                 toolCamera.AddComponent<CinemachineCamera>();

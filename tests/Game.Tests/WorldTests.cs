@@ -258,7 +258,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void TheShovelDigsOutDeadFoliageLeavingAHoleAndDirt()
+    public void TheShovelDigsOutDeadFoliageAndGrassLeavingHolesAndDirt()
     {
         ContinueWith(new Vector3(-9f, 1f, 0f), 0f, (49, 1));
         Type("move <Mouse>/delta 0 -30", "wait 5");
@@ -268,6 +268,16 @@ public class WorldTests
         Assert.Null(GameObject.Find("Dead Foliage"));
         Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
         Assert.Equal(1, Owned(CardDatabase.DirtCardID));
+
+        // A tuft of grass is dug out where it grows.
+        ContinueWith(new Vector3(-16f, 1f, 0f), 0f, (49, 1));
+        Type("move <Mouse>/delta 0 -30", "wait 5");
+        int grass = GameObject.FindGameObjectsWithTag("Grass-Interactive").Length;
+        Choose(49);
+        Click(1, 200);
+        Type("wait 300");
+        Assert.Equal(grass - 1, GameObject.FindGameObjectsWithTag("Grass-Interactive").Length);
+        Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
     }
 
     [Fact]

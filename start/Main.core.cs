@@ -160,7 +160,13 @@ namespace GameStart
             menu.presentation.gameplayHUD = HudCanvas.gameObject.AddComponent<CanvasGroup>();
 
             // HUD prompts, a bug zone, ambience and the camera helpers.
-            CoreUi("ControlPrompts", HudCanvas.transform).AddComponent<LiveControlPromptRow>();
+            // The prompt row holds one pill (a backdrop and its label, "JUMP"): the tutorial HUD's
+            // styling gives the label its live prompt, and the row clones the pill for each control.
+            var prompts = CoreUi("AnimLayer", CoreUi("Tutorial-OnlyHUD", HudCanvas.transform).transform);
+            prompts.AddComponent<LiveControlPromptRow>();
+            var pill = CoreUi("Control Pill", prompts.transform);
+            pill.AddComponent<Image>();
+            CoreText("Label", pill.transform, "JUMP");
             var zone = new GameObject("BugZone");
             zone.transform.position = new Vector3(-40f, 0f, 0f);
             zone.AddComponent<BoxCollider>().isTrigger = true;

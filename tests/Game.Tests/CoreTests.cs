@@ -441,8 +441,12 @@ public class CoreTests
         Assert.True(Scenes.MainCamera.enabled);
     }
 
+    // The captions of the control prompt pills shown at the bottom of the screen.
+    static string Prompts() => string.Join(" | ", Object.FindObjectsByType<LiveControlPrompt>(FindObjectsSortMode.None)
+        .Where(p => p.isActiveAndEnabled).Select(p => p.GetComponent<TMPro.TMP_Text>().text));
+
     [Fact]
-    public void TabOpensTheInventoryHandOnceTheHandIsUnlockedAndClosesItAgain()
+    public void TabOpensTheInventoryHandOnceTheHandIsUnlockedAndClosesItAgainAndThePromptPillsFollowIt()
     {
         // A new game's hand is still locked.
         TestWorld.Boot();
@@ -451,11 +455,16 @@ public class CoreTests
         Assert.Equal(TestingHand.HandState.Closed, TestingHand.Instance.CurrentState);
 
         Continue();
-        Host.Run(2);
+        Host.Run(200);
+        Assert.Contains("JUMP - (Space)", Prompts());
+        Assert.Contains("USE TOOL - (Left Button)", Prompts());
         Program.Command("press <Keyboard>/tab"); Host.Run(60);
         Assert.Equal(TestingHand.HandState.InventoryOpen, TestingHand.Instance.CurrentState);
         Assert.Equal("UtilityHandMap", ActionMapManager.Instance.actionMap1Name);
         Assert.True(systemManager.Instance.IsAnyMenuOpen);
+        Assert.Contains("NEXT - (Period)", Prompts());
+        Assert.Contains("SELECT - (Left Button)", Prompts());
+        Assert.DoesNotContain("JUMP", Prompts());
         Program.Command("press <Keyboard>/tab"); Host.Run(60);
         Assert.Equal(TestingHand.HandState.Closed, TestingHand.Instance.CurrentState);
     }

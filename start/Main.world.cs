@@ -22,7 +22,7 @@ namespace GameStart
             Transform hudRoot = HudCanvas.transform;
 
             // The ground: a 160 by 200 m island with grass and the dirt layer that resource paint uses; its
-            // east coast (x 60) leaves the boat's sea route (x 62 and beyond) open water.
+            // east coast (x 60) gives onto the boat's sea route (x 62 and beyond).
             var terrainObject = new GameObject("Terrain");
             terrainObject.transform.position = new Vector3(-100f, 0f, -100f);
             var data = new TerrainData { size = new Vector3(160f, 20f, 200f), alphamapResolution = 257 };
@@ -32,10 +32,15 @@ namespace GameStart
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
-            // Border rocks line the island's south, north and west edges (the east coast is the boat's sea);
-            // none of their faces can be climbed.
-            float midX = -100f + data.size.x / 2f;
-            foreach (var (x, z, width, depth) in new[] { (midX, -100f, data.size.x, 1f), (midX, 100f, data.size.x, 1f), (-100f, 0f, 1f, 200f) })
+            // East of the coast the boat's sea, out to x 130, has a floor level with the shore.
+            const float seaEdge = 130f;
+            var seaFloor = new GameObject("Sea Floor");
+            seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -0.5f, 0f);
+            seaFloor.AddComponent<BoxCollider>().size = new Vector3(seaEdge - 60f, 1f, data.size.z);
+            // Border rocks line the south, north and west edges of the island and the sea, and the
+            // sea's east edge; none of their faces can be climbed.
+            float midX = (-100f + seaEdge) / 2f, span = seaEdge + 100f;
+            foreach (var (x, z, width, depth) in new[] { (midX, -100f, span, 1f), (midX, 100f, span, 1f), (-100f, 0f, 1f, 200f), (seaEdge, 0f, 1f, 200f) })
             {
                 var rocks = new GameObject("Border Rocks");
                 rocks.transform.position = new Vector3(x, 10f, z);

@@ -310,7 +310,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevel()
+    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelAndTheEastShoreLeadsOntoTheSeaFloor()
     {
         ContinueWith(new Vector3(0f, 1f, -5f), 0f);
         Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
@@ -318,6 +318,12 @@ public class WorldTests
         Type("move <Mouse>/delta 40 -20", "hold <Keyboard>/w", "wait 30", "release <Keyboard>/w");
         Assert.True(Vector3.Distance(Scenes.Player.transform.position, start) > 1f);
         Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
+
+        // East off the shore by the arrival, out to the sea's border rocks.
+        ContinueWith(new Vector3(58f, 1f, 12f), 90f);
+        Type("hold <Keyboard>/w", "wait 900", "release <Keyboard>/w", "wait 5");
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.True(at.x > 120f && at.x < 130f && at.y > 0.5f, at.ToString());
     }
 
     [Fact]

@@ -248,7 +248,7 @@ namespace GameStart
 
             // World's garden plot shows its growth and water bars and a water status icon; the
             // gardening widget reads the same bars.
-            var plotLock = Object.FindAnyObjectByType<PlotFinalSetupLogic>(FindObjectsInactive.Include).gameObject.AddComponent<FarmPlotLockHandler>();
+            var plotLock = worldGardenRow.AddComponent<FarmPlotLockHandler>();
             plotLock.parentSlider = CardsUi("Plot Progress", plotLock.transform);
             plotLock.parentSlider.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             plotLock.growthSlider = CardsUi("Growth", plotLock.parentSlider.transform).AddComponent<Slider>();

@@ -188,17 +188,13 @@ namespace GameStart
             compass.player = Player.transform;
             compass.distanceLabel = WorldUi("Distance", compass.transform).AddComponent<TextMeshProUGUI>();
 
-            // A built garden plot with its six crop spots (the farm tools plant in FarmFinalRow plots).
+            // The garden plot, as the island's plots come: for sale by the garden. Bought with coins it
+            // becomes a build chest for dirt and a branch, which once filled turns into a garden plot
+            // with six crop spots; the plot's save keeps its build, crops and water.
             var plotData = worldPlotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
             plotData.lockDuration = 20f;
-            var garden = new GameObject("Garden Plot");
-            garden.transform.position = new Vector3(-8f, 0f, -6f);
-            WorldGardenPlot(garden, plotData);
-
-            // A plot for sale beside it: bought with coins it becomes a build chest for dirt and a
-            // branch, which once filled turns into a garden plot like the one above.
             var build = ScriptableObject.CreateInstance<FarmPlotConstructionScriptable>();
-            build.buildPackRow = Host.Prefab("Row Plot", go => WorldGardenPlot(go, plotData));
+            build.buildPackRow = worldGardenRow = Host.Prefab("Row Plot", go => WorldGardenPlot(go, plotData));
             build.isPreFinalRowPlot = build.NeedsDirt = build.NeedsBranch = true;
             build.RequiredDirt = 2; build.RequiredBranch = 1;
             var sale = ScriptableObject.CreateInstance<farmPlotBreakableScriptable>();
@@ -226,6 +222,7 @@ namespace GameStart
             forSale.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
             var salePlot = forSale.AddComponent<FarmPlotbreakableLogic>();
             salePlot.breakableItem = sale;
+            salePlot.stableSaveId = "Garden";
             // The outline first: the farm tools light a plot's first child while the player looks at it.
             salePlot.Outline = WorldChild("Outline", forSale.transform);
             salePlot.Outline.SetActive(false);
@@ -372,6 +369,8 @@ namespace GameStart
         }
 
         static PlotSetupFinalScriptable worldPlotData;
+        // The garden plot that a bought plot's build turns into.
+        static GameObject worldGardenRow;
         static TreeShakeLootTable worldShakeLoot;
         static GameObject worldApple, worldCutGrass;
 
@@ -427,9 +426,6 @@ namespace GameStart
             weather.nightTimeWeatherIcon = WorldUi("Night Weather", right.transform).AddComponent<Image>();
             var cards = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
             foreach (var (info, card) in worldLootCards) info.cardID = cards.GetCardById(card);
-            // The garden plot took its copy of the plot data when it woke; built plots copy it later.
-            foreach (var plot in Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (plot.basePlotData == worldPlotData && plot.instancePlotData != null) WorldHarvest(plot.instancePlotData, cards);
             WorldHarvest(worldPlotData, cards);
             worldLootCards.Clear();
 

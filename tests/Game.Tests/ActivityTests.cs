@@ -108,6 +108,8 @@ public class ActivityTests
             HQTalkDone();
             CardenSave.SetString(InventoryProgress.SaveKey, JsonUtility.ToJson(new InventoryProgress.Snapshot { cards = {
                 new InventoryProgress.Entry { id = CardDatabase.WalkieTalkieCardID, quantity = 1 }, new InventoryProgress.Entry { id = 74, quantity = 6, acquired = true } } }));
+            // The garden plot bought and built earlier.
+            CardenSave.SetString("FarmPlot.v2.Garden", "{\"version\":1,\"choice\":0,\"finished\":true}");
         }, 1, 2, 3, 4, 6, 12);
         Assert.Contains("at the garden", AnswerArrival());
         MeetCecil();

@@ -151,9 +151,11 @@ public class WorldTests
     }
 
     // Before the plot for sale, looking down at it.
-    static void ContinueAtThePlotForSale(int coins, params (int id, int quantity)[] cards)
+    static void ContinueAtThePlotForSale(int coins, params (int id, int quantity)[] cards) => ContinueAtThePlotForSale(coins, null, cards);
+
+    static void ContinueAtThePlotForSale(int coins, System.Action save, params (int id, int quantity)[] cards)
     {
-        ContinueWith(() => CardenSave.SetInt("CountDollar", coins), new Vector3(-12f, 1f, -8.5f), 0f, cards);
+        ContinueWith(() => { CardenSave.SetInt("CountDollar", coins); save?.Invoke(); }, new Vector3(-12f, 1f, -8.5f), 0f, cards);
         Type("move <Mouse>/delta 0 -40", "wait 5");
     }
 
@@ -197,20 +199,24 @@ public class WorldTests
     }
 
     [Fact]
-    public void TheWaterCanFillsAtThePondAndPoursOnAPlantedPlot()
+    public void TheWaterCanFillsAtThePondAndPoursOnAPlantedPlotWhichKeepsItsWaterOnContinue()
     {
         ContinueWith(new Vector3(3f, 1f, 7.5f), 0f, (59, 1));
         Choose(59);
         Click(3, 120);
         Assert.Equal(3, HUDLogic.Instance.waterCanData.currentWaterLevel);
 
-        // A clear day, so no rain tops the plot up.
-        ContinueWith(() =>
+        // A clear day, so no rain tops the plot up: the plot bought, built and planted.
+        ContinueAtThePlotForSale(100, () =>
         {
             CardenSave.SetInt(WaterCanStorage.SaveKey, 3);
             CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600}");
-        }, new Vector3(-8f, 1f, -8.5f), 0f, (59, 1), (74, 1));
-        Type("move <Mouse>/delta 0 -40", "wait 5");
+        }, (90, 2), (1, 1), (59, 1), (74, 1));
+        Click(1, 200);
+        Pick(70);
+        Click(1, 200);
+        Pick(90); Pick(90); Pick(1);
+        Type("wait 60");
         Click(1, 200);
         Pick(74);
         Pick(24);
@@ -221,7 +227,14 @@ public class WorldTests
         Choose(59);
         Click(1, 200);
         Assert.Equal(2, HUDLogic.Instance.waterCanData.currentWaterLevel);
-        Assert.True(plot.instancePlotData.currentWaterLevel > dried);
+        float watered = plot.instancePlotData.currentWaterLevel;
+        Assert.True(watered > dried);
+        Assert.Contains("\"finished\":true", CardenSave.GetString("FarmPlot.v2.Garden"));
+
+        // Back at the start menu and on again: the plot is there with its water (less what drained).
+        Type("press <Keyboard>/escape", "wait 5", "click Quit", "wait 10", "click Continue", "wait 300");
+        float kept = Object.FindAnyObjectByType<PlotFinalSetupLogic>().instancePlotData.currentWaterLevel;
+        Assert.True(kept > watered - 2f && kept <= watered, kept + " after " + watered);
     }
 
     [Fact]

@@ -38,9 +38,11 @@ namespace GameStart
             seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -0.5f, 0f);
             seaFloor.AddComponent<BoxCollider>().size = new Vector3(seaEdge - 60f, 1f, data.size.z);
             // Border rocks line the south, north and west edges of the island and the sea, and the
-            // sea's east edge; none of their faces can be climbed.
+            // sea's east edge but for the causeway to the grove (z 86 to 94); none of their faces can
+            // be climbed.
             float midX = (-100f + seaEdge) / 2f, span = seaEdge + 100f;
-            foreach (var (x, z, width, depth) in new[] { (midX, -100f, span, 1f), (midX, 100f, span, 1f), (-100f, 0f, 1f, 200f), (seaEdge, 0f, 1f, 200f) })
+            foreach (var (x, z, width, depth) in new[] { (midX, -100f, span, 1f), (midX, 100f, span, 1f), (-100f, 0f, 1f, 200f),
+                (seaEdge, -7f, 1f, 186f), (seaEdge, 97f, 1f, 6f) })
             {
                 var rocks = new GameObject("Border Rocks");
                 rocks.transform.position = new Vector3(x, 10f, z);

@@ -22,7 +22,7 @@ namespace GameStart
             Transform hudRoot = HudCanvas.transform;
 
             // The ground: a 160 by 200 m island with grass and the dirt layer that resource paint uses; its
-            // east coast (x 60) leaves the boat's sea route (x 62 and beyond) open water.
+            // east coast (x 60) gives onto the boat's sea route (x 62 and beyond).
             var terrainObject = new GameObject("Terrain");
             terrainObject.transform.position = new Vector3(-100f, 0f, -100f);
             var data = new TerrainData { size = new Vector3(160f, 20f, 200f), alphamapResolution = 257 };
@@ -32,10 +32,17 @@ namespace GameStart
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
-            // Border rocks line the island's south, north and west edges (the east coast is the boat's sea);
-            // none of their faces can be climbed.
-            float midX = -100f + data.size.x / 2f;
-            foreach (var (x, z, width, depth) in new[] { (midX, -100f, data.size.x, 1f), (midX, 100f, data.size.x, 1f), (-100f, 0f, 1f, 200f) })
+            // East of the coast the boat's sea, out to x 130, has a floor level with the shore.
+            const float seaEdge = 130f;
+            var seaFloor = new GameObject("Sea Floor");
+            seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -0.5f, 0f);
+            seaFloor.AddComponent<BoxCollider>().size = new Vector3(seaEdge - 60f, 1f, data.size.z);
+            // Border rocks line the south, north and west edges of the island and the sea, and the
+            // sea's east edge but for the causeway to the grove (z 86 to 94); none of their faces can
+            // be climbed.
+            float midX = (-100f + seaEdge) / 2f, span = seaEdge + 100f;
+            foreach (var (x, z, width, depth) in new[] { (midX, -100f, span, 1f), (midX, 100f, span, 1f), (-100f, 0f, 1f, 200f),
+                (seaEdge, -7f, 1f, 186f), (seaEdge, 97f, 1f, 6f) })
             {
                 var rocks = new GameObject("Border Rocks");
                 rocks.transform.position = new Vector3(x, 10f, z);
@@ -183,17 +190,13 @@ namespace GameStart
             compass.player = Player.transform;
             compass.distanceLabel = WorldUi("Distance", compass.transform).AddComponent<TextMeshProUGUI>();
 
-            // A built garden plot with its six crop spots (the farm tools plant in FarmFinalRow plots).
+            // The garden plot, as the island's plots come: for sale by the garden. Bought with coins it
+            // becomes a build chest for dirt and a branch, which once filled turns into a garden plot
+            // with six crop spots; the plot's save keeps its build, crops and water.
             var plotData = worldPlotData = ScriptableObject.CreateInstance<PlotSetupFinalScriptable>();
             plotData.lockDuration = 20f;
-            var garden = new GameObject("Garden Plot");
-            garden.transform.position = new Vector3(-8f, 0f, -6f);
-            WorldGardenPlot(garden, plotData);
-
-            // A plot for sale beside it: bought with coins it becomes a build chest for dirt and a
-            // branch, which once filled turns into a garden plot like the one above.
             var build = ScriptableObject.CreateInstance<FarmPlotConstructionScriptable>();
-            build.buildPackRow = Host.Prefab("Row Plot", go => WorldGardenPlot(go, plotData));
+            build.buildPackRow = worldGardenRow = Host.Prefab("Row Plot", go => WorldGardenPlot(go, plotData));
             build.isPreFinalRowPlot = build.NeedsDirt = build.NeedsBranch = true;
             build.RequiredDirt = 2; build.RequiredBranch = 1;
             var sale = ScriptableObject.CreateInstance<farmPlotBreakableScriptable>();
@@ -221,6 +224,7 @@ namespace GameStart
             forSale.AddComponent<BoxCollider>().size = new Vector3(3f, 0.5f, 2f);
             var salePlot = forSale.AddComponent<FarmPlotbreakableLogic>();
             salePlot.breakableItem = sale;
+            salePlot.stableSaveId = "Garden";
             // The outline first: the farm tools light a plot's first child while the player looks at it.
             salePlot.Outline = WorldChild("Outline", forSale.transform);
             salePlot.Outline.SetActive(false);
@@ -369,6 +373,8 @@ namespace GameStart
         }
 
         static PlotSetupFinalScriptable worldPlotData;
+        // The garden plot that a bought plot's build turns into.
+        static GameObject worldGardenRow;
         static TreeShakeLootTable worldShakeLoot;
         static GameObject worldApple, worldCutGrass;
 
@@ -424,9 +430,6 @@ namespace GameStart
             weather.nightTimeWeatherIcon = WorldUi("Night Weather", right.transform).AddComponent<Image>();
             var cards = Object.FindAnyObjectByType<CardManager>(FindObjectsInactive.Include);
             foreach (var (info, card) in worldLootCards) info.cardID = cards.GetCardById(card);
-            // The garden plot took its copy of the plot data when it woke; built plots copy it later.
-            foreach (var plot in Object.FindObjectsByType<PlotFinalSetupLogic>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (plot.basePlotData == worldPlotData && plot.instancePlotData != null) WorldHarvest(plot.instancePlotData, cards);
             WorldHarvest(worldPlotData, cards);
             worldLootCards.Clear();
 
@@ -476,7 +479,8 @@ namespace GameStart
         }
 
         // A resource to break, its children as the tools read them: 0 the outline (with the health
-        // slider), 1 the hit effect, 2 the model, 3 the tool camera with its hold point. Broken, it
+        // slider), 1 the hit effect, 2 the model (grass's and mushrooms' with the shovel's hold
+        // point), 3 the tool camera with its hold point. Broken, it
         // drops two pickups: logs from a tree, bamboo from bamboo, a rock and coal from a rock. It regrows as
         // built here (with the caller's extras), workable again.
         static GameObject WorldResource(string name, string tag, Vector3 position, ToolSystem tools, HUDLogic hud, System.Action<GameObject> extras = null)
@@ -519,6 +523,9 @@ namespace GameStart
                 var model = WorldChild("Model", resource.transform);
                 model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up * 1.5f, new Vector3(1f, 3f, 1f)) };
                 model.AddComponent<MeshRenderer>();
+                // Grass and mushrooms are dug where they grow: the shovel follows this point, read
+                // before the tool camera's (inactive) hold point.
+                if (tag == "Grass-Interactive" || tag == "Mushroom-Interactive") WorldChild("Shovel Hold Point", model.transform);
                 var toolCamera = WorldChild("Tool Camera", resource.transform);
                 toolCamera.transform.localPosition = new Vector3(0f, 1.2f, -2f);
                 toolCamera.AddComponent<CinemachineCamera>();

@@ -151,9 +151,11 @@ public class WorldTests
     }
 
     // Before the plot for sale, looking down at it.
-    static void ContinueAtThePlotForSale(int coins, params (int id, int quantity)[] cards)
+    static void ContinueAtThePlotForSale(int coins, params (int id, int quantity)[] cards) => ContinueAtThePlotForSale(coins, null, cards);
+
+    static void ContinueAtThePlotForSale(int coins, System.Action save, params (int id, int quantity)[] cards)
     {
-        ContinueWith(() => CardenSave.SetInt("CountDollar", coins), new Vector3(-12f, 1f, -8.5f), 0f, cards);
+        ContinueWith(() => { CardenSave.SetInt("CountDollar", coins); save?.Invoke(); }, new Vector3(-12f, 1f, -8.5f), 0f, cards);
         Type("move <Mouse>/delta 0 -40", "wait 5");
     }
 
@@ -197,20 +199,24 @@ public class WorldTests
     }
 
     [Fact]
-    public void TheWaterCanFillsAtThePondAndPoursOnAPlantedPlot()
+    public void TheWaterCanFillsAtThePondAndPoursOnAPlantedPlotWhichKeepsItsWaterOnContinue()
     {
         ContinueWith(new Vector3(3f, 1f, 7.5f), 0f, (59, 1));
         Choose(59);
         Click(3, 120);
         Assert.Equal(3, HUDLogic.Instance.waterCanData.currentWaterLevel);
 
-        // A clear day, so no rain tops the plot up.
-        ContinueWith(() =>
+        // A clear day, so no rain tops the plot up: the plot bought, built and planted.
+        ContinueAtThePlotForSale(100, () =>
         {
             CardenSave.SetInt(WaterCanStorage.SaveKey, 3);
             CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":2,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600}");
-        }, new Vector3(-8f, 1f, -8.5f), 0f, (59, 1), (74, 1));
-        Type("move <Mouse>/delta 0 -40", "wait 5");
+        }, (90, 2), (1, 1), (59, 1), (74, 1));
+        Click(1, 200);
+        Pick(70);
+        Click(1, 200);
+        Pick(90); Pick(90); Pick(1);
+        Type("wait 60");
         Click(1, 200);
         Pick(74);
         Pick(24);
@@ -221,7 +227,14 @@ public class WorldTests
         Choose(59);
         Click(1, 200);
         Assert.Equal(2, HUDLogic.Instance.waterCanData.currentWaterLevel);
-        Assert.True(plot.instancePlotData.currentWaterLevel > dried);
+        float watered = plot.instancePlotData.currentWaterLevel;
+        Assert.True(watered > dried);
+        Assert.Contains("\"finished\":true", CardenSave.GetString("FarmPlot.v2.Garden"));
+
+        // Back at the start menu and on again: the plot is there with its water (less what drained).
+        Type("press <Keyboard>/escape", "wait 5", "click Quit", "wait 10", "click Continue", "wait 300");
+        float kept = Object.FindAnyObjectByType<PlotFinalSetupLogic>().instancePlotData.currentWaterLevel;
+        Assert.True(kept > watered - 2f && kept <= watered, kept + " after " + watered);
     }
 
     [Fact]
@@ -258,7 +271,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void TheShovelDigsOutDeadFoliageLeavingAHoleAndDirt()
+    public void TheShovelDigsOutDeadFoliageAndGrassLeavingHolesAndDirt()
     {
         ContinueWith(new Vector3(-9f, 1f, 0f), 0f, (49, 1));
         Type("move <Mouse>/delta 0 -30", "wait 5");
@@ -268,6 +281,16 @@ public class WorldTests
         Assert.Null(GameObject.Find("Dead Foliage"));
         Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
         Assert.Equal(1, Owned(CardDatabase.DirtCardID));
+
+        // A tuft of grass is dug out where it grows.
+        ContinueWith(new Vector3(-16f, 1f, 0f), 0f, (49, 1));
+        Type("move <Mouse>/delta 0 -30", "wait 5");
+        int grass = GameObject.FindGameObjectsWithTag("Grass-Interactive").Length;
+        Choose(49);
+        Click(1, 200);
+        Type("wait 300");
+        Assert.Equal(grass - 1, GameObject.FindGameObjectsWithTag("Grass-Interactive").Length);
+        Assert.NotNull(GameObject.Find("Empty Hole(Clone)"));
     }
 
     [Fact]
@@ -300,7 +323,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevel()
+    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelAndTheEastShoreLeadsOntoTheSeaFloor()
     {
         ContinueWith(new Vector3(0f, 1f, -5f), 0f);
         Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
@@ -308,6 +331,12 @@ public class WorldTests
         Type("move <Mouse>/delta 40 -20", "hold <Keyboard>/w", "wait 30", "release <Keyboard>/w");
         Assert.True(Vector3.Distance(Scenes.Player.transform.position, start) > 1f);
         Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
+
+        // East off the shore by the arrival, out to the sea's border rocks.
+        ContinueWith(new Vector3(58f, 1f, 12f), 90f);
+        Type("hold <Keyboard>/w", "wait 900", "release <Keyboard>/w", "wait 5");
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.True(at.x > 120f && at.x < 130f && at.y > 0.5f, at.ToString());
     }
 
     [Fact]

@@ -6,11 +6,12 @@
 //   move <control> x [y]  sets a value control, e.g. move <Mouse>/delta 120 -40 (a delta lasts one frame)
 //   type <text>           types the text into the focused input field
 //   wait <frames>         runs that many frames
-//   screen                prints the texts and buttons the screen shows (no frame runs)
+//   screen                prints the texts and buttons the screen shows, the sounds heard and the view (no frame runs)
 //   quit
 // Every other line runs one frame. Debug.Log prints to standard output.
 using System;
 using System.Globalization;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -64,18 +65,50 @@ namespace GameStart
 
         static bool Shown(Button b) => b.isActiveAndEnabled && b.interactable;
 
-        // The texts under an active canvas, with their objects' names, then the buttons a click can press.
+        // The texts shown under an active canvas, with their objects' names, then the buttons a click can
+        // press; the sounds playing and those played since the last look; the player's view.
         static void Screen()
         {
             foreach (Graphic g in UnityEngine.Object.FindObjectsByType<Graphic>(FindObjectsSortMode.None))
             {
                 string text = g is TMP_Text tmp ? tmp.text : g is Text ui ? ui.text : null;
-                if (string.IsNullOrWhiteSpace(text) || !g.isActiveAndEnabled) continue;
-                Canvas canvas = g.GetComponentInParent<Canvas>();
-                if (canvas != null && canvas.isActiveAndEnabled) Console.WriteLine("Screen: " + g.name + ": " + text);
+                if (!string.IsNullOrWhiteSpace(text) && Visible(g)) Console.WriteLine("Screen: " + g.name + ": " + text);
             }
             foreach (Button b in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
                 if (Shown(b)) Console.WriteLine("Screen: button " + b.name);
+            foreach (AudioSource s in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+                if (s.isActiveAndEnabled && s.isPlayingClip && !s.mute && s.volume > 0f && !AudioListener.pause)
+                    Console.WriteLine("Screen: sound " + s.name + ": " + s.clip.name + (s.loop ? " (loop)" : ""));
+            var played = AudioSource.TakePlayed();
+            foreach (var (source, clip) in played.Distinct())
+            {
+                int times = played.Count(p => p == (source, clip));
+                Console.WriteLine("Screen: played " + source + ": " + clip + (times > 1 ? " (" + times + " times)" : ""));
+            }
+            View();
+        }
+
+        // Drawn as Unity would: active under an active canvas, not transparent (its colour times the
+        // canvas groups above it), and nothing between it and its canvas scaled to nothing.
+        static bool Visible(Graphic g)
+        {
+            Canvas canvas = g.GetComponentInParent<Canvas>();
+            if (!g.isActiveAndEnabled || canvas == null || !canvas.isActiveAndEnabled || g.color.a * g.canvasRenderer.GetInheritedAlpha() <= 0f) return false;
+            for (Transform t = g.transform; t != null && t != canvas.transform; t = t.parent)
+                if (t.localScale.x == 0f || t.localScale.y == 0f) return false;
+            return true;
+        }
+
+        // Where the player stands, which way the view faces (0 is north, +z; 90 east) and what lies under the crosshair.
+        static void View()
+        {
+            Camera camera = Camera.main;
+            if (Scenes.Player == null || camera == null) return;
+            Vector3 at = Scenes.Player.transform.position, ahead = camera.transform.forward;
+            float heading = Mathf.Round(Mathf.Atan2(ahead.x, ahead.z) * Mathf.Rad2Deg + 360f) % 360f, pitch = Mathf.Round((float)Math.Asin(Mathf.Clamp(ahead.y, -1f, 1f)) * Mathf.Rad2Deg) + 0f;
+            string on = Physics.Raycast(camera.transform.position, ahead, out RaycastHit hit, camera.farClipPlane, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+                ? FormattableString.Invariant($"{hit.collider.name} {hit.distance:0.0} m away") : "nothing";
+            Console.WriteLine(FormattableString.Invariant($"Screen: view at {at.x:0.0} {at.y:0.0} {at.z:0.0}, heading {heading:0}, pitch {pitch:0}, looking at {on}"));
         }
 
         static void Move(string[] words)

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine (animation module): plain replacement so the game's scripts run without Unity.
 // An Animator keeps its parameters and, per layer, the state it was told to play; the state's
 // normalized time advances each frame (after Update) by deltaTime * speed / clip length, firing the
-// events of the clip it passes. There is no state machine: states change only through Play/Rebind.
+// events of the clip it passes and writing the values of its clip's curves. States change through
+// Play/Rebind and through the controller's transitions, each taken when its bool (or trigger) parameter
+// holds the value it asks for; there is no blending.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -33,10 +35,46 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
+        readonly List<(string path, Type type, string property, AnimationCurve curve)> m_Curves = new List<(string, Type, string, AnimationCurve)>();
         public float length { get; set; } = 1f; // a setting: the clip's length in seconds
         public bool legacy { get; set; }
         public bool isLooping { get; set; } // a setting: whether the clip loops
-        public void SampleAnimation(GameObject go, float time) { } // no curves: sampling poses nothing
+        internal bool hasCurves => m_Curves.Count > 0;
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            m_Curves.RemoveAll(c => c.path == (relativePath ?? "") && c.type == type && c.property == propertyName);
+            if (curve != null) m_Curves.Add((relativePath ?? "", type, propertyName, curve));
+        }
+        public void ClearCurves() => m_Curves.Clear();
+        // Writes each curve's value at the time (seconds) to what it names on the object at its path:
+        // a Transform's localPosition/localScale/localEulerAngles .x/.y/.z, a GameObject's m_IsActive, or
+        // a float or bool property of the component type (m_Alpha and alpha both name CanvasGroup.alpha).
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var (path, type, property, curve) in m_Curves.ToArray())
+            {
+                Transform t = path == "" ? go.transform : go.transform.Find(path);
+                if (t == null) continue;
+                float v = curve.Evaluate(time);
+                string name = property.StartsWith("m_") && property.Length > 2 ? char.ToLowerInvariant(property[2]) + property.Substring(3) : property;
+                if (type == typeof(GameObject)) { if (name == "isActive") t.gameObject.SetActive(v > .5f); continue; }
+                if (typeof(Transform).IsAssignableFrom(type))
+                {
+                    int dot = name.IndexOf('.'); int axis = dot < 0 ? -1 : "xyz".IndexOf(name[dot + 1]);
+                    if (axis < 0) continue;
+                    switch (name.Substring(0, dot))
+                    {
+                        case "localPosition": { var p = t.localPosition; p[axis] = v; t.localPosition = p; break; }
+                        case "localScale": { var p = t.localScale; p[axis] = v; t.localScale = p; break; }
+                        case "localEulerAngles": { var p = t.localEulerAngles; p[axis] = v; t.localEulerAngles = p; break; }
+                    }
+                    continue;
+                }
+                var component = t.GetComponent(type);
+                var member = component != null ? type.GetProperty(name) : null;
+                if (member != null && member.CanWrite) member.SetValue(component, member.PropertyType == typeof(bool) ? v > .5f : (object)v);
+            }
+        }
         public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
         public void AddEvent(AnimationEvent evt) { if (evt != null) m_Events.Add(evt); }
     }
@@ -46,10 +84,13 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public class State { public string name; public int layer; public AnimationClip clip; public float speed = 1f; public bool loop; }
+        // Goes to a state when a bool (or trigger) parameter holds a value, from the named state or (null) any other.
+        public class Transition { public string from, to, parameter; public bool value = true; public int layer; }
         public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
         public List<string> layers = new List<string> { "Base Layer" };
         public List<State> states = new List<State>();
+        public List<Transition> transitions = new List<Transition>();
         internal State Find(int layer, int hash)
         {
             foreach (var s in states)
@@ -248,9 +289,29 @@ namespace UnityEngine
             if (controller == null) return;
             for (int i = 0; i < layerCount; i++)
             {
-                var l = L(i); float from = l.time;
+                var l = L(i);
+                Transit(l, i);
+                float from = l.time;
                 l.time += dt * speed * (l.state?.speed ?? 1f) / LengthOf(l);
                 FireEvents(l, from, l.time);
+                var clip = ClipOf(l);
+                if (clip != null && clip.hasCurves)
+                    clip.SampleAnimation(gameObject, (l.state?.loop ?? clip.isLooping ? l.time - Mathf.Floor(l.time) : Mathf.Min(l.time, 1f)) * LengthOf(l));
+            }
+        }
+        // The first transition of the layer whose condition holds enters its state (a trigger is used up).
+        void Transit(Layer l, int layer)
+        {
+            foreach (var tr in controller.transitions)
+            {
+                if (tr.layer != layer || tr.from != null && l.state?.name != tr.from) continue;
+                int hash = StringToHash(tr.parameter);
+                var to = controller.Find(layer, StringToHash(tr.to));
+                if (to == null || to == l.state || GetBool(hash) != tr.value) continue;
+                if (Param(hash)?.type == AnimatorControllerParameterType.Trigger) bools[hash] = false;
+                Enter(l, layer, StringToHash(to.name));
+                l.time = 0;
+                return;
             }
         }
         // Each event whose time the state's clip passed in (from, to] (a state's start counts) calls its

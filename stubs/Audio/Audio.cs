@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine (audio module): plain replacement so the game's scripts run without Unity.
 // Nothing is heard: an AudioSource keeps its settings and whether and where it is playing; its time
-// advances each frame (real time, times pitch) until a non-looping clip's length has passed.
+// advances each frame (real time, times pitch) until a non-looping clip's length has passed. The sounds
+// started that don't loop (one-shots, and Play of a clip that doesn't loop) are kept until read.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -32,6 +33,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         static readonly List<AudioSource> playing = new List<AudioSource>();
+        static readonly List<(string source, string clip)> played = new List<(string, string)>();
         static AudioSource()
         {
             Host.AfterUpdate += () =>
@@ -40,8 +42,12 @@ namespace UnityEngine
                 float dt = Time.unscaledDeltaTime;
                 foreach (var s in playing.ToArray()) if (s != null) s.Advance(dt); else playing.Remove(s);
             };
-            Host.Resetting += () => playing.Clear();
+            Host.Resetting += () => { playing.Clear(); played.Clear(); };
         }
+
+        // Stand-in record: the source and clip names of the sounds started that don't loop since the last call (the last 100).
+        public static (string source, string clip)[] TakePlayed() { var list = played.ToArray(); played.Clear(); return list; }
+        static void Played(AudioSource source, AudioClip clip) { if (played.Count == 100) played.RemoveAt(0); played.Add((source.name, clip.name)); }
 
         bool isPlayingNow, paused; float t, oneShotLeft;
         public AudioClip clip { get; set; }
@@ -65,6 +71,7 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying => (isPlayingNow || oneShotLeft > 0) && !paused;
         public float time { get => t; set => t = Math.Max(0, value); }
+        public bool isPlayingClip => isPlayingNow && !paused; // stand-in: its clip plays (not only one-shots)
         // Stand-in record of one-shots: the last clip and how many were started.
         public AudioClip lastOneShotClip { get; private set; }
         public int oneShotCount { get; private set; }
@@ -78,6 +85,7 @@ namespace UnityEngine
         {
             if (clip == null) return;
             isPlayingNow = true; paused = false; t = 0;
+            if (!loop) Played(this, clip);
             if (!playing.Contains(this)) playing.Add(this);
         }
         public void Stop() { isPlayingNow = false; paused = false; t = 0; oneShotLeft = 0; playing.Remove(this); }
@@ -87,7 +95,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            lastOneShotClip = clip; oneShotCount++; paused = false;
+            lastOneShotClip = clip; oneShotCount++; paused = false; Played(this, clip);
             if (pitch != 0) oneShotLeft = Math.Max(oneShotLeft, clip.length / Math.Abs(pitch));
             if (!playing.Contains(this)) playing.Add(this);
         }

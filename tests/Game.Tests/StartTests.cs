@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GameStart;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -47,7 +48,7 @@ public class StartTests
     }
 
     [Fact]
-    public void ScreenShowsCecilsFirstLinesInANewGame()
+    public void ScreenShowsCecilsFirstLinesInANewGameUntilHisTalkEnds()
     {
         TestWorld.Boot(Scenes.StartMenu);
         Assert.Contains("Screen: button NewGame", Typed("screen"));
@@ -55,6 +56,11 @@ public class StartTests
         string shown = Typed(OpeningTests.NewGameToCecil.SelectMany(line => new[] { line, "screen" }).ToArray());
         Assert.Contains("Screen: NPC Name: Cecil", shown);
         Assert.Contains("Screen: Dialogue Text: Welcome ashore! I'm Cecil.", shown);
+        // His talk over, the dialogue HUD's animator has hidden his name and line.
+        Assert.False(DialogueManager.Instance.IsDialogueActive);
+        string after = Typed("screen");
+        Assert.DoesNotContain("Screen: NPC Name:", after);
+        Assert.DoesNotContain("Screen: Dialogue Text:", after);
     }
 
     [Fact]
@@ -63,12 +69,19 @@ public class StartTests
         TestWorld.Boot();
         Program.Command("wait 300");
         Vector3 before = Camera.main.transform.forward;
+        int heading = Heading(Typed("screen"));
         Program.Command("move <Mouse>/delta 90 -30");
         Program.Command("wait 60");
         Vector3 after = Camera.main.transform.forward;
         Assert.InRange(Vector3.SignedAngle(new Vector3(before.x, 0, before.z), new Vector3(after.x, 0, after.z), Vector3.up), 88f, 92f);
         Assert.InRange((float)(Math.Asin(after.y) * 180 / Math.PI), -32f, -28f);
+        // The screen's view line follows the turn.
+        string view = Typed("screen");
+        Assert.InRange((Heading(view) - heading + 360) % 360, 88, 92);
+        Assert.Contains(", pitch -30,", view);
     }
+
+    static int Heading(string screen) => int.Parse(Regex.Match(screen, @"Screen: view at .*, heading (\d+),").Groups[1].Value);
 
     [Fact]
     public void TheKeyboardStepsThroughTheOpenHandWhileTheMoveKeysWalk()
@@ -116,8 +129,19 @@ public class StartTests
         Assert.InRange(at.y, 0f, 2f);
     }
 
-    static string StandingAt(float x, float z) =>
-        "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":" + x + ",\"y\":1,\"z\":" + z + "},\"rotation\":{\"x\":0,\"y\":0,\"z\":0}}";
+    static string StandingAt(float x, float z, float yaw = 0f) =>
+        "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":" + x + ",\"y\":1,\"z\":" + z + "},\"rotation\":{\"x\":0,\"y\":" + yaw + ",\"z\":0}}";
+
+    [Fact]
+    public void ScreenHearsTheSeaFromTheBeachAndNotInland()
+    {
+        // On the beach, facing west, inland; then a walk inland.
+        Continue((PlayerLocationProgress.SaveKey, StandingAt(58f, 12f, 270f)));
+        Assert.Contains("Screen: sound Sea Ambience: Sea Ambience (loop)", Typed("wait 10", "screen"));
+        string inland = Typed("hold <Keyboard>/w", "wait 200", "release <Keyboard>/w", "wait 5", "screen");
+        Assert.Matches(@"Screen: view at [23]\d\.\d ", inland);
+        Assert.DoesNotContain("Sea Ambience", inland);
+    }
 
     [Fact]
     public void AxeSwingsLandOnTheTreeAtTheirClipsImpactEvent()

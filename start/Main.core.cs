@@ -127,6 +127,7 @@ namespace GameStart
             notes.questNotificationAnim = CoreUi("QuestNotification", HudCanvas.transform).AddComponent<Animator>();
             notes.TutorialNotificationAnim = CoreUi("TutorialNotification", HudCanvas.transform).AddComponent<Animator>();
             notes.tutorialMenuAnim = notes.TutorialNotificationAnim;
+            CoreShowHide(notes.TutorialNotificationAnim, "Open");
             Set(notes, "notificationPanel", notes.questNotificationAnim.GetComponent<RectTransform>());
             Set(notes, "questNotificationLabel", CoreText("QuestLabel", notes.questNotificationAnim.transform, ""));
             Set(notes, "questNotificationTitleLabel", CoreText("QuestTitle", notes.questNotificationAnim.transform, ""));
@@ -326,6 +327,21 @@ namespace GameStart
             go.AddComponent<EventSystem>();
             var module = go.AddComponent<InputSystemUIInputModule>();
             if (actions != null) module.actionsAsset = actions; else module.AssignDefaultActions();
+        }
+
+        /// A HUD panel's controller: its bool on plays Show (the panel grows to full size in a quarter
+        /// second); off plays Hide, the first state (it shrinks to nothing).
+        static void CoreShowHide(Animator animator, string parameter)
+        {
+            var controller = new RuntimeAnimatorController { name = animator.name };
+            foreach (var (state, from, to, show) in new[] { ("Hide", 1f, 0f, false), ("Show", 0f, 1f, true) })
+            {
+                var clip = new AnimationClip { name = state, length = .25f };
+                foreach (char axis in "xyz") clip.SetCurve("", typeof(Transform), "localScale." + axis, AnimationCurve.EaseInOut(0f, from, .25f, to));
+                controller.states.Add(new RuntimeAnimatorController.State { name = state, clip = clip });
+                controller.transitions.Add(new RuntimeAnimatorController.Transition { to = state, parameter = parameter, value = show });
+            }
+            animator.runtimeAnimatorController = controller;
         }
 
         static GameObject CoreUi(string name, Transform parent)

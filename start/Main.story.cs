@@ -89,17 +89,7 @@ namespace GameStart
             bubble.AddComponent<Image>();
             var dialogue = new GameObject("DialogueManager").AddComponent<DialogueManager>();
             dialogue.DialogHUDAnimator = dialogueHud.AddComponent<Animator>();
-            // Its controller: "show" plays Show (the bubble grows to full size in a quarter second); its
-            // clearing plays Hide, the first state (it shrinks to nothing).
-            var hudStates = new RuntimeAnimatorController { name = "Dialogue HUD" };
-            foreach (var (state, from, to, show) in new[] { ("Hide", 1f, 0f, false), ("Show", 0f, 1f, true) })
-            {
-                var clip = new AnimationClip { name = state, length = .25f };
-                foreach (char axis in "xyz") clip.SetCurve("", typeof(Transform), "localScale." + axis, AnimationCurve.EaseInOut(0f, from, .25f, to));
-                hudStates.states.Add(new RuntimeAnimatorController.State { name = state, clip = clip });
-                hudStates.transitions.Add(new RuntimeAnimatorController.Transition { to = state, parameter = "show", value = show });
-            }
-            dialogue.DialogHUDAnimator.runtimeAnimatorController = hudStates;
+            CoreShowHide(dialogue.DialogHUDAnimator, "show");
             dialogue.dialogueText = StoryText("Dialogue Text", bubble.transform);
             dialogue.npcNameText = StoryText("NPC Name", bubble.transform);
             dialogue.DialogSignMainContainer = StoryUi("Dialogue Sign", dialogueHud.transform);
@@ -282,8 +272,7 @@ namespace GameStart
             sign.gameObject.AddComponent<BoxCollider>();
             sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
             sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };
-            // Its panel shares the dialogue HUD, whose animator shows and hides it.
-            sign.signPanel = StoryUi("Help Sign Panel", dialogueHud.transform);
+            sign.signPanel = StoryUi("Help Sign Panel", hud);
             sign.DialogButtonContainer = StoryUi("Dialog Buttons", sign.signPanel.transform);
             sign.helpDialogButtonContainer = StoryUi("Help Buttons", sign.signPanel.transform);
             sign.signPanel.SetActive(false);

@@ -88,12 +88,12 @@ namespace GameStart
             View();
         }
 
-        // Drawn as Unity would: active under an active canvas, not transparent (its colour times the
-        // canvas groups above it), and nothing between it and its canvas scaled to nothing.
+        // Drawn as Unity would: active under an active canvas, not faded out (by the canvas groups above
+        // it or its renderer), and nothing between it and its canvas scaled to nothing.
         static bool Visible(Graphic g)
         {
             Canvas canvas = g.GetComponentInParent<Canvas>();
-            if (!g.isActiveAndEnabled || canvas == null || !canvas.isActiveAndEnabled || g.color.a * g.canvasRenderer.GetInheritedAlpha() <= 0f) return false;
+            if (!g.isActiveAndEnabled || canvas == null || !canvas.isActiveAndEnabled || g.canvasRenderer.GetInheritedAlpha() <= 0f) return false;
             for (Transform t = g.transform; t != null && t != canvas.transform; t = t.parent)
                 if (t.localScale.x == 0f || t.localScale.y == 0f) return false;
             return true;

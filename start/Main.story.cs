@@ -89,6 +89,7 @@ namespace GameStart
             bubble.AddComponent<Image>();
             var dialogue = new GameObject("DialogueManager").AddComponent<DialogueManager>();
             dialogue.DialogHUDAnimator = dialogueHud.AddComponent<Animator>();
+            CoreShowHide(dialogue.DialogHUDAnimator, "show");
             dialogue.dialogueText = StoryText("Dialogue Text", bubble.transform);
             dialogue.npcNameText = StoryText("NPC Name", bubble.transform);
             dialogue.DialogSignMainContainer = StoryUi("Dialogue Sign", dialogueHud.transform);

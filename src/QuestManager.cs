@@ -22,13 +22,27 @@ public class QuestManager : MonoBehaviour
         Instance = this;
     }
 
-    // Quests that the scene's givers handed out come back active on a load, with their saved progress.
+    // The quests the story hands out from Resources: Cecil's activities and the island journey's steps.
+    static readonly string[] ResourceQuests = {
+        "CecilPhaseTwo/Quest32", "CecilPhaseTwo/Quest35", "CecilPhaseTwo/Quest45", "CecilPhaseTwo/Quest49",
+        "CecilPhaseTwo/Quest59", "CecilPhaseTwo/Quest70", "CecilPhaseTwo/Quest76", "CecilPhaseTwo/Quest88",
+        "CecilVisits/Quest1", "CecilVisits/Quest2", "CecilVisits/Quest3", "CecilVisits/Quest4",
+        "IslandJourney/Quest0", "IslandJourney/Quest1", "IslandJourney/Quest2", "IslandJourney/Quest3",
+        "IslandJourney/Quest4", "IslandJourney/Quest5", "IslandJourney/EveningOuting", "IslandJourney/BridgeSurvey",
+        "IslandJourney/RequiredActivities"
+    };
+
+    // Quests that the scene's givers or the story handed out come back active on a load, with their saved progress.
     private void Start()
     {
+        var quests = new List<QuestSO>();
         foreach (QuestGiver giver in FindObjectsByType<QuestGiver>(FindObjectsSortMode.None))
             foreach (QuestEntry entry in giver.quests)
-                if (entry != null && entry.quest != null && CardenSave.GetInt(ActiveKey(entry.quest), 0) == 1)
-                    AcceptQuest(entry.quest);
+                if (entry != null) quests.Add(entry.quest);
+        foreach (string path in ResourceQuests) quests.Add(Resources.Load<QuestSO>(path));
+        foreach (QuestSO quest in quests)
+            if (quest != null && CardenSave.GetInt(ActiveKey(quest), 0) == 1)
+                AcceptQuest(quest);
     }
 
     private void OnDestroy()

@@ -9,7 +9,7 @@ using Xunit;
 public class MailAndRadioTests
 {
     // What the typed lines print, standard output caught.
-    static string Type(params string[] lines)
+    internal static string Type(params string[] lines)
     {
         var old = System.Console.Out; var caught = new System.IO.StringWriter();
         System.Console.SetOut(caught);
@@ -21,7 +21,7 @@ public class MailAndRadioTests
 
     /// Continues, from the start menu, a game that play saved past the tutorial with the player
     /// standing at the given spot, facing north, after writing the save keys the game writes.
-    static void Continue(float x, float z, Action save)
+    internal static void Continue(float x, float z, Action save)
     {
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);

@@ -121,6 +121,21 @@ public class StoryTests
     }
 
     [Fact]
+    public void CecilsActivityTakenBeforeTheSaveIsStillListedAndPinnedAfterContinue()
+    {
+        // Cecil's net activity was under way, and pinned, when play saved the game.
+        MailAndRadioTests.Continue(0f, -5f, () =>
+        {
+            CardenSave.SetInt(CecilPhaseTwo.Prefix + "88.Stage", 3);
+            CardenSave.SetInt("Quest.Unlocked.v1.CecilPhaseTwo.Quest88", 1);
+            CardenSave.SetInt("Quest.Active.CecilPhaseTwo.Quest88", 1);
+            CardenSave.SetString("Quest.Pinned.v1.Selected", "CecilPhaseTwo.Quest88");
+        });
+        Assert.Contains(CecilBugLesson.Quest, QuestLog.Instance.GetActiveQuests());
+        Assert.Contains("Screen: Title: Little Island Neighbours", MailAndRadioTests.Type("screen"));
+    }
+
+    [Fact]
     public void CecilWalksToTheWaypointInkNames()
     {
         TestWorld.Boot();

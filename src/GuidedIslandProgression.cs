@@ -252,12 +252,10 @@ public sealed class GuidedIslandProgression:MonoBehaviour
         // of this.
         if(tracked!=null&&tracked!=Resources.Load<QuestSO>("IslandJourney/RequiredActivities")&&!tracked.IsQuestComplete)
         foreach(var requirement in tracked.requirements)QuestManager.Instance.OnItemCollected(requirement.itemId,requirement.requiredAmount);
-        // The first pass of a session keeps a pin the save holds on another active quest.
-        bool keepPin=tracked==null&&QuestManager.Instance.activeQuests.Exists(QuestPins.IsPinned);
         tracked=expected;
         // A quest is pinned only after its introduction has played, so reaching a stage does not
         // pin it by itself.
         if(expected==null||!QuestIntroductions.WasIntroduced(expected))return;
-        QuestManager.AcceptQuest(expected);if(!keepPin&&!QuestPins.IsPinned(expected))QuestPins.Toggle(expected);
+        QuestManager.AcceptQuest(expected);if(!QuestPins.IsPinned(expected))QuestPins.Toggle(expected);
     }
 }

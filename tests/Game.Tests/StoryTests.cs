@@ -120,19 +120,42 @@ public class StoryTests
         Assert.True(QuestIntroductions.WasIntroduced(quest));
     }
 
-    [Fact]
-    public void CecilsActivityTakenBeforeTheSaveIsStillListedAndPinnedAfterContinue()
+    /// Continues a game that play saved with Cecil's net activity accepted (it was pinned then;
+    /// the journey's step takes the pin back on a load).
+    static void ContinueWithTheNetActivity() => MailAndRadioTests.Continue(0f, -5f, () =>
     {
-        // Cecil's net activity was under way, and pinned, when play saved the game.
-        MailAndRadioTests.Continue(0f, -5f, () =>
-        {
-            CardenSave.SetInt(CecilPhaseTwo.Prefix + "88.Stage", 3);
-            CardenSave.SetInt("Quest.Unlocked.v1.CecilPhaseTwo.Quest88", 1);
-            CardenSave.SetInt("Quest.Active.CecilPhaseTwo.Quest88", 1);
-            CardenSave.SetString("Quest.Pinned.v1.Selected", "CecilPhaseTwo.Quest88");
-        });
-        Assert.Contains(CecilBugLesson.Quest, QuestLog.Instance.GetActiveQuests());
-        Assert.Contains("Screen: Title: Little Island Neighbours", MailAndRadioTests.Type("screen"));
+        CardenSave.SetInt(TutorialDialogueManager.LearningKey, 8191);
+        CardenSave.SetInt(CecilPhaseTwo.Prefix + "88.Stage", 2);
+        CardenSave.SetInt("Quest.Unlocked.v1.CecilPhaseTwo.Quest88", 1);
+        CardenSave.SetInt("Quest.Active.CecilPhaseTwo.Quest88", 1);
+        CardenSave.SetString("Quest.Pinned.v1.Selected", "CecilPhaseTwo.Quest88");
+    });
+
+    [Fact]
+    public void CecilsActivityTakenBeforeTheSaveIsStillOnTheQuestsPageAfterContinue()
+    {
+        ContinueWithTheNetActivity();
+        string shown = MailAndRadioTests.Type("press <Keyboard>/1", "wait 90", "press <Keyboard>/enter", "wait 90", "screen");
+        Assert.Contains("Screen: Quest Name: Little Island Neighbours", shown);
+        Assert.Contains("Screen: Quest Count: 2", shown);
+    }
+
+    [Fact]
+    public void JOpensThePinnedActivitysOptionsWhereEscapeCancelsAndSkipQuestSkipsIt()
+    {
+        // Pinned again on the quests page (P), the activity shows on the HUD.
+        ContinueWithTheNetActivity();
+        Assert.Contains("Screen: Title: Little Island Neighbours", MailAndRadioTests.Type("press <Keyboard>/1", "wait 90",
+            "press <Keyboard>/enter", "wait 90", "press <Keyboard>/p", "wait 10", "press <Keyboard>/escape", "wait 90", "screen"));
+        // J on it opens Cecil's options; Escape closes them with nothing skipped.
+        Assert.Contains("Screen: button Skip quest", MailAndRadioTests.Type("press <Keyboard>/j", "wait 2", "screen"));
+        Assert.DoesNotContain("Screen: button Skip quest", MailAndRadioTests.Type("press <Keyboard>/escape", "wait 10", "screen"));
+        Assert.False(CecilQuestSkip.IsSkipped(6));
+        // Skip quest counts the net lesson (activity 6) as skipped and takes the activity off the HUD and the log.
+        string shown = MailAndRadioTests.Type("press <Keyboard>/j", "wait 2", "click Skip quest", "wait 10", "screen");
+        Assert.True(CecilQuestSkip.IsSkipped(6));
+        Assert.DoesNotContain("Screen: Title: Little Island Neighbours", shown);
+        Assert.DoesNotContain(CecilBugLesson.Quest, QuestLog.Instance.GetActiveQuests());
     }
 
     [Fact]

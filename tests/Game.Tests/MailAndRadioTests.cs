@@ -76,6 +76,11 @@ public class MailAndRadioTests
         Assert.Contains("Screen: Reply Decision: ACCEPTED", shown);
         Assert.Contains("Screen: Credits Text:", shown);
         Assert.True(GuidedIslandProgression.EndingReached);
+        // The roll ends on its two choices; Continue Playing closes the credits and the table.
+        Assert.Contains("Screen: button Continue Playing", Type("wait 3600", "screen"));
+        shown = Type("click Continue Playing", "wait 10", "screen");
+        Assert.DoesNotContain("Screen: Credits Text:", shown);
+        Assert.DoesNotContain("Screen: MiddleText:", shown);
     }
 
     [Fact]

@@ -256,6 +256,9 @@ namespace GameStart
             letters.approvalSign = StoryUi("Approval Sign", letters.LetterTableHUD.transform);
             letters.Stickers = StoryUi("Stickers", letters.LetterTableHUD.transform);
             letters.allLetters = new List<LetterSO>();
+            // Two blank stickers, from which the accepted letter draws its pair.
+            letters.StickerList = new List<Sprite>();
+            for (int i = 0; i < 2; i++) letters.StickerList.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(.5f, .5f)));
             letters.LetterTableHUD.AddComponent<LetterArtworkNightTint>();
             letters.LetterTableHUD.SetActive(false);
             InputDriver.Wire(PlayerInput, "LetterMap", letters);

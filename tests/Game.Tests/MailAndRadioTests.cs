@@ -72,7 +72,8 @@ public class MailAndRadioTests
         Continue(-28f, -6f, EveryActivityDone);
         TestWorld.AimAt(GameObject.Find("Letter Table").transform.position);
         Assert.Contains("Screen: MiddleText: Thank you for everything you did on the island.", Type("press <Mouse>/leftButton", "wait 60", "screen"));
-        string shown = Type("press <Keyboard>/enter", "wait 300", "screen");
+        // The ending letter can only be accepted: D leaves the accept stamp chosen.
+        string shown = Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 300", "screen");
         Assert.Contains("Screen: Reply Decision: ACCEPTED", shown);
         Assert.Contains("Screen: Credits Text:", shown);
         Assert.True(GuidedIslandProgression.EndingReached);

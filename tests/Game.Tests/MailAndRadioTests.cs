@@ -9,7 +9,7 @@ using Xunit;
 public class MailAndRadioTests
 {
     // What the typed lines print, standard output caught.
-    static string Type(params string[] lines)
+    internal static string Type(params string[] lines)
     {
         var old = System.Console.Out; var caught = new System.IO.StringWriter();
         System.Console.SetOut(caught);
@@ -21,7 +21,7 @@ public class MailAndRadioTests
 
     /// Continues, from the start menu, a game that play saved past the tutorial with the player
     /// standing at the given spot, facing north, after writing the save keys the game writes.
-    static void Continue(float x, float z, Action save)
+    internal static void Continue(float x, float z, Action save)
     {
         TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
@@ -72,10 +72,16 @@ public class MailAndRadioTests
         Continue(-28f, -6f, EveryActivityDone);
         TestWorld.AimAt(GameObject.Find("Letter Table").transform.position);
         Assert.Contains("Screen: MiddleText: Thank you for everything you did on the island.", Type("press <Mouse>/leftButton", "wait 60", "screen"));
-        string shown = Type("press <Keyboard>/enter", "wait 300", "screen");
+        // The ending letter can only be accepted: D leaves the accept stamp chosen.
+        string shown = Type("press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 300", "screen");
         Assert.Contains("Screen: Reply Decision: ACCEPTED", shown);
         Assert.Contains("Screen: Credits Text:", shown);
         Assert.True(GuidedIslandProgression.EndingReached);
+        // The roll ends on its two choices; Continue Playing closes the credits and the table.
+        Assert.Contains("Screen: button Continue Playing", Type("wait 3600", "screen"));
+        shown = Type("click Continue Playing", "wait 10", "screen");
+        Assert.DoesNotContain("Screen: Credits Text:", shown);
+        Assert.DoesNotContain("Screen: MiddleText:", shown);
     }
 
     [Fact]

@@ -152,8 +152,9 @@ namespace GameStart
             nav.SettingsMusicPanel = NatureUi("Music Panel", music);
             nav.SettingsMusicPanel.AddComponent<Canvas>();
             spreadBook.controlsHost = NatureUi("Controls Host", book.transform).transform;
+            // The volume steps; the page's own "Back to settings" joins them as the last option.
             nav.MusicSubMenuOptions = new List<GameObject>();
-            foreach (var entry in new[] { "Master -", "Master +", "Background -", "Background +", "SFX -", "SFX +", "Back" }) nav.MusicSubMenuOptions.Add(NatureUi(entry, nav.SettingsMusicPanel.transform));
+            foreach (var entry in new[] { "Master -", "Master +", "Background -", "Background +", "SFX -", "SFX +" }) nav.MusicSubMenuOptions.Add(NatureUi(entry, nav.SettingsMusicPanel.transform));
             // A volume row holds its title and, one level down, its slider.
             NatureUi("Title", nav.SettingsMusicPanel.transform).AddComponent<TextMeshProUGUI>();
             Slider VolumeRow(string title)

@@ -196,6 +196,9 @@ public class NatureTests
         Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/d", "wait 5", "press <Keyboard>/enter", "wait 10");
         Assert.Equal(8, CardenSave.GetInt("MasterVolume"));
         Assert.Equal(20f * Mathf.Log10(0.8f), Mixer("MasterVolume"), 3);
+        // Back past the first step, the page's last option returns to the settings list.
+        Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 60");
+        Assert.Equal(GuidebookSection.Settings, Guide.spreadBook.Current);
     }
 
     [Fact]

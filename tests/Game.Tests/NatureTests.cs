@@ -254,8 +254,15 @@ public class NatureTests
         Assert.Equal(first, CardenSave.GetString(HQWallPhotoDisplay.LeftKey, ""));
         Assert.DoesNotContain(first, photos.GalleryPhotoPaths);
 
-        // Delete (left of Close) on the other photo asks once, then removes it and its file.
-        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
+        // The other photo opens grey, its reveal reset, and develops with its own taps.
+        Type("press <Keyboard>/enter", "wait 60");
+        Assert.True(development.IsDeveloping);
+        Assert.Equal(0f, development.Reveal);
+        for (int i = 0; i < 30 && development.IsDeveloping; i++) Type("press <Keyboard>/enter", "wait 20");
+        Assert.True(photos.IsPhotoDeveloped(photos.GalleryPhotoPaths[0]));
+
+        // Delete (left of Close) on it asks once, then removes it and its file.
+        Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 30");
         Assert.True(Guide.trashConfirmHUD.activeSelf);
         Type("press <Keyboard>/enter", "wait 120");
         Assert.Empty(photos.GalleryPhotoPaths);

@@ -1,0 +1,1 @@
+// Blank placeholder for the UI/PhotoDevelopment shader (an undeveloped polaroid's grey cover, its reveal and sheen).

@@ -267,6 +267,10 @@ namespace GameStart
             chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
             chest.editorPrefab = StorageBox("Storage Chest", chest);
             manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
+            // The suitcase's keepsakes, its editor rewards: small decorations for a desk, a shelf
+            // or the ground, indoors or out.
+            foreach (var (id, name) in new[] { (105, "Game System"), (107, "Glasses"), (112, "Book"), (SuitcaseEditorRewards.CameraCardId, "Camera") })
+                manager.cardIDs = manager.cardIDs.Append(Keepsake(id, name)).ToArray();
             Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));
 
             InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
@@ -363,6 +367,37 @@ namespace GameStart
             box.sectionCount = 3; box.saveKey = "";
             if (editorCard != null) go.AddComponent<PlacedObject>().cardID = editorCard;
         });
+
+        /// A suitcase keepsake's editor card and its placed prop: a small box with its outline and a
+        /// proximity shell, clear of the ground, that turns red while it overlaps furniture.
+        static CardID Keepsake(int id, string name)
+        {
+            var card = Card(id, name, CardID.CardType.Editor);
+            card.editorGroup = CardID.EditorGroup.DeskDecorations;
+            card.itemSupport = CardID.ItemSupport.CannotSupportItems;
+            card.ConfigureEditorPlacement(CardID.EditorEnvironment.Any,
+                CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Desk | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
+            var size = new Vector3(.4f, .2f, .3f);
+            card.editorPrefab = Host.Prefab(name.Replace(" ", ""), go =>
+            {
+                StationBody(go, size);
+                go.AddComponent<PlacedObject>();
+                var model = CardsChild("Model", go.transform);
+                model.transform.localPosition = Vector3.up * size.y / 2; model.transform.localScale = size;
+                model.AddComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one);
+                CardsChild("Outline", go.transform).SetActive(false);
+                var shell = CardsChild("Proximity", go.transform);
+                shell.transform.localPosition = Vector3.up * (size.y / 2 + .02f);
+                var shellSize = new Vector3(size.x * 1.1f, size.y * .8f, size.z * 1.1f);
+                var shellRenderer = shell.AddComponent<MeshRenderer>();
+                shellRenderer.localBounds = new Bounds(Vector3.zero, shellSize);
+                shellRenderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+                var shellBox = shell.AddComponent<BoxCollider>();
+                shellBox.size = shellSize; shellBox.isTrigger = true;
+                shell.AddComponent<PlacementProximity>().placementBlockLayers = 1;
+            });
+            return card;
+        }
 
         /// A station's solid box, standing on its base.
         static void StationBody(GameObject go, Vector3 size)

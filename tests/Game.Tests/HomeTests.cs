@@ -74,51 +74,64 @@ public class HomeTests
     [Fact]
     public void TheCampEditorPlacesUndoesRedoesRefusesAnOverlapAndDeletes()
     {
+        // The suitcase's keepsakes, unpacked in the opening, come back as editor cards on load.
         Continue(() =>
         {
             CardenSave.SetInt(WorldEditorProgression.HomePlotKey, 1);
             CardenSave.SetInt(WorldEditorProgression.EditorKey, 1);
-            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((95, 2)));
+            CardenSave.SetString(InventoryProgress.SaveKey, Inventory((95, 1)));
             CardenSave.SetString(PlayerLocationProgress.SaveKey, Standing(-10f, -12f));
         });
         var camp = Zone(HomeEditorManager.Instance, "PlayerBaseEditorZone");
-        var card = CardManager.Instance.GetCardById(95);
-        // The guide's Editor entry lists the camp; choosing it and its mode opens its editor.
+        var console = CardManager.Instance.GetCardById(105);
+        Assert.Equal(1, console.quantity);
+        // The guide's Editor entry lists the camp; choosing it and its mode opens its editor. The
+        // hand's second card, after the clothing line, is the game system.
         Keys("1 d d d d enter"); Host.Run(60);
         Keys("enter enter"); Host.Run(180);
         Keys("tab"); Host.Run(60);
-        Keys("enter"); Host.Run(60);
+        Keys("d enter"); Host.Run(60);
         Keys("enter");
-        var line = Assert.Single(camp.placedObjects);
-        Assert.Equal(1, card.quantity);
-        Assert.Contains("\"cardID\":95", CardenSave.GetString(CampKey));
-        Program.Command("hold <Keyboard>/leftCtrl");
-        Keys("z");
-        Assert.Empty(camp.placedObjects);
-        Assert.Equal(2, card.quantity);
-        Assert.DoesNotContain("\"cardID\":95", CardenSave.GetString(CampKey));
-        Keys("y");
-        Program.Command("release <Keyboard>/leftCtrl");
-        Assert.Single(camp.placedObjects);
+        var item = Assert.Single(camp.placedObjects);
+        Assert.Equal(0, console.quantity);
+        Assert.Contains("\"cardID\":105", CardenSave.GetString(CampKey));
 
-        // A second line spawns on the first: its shell turns red and placing it is refused.
+        // The clothing line (back one card) spawns on it: its shell turns red and placing it is refused.
         Keys("tab"); Host.Run(60);
-        Keys("enter"); Host.Run(60);
+        Keys("a enter"); Host.Run(60);
         var shell = HomeEditorManager.Instance.EditingObject.GetComponentInChildren<PlacementProximity>();
         Assert.True(shell.IsOverlapping);
         Assert.Equal(new Color(1, 0, 0, 0.4f), shell.GetComponent<Renderer>().material.color);
         Keys("enter");
         Assert.Single(camp.placedObjects);
         Keys("escape");
-        Assert.Equal(1, card.quantity);
 
-        // Delete held for a second asks on a note; Confirm returns the line to its card.
+        // A click picks it up and a walk moves it; undo puts it back, redo moves it again.
+        Vector3 placedAt = item.transform.position;
+        Keys("enter");
+        Program.Command("hold <Keyboard>/d"); Host.Run(40); Program.Command("release <Keyboard>/d"); Host.Run(5);
+        Keys("enter");
+        Vector3 movedTo = item.transform.position;
+        Assert.True(movedTo.x > placedAt.x + 1f);
+        Program.Command("hold <Keyboard>/leftCtrl");
+        Keys("z");
+        Assert.Equal(placedAt.x, item.transform.position.x, 3);
+        Keys("y");
+        Program.Command("release <Keyboard>/leftCtrl");
+        Assert.Equal(movedTo.x, item.transform.position.x, 3);
+
+        // Held a second, it offers colours: red is saved with it.
+        Hold("<Keyboard>/enter");
+        Keys("enter");
+        Assert.Contains("\"hasTint\":true", CardenSave.GetString(CampKey));
+
+        // Delete held for a second asks on a note; Confirm returns the keepsake to its card.
         Hold("<Keyboard>/x");
         Assert.True(HomeEditorManager.Instance.DeleteConfirmationPending);
         Keys("a enter");
-        Assert.False(line.activeSelf);
+        Assert.False(item.activeSelf);
         Assert.Empty(camp.placedObjects);
-        Assert.Equal(2, card.quantity);
+        Assert.Equal(1, console.quantity);
     }
 
     [Fact]

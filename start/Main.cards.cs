@@ -82,6 +82,9 @@ namespace GameStart
             Transform hudRoot = HudCanvas.transform;
             // The world part's cards: its loot and the farm's seeds and crops.
             catalogue = catalogue.Concat(WorldCards()).ToArray();
+            // The stations' and the rod's recipes: the BBQ pit of logs and a branch, the rod of four bamboo.
+            Recipe(bbq, logs, 3, branch, 1);
+            Recipe(Tool(35), catalogue.Single(c => c.idNumber == 10), 4);
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.
             var handRoot = CardsUi("Utility Hand", hudRoot);
@@ -303,8 +306,8 @@ namespace GameStart
             return card;
         }
 
-        /// A card's recipe from its ingredients and their amounts, set on the card.
-        static RecipeScriptable Recipe(CardID result, CardID first, int firstAmount, CardID second, int secondAmount)
+        /// A card's recipe from its ingredients (one or two) and their amounts, set on the card.
+        static RecipeScriptable Recipe(CardID result, CardID first, int firstAmount, CardID second = null, int secondAmount = 0)
         {
             var recipe = ScriptableObject.CreateInstance<RecipeScriptable>();
             recipe.name = result.cardName + " Recipe"; recipe.result = result;
@@ -312,7 +315,7 @@ namespace GameStart
             {
                 new RecipeScriptable.Ingredient { card = first, requiredQuantity = firstAmount },
                 new RecipeScriptable.Ingredient { card = second, requiredQuantity = secondAmount },
-            };
+            }.Where(ingredient => ingredient.card != null).ToArray();
             result.recipe = recipe; result.isCraftable = true;
             return recipe;
         }

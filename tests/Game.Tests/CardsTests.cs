@@ -213,10 +213,9 @@ public class CardsTests
     }
 
     /// Places a grill, puts a raw fish on it from the grill's hand and starts cooking with Back.
-    static CookableIngredient FishOnTheGrill()
+    static CookableIngredient FishOnTheGrill(bool saved = true)
     {
-        Saved((32, 1), (36, 1));
-        Continue();
+        if (saved) { Saved((32, 1), (36, 1)); Continue(); }
         PlaceAndUse(32);
         Choose(36);
         Assert.Equal(0, Card(36).quantity);
@@ -229,7 +228,23 @@ public class CardsTests
     [Fact]
     public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
     {
-        var fish = FishOnTheGrill();
+        // The grill is crafted at the table from three logs and a branch (Placeables, its recipe,
+        // craft); the table left, a few steps aside it is placed and used.
+        Saved((34, 1), (2, 3), (1, 1), (36, 1));
+        Continue();
+        PlaceAndUse(34);
+        for (int i = 0; i < 6 && craftingTable.Instance.SelectedCategory != craftingTable.CraftCategory.Placeables; i++) { Type("press <Keyboard>/d"); Type("wait 30"); }
+        foreach (string key in new[] { "enter", "enter", "enter" }) { Type("press <Keyboard>/" + key); Type("wait 60"); }
+        Assert.Equal(1, Card(32).quantity);
+        Assert.Equal(0, Card(2).quantity);
+        Type("press <Keyboard>/escape");
+        Type("wait 60");
+        Type("move <Mouse>/delta 0 30");
+        Type("hold <Keyboard>/a");
+        Type("wait 40");
+        Type("release <Keyboard>/a");
+        Type("wait 30");
+        var fish = FishOnTheGrill(saved: false);
         for (int i = 0; i < 60 && !fish.flipWindowOpen; i++) Type("wait 10");
         Type("press <Mouse>/leftButton");
         Type("wait 2");

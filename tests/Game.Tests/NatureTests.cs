@@ -13,8 +13,9 @@ public class NatureTests
 
     // Continues a game saved past the opening (every first-use explanation seen) on a clear day,
     // standing south of the pond (or where given, or in HQ3's room), with the rod (of the given
-    // durability) and the net in the inventory and the given saved master volume, as play wrote them.
-    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, string at = "\"x\":3,\"y\":1,\"z\":-5", float yaw = 0f, bool inHQ3 = false)
+    // durability), the net and any more cards in the inventory and the given saved master volume, as
+    // play wrote them.
+    static void ContinueSavedGame(int masterVolume = 10, int rodDurability = 3, string at = "\"x\":3,\"y\":1,\"z\":-5", float yaw = 0f, bool inHQ3 = false, string more = "")
     {
         string data = TestWorld.Boot(Scenes.StartMenu);
         CardenSave.SetInt(NewGameLetterCinematic.CompletedKey, 1);
@@ -25,7 +26,7 @@ public class NatureTests
             "},\"rotation\":{\"x\":0,\"y\":" + yaw + ",\"z\":0}}");
         CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600,\"weather\":0}");
         CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":" +
-            rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}]}");
+            rodDurability + ",\"acquired\":true},{\"id\":88,\"quantity\":1,\"durability\":10,\"acquired\":true}" + more + "]}");
         // Photos pin on HQ3's walls: HQ at stage 3, the player in its room.
         if (inHQ3)
         {
@@ -53,7 +54,7 @@ public class NatureTests
     [Fact]
     public void TheRodCastsOntoTheGroundForFreeThenCatchesAndRevealsFishUntilItBreaks()
     {
-        ContinueSavedGame(rodDurability: 4);
+        ContinueSavedGame(rodDurability: 4, more: ",{\"id\":34,\"quantity\":1,\"acquired\":true},{\"id\":10,\"quantity\":4,\"acquired\":true}");
         var fishing = FishingManager.Instance;
         PlayCard(35);
         Assert.Equal(FishingManager.FishingState.Equipped, fishing.CurrentState);
@@ -93,6 +94,15 @@ public class NatureTests
         // The last cast spent the rod's last point: it breaks and the hand comes back.
         Assert.Equal(0, rod.quantity);
         Assert.Equal(ToolSystem.ToolType.Hand, ToolSystem.Instance.currentTool);
+
+        // A new rod is crafted from four bamboo at the craft table, placed ahead (Tools, the rod's recipe, craft).
+        PlayCard(34);
+        Type("press <Mouse>/leftButton", "wait 120", "move <Mouse>/delta 0 -30", "wait 10", "press <Mouse>/leftButton", "wait 120");
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel == craftingTable.CraftBrowserLevel.Categories; i++) Type("press <Keyboard>/enter", "wait 60");
+        for (int i = 0; i < 6 && craftingTable.Instance.PreviewRecipe?.result.idNumber != 35; i++) Type("press <Keyboard>/d", "wait 30");
+        Type("press <Keyboard>/enter", "wait 60", "press <Keyboard>/enter", "wait 60");
+        Assert.Equal(1, rod.quantity);
+        Assert.Equal(0, CardManager.Instance.GetCardById(10).quantity);
     }
 
     static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);

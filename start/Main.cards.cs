@@ -82,8 +82,8 @@ namespace GameStart
             Transform hudRoot = HudCanvas.transform;
             // The world part's cards: its loot and the farm's seeds and crops.
             catalogue = catalogue.Concat(WorldCards()).ToArray();
-            // The stations' and the rod's recipes: the BBQ pit of logs and a branch, the rod of four bamboo.
-            Recipe(bbq, logs, 3, branch, 1);
+            // The grill's and the rod's recipes: the BBQ pit of three logs, the rod of four bamboo.
+            Recipe(bbq, logs, 3);
             Recipe(Tool(35), catalogue.Single(c => c.idNumber == 10), 4);
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.

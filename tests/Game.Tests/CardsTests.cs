@@ -228,9 +228,9 @@ public class CardsTests
     [Fact]
     public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
     {
-        // The grill is crafted at the table from three logs and a branch (Placeables, its recipe,
+        // The grill is crafted at the table from three logs (Placeables, its recipe,
         // craft); the table left, a few steps aside it is placed and used.
-        Saved((34, 1), (2, 3), (1, 1), (36, 1));
+        Saved((34, 1), (2, 3), (36, 1));
         Continue();
         PlaceAndUse(34);
         for (int i = 0; i < 6 && craftingTable.Instance.SelectedCategory != craftingTable.CraftCategory.Placeables; i++) { Type("press <Keyboard>/d"); Type("wait 30"); }

@@ -459,23 +459,30 @@ public class CardsTests
     [Fact]
     public void LitterCarriedIntoTheBinIsTakenWithAPoof()
     {
-        // Standing west of the litter, with the bin beyond it.
+        // West of the litter with the rod held (Interact works while it is out): E picks the litter
+        // up, and a crouched walk east carries it into the bin.
         Saved();
-        StandAt(-4.98f, -3.28f, 81.9f);
+        CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":3,\"acquired\":true}]}");
+        StandAt(-5f, -2f, 90f);
         Continue();
         var litter = GameObject.Find("Litter");
-        Type("move <Mouse>/delta 0 -40");
+        OpenHand();
+        Choose(35);
+        TestWorld.AimAt(litter.transform.position);
+        Type("press <Keyboard>/e");
         Type("wait 10");
-        Type("press <Mouse>/leftButton");
-        Type("wait 10");
-        Assert.True(PushPullLogic.Instance.IsHolding(litter));
-        Type("move <Mouse>/delta 0 -20");
+        Assert.True(trashCollecting.Instance.isHoldingTrash);
+        TestWorld.AimAt(GameObject.Find("Trash Can").transform.position);
+        Type("hold <Keyboard>/c");
         Type("hold <Keyboard>/w");
-        Type("wait 90");
+        Type("wait 160");
         Type("release <Keyboard>/w");
+        Type("release <Keyboard>/c");
         Type("wait 30");
+        // The bin takes it with a poof, and the cleanup pays its confetti and achievement.
         Assert.True(litter == null);
         Assert.NotNull(GameObject.Find("Trash Poof(Clone)"));
+        Assert.Equal(1, CardenSave.GetInt("Achievement.v2.Achievement.CleanUp.Done"));
     }
 
 }

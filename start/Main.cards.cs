@@ -82,6 +82,9 @@ namespace GameStart
             Transform hudRoot = HudCanvas.transform;
             // The world part's cards: its loot and the farm's seeds and crops.
             catalogue = catalogue.Concat(WorldCards()).ToArray();
+            // The grill's and the rod's recipes: the BBQ pit of three logs, the rod of four bamboo.
+            Recipe(bbq, logs, 3);
+            Recipe(Tool(35), catalogue.Single(c => c.idNumber == 10), 4);
 
             // The hand: its fan of cards slides up from below; the held card sits in its own menu.
             var handRoot = CardsUi("Utility Hand", hudRoot);
@@ -267,6 +270,10 @@ namespace GameStart
             chest.ConfigureEditorPlacement(CardID.EditorEnvironment.Any, CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
             chest.editorPrefab = StorageBox("Storage Chest", chest);
             manager.cardIDs = manager.cardIDs.Append(chest).ToArray();
+            // The suitcase's keepsakes, its editor rewards: small decorations for a desk, a shelf
+            // or the ground, indoors or out.
+            foreach (var (id, name) in new[] { (105, "Game System"), (107, "Glasses"), (112, "Book"), (SuitcaseEditorRewards.CameraCardId, "Camera") })
+                manager.cardIDs = manager.cardIDs.Append(Keepsake(id, name)).ToArray();
             Assets.Register(BoatEditorCardStock.ResourcePath, () => StorageBox("Boat Editor Card Box", null));
 
             InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
@@ -299,8 +306,8 @@ namespace GameStart
             return card;
         }
 
-        /// A card's recipe from its ingredients and their amounts, set on the card.
-        static RecipeScriptable Recipe(CardID result, CardID first, int firstAmount, CardID second, int secondAmount)
+        /// A card's recipe from its ingredients (one or two) and their amounts, set on the card.
+        static RecipeScriptable Recipe(CardID result, CardID first, int firstAmount, CardID second = null, int secondAmount = 0)
         {
             var recipe = ScriptableObject.CreateInstance<RecipeScriptable>();
             recipe.name = result.cardName + " Recipe"; recipe.result = result;
@@ -308,7 +315,7 @@ namespace GameStart
             {
                 new RecipeScriptable.Ingredient { card = first, requiredQuantity = firstAmount },
                 new RecipeScriptable.Ingredient { card = second, requiredQuantity = secondAmount },
-            };
+            }.Where(ingredient => ingredient.card != null).ToArray();
             result.recipe = recipe; result.isCraftable = true;
             return recipe;
         }
@@ -363,6 +370,37 @@ namespace GameStart
             box.sectionCount = 3; box.saveKey = "";
             if (editorCard != null) go.AddComponent<PlacedObject>().cardID = editorCard;
         });
+
+        /// A suitcase keepsake's editor card and its placed prop: a small box with its outline and a
+        /// proximity shell, clear of the ground, that turns red while it overlaps furniture.
+        static CardID Keepsake(int id, string name)
+        {
+            var card = Card(id, name, CardID.CardType.Editor);
+            card.editorGroup = CardID.EditorGroup.DeskDecorations;
+            card.itemSupport = CardID.ItemSupport.CannotSupportItems;
+            card.ConfigureEditorPlacement(CardID.EditorEnvironment.Any,
+                CardID.EditorSurface.FloorOrGround | CardID.EditorSurface.Desk | CardID.EditorSurface.Shelf, CardID.EditorStacking.Stackable);
+            var size = new Vector3(.4f, .2f, .3f);
+            card.editorPrefab = Host.Prefab(name.Replace(" ", ""), go =>
+            {
+                StationBody(go, size);
+                go.AddComponent<PlacedObject>();
+                var model = CardsChild("Model", go.transform);
+                model.transform.localPosition = Vector3.up * size.y / 2; model.transform.localScale = size;
+                model.AddComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one);
+                CardsChild("Outline", go.transform).SetActive(false);
+                var shell = CardsChild("Proximity", go.transform);
+                shell.transform.localPosition = Vector3.up * (size.y / 2 + .02f);
+                var shellSize = new Vector3(size.x * 1.1f, size.y * .8f, size.z * 1.1f);
+                var shellRenderer = shell.AddComponent<MeshRenderer>();
+                shellRenderer.localBounds = new Bounds(Vector3.zero, shellSize);
+                shellRenderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+                var shellBox = shell.AddComponent<BoxCollider>();
+                shellBox.size = shellSize; shellBox.isTrigger = true;
+                shell.AddComponent<PlacementProximity>().placementBlockLayers = 1;
+            });
+            return card;
+        }
 
         /// A station's solid box, standing on its base.
         static void StationBody(GameObject go, Vector3 size)

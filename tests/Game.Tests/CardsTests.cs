@@ -213,10 +213,9 @@ public class CardsTests
     }
 
     /// Places a grill, puts a raw fish on it from the grill's hand and starts cooking with Back.
-    static CookableIngredient FishOnTheGrill()
+    static CookableIngredient FishOnTheGrill(bool saved = true)
     {
-        Saved((32, 1), (36, 1));
-        Continue();
+        if (saved) { Saved((32, 1), (36, 1)); Continue(); }
         PlaceAndUse(32);
         Choose(36);
         Assert.Equal(0, Card(36).quantity);
@@ -229,7 +228,23 @@ public class CardsTests
     [Fact]
     public void AFishFlippedInItsWindowCooksAndIsCollectedAsCookedFish()
     {
-        var fish = FishOnTheGrill();
+        // The grill is crafted at the table from three logs (Placeables, its recipe,
+        // craft); the table left, a few steps aside it is placed and used.
+        Saved((34, 1), (2, 3), (36, 1));
+        Continue();
+        PlaceAndUse(34);
+        for (int i = 0; i < 6 && craftingTable.Instance.SelectedCategory != craftingTable.CraftCategory.Placeables; i++) { Type("press <Keyboard>/d"); Type("wait 30"); }
+        foreach (string key in new[] { "enter", "enter", "enter" }) { Type("press <Keyboard>/" + key); Type("wait 60"); }
+        Assert.Equal(1, Card(32).quantity);
+        Assert.Equal(0, Card(2).quantity);
+        Type("press <Keyboard>/escape");
+        Type("wait 60");
+        Type("move <Mouse>/delta 0 30");
+        Type("hold <Keyboard>/a");
+        Type("wait 40");
+        Type("release <Keyboard>/a");
+        Type("wait 30");
+        var fish = FishOnTheGrill(saved: false);
         for (int i = 0; i < 60 && !fish.flipWindowOpen; i++) Type("wait 10");
         Type("press <Mouse>/leftButton");
         Type("wait 2");
@@ -444,23 +459,30 @@ public class CardsTests
     [Fact]
     public void LitterCarriedIntoTheBinIsTakenWithAPoof()
     {
-        // Standing west of the litter, with the bin beyond it.
+        // West of the litter with the rod held (Interact works while it is out): E picks the litter
+        // up, and a crouched walk east carries it into the bin.
         Saved();
-        StandAt(-4.98f, -3.28f, 81.9f);
+        CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":35,\"quantity\":1,\"durability\":3,\"acquired\":true}]}");
+        StandAt(-5f, -2f, 90f);
         Continue();
         var litter = GameObject.Find("Litter");
-        Type("move <Mouse>/delta 0 -40");
+        OpenHand();
+        Choose(35);
+        TestWorld.AimAt(litter.transform.position);
+        Type("press <Keyboard>/e");
         Type("wait 10");
-        Type("press <Mouse>/leftButton");
-        Type("wait 10");
-        Assert.True(PushPullLogic.Instance.IsHolding(litter));
-        Type("move <Mouse>/delta 0 -20");
+        Assert.True(trashCollecting.Instance.isHoldingTrash);
+        TestWorld.AimAt(GameObject.Find("Trash Can").transform.position);
+        Type("hold <Keyboard>/c");
         Type("hold <Keyboard>/w");
-        Type("wait 90");
+        Type("wait 160");
         Type("release <Keyboard>/w");
+        Type("release <Keyboard>/c");
         Type("wait 30");
+        // The bin takes it with a poof, and the cleanup pays its confetti and achievement.
         Assert.True(litter == null);
         Assert.NotNull(GameObject.Find("Trash Poof(Clone)"));
+        Assert.Equal(1, CardenSave.GetInt("Achievement.v2.Achievement.CleanUp.Done"));
     }
 
 }

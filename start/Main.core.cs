@@ -322,6 +322,8 @@ namespace GameStart
             var go = new GameObject(name, typeof(RectTransform));
             var canvas = go.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            // An overlay canvas spans the screen.
+            ((RectTransform)go.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
             go.AddComponent<CanvasScaler>();
             go.AddComponent<GraphicRaycaster>();
             return canvas;

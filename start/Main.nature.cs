@@ -130,6 +130,10 @@ namespace GameStart
             var nav = book.AddComponent<FieldGuideNav>();
             var spreadBook = book.AddComponent<GuidebookSpreadBook>();
             nav.fieldGuideAnimator = book.AddComponent<Animator>();
+            // The book's opening clip, whose last frame is the open pose that the book holds (full size).
+            var opening = new AnimationClip { name = "FieldBookOpen", length = spreadBook.flipDuration };
+            foreach (char axis in "xyz") opening.SetCurve("", typeof(Transform), "localScale." + axis, AnimationCurve.EaseInOut(0f, 0f, opening.length, 1f));
+            nav.fieldGuideAnimator.runtimeAnimatorController = new RuntimeAnimatorController { name = "FieldGuide", animationClips = new[] { opening } };
             nav.spreadBook = spreadBook;
             var spreads = new List<GuidebookSpreadBook.Spread>();
             foreach (GuidebookSection section in System.Enum.GetValues(typeof(GuidebookSection)))

@@ -178,6 +178,9 @@ namespace GameStart
             poof.SetActive(false);
             cabin.AddComponent<TutorialCabinLogic>();
             var checklist = StoryUi("Tutorial Checklist", hud).AddComponent<TutorialCollectionChecklist>();
+            // The quest panels' area spans the HUD, in which they fit below the right corner's widgets.
+            var area = (RectTransform)checklist.transform;
+            area.anchorMin = Vector2.zero; area.anchorMax = Vector2.one; area.sizeDelta = Vector2.zero;
             checklist.panel = StoryUi("Checklist Panel", checklist.transform);
             checklist.heading = StoryText("Heading", StoryUi("Heading Tape", checklist.panel.transform).transform);
             var rows = new List<TutorialCollectionChecklist.Row>();

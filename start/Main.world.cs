@@ -83,6 +83,8 @@ namespace GameStart
             // The HUD: side and bottom panels with the three widget slots, and the help bar.
             var left = WorldUi("Left HUD", hudRoot);
             var right = WorldUi("Right HUD", hudRoot);
+            var corner = (RectTransform)right.transform;
+            corner.anchorMin = corner.anchorMax = corner.pivot = Vector2.one;
             var bottom = WorldUi("Bottom HUD", hudRoot);
             var widgetBar = WorldUi("Widget Bar", bottom.transform);
             WorldUi("Background", widgetBar.transform).AddComponent<Image>();

@@ -93,12 +93,14 @@ public class BoatTests
     [Fact]
     public void BoardingFromTheBuiltDockThePlayerFillsACartOnlyWithWhatTheCoinsCoverAndTheCaptainSellsIt()
     {
-        // The dock was built and the half-price first purchase spent; the player stands on the dock,
-        // facing the moored boat, with no more coins than the dock's quest gave.
+        // The dock was built and the half-price first purchase spent (the captain then sent the player
+        // to HQ); the player stands on the dock, facing the moored boat, with no more coins than the
+        // dock's quest gave.
         Continue(new Vector3(28f, 1.1f, -.2f), 90f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 2);
             CardenSave.SetInt(BoatMerchantSales.DiscountUsedKey, 1);
+            CardenSave.SetInt(GuidedIslandProgression.Prefix + "CaptainTransition", 1);
             CardenSave.SetInt("CountDollar", 0);
         });
         // The day's stock: a card on each spot of the table and four mystery packs in the barrels.
@@ -167,6 +169,11 @@ public class BoatTests
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
         Assert.Equal(coins - (pack.Offer.coins + card.Offer.coins + 1) / 2, coinFXScript.Balance);
         Assert.Equal(2, PurchasedCardPacks.Count);
+        // Spoken to again after the first purchase, he sends the player to Cecil at HQ.
+        Assert.False(GuidedIslandProgression.CaptainTransitionSeen);
+        Press("<Mouse>/leftButton");
+        for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
+        Assert.True(GuidedIslandProgression.CaptainTransitionSeen);
         // In the hand, each pack opens: the card's pack into its card, the mystery pack one card a click.
         int[] pool = { 11, 2, 1 };
         int held = pool.Sum(id => CardManager.Instance.GetCardById(id).quantity), bought = CardManager.Instance.GetCardById(card.Offer.card.idNumber).quantity;

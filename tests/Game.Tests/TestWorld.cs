@@ -14,6 +14,8 @@ public static class TestWorld
         Directory.CreateDirectory(data);
         Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", data);
         Scenes.RegisterAll();
+        // The same draws in every run, whichever tests ran before.
+        UnityEngine.Random.InitState(1);
         Host.Boot(scene);
         return data;
     }

@@ -141,16 +141,29 @@ public class BoatTests
     }
 
     [Fact]
-    public void ACardAndAMysteryPackBoughtAtHalfPriceOpenFromTheHandIntoOneCardAndFour()
+    public void ACardAMysteryPackAndThreeFramesBoughtAtHalfPriceOpenFromTheHandIntoTheirCards()
     {
-        // Aboard the moored boat, welcomed and thanked before, by the barrels with 30 coins.
+        // Aboard the moored boat, welcomed and thanked before, by the barrels with 60 coins.
         Continue(new Vector3(34f, 1.08f, .64f), 336f, () =>
         {
             CardenSave.SetInt("Upgrades.Dock.Level", 2);
             CardenSave.SetInt(BoatMerchantSales.IntroductionKey, 1);
             CardenSave.SetInt(BoatMerchantSales.ThanksKey, 1);
-            CardenSave.SetInt("CountDollar", 30);
+            CardenSave.SetInt("CountDollar", 60);
         });
+        // The editor cards' table stands on the deck: a look down to the right finds the indoor
+        // décor box, whose first shelf sells the three picture frames (its 5th to 7th cards).
+        Type("move <Mouse>/delta 140.4 -20.6", "wait 30");
+        Assert.Equal("Indoor Décor Cards", RaycastShowAlert.Instance.lastHitObject.name);
+        Press("<Mouse>/leftButton", 60);
+        Press("<Mouse>/leftButton", 60);
+        foreach (string slot in new[] { "5", "6", "7" }) { Press("<Keyboard>/" + slot, 20); Press("<Keyboard>/enter", 40); }
+        Assert.Equal(3, BoatMerchantSales.Cart.Count);
+        Press("<Gamepad>/buttonEast");
+        Press("<Gamepad>/buttonEast", 60);
+        Press("<Keyboard>/leftShift", 10);
+        Assert.Null(CardStorageBox.Active);
+        int frames = 3 * BoatEditorCardStock.OfferFor(CardManager.Instance.GetCardById(171)).coins;
         var stock = NPCBoatTest.Instance.GetComponentsInChildren<BoatShopStockItem>();
         var pack = stock.First(i => i.Offer.mysteryPack);
         var card = stock.First(i => i.transform.parent.name == "Merchant Spot 2");
@@ -159,22 +172,23 @@ public class BoatTests
             TestWorld.AimAt(item.transform.position);
             Press("<Mouse>/leftButton");
         }
-        Assert.Equal(2, BoatMerchantSales.Cart.Count);
+        Assert.Equal(5, BoatMerchantSales.Cart.Count);
         int coins = coinFXScript.Balance;
-        // The captain, at the helm aft, takes the first purchase at half price.
-        TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
-        Type("hold <Keyboard>/w", "wait 8", "release <Keyboard>/w", "wait 30");
+        // The captain, at the helm aft past the table, takes the first purchase at half price.
+        TestWorld.AimAt(new Vector3(33.7f, Camera.main.transform.position.y, -1.5f));
+        Type("hold <Keyboard>/w", "wait 12", "release <Keyboard>/w", "wait 30");
         TestWorld.AimAt(BoatCaptainMovement.Instance.transform.position + Vector3.up * .8f);
         Press("<Mouse>/leftButton");
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
-        Assert.Equal(coins - (pack.Offer.coins + card.Offer.coins + 1) / 2, coinFXScript.Balance);
+        Assert.Equal(coins - (pack.Offer.coins + card.Offer.coins + frames + 1) / 2, coinFXScript.Balance);
         Assert.Equal(2, PurchasedCardPacks.Count);
         // Spoken to again after the first purchase, he sends the player to Cecil at HQ.
         Assert.False(GuidedIslandProgression.CaptainTransitionSeen);
         Press("<Mouse>/leftButton");
         for (int i = 0; i < 10 && DialogueManager.Instance.IsDialogueActive; i++) Press("<Keyboard>/enter", 120);
         Assert.True(GuidedIslandProgression.CaptainTransitionSeen);
-        // In the hand, each pack opens: the card's pack into its card, the mystery pack one card a click.
+        // In the hand, each pack opens: the bought cards' pack into the card and the frames, the
+        // mystery pack one card a click.
         int[] pool = { 11, 2, 1 };
         int held = pool.Sum(id => CardManager.Instance.GetCardById(id).quantity), bought = CardManager.Instance.GetCardById(card.Offer.card.idNumber).quantity;
         Press("<Keyboard>/tab", 90);
@@ -187,6 +201,7 @@ public class BoatTests
         Assert.Equal(0, PurchasedCardPacks.Count);
         Assert.Equal(held + 5, pool.Sum(id => CardManager.Instance.GetCardById(id).quantity));
         Assert.True(CardManager.Instance.GetCardById(card.Offer.card.idNumber).quantity > bought);
+        Assert.All(new[] { 171, 172, 173 }, id => Assert.Equal(1, CardManager.Instance.GetCardById(id).quantity));
     }
 
     [Fact]

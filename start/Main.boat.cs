@@ -104,11 +104,11 @@ namespace GameStart
             new GameObject("StartAccessories").transform.SetParent(boat.transform, false);
             var docked = new GameObject("Docked-Accessories");
             docked.transform.SetParent(boat.transform, false);
-            // The first table, on the deck by the rail, holds the editor cards' boxes; the second shows the
-            // day's stock.
+            // The first table, on the deck to starboard, aft of the boarding aisle, holds the editor cards' boxes;
+            // the second shows the day's stock.
             var editorTable = new GameObject("Table 1").transform;
             editorTable.SetParent(docked.transform, false);
-            editorTable.localPosition = new Vector3(1.2f, -.89f, 0f);
+            editorTable.localPosition = new Vector3(1.35f, -.89f, -1.8f);
             BoatBox("Body_01", editorTable, new Vector3(0f, .8f, 0f), new Vector3(1.2f, .1f, .8f));
             var table = new GameObject("Table 2").transform;
             table.SetParent(docked.transform, false);

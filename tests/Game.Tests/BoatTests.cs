@@ -151,9 +151,9 @@ public class BoatTests
             CardenSave.SetInt(BoatMerchantSales.ThanksKey, 1);
             CardenSave.SetInt("CountDollar", 60);
         });
-        // The editor cards' table stands on the deck: a look down to the right finds the indoor
+        // The editor cards' table stands on the deck aft: a turn and a look down find the indoor
         // décor box, whose first shelf sells the three picture frames (its 5th to 7th cards).
-        Type("move <Mouse>/delta 140.4 -20.6", "wait 30");
+        Type("move <Mouse>/delta 166.2 -16.3", "wait 30");
         Assert.Equal("Indoor Décor Cards", RaycastShowAlert.Instance.lastHitObject.name);
         Press("<Mouse>/leftButton", 60);
         Press("<Mouse>/leftButton", 60);

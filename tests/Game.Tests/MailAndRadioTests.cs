@@ -43,7 +43,24 @@ public class MailAndRadioTests
         TestWorld.AimAt(GameObject.Find("Mailbox").transform.position);
         Assert.Contains("Screen: Label: Mail x2", Type("press <Mouse>/leftButton", "wait 10", "screen"));
         Assert.Contains("\"owned\":2", CardenSave.GetString("Mail.v1"));
+        // The checklist's trial of collecting a letter is met.
+        Assert.True(DemoSystemTrials.Read()[9]);
         Assert.Contains("Screen: Label: No mail yet. Check again tomorrow.", Type("wait 400", "press <Mouse>/leftButton", "wait 10", "screen"));
+    }
+
+    [Fact]
+    public void AMapPinStartsAWalkingRouteWhichTheChecklistCounts()
+    {
+        // Cecil has shown the HQ terminal, so its project pin is on the map; the map was explained.
+        Continue(0f, -5f, () =>
+        {
+            CardenSave.SetInt("Tutorial.Explanations.v1", 8191);
+            CardenSave.SetInt("Story.Cecil.HQTerminalUnlocked", 1);
+        });
+        Type("press <Keyboard>/3", "wait 90", "press <Keyboard>/enter", "wait 60");
+        var hq = Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).transform;
+        Assert.True(MapManager.Instance.GetComponent<MapGroundRoute>().IsFollowing(hq));
+        Assert.True(DemoSystemTrials.Read()[4]);
     }
 
     /// Every activity of the checklist done or skipped, as play saves them: the skippable ones

@@ -86,7 +86,7 @@ namespace UnityEngine
     public static class Random
     {
         static uint s0, s1, s2, s3;
-        // UNITY_STANDIN_SEED, when set, replays a run's draws (loot, hits, bites) for typed lines.
+        // UNITY_STANDIN_SEED, when set, replays a run's draws (loot, hits, strolls) for typed lines.
         static Random() => InitState(int.TryParse(Environment.GetEnvironmentVariable("UNITY_STANDIN_SEED"), out int seed) ? seed : Environment.TickCount);
 
         public static void InitState(int seed)

@@ -955,14 +955,15 @@ public class RaycastShowAlert : MonoBehaviour
                 // Hide the held card while the sign is shown.
                 TestingHand.Instance?.SetSignHeldCardHidden(true);
 
-                // Sign id 13 shows the help sign; every other id shows the full location sign and
-                // raises the dialogue HUD.
+                // Sign id 13 shows the help sign; every other id shows the location note with the
+                // full location sign and raises the dialogue HUD.
                 if (helpSign.signId == 13)
                 {
                     helpSign.ShowHelpSign();
                 }
                 else
                 {
+                    DialogueManager.Instance.ShowDialogVisual(DialogueManager.DialogVisualType.LocationSign);
                     helpSign.ShowFullLocationSign();
                     DialogueManager.Instance.DialogHUDAnimator.SetBool("show", true);
                 }

@@ -239,10 +239,10 @@ namespace GameStart
             CoreFind<HungerMeter>().PlayerMovementScript ??= hub.PlayerMovementScript;
             var map = CoreFind<MapManager>();
             if (map.player == null && hub.PlayerMovementScript != null) map.player = hub.PlayerMovementScript.transform;
-            // A location sign's name and message show in the dialogue HUD's bubble.
-            var bubble = CoreFind<DialogueManager>()?.DialogHUDAnimator?.transform.Find("Background");
-            if (bubble != null)
-                foreach (var text in new[] { map.mainText, map.NameText }) text.transform.SetParent(bubble, false);
+            // A location sign's name and message show on the dialogue HUD's location note, which only a sign shows.
+            var note = CoreFind<DialogueManager>()?.DialogSignMainContainer?.transform.Find("Location Note");
+            if (note != null)
+                foreach (var text in new[] { map.mainText, map.NameText }) text.transform.SetParent(note, false);
             CoreFind<lightingManager>().WeatherLogicScript ??= CoreFind<WeatherLogic>();
             // Sound and presentation the scene kept on other parts' objects: the nearby-tree wind
             // voice, the boat's motor hum, the swaying help sign and its fitted panel, and the

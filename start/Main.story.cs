@@ -95,7 +95,8 @@ namespace GameStart
             dialogue.DialogSignMainContainer = StoryUi("Dialogue Sign", dialogueHud.transform);
             var character = StoryUi("Character", dialogue.DialogSignMainContainer.transform);
             Set(dialogue, "DialogShowRadioSign", StoryUi("Radio Sign", dialogue.DialogSignMainContainer.transform));
-            Set(dialogue, "DialogSignLocationNote", StoryUi("Location Note", dialogue.DialogSignMainContainer.transform));
+            // The location note holds a sign's name and message; its image frames the map's pin prompt.
+            Set(dialogue, "DialogSignLocationNote", StoryUi("Location Note", dialogue.DialogSignMainContainer.transform).AddComponent<Image>().gameObject);
             Set(dialogue, "DialogSignCharacterMaster", character);
             dialogue.NPCHead = StoryUi("Head", character.transform).AddComponent<Image>();
             dialogue.NPCBody = StoryUi("Body", character.transform).AddComponent<Image>();

@@ -212,6 +212,35 @@ public class CardsTests
         Assert.Equal(1, Card(2).quantity);
     }
 
+    [Fact]
+    public void ACraftTableMakesANetFromLogsAndABranchWhichCatchesABug()
+    {
+        // At the meadow's edge, facing west into it, on a clear day.
+        Saved((34, 1), (2, 2), (1, 1));
+        StandAt(-30f, 0f, 270f);
+        CardenSave.SetString("WorldCycle.v1", "{\"version\":1,\"day\":1,\"daytime\":true,\"elapsed\":10,\"dayDuration\":600,\"weather\":0}");
+        Continue();
+        PlaceAndUse(34);
+        // Tools, the axe's recipe, on along the recipes to the net's, then craft.
+        for (int i = 0; i < 6 && craftingTable.Instance.BrowserLevel != craftingTable.CraftBrowserLevel.Ingredients; i++) { Type("press <Keyboard>/enter"); Type("wait 60"); }
+        for (int i = 0; i < 10 && craftingTable.Instance.CurrentRecipe.result.idNumber != 88; i++) { Type("press <Keyboard>/rightArrow"); Type("wait 50"); }
+        Type("press <Keyboard>/enter");
+        Type("wait 60");
+        Assert.Equal(1, Card(88).quantity);
+        Assert.Equal(0, Card(2).quantity);
+        Assert.Equal(0, Card(1).quantity);
+        // A second is refused: back at the recipes, the net's again, craft.
+        foreach (string key in new[] { "enter", "enter" }) { Type("press <Keyboard>/" + key); Type("wait 60"); }
+        Assert.Equal(1, Card(88).quantity);
+        Type("press <Keyboard>/escape");
+        Type("wait 60");
+        NatureTests.PlayCard(88);
+        Assert.Equal(ToolSystem.ToolType.Net, ToolSystem.Instance.currentTool);
+        int Caught() => FieldGuideProgress.BugCatchCount(1) + FieldGuideProgress.BugCatchCount(2) + FieldGuideProgress.BugCatchCount(3);
+        NatureTests.SwingAtBugs(() => Caught() >= 1);
+        Assert.Equal(1, Caught());
+    }
+
     /// Places a grill, puts a raw fish on it from the grill's hand and starts cooking with Back.
     static CookableIngredient FishOnTheGrill(bool saved = true)
     {

@@ -257,6 +257,25 @@ public class StoryTests
     }
 
     [Fact]
+    public void ALocationSignsWordsShowWhileItIsLookedAtAndAreGoneFromTheNextRadioCall()
+    {
+        // Three steps south of the camp sign, with the walkie (card 89) in the hand.
+        MailAndRadioTests.Continue(-24f, 3f, () =>
+        {
+            CardenSave.SetInt("Tutorial.Explanations.v1", 8191);
+            CardenSave.SetString(InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":89,\"quantity\":1,\"acquired\":true}]}");
+        });
+        TestWorld.AimAt(Object.FindAnyObjectByType<HelpSign>().transform.position);
+        Assert.Contains("Screen: HelpMain: Rest here and plan your day.", MailAndRadioTests.Type("screen"));
+        MailAndRadioTests.Type("move <Mouse>/delta 180 30", "wait 30", "press <Keyboard>/tab", "wait 60");
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 89; i++) MailAndRadioTests.Type("press <Gamepad>/rightShoulder", "wait 10");
+        string shown = MailAndRadioTests.Type("press <Keyboard>/enter", "wait 200", "screen");
+        Assert.Contains("Screen: NPC Name: Cecil · Radio", shown);
+        Assert.DoesNotContain("Screen: HelpMain:", shown);
+        Assert.DoesNotContain("Screen: HelpName:", shown);
+    }
+
+    [Fact]
     public void LookingAtCecilTargetsHimUntilHeLeavesTheView()
     {
         BootMain();

@@ -45,7 +45,19 @@ namespace GameStart
                 "Coins", "CoinsLong", "CoinsFollowUp", "QuestStart", "QuestComplete", "AchievementComplete",
                 "UIConfirm", "UICancel", "UISuccess", "UIDenied", "UIOpenDialog", "UIVolume", "UINavigateForward",
                 "UINavigateBack", "UIOpenBook", "UICloseBook", "SFX001", "SFX044", "SFX074", "SFX076", "SFX091", "SFX095",
-                "NearbyTreeWind", "BoatMotorHum" })
+                "NearbyTreeWind", "BoatMotorHum", "FoodChomp", "AxeChopGroup", "TreeFall", "TreeSlam", "TreeHitLeafRustle",
+                "HammerHitGroup", "ShovelDigGroup", "ShovelRootPull", "ShovelRemovalPoof", "ShovelCollect", "SeedPlant", "Harvest",
+                "WateringPour", "RockHit-Group", "BushPickRustle", "FishCast", "FishReelFast", "CastingPowerWhistle",
+                "FishStruggleSplash", "BobberSplash", "RodPieceLand", "RodBreakPoof", "NetSwingGroup", "BugCatch", "TakePhoto",
+                "InventoryHand", "InteractConfirm", "ItemPopup", "SelectSFX", "CardMenuSpread", "Forward", "Backward",
+                "UIPageTurn", "UIPhotoShake", "UIPhotoReveal", "DialogueVoice", "CardNavForward1", "CardNavForward2",
+                "CardNavForward3", "CardNavForward4", "CardNavBack1", "CardNavBack2", "CardNavBack3", "CardNavBack4",
+                "SFX002", "SFX003", "SFX004", "SFX005", "SFX008", "SFX009", "SFX010", "SFX014", "SFX015", "SFX019", "SFX021",
+                "SFX029", "SFX030", "SFX033", "SFX035", "SFX037", "SFX038", "SFX039", "SFX040", "SFX045", "SFX046", "SFX048",
+                "SFX049", "SFX050", "SFX064", "SFX065", "SFX071", "SFX073", "SFX097", "SFX100", "SFX101", "SFX102", "SFX103",
+                "SFX104", "SFX105", "SFX106", "SFX107", "SFX108", "SFX109", "SFX110", "SFX111", "SFX112", "SFX113", "SFX114",
+                "SFX115", "SFX116", "SFX117", "SFX118", "SFX119", "SFX120", "SFX121", "SFX122", "SFX123", "SFX124", "SFX125",
+                "SFX126", "SFX127", "SFX128" })
                 sound.sounds.Add(new Sound { name = group, groupId = group, clip = new AudioClip { name = group } });
 
             // The HUD hub: input ownership, the views hub, the default-map actions and the developer menu.

@@ -301,13 +301,18 @@ namespace GameStart
             vine.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.3f);
             vine.AddComponent<VineAxeCuttable>().Configure(tools.poof);
 
-            // A garden gate: its leaf swings on the pivot of the animator that has GateOpen.
+            // A garden gate: its leaf swings on the pivot of the animator that has GateOpen, whose bool on
+            // plays the GateOpen clip (its creak) and off goes back to "New State", the closed one (its latch).
             var gate = new GameObject("Garden Gate");
             gate.transform.position = new Vector3(12f, 0f, -5f);
             var gateAnimator = WorldChild("Gate Leaf", gate.transform).AddComponent<Animator>();
             gateAnimator.runtimeAnimatorController = new RuntimeAnimatorController
             {
                 parameters = { new AnimatorControllerParameter { name = "GateOpen", type = AnimatorControllerParameterType.Bool } },
+                states = { new RuntimeAnimatorController.State { name = "New State" },
+                    new RuntimeAnimatorController.State { name = "GateOpen", clip = new AnimationClip { name = "GateOpen" } } },
+                transitions = { new RuntimeAnimatorController.Transition { to = "GateOpen", parameter = "GateOpen" },
+                    new RuntimeAnimatorController.Transition { to = "New State", parameter = "GateOpen", value = false } },
             };
             var innerGate = WorldChild("Inner Gate", WorldChild("Pivot Point", gateAnimator.transform).transform);
             innerGate.AddComponent<BoxCollider>().size = new Vector3(2f, 1.2f, 0.1f);

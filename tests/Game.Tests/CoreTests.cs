@@ -274,6 +274,17 @@ public class CoreTests
     }
 
     [Fact]
+    public void AnAppleEatenFromTheHandIsHeard()
+    {
+        // Hungry, with an apple chosen from the hand.
+        Continue((HungerMeter.HungerKey, 10f), (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":11,\"quantity\":1,\"acquired\":true}]}"));
+        Host.Run(300);
+        Program.Command("press <Keyboard>/tab"); Host.Run(60);
+        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 11; i++) { Program.Command("press <Gamepad>/rightShoulder"); Host.Run(10); }
+        Assert.Contains("Screen: played SoundManager: FoodChomp", MailAndRadioTests.Type("press <Keyboard>/enter", "wait 5", "screen"));
+    }
+
+    [Fact]
     public void WaterVolumeBuildsOneTopFacePerColumnOfTiles()
     {
         TestWorld.Boot();

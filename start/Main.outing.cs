@@ -2,7 +2,7 @@
 // CecilEveningOuting holds them: the grove pond, where Cecil waits and the player fishes, and the
 // waterfall up the grove's slope, where they cook dinner. Cecil is placed at the pond and walks up to
 // the waterfall; the player walks: a causeway from the island's north-east shore and a ramp up to the
-// grove.
+// grove, border rocks along their open edges.
 using UnityEngine;
 
 namespace GameStart
@@ -27,6 +27,19 @@ namespace GameStart
                 Vector3 at = groveOrigin + new Vector3(x * groveSize.x, 0f, z * groveSize.z) - pond;
                 return Mathf.Clamp01((Vector3.Dot(at, rise) / length - 12f) / (length - 24f));
             });
+            // Border rocks, unclimbable as the island's, line the open edges: the causeway's sides past the
+            // sea's rocks (x 130), its end, the ramp's sides and the grove's edges but where the ramp meets it.
+            float west = pond.x - 4f, east = pond.x + 4f, south = groveOrigin.z, top = waterfall.y + 20f;
+            Vector3 far = groveOrigin + groveSize;
+            foreach (var (x0, z0, x1, z1) in new[] { (130f, 85f, east + 1f, 86f), (130f, 94f, west, 95f), (west - 1f, 94f, west, south),
+                (east, 85f, east + 1f, south), (groveOrigin.x - 1f, south - 1f, west, south), (east, south - 1f, far.x + 1f, south),
+                (groveOrigin.x - 1f, south, groveOrigin.x, far.z), (far.x, south, far.x + 1f, far.z), (groveOrigin.x - 1f, far.z, far.x + 1f, far.z + 1f) })
+            {
+                var rocks = new GameObject("Border Rocks");
+                rocks.transform.position = new Vector3((x0 + x1) / 2f, top / 2f, (z0 + z1) / 2f);
+                rocks.AddComponent<BoxCollider>().size = new Vector3(x1 - x0, top, z1 - z0);
+                rocks.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
+            }
             // The pond west of the dock: water with fish like the island's pond.
             var water = Object.Instantiate(GameObject.Find("Pond"), pond + new Vector3(-25f, 0f, 0f), Quaternion.identity);
             water.name = "Grove Pond";

@@ -323,7 +323,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelAndTheEastShoreLeadsOntoTheSeaFloor()
+    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelTheEastShoreLeadsOntoTheSeaFloorAndTheCausewayKeepsThePlayerOnIt()
     {
         ContinueWith(new Vector3(0f, 1f, -5f), 0f);
         Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
@@ -337,6 +337,12 @@ public class WorldTests
         Type("hold <Keyboard>/w", "wait 900", "release <Keyboard>/w", "wait 5");
         Vector3 at = Scenes.Player.transform.position;
         Assert.True(at.x > 120f && at.x < 130f && at.y > 0.5f, at.ToString());
+
+        // A step south off the causeway past the sea meets the border rocks along it.
+        ContinueWith(new Vector3(159f, 1f, 90f), 180f);
+        Type("hold <Keyboard>/w", "wait 60", "release <Keyboard>/w", "wait 30");
+        at = Scenes.Player.transform.position;
+        Assert.True(at.z > 86f && at.y > 0.5f, at.ToString());
     }
 
     [Fact]

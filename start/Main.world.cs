@@ -32,11 +32,22 @@ namespace GameStart
             terrainObject.AddComponent<TerrainCollider>().terrainData = data;
             // Terrain faces too steep to walk are unclimbable (BorderWallRockSlide reads it).
             terrainObject.AddComponent<UnclimbableSurface>();
-            // East of the coast the boat's sea, out to x 130, has a floor level with the shore.
+            // East of the coast the boat's sea, out to x 130, is swum as the south sea is: a flat surface
+            // over a trigger volume, 0.4 below the shore so that the boat's deck and the causeway, level
+            // with the shore, stay dry; its floor lies 2 m below the shore.
             const float seaEdge = 130f;
             var seaFloor = new GameObject("Sea Floor");
-            seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -0.5f, 0f);
+            seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -2.5f, 0f);
             seaFloor.AddComponent<BoxCollider>().size = new Vector3(seaEdge - 60f, 1f, data.size.z);
+            var eastSea = new GameObject("East Sea");
+            eastSea.transform.position = new Vector3((60f + seaEdge) / 2f, -0.4f, 0f);
+            eastSea.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Sea", bounds = new Bounds(Vector3.zero, new Vector3(seaEdge - 60f, 0f, data.size.z)) };
+            var eastSeaVolume = WorldChild("Sea Volume", eastSea.transform);
+            var eastSeaCollider = eastSeaVolume.AddComponent<BoxCollider>();
+            eastSeaCollider.isTrigger = true;
+            eastSeaCollider.center = Vector3.down * 1f;
+            eastSeaCollider.size = new Vector3(seaEdge - 60f, 2f, data.size.z);
+            eastSeaVolume.AddComponent<Swimming>();
             // Border rocks line the south, north and west edges of the island and the sea, and the
             // sea's east edge but for the causeway to the grove (z 86 to 94); none of their faces can
             // be climbed.

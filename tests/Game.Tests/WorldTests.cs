@@ -323,7 +323,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelTheEastShoreLeadsOntoTheSeaFloorAndTheCausewayKeepsThePlayerOnIt()
+    public void HoldingForwardWalksThePlayerAndTheCameraKeepsItsHorizonLevelTheEastShoreLeadsIntoTheSeaAndTheCausewayKeepsThePlayerOnIt()
     {
         ContinueWith(new Vector3(0f, 1f, -5f), 0f);
         Transform camera = Scenes.Player.GetComponentInChildren<PlayerCameraHorizon>().transform;
@@ -332,11 +332,11 @@ public class WorldTests
         Assert.True(Vector3.Distance(Scenes.Player.transform.position, start) > 1f);
         Assert.True(Mathf.Abs(Vector3.Dot(camera.right, Vector3.up)) < 0.001f);
 
-        // East off the shore by the arrival, out to the sea's border rocks.
+        // East off the shore by the arrival, swum out to the sea's border rocks.
         ContinueWith(new Vector3(58f, 1f, 12f), 90f);
-        Type("hold <Keyboard>/w", "wait 900", "release <Keyboard>/w", "wait 5");
+        Type("hold <Keyboard>/w", "wait 1800", "release <Keyboard>/w", "wait 5");
         Vector3 at = Scenes.Player.transform.position;
-        Assert.True(at.x > 120f && at.x < 130f && at.y > 0.5f, at.ToString());
+        Assert.True(at.x > 120f && at.x < 130f && playerMovement.Instance.isInWater, at.ToString());
 
         // A step south off the causeway past the sea meets the border rocks along it.
         ContinueWith(new Vector3(159f, 1f, 90f), 180f);

@@ -34,12 +34,7 @@ namespace GameStart
             foreach (var (x0, z0, x1, z1) in new[] { (130f, 85f, east + 1f, 86f), (130f, 94f, west, 95f), (west - 1f, 94f, west, south),
                 (east, 85f, east + 1f, south), (groveOrigin.x - 1f, south - 1f, west, south), (east, south - 1f, far.x + 1f, south),
                 (groveOrigin.x - 1f, south, groveOrigin.x, far.z), (far.x, south, far.x + 1f, far.z), (groveOrigin.x - 1f, far.z, far.x + 1f, far.z + 1f) })
-            {
-                var rocks = new GameObject("Border Rocks");
-                rocks.transform.position = new Vector3((x0 + x1) / 2f, top / 2f, (z0 + z1) / 2f);
-                rocks.AddComponent<BoxCollider>().size = new Vector3(x1 - x0, top, z1 - z0);
-                rocks.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
-            }
+                BorderRocks(new Vector3((x0 + x1) / 2f, top / 2f, (z0 + z1) / 2f), new Vector3(x1 - x0, top, z1 - z0));
             // The pond west of the dock: water with fish like the island's pond.
             var water = Object.Instantiate(GameObject.Find("Pond"), pond + new Vector3(-25f, 0f, 0f), Quaternion.identity);
             water.name = "Grove Pond";

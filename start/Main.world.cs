@@ -39,27 +39,14 @@ namespace GameStart
             var seaFloor = new GameObject("Sea Floor");
             seaFloor.transform.position = new Vector3((60f + seaEdge) / 2f, -2.5f, 0f);
             seaFloor.AddComponent<BoxCollider>().size = new Vector3(seaEdge - 60f, 1f, data.size.z);
-            var eastSea = new GameObject("East Sea");
-            eastSea.transform.position = new Vector3((60f + seaEdge) / 2f, -0.4f, 0f);
-            eastSea.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Sea", bounds = new Bounds(Vector3.zero, new Vector3(seaEdge - 60f, 0f, data.size.z)) };
-            var eastSeaVolume = WorldChild("Sea Volume", eastSea.transform);
-            var eastSeaCollider = eastSeaVolume.AddComponent<BoxCollider>();
-            eastSeaCollider.isTrigger = true;
-            eastSeaCollider.center = Vector3.down * 1f;
-            eastSeaCollider.size = new Vector3(seaEdge - 60f, 2f, data.size.z);
-            eastSeaVolume.AddComponent<Swimming>();
+            WorldSea("East Sea", new Vector3((60f + seaEdge) / 2f, -0.4f, 0f), new Vector2(seaEdge - 60f, data.size.z));
             // Border rocks line the south, north and west edges of the island and the sea, and the
             // sea's east edge but for the causeway to the grove (z 86 to 94); none of their faces can
             // be climbed.
             float midX = (-100f + seaEdge) / 2f, span = seaEdge + 100f;
             foreach (var (x, z, width, depth) in new[] { (midX, -100f, span, 1f), (midX, 100f, span, 1f), (-100f, 0f, 1f, 200f),
                 (seaEdge, -7f, 1f, 186f), (seaEdge, 97f, 1f, 6f) })
-            {
-                var rocks = new GameObject("Border Rocks");
-                rocks.transform.position = new Vector3(x, 10f, z);
-                rocks.AddComponent<BoxCollider>().size = new Vector3(width, 20f, depth);
-                rocks.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
-            }
+                BorderRocks(new Vector3(x, 10f, z), new Vector3(width, 20f, depth));
             new GameObject("Foliage Wind").AddComponent<FoliageWindSettings>();
 
             // The player: controller, movement, loot magnet and swim wake; the first-person camera.
@@ -330,15 +317,7 @@ namespace GameStart
             gate.AddComponent<GateInteract>().anim = gateAnimator;
 
             // The sea off the south shore: a flat surface mesh over a trigger volume.
-            var sea = new GameObject("Sea");
-            sea.transform.position = new Vector3(0f, 0.6f, -60f);
-            sea.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Sea", bounds = new Bounds(Vector3.zero, new Vector3(40f, 0f, 30f)) };
-            var seaVolume = WorldChild("Sea Volume", sea.transform);
-            var seaCollider = seaVolume.AddComponent<BoxCollider>();
-            seaCollider.isTrigger = true;
-            seaCollider.center = Vector3.down * 1f;
-            seaCollider.size = new Vector3(40f, 2f, 30f);
-            seaVolume.AddComponent<Swimming>();
+            WorldSea("Sea", new Vector3(0f, 0.6f, -60f), new Vector2(40f, 30f));
 
             // A loose clay pot by the camp: carried by hand, it shatters on a hard landing and comes back.
             var pot = new GameObject("Clay Pot") { tag = "Pots" };
@@ -476,6 +455,29 @@ namespace GameStart
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             return go;
+        }
+
+        // A sea: a flat surface mesh (its size across x and z) over a 2 m deep trigger volume that is swum.
+        static void WorldSea(string name, Vector3 surface, Vector2 size)
+        {
+            var sea = new GameObject(name);
+            sea.transform.position = surface;
+            sea.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Sea", bounds = new Bounds(Vector3.zero, new Vector3(size.x, 0f, size.y)) };
+            var volume = WorldChild("Sea Volume", sea.transform);
+            var collider = volume.AddComponent<BoxCollider>();
+            collider.isTrigger = true;
+            collider.center = Vector3.down * 1f;
+            collider.size = new Vector3(size.x, 2f, size.y);
+            volume.AddComponent<Swimming>();
+        }
+
+        // A box of border rocks whose faces can't be climbed.
+        static void BorderRocks(Vector3 center, Vector3 size)
+        {
+            var rocks = new GameObject("Border Rocks");
+            rocks.transform.position = center;
+            rocks.AddComponent<BoxCollider>().size = size;
+            rocks.AddComponent<UnclimbableSurface>().allowWalkableFaces = false;
         }
 
         // A built garden plot (tag FarmFinalRow, where the farm tools plant): its highlight (child 0)

@@ -274,17 +274,6 @@ public class CoreTests
     }
 
     [Fact]
-    public void AnAppleEatenFromTheHandIsHeard()
-    {
-        // Hungry, with an apple chosen from the hand.
-        Continue((HungerMeter.HungerKey, 10f), (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":11,\"quantity\":1,\"acquired\":true}]}"));
-        Host.Run(300);
-        Program.Command("press <Keyboard>/tab"); Host.Run(60);
-        for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 11; i++) { Program.Command("press <Gamepad>/rightShoulder"); Host.Run(10); }
-        Assert.Contains("Screen: played SoundManager: FoodChomp", MailAndRadioTests.Type("press <Keyboard>/enter", "wait 5", "screen"));
-    }
-
-    [Fact]
     public void WaterVolumeBuildsOneTopFacePerColumnOfTiles()
     {
         TestWorld.Boot();
@@ -320,14 +309,14 @@ public class CoreTests
     }
 
     [Fact]
-    public void AnEatenApplesPopupShowsItsLabelAndExpiresEvenWhilePaused()
+    public void AnEatenAppleIsHeardAndItsPopupShowsItsLabelAndExpiresEvenWhilePaused()
     {
         // Hungry, with an apple in the hand.
         Continue((HungerMeter.HungerKey, 10f), (InventoryProgress.SaveKey, "{\"version\":1,\"cards\":[{\"id\":11,\"quantity\":1,\"acquired\":true}]}"));
         Host.Run(300);
         Program.Command("press <Keyboard>/tab"); Host.Run(60);
         for (int i = 0; i < 12 && TestingHand.Instance.CurrentSelectedCard?.idNumber != 11; i++) { Program.Command("press <Gamepad>/rightShoulder"); Host.Run(10); }
-        Program.Command("press <Keyboard>/enter"); Host.Run(5);
+        Assert.Contains("Screen: played SoundManager: FoodChomp", MailAndRadioTests.Type("press <Keyboard>/enter", "wait 5", "screen"));
         var notes = NotificationManager.Instance;
         var popup = notes.parentUIObject.GetChild(0);
         Assert.Equal("Apple", popup.GetChild(3).GetComponent<TMPro.TMP_Text>().text);

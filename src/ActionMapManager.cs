@@ -688,9 +688,9 @@ public void UtilityHandMapActive()
             return;
         }
         var lookAction = playerInput.actions.FindAction("MoveMap/Look", false);
-        // Look is enabled only in modes built around free movement, and only when the player
-        // controller allows looking.
-        bool lookMapActive = (actionMap1Name == "UseToolMap" || actionMap1Name == "DefaultMap" || actionMap1Name == "MoveMap" || actionMap1Name == "CameraMap" || actionMap1Name == "UtilityHandMap" || actionMap1Name == "MapMap")
+        // Look is enabled only in modes built around free movement and at a sign, which is left by
+        // looking away, and only when the player controller allows looking.
+        bool lookMapActive = (actionMap1Name == "UseToolMap" || actionMap1Name == "DefaultMap" || actionMap1Name == "MoveMap" || actionMap1Name == "CameraMap" || actionMap1Name == "UtilityHandMap" || actionMap1Name == "MapMap" || actionMap1Name == "SignMap")
             && (playerMovement.Instance == null || playerMovement.Instance.CanLook);
         // Toggling only when the state differs avoids resetting in-progress action phases each
         // frame.

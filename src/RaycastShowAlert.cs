@@ -960,6 +960,7 @@ public class RaycastShowAlert : MonoBehaviour
                 if (helpSign.signId == 13)
                 {
                     helpSign.ShowHelpSign();
+                    ActionMapManager.Instance.SignMapActive();
                 }
                 else
                 {
@@ -1123,6 +1124,8 @@ public class RaycastShowAlert : MonoBehaviour
                 DialogueManager.Instance.DialogHUDAnimator.SetBool("show", false);
             }
             TestingHand.Instance?.SetSignHeldCardHidden(false);
+            if (obj.TryGetComponent(out HelpSign helpSign) && helpSign.signId == 13 && ActionMapManager.Instance.actionMap1Name == "SignMap")
+                ActionMapManager.Instance.EnableDefaultMap();
             return;
         }
         else if (objTag == "CraftTable")

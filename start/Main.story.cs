@@ -274,15 +274,42 @@ namespace GameStart
             var mail = mailbox.AddComponent<MailSystemInteractions>();
             mail.mailboxData = ScriptableObject.CreateInstance<MailBoxSO>();
             mail.mailboxAnimator = mailbox.AddComponent<Animator>();
-            var sign = new GameObject("Help Sign") { tag = "HelpSign" }.AddComponent<HelpSign>();
-            sign.transform.position = new Vector3(-24f, 0f, 6f);
-            sign.gameObject.AddComponent<BoxCollider>();
-            sign.helpSignsData = ScriptableObject.CreateInstance<HelpSignsSO>();
-            sign.helpSignsData.signs = new[] { new HelpSignsSO.HelpSignEntry { id = 0, SignName = "Camp", message = "Rest here and plan your day." } };
-            sign.signPanel = StoryUi("Help Sign Panel", hud);
-            sign.DialogButtonContainer = StoryUi("Dialog Buttons", sign.signPanel.transform);
-            sign.helpDialogButtonContainer = StoryUi("Help Buttons", sign.signPanel.transform);
-            sign.signPanel.SetActive(false);
+            // The camp's location sign and, beside it, the help sign (id 13), whose menu's five topics
+            // are its buttons. The signs and the map manager read one sign data; a sign's panel is the
+            // dialogue HUD's location note, which holds its name and message.
+            var signData = ScriptableObject.CreateInstance<HelpSignsSO>();
+            signData.signs = System.Array.ConvertAll(new[] { (0, "Camp", "Rest here and plan your day."),
+                (13, "Help", "Choose a topic to read about."),
+                (14, "Getting Cards", "Gather cards on the island with your hand and tools, and buy more from the captain's boat at the dock. Tab opens your hand."),
+                (15, "Movement", "W, A, S and D walk, the mouse looks around, Space jumps, Left Shift sprints and C crouches."),
+                (16, "Gathering Materials", "Click with the hand to pick things up and to shake trees and bushes; the axe fells trees and the pickaxe mines rocks."),
+                (17, "Camera", "2 takes out the camera, a click takes a photo and G opens the gallery; Escape puts the camera away."),
+                (18, "Controls", "1 opens the field guide, 2 the camera and 3 the map; Tab opens your hand, E interacts and Escape pauses.") },
+                e => new HelpSignsSO.HelpSignEntry { id = e.Item1, SignName = e.Item2, message = e.Item3 });
+            var signPanel = dialogue.DialogSignMainContainer.transform.Find("Location Note").gameObject;
+            var dialogButtons = StoryUi("Dialog Buttons", signPanel.transform);
+            var helpButtons = StoryUi("Help Buttons", signPanel.transform);
+            var signMap = CoreFind<MapManager>();
+            signMap.helpSignsData = signData;
+            foreach (var (topic, show) in new (string, UnityEngine.Events.UnityAction)[] { ("Getting Cards", signMap.helpSignCards),
+                ("Movement", signMap.helpSignMovement), ("Gathering Materials", signMap.helpSignFieldGuide),
+                ("Camera", signMap.helpSignCamera), ("Controls", signMap.helpSignControls) })
+            {
+                var button = CoreButton(topic, helpButtons.transform, topic);
+                button.onClick.AddListener(show);
+                signMap.helpSignMenuButtons.Add(button);
+            }
+            foreach (var (id, name, x) in new[] { (0, "Help Sign", -24f), (13, "Help Menu Sign", -21f) })
+            {
+                var sign = new GameObject(name) { tag = "HelpSign" }.AddComponent<HelpSign>();
+                sign.transform.position = new Vector3(x, 0f, 6f);
+                sign.gameObject.AddComponent<BoxCollider>();
+                sign.signId = id;
+                sign.helpSignsData = signData;
+                sign.signPanel = signPanel;
+                sign.DialogButtonContainer = dialogButtons;
+                sign.helpDialogButtonContainer = helpButtons;
+            }
 
             // Looking and locating: the raycaster, the compass and Cecil's breadcrumbs.
             var look = new GameObject("RaycastShowAlert").AddComponent<RaycastShowAlert>();

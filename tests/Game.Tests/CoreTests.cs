@@ -386,33 +386,6 @@ public class CoreTests
     }
 
     [Fact]
-    public void TheSignMapStepsThroughTheHelpMenuAndSelectsTheChosenCard()
-    {
-        TestWorld.Boot();
-        Host.Run(2);
-        var map = MapManager.Instance;
-        var clicks = new int[3];
-        for (int i = 0; i < 3; i++)
-        {
-            int index = i;
-            var button = new GameObject("Help " + i).AddComponent<UnityEngine.UI.Button>();
-            button.onClick.AddListener(() => clicks[index]++);
-            map.helpSignMenuButtons.Add(button);
-        }
-        ActionMapManager.Instance.SignMapActive();
-        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
-        Assert.Equal(0, clicks.Sum());
-
-        map.isHelpMenuActive = true;
-        InputDriver.Press("<Keyboard>/a"); Host.Run(1);
-        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
-        Assert.Equal(new[] { 0, 0, 1 }, clicks);
-        InputDriver.Press("<Keyboard>/d"); Host.Run(1);
-        InputDriver.Press("<Keyboard>/enter"); Host.Run(1);
-        Assert.Equal(new[] { 1, 0, 1 }, clicks);
-    }
-
-    [Fact]
     public void EnteringAndLeavingABugZoneTellsTheSpawner()
     {
         // In the bug zone in the west of the island, south of its ring of bug spawn points (a bug

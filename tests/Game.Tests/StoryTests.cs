@@ -245,15 +245,18 @@ public class StoryTests
     }
 
     [Fact]
-    public void AHelpSignShowsItsEntryInTheSignPanel()
+    public void ReadingTheHelpSignAndChoosingATopicShowsThatTopicsText()
     {
-        TestWorld.Boot();
-        Host.Run(2);
-        var sign = Object.FindAnyObjectByType<HelpSign>();
-        sign.ShowHelpSign();
-        Assert.True(sign.signPanel.activeSelf);
-        Assert.Equal("Camp", MapManager.Instance.NameText.text);
-        Assert.True(MapManager.Instance.isHelpMenuActive);
+        // Three steps south of the help sign, beside the camp's sign.
+        MailAndRadioTests.Continue(-21f, 3f, () => CardenSave.SetInt("Tutorial.Explanations.v1", 8191));
+        TestWorld.AimAt(GameObject.Find("Help Menu Sign").transform.position);
+        Assert.Contains("Screen: HelpName: Help", MailAndRadioTests.Type("screen"));
+        // Stepping back from the first topic wraps round to the last.
+        Assert.Contains("Screen: HelpName: Controls", MailAndRadioTests.Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 5", "screen"));
+        Assert.Contains("Screen: HelpName: Camera", MailAndRadioTests.Type("click Camera", "wait 5", "screen"));
+        string away = MailAndRadioTests.Type("move <Mouse>/delta 0 40", "wait 40", "screen");
+        Assert.DoesNotContain("Screen: HelpName:", away);
+        Assert.DoesNotContain("button Camera", away);
     }
 
     [Fact]

@@ -273,10 +273,10 @@ namespace GameStart
                 sign.gameObject.AddComponent<AnchoredSignSway>();
                 if (sign.signPanel != null) sign.signPanel.AddComponent<ResponsivePanelFit>();
             }
-            // The pond's ambience: a sound zone over its water, heard from its banks.
-            var pond = CoreFind<FishingWaterZone>();
-            if (pond != null && pond.TryGetComponent(out BoxCollider water))
-                CoreAudioZone("Pond Ambience", pond.transform, water.center, water.size, 8f, soundManager.Instance);
+            // Each pond's ambience: a sound zone over its water, heard from its banks.
+            foreach (var pond in Object.FindObjectsByType<FishingWaterZone>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (pond.TryGetComponent(out BoxCollider water))
+                    CoreAudioZone("Pond Ambience", pond.transform, water.center, water.size, 8f, soundManager.Instance);
             var weather = CoreFind<WeatherLogic>();
             if (weather != null && weather.rainWeather != null)
                 weather.rainWeather.AddComponent<RainSplashSpawner>().splashPrefab = Host.Prefab("Rain Splash", go => { });

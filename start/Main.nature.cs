@@ -121,6 +121,29 @@ namespace GameStart
                 }
                 zone.groundSpawnPoints = points.ToArray();
             }
+            // A liftable bush rock at the meadow's north-west edge, in a bug zone of its own whose bugs
+            // come only from under the rock (no spawn points). The trigger RockLiftCycle plays the lift,
+            // whose clip's end rebinds the animator to rest ("New State"; the stand-in has no exit time).
+            var rockZone = new GameObject("Bush Rock Zone");
+            rockZone.transform.position = new Vector3(-52f, 0f, 9f);
+            rockZone.AddComponent<BoxCollider>().isTrigger = true;
+            rockZone.GetComponent<BoxCollider>().size = new Vector3(8f, 4f, 8f);
+            rockZone.AddComponent<ZoneTrigger>().BugCategory = bugs;
+            var liftRock = new GameObject("Bush Rock") { tag = "Rock-Interactive" };
+            liftRock.transform.position = rockZone.transform.position;
+            var liftBody = liftRock.AddComponent<BoxCollider>();
+            liftBody.center = Vector3.up * 0.25f;
+            liftBody.size = new Vector3(0.8f, 0.5f, 0.8f);
+            WorldChild("Outline", liftRock.transform).SetActive(false);
+            var liftClip = new AnimationClip { name = "RockLiftCycle", length = 1.5f };
+            liftClip.AddEvent(new AnimationEvent { functionName = "Rebind", time = liftClip.length });
+            WorldChild("Rock Model", liftRock.transform).AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController
+            {
+                parameters = { new AnimatorControllerParameter { name = "RockLiftCycle", type = AnimatorControllerParameterType.Trigger } },
+                states = { new RuntimeAnimatorController.State { name = "New State" },
+                    new RuntimeAnimatorController.State { name = "RockLiftCycle", clip = liftClip } },
+                transitions = { new RuntimeAnimatorController.Transition { to = "RockLiftCycle", parameter = "RockLiftCycle" } },
+            };
 
             // The field guide: the book and its spreads, the card vault, the gallery and the camera.
             // systemManager shows the book by switching on the view above the book's canvas.
@@ -269,6 +292,7 @@ namespace GameStart
             if (tools != null)
             {
                 tools.PhotographyLogicScript = camera; tools.RockBugCollection = collector;
+                tools.noBugPoof = Host.Prefab("No Bug Poof", go => { });
                 // The polaroid camera held up in front of the player while the camera is open.
                 tools.polaroidCamera = new GameObject("Polaroid Camera");
                 tools.polaroidCamera.transform.SetParent(Player.transform, false);

@@ -151,6 +151,20 @@ public class NatureTests
         Assert.Equal(8, CardManager.Instance.GetCardById(88).durability);
     }
 
+    [Fact]
+    public void LiftingTheBushRockByHandTurnsUpABugOrNothing()
+    {
+        // Just south of the bush rock at the meadow's edge, the hand out, looking down at it.
+        ContinueSavedGame(at: "\"x\":-52,\"y\":1,\"z\":7.5");
+        var rock = GameObject.Find("Bush Rock");
+        LookAt(rock.GetComponent<Collider>().bounds.center);
+        Type("press <Mouse>/leftButton", "wait 60");
+        Assert.True(rock.GetComponentInChildren<Animator>().GetCurrentAnimatorStateInfo(0).IsName("RockLiftCycle"));
+        // Under it a bug came out, or the empty lift left its poof: one or the other.
+        bool bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Any(b => Vector3.Distance(Flat(b.transform.position), Flat(rock.transform.position)) < 2f);
+        Assert.NotEqual(bug, GameObject.Find("No Bug Poof(Clone)") != null);
+    }
+
     // Opens the guide (key 1) and picks the contents entry at the given index.
     static void OpenFromContents(int entry)
     {

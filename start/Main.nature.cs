@@ -123,7 +123,7 @@ namespace GameStart
             }
             // A liftable bush rock at the meadow's north-west edge, in a bug zone of its own whose bugs
             // come only from under the rock (no spawn points). The trigger RockLiftCycle plays the lift,
-            // whose clip's end rebinds the animator to rest ("New State"; the stand-in has no exit time).
+            // which goes back to rest ("New State") once played through.
             var rockZone = new GameObject("Bush Rock Zone");
             rockZone.transform.position = new Vector3(-52f, 0f, 9f);
             rockZone.AddComponent<BoxCollider>().isTrigger = true;
@@ -135,14 +135,13 @@ namespace GameStart
             liftBody.center = Vector3.up * 0.25f;
             liftBody.size = new Vector3(0.8f, 0.5f, 0.8f);
             WorldChild("Outline", liftRock.transform).SetActive(false);
-            var liftClip = new AnimationClip { name = "RockLiftCycle", length = 1.5f };
-            liftClip.AddEvent(new AnimationEvent { functionName = "Rebind", time = liftClip.length });
             WorldChild("Rock Model", liftRock.transform).AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController
             {
                 parameters = { new AnimatorControllerParameter { name = "RockLiftCycle", type = AnimatorControllerParameterType.Trigger } },
                 states = { new RuntimeAnimatorController.State { name = "New State" },
-                    new RuntimeAnimatorController.State { name = "RockLiftCycle", clip = liftClip } },
-                transitions = { new RuntimeAnimatorController.Transition { to = "RockLiftCycle", parameter = "RockLiftCycle" } },
+                    new RuntimeAnimatorController.State { name = "RockLiftCycle", clip = new AnimationClip { name = "RockLiftCycle", length = 1.5f } } },
+                transitions = { new RuntimeAnimatorController.Transition { to = "RockLiftCycle", parameter = "RockLiftCycle" },
+                    new RuntimeAnimatorController.Transition { from = "RockLiftCycle", to = "New State" } },
             };
 
             // The field guide: the book and its spreads, the card vault, the gallery and the camera.

@@ -3,7 +3,7 @@
 // normalized time advances each frame (after Update) by deltaTime * speed / clip length, firing the
 // events of the clip it passes and writing the values of its clip's curves. States change through
 // Play/Rebind and through the controller's transitions, each taken when its bool (or trigger) parameter
-// holds the value it asks for; there is no blending.
+// holds the value it asks for, or with no parameter once its state has played through; there is no blending.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -84,7 +84,8 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public class State { public string name; public int layer; public AnimationClip clip; public float speed = 1f; public bool loop; }
-        // Goes to a state when a bool (or trigger) parameter holds a value, from the named state or (null) any other.
+        // Goes to a state when a bool (or trigger) parameter holds a value, or with no parameter once the state it
+        // leaves has played through (its exit time), from the named state or (null) any other.
         public class Transition { public string from, to, parameter; public bool value = true; public int layer; }
         public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
@@ -307,7 +308,7 @@ namespace UnityEngine
                 if (tr.layer != layer || tr.from != null && l.state?.name != tr.from) continue;
                 int hash = StringToHash(tr.parameter);
                 var to = controller.Find(layer, StringToHash(tr.to));
-                if (to == null || to == l.state || GetBool(hash) != tr.value) continue;
+                if (to == null || to == l.state || (tr.parameter == null ? l.time < 1f : GetBool(hash) != tr.value)) continue;
                 if (Param(hash)?.type == AnimatorControllerParameterType.Trigger) bools[hash] = false;
                 Enter(l, layer, StringToHash(to.name));
                 l.time = 0;

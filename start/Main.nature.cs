@@ -121,11 +121,11 @@ namespace GameStart
                 }
                 zone.groundSpawnPoints = points.ToArray();
             }
-            // A liftable bush rock at the meadow's north-west edge, in a bug zone of its own whose bugs
-            // come only from under the rock (no spawn points). The trigger RockLiftCycle plays the lift,
-            // which goes back to rest ("New State") once played through.
+            // A liftable bush rock west of the meadow and of the bridge survey's viewpoints, in a bug zone
+            // of its own whose bugs come only from under the rock (no spawn points). The trigger
+            // RockLiftCycle plays the lift, which goes back to rest ("New State") once played through.
             var rockZone = new GameObject("Bush Rock Zone");
-            rockZone.transform.position = new Vector3(-52f, 0f, 9f);
+            rockZone.transform.position = new Vector3(-58f, 0f, 5f);
             rockZone.AddComponent<BoxCollider>().isTrigger = true;
             rockZone.GetComponent<BoxCollider>().size = new Vector3(8f, 4f, 8f);
             rockZone.AddComponent<ZoneTrigger>().BugCategory = bugs;

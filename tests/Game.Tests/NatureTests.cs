@@ -154,8 +154,8 @@ public class NatureTests
     [Fact]
     public void LiftingTheBushRockByHandTurnsUpABugOrNothing()
     {
-        // Just south of the bush rock at the meadow's edge, the hand out, looking down at it.
-        ContinueSavedGame(at: "\"x\":-52,\"y\":1,\"z\":7.5");
+        // Just east of the bush rock west of the meadow, the hand out, looking down at it.
+        ContinueSavedGame(at: "\"x\":-56.5,\"y\":1,\"z\":5");
         var rock = GameObject.Find("Bush Rock");
         LookAt(rock.GetComponent<Collider>().bounds.center);
         Type("press <Mouse>/leftButton", "wait 60");

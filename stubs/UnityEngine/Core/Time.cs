@@ -26,10 +26,12 @@ namespace UnityEngine
             set { if (value < 0f) throw new ArgumentException("Time.timeScale can't be negative"); s_timeScale = value; }
         }
 
+        // The frame count runs on, as a process's does, so a frame stamp that a static kept from an
+        // earlier world never matches a frame of the next one.
         internal static void ResetClock()
         {
             s_time = s_unscaledTime = s_fixedTime = 0; s_inFixedStep = false;
-            s_timeScale = 1f; fixedDeltaTime = 0.02f; frameCount = 0;
+            s_timeScale = 1f; fixedDeltaTime = 0.02f;
         }
     }
 

@@ -960,7 +960,6 @@ public class RaycastShowAlert : MonoBehaviour
                 if (helpSign.signId == 13)
                 {
                     helpSign.ShowHelpSign();
-                    ActionMapManager.Instance.SignMapActive();
                 }
                 else
                 {
@@ -1028,6 +1027,12 @@ public class RaycastShowAlert : MonoBehaviour
 
         if (objTag == "MailBox")
             return;
+
+        // The help sign's controls come on while it is read from the walking controls, so not over
+        // an open view or hand, and again once such a view or hand is closed in front of it.
+        if (objTag == "HelpSign" && obj.GetComponent<HelpSign>()?.signId == 13 &&
+            ActionMapManager.Instance.actionMap1Name == "UseToolMap")
+            ActionMapManager.Instance.SignMapActive();
 
         HandleToolStay(obj);
     }

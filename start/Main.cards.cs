@@ -278,6 +278,7 @@ namespace GameStart
 
             InputDriver.Wire(PlayerInput, "UtilityHandMap", handLogic);
             InputDriver.Wire(PlayerInput, "UtilityHandMap/Back", handLogic.OnBackward);
+            InputDriver.Wire(PlayerInput, "UtilityHandMap/Exit", nav.OnExit);
             InputDriver.Wire(PlayerInput, "DefaultMap", widgets);
             InputDriver.Wire(PlayerInput, "UseToolMap", widgets);
             InputDriver.Wire(PlayerInput, "CraftMap/Select", crafting.craftConfirm);

@@ -416,7 +416,8 @@ namespace UnityEngine.InputSystem
         public bool enabled => list.Any(a => a.enabled);
         public event Action<InputAction.CallbackContext> actionTriggered;
         public InputActionMap(string name = null) { this.name = name; }
-        internal void Triggered(InputAction.CallbackContext c) { InputAction.Call(actionTriggered, c); asset?.Triggered(c); }
+        // As in Unity, the action's own listeners (PlayerInput's events among them) run before the map's callbacks.
+        internal void Triggered(InputAction.CallbackContext c) { asset?.Triggered(c); InputAction.Call(actionTriggered, c); }
         public void Enable() { foreach (var a in list.ToArray()) a.Enable(); }
         public void Disable() { foreach (var a in list.ToArray()) a.Disable(); }
         public InputAction FindAction(string nameOrId, bool throwIfNotFound = false)

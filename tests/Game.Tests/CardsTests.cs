@@ -316,10 +316,9 @@ public class CardsTests
         Assert.Equal(2, lightingManager.Instance.currentDay);
     }
 
-    [Fact]
-    public void AChestKeepsDepositedLogsGivesOneBackAndTakesOneOnItsSecondShelf()
+    // A chest the player placed at camp, opened by the player standing before it, with five logs in the hand.
+    static CardStorageBox OpenCampChest()
     {
-        // A chest the player placed at camp, with the player standing before it.
         Saved((2, 5));
         CardenSave.SetString("EDITOR_SAVE_PlayerBaseEditorZone", "{\"placedObjects\":[{\"cardID\":101,\"position\":{\"x\":-30,\"y\":0,\"z\":0},\"storageKey\":\"Camp.Chest\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}");
         StandAt(-30f, -2f);
@@ -328,7 +327,13 @@ public class CardsTests
         Type("wait 10");
         Type("press <Mouse>/leftButton");
         Type("wait 60");
-        var box = CardStorageBox.Active;
+        return CardStorageBox.Active;
+    }
+
+    [Fact]
+    public void AChestKeepsDepositedLogsGivesOneBackAndTakesOneOnItsSecondShelf()
+    {
+        var box = OpenCampChest();
         Assert.Equal("Camp.Chest", box.saveKey);
         // The first shelf, then two logs from the hand (Enter acts on its release).
         Type("press <Keyboard>/enter");
@@ -367,6 +372,36 @@ public class CardsTests
         Type("wait 30");
         Assert.Equal(1, box.StoredCountInSection(2, 1));
         Assert.Equal(3, Card(2).quantity);
+    }
+
+    [Fact]
+    public void EscapeAtAChestsQuantitySheetBacksOutOneLayerAPress()
+    {
+        var box = OpenCampChest();
+        // The first shelf, then the sheet that stores the logs.
+        Type("press <Keyboard>/enter");
+        Type("wait 30");
+        StepTo(2);
+        Type("press <Keyboard>/enter");
+        Type("wait 30");
+        Assert.True(box.IsChoosingQuantity);
+        // Each Escape closes the sheet, the hand (to the stored cards), the shelf, then the box.
+        Type("press <Keyboard>/escape");
+        Type("wait 30");
+        Assert.False(box.IsChoosingQuantity);
+        Assert.False(box.IsHandHidden);
+        Type("press <Keyboard>/escape");
+        Type("wait 30");
+        Assert.True(box.IsHandHidden);
+        Assert.False(box.IsSelectingSection);
+        Type("press <Keyboard>/escape");
+        Type("wait 30");
+        Assert.True(box.IsSelectingSection);
+        Assert.Same(box, CardStorageBox.Active);
+        Type("press <Keyboard>/escape");
+        Type("wait 30");
+        Assert.Null(CardStorageBox.Active);
+        Assert.False(CardenPauseMenu.IsPaused);
     }
 
     [Fact]

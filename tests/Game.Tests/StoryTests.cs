@@ -254,6 +254,14 @@ public class StoryTests
         // Stepping back from the first topic wraps round to the last.
         Assert.Contains("Screen: HelpName: Controls", MailAndRadioTests.Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 5", "screen"));
         Assert.Contains("Screen: HelpName: Camera", MailAndRadioTests.Type("click Camera", "wait 5", "screen"));
+        // With the camera opened at the sign and the sign looked at again, a click takes a photo and
+        // Escape closes the camera; the sign's keys are back once it is closed.
+        string shot = MailAndRadioTests.Type("press <Keyboard>/2", "wait 60", "move <Mouse>/delta 0 40", "wait 40", "move <Mouse>/delta 0 -40", "wait 40", "press <Mouse>/leftButton", "wait 60", "screen");
+        Assert.Contains("played SoundManager: TakePhoto", shot);
+        Assert.True(systemManager.Instance.isCameraOpen);
+        MailAndRadioTests.Type("press <Keyboard>/escape", "wait 60");
+        Assert.False(systemManager.Instance.isCameraOpen);
+        Assert.Contains("Screen: HelpName: Gathering Materials", MailAndRadioTests.Type("press <Keyboard>/a", "wait 5", "press <Keyboard>/a", "wait 5", "press <Keyboard>/enter", "wait 5", "screen"));
         string away = MailAndRadioTests.Type("move <Mouse>/delta 0 40", "wait 40", "screen");
         Assert.DoesNotContain("Screen: HelpName:", away);
         Assert.DoesNotContain("button Camera", away);

@@ -115,7 +115,7 @@ public void CraftMapActive()
 
         if (!playerInput.actions.FindActionMap("DefaultMap", false).enabled)
         {
-            playerInput.actions.FindActionMap("DefaultMap", false).Disable();
+            playerInput.actions.FindActionMap("DefaultMap", false).Enable();
         }
         ConfigureInputOwnership();
     }

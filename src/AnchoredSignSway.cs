@@ -23,13 +23,20 @@ public sealed class AnchoredSignSway : MonoBehaviour
     [SerializeField, HideInInspector] private Quaternion restRotation;
     [SerializeField, HideInInspector] private bool initialized;
 
+    private bool hasAppliedPose;
+    private float appliedTheta;
+    private Vector3 appliedPosition;
+    private Quaternion appliedRotation;
+
     private void OnEnable()
     {
         // Clearing the previous velocity stops a stale sign from the last enable from firing a
         // creak on the first frame.
         hasPreviousVelocity = false;
         nextCreakTime = 0f;
-        // The rest pose is serialized, so it is captured only once. Re-enabling the component or
+        hasAppliedPose = false;
+        // The rest pose is serialized, so it is captured here only once; moving the sign in the
+        // editor rebases it in LateUpdate. Re-enabling the component or
         // reloading the object keeps the authored pose instead of a mid-swing one.
         if (initialized) return;
         restPosition = transform.localPosition;
@@ -49,6 +56,13 @@ public sealed class AnchoredSignSway : MonoBehaviour
         // The anchor is given in unscaled local units, so it is scaled to match how the rotation
         // moves the scaled geometry.
         Vector3 scaledAnchor = Vector3.Scale(localAnchor, transform.localScale);
+        if (!Application.isPlaying && hasAppliedPose
+            && (transform.localPosition != appliedPosition || transform.localRotation != appliedRotation))
+        {
+            // The sign was moved in the editor: take the new placement as the rest pose.
+            restRotation = transform.localRotation * Quaternion.Inverse(Quaternion.AngleAxis(appliedTheta, localAxis.normalized));
+            restPosition = transform.localPosition + transform.localRotation * scaledAnchor - restRotation * scaledAnchor;
+        }
         Vector3 targetAnchor = restPosition + restRotation * scaledAnchor;
         Quaternion rotation = restRotation * Quaternion.AngleAxis(theta, localAxis.normalized);
         // Keep this on local values.
@@ -56,6 +70,10 @@ public sealed class AnchoredSignSway : MonoBehaviour
         // Moves the object so the anchor point stays fixed while it rotates. At theta 0 this
         // returns exactly restPosition.
         transform.localPosition = targetAnchor - rotation * scaledAnchor;
+        appliedPosition = transform.localPosition;
+        appliedRotation = transform.localRotation;
+        appliedTheta = theta;
+        hasAppliedPose = true;
 
         // The creak check runs only in play mode and while unpaused. In edit mode ExecuteAlways
         // still animates the pose but stays silent.

@@ -178,6 +178,8 @@ public class BoatCaptainMovement : MonoBehaviour
         EnsureMerchantInteractionCollider(enabled);
 
         if (animator == null)
+            animator = GetComponentInChildren<Animator>(true);
+        if (animator == null)
             return;
 
         if (enabled)
@@ -251,7 +253,8 @@ public class BoatCaptainMovement : MonoBehaviour
             purchaseCelebrationPending = false;
             walking = greeting = false;
             SetMerchantAnimation(false, false, false);
-            GetComponent<NPCSharedLogic>()?.Celebrate();
+            var npc = GetComponent<NPCSharedLogic>();
+            if (npc != null) npc.Celebrate();
             return;
         }
         if (!conversationActive && !menuOpen && player != null && player.CanMoveNow

@@ -18,6 +18,12 @@ public class BoatNav : MonoBehaviour
     private Quaternion lastRotation;
     private int currentIndex = 0;
 
+    private void Start()
+    {
+        lastPosition = transform.position;
+        lastRotation = transform.rotation;
+    }
+
     private void LateUpdate()
     {
         // Taken in LateUpdate so the value includes this frame's Update move.

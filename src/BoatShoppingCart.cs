@@ -34,7 +34,7 @@ public sealed class BoatShoppingCart : MonoBehaviour
         return owner == null || owner.IsOpen;
     }
     public static BoatShoppingCart ForHand(PushPullLogic hand) => hand == null ? null :
-        hand.GetComponent<BoatShoppingCart>() ?? hand.gameObject.AddComponent<BoatShoppingCart>();
+        hand.TryGetComponent(out BoatShoppingCart cart) ? cart : hand.gameObject.AddComponent<BoatShoppingCart>();
 
     /// <summary>Reserves and visibly picks up one stock item. No coins change here.</summary>
     public bool TryAdd(BoatShopStockItem item) {
@@ -116,7 +116,9 @@ public sealed class BoatShoppingCart : MonoBehaviour
     }
 
     void Layout() {
-        stack.SetAsFirstSibling(); float top = 0;
+        var heldMenu = systemManager.Instance != null ? systemManager.Instance.heldCardMenu : null;
+        if (heldMenu == null || stack.parent == heldMenu) stack.SetAsFirstSibling(); else stack.SetAsLastSibling();
+        float top = 0;
         for (int i = 0; i < cards.Count; i++) {
             cards[i].DOKill();
             cards[i].anchorMin = cards[i].anchorMax = new Vector2(.5f,.5f); cards[i].pivot = new Vector2(.5f,.5f);

@@ -159,6 +159,9 @@ public class BoatTests
         Press("<Mouse>/leftButton", 60);
         foreach (string slot in new[] { "5", "6", "7" }) { Press("<Keyboard>/" + slot, 20); Press("<Keyboard>/enter", 40); }
         Assert.Equal(3, BoatMerchantSales.Cart.Count);
+        // While the box is browsed, the cart's pile draws over it: the last child of the root canvas.
+        var pile = GameObject.Find("Boat Shopping Stack").transform;
+        Assert.Equal(pile.parent.childCount - 1, pile.GetSiblingIndex());
         Press("<Gamepad>/buttonEast");
         Press("<Gamepad>/buttonEast", 60);
         Press("<Keyboard>/leftShift", 10);

@@ -215,7 +215,8 @@ public static class BoatTableStock
                     spot.position = boat.TransformPoint(shelves[i]);
                     spot.rotation = boat.rotation;
                 }
-                var slot = spot.GetComponent<BoatTableStockSlot>() ?? spot.gameObject.AddComponent<BoatTableStockSlot>();
+                var slot = spot.GetComponent<BoatTableStockSlot>();
+                if (slot == null) slot = spot.gameObject.AddComponent<BoatTableStockSlot>();
                 slot.ConfigureTableDisplay();
                 BoatShopCatalog.Item offer = slot.Fill(catalog, day, ordinal,
                     "Boat.Stock.v1." + child.name + "." + i, null, false);

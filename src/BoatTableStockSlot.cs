@@ -258,7 +258,8 @@ public sealed class BoatTableStockSlot : MonoBehaviour
             prefabScale.x / Mathf.Max(Mathf.Abs(markerScale.x), 0.001f),
             prefabScale.y / Mathf.Max(Mathf.Abs(markerScale.y), 0.001f),
             prefabScale.z / Mathf.Max(Mathf.Abs(markerScale.z), 0.001f));
-        item = display.GetComponent<BoatShopStockItem>() ?? display.AddComponent<BoatShopStockItem>();
+        item = display.GetComponent<BoatShopStockItem>();
+        if (item == null) item = display.AddComponent<BoatShopStockItem>();
         item.Initialize(offer);
         if (offer.mysteryPack)
         {

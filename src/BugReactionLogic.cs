@@ -109,7 +109,10 @@ public class BugReactionLogic : MonoBehaviour
         {
             string flyName = baseData.bugName.ToLowerInvariant();
             if (flyName.Contains("bee") || flyName.Contains("wasp") || flyName == "fly" || flyName.Contains("mosquito"))
-                gameObject.AddComponent<CardenBugBuzz>();
+            {
+                if (GetComponent<CardenBugBuzz>() == null)
+                    gameObject.AddComponent<CardenBugBuzz>();
+            }
             else if (GetComponentInChildren<Animator>(true) != null
                 && GetComponent<CardenFlyingBugFlapAudio>() == null)
                 gameObject.AddComponent<CardenFlyingBugFlapAudio>();
@@ -126,7 +129,7 @@ public class BugReactionLogic : MonoBehaviour
         if (ownAlert != null)
         {
             if (ownAlertImage != null)
-                ownAlertImage.enabled = false;
+                ownAlertImage.enabled = true;
             NormalizeAlertScale(ownAlert.transform);
             return;
         }

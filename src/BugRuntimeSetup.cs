@@ -134,15 +134,19 @@ public static class BugRuntimeSetup
 
         BoxCollider collider = bug.AddComponent<BoxCollider>();
         collider.isTrigger = true;
-        // Renderer.bounds is in world space; the box needs root-local values. Abs keeps the size
-        // positive when the root is mirrored.
+        // Renderer.bounds is in world space; the box needs root-local values. Mapping all eight
+        // corners keeps the size whole and positive when the root is rotated or mirrored.
         collider.center = bug.transform.InverseTransformPoint(combined.center);
-        Vector3 localMin = bug.transform.InverseTransformPoint(combined.min);
-        Vector3 localMax = bug.transform.InverseTransformPoint(combined.max);
-        collider.size = new Vector3(
-            Mathf.Abs(localMax.x - localMin.x),
-            Mathf.Abs(localMax.y - localMin.y),
-            Mathf.Abs(localMax.z - localMin.z));
+        Bounds localBounds = new(collider.center, Vector3.zero);
+        for (int corner = 0; corner < 8; corner++)
+        {
+            Vector3 sign = new(
+                (corner & 1) == 0 ? -1f : 1f,
+                (corner & 2) == 0 ? -1f : 1f,
+                (corner & 4) == 0 ? -1f : 1f);
+            localBounds.Encapsulate(bug.transform.InverseTransformPoint(combined.center + Vector3.Scale(combined.extents, sign)));
+        }
+        collider.size = localBounds.size;
     }
 
     private static bool IsAlertMarker(Transform child)

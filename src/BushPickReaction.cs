@@ -38,7 +38,7 @@ public static class BushPickReaction
         MeshRenderer renderer = bush.GetComponentInChildren<MeshRenderer>();
         if (renderer == null) return null;
         model = renderer.transform;
-        while (model.parent != null && model.parent != bush.transform) model = model.parent;
+        while (model != bush.transform && model.parent != null && model.parent != bush.transform) model = model.parent;
         return model != bush.transform ? model : null;
     }
 }

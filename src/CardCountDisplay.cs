@@ -16,8 +16,9 @@ public class CardCountDisplay : MonoBehaviour
     /// </summary>
     public static CardCountDisplay Ensure(GameObject view, CardID data)
     {
-        CardCountDisplay display = view.GetComponent<CardCountDisplay>()
-                                   ?? view.AddComponent<CardCountDisplay>();
+        CardCountDisplay display = view.GetComponent<CardCountDisplay>();
+        if (display == null)
+            display = view.AddComponent<CardCountDisplay>();
         display.Unsubscribe();
         display.itemData = data;
         display.ConfigureBadge();

@@ -424,7 +424,7 @@ public class CardHandsAnimationLogic : MonoBehaviour
 
     IEnumerator destroyHandCardDelay()
     {
-        yield return new WaitForSeconds(0.6f);
+        yield return new WaitForSeconds(1.4f);
         Destroy(CardHandsLogicScript.previouslySelectedObject);
     }
 
@@ -714,8 +714,8 @@ public class CardHandsAnimationLogic : MonoBehaviour
     public static CardHandsAnimationLogic Instance { get; private set; }
 
     /// <summary>
-    /// Unlike OpenUtilityHand, this path does not check or set isUtilityHandOpen, does not close
-    /// the held hand and does not touch the overlay or system flags.
+    /// Unlike OpenUtilityHand, this path does not close the held hand and does not touch the
+    /// overlay or system flags.
     /// </summary>
     public void OpenInventoryHandOnly()
     {
@@ -726,6 +726,9 @@ public class CardHandsAnimationLogic : MonoBehaviour
         }
 
         if (UtilityRectTransform == null) return;
+        if (isUtilityHandOpen || isUtilityAnimating) return;
+        isUtilityAnimating = true;
+        isUtilityHandOpen = true;
         
         UtilityRectTransform.DOAnchorPosY(UtilityRectTransform.anchoredPosition.y + GetMoveAmount(), utilityHandDuration)
             .OnComplete(() =>
@@ -734,13 +737,14 @@ public class CardHandsAnimationLogic : MonoBehaviour
             });
     }
     /// <summary>
-    /// CurrentContext is not updated here, so a later SetHandContext call may still see the old
+    /// CurrentContext is set to HeldCard here, so a later SetHandContext call sees the new
     /// context.
     /// </summary>
     public void ForceHeldCardContext()
     {
         CloseUtilityHand();
         OpenHeldCardHand();
+        CurrentContext = HandContext.HeldCard;
     }
     bool isHeldCardAnimating = false;
     bool heldCardRefreshPending = false;

@@ -243,7 +243,7 @@ public sealed class CardStorageBox : MonoBehaviour
     /// </summary>
     void EnsureIndependentKey()
     {
-        if (registeredKey == saveKey) return;
+        if (registeredKey == saveKey && keyOwners.TryGetValue(saveKey, out var current) && current == this) return;
         // Releases the old key only if this box still owns it, so another box's claim is not
         // dropped.
         if (registeredKey != null && keyOwners.TryGetValue(registeredKey, out var oldOwner) && oldOwner == this) keyOwners.Remove(registeredKey);

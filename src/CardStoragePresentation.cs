@@ -422,7 +422,7 @@ public sealed class CardStoragePresentation : MonoBehaviour
         float outerScale = canvas.transform.localScale.x;
         int sections = GetComponent<CardStorageBox>().SectionCount;
         CardStorageLid lid = GetComponent<CardStorageLid>();
-        float sectionWidth = lid != null ? lid.BodySize.x / sections : 0.65f;
+        float sectionWidth = (lid != null ? lid.BodySize.x : 0.65f) / sections;
         float x = (entry.section - (sections - 1) * 0.5f) * sectionWidth;
         // Metres are divided by the canvas scale because the slot lives in canvas units. Stack
         // depth 2 lands at z = (-0.24 + 0.104) m.

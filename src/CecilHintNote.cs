@@ -310,6 +310,7 @@ public sealed class CecilHintNote : MonoBehaviour
     void OnDisable()
     {
         motion?.Kill();
+        if (closing) { if (owner == this) owner = null; Destroy(gameObject); }
         if (clear != null) { clear.performed -= ClearPressed; clear.Disable(); }
     }
 

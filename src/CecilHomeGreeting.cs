@@ -82,11 +82,12 @@ public sealed class CecilHomeGreeting
             || !agent.isOnNavMesh) return;
 
         float distance = Vector3.Distance(mover.transform.position, player.transform.position);
-        // Cecil must be within 8 of the camp point and the player within 30 of it, so a greeting
-        // never starts away from camp.
+        // Cecil must be within 8 of the camp point (unless already approaching) and the player
+        // within 30 of it, so a greeting never starts away from camp.
         bool sightedAtCamp =
-            Vector3.Distance(mover.transform.position, mover.PlayerCampPoint.position)
-                <= 8f
+            (approaching
+                || Vector3.Distance(mover.transform.position, mover.PlayerCampPoint.position)
+                    <= 8f)
             && Vector3.Distance(player.transform.position, mover.PlayerCampPoint.position)
                 <= 30f;
         if (!sightedAtCamp) return;

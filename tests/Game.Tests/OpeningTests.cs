@@ -90,5 +90,18 @@ public class OpeningTests
         Assert.Contains(QuestManager.Instance.activeQuests, q => q.questName == "Build the dock");
     }
 
+    [Fact]
+    public void CecilWaitingAtTheCampWalksOverToGreetAPlayerWhoStopsShortOfIt()
+    {
+        // Saved while Cecil leads the player to their camp; he waits there, and the player stopped
+        // on the path 17.5 m east of it, so he must walk out of the camp to greet them.
+        ContinueTutorial(("NPC.Dialogue.v1.Cecil", "{\"version\":1,\"progress\":5,\"knot\":\"start\",\"met\":true}"),
+            (PlayerLocationProgress.SaveKey, "{\"version\":1,\"scene\":\"Assets/Scenes/Main.unity\",\"position\":{\"x\":-12.5,\"y\":1,\"z\":0},\"rotation\":{\"x\":0,\"y\":270,\"z\":0}}"));
+        var cecil = TutorialDialogueManager.Instance.NPCCecil.GetComponent<NPCMoveTest>();
+        cecil.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(cecil.PlayerCampPoint.position);
+        Play("wait 300");
+        Assert.Contains("This is your camp", DialogueManager.Instance.dialogueText.text);
+    }
+
     static string Here([CallerFilePath] string path = "") => path;
 }

@@ -636,6 +636,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
             CardenSave.SetInt(Key(88,"Stage"),1);
             instance.AcceptInvitation(e);
             WalkieTalkieManager.Instance?.CancelIncomingCall(e.key);
+            if(Stage(e)==1)CardenSave.SetInt(Key(88,"Stage"),0);
             return;
         }
         if(Stage(e)==2)instance.RestoreMeeting(e);

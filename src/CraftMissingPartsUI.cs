@@ -90,9 +90,9 @@ public sealed class CraftMissingPartsUI : MonoBehaviour
                     if (panelArt == null) break;
                     var tape = new GameObject("Invoice tape", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
                     tape.transform.SetParent(paper.transform, false);
-                    // Sibling index 1 puts the tape behind the heading text, which was added
-                    // first.
-                    tape.transform.SetSiblingIndex(1);
+                    // Taking the heading's sibling index puts the tape just before the heading
+                    // text, so it renders behind it (and above any paper ruling added first).
+                    tape.transform.SetSiblingIndex(heading.transform.GetSiblingIndex());
                     var tapeRect = (RectTransform)tape.transform;
                     tapeRect.anchorMin = heading.rectTransform.anchorMin;
                     tapeRect.anchorMax = heading.rectTransform.anchorMax;

@@ -171,6 +171,7 @@ public class DialogManager : MonoBehaviour
 
 
         currentStory = new Story(QuestGiverScript.GetCurrentQuestInk().text);
+        lastChoiceIndex = -1;
         dialogueIsPlaying = true;
         dialogueInputReady = false;
         ActionMapManager.Instance?.DialogueMapActive();

@@ -1497,6 +1497,8 @@ public class DialogueManager : MonoBehaviour
         // sets a new pendingAction is not wiped by this cleanup.
         System.Action deferredAction = pendingAction;
         pendingAction = null;
+        System.Action hqMovement = deferredHQMovement;
+        deferredHQMovement = null;
         keepWatchMover?.ResumeCloseRoam();
         if (hqHandoffConversation)
         {
@@ -1512,12 +1514,13 @@ public class DialogueManager : MonoBehaviour
             hqReveal = HQTerminalReveal.Play(transform, terminal,
                 mover != null ? mover.transform : null, () => {
                     hqReveal = null;
-                    FinishHQTerminalHandoff(mover, deferredAction);
+                    FinishHQTerminalHandoff(mover, hqMovement + deferredAction);
                 });
 
         }
         else
         {
+            hqMovement?.Invoke();
             deferredAction?.Invoke();
             if (finishHQVisit) CecilVisits.FinishHQConversation();
         }

@@ -655,6 +655,7 @@ public class DockUpgradeTerminal : MonoBehaviour
         CinemachineCamera introCamera = DockProjectStartCamera ? DockProjectStartCamera.GetComponent<CinemachineCamera>() : null;
         PrioritySettings previousPriority = introCamera ? introCamera.Priority : default;
         using var introBlend = new RevealCameraBlend(introCamera, 1.2f, 1.1f);
+        releaseConstruction = () => { releaseConstruction = null; introTerrainBlend?.Dispose(); introTerrainBlend = null; if (DockProjectStartCamera) DockProjectStartCamera.SetActive(false); if (introCamera) introCamera.Priority = previousPriority; if (playerMovement.Instance) playerMovement.Instance.CanMove = previouslyMovable; if (playerMovement.Instance) playerMovement.Instance.CanLook = previouslyLookable; if (HUDLogic.Instance) HUDLogic.Instance.ShowAllHUD(); isUpgrading = false; };
         try
         {
             // Kept in a field so OnDisable can dispose it if the intro is cut off.
@@ -676,7 +677,7 @@ public class DockUpgradeTerminal : MonoBehaviour
             if (introCamera) introCamera.Priority = previousPriority;
             yield return RevealCameraBlend.Wait(introCamera);
         }
-        finally { introTerrainBlend?.Dispose(); introTerrainBlend = null; if (DockProjectStartCamera) DockProjectStartCamera.SetActive(false); if (introCamera) introCamera.Priority = previousPriority; if (playerMovement.Instance) playerMovement.Instance.CanMove = previouslyMovable; if (playerMovement.Instance) playerMovement.Instance.CanLook = previouslyLookable; if (HUDLogic.Instance) HUDLogic.Instance.ShowAllHUD(); isUpgrading = false; }
+        finally { releaseConstruction?.Invoke(); }
     }
 
     // ---------------- FORCE BUTTONS (TESTING) ----------------

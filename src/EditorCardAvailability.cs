@@ -15,6 +15,10 @@ public sealed class EditorCardAvailability : MonoBehaviour
     public static void Attach(GameObject view,CardID data)
     {
         var availability=view.GetComponent<EditorCardAvailability>()??view.AddComponent<EditorCardAvailability>();
+        if(availability.usable==false&&availability.graphics!=null)
+            for(int i=0;i<availability.graphics.Length;i++)
+                if(availability.graphics[i]!=null)availability.graphics[i].color=availability.colors[i];
+        availability.usable=null;
         availability.card=data;
         availability.graphics=view.GetComponentsInChildren<Graphic>(true);
         availability.colors=new Color[availability.graphics.Length];

@@ -52,7 +52,8 @@ public sealed class FarmPlotSave : MonoBehaviour
             // Restore every plot in the loaded scene.
             foreach (var marker in root.GetComponentsInChildren<FarmPlotbreakableLogic>(true))
             {
-                var save = marker.GetComponent<FarmPlotSave>() ?? marker.gameObject.AddComponent<FarmPlotSave>();
+                var save = marker.GetComponent<FarmPlotSave>();
+                if (save == null) save = marker.gameObject.AddComponent<FarmPlotSave>();
                 string path = marker.name;
                 // Path of sibling indices from the root, e.g. "0/3/2/Plot"; it changes if the
                 // hierarchy is reordered, which is why a stable id is preferred.
@@ -139,7 +140,8 @@ public sealed class FarmPlotSave : MonoBehaviour
 
     public FarmPlotSave TransferTo(GameObject replacement, int choice, bool finished)
     {
-        FarmPlotSave save = replacement.GetComponent<FarmPlotSave>() ?? replacement.AddComponent<FarmPlotSave>();
+        FarmPlotSave save = replacement.GetComponent<FarmPlotSave>();
+        if (save == null) save = replacement.AddComponent<FarmPlotSave>();
         save.SaveKey = SaveKey;
         save.state = state;
         save.state.choice = choice;

@@ -233,6 +233,8 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
             // Filtering runs on every refresh and edits the serialized list in place, so only
             // cards that pass BoatShopCatalog.IsDemoCard stay and id 133 never shows as a vault
             // entry; page and slot are clamped after this because the count may just have dropped.
+            if (emptyIngredientLogo == null)
+                emptyIngredientLogo = allCards.Find(card => card != null && card.idNumber == 133 && card.cardNormal != null)?.cardNormal;
             allCards.RemoveAll(card => !BoatShopCatalog.IsDemoCard(card) || card.idNumber == 133);
             cardsPerPage = Mathf.Max(1, cardsPerPage);
             // Clamp keeps the page in range after the list shrinks; with 9 cards and 4 per page
@@ -700,9 +702,9 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
 
                 if (ingredientCard == null)
                 {
-                    // The empty-slot logo is cached from card 133's sprite. That card is taken
-                    // from allCards, which RefreshPage strips of id 133, so whether a logo exists
-                    // depends on the list's contents at this point.
+                    // The empty-slot logo is cached from card 133's sprite. RefreshPage caches it
+                    // before stripping id 133 from allCards; the lookup below covers a list that
+                    // still holds the card.
                     if (emptyIngredientLogo == null)
                     {
                         CardID healthCard = allCards.Find(card =>

@@ -150,7 +150,9 @@ public sealed class FishingRodBreakEffect : MonoBehaviour
 
     private static BreakPiece BuildPiece(string name, IReadOnlyList<MeshRenderer> renderers)
     {
-        // Expects at least one renderer; both lists are non-empty once the split fallback has run.
+        // With no renderers (a rod made of a single part) an empty piece is returned; its Release
+        // and Destroy do nothing.
+        if (renderers.Count == 0) return default;
         Bounds bounds = renderers[0].bounds;
         for (int index = 1; index < renderers.Count; index++) bounds.Encapsulate(renderers[index].bounds);
         var root = new GameObject(name);

@@ -314,7 +314,9 @@ public sealed class GalleryPhotoPresentation : MonoBehaviour {
             }
             // Count any sticker that would otherwise cross the upper boundary.
             foreach (var sticker in imagesOnPage) {
-                if (sticker.sprite != null && sticker.sprite.name.StartsWith("FieldGuideStickers_")) top = Mathf.Min(top, LocalBounds(sticker.rectTransform, parent).min.y - margin);
+                if (sticker.sprite == null || !sticker.sprite.name.StartsWith("FieldGuideStickers_")) continue;
+                var stickerBounds = LocalBounds(sticker.rectTransform, parent);
+                if (stickerBounds.center.y > pageBounds.center.y) top = Mathf.Min(top, stickerBounds.min.y - margin);
             }
             float paperHeight = top - bottom; if (paperHeight <= 0f) continue;
             backgrounds[parent] = (pageBounds, margin, top, bottom);

@@ -38,7 +38,8 @@ public class GridMovement : MonoBehaviour
 
     void Start()
     {
-        CacheOriginalColors();
+        if (Application.isPlaying)
+            CacheOriginalColors();
 
         // Occupancy is rebuilt from scratch each start; each MovingGridObj re-registers its cell
         // through GetGridPosition.
@@ -130,7 +131,7 @@ public class GridMovement : MonoBehaviour
     void SetObjectColor(GameObject obj, Color color)
     {
         var r = obj.GetComponent<Renderer>();
-        if (r) r.material.color = color;
+        if (r && Application.isPlaying) r.material.color = color;
     }
 
     bool IsCurrentlySelected(GameObject obj)

@@ -341,5 +341,6 @@ public sealed class GuidebookEditorPage : MonoBehaviour
         HomeEditorManager.Instance.SetWallView((HomeEditorManager.WallView)index);
         Refresh();
         ActivateTool(0);
+        if (HomeEditorManager.Instance != null) HomeEditorManager.Instance.SetWallView((HomeEditorManager.WallView)index);
     }
 }

@@ -309,7 +309,7 @@ public sealed class GuidebookSpreadBook : MonoBehaviour
         PresentationScale = 0f;
         // Every spread is hidden until the cover passes 90 degrees, when LateUpdate shows the
         // current spread.
-        foreach (var item in spreads) item.root.SetActive(false);
+        foreach (var item in spreads) if (item.root != null) item.root.SetActive(false);
         if (coverAnimator != null) coverAnimator.enabled = false;
         coverMotionStarted = Time.unscaledTime;
         coverMotionFromAngle = coverAngle = 0f;
@@ -344,7 +344,6 @@ public sealed class GuidebookSpreadBook : MonoBehaviour
             transform.localScale = openScale;
         }
         if (!openingCover && !IsClosing) return;
-        if (coverPivot == null) return;
         var t = Mathf.Clamp01((Time.unscaledTime - coverMotionStarted)/CoverDuration);
         if (openingCover && openingClip) openingClip.SampleAnimation(gameObject, t * openingClip.length);
         // Opening: for the first 28% of the time the book only scales up, then the cover turns
@@ -354,12 +353,12 @@ public sealed class GuidebookSpreadBook : MonoBehaviour
         var phase = TurnPhase(IsClosing ? t / .72f : (t - .28f)/.72f);
         PresentationScale = IsClosing ? Mathf.Lerp(coverMotionFromScale, 0f, TurnPhase((t - .72f) / .28f)) : TurnPhase(t / .28f);
         coverAngle = Mathf.Lerp(coverMotionFromAngle, IsClosing ? 0f : 180f, phase);
-        PoseLeaf(coverPivot, coverRestScale, coverAngle, phase);
+        if (coverPivot != null) PoseLeaf(coverPivot, coverRestScale, coverAngle, phase);
         PoseCoverPage(Find(Current)?.left);
         // Pages appear once the cover passes edge-on, so the inside is never seen through a cover
         // that is still closed.
         var shown = coverAngle >= 90f;
-        foreach (var item in spreads) item.root.SetActive(shown && item.section == Current);
+        foreach (var item in spreads) if (item.root != null) item.root.SetActive(shown && item.section == Current);
         if (openingCover && t >= 1f)
         {
             openingCover = false;
@@ -370,7 +369,10 @@ public sealed class GuidebookSpreadBook : MonoBehaviour
             var queued = queuedSection; queuedSection = null; if (queued != null && queued != Current) Show(queued.Value);
         }
         else if (IsClosing && t >= 1f)
+        {
+            IsClosing = false;
             HideClosed();
+        }
     }
 
     // Fifth-order smoothstep: zero velocity and zero acceleration at both ends.

@@ -399,7 +399,7 @@ public sealed class HQDeskFrame : MonoBehaviour
         // Tilts the frame back 12 degrees about its local x axis, matching the angle used for the
         // kickstand foot.
         if (newPlacement) frame.transform.rotation = facing * Quaternion.Euler(-12f, 0, 0);
-        (frame.GetComponent<HQDeskFrame>() ?? frame.AddComponent<HQDeskFrame>()).EnsureStand();
+        (frame.TryGetComponent<HQDeskFrame>(out var deskFrame) ? deskFrame : frame.AddComponent<HQDeskFrame>()).EnsureStand();
     }
 
     private void EnsureStand()

@@ -40,7 +40,8 @@ public sealed class HQFramePhotoPicker : MonoBehaviour
             owner.currentZone == null || !owner.currentZone.placedObjects.Contains(frame) ||
             IsChoosing || systemManager.Instance == null) return false;
         // Reuses the picker already on the editor so repeated picks don't stack components.
-        var picker = owner.GetComponent<HQFramePhotoPicker>() ?? owner.gameObject.AddComponent<HQFramePhotoPicker>();
+        var picker = owner.GetComponent<HQFramePhotoPicker>();
+        if (picker == null) picker = owner.gameObject.AddComponent<HQFramePhotoPicker>();
         picker.editor = owner; picker.zone = owner.currentZone;
         // Stores the view, category and desk slot before leaving the editor so ReturnToEditor can
         // reopen it in the same state.
@@ -66,7 +67,8 @@ public sealed class HQFramePhotoPicker : MonoBehaviour
     public bool TryChoose(string path)
     {
         if (target == null || !systemManager.Instance.IsFieldGuideOpen) return false;
-        var frame = target.GetComponent<HQFramePhoto>() ?? target.AddComponent<HQFramePhoto>();
+        var frame = target.GetComponent<HQFramePhoto>();
+        if (frame == null) frame = target.AddComponent<HQFramePhoto>();
         if (!frame.SetPhoto(path)) return false;
         editor.SaveLayout();
         systemManager.Instance.ToggleFieldGuide();

@@ -369,7 +369,7 @@ public partial class HomeEditorManager : MonoBehaviour
         if (IsAuthoredFloorFurniture(c.obj))
         {
             if (!wasPlaced) currentZone.placedObjects.Add(c.obj);
-            if (c.card != null)
+            if (c.card != null && c.beforePresent != c.afterPresent)
             {
                 if (wantPresent) CardManager.Instance.AddPlacedCount(c.card.idNumber, 1);
                 else CardManager.Instance.RemovePlacedCount(c.card.idNumber, 1);

@@ -663,8 +663,9 @@ public partial class HomeEditorManager : MonoBehaviour
         { return; }
         if (EditingWallStorageBox) return;
         if (IsHQExteriorEditing
-            && IsExteriorFlowerPot(
-                currentObject.GetComponent<PlacedObject>()?.cardID))
+            && IsExteriorFlowerPot(currentObject
+                ? currentObject.GetComponent<PlacedObject>()?.cardID
+                : null))
         {
             return;
         }

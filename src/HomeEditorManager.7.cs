@@ -336,7 +336,7 @@ public partial class HomeEditorManager : MonoBehaviour
         // disable ALL cameras first
         foreach (var z in allZones)
         {
-            if (z.editorCamera != null)
+            if (z != null && z.editorCamera != null)
                 z.editorCamera.SetActive(false);
         }
 

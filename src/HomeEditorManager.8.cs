@@ -684,7 +684,7 @@ public partial class HomeEditorManager : MonoBehaviour
         // Outlines must never outlive an editor session.
         foreach (ZoneEditor zone in allZones)
         {
-            if (zone.Outline != null)
+            if (zone != null && zone.Outline != null)
                 zone.Outline.SetActive(false);
         }
         if (allZones != null && allZones.Count > 0)
@@ -693,7 +693,7 @@ public partial class HomeEditorManager : MonoBehaviour
         // Cache camera defaults while the editor is in its freshly-loaded state.
         foreach (ZoneEditor zone in allZones)
         {
-            if (zone.editorCamera != null)
+            if (zone != null && zone.editorCamera != null)
             {
                 cameraDefaults[zone.editorCamera] = (
                     zone.editorCamera.transform.position,

@@ -319,8 +319,8 @@ public partial class HomeEditorManager : MonoBehaviour
         // selected.
         if(isEditorOpen && !IsZoneUnlocked(zone)) return;
         if(zone.interiorView == null && !zone.indoorOnly)
-            zone.interiorView = zone.GetComponent<HQInteriorEditorView>() ?? zone.gameObject.AddComponent<HQInteriorEditorView>();
-        foreach(ZoneEditor z in allZones) if(z.Outline != null) z.Outline.SetActive(false);
+            zone.interiorView = zone.TryGetComponent(out HQInteriorEditorView existingView) ? existingView : zone.gameObject.AddComponent<HQInteriorEditorView>();
+        foreach(ZoneEditor z in allZones) if(z != null && z.Outline != null) z.Outline.SetActive(false);
         // Switching zones inside an open editor resets the category filter and any camera view
         // override.
         if(isEditorOpen && currentZone != zone)

@@ -51,7 +51,7 @@ public sealed class InventoryProgress : MonoBehaviour
             }
         }
         // Marked initialized before parsing, so even a failed restore lets CaptureAll reach this
-        // host, where Capture then throws because valid is false.
+        // host, which CaptureAll reports by throwing once the other hosts are captured.
         initialized = true;
         if (string.IsNullOrEmpty(data)) return;
         try
@@ -97,11 +97,14 @@ public sealed class InventoryProgress : MonoBehaviour
 
     public void SaveNow() { if (Capture()) CardenSave.Save(); }
 
-    // Captures every active, initialized inventory host, e.g. on quit or pause.
+    // Captures every active, initialized inventory host, e.g. on quit or pause. A host whose restore
+    // failed is skipped and then reported by a throw, so callers such as storage transfers are blocked.
     public static void CaptureAll()
     {
+        bool failed = false;
         foreach (InventoryProgress host in active)
-            if (host != null && host.initialized) host.Capture();
+            if (host != null && host.initialized) { if (host.valid) host.Capture(); else failed = true; }
+        if (failed) throw new InvalidOperationException("Inventory save needs recovery before saving.");
     }
 
     private bool Capture()

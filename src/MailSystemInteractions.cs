@@ -123,12 +123,7 @@ public class MailSystemInteractions : MonoBehaviour
 
     public void TriggerMailboxAnimation(GameObject mailboxObj, bool hasLetters = false)
     {
-        // Only a mailbox with letters animates; the empty case returns before touching the object.
-        if (!hasLetters)
-        {
-            return;
-        }
-
+        // An empty mailbox animates too; its flap plays the empty-mailbox smoke.
         if (mailboxObj != null)
         {
             // A MailboxFlap takes priority; the Animator is only the fallback.

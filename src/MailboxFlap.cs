@@ -51,11 +51,6 @@ public sealed class MailboxFlap : MonoBehaviour
 
     public void CheckMail(bool hasLetters = false)
     {
-        if (!hasLetters)
-        {
-            return;
-        }
-
         Initialize();
         if (!initialized)
         {

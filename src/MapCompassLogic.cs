@@ -90,7 +90,7 @@ public class MapCompassLogic : MonoBehaviour
         // Express the destination in the viewer's own floor coordinates. A UI child
         // with a negative parent scale would otherwise mirror an absolute-angle needle.
         float parentSign = transform.parent != null &&
-                           Vector3.Dot(transform.parent.right, planeSource.right) < 0f
+                           transform.parent.lossyScale.x * transform.parent.lossyScale.y < 0f
             ? -1f : 1f;
         float viewHorizontal = Vector3.Dot(targetPos, viewRight) * parentSign;
         float viewForwardAmount = Vector3.Dot(targetPos, viewForward);

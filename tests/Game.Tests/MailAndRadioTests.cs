@@ -61,6 +61,12 @@ public class MailAndRadioTests
         var hq = Object.FindAnyObjectByType<HQUpgradeTerminal>(FindObjectsInactive.Include).transform;
         Assert.True(MapManager.Instance.GetComponent<MapGroundRoute>().IsFollowing(hq));
         Assert.True(DemoSystemTrials.Read()[4]);
+        // Turned to face south, the compass needle still turns toward the pin as the player sees it.
+        for (int i = 0; i < 400 && Camera.main.transform.forward.z > -0.95f; i++) Type("move <Mouse>/delta 10 0", "wait 1");
+        Type("wait 2");
+        Vector3 view = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up);
+        Vector3 toPin = Vector3.ProjectOnPlane(MapManager.Instance.currentNavPoint.transform.position - Scenes.Player.transform.position, Vector3.up);
+        Assert.InRange(Mathf.DeltaAngle(-Vector3.SignedAngle(view, toPin, Vector3.up), MapCompassLogic.Instance.transform.localEulerAngles.z), -5f, 5f);
     }
 
     /// Every activity of the checklist done or skipped, as play saves them: the skippable ones

@@ -81,10 +81,10 @@ public sealed class NPCCelebration : MonoBehaviour
         if (animator == null) animator = GetComponentInChildren<Animator>(true);
         if (visualRoot == null && animator != null) visualRoot = animator.transform;
         if (visualRoot == null || visualRoot == transform) return false;
-        // These checks use "is null", which does not treat a destroyed Unity object as missing,
-        // unlike the "==" checks below.
-        if (backArm is null) backArm = visualRoot.Find("Arm Pivot-Back");
-        if (frontArm is null) frontArm = visualRoot.Find("Arm Pivot-Forward");
+        // These checks use "==", which treats a destroyed Unity object as missing, like the
+        // checks below.
+        if (backArm == null) backArm = visualRoot.Find("Arm Pivot-Back");
+        if (frontArm == null) frontArm = visualRoot.Find("Arm Pivot-Forward");
         // The first occurrence of each eye name is kept.
         foreach (Transform t in visualRoot.GetComponentsInChildren<Transform>(true))
         {

@@ -349,7 +349,7 @@ public class NPCMoveTest : MonoBehaviour
         // The old path is reset first so a pending or finished path cannot report arrival for the
         // new target.
         agent.ResetPath();
-        agent.isStopped = false;
+        agent.isStopped = isInteracting && !walkingConversation;
         currentWaypoint = targetPoint;
         holdAtDestination = false;
         leadingPlayer = leadPlayer;

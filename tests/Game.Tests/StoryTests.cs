@@ -166,7 +166,13 @@ public class StoryTests
         var mover = Cecil.GetComponent<NPCMoveTest>();
         bool arrived = false;
         mover.OnArrivedAtDestination += () => arrived = Vector3.Distance(mover.transform.position, mover.DockStationPoint.position) < 1f;
+        // Asked while a conversation with her is open, she waits until it ends.
+        Vector3 start = mover.transform.position;
+        mover.StartInteraction();
         mover.MoveFromInk("DockStationWP");
+        Host.Run(300);
+        Assert.True(Vector3.Distance(start, mover.transform.position) < 0.5f);
+        mover.EndInteraction();
         Host.Run(600);
         Assert.True(arrived);
     }

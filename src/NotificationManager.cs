@@ -513,6 +513,11 @@ public class NotificationManager : MonoBehaviour
             TutorialNotificationLabel.fontStyle &= ~FontStyles.Italic;
 
         InitializeDropdownLayout();
+    }
+
+    private void Start()
+    {
+        if (Instance != this) return;
         // A hint that was still pending when saved is shown again on load.
         string pending = CardenSave.GetString("Cecil.Hint.Pending.v1", "");
         if(!string.IsNullOrEmpty(pending)) ShowGuidanceHint(pending);
@@ -630,9 +635,14 @@ public class NotificationManager : MonoBehaviour
 
     public void HideQuestDropDown()
     {
-        // Hide requests are ignored during a quest-complete animation. The running sequence
-        // retracts the panel itself afterwards.
-        if(Time.unscaledTime < questAnimationProtectedUntil) return;
+        // Hide requests during a quest-complete animation are deferred until it ends. A running
+        // sequence retracts the panel itself afterwards.
+        if(Time.unscaledTime < questAnimationProtectedUntil)
+        {
+            if(questDropdownSequence == null || !questDropdownSequence.IsActive())
+                questDropdownSequence = DOTween.Sequence().SetUpdate(true).AppendInterval(questAnimationProtectedUntil - Time.unscaledTime).Append(MoveDropdown(0)).OnComplete(RestoreLocatorAfterDropdown);
+            return;
+        }
         questDropdownSequence?.Kill(); notificationPanel.DOKill();
         MoveDropdown(0).OnComplete(RestoreLocatorAfterDropdown);
     }

@@ -169,6 +169,7 @@ public sealed class PhotoTitleControllerKeyboard : MonoBehaviour
     private void CreateKeyboard()
     {
         keyboard = new GameObject("Controller Title Keyboard", typeof(RectTransform));
+        keys.Clear();
         keyboard.transform.SetParent(panel, false);
         keyboard.GetComponent<RectTransform>().sizeDelta = new Vector2(560f, 224f);
         // Five rows, top row at y 88, each 44 lower; keys are centred, so ten 54-spaced keys span

@@ -45,6 +45,8 @@ public class PlotFinalSetupLogic : MonoBehaviour
     public void RestoreFarmState(FarmPlotSave.State state)
     {
         if (instancePlotData == null || state == null) return;
+        if (growthCoroutine != null) StopCoroutine(growthCoroutine);
+        growthCoroutine = null;
         ClearCropVisuals();
         instancePlotData.ClearAllCrops();
         // NaN or infinite saved water restores a full tank rather than a dry plot; finite values

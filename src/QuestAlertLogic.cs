@@ -111,7 +111,7 @@ public class QuestAlertLogic : MonoBehaviour
         QuestAlertTxt.text = GetProgressText();
 
         // START
-        if (!groupStartTriggered.Contains(group.groupName) && current == total - 1)
+        if (!groupStartTriggered.Contains(group.groupName) && current == total - 1 && current > 0)
         {
             groupStartTriggered.Add(group.groupName);
             QuestAlertTxt.text = $"{group.groupName} Started Quest! {current}/{total}";

@@ -57,7 +57,7 @@ public sealed class QuestFooterPresentation : MonoBehaviour
             image.preserveAspect = false; image.raycastTarget = true;
             // The back button keeps its own color and never shows the active highlight.
             image.color = i == 0 ? new Color(.72f,.34f,.22f) : active ? new Color(1,.73f,.27f) : new Color(.91f,.82f,.64f);
-            var line = button.GetComponent<Outline>() ?? button.AddComponent<Outline>();
+            var line = button.GetComponent<Outline>(); if (line == null) line = button.AddComponent<Outline>();
             line.effectColor = new Color(.33f,.21f,.12f, navigating && cursor == i ? 1 : .65f);
             line.effectDistance = Vector2.one * (navigating && cursor == i ? 2.1f : 1.4f);
             // Matched by exact type because Outline derives from Shadow, and GetComponent<Shadow>
@@ -66,7 +66,7 @@ public sealed class QuestFooterPresentation : MonoBehaviour
                 ?? button.AddComponent<Shadow>();
             shadow.effectColor = new Color(.2f,.13f,.07f,.23f); shadow.effectDistance = new Vector2(0,-2);
 
-            var pointer = button.GetComponent<QuestFooterPointer>() ?? button.AddComponent<QuestFooterPointer>();
+            var pointer = button.GetComponent<QuestFooterPointer>(); if (pointer == null) pointer = button.AddComponent<QuestFooterPointer>();
             pointer.owner = owner; pointer.index = i;
             var backgroundGrid = rect.Find("Background Grid (2)");
             if (backgroundGrid != null) backgroundGrid.gameObject.SetActive(false);

@@ -280,7 +280,8 @@ public static class QuestPagePolish
             count.margin = Vector4.zero;
             count.alignment = TextAlignmentOptions.Midline;
             // The existing component is reused so repeated calls don't stack colour drivers.
-            QuestCountDayNightColor night = image.GetComponent<QuestCountDayNightColor>() ?? image.gameObject.AddComponent<QuestCountDayNightColor>();
+            QuestCountDayNightColor night = image.GetComponent<QuestCountDayNightColor>();
+            if (night == null) night = image.gameObject.AddComponent<QuestCountDayNightColor>();
             night.circle = image;
             night.number = count;
             // The colour is set at once to the current night blend, or to day when there is no
@@ -386,7 +387,8 @@ public sealed class QuestPinControl : MonoBehaviour
 
     public static QuestPinControl Attach(QuestDetails owner)
     {
-        QuestPinControl control = owner.GetComponent<QuestPinControl>() ?? owner.gameObject.AddComponent<QuestPinControl>();
+        QuestPinControl control = owner.GetComponent<QuestPinControl>();
+        if (control == null) control = owner.gameObject.AddComponent<QuestPinControl>();
         control.details = owner;
         // The scene-wide search runs only until an owning guide is found.
         if (control.owner == null)

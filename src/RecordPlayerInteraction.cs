@@ -158,7 +158,7 @@ public sealed class RecordPlayerInteraction : MonoBehaviour
 
     private static Bounds RecordWorldBounds(MeshRenderer renderer)
     {
-        var mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
+        var mesh = renderer.TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
         // Renderer bounds are the fallback when there is no mesh; otherwise all eight local box
         // corners are transformed so rotation and scale are handled.
         if (mesh == null) return renderer.bounds;
@@ -178,7 +178,7 @@ public sealed class RecordPlayerInteraction : MonoBehaviour
         // The record spins at 65 degrees per second about world up, only while playing, unpaused
         // and not mid-change.
         if (!IsChanging && IsPlaying && !CardenPauseMenu.IsPaused && !AudioListener.pause && Time.timeScale > 0f)
-            record.Rotate(Vector3.up, 65f * Time.deltaTime, Space.World);
+            record.RotateAround(record.TransformPoint(recordCentreLocal), Vector3.up, 65f * Time.deltaTime);
     }
 
     private void OnEnable()

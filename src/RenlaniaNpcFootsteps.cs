@@ -215,7 +215,7 @@ public sealed class RenlaniaNpcFootsteps : MonoBehaviour
         do
         {
             selectedSound = matchingSounds[Random.Range(0, matchingSounds.Count)];
-        } while (matchingSounds.Count > 1 && selectedSound.clip == lastClip);
+        } while (selectedSound.clip == lastClip && matchingSounds.Exists(sound => sound.clip != lastClip));
 
         lastClip = selectedSound.clip;
         footstepSource.outputAudioMixerGroup = manager.sfxGroup;

@@ -52,7 +52,8 @@ public sealed class ResourceWorldProgress : MonoBehaviour
 
     public static ResourceWorldProgress Ensure(GameObject target)
     {
-        ResourceWorldProgress progress = target.GetComponent<ResourceWorldProgress>() ?? target.AddComponent<ResourceWorldProgress>();
+        ResourceWorldProgress progress = target.GetComponent<ResourceWorldProgress>();
+        if (progress == null) progress = target.AddComponent<ResourceWorldProgress>();
         // The key is assigned only once. A key adopted earlier through AdoptPlantingIdentity is
         // never overwritten.
         if (string.IsNullOrEmpty(progress.SaveKey)) progress.SaveKey = "Resource.v1." + CardenEarningEvents.WorldId(target.transform);

@@ -32,7 +32,7 @@ public class TNTDestroyItemsLogic : MonoBehaviour
         yield return new WaitForSeconds(3.0f); // Wait for the specified delay
 
         // Check the collided object's tag.
-        if (!other.CompareTag("Floor") && !other.CompareTag("Player") && !other.CompareTag("NONExplode"))
+        if (other == null || (!other.CompareTag("Floor") && !other.CompareTag("Player") && !other.CompareTag("NONExplode")))
         {
             // Tagged floor, player and NONExplode objects end the coroutine with no sound, no
             // effects and no destruction.
@@ -44,7 +44,10 @@ public class TNTDestroyItemsLogic : MonoBehaviour
 
             // The touched object and the explosive are destroyed together, and the effects are
             // spawned first so they outlive them.
-            Destroy(other.gameObject);
+            if (other != null)
+            {
+                Destroy(other.gameObject);
+            }
             Destroy(gameObject);
 
             // Destroy the VFX after a short duration

@@ -248,6 +248,24 @@ public sealed class TentGroundPlacement : MonoBehaviour
         return true;
     }
 
+    /// <summary>
+    /// World bounds of a renderer; inactive mesh renderers are measured from their mesh, since
+    /// their renderer bounds are empty.
+    /// </summary>
+    static Bounds WorldBounds(Renderer renderer)
+    {
+        if (renderer.gameObject.activeInHierarchy || !renderer.TryGetComponent(out MeshFilter filter) || filter.sharedMesh == null) return renderer.bounds;
+        Matrix4x4 matrix = renderer.transform.localToWorldMatrix;
+        Bounds local = filter.sharedMesh.bounds;
+        Bounds world = new Bounds(matrix.MultiplyPoint3x4(local.center), Vector3.zero);
+        for (int corner = 0; corner < 8; corner++)
+        {
+            Vector3 sign = new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1);
+            world.Encapsulate(matrix.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, sign)));
+        }
+        return world;
+    }
+
     public void Place()
     {
         // Guards against clearing twice, since both Start and OnEnable call this.
@@ -297,7 +315,7 @@ public sealed class TentGroundPlacement : MonoBehaviour
         {
             // The tent's own renderers are never hidden.
             if (renderer is ParticleSystemRenderer || renderer.transform.IsChildOf(transform)) continue;
-            Bounds bounds = renderer.bounds;
+            Bounds bounds = WorldBounds(renderer);
             if (!area.Intersects(bounds)) continue;
             GameObject owner = null;
             for (Transform source = renderer.transform; source != null; source = source.parent)

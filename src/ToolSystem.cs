@@ -30,6 +30,7 @@ public class ToolSystem : MonoBehaviour
     public float throwForce = 5f;
     public NPCSharedLogic currentNPC;
     private bool suitcaseBusy;
+    private GameObject closingSuitcase;
     private int craftingExitFrame = -1;
 
     public bool canPickUpItems;
@@ -1098,6 +1099,7 @@ public class ToolSystem : MonoBehaviour
     IEnumerator CloseSuitcaseAndRemove(GameObject obj)
     {
         suitcaseBusy = true;
+        closingSuitcase = obj;
         if (unpackSuitCaseAnim != null)
         {
             unpackSuitCaseAnim.SetBool("open", false);
@@ -2160,14 +2162,20 @@ public class ToolSystem : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns everything to the plain hand: stops all coroutines on this component, including
-    /// unlock and cooldown timers, exits fishing and slingshot, hides interaction visuals, saves an
-    /// open editor layout, and animates back to the hand card.
+    /// Returns everything to the plain hand: stops all coroutines on this component, restarts the
+    /// suitcase close and rock bug cooldown, releases the terminal locks, exits fishing and
+    /// slingshot, hides interaction visuals, saves an open editor layout, and animates back to the
+    /// hand card.
     /// </summary>
     private void PerformHardReset()
     {
         // Force-stop all coroutines
         StopAllCoroutines();
+        // Timers stopped above are restarted or released so their flags still reset.
+        if (suitcaseBusy) StartCoroutine(CloseSuitcaseAndRemove(closingSuitcase));
+        if (!canSpawnRockBug) StartCoroutine(RockBugCooldownRoutine());
+        hqUseLocked = false;
+        DockUseLocked = false;
 
         if (currentTool == ToolSystem.ToolType.FishingRod && FishingManager.Instance != null)
         {

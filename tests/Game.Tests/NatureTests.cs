@@ -163,6 +163,13 @@ public class NatureTests
         // Under it a bug came out, or the empty lift left its poof: one or the other.
         bool bug = Object.FindObjectsByType<BugReactionLogic>(FindObjectsSortMode.None).Any(b => Vector3.Distance(Flat(b.transform.position), Flat(rock.transform.position)) < 2f);
         Assert.NotEqual(bug, GameObject.Find("No Bug Poof(Clone)") != null);
+        // Lifted until a bug comes out; the net taken out and put away (Q) during the cooldown
+        // still lets the cooldown end.
+        for (int lift = 0; lift < 20 && ToolSystem.Instance.canSpawnRockBug; lift++) Type("press <Mouse>/leftButton", "wait 120");
+        Assert.False(ToolSystem.Instance.canSpawnRockBug);
+        PlayCard(88);
+        Type("press <Keyboard>/q", "wait 700");
+        Assert.True(ToolSystem.Instance.canSpawnRockBug);
     }
 
     // Opens the guide (key 1) and picks the contents entry at the given index.

@@ -4,6 +4,7 @@ using System.Collections;
 public class TrashableItem : MonoBehaviour
 {
     public trashCollecting trashCollectingScript;
+    private bool isTrashed;
 
     /// <summary>
     /// A reward is given only while the collector reports holding trash. The item is then destroyed
@@ -11,12 +12,13 @@ public class TrashableItem : MonoBehaviour
     /// </summary>
     void OnTriggerEnter(Collider other)
     {
-        if (other.CompareTag("TrashCan"))
+        if (other.CompareTag("TrashCan") && !isTrashed)
         {
             if (trashCollectingScript != null)
             {
                 if (trashCollectingScript.isHoldingTrash)
                 {
+                    isTrashed = true;
                     trashCollectingScript.callConfetti();
                     CardenEarningEvents.WorldCompleted("cleanup", transform);
                     StartCoroutine(destroyDelay());

@@ -134,7 +134,7 @@ public sealed class TreeAppleDrop : MonoBehaviour
                 renderer.TryGetComponent(out MeshFilter mesh) && mesh.sharedMesh != null)
                 renderer.gameObject.AddComponent<MeshCollider>().sharedMesh = mesh.sharedMesh;
         }
-        return tree.GetComponent<TreeAppleDrop>() ?? tree.AddComponent<TreeAppleDrop>();
+        return tree.TryGetComponent(out TreeAppleDrop drop) ? drop : tree.AddComponent<TreeAppleDrop>();
     }
 
     private static void OnSceneUnloaded(Scene scene)

@@ -6,6 +6,7 @@ using UnityEngine;
 public sealed class TutorialBarrierLatch : MonoBehaviour
 {
     string milestone;
+    bool restorePending;
 
     public void Initialize(string id)
     {
@@ -14,9 +15,18 @@ public sealed class TutorialBarrierLatch : MonoBehaviour
     }
 
     /// <summary>
-    /// OnEnable runs before Initialize on a new latch. An empty milestone makes this a no-op.
+    /// The engine refuses to deactivate an object inside its own OnEnable, so the restore waits for
+    /// LateUpdate. An empty milestone makes it a no-op.
     /// </summary>
-    void OnEnable() => Restore();
+    void OnEnable() => restorePending = true;
+
+    void LateUpdate()
+    {
+        if (!restorePending)
+            return;
+        restorePending = false;
+        Restore();
+    }
 
     void Restore()
     {

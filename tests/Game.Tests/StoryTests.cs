@@ -59,6 +59,7 @@ public class StoryTests
         Assert.True(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.Mushroom));
         Assert.False(TutorialBarrierProgress.IsReleased(TutorialBarrierProgress.Berry));
         dialogue.tutorialBlock1.SetActive(true);
+        Host.Run(1);
         Assert.False(dialogue.tutorialBlock1.activeSelf);
     }
 

@@ -114,7 +114,8 @@ public sealed class TutorialCollectionChecklist : MonoBehaviour
     void Awake()
     {
         // Both helpers are created on demand so the checklist works without scene setup.
-        pinnedTracker = GetComponent<PinnedQuestTracker>() ?? gameObject.AddComponent<PinnedQuestTracker>();
+        pinnedTracker = GetComponent<PinnedQuestTracker>();
+        if (pinnedTracker == null) pinnedTracker = gameObject.AddComponent<PinnedQuestTracker>();
         dockGuidance = GetComponent<DemoDockGuidance>();
         if (dockGuidance == null) dockGuidance = gameObject.AddComponent<DemoDockGuidance>();
     }
@@ -256,7 +257,8 @@ public sealed class TutorialCollectionChecklist : MonoBehaviour
     {
         if (HideForDockCinematic()) return;
         if (panel == null) return;
-        if (pinnedTracker == null) pinnedTracker = GetComponent<PinnedQuestTracker>() ?? gameObject.AddComponent<PinnedQuestTracker>();
+        if (pinnedTracker == null) pinnedTracker = GetComponent<PinnedQuestTracker>();
+        if (pinnedTracker == null) pinnedTracker = gameObject.AddComponent<PinnedQuestTracker>();
         if (Application.isPlaying) RecipeDiscovery.EnsureInitialized();
         float currentTime = Time.unscaledTime;
         bool gameplayIdle = Application.isPlaying && !CardenPauseMenu.IsPaused &&

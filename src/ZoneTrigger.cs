@@ -94,6 +94,26 @@ public class ZoneTrigger : MonoBehaviour
         return false;
     }
 
+    // True when the collider's bounds still touch any enabled trigger collider on this zone.
+    private bool OverlapsZone(Collider other)
+    {
+        if (zoneBounds == null)
+        {
+            zoneBounds = GetComponents<Collider>();
+        }
+
+        foreach (Collider volume in zoneBounds)
+        {
+            if (volume != null && volume.enabled && volume.isTrigger &&
+                volume.bounds.Intersects(other.bounds))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
     static bool IsPlayer(Collider other)
     {
         // The player tag may sit on a parent of the collider, so walk up the parent chain.
@@ -140,7 +160,7 @@ public class ZoneTrigger : MonoBehaviour
         nextOccupancyCheck = Time.time + 0.25f;
         playerColliders.RemoveWhere(c =>
             c == null || !c.enabled || !c.gameObject.activeInHierarchy ||
-            !ContainsPosition(c.bounds.center));
+            !OverlapsZone(c));
         if (playerColliders.Count == 0 && BugSpawnManager.Instance != null)
             BugSpawnManager.Instance.ZoneExited(this);
     }

@@ -395,6 +395,12 @@ public class CoreTests
         var zone = Object.FindAnyObjectByType<ZoneTrigger>();
         Assert.Same(zone, BugSpawnManager.Instance.currentZone);
         Program.Command("hold <Keyboard>/w");
+        // Stopped with its centre just past the zone's west edge (x -55) but its body still in it,
+        // the player stays in the zone.
+        for (int i = 0; i < 900 && playerMovement.Instance.transform.position.x > -54.75f; i++) Host.Run(1);
+        Program.Command("release <Keyboard>/w");
+        for (int i = 0; i < 60; i++) { Host.Run(1); Assert.Same(zone, BugSpawnManager.Instance.currentZone); }
+        Program.Command("hold <Keyboard>/w");
         for (int i = 0; i < 900 && playerMovement.Instance.transform.position.x > -60f; i++) Host.Run(1);
         Program.Command("release <Keyboard>/w");
         Host.Run(30);

@@ -637,7 +637,7 @@ public class cardActionsLogic : MonoBehaviour
             case ToolSystem.ToolType.Hammer: callHammerCard(); break;
             case ToolSystem.ToolType.WaterCan: callWaterCan(); break;
             case ToolSystem.ToolType.Net: callNetCard(); break;
-            case ToolSystem.ToolType.FishingRod: callFishingCard(); break;
+            case ToolSystem.ToolType.FishingRod: CallFishingRodCard(); break;
             case ToolSystem.ToolType.Hand: callHandCard(); break;
             // Seed and slingshot cards are only selected, without switching tools.
         }

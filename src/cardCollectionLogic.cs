@@ -231,8 +231,8 @@ public class cardCollectionLogic : MonoBehaviour
             currentListIndex = (currentListIndex + 1) % 2;
             LoadCurrentCardList();
             // Lands on the last group of the other list; 20 cards give ceil(20 / 8) - 1 = 2. An
-            // empty list gives -1.
-            currentGroupIndex = Mathf.CeilToInt(currentCardList.Count / (float)cardsPerGroup) - 1;
+            // empty list gives 0.
+            currentGroupIndex = Mathf.Max(0, Mathf.CeilToInt(currentCardList.Count / (float)cardsPerGroup) - 1);
         }
         FillFreeSlots();
         UpdateCardDisplay();

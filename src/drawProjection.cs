@@ -51,13 +51,6 @@ public class drawProjection : MonoBehaviour
             transform.position = transform.parent.position;
         }
 
-        if (transform.parent != null)
-        {
-            // This overwrites the launch velocity's y with the parent's world height, so the arc's
-            // upward speed changes as the holder moves up or down.
-            launchVelocity.y = transform.parent.position.y;
-        }
-
         DrawTrajectory();
     }
 

@@ -57,6 +57,7 @@ public class fieldBookNavigation: MonoBehaviour
                 case 4:
                     print ("Collections Selected");
                     hideAllPanels();
+                    CollectionPanel.SetActive(true);
                     break;
                 case 5:
                     // Close moves the cursor to 4 but does not refresh the outline or card sprite.
@@ -71,12 +72,13 @@ public class fieldBookNavigation: MonoBehaviour
 
     /// <summary>
     /// Waits one second of scaled time, so the panel does not appear while timeScale is zero. It
-    /// acts on currentSlot as it is after the wait, not at the press.
+    /// acts on currentSlot as it was at the press, not after the wait.
     /// </summary>
     IEnumerator delayPanelShow()
     {
+        int slot = currentSlot;
         yield return new WaitForSeconds(1f);
-        switch (currentSlot)
+        switch (slot)
         {
                 case 1:
                     QuestsPanel.SetActive(true);

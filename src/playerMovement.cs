@@ -869,6 +869,7 @@ sfxGroundInitialized = false;
 
     public void freezePositionSwitch()
     {
+        CanMove = false;
         CanLook = false;
     }
 

@@ -24,9 +24,9 @@ public sealed class SwimmingShoreExit
     public static bool IsWalkableShore(Collider collider, Vector3 normal,
         float groundY, float surfaceY, float slopeLimit)
     {
-        // Only solid terrain from 0.4 below to 0.8 above the water surface, within the slope
+        // Only solid ground from 0.4 below to 0.8 above the water surface, within the slope
         // limit, counts as shore.
-        if (!(collider is TerrainCollider) || collider.isTrigger ||
+        if (collider.isTrigger ||
             groundY < surfaceY - 0.4f || groundY > surfaceY + 0.8f ||
             Vector3.Angle(normal, Vector3.up) > slopeLimit) return false;
         var restriction = collider.GetComponentInParent<UnclimbableSurface>();

@@ -400,6 +400,12 @@ public class WorldTests
         Assert.True(playerMovement.Instance.isInWater);
         Type("hold <Keyboard>/s", "wait 120", "release <Keyboard>/s", "wait 5");
         Assert.False(playerMovement.Instance.isInWater);
+
+        // Swum north in the east sea onto the causeway's side, the player climbs out onto it.
+        ContinueWith(new Vector3(100f, 1f, 80f), 0f);
+        Type("hold <Keyboard>/w", "wait 180", "release <Keyboard>/w", "wait 5");
+        Vector3 at = Scenes.Player.transform.position;
+        Assert.True(at.z > 86f && at.y > 0.5f && !playerMovement.Instance.isInWater, at.ToString());
     }
 
     [Fact]

@@ -851,9 +851,10 @@ public class systemManager : MonoBehaviour
         // --------- OPEN INVENTORY ---------
         if (handClosed)
         {
-            // The home editor instance is read without a null check on this path.
-            HomeEditorManager.Instance.InventoryHandLabel.text = HomeEditorManager.Instance.isEditorOpen
-                ? "EDITOR HAND" : "INVENTORY";
+            // The hand label is set only when the scene has a home editor instance.
+            if (HomeEditorManager.Instance != null)
+                HomeEditorManager.Instance.InventoryHandLabel.text = HomeEditorManager.Instance.isEditorOpen
+                    ? "EDITOR HAND" : "INVENTORY";
             CardManager.Instance.OpenMasterInventoryHand();
             TestingHand.Instance.ShowInventoryLabel();
             TestingHand.Instance.SetHandState(TestingHand.HandState.InventoryOpen);

@@ -27,7 +27,13 @@ public class useWaterCanTool : MonoBehaviour
     {
         gameObject.SetActive(true);
         // A repeated call restarts the pour instead of stacking a second finishing coroutine.
-        if (pour != null) StopCoroutine(pour);
+        if (pour != null)
+        {
+            StopCoroutine(pour);
+            if (animator != null) animator.speed = 1f;
+            if (wateredStump != null) wateredStump.CancelWatering();
+            wateredStump = null;
+        }
         bool animated = animator != null && animator.runtimeAnimatorController != null;
         // Rebind and a zero-length update restart the animator from its first frame even if it was
         // mid-clip.

@@ -14,7 +14,7 @@ public sealed class AnchoredTreeWind : MonoBehaviour
 
     public static void EnsureTree(GameObject tree)
     {
-        (tree.GetComponent<AnchoredTreeWind>() ?? tree.AddComponent<AnchoredTreeWind>()).Apply();
+        (tree.TryGetComponent(out AnchoredTreeWind wind) ? wind : tree.AddComponent<AnchoredTreeWind>()).Apply();
     }
 
     /// <summary>Only bamboo gets the wind; any other breakable is left alone.</summary>

@@ -195,8 +195,8 @@ public static class BoatMysteryPackStock
             }
             // Existing holders are reused, so restocking on a later day keeps the positions chosen
             // when they were created.
-            BoatTableStockSlot stock = holder.GetComponent<BoatTableStockSlot>()
-                ?? holder.gameObject.AddComponent<BoatTableStockSlot>();
+            BoatTableStockSlot stock = holder.TryGetComponent(out BoatTableStockSlot existing) ? existing
+                : holder.gameObject.AddComponent<BoatTableStockSlot>();
             stock.ConfigureStockLimit(1);
             stock.ConfigureTableDisplay();
             // The per-slot key keeps each slot's daily stock separate.

@@ -163,8 +163,8 @@ public static class BoatProduceBarrels
                 : (boat.right * Mathf.Cos(azimuth) + boat.forward * Mathf.Sin(azimuth)) * 0.53f;
             place.position = new Vector3(body.center.x, body.max.y - 0.13f, body.center.z) + offset;
             place.rotation = boat.rotation;
-            BoatTableStockSlot stock = place.GetComponent<BoatTableStockSlot>()
-                ?? place.gameObject.AddComponent<BoatTableStockSlot>();
+            BoatTableStockSlot stock = place.TryGetComponent(out BoatTableStockSlot existing) ? existing
+                : place.gameObject.AddComponent<BoatTableStockSlot>();
             // The center spot holds up to 4 apples and each ring spot holds 1.
             stock.ConfigureStockLimit(slot == 0 ? 4 : 1);
             stock.ConfigureBowlDisplay(0.62f, 0.62f);

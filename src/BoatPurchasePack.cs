@@ -37,7 +37,7 @@ public sealed class BoatPurchasePack : MonoBehaviour
     public static bool SuppressPointerActivation => focused != null && Time.frameCount - focused.handledFrame <= 1;
 
     public static BoatPurchasePack ForHand(GameObject owner) =>
-        owner.GetComponent<BoatPurchasePack>() ?? owner.AddComponent<BoatPurchasePack>();
+        owner.TryGetComponent(out BoatPurchasePack pack) ? pack : owner.AddComponent<BoatPurchasePack>();
 
     /// <summary>Sealed pack artwork: the white wrapper (tinted by callers) with its printed details; clickable.</summary>
     public static RectTransform MakePack(RectTransform parent, string name, Vector2 size)

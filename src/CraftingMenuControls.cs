@@ -117,7 +117,7 @@ public sealed class CraftingMenuControls : MonoBehaviour
             rect.anchoredPosition = new Vector2((slot % 5) * 234, (slot / 5) * 52);
         }
 
-        var image = rect.GetComponent<Image>() ?? rect.gameObject.AddComponent<Image>();
+        var image = rect.TryGetComponent(out Image existing) ? existing : rect.gameObject.AddComponent<Image>();
         CraftingPillStyle.Apply(image, controlRow);
         // Only real buttons take raycasts, so label pills never swallow clicks meant for cards
         // beneath.

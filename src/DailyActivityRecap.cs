@@ -179,8 +179,8 @@ public sealed class DailyReceiptRow : MonoBehaviour
         if (emphasized) label.fontStyle = value.fontStyle = TMPro.FontStyles.Bold;
         // The dotted leader stays on a single line.
         leaders.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
-        layout = gameObject.GetComponent<UnityEngine.UI.LayoutElement>()
-                 ?? gameObject.AddComponent<UnityEngine.UI.LayoutElement>();
+        layout = gameObject.TryGetComponent(out UnityEngine.UI.LayoutElement existing) ? existing
+                 : gameObject.AddComponent<UnityEngine.UI.LayoutElement>();
         RectTransform row = (RectTransform)transform;
         row.anchorMin = new Vector2(0f, 1f);
         row.anchorMax = Vector2.one;

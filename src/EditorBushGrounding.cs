@@ -19,7 +19,7 @@ public sealed class EditorBushGrounding : MonoBehaviour
         if(item==null||!HomeEditorManager.IsExteriorGroundCard(item.GetComponent<PlacedObject>()?.cardID))return null;
         var falling=item.GetComponent<EditorFurnitureSettling>();
         if(falling!=null&&falling.IsSettling)falling.CompleteImmediately();
-        var grounding=item.GetComponent<EditorBushGrounding>()??item.AddComponent<EditorBushGrounding>();
+        var grounding=item.TryGetComponent(out EditorBushGrounding existing)?existing:item.AddComponent<EditorBushGrounding>();
         // The collider is fitted only once per component.
         if(!grounding.initialized)grounding.FitCollider();
         grounding.SnapToGround();

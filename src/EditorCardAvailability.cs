@@ -14,7 +14,7 @@ public sealed class EditorCardAvailability : MonoBehaviour
 
     public static void Attach(GameObject view,CardID data)
     {
-        var availability=view.GetComponent<EditorCardAvailability>()??view.AddComponent<EditorCardAvailability>();
+        var availability=view.TryGetComponent(out EditorCardAvailability existing)?existing:view.AddComponent<EditorCardAvailability>();
         if(availability.usable==false&&availability.graphics!=null)
             for(int i=0;i<availability.graphics.Length;i++)
                 if(availability.graphics[i]!=null)availability.graphics[i].color=availability.colors[i];

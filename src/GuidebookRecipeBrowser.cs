@@ -330,7 +330,7 @@ public sealed class GuidebookRecipeBrowser : MonoBehaviour
                 lockIcon.anchorMax = lockIcon.anchorMin = new Vector2(0, .5f);
                 lockIcon.anchoredPosition = new Vector2(18f, 0f);
                 Image tick = Rect("Selection tick", row, new Vector2(20f, 20f)).gameObject.AddComponent<Image>();
-                QuestFooterPresentation rowQuestProgress = guide.GetComponent<QuestFooterPresentation>() ?? FindAnyObjectByType<QuestFooterPresentation>(FindObjectsInactive.Include);
+                QuestFooterPresentation rowQuestProgress = guide.TryGetComponent(out QuestFooterPresentation guideProgress) ? guideProgress : FindAnyObjectByType<QuestFooterPresentation>(FindObjectsInactive.Include);
                 tick.sprite = rowQuestProgress != null ? rowQuestProgress.checkmark : null; tick.color = Ink; tick.preserveAspect = true; tick.raycastTarget = false;
                 tick.rectTransform.anchorMax = tick.rectTransform.anchorMin = new Vector2(1, .5f);
                 tick.rectTransform.anchoredPosition = new Vector2(-18f, 0f);

@@ -424,11 +424,11 @@ public partial class HomeEditorManager : MonoBehaviour
                 && transform.GetComponent<PlacedObject>() == null) continue;
             GameObject item = transform.gameObject;
             if (name.IndexOf("rug", System.StringComparison.OrdinalIgnoreCase) >= 0)
-                (item.GetComponent<PlacedObject>() ?? item.AddComponent<PlacedObject>()).MarkAsRug();
+                (item.TryGetComponent(out PlacedObject rug) ? rug : item.AddComponent<PlacedObject>()).MarkAsRug();
             if (item.TryGetComponent(out CardStorageSurface authoredStorage))
                 authoredStorage.ConfigureEditorDecorations(name == "Table 1 (3)" || name == "Table 1 (4)");
-            PlacedObject state = item.GetComponent<PlacedObject>()
-                                 ?? item.AddComponent<PlacedObject>();
+            PlacedObject state = item.TryGetComponent(out PlacedObject placed) ? placed
+                                 : item.AddComponent<PlacedObject>();
             if (state.cardID == null && CardManager.Instance != null)
             {
                 int cardId = name == "Camp Fire" || name == "FirePit" ? 156

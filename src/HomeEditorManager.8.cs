@@ -655,7 +655,7 @@ public partial class HomeEditorManager : MonoBehaviour
             if (!string.IsNullOrEmpty(data.photoPath)
                 && HQWallFurnitureFacing.IsFrame(clone))
             {
-                (clone.GetComponent<HQFramePhoto>() ?? clone.AddComponent<HQFramePhoto>())
+                (clone.TryGetComponent(out HQFramePhoto framePhoto) ? framePhoto : clone.AddComponent<HQFramePhoto>())
                     .SetPhoto(data.photoPath);
             }
             SetPhysicsState(clone, false);

@@ -54,7 +54,7 @@ public sealed class PinnedQuestTracker : MonoBehaviour
     {
         if (card == null || !card.gameObject.activeInHierarchy || CecilQuestOptions.IsOpen
             || Keyboard.current == null || !Keyboard.current.jKey.wasPressedThisFrame || !CecilQuestSkip.CanSkip(shown)) return;
-        var options = GetComponent<CecilQuestOptions>() ?? gameObject.AddComponent<CecilQuestOptions>();
+        var options = TryGetComponent(out CecilQuestOptions existing) ? existing : gameObject.AddComponent<CecilQuestOptions>();
         options.Show(this, shown, card, title.font);
     }
 

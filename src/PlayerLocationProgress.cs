@@ -22,7 +22,7 @@ public sealed class PlayerLocationProgress : MonoBehaviour
 
     public static void Initialize(playerMovement player)
     {
-        var progress = player.GetComponent<PlayerLocationProgress>() ??
+        var progress = player.TryGetComponent(out PlayerLocationProgress existing) ? existing :
                        player.gameObject.AddComponent<PlayerLocationProgress>();
         active = progress;
         progress.Restore(player);

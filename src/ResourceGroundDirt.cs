@@ -37,7 +37,7 @@ public sealed class ResourceGroundDirt : MonoBehaviour
     /// <summary>Adds the paint to a resource that has none and marks it present again.</summary>
     public static ResourceGroundDirt Ensure(GameObject target)
     {
-        ResourceGroundDirt dirt = target.GetComponent<ResourceGroundDirt>() ?? target.AddComponent<ResourceGroundDirt>();
+        ResourceGroundDirt dirt = target.TryGetComponent(out ResourceGroundDirt existing) ? existing : target.AddComponent<ResourceGroundDirt>();
         dirt.enabled = true;
         return dirt;
     }
@@ -55,7 +55,7 @@ public sealed class ResourceGroundDirt : MonoBehaviour
     /// </summary>
     public static void SetFootprint(GameObject target, Vector3 center, Vector2 radius)
     {
-        ResourceGroundDirt dirt = target.GetComponent<ResourceGroundDirt>() ?? target.AddComponent<ResourceGroundDirt>();
+        ResourceGroundDirt dirt = target.TryGetComponent(out ResourceGroundDirt existing) ? existing : target.AddComponent<ResourceGroundDirt>();
         bool changed = !dirt.hasFootprint || dirt.footprintCenter != center || dirt.footprintRadius != radius;
         dirt.hasFootprint = true;
         dirt.footprintCenter = center;

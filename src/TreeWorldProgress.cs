@@ -69,7 +69,7 @@ public sealed class TreeWorldProgress : MonoBehaviour
             foreach (var particle in broken.GetComponentsInChildren<particleLogic>(true)) particle.hasSpawned = true;
             foreach (var piece in broken.GetComponentsInChildren<BrokenTreeScript>(true)) { piece.gameObject.SetActive(false); Destroy(piece.gameObject); }
             foreach (var particle in broken.GetComponentsInChildren<ParticleSystem>(true)) particle.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var stump = broken.GetComponent<TreeStumpRegrowth>() ?? broken.AddComponent<TreeStumpRegrowth>();
+            var stump = broken.TryGetComponent(out TreeStumpRegrowth regrowth) ? regrowth : broken.AddComponent<TreeStumpRegrowth>();
             stump.Configure(breakable.AllRockPrefabs);
             stump.RestoreLastSleep(state.lastSleepNight);
         }
@@ -79,7 +79,7 @@ public sealed class TreeWorldProgress : MonoBehaviour
 
     public TreeWorldProgress Transfer(GameObject replacement)
     {
-        var next = replacement.GetComponent<TreeWorldProgress>() ?? replacement.AddComponent<TreeWorldProgress>();
+        var next = replacement.TryGetComponent(out TreeWorldProgress existing) ? existing : replacement.AddComponent<TreeWorldProgress>();
         next.SaveKey = SaveKey;
         // The same State instance is shared with the replacement, not copied.
         next.state = state;

@@ -1030,7 +1030,7 @@ public class craftingTable : MonoBehaviour
         if (!Application.isPlaying || ResultName == null || ResultName.GetComponentInParent<Canvas>() == null) return;
         if (menuControls == null)
         {
-            menuControls = GetComponent<CraftingMenuControls>() ?? gameObject.AddComponent<CraftingMenuControls>();
+            menuControls = TryGetComponent(out CraftingMenuControls controls) ? controls : gameObject.AddComponent<CraftingMenuControls>();
             menuControls.Initialize(this);
             suggestionQuests = FindAnyObjectByType<TutorialCollectionChecklist>();
         }

@@ -124,7 +124,7 @@ public class particleLogic : MonoBehaviour {
         // spawns.
         if (farmGathering != null)
         {
-            FarmGatheringDrops gathered = source.GetComponent<FarmGatheringDrops>() ?? source.AddComponent<FarmGatheringDrops>();
+            FarmGatheringDrops gathered = source.TryGetComponent(out FarmGatheringDrops drops) ? drops : source.AddComponent<FarmGatheringDrops>();
             gathered.dirtPickup = farmGathering.dirtPickup;
             gathered.cropSeedPickups = farmGathering.cropSeedPickups;
             gathered.SpawnSupplies();

@@ -3,12 +3,12 @@ using UnityEngine;
 public class FarmPlotBreakableManager : MonoBehaviour
 {
     /// <summary>
-    /// Durability lives on this shared asset, so damage and resets apply to every plot using it and
-    /// last beyond play mode.
+    /// The shared asset; its durability is each plot's starting value, counted per manager.
     /// </summary>
     public farmPlotBreakableScriptable breakableItem;
 
     private GameObject currentModel;
+    private int durability;
 
     void Start()
     {
@@ -20,15 +20,16 @@ public class FarmPlotBreakableManager : MonoBehaviour
             transform.rotation,
             transform.parent
         );
+        durability = breakableItem.Durability;
     }
 
     public void TakeDamage(int damage)
     {
         Debug.Log("TakeDamage called with damage: " + damage);
-        breakableItem.Durability -= damage;
+        durability -= damage;
 
         // Overkill damage also breaks, since any value at or below zero counts.
-        if (breakableItem.Durability <= 0)
+        if (durability <= 0)
         {
             BreakItem();
         }
@@ -48,8 +49,8 @@ public class FarmPlotBreakableManager : MonoBehaviour
     {
         // Reset sets durability to zero, not to a starting value, so the next hit of any positive
         // damage breaks it again.
-        breakableItem.Durability = 0;
-        Debug.Log($"{breakableItem.name} durability reset to {breakableItem.Durability}");
+        durability = 0;
+        Debug.Log($"{breakableItem.name} durability reset to {durability}");
 
         if (currentModel != null)
             Destroy(currentModel);

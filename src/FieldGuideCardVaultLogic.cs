@@ -634,7 +634,7 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
                 foreach (Image preview in previews)
                 {
                     TextMeshProUGUI label = preview != null
-                        ? (TextMeshProUGUI)preview.transform.parent.Find("Ingredient Quantity")?.GetComponent<TextMeshProUGUI>()
+                        ? preview.transform.parent.Find("Ingredient Quantity")?.GetComponent<TextMeshProUGUI>()
                         : null;
                     if (label == null || !label.gameObject.activeSelf) continue;
                     label.ForceMeshUpdate(true);

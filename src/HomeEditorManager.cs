@@ -410,10 +410,10 @@ public partial class HomeEditorManager : MonoBehaviour
             {
                 // Frames are turned to face the player on the horizontal plane; when the player is
                 // almost over the spot centre the desk rotation is kept.
-                Vector3 out_ = playerMovement.Instance != null
+                Vector3 toPlayer = playerMovement.Instance != null
                     ? Vector3.ProjectOnPlane(playerMovement.Instance.transform.position - center, Vector3.up)
                     : Vector3.zero;
-                if (out_.sqrMagnitude > .01f) rotation = Quaternion.LookRotation(out_, Vector3.up);
+                if (toPlayer.sqrMagnitude > .01f) rotation = Quaternion.LookRotation(toPlayer, Vector3.up);
                 HQDeskFrame.Prepare(item, rotation, true);
             }
             else item.transform.rotation = SurfaceDecorationRotation(

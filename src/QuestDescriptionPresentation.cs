@@ -15,8 +15,7 @@ public static class QuestDescriptionPresentation
         if (r.requiredAmount == 1) return (r.itemId ?? "item").ToLowerInvariant();
         // Branch and Berry get irregular plurals; any other id just adds "s", and a null id reads
         // as "item".
-        string plural = r.itemId == "Branch" ? "branches" : r.itemId == "Berry" ? "berries" : (r.itemId ?? "item").ToLowerInvariant() + "s";
-        return plural;
+        return r.itemId == "Branch" ? "branches" : r.itemId == "Berry" ? "berries" : (r.itemId ?? "item").ToLowerInvariant() + "s";
     }
     public static string RequirementName(QuestRequirement r)
     {

@@ -43,7 +43,7 @@ public partial class HomeEditorManager : MonoBehaviour
                 // Only a click on a different spot of the desk being edited changes the selection.
                 // Clicks on other desks or on the current spot fall through to the hold logic
                 // below.
-                if (clicked >= 0 && clicked / 5 == ActiveDeskIndex && clicked != SelectedDeskSlot)
+                if (clicked >= 0 && clicked / SlotsPerDesk == ActiveDeskIndex && clicked != SelectedDeskSlot)
                 {
                     SelectDeskSlot(clicked);
                     deskPointerFrame = Time.frameCount;
@@ -67,7 +67,7 @@ public partial class HomeEditorManager : MonoBehaviour
     private int NextDeskSlot(Vector2 direction)
     {
         int candidate = NavigateDeskSpot(SelectedDeskSlot, direction,
-                                         AvailableDeskSlotCount / 5);
+                                         AvailableDeskSlotCount / SlotsPerDesk);
         // If the spot found has no layout, the selection stays where it is, so navigation never
         // lands on a spot that cannot be shown.
         return TryDeskSlot(candidate, out _, out _, out _) ? candidate : SelectedDeskSlot;
@@ -86,11 +86,11 @@ public partial class HomeEditorManager : MonoBehaviour
         if (deskCount <= 0) return 0;
         // Out-of-range slots are clamped first so the desk and spot arithmetic below stays within
         // deskCount * 5 slots.
-        slot = Mathf.Clamp(slot, 0, deskCount * 5 - 1);
+        slot = Mathf.Clamp(slot, 0, deskCount * SlotsPerDesk - 1);
         if (direction.sqrMagnitude < FloorGridStep) return slot;
 
-        int desk = slot / 5;
-        int spot = slot % 5;
+        int desk = slot / SlotsPerDesk;
+        int spot = slot % SlotsPerDesk;
         int next;
         if (Mathf.Abs(direction.x) >= Mathf.Abs(direction.y))
         {
@@ -130,7 +130,7 @@ public partial class HomeEditorManager : MonoBehaviour
                 next = back ? spot + 1 : spot - 1;
             }
         }
-        return desk * 5 + next;
+        return desk * SlotsPerDesk + next;
     }
     private void FrameSelectedDeskCamera(CinemachineCamera camera,
                                          ref (Vector3 position, Quaternion rotation) pose)
@@ -224,7 +224,7 @@ public partial class HomeEditorManager : MonoBehaviour
         deskSlotRoot.SetActive(true);
         for (int index = 0; index < deskSlots.Count; index++)
         {
-            if (index >= slotCount || index / 5 != ActiveDeskIndex
+            if (index >= slotCount || index / SlotsPerDesk != ActiveDeskIndex
                 || !TryDeskSlot(index, out Vector3 position, out Vector2 area, out Quaternion normal))
             {
                 deskSlots[index].gameObject.SetActive(false);
@@ -356,7 +356,7 @@ public partial class HomeEditorManager : MonoBehaviour
         if (UsesDeskInventory)
         {
             int slot = DeskSlotForItem(item);
-            return slot >= 0 && slot / 5 == ActiveDeskIndex;
+            return slot >= 0 && slot / SlotsPerDesk == ActiveDeskIndex;
         }
         if (UsesDecorationInventory)
             return item != null && IsSurfaceDecoration(item.GetComponent<PlacedObject>()?.cardID);

@@ -32,7 +32,7 @@ public sealed class CecilMeetingTrail : MonoBehaviour
         // Distance is compared flat on the ground, so height differences alone do not rule out
         // arrival.
         if (player == null || Vector3.ProjectOnPlane(player.position - goal,
-            Vector3.up).sqrMagnitude > 3.5f * 3.5f) return false;
+            Vector3.up).sqrMagnitude > ArrivalRadius * ArrivalRadius) return false;
         // Sample from the character controller's feet where there is one.
         var character = player.GetComponent<CharacterController>();
         // Feet are the controller centre lowered by half its scaled height; for example centre y

@@ -129,7 +129,7 @@ public static class CecilGardenQuest
         if (!LessonActive || CardenSave.WritesSuspended || grownPlants <= 0) return;
         Set("Harvested", (int)Math.Min(Required, (long)Harvested + grownPlants));
         Refresh();
-        CecilPhaseTwo.ActivityCompleted(70);
+        CecilPhaseTwo.ActivityCompleted(QuestId);
     }
     private static void Refresh() => QuestManager.Instance?.RefreshMeetupQuest(Quest);
     private static void Set(string key, int value)

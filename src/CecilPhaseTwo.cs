@@ -137,7 +137,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
             &&TutorialFinished&&GuidedIslandProgression.CanOfferActivity&&Stage(e)==1&&!IsObsolete(e)
             &&(e.cardId==70||e.cardId==88||!ImportantQuestActive())
             &&(!(e.cardId==70||e.cardId==88)||!HasActiveMeetup)
-            &&(e.cardId==70||e.cardId==88||SkipCount(e.cardId)<3||FinalFollowUpReady(e,CardenEarningEvents.Day));
+            &&(e.cardId==70||e.cardId==88||SkipCount(e.cardId)<MaxSuggestionSkips||FinalFollowUpReady(e,CardenEarningEvents.Day));
     }
     /// <summary>
     /// Any invitation whose stage moved away from 1 after queuing is treated as stale, and so is an
@@ -156,7 +156,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
     /// Counts invitations that can still be suggested normally: not obsolete, with a valid recipe
     /// (or the garden card 70), and skipped fewer than three times.
     /// </summary>
-    public static bool RegularSuggestionsRemain()=>Invitations.Any(e=>!IsObsolete(e)&&HasRecipe(e)&&SkipCount(e.cardId)<3);
+    public static bool RegularSuggestionsRemain()=>Invitations.Any(e=>!IsObsolete(e)&&HasRecipe(e)&&SkipCount(e.cardId)<MaxSuggestionSkips);
     /// <summary>
     /// The final follow-up day is set once, two days after regular suggestions run out. With day 10
     /// it becomes 12. It is cleared again if any regular suggestion becomes available.
@@ -172,7 +172,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
     /// </summary>
     public static bool FinalFollowUpReady(Invitation e,int day){
         string key=Prefix+"FinalFollowUpDay";
-        return !IsObsolete(e)&&SkipCount(e.cardId)>=3&&!RegularSuggestionsRemain()
+        return !IsObsolete(e)&&SkipCount(e.cardId)>=MaxSuggestionSkips&&!RegularSuggestionsRemain()
             &&CardenSave.HasKey(key)&&day>=CardenSave.GetInt(key,0);
     }
     /// <summary>
@@ -317,7 +317,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
     /// scene objects and can compute navigation paths.
     /// </summary>
     static bool EligibleForOffer(Invitation e,int count,bool normalSpacing)=>
-        (SkipCount(e.cardId)>=3
+        (SkipCount(e.cardId)>=MaxSuggestionSkips
             ? FinalFollowUpReady(e,CardenEarningEvents.Day)
             :OfferSpacingReady(count,CardenSave.GetInt(Key(e.cardId,"RetryAt")),normalSpacing,instance!=null?instance.elapsed:0f))
         &&Stage(e)==0&&!IsObsolete(e)&&TryContext(e,out _);
@@ -500,7 +500,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
             .FirstOrDefault()??eligible[UnityEngine.Random.Range(0,eligible.Count)];
         CardenSave.SetInt(Key(pick.cardId,"Stage"),1);
         // The FinalOffer flag makes RecordSkip dismiss the card instead of adding another skip.
-        CardenSave.SetInt(Key(pick.cardId,"FinalOffer"),SkipCount(pick.cardId)>=3?1:0);
+        CardenSave.SetInt(Key(pick.cardId,"FinalOffer"),SkipCount(pick.cardId)>=MaxSuggestionSkips?1:0);
         WalkieTalkieManager.Instance.ScheduleIncomingCall(pick.key,0f);
     }
     static void Retire(Invitation e){
@@ -536,7 +536,7 @@ public sealed class CecilPhaseTwo : MonoBehaviour
         return !ActivityBusy&&!GuidedIslandProgression.HelpDue
             &&CecilCallPacing.Remaining<=0
             &&CanDeliver(callId)&&instance!=null&&instance.elapsed>=QuietSeconds
-            &&(SkipCount(e.cardId)>=3||instance.elapsed>=StalledFallbackSeconds
+            &&(SkipCount(e.cardId)>=MaxSuggestionSkips||instance.elapsed>=StalledFallbackSeconds
                 ||CardenSave.GetInt(Prefix+"Milestones")>=CardenSave.GetInt(Key(e.cardId,"RetryAt")));
     }
     public static TextAsset CallStory(string callId){

@@ -43,7 +43,7 @@ public class cardCollectionLogic : MonoBehaviour
 
         // Stepping past slot 8 wraps to slot 1 and pages forward, so the index below is computed
         // against the new group.
-        if (currentSelectedCard > 8)
+        if (currentSelectedCard > cardsPerGroup)
         {
             currentSelectedCard = 1;
             ShowNextGroup();

@@ -45,7 +45,7 @@ public class PhotographyLogic : MonoBehaviour
 
     public GameObject PhotoFrameShutter, PhotoHighlightMarker;
 
-    private int shotsRemainingInRoll = 5;
+    private int shotsRemainingInRoll = maxPhotosPerRoll;
     private const int maxPhotosPerRoll = 5;
 
     [Tooltip("Demo cameras can reload five shots indefinitely without spending film cards.")]

@@ -233,8 +233,7 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
             // Filtering runs on every refresh and edits the serialized list in place, so only
             // cards that pass BoatShopCatalog.IsDemoCard stay and id 133 never shows as a vault
             // entry; page and slot are clamped after this because the count may just have dropped.
-            if (emptyIngredientLogo == null)
-                emptyIngredientLogo = allCards.Find(card => card != null && card.idNumber == 133 && card.cardNormal != null)?.cardNormal;
+            CacheEmptyIngredientLogo();
             allCards.RemoveAll(card => !BoatShopCatalog.IsDemoCard(card) || card.idNumber == 133);
             cardsPerPage = Mathf.Max(1, cardsPerPage);
             // Clamp keeps the page in range after the list shrinks; with 9 cards and 4 per page
@@ -287,6 +286,19 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
         /// Places the page counter halfway between the lowest card and the top of the "Paper" mesh,
         /// both measured in the page's local space; if no such gap exists, the set position stays.
         /// </summary>
+        // The empty-slot logo is cached from card 133's sprite while allCards still holds it.
+        void CacheEmptyIngredientLogo()
+        {
+            if (emptyIngredientLogo == null)
+            {
+                CardID healthCard = allCards.Find(card =>
+                    card != null && card.idNumber == 133 &&
+                    card.cardNormal != null);
+                if (healthCard != null)
+                    emptyIngredientLogo = healthCard.cardNormal;
+            }
+        }
+
         void LayoutPageCounter()
         {
             RectTransform counterHolder = pageCountLabel.transform.parent as RectTransform;
@@ -702,17 +714,9 @@ public class FieldGuideCardVaultLogic : MonoBehaviour
 
                 if (ingredientCard == null)
                 {
-                    // The empty-slot logo is cached from card 133's sprite. RefreshPage caches it
-                    // before stripping id 133 from allCards; the lookup below covers a list that
-                    // still holds the card.
-                    if (emptyIngredientLogo == null)
-                    {
-                        CardID healthCard = allCards.Find(card =>
-                            card != null && card.idNumber == 133 &&
-                            card.cardNormal != null);
-                        if (healthCard != null)
-                            emptyIngredientLogo = healthCard.cardNormal;
-                    }
+                    // RefreshPage caches the logo before stripping id 133 from allCards; this
+                    // covers a list that still holds the card.
+                    CacheEmptyIngredientLogo();
                     targetImage.sprite = emptyIngredientLogo;
                     targetImage.enabled = showEmpty && emptyIngredientLogo != null;
                     targetImage.color = Color.white;

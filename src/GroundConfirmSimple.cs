@@ -10,11 +10,14 @@ public class GroundConfirmSimple : MonoBehaviour
 
         // Shoot a ray downwards from the bug
         Ray ray = new Ray(target.position + (Vector3.up * 1.0f), Vector3.down);
-        RaycastHit hit;
+        RaycastHit hit = default;
+        bool found = false;
 
-        // Hits anything within 1 above to 4 below the target, the target's own colliders included;
-        // with no hit the quad stays where it was.
-        if (Physics.Raycast(ray, out hit, 5.0f))
+        // Takes the nearest hit within 1 above to 4 below the target, skipping the target's own
+        // colliders; with no hit the quad stays where it was.
+        foreach (RaycastHit candidate in Physics.RaycastAll(ray, 5.0f))
+            if (!candidate.collider.transform.IsChildOf(target) && (!found || candidate.distance < hit.distance)) { hit = candidate; found = true; }
+        if (found)
         {
             // 1. Force the quad to the surface
             transform.position = hit.point;

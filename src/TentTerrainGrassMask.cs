@@ -62,12 +62,12 @@ public sealed class TentTerrainGrassMask : MonoBehaviour
         {
             var source = original.GetDetailLayer(region.x, region.y, region.width,
                 region.height, layer);
-            // Detail layers index as [y, x], so the source is transposed into the row-major cutout
-            // expected by SetDetailLayer.
+            // Detail layers index as [y, x], in both GetDetailLayer and SetDetailLayer, so the
+            // source is copied cell for cell into the cutout.
             var cutout = new int[region.height, region.width];
             for (int y = 0; y < region.height; y++)
                 for (int x = 0; x < region.width; x++)
-                    cutout[y, x] = source[x, y];
+                    cutout[y, x] = source[y, x];
             // Only the overlap of each footprint with the region is zeroed; empty overlaps skip
             // the loops.
             foreach (var item in footprints.Values)

@@ -465,6 +465,7 @@ public class HUDLogic : MonoBehaviour
         // The wait matches the slide duration so the bar changes after the panel has moved.
         yield return new WaitForSeconds(animationDuration);
         widgetBarUpdate();
+        MoveBottomSideHUD(false);
     }
 
     public void refreshHUD()

@@ -126,7 +126,8 @@ public sealed class LetterStampSelection : MonoBehaviour
         if (owner == null || !owner.CanChooseStamp) return;
         for (int index = 0; index < 2; index++)
         {
-            if (!rings[index].gameObject.activeInHierarchy) continue;
+            // Either shown stamp can be tapped, not only the selected one whose ring is drawn.
+            if (!overlay.activeInHierarchy || (owner.AcceptOnly && index != 0) || renderers[index].Length == 0) continue;
             // Hit test uses a circle of half the ring width around its centre; it needs the
             // screen-pixel coordinates set in LateUpdate.
             if (Vector2.Distance(screenPosition, rings[index].rectTransform.anchoredPosition)

@@ -62,12 +62,9 @@ public sealed class TentTerrainGrassMask : MonoBehaviour
         {
             var source = original.GetDetailLayer(region.x, region.y, region.width,
                 region.height, layer);
-            // Detail layers index as [y, x], in both GetDetailLayer and SetDetailLayer, so the
-            // source is copied cell for cell into the cutout.
-            var cutout = new int[region.height, region.width];
-            for (int y = 0; y < region.height; y++)
-                for (int x = 0; x < region.width; x++)
-                    cutout[y, x] = source[y, x];
+            // Detail layers index as [y, x] in both GetDetailLayer and SetDetailLayer, so the fresh
+            // array read from the original serves as the cutout as it is.
+            var cutout = source;
             // Only the overlap of each footprint with the region is zeroed; empty overlaps skip
             // the loops.
             foreach (var item in footprints.Values)
